@@ -1,0 +1,30 @@
+namespace Valdetec.Core.Catalog;
+
+/// <summary>
+/// Root is the zero value, so a default node kind reads as Root.
+/// </summary>
+public enum NodeKind
+{
+    Root,
+
+    Group,
+
+    DomainRoot,
+
+    Directory,
+
+    SynthesizedDirectory,
+
+    File,
+
+    Symlink,
+}
+
+public enum SortKey
+{
+    Name,
+    Size,
+    Modified,
+    Kind,
+    Path,
+}

@@ -1,0 +1,5 @@
+using System.Security.Cryptography;
+
+using Valdetec.Core.Secrets;
+
+namespace Valdetec.Core.Messaging;

@@ -1,0 +1,34 @@
+namespace Valdetec.Core.Plist;
+
+/// <summary>
+/// A decoded property-list value, independent of whether it came from XML or binary.
+/// </summary>
+/// <remarks>
+/// Keeping one model for both encodings is what lets scanners return the same result shapes for
+/// <c>com.apple.dock.plist</c> (binary) and <c>com.apple.spaces.plist</c> (XML).
+/// </remarks>
+public abstract record PlistValue
+{
+    /// <summary>
+    /// The private protected constructor keeps subclasses inside this assembly, so code switching
+    /// over value kinds only meets kinds defined there.
+    /// </summary>
+    private protected PlistValue()
+    {
+    }
+}
+
+/// <summary>Key/value mapping. Keys are unique; string comparison is ordinal to match the plist format.</summary>
+public sealed record PlistDict(IReadOnlyDictionary<string, PlistValue> Items) : PlistValue;
+
+/// <summary>Ordered sequence.</summary>
+public sealed record PlistArray(IReadOnlyList<PlistValue> Items) : PlistValue;
+
+/// <summary>Text string.</summary>
+public sealed record PlistString(string Value) : PlistValue;
+
+/// <summary>Opaque bytes, e.g. Carbon Aliases.</summary>
+public sealed record PlistData(ReadOnlyMemory<byte> Bytes) : PlistValue;
+
+/// <summary>Signed integer.</summary>
+public sealed record PlistInteger(long Value) : PlistValue;

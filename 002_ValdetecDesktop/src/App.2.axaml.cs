@@ -1,0 +1,8 @@
+using Avalonia;
+
+namespace Valdetec.Desktop
+{
+    public partial class App : Application
+    {
+    }
+}

@@ -1,0 +1,20 @@
+using Valdetec.Cloud;
+
+namespace Valdetec.Desktop.Services;
+
+/// <summary>
+/// Глобальное облачное подключение (MA-33): авторизованный <see cref="CloudClient"/> поверх
+/// транспорта; освобождает клиента и транспорт вместе.
+/// </summary>
+internal sealed class ICloudConnection(HttpMessageHandler handler, CloudClient client) : IDisposable
+{
+    public CloudClient Client { get; } = client;
+
+    public void Dispose()
+    {
+        // The client is disposed before the handler it sends through, so it never outlives its
+        // transport.
+        Client.Dispose();
+        handler.Dispose();
+    }
+}

@@ -1,0 +1,3 @@
+using Avalonia.Controls;
+namespace Valdetec.Desktop.Views.Controls;
+public partial class OperationCardControl : UserControl { public OperationCardControl() => InitializeComponent(); }

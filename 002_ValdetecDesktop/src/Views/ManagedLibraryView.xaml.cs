@@ -1,0 +1,17 @@
+#pragma warning disable CA1416
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Valdetec.Desktop.ViewModels;
+
+namespace Valdetec.Desktop.Views;
+
+public sealed partial class ManagedLibraryView : UserControl
+{
+    public ManagedLibraryView()
+    {
+        // Builds this control's content from its XAML markup before first use.
+        AvaloniaXamlLoader.Load(this);
+    }
+}

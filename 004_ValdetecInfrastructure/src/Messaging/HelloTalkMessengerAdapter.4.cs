@@ -1,0 +1,76 @@
+using System.Data;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Valdetec.Core.Catalog;
+using Valdetec.Core.Messaging;
+using Microsoft.Data.Sqlite;
+using static Valdetec.Infrastructure.Messaging.MessengerReaderSupport;
+
+namespace Valdetec.Infrastructure.Messaging;
+
+internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter, IAsyncDisposable
+{
+    /// Tables that cannot be a conversation.
+    private static readonly string[] NotChatTables =
+    [
+        "CHAT_HELP_CACHE",
+        "CHAT_WELCOME",
+        "CONFIG",
+        "FIXED_PHRASES",
+        "outbox_message",
+        "recentEmojiTable",
+        "user_data_version"
+    ];
+
+    public MessengerTypes Type => MessengerTypes.HelloTalk;
+
+    public async Task<MessengerProfile?> DescribeBackupAsync(MetadataLookup lookup, CancellationToken ct)
+    {
+        IReadOnlyList<HelloTalkStore> stores = await OpenStoresAsync(lookup, ct).ConfigureAwait(false);
+        // No store found means the backup holds no data for this messenger, so no profile is
+        // returned.
+        if (stores.Count == 0)
+            return null;
+
+        IEnumerable<MessengerContainer> containers = stores.SelectMany(store => store.Database.Containers);
+        // Sources keep only the first container per domain. Stores sharing a schema hash add their
+        // encrypted size once, so copies of one database do not inflate the total.
+        return new MessengerProfile(
+            Messengers.HelloTalkName,
+            MessengerTypes.HelloTalk,
+            containers.DistinctBy(container => container.Domain).Select(
+                container => new MessengerSource(container.Domain, container.RelativePath, container.FileId)),
+            stores.DistinctBy(store => store.Database.Schema.Sha256).Sum(store => store.Database.EncryptedBytes));
+    }
+
+    private sealed record MessageRow
+    {
+        public long RowId { get; init; }
+        public double SortTime { get; init; }
+        public string? Chat { get; init; }
+        public string? MessageId { get; init; }
+        public string? From { get; init; }
+        public string? TransferType { get; init; }
+        public string? Content { get; init; }
+        public object? Ts { get; init; }
+        public object? Time { get; init; }
+        public string? FileName { get; init; }
+        public string? Oob { get; init; }
+        public string? Nickname { get; init; }
+        public string? MessageType { get; init; }
+        public string? ExtendType { get; init; }
+        public string? TransferStatus { get; init; }
+        public string? Translation { get; init; }
+    }
+
+    private sealed record HelloTalkMedia(string FileName, string? MimeType, long? ByteLength, IReadOnlyList<string> Tokens);
+
+    private sealed class ChatStats
+    {
+        /// <summary>
+        /// Ordinal comparison keeps sender IDs that differ only in case or culture as separate
+        /// senders.
+        /// </summary>
+        public HashSet<string> Senders { get; } = new(StringComparer.Ordinal);
+    }
+}

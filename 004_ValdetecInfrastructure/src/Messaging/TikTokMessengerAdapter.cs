@@ -1,0 +1,497 @@
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
+using Valdetec.Core.Backup;
+using Valdetec.Core.Catalog;
+using Valdetec.Core.Messaging;
+using Valdetec.Infrastructure.Sqlite;
+using Microsoft.Data.Sqlite;
+
+namespace Valdetec.Infrastructure.Messaging;
+
+internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter
+{
+    private TikTokMessengerAdapter(IReadOnlyList<TikTokStore> stores, IReadOnlyDictionary<string, TikTokContact> contacts,
+        IReadOnlyList<MessengerContainer> containers, string appVersion, long unknownTables, string? contactsNote)
+    {
+        _conversations = new List<ConversationEntry>();
+        _byId = new Dictionary<string, ConversationEntry>(StringComparer.Ordinal);
+        _media = new ConcurrentDictionary<string, TikTokMedia>(StringComparer.Ordinal);
+        _stores = stores;
+        _contacts = contacts;
+        _containers = containers;
+        _appVersion = appVersion;
+        _unknownTables = unknownTables;
+        _contactsNote = contactsNote;
+        BundleIdentifiers = new HashSet<string>(new[] { BundleIdentifier }, StringComparer.Ordinal);
+        // Stores sharing a schema contribute one fingerprint.
+        SchemaFingerprints = new HashSet<string>(stores.Select(store => store.Database.Schema.Sha256), StringComparer.Ordinal);
+    }
+
+    public MessengerAppId App => MessengerAppId.TikTok;
+
+    /// <summary>
+    /// The first store's schema hash is reported, so the adapter needs at least one store.
+    /// </summary>
+    private string Fingerprint => _stores[0].Database.Schema.Sha256;
+
+    [GeneratedRegex(@"(^|/)ChatFiles/([^/]+)/db\.sqlite$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    private static partial Regex ChatPath();
+
+    [GeneratedRegex(@"(^|/)AwemeIM\.db$", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    private static partial Regex ContactsPath();
+
+    [GeneratedRegex(@"^[0-9]+:1:([0-9]+):([0-9]+)$", RegexOptions.CultureInvariant)]
+    private static partial Regex DirectConversation();
+
+    internal static async Task<MessengerStoreDiscovery> DiscoverAsync(
+        IReadOnlyList<MessengerContainer> containers, string appVersion, IBackupCatalog catalog,
+        MessengerProtectedDatabaseMaterializer databases, CancellationToken cancellationToken)
+    {
+        var locator = new MessengerStoreLocator(containers, catalog, databases);
+        var discoveredCandidates = new List<MessengerConversationStore>();
+        bool truncated = false;
+        var chatLocations = (await catalog.FindAllByWhitespaceTokensAsync("DisplayRelativePath", "/db.sqlite", cancellationToken)
+            .ConfigureAwait(false))
+            .Where(location => ChatPath().IsMatch(location.Row.DisplayRelativePath))
+            .OrderBy(location => location.Packaging.ArchivePath, StringComparer.Ordinal)
+            .ThenBy(location => location.Row.DisplayRelativePath, StringComparer.Ordinal)
+            .Take(MaximumDatabases + 1)
+            .ToArray();
+        foreach (var location in chatLocations)
+        {
+            // A chat store that cannot be opened is skipped, so one damaged account store does not
+            // hide the others.
+            try
+            {
+                var opened = await databases.OpenReadOnlyAsync(location, cancellationToken).ConfigureAwait(false);
+                var database = await ReadableDatabase.OpenProtectedAsync(opened.Path, location.Row.DisplayRelativePath, opened.Release, cancellationToken)
+                    .ConfigureAwait(false);
+                if (discoveredCandidates.Count < MaximumDatabases)
+                {
+                    discoveredCandidates.Add(new TikTokChatStore(location, locator.Container(location), database, None()));
+                }
+                else
+                {
+                    truncated = true;
+                    // The extra store is opened only to prove that more stores exist. It is closed
+                    // at once and never indexed.
+                    await database.DisposeAsync().ConfigureAwait(false);
+                }
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException || truncated
+                || !cancellationToken.IsCancellationRequested)
+            {
+            }
+        }
+        Dictionary<string, TikTokContact> contacts = new(StringComparer.Ordinal);
+        string? contactsNote = null;
+        var contactLocations = new List<BackupContentLocation>();
+        var exact = await catalog.FindAsync(ContactsDomain, ContactsRelative, cancellationToken).ConfigureAwait(false);
+        if (exact is not null)
+        {
+            contactLocations.Add(exact);
+        }
+        contactLocations.AddRange((await catalog.FindAllByWhitespaceTokensAsync(
+                "DisplayRelativePath", ContactsRelative, cancellationToken).ConfigureAwait(false))
+            .Where(location => ContactsPath().IsMatch(location.Row.DisplayRelativePath)));
+        // The container-wide search runs only when neither the exact lookup nor the path search
+        // found a contact file and the chat listing hit its cap.
+        if (contactLocations.Count == 0 && chatLocations.Length == MaximumDatabases + 1)
+        {
+            contactLocations.AddRange(await locator.FindAllAsync(
+                    location => ContactsPath().IsMatch(location.Row.DisplayRelativePath), cancellationToken)
+                .ConfigureAwait(false));
+        }
+        // AwemeIM.db is optional. An explicit container identity is safer than a single path match when an
+        // unexpected backup contains more than one copy of this compatibility path.
+        var contactLocation = contactLocations.GroupBy(location => locator.Container(location).Identity, StringComparer.Ordinal)
+            .Where(group => group.Count() == 1).Select(group => group.Single()).FirstOrDefault();
+        if (contactLocation is not null)
+        {
+            try
+            {
+                var opened = await databases.OpenReadOnlyAsync(contactLocation, cancellationToken).ConfigureAwait(false);
+                var database = await ReadableDatabase.OpenProtectedAsync(opened.Path, contactLocation.Row.DisplayRelativePath,
+                    opened.Release, cancellationToken).ConfigureAwait(false);
+                // The contact database is closed once its rows are copied into the dictionary, so
+                // no open handle to it is kept.
+                await using (database)
+                {
+                    var columns = await ResolveContactColumnsAsync(database.Connection, cancellationToken).ConfigureAwait(false);
+                    if (columns is not null)
+                    {
+                        contacts = await LoadContactsAsync(database, columns, cancellationToken).ConfigureAwait(false);
+                    }
+                    else
+                    {
+                        contactsNote = "The optional cached contact file could not be interpreted, so account ids are shown where no profile was available.";
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+            {
+                contactsNote = $"The optional cached contact file could not be read safely ({ex.GetType().Name}).";
+            }
+        }
+        else if (contactLocations.Count > 1)
+        {
+            contactsNote = "More than one cached TikTok contact file was present and could not be selected safely; account ids are shown where no profile was available.";
+        }
+        return new MessengerStoreDiscovery(discoveredCandidates, contacts, truncated, contactsNote);
+    }
+
+    public Task<MessengerProbeResult> ProbeAsync(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var detail = "TikTok direct messages stored on the phone are readable from ChatFiles (" + _conversations.Count.ToString(CultureInfo.InvariantCulture) +
+            " conversations). TikTok keeps messages on its servers, so this local store may not be the complete history. Shared videos, GIFs and stickers are displayed by the app from remote URLs; they are listed but their bytes are not in the backup." +
+            (_contactsNote is null ? string.Empty : " " + _contactsNote) +
+            (_unknownRecords > 0 ? " " + _unknownRecords.ToString(CultureInfo.InvariantCulture) +
+            " message rows have content Valdetec does not recognize; they are shown as unrecognized content and counted as unknown records." : string.Empty) +
+            (_unknownTables > 0 ? " " + _unknownTables.ToString(CultureInfo.InvariantCulture) +
+            " other tables in the message store are not interpreted; they remain available in File System." : string.Empty) +
+            (!_truncated ? string.Empty : $" More than {MaximumDatabases.ToString(CultureInfo.InvariantCulture)} ChatFiles account stores exist; only the first {MaximumDatabases.ToString(CultureInfo.InvariantCulture)} were read.");
+        return Task.FromResult(new MessengerProbeResult(App, BundleIdentifier, _appVersion, Fingerprint,
+            MessengerSchemaState.Supported, MessengerProtectedStoreState.Readable, MessengerCompleteness.Indexed,
+            _containers, false, _unknownTables, _unknownRecords, detail));
+    }
+
+    public Task<MessengerCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(new MessengerCapabilities(
+            new HashSet<MessengerNodeKind> { MessengerNodeKind.Thread, MessengerNodeKind.Attachment },
+            new HashSet<TimelineEventKind>
+            {
+                TimelineEventKind.Text, TimelineEventKind.Attachment, TimelineEventKind.Unknown,
+                TimelineEventKind.Sticker, TimelineEventKind.MediaCall,
+            },
+            new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
+            new HashSet<MessengerExportFormat>
+            {
+                MessengerExportFormat.JsonAll, MessengerExportFormat.JsonPage, MessengerExportFormat.CsvPage,
+                MessengerExportFormat.HtmlPage, MessengerExportFormat.MarkdownPage, MessengerExportFormat.TextPage,
+            }, MessengerCompleteness.Indexed));
+    }
+
+    public Task<MessengerPage<MessengerNode>> ListNodesAsync(string? parentNodeId, MessengerCursor? after, int limit,
+        CancellationToken cancellationToken)
+    {
+        MessengerReaderSupport.ValidateLimit(limit);
+        cancellationToken.ThrowIfCancellationRequested();
+        // The single "inbox" node is returned only for an unpaged root request. Any parent or
+        // cursor gives an empty page.
+        return Task.FromResult(parentNodeId is null && after is null
+            ? new MessengerPage<MessengerNode>([new MessengerNode("inbox", null, MessengerNodeKind.Thread, "Messages", null,
+                null, _conversations.Count, false, false, false, MessengerReaderSupport.EmptyFields)], null)
+            : new MessengerPage<MessengerNode>([], null));
+    }
+
+    public Task<MessengerPage<ConversationSummary>> ListConversationsAsync(string? parentNodeId, MessengerCursor? after,
+        int limit, CancellationToken cancellationToken)
+    {
+        MessengerReaderSupport.ValidateLimit(limit);
+        cancellationToken.ThrowIfCancellationRequested();
+        // Only a null parent or "inbox" has conversations.
+        if (parentNodeId is not null && !string.Equals(parentNodeId, "inbox", StringComparison.Ordinal))
+        {
+            return Task.FromResult(new MessengerPage<ConversationSummary>([], null));
+        }
+        // The filter treats `_conversations` as ordered by SortKey descending, then Id descending
+        // (ordinal). Any other order makes pages skip or repeat conversations.
+        var cursor = after is null ? ((string Text, string Id)?)null : MessengerReaderSupport.ParseCursor(after, AppName);
+        var items = _conversations.Where(item => cursor is null ||
+            string.CompareOrdinal(item.SortKey, cursor.Value.Text) < 0 ||
+            (string.Equals(item.SortKey, cursor.Value.Text, StringComparison.Ordinal) && string.CompareOrdinal(item.Id, cursor.Value.Id) < 0))
+            .Take(limit + 1).ToArray();
+        // One extra item is fetched to detect a further page. The cursor is built from item
+        // limit-1, the last one returned. For example, with limit 50 and 51 items, the cursor
+        // comes from item 49.
+        var next = items.Length > limit ? MessengerReaderSupport.Cursor(items[limit - 1].SortKey, items[limit - 1].Id) : null;
+        return Task.FromResult(new MessengerPage<ConversationSummary>(items.Take(limit).Select(ToSummary).ToArray(), next));
+    }
+
+    public async Task<MessengerPage<TimelineEvent>> GetTimelineAsync(string conversationId, MessengerCursor? before,
+        int limit, CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(conversationId);
+        MessengerReaderSupport.ValidateLimit(limit);
+        if (!_byId.TryGetValue(conversationId, out var conversation))
+        {
+            return new MessengerPage<TimelineEvent>([], null);
+        }
+        var cursor = before is null ? ((string Time, string Row)?)null : MessengerReaderSupport.ParseCursor(before, AppName);
+        double cursorTime = 0;
+        long cursorRow = 0;
+        // Both cursor parts must parse, or the request is rejected rather than restarting from the
+        // newest message.
+        if (cursor is not null && (!double.TryParse(cursor.Value.Time, NumberStyles.Float, CultureInfo.InvariantCulture, out cursorTime) ||
+            !long.TryParse(cursor.Value.Row, NumberStyles.Integer, CultureInfo.InvariantCulture, out cursorRow)))
+        {
+            throw new ArgumentException("The TikTok timeline cursor is invalid.", nameof(before));
+        }
+        // StoreIndex is the position of the conversation's store in `_stores`.
+        var store = _stores[conversation.StoreIndex];
+        var table = store.Columns;
+        // Each store has one connection; the gate serializes its use across timeline, search and
+        // media reads. It is released in the finally even when the read is interrupted.
+        await store.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            // Cancellation interrupts the running SQLite statement. The resulting interrupt error
+            // is turned into OperationCanceledException below.
+            using var interrupt = SqliteInterrupt.Attach(store.Database.Connection, cancellationToken);
+            using var command = store.Database.Connection.CreateCommand();
+            // The same expression is used in SELECT, WHERE and ORDER BY, so cursor comparisons
+            // agree with the sort order.
+            var sortTime = SortKeyExpression("m", table.LocalCreated);
+            // `sortTime < $time OR (sortTime = $time AND rowid < $row)` prevents equal timestamps from losing or
+            // repeating a message.
+            command.CommandText = $"""
+SELECT m.rowid, {sortTime}, m.{MessengerReaderSupport.Quote(table.Sender)}, m.{MessengerReaderSupport.Quote(table.Content)}, {Optional("m", table.ServerCreated)},
+       {Optional("m", table.ContentPb)}, {Optional("m", table.Type)}, {Optional("m", table.Deleted)}
+FROM {MessengerReaderSupport.Quote(table.Table)} AS m
+WHERE m.{MessengerReaderSupport.Quote(table.Conversation)} = $conversation
+  AND ($hasCursor = 0 OR {sortTime} < $time OR ({sortTime} = $time AND m.rowid < $row))
+ORDER BY {sortTime} DESC, m.rowid DESC
+LIMIT $limit;
+""";
+            command.Parameters.AddWithValue("$conversation", conversation.RawId);
+            // `$time` and `$row` are always bound. With `$hasCursor` = 0 their zero values are not
+            // used.
+            command.Parameters.AddWithValue("$hasCursor", cursor is null ? 0 : 1);
+            command.Parameters.AddWithValue("$time", cursorTime);
+            command.Parameters.AddWithValue("$row", cursorRow);
+            command.Parameters.AddWithValue("$limit", limit + 1);
+            var rows = new List<MessageRow>(limit + 1);
+            await using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
+            {
+                while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+                {
+                    // Type counts only when stored as an integer. Deleted is true only for a
+                    // nonzero integer; any other storage class reads as not deleted.
+                    rows.Add(new MessageRow(reader.GetInt64(0), reader.IsDBNull(1) ? 0 : reader.GetDouble(1),
+                        MessengerReaderSupport.GetText(reader, 2), MessengerReaderSupport.GetText(reader, 3),
+                        reader.IsDBNull(4) ? null : reader.GetValue(4), reader.IsDBNull(5) ? null : reader.GetValue(5) as byte[],
+                        reader.IsDBNull(6) ? null : reader.GetValue(6) is long kind ? kind : null,
+                        !reader.IsDBNull(7) && reader.GetValue(7) is long deleted && deleted != 0));
+                }
+            }
+            MessengerCursor? next = null;
+            if (rows.Count > limit)
+            {
+                // This drops the probe row that only signalled another page.
+                rows.RemoveAt(rows.Count - 1);
+                // The "R" format round-trips the double exactly, so when the cursor is parsed
+                // back, the `{sortTime} = $time` test still matches the boundary row and no
+                // message is lost or repeated.
+                next = MessengerReaderSupport.Cursor(rows[^1].SortSeconds.ToString("R", CultureInfo.InvariantCulture),
+                    rows[^1].RowId.ToString(CultureInfo.InvariantCulture));
+            }
+            return new MessengerPage<TimelineEvent>(rows.Select(row => ToTimeline(conversation, store, row)).ToArray(), next);
+        }
+        catch (SqliteException ex) when (SqliteInterrupt.IsInterrupt(ex))
+        {
+            throw new OperationCanceledException("The TikTok conversation read was cancelled.", ex, cancellationToken);
+        }
+        finally
+        {
+            store.Gate.Release();
+        }
+    }
+
+    public async IAsyncEnumerable<MessengerSearchDocument> EnumerateSearchDocumentsAsync(
+        [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        foreach (var conversation in _conversations)
+        {
+            if (!string.IsNullOrEmpty(conversation.ConversationName))
+            {
+                yield return new MessengerSearchDocument(conversation.NodeId, MessengerNodeKind.Thread,
+                    conversation.ConversationName, $"TikTok {conversation.Subtitle}");
+            }
+        }
+        foreach (var store in _stores)
+        {
+            var columns = store.Columns;
+            // The gate stays held while documents are yielded, so timeline reads on the same store
+            // wait until this consumer finishes that store or disposes the enumerator.
+            await store.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                using var interrupt = SqliteInterrupt.Attach(store.Database.Connection, cancellationToken);
+                await using var command = store.Database.Connection.CreateCommand();
+                const int limit = 500;
+                var sortTime = SortKeyExpression("m", columns.LocalCreated);
+                command.CommandText = $"""
+SELECT m.rowid, m.{MessengerReaderSupport.Quote(columns.Conversation)}, {sortTime}, m.{MessengerReaderSupport.Quote(columns.Sender)}, m.{MessengerReaderSupport.Quote(columns.Content)},
+       {Optional("m", columns.ServerCreated)}, {Optional("m", columns.ContentPb)}, {Optional("m", columns.Type)}, {Optional("m", columns.Deleted)}
+FROM {MessengerReaderSupport.Quote(columns.Table)} AS m
+WHERE (m.rowid > $after OR ($after = 0 AND m.rowid >= 0))
+ORDER BY m.rowid
+LIMIT $limit;
+""";
+                var after = 0L;
+                while (true)
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    // The command is reused across batches, so parameters are rebound each time.
+                    command.Parameters.Clear();
+                    command.Parameters.AddWithValue("$after", after);
+                    command.Parameters.AddWithValue("$limit", limit);
+                    var batch = new List<(long Ordinal, string Conversation, MessageRow Row)>(limit);
+                    // The try covers only the read, because C# does not allow `yield return`
+                    // inside a try block that has a catch clause; the batch is buffered so the
+                    // reader is closed before anything is yielded.
+                    try
+                    {
+                        await using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
+                        {
+                            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+                            {
+                                batch.Add((reader.GetInt64(0), reader.IsDBNull(1) ? string.Empty : reader[1]?.ToString() ?? string.Empty,
+                                    new MessageRow(reader.GetInt64(0), reader.IsDBNull(2) ? 0 : reader.GetDouble(2),
+                                        MessengerReaderSupport.GetText(reader, 3), MessengerReaderSupport.GetText(reader, 4),
+                                        reader.IsDBNull(5) ? null : reader.GetValue(5), reader.IsDBNull(6) ? null : reader.GetValue(6) as byte[],
+                                        reader.IsDBNull(7) ? null : reader.GetValue(7) is long kind ? kind : null,
+                                        !reader.IsDBNull(8) && reader.GetValue(8) is long deleted && deleted != 0)));
+                            }
+                        }
+                    }
+                    catch (SqliteException ex) when (SqliteInterrupt.IsInterrupt(ex))
+                    {
+                        throw new OperationCanceledException("The TikTok search read was cancelled.", ex, cancellationToken);
+                    }
+                    foreach (var item in batch)
+                    {
+                        // The key pairs container identity with the raw conversation id, so the
+                        // same id in two account stores stays distinct. Rows of conversations not
+                        // in the index are skipped.
+                        if (_conversationLookup.TryGetValue(new(store.Container.Identity, item.Conversation), out var conversation))
+                        {
+                            // Rows of type 7 or 2046 are indexed with a fixed sticker label
+                            // instead of a decoded preview.
+                            var body = item.Row.Type is 7 or 2046 ? "TikTok sticker message" : DecodePreview(item.Row);
+                            // Rows with an empty preview produce no search document.
+                            if (body.Length > 0)
+                            {
+                                yield return new MessengerSearchDocument($"{conversation.Id}/message/{item.Ordinal.ToString(CultureInfo.InvariantCulture)}",
+                                    MessengerNodeKind.Message, body, $"TikTok {conversation.Subtitle}");
+                            }
+                        }
+                    }
+                    // A short batch means the table is exhausted. A full batch always triggers one
+                    // more query, which may return nothing.
+                    if (batch.Count < limit)
+                    {
+                        break;
+                    }
+                    after = batch[^1].Ordinal;
+                }
+            }
+            finally
+            {
+                store.Gate.Release();
+            }
+        }
+    }
+
+    public async Task<MessengerMedia> ResolveMediaAsync(string mediaId, CancellationToken cancellationToken)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(mediaId);
+        // Media rows are loaded on first request and cached. The dictionary is concurrent because
+        // several resolves may fill it at once.
+        if (!_media.TryGetValue(mediaId, out var media))
+        {
+            await LoadMediaRowAsync(mediaId, cancellationToken).ConfigureAwait(false);
+            _media.TryGetValue(mediaId, out media);
+        }
+        if (media is null)
+        {
+            return new MessengerMedia(mediaId, MessengerMediaState.NotPresent, "attachment", null, null, null, null,
+                "This TikTok media reference is not present in the local message store.");
+        }
+        // The state is always NotPresent. Only a name and MIME type are reported, and no bytes are
+        // ever returned.
+        return new MessengerMedia(mediaId, MessengerMediaState.NotPresent, media.FileName, media.MimeType, null, null, null,
+            "TikTok displays this item from a remote URL recorded in the message. Its bytes are not part of this backup, and Valdetec does not fetch remote content.");
+    }
+
+    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(string? conversationId,
+        [EnumeratorCancellation] CancellationToken cancellationToken)
+    {
+        foreach (var conversation in _conversations)
+        {
+            if (conversationId is not null && !string.Equals(conversationId, conversation.Id, StringComparison.Ordinal))
+            {
+                continue;
+            }
+            await using var stream = new AdapterReadStream(64 * 1024);
+            // The task is created cold and started inside the try, so the finally can always abort
+            // it. It is LongRunning because it blocks on the bounded stream until the reader
+            // drains it.
+            var writer = new Task<MessengerArchiveTransferResult>(
+                () => StreamConversationJson(conversation, stream, cancellationToken), cancellationToken,
+                TaskCreationOptions.LongRunning);
+            var finished = false;
+            var settled = Task.WhenAll(writer);
+            try
+            {
+                writer.Start(TaskScheduler.Default);
+                yield return new MessengerExportRecord(conversation.NodeId, conversation.NodeId,
+                    conversation.ConversationName ?? MessengerReaderSupport.GenericConversationTitle, stream, writer);
+                finished = true;
+            }
+            finally
+            {
+                if (!finished)
+                {
+                    AdapterReadStream.Abort(stream);
+                    await settled.ConfigureAwait(false);
+                }
+            }
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        // A repeated dispose does nothing, so stores are released once.
+        if (_disposed) return;
+        _disposed = true;
+        foreach (var store in _stores) await store.DisposeAsync().ConfigureAwait(false);
+    }
+
+    private static async Task<(TikTokColumns? Columns, string? Reason, long OtherTables)> ResolveColumnsAsync(
+        SqliteConnection connection, CancellationToken cancellationToken)
+    {
+        var tables = await MessengerReaderSupport.TableNamesAsync(connection, cancellationToken).ConfigureAwait(false);
+        var table = tables.FirstOrDefault(name => name.Equals(MessageTable, StringComparison.OrdinalIgnoreCase));
+        if (table is null)
+        {
+            return (null, "it has no TIMMessageORM table.", 0);
+        }
+        var columns = await MessengerReaderSupport.TableColumnsAsync(connection, table, cancellationToken).ConfigureAwait(false);
+        var missing = RequiredMessageColumns.Where(name => !columns.ContainsKey(name)).ToArray();
+        if (missing.Length > 0)
+        {
+            return (null, $"TIMMessageORM is missing required columns: {string.Join(", ", missing)}.", 0);
+        }
+        // A WITHOUT ROWID table fails this zero-row query. Every paging query here relies on
+        // rowid.
+        try
+        {
+            using var rowid = connection.CreateCommand();
+            rowid.CommandText = $"SELECT rowid FROM {MessengerReaderSupport.Quote(table)} LIMIT 0;";
+            await rowid.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        }
+        catch (SqliteException)
+        {
+            return (null, "TIMMessageORM has no rowid for stable paging.", 0);
+        }
+        return (new TikTokColumns(table, columns["belongingConversationIdentifier"], columns["sender"], columns["content"],
+            columns["localcreatedat"], columns.GetValueOrDefault("servercreatedat"), columns.GetValueOrDefault("contentpb"),
+            columns.GetValueOrDefault("type"), columns.GetValueOrDefault("deleted")), null, tables.Count - 1);
+    }
+}
