@@ -1,4 +1,4 @@
-using System.Collections.Globalization;
+using System.Globalization;
 using System.ComponentModel;
 using System.Diagnostics;
 using Avalonia;
@@ -34,7 +34,7 @@ namespace Valdetec.Desktop;
 /// The composition root: the only place that knows which service implements
 /// which abstraction.
 /// </summary>
-public sealed class App : Application, IDisposable
+public sealed partial class App : Application, IDisposable
 {
     internal const string SetupDeviceSupportArgument = "--setup-device-support";
 
@@ -68,13 +68,14 @@ public sealed class App : Application, IDisposable
     {
         StartupTimeline.Mark("framework-init");
         // Runs before logging because the log folder comes from these paths.
-        var paths = AppDataPaths.Ensure();
+        var paths = new AppDataPaths(Environment.GetEnvironmentVariable("VALDETEC_DATA_ROOT"));
+        paths.EnsureCreated();
 
         // Logging first, everything after depends on being able to report.
         ConfigureLogging(paths);
         StartupTimeline.Mark("ready-to-show");
 
-        var settings = SettingsStore.Load(paths);
+        var settings = SettingsStore.Load(paths.SettingsFile);
         settings.ApplyStartupHardening();
         var previousScratchSession = ScratchRegistry.AdoptOrphans(paths.Scratch);
         // The leftovers are found on the startup thread. Only the sweep, which may block on locked
@@ -98,14 +99,15 @@ public sealed class App : Application, IDisposable
         });
         StartupTimeline.Mark("scratch-sweep");
 
-        _services = BuildServices(paths, settings);
+        // The window comes first: its dialog host and pickers are what the shell is given.
+        var window = new MainWindow();
+        _services = BuildServices(paths, settings, window);
         StartupTimeline.Mark("service-composition");
         InstallCrashHandlers();
 
         var shell = _services.GetRequiredService<ShellViewModel>();
         _shell = shell;
 
-        var window = new MainWindow();
         window.Bind(shell);
         StartupTimeline.Mark("window-created");
         // Subscribed before the window becomes MainWindow, so the first Opened event is not
@@ -119,12 +121,12 @@ public sealed class App : Application, IDisposable
             // The tray icon exists only when TryStart succeeds. Otherwise _tray stays null, and
             // TearDown allows for that.
             _tray = LongRunningService.TryStart() ? NotificationAreaIcon.TryInstall(shell, () => window) : null;
+            window.Tray = _tray;
         }
 
         // Posting keeps both window calls on the UI thread, whichever thread raises the signal.
-        _exitRequests = ExitRequestSignal.TryBind(
-            () => Dispatcher.UIThread.Post(window.BringToFront),
-            () => Dispatcher.UIThread.Post(window.RequestExit));
+        Program.Instance?.Listen(() => Dispatcher.UIThread.Post(window.BringToFront));
+        _exitRequests = ExitRequestSignal.Listen(() => Dispatcher.UIThread.Post(window.RequestExit));
         // This path calls Cleanup, not TearDown, so the shell and tray are not disposed here. If
         // Exit has already cleaned up, this call does nothing.
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Cleanup();
@@ -197,7 +199,7 @@ public sealed class App : Application, IDisposable
         }, TimeSpan.FromMilliseconds(750));
     }
 
-    private static ServiceProvider BuildServices(AppDataPaths paths, SettingsStore settings)
+    private static ServiceProvider BuildServices(AppDataPaths paths, SettingsStore settings, MainWindow window)
     {
         var services = new ServiceCollection();
         services.AddLogging(builder => builder.AddSerilog());
@@ -257,6 +259,38 @@ public sealed class App : Application, IDisposable
         services.AddSingleton<IDeviceMonitor, UsbmuxDeviceMonitor>();
         services.AddSingleton<IDeviceConnector>(provider =>
             new UsbmuxDeviceConnector(Path.Combine(paths.Root, "pairing"), provider.GetService<Microsoft.Extensions.Logging.ILoggerFactory>()));
+
+        // The shell's dialogs show in the window, and its pickers are the window's. iCloud is
+        // given only where the edition fetches from it, as updates are above.
+        services.AddSingleton<IDialogHost>(window.Dialogs);
+        services.AddSingleton(provider => new ShellViewModel(
+            provider.GetRequiredService<IBackupLocator>(),
+            provider.GetRequiredService<IBackupSessionFactory>(),
+            provider.GetRequiredService<IPasswordStore>(),
+            provider.GetRequiredService<IUsbmuxdProbe>(),
+            provider.GetRequiredService<IOperationTracker>(),
+            provider.GetRequiredService<IDialogHost>(),
+            settings,
+            window.PickFolderAsync,
+            OpenInWindowsAsync,
+            provider.GetService<IDeviceMonitor>(),
+            provider.GetService<IDeviceConnector>(),
+            provider.GetService<IAppleDeviceSupportInstaller>(),
+            provider.GetService<ManagedBackupLibraryService>(),
+            provider.GetService<IBackupLibrary>(),
+            provider.GetService<IIntegrityVerifier>(),
+            provider.GetService<IRepairService>(),
+            provider.GetService<IArchiveService>(),
+            provider.GetService<IBackupComparisonService>(),
+            provider.GetService<IBackupComparisonExporter>(),
+            provider.GetService<IScheduleStore>(),
+            provider.GetService<LibraryWriteCoordinator>(),
+            paths.Library,
+            pickArchive: window.PickArchiveAsync,
+            updateService: provider.GetRequiredService<IUpdateService>(),
+            openUri: OpenExternalUriAsync,
+            icloud: DemoEdition.FetchesFromICloud ? provider.GetService<ICloudPhotos>() : null,
+            pickSaveFile: window.PickSaveFileAsync));
 
         return services.BuildServiceProvider();
     }

@@ -6,7 +6,7 @@ using Avalonia.Data.Converters;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Valdetec.Desktop.ViewModels;
-using Valdetec.Desktop.Views.Pages;
+using Valdetec.Desktop.Views;
 using FluentIcons.Avalonia;
 using FluentIcons.Common;
 
@@ -27,7 +27,7 @@ public sealed partial class MainWindow : Window
             Height = 220d,
             VerticalAlignment = VerticalAlignment.Top,
             IsHitTestVisible = false,
-            [!Border.BackgroundProperty] = new Binding(nameof(MainWindowViewModel.TitleBarPrimerBrush))
+            [!Border.BackgroundProperty] = new Binding("TitleBarPrimerBrush")
             {
                 FallbackValue = null
             }
@@ -42,7 +42,7 @@ public sealed partial class MainWindow : Window
         {
             Name = "MissingFilesStrip",
             Margin = new Thickness(24d, 12d, 24d, 0d),
-            [!IsVisibleProperty] = new Binding(nameof(MainWindowViewModel.MissingFilesWarning))
+            [!IsVisibleProperty] = new Binding(nameof(BackupSessionViewModel.MissingFilesText))
             {
                 Converter = ObjectConverters.IsNotNull
             }
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
         var warningText = new TextBlock
         {
             TextWrapping = TextWrapping.Wrap,
-            [!TextBlock.TextProperty] = new Binding(nameof(MainWindowViewModel.MissingFilesWarning))
+            [!TextBlock.TextProperty] = new Binding(nameof(BackupSessionViewModel.MissingFilesText))
         };
         Grid.SetColumn(warningText, 1);
         stripGrid.Children.Add(warningText);
@@ -84,7 +84,7 @@ public sealed partial class MainWindow : Window
         {
             VerticalAlignment = VerticalAlignment.Center,
             Content = "Check this backup",
-            [!Button.CommandProperty] = new Binding(nameof(MainWindowViewModel.RunUserDataMaintenanceCommand))
+            [!Button.CommandProperty] = new Binding(nameof(BackupSessionViewModel.CheckMissingFilesCommand))
         };
         Grid.SetColumn(checkButton, 2);
         stripGrid.Children.Add(checkButton);
@@ -94,7 +94,7 @@ public sealed partial class MainWindow : Window
         var dismissButton = new Button
         {
             VerticalAlignment = VerticalAlignment.Top,
-            [!Button.CommandProperty] = new Binding(nameof(MainWindowViewModel.DismissMissingFilesWarningCommand))
+            [!Button.CommandProperty] = new Binding(nameof(BackupSessionViewModel.DismissMissingFilesCommand))
         };
         Grid.SetColumn(dismissButton, 3);
         dismissButton.Classes.Add("icon");
@@ -113,9 +113,12 @@ public sealed partial class MainWindow : Window
         var pageHost = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(() => new Grid()),
-            [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(MainWindowViewModel.MainPage))
+            [!ItemsControl.ItemsSourceProperty] = new Binding(nameof(BackupSessionViewModel.RealizedPages))
         };
         Grid.SetRow(pageHost, 1);
+        // Every realized page keeps its place in the grid; only the active one shows.
+        pageHost.ContainerPrepared += (_, e) =>
+            e.Container.Bind(IsVisibleProperty, new Binding(nameof(SessionPageViewModel.IsActive)));
         root.Children.Add(pageHost);
 
         // Each template matches by item type, and the first match in this list wins, so order
@@ -123,22 +126,22 @@ public sealed partial class MainWindow : Window
         // DataContext binding take the page view model from the inherited DataContext.
         pageHost.DataTemplates.Add(new FuncDataTemplate<OverviewViewModel>((_, _) => new OverviewView { [!DataContextProperty] = new Binding() }));
         pageHost.DataTemplates.Add(new FuncDataTemplate<FilesViewModel>((_, _) => new FilesView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<ICloudSyncPageViewModel>((_, _) => new CloudSyncPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<ContactsPageViewModel>((_, _) => new ContactsPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<MessagesPageViewModel>((_, _) => new MessagesPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<PhotosPageViewModel>((_, _) => new PhotosPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<RecordsPageViewModel>((_, _) => new RecordsPageView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<HealthPageViewModel>((_, _) => new HealthPageView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<CalendarPageViewModel>((_, _) => new CalendarPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<MoreDataPageViewModel>((_, _) => new MoreDataPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<AppsPageViewModel>((_, _) => new AppsPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<SpaceExplorerViewModel>((_, _) => new SpaceExplorerPageView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<MessengerHubPageViewModel>((_, _) => new MessengerHubPageView()));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<BackupSearchPageViewModel>((_, _) => new BackupSearchPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<TimelinePageViewModel>((_, _) => new TimelinePageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<YearPageViewModel>((_, _) => new YearPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<StatisticsPageViewModel>((_, _) => new StatisticsPageView { [!DataContextProperty] = new Binding() }));
-        pageHost.DataTemplates.Add(new FuncDataTemplate<PersonHistoryPageViewModel>((_, _) => new PersonHistoryPageView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<ICloudSyncPageViewModel>((_, _) => new ICloudSyncView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<ContactsPageViewModel>((_, _) => new ContactsView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<MessagesPageViewModel>((_, _) => new MessagesView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<PhotosPageViewModel>((_, _) => new PhotosView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<RecordsPageViewModel>((_, _) => new RecordsView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<HealthPageViewModel>((_, _) => new HealthView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<CalendarPageViewModel>((_, _) => new CalendarView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<MoreDataPageViewModel>((_, _) => new MoreDataView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<AppsPageViewModel>((_, _) => new AppsView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<SpaceExplorerViewModel>((_, _) => new SpaceExplorerView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<MessengerHubPageViewModel>((_, _) => new MessengerHubView()));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<BackupSearchPageViewModel>((_, _) => new BackupSearchView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<TimelinePageViewModel>((_, _) => new TimelineView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<YearPageViewModel>((_, _) => new YearView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<StatisticsPageViewModel>((_, _) => new StatisticsView { [!DataContextProperty] = new Binding() }));
+        pageHost.DataTemplates.Add(new FuncDataTemplate<PersonHistoryPageViewModel>((_, _) => new PersonHistoryView { [!DataContextProperty] = new Binding() }));
 
         return root;
     }

@@ -11,8 +11,11 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 
+using Avalonia.Platform.Storage;
 using Valdetec.Desktop.Controls;
+using Valdetec.Desktop.Services;
 using Valdetec.Desktop.ViewModels;
+using Valdetec.Desktop.Views;
 
 using FluentIcons.Avalonia;
 using FluentIcons.Common;
@@ -180,4 +183,172 @@ public sealed partial class MainWindow : Window
 
             return root;
         });
+
+    private bool _bound;
+    private bool _exitRequested;
+    private ShellViewModel? _shell;
+    private readonly HashSet<Control> _versionCards = [];
+
+    /// <summary>The notification-area icon, when the system has one; closing can then hide the window instead.</summary>
+    internal ITrayPresence? Tray { get; set; }
+
+    /// <summary>Gives the window its shell and fills the hosts of the window's markup with their views.</summary>
+    internal void Bind(ShellViewModel shell)
+    {
+        ArgumentNullException.ThrowIfNull(shell);
+        _shell = shell;
+        Dialogs.Template = CreateDialogHostTemplate();
+        WelcomeHost.Content = CreateWelcomeView();
+        SessionHost.Content = BuildShellContent();
+        LibraryHost.Content = CreateManagedLibraryView();
+        SettingsHost.Content = BuildSettingsSurface();
+        SessionNav.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSidebarItem(), true);
+        DataContext = shell;
+    }
+
+    private void OnDataContextChanged(object? sender, EventArgs e) => UpdateRanges();
+
+    /// <summary>
+    /// Keeps the tracked version cards' range in step with what the range viewer shows; without a
+    /// viewer named RangeScrollViewer in the window there is nothing to follow.
+    /// </summary>
+    private void UpdateRanges()
+    {
+        if (this.FindControl<Avalonia.Controls.ScrollViewer>("RangeScrollViewer") is not { } range)
+        {
+            return;
+        }
+        foreach (var card in _versionCards)
+        {
+            card.IsVisible = card.Bounds.Right >= range.Offset.X && card.Bounds.Left <= range.Offset.X + range.Viewport.Width;
+        }
+    }
+
+    private void TrackVersionCardLifecycle(Control container)
+    {
+        _versionCards.Add(container);
+        UpdateRanges();
+    }
+
+    private void UntrackVersionCardLifecycle(Control container) => _versionCards.Remove(container);
+
+    private static Control CreateUnlockDialogView() => ContentTemplates.BuildUnlockDialog();
+    private static Control CreateExtractDialogView() => ContentTemplates.BuildExtractDialog();
+    private static Control CreateConfirmDialogView() => ContentTemplates.BuildConfirmDialog();
+    private static Control CreateBackupDestinationDialogView() => ContentTemplates.BuildBackupDestinationDialog();
+    private static Control CreateArchivePasswordDialogView() => ContentTemplates.BuildArchivePasswordDialog();
+    private static Control CreateRestoreWizardView() => ContentTemplates.BuildRestoreWizard();
+    private static Control CreateBackupEncryptionDialogView() => ContentTemplates.BuildBackupEncryptionDialog();
+    private static Control CreateBackupRekeyDialogView() => ContentTemplates.BuildBackupRekeyDialog();
+    private static Control CreateCloseChoiceDialogView() => ContentTemplates.BuildCloseChoiceDialog();
+    private static Control CreateExportAllDialogView() => ContentTemplates.BuildExportAllDialog();
+
+    /// <summary>Shows the window again and puts it in front: a second start, or the tray's Open.</summary>
+    internal void BringToFront()
+    {
+        Show();
+        if (WindowState == WindowState.Minimized)
+        {
+            WindowState = WindowState.Normal;
+        }
+        Activate();
+    }
+
+    /// <summary>Closes the window for good, whatever closing is set to do, so the program ends.</summary>
+    internal void RequestExit()
+    {
+        _exitRequested = true;
+        Close();
+    }
+
+    /// <summary>
+    /// Where the system has a notification area, closing follows Settings: keep running there,
+    /// exit, or ask (saving the answer while no choice is saved yet). Without one, closing exits.
+    /// </summary>
+    protected override void OnClosing(WindowClosingEventArgs e)
+    {
+        base.OnClosing(e);
+        if (_exitRequested || Tray is null || _shell is null)
+        {
+            return;
+        }
+        switch (_shell.Settings.CloseBehavior)
+        {
+            case CloseBehavior.KeepInTray:
+                e.Cancel = true;
+                HideToTray();
+                break;
+            case CloseBehavior.Standard or CloseBehavior.Ask:
+                e.Cancel = true;
+                _ = AskHowToCloseAsync(_shell.Settings);
+                break;
+        }
+    }
+
+    private async Task AskHowToCloseAsync(SettingsViewModel settings)
+    {
+        var choice = await Dialogs.ShowAsync(new CloseChoiceDialogViewModel()).ConfigureAwait(true);
+        if (choice is not (CloseBehavior.KeepInTray or CloseBehavior.Exit))
+        {
+            // Dismissed: the window stays open.
+            return;
+        }
+        if (settings.CloseBehavior == CloseBehavior.Standard)
+        {
+            settings.CloseBehavior = choice;
+        }
+        if (choice == CloseBehavior.KeepInTray)
+        {
+            HideToTray();
+        }
+        else
+        {
+            RequestExit();
+        }
+    }
+
+    private void HideToTray()
+    {
+        Hide();
+        Tray?.WindowHidden();
+    }
+
+    /// <summary>The folder picker the shell and its pages use; null when nothing was chosen.</summary>
+    internal async Task<string?> PickFolderAsync()
+    {
+        var folders = await StorageProvider.OpenFolderPickerAsync(new FolderPickerOpenOptions
+        {
+            AllowMultiple = false,
+        }).ConfigureAwait(true);
+        return folders.Count > 0 ? folders[0].TryGetLocalPath() : null;
+    }
+
+    /// <summary>Picks a library archive to import.</summary>
+    internal async Task<string?> PickArchiveAsync()
+    {
+        var files = await StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        {
+            Title = "Choose a library archive",
+            AllowMultiple = false,
+        }).ConfigureAwait(true);
+        return files.Count > 0 ? files[0].TryGetLocalPath() : null;
+    }
+
+    /// <summary>The save dialog: the request's title, suggested name and file type.</summary>
+    internal async Task<string?> PickSaveFileAsync(SaveFileRequest request)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        var type = request.Extension.Length == 0
+            ? null
+            : new[] { new FilePickerFileType(request.TypeName) { Patterns = ["*" + request.Extension] } };
+        var file = await StorageProvider.SaveFilePickerAsync(new FilePickerSaveOptions
+        {
+            Title = request.Title,
+            SuggestedFileName = request.SuggestedName + request.Extension,
+            DefaultExtension = request.Extension.TrimStart('.'),
+            FileTypeChoices = type,
+            ShowOverwritePrompt = true,
+        }).ConfigureAwait(true);
+        return file?.TryGetLocalPath();
+    }
 }

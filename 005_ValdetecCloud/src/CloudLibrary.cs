@@ -288,16 +288,16 @@ internal sealed class CloudLibrary
                 || IsTrue(At(other, "fields", "isDeleted", "value"))
                 || IsTrue(item["deleted"]);
             photos.Add(new CloudPhoto(
-                Locator: locator,
-                Remote: remote,
-                Moment: Moment(At(other, "fields", "assetDate", "value")),
+                AssetName: locator,
+                MasterName: remote,
+                Taken: Moment(At(other, "fields", "assetDate", "value")),
                 FileName: FileName(At(itemFields, "filenameEnc")),
                 Size: Number(At(original, "size")),
                 Download: Text(At(original, "downloadURL")),
                 Checksum: Text(At(original, "fileChecksum")),
                 Fingerprint: Text(At(itemFields, "resOriginalFingerprint", "value")),
                 FileType: Text(At(itemFields, "resOriginalFileType", "value")),
-                Trashed: trashed,
+                IsDeleted: trashed,
                 VideoSize: Number(At(video, "size")),
                 VideoDownload: Text(At(video, "downloadURL")),
                 VideoChecksum: Text(At(video, "fileChecksum"))));

@@ -3,6 +3,10 @@ namespace Valdetec.Cloud;
 ///<summary>What went wrong when iCloud was asked, as far as its answer tells.</summary>
 internal enum CloudProblem
 {
+	/// <summary>
+	/// None is first, so a default CloudProblem value is None.
+	/// </summary>
+	None,
 	///<summary>Not an answer that could be understood: the answer was not readable, or iCloud answered in a way that is not known. What happened is recorded in the detail.</summary>
 	Unexpected,
 	///<summary>iCloud no longer accepts the sign-in.</summary>

@@ -91,7 +91,7 @@ public sealed record ActivitySourceStatus(
     /// <summary>
     /// Any state other than these three counts as unsettled.
     /// </summary>
-    public bool IsSettled => State is ActivitySourceState.Skipped or ActivitySourceState.Done or ActivitySourceState.Failed;
+    public bool IsSettled => State is ActivitySourceState.Unavailable or ActivitySourceState.Read or ActivitySourceState.Failed;
 }
 
 /// How an event's counterparty is identified.

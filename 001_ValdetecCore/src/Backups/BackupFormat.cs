@@ -43,6 +43,18 @@ public enum BackupCheckIssueKind
     DeviceBound,
 
     SizeDrift,
+
+    Unverifiable,
+
+    ProtectionDrift,
+
+    MissingFromBackup = Missing,
+
+    DoesNotMatchItsHash = Damaged,
+
+    Corrupt = Damaged,
+
+    Protected = DeviceBound,
 }
 
 /// <summary>
@@ -58,7 +70,11 @@ public enum BackupCheckOutcome
 
     Warning,
 
+    CouldNotRun,
+
     Failed,
+
+    Mismatch = Failed,
 }
 
 public enum BackupCheckPhase

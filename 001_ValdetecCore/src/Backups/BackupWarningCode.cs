@@ -18,3 +18,6 @@ public enum BackupWarningCode
     ManifestDbMissing,
     ManifestDbUnreadable,
 }
+
+/// <summary>Something found wrong while reading a backup's own description, with a sentence saying what.</summary>
+public sealed record BackupWarning(BackupWarningCode Code, string Message);

@@ -24,7 +24,7 @@ public sealed record BackupEntry(
     uint Mode)
 {
     /// <summary>True on folders and domain roots, anything that has children.</summary>
-    public bool IsContainer => Kind <= NodeKind.Domain;
+    public bool IsContainer => Kind <= NodeKind.SynthesizedDirectory;
     /// <summary>
     /// Symlinks count as leaves alongside files. IsContainer depends on NodeKind ordering, so
     /// reordering that enum changes it.

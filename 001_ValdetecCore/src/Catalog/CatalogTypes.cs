@@ -18,6 +18,10 @@ public enum NodeKind
     File,
 
     Symlink,
+
+    Backup = Root,
+
+    Domain = DomainRoot,
 }
 
 public enum SortKey

@@ -33,4 +33,6 @@ public enum CategoryId
     Recovered,
     Health,
     MoreData,
+    Calls = CallHistory,
+    Browsers = Safari,
 }

@@ -17,6 +17,8 @@ public enum CalendarKind
     Birthdays,
     FoundInApps,
     Other,
+    /// <summary>An account-backed calendar.</summary>
+    Account,
 }
 
 /// <summary>

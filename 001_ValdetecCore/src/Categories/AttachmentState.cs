@@ -1,4 +1,3 @@
-using Valdetec.Core.Attachments;
 using Valdetec.Core.Messaging;
 
 namespace Valdetec.Core.Categories;

@@ -45,8 +45,8 @@ public static class CalendarBirthdays {
                 ? new CalendarRecurrence(
                     CalendarFrequency.Yearly,
                     1,
-                    MonthDays: new[] { -1 },
-                    Months: new[] { 2 })
+                    ByMonthDay: new[] { -1 },
+                    ByMonth: new[] { 2 })
                 : new CalendarRecurrence(CalendarFrequency.Yearly, 1);
             events.Add(new CalendarEvent(
                 id,

@@ -1,14 +1,5 @@
 namespace Valdetec.Core.Categories;
 
-/// <summary>Whether a calendar came from an account or is stored on the device alone.</summary>
-public enum CalendarKind {
-    /// <summary>An account-backed calendar.</summary>
-    Account,
-
-    /// <summary>A device-local calendar.</summary>
-    Local,
-}
-
 /// <summary>A calendar stored on the device, with the account it syncs under when there is one.</summary>
 /// <param name="Id">The store-assigned calendar identifier.</param>
 /// <param name="Title">The calendar's display name.</param>

@@ -1,4 +1,3 @@
-using Valdetec.Core.Abstractions;
 
 namespace Valdetec.Core.Categories;
 

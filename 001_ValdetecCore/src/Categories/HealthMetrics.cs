@@ -1,7 +1,6 @@
 namespace Valdetec.Core.Categories;
 
 using System.Globalization;
-using Valdetec.Core.Abstractions;
 
 /// <summary>
 /// Summary of a health data export: what it holds and how much of it.

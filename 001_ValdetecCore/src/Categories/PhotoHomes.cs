@@ -14,7 +14,7 @@ public static class PhotoHomes
         // Null also lands here, and OfPath relies on that for a null path.
         if (string.IsNullOrEmpty(directory))
         {
-            return Library;
+            return PhotoHome.Library;
         }
 
         // Folder matching ignores case and needs a whole folder name, so "PhotoStreamsDataX" falls
@@ -31,7 +31,7 @@ public static class PhotoHomes
             return SharedAlbum;
         }
 
-        return StartsWithFolder(directory, "PhotoData/Sync") ? ComputerSync : Library;
+        return StartsWithFolder(directory, "PhotoData/Sync") ? ComputerSync : PhotoHome.Library;
     }
 
     /// <summary>

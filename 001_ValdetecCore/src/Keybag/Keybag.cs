@@ -283,3 +283,13 @@ public sealed class KeybagFormatException : Exception
     {
     }
 }
+
+/// <summary>
+/// How a class key is wrapped (the keybag's WRAP tag): by the device key, by the passcode key, or both.
+/// </summary>
+[Flags]
+public enum ClassWrap : uint
+{
+    DeviceKey = 1,
+    PasscodeKey = 2
+}

@@ -1,6 +1,5 @@
 using Valdetec.Core.Categories;
 using Valdetec.Core.Devices;
-using Valdetec.Core.Storage;
 
 namespace Valdetec.Core.Library;
 

@@ -1,6 +1,4 @@
 using Valdetec.Core.Backups;
-using Valdetec.Core.Backups.SourceBackup;
-using Valdetec.Core.Backups.Snapshots;
 using Valdetec.Core.Categories;
 
 namespace Valdetec.Core.Library;

@@ -1,8 +1,6 @@
 using System.Text;
 using System.Text.Json;
-using Valdetec.Core.Abstractions;
 using Valdetec.Core.Devices;
-using Valdetec.Core.Storage;
 using Valdetec.Core.Text;
 
 namespace Valdetec.Core.Library;

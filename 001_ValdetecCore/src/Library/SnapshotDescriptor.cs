@@ -1,4 +1,3 @@
-using Valdetec.Core.Device;
 
 namespace Valdetec.Core.Library;
 

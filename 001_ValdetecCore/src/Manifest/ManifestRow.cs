@@ -37,3 +37,12 @@ public sealed record ManifestRow(
         return $"ManifestRow {{ Id = {Id}, Kind = {Kind}, Domain = {Domain}, Record = {Record.Length} bytes }}";
     }
 }
+
+/// <summary>The node kind a manifest row's Flags column records: 1 file, 2 directory, 4 symlink.</summary>
+public enum ManifestNodeKind
+{
+    Unknown,
+    File,
+    Directory,
+    Symlink,
+}

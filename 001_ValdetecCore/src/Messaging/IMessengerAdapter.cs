@@ -10,7 +10,11 @@ public enum MessengerMediaState
     Encrypted,
     Missing,
     Unsupported,
-    InvalidReference
+    InvalidReference,
+    Original,
+    CachedPreview,
+    Evicted,
+    Protected
 }
 
 public sealed record MessengerMedia(

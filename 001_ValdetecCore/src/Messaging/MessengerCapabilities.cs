@@ -1,4 +1,3 @@
-using Valdetec.Core.Timeline;
 
 namespace Valdetec.Core.Messaging;
 

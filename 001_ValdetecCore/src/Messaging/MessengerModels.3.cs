@@ -19,15 +19,6 @@ public enum MessengerSchemaState
     Damaged
 }
 
-public enum MessengerMediaState
-{
-    Original,
-    CachedPreview,
-    Evicted,
-    Missing,
-    Protected
-}
-
 /// <summary>
 /// Members take implicit values from zero in declaration order, so inserting or reordering them
 /// changes any numeric value already stored.

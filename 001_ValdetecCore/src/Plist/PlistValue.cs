@@ -32,3 +32,25 @@ public sealed record PlistData(ReadOnlyMemory<byte> Bytes) : PlistValue;
 
 /// <summary>Signed integer.</summary>
 public sealed record PlistInteger(long Value) : PlistValue;
+
+/// <summary>Floating-point number (4- or 8-byte real).</summary>
+public sealed record PlistReal(double Value) : PlistValue;
+
+/// <summary>Boolean.</summary>
+public sealed record PlistBool(bool Value) : PlistValue;
+
+/// <summary>Date, stored in the file as seconds since 2001-01-01 UTC.</summary>
+public sealed record PlistDate(DateTimeOffset Value) : PlistValue;
+
+/// <summary>Keyed-archiver object reference (binary plists only).</summary>
+public sealed record PlistUid(ulong Value) : PlistValue;
+
+/// <summary>The null singleton (binary plists only).</summary>
+public sealed record PlistNull : PlistValue
+{
+    public static PlistNull Instance { get; } = new();
+
+    private PlistNull()
+    {
+    }
+}

@@ -88,7 +88,7 @@ public sealed class BackupSearchEngine
 
 		// Unsearchable words give an empty result with no reason, not an unavailable section.
 		if (!words.IsSearchable)
-			return Task.FromResult(new SectionSearchResult(section, []));
+			return Task.FromResult(new SectionSearchResult(section, [], 0));
 
 		return section switch
 		{

@@ -1,15 +1,7 @@
 using System.Buffers;
 using System.Data.Common;
-using Valdetec.Core.AppData;
-using Valdetec.Core.Discovery;
-using Valdetec.Core.Filesystem;
 using Valdetec.Core.Manifest;
-using Valdetec.Core.Password;
-using Valdetec.Core.Persistence;
 using Valdetec.Core.Search;
-using Valdetec.Core.Security;
-using Valdetec.Core.Snapshots;
-using Plist;
 
 namespace Valdetec.Core.Sessions;
 

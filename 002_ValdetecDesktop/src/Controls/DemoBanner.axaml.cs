@@ -8,7 +8,7 @@ using Serilog;
 namespace Valdetec.Desktop.Controls;
 
 // The demo banner: a label naming the demo and a button that opens the full product's website.
-public sealed class DemoBanner : StackPanel
+public sealed partial class DemoBanner : StackPanel
 {
 	public DemoBanner()
 	{

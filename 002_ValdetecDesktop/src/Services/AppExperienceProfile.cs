@@ -30,6 +30,8 @@ public sealed record AppExperienceProfile(
 	string ExportCssClass,
 	string ExportCss,
 	bool ComposerVisible = true,
+	bool InboxPresent = true,
+	bool ConversationPresent = false,
 	bool ComposerEnabled = false,
 	string InboxTitle = "Chats",
 	string SearchPlaceholder = "Search",

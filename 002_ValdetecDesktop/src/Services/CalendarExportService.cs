@@ -164,7 +164,7 @@ public static class CalendarExportService
                 : item.Start?.UtcDateTime ?? DateTime.MinValue));
         // Rebinding events means the header count, languages and rendering below all see the
         // sorted copy.
-        events = new ReadOnlyList<CalendarEvent>(ordered);
+        events = ordered.AsReadOnly();
 
         var (pageWidth, pageHeight) = PdfPaper.Points(paper);
         var width = pageWidth;

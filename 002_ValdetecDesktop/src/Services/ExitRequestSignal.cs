@@ -50,7 +50,7 @@ internal sealed class ExitRequestSignal : IDisposable
         }
         catch (Exception exception) when (
             exception is UnauthorizedAccessException or IOException
-                or WaitHandleCannotBeOpenedException)
+                or WaitHandleCannotBeOpenedException or PlatformNotSupportedException)
         {
             Log.Warning(exception, "Valdetec could not listen for setup's request to exit.");
             return null;

@@ -64,15 +64,15 @@ public static class HealthLooks
     private static readonly HealthLook Sleep = Look("#5E5CE6", Symbol.WeatherMoon);
     private static readonly HealthLook Body = Look("#9A4FD8", Symbol.PersonCircle);
     private static readonly HealthLook Vitals = Look("#E63E6D", Symbol.Pulse);
-    private static readonly HealthLook Mobility = Look("#D97706", Symbol.ShoeprintsArrowRight);
-    private static readonly HealthLook Hearing = Look("#1E8FD6", Symbol.Ear);
+    private static readonly HealthLook Mobility = Look("#D97706", Symbol.PersonWalking);
+    private static readonly HealthLook Hearing = Look("#1E8FD6", Symbol.Headphones);
     private static readonly HealthLook Nutrition = Look("#1F9D55", Symbol.Food);
     private static readonly HealthLook LabResults = Look("#1677E5", Symbol.Beaker);
     /// <summary>
     /// HeartTests shares Heart's colour and ClinicalVitals shares Vitals', so only their icons tell
     /// them apart.
     /// </summary>
-    private static readonly HealthLook HeartTests = Look("#E5484D", Symbol.MedicalCross);
+    private static readonly HealthLook HeartTests = Look("#E5484D", Symbol.Stethoscope);
     private static readonly HealthLook ClinicalVitals = Look("#E63E6D", Symbol.Stethoscope);
     private static readonly HealthLook Records = Look("#5F6F86", Symbol.Clipboard);
     private static readonly HealthLook Other = Look("#6E747B", Symbol.GridDots);

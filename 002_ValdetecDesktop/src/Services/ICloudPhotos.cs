@@ -375,7 +375,7 @@ public sealed partial class ICloudPhotos : ObservableObject
             return true;
         }
 
-        if (result.Problem == CloudProblem.SignInRequired)
+        if (result.Problem == CloudProblem.SessionNotAccepted)
         {
             Log.Information("iCloud no longer accepts the sign-in; it was forgotten.");
             ForgetSession();

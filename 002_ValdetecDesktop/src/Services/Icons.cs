@@ -52,20 +52,20 @@ public static class Icons
     public const Symbol Warning = Symbol.Warning;          // 1:1 ↔ exclamationmark.triangle.fill
     public const Symbol Info = Symbol.Info;                // info.circle
     public const Symbol ReadOnly = Symbol.ShieldCheckmark; // hand.raised.fill — только чтение
-    public const Symbol DriveSpace = Symbol.IosStorage;    // internaldrive
-    public const Symbol LowBattery = Symbol.BatteryLow;    // 1:1 ↔ battery.25percent
-    public const Symbol Disconnected = Symbol.PhoneOff;    // iphone.slash
+    public const Symbol DriveSpace = Symbol.Storage;    // internaldrive
+    public const Symbol LowBattery = Symbol.Battery2;    // 1:1 ↔ battery.25percent
+    public const Symbol Disconnected = Symbol.PhoneDismiss;    // iphone.slash
     public const Symbol AutomaticBackup = Symbol.ArrowRepeatAll; // arrow.triangle.2.circlepath
 
     // Индикаторы экрана анализа и папки резервной копии (MA-24): назначение зафиксировано;
     // визуальный разброс допустим, если аналога по доменной семантике нет (прямое указание заказчика).
-    public const Symbol Overview = Symbol.VehicleCircle;     // circle.grid.2x2 — «общий вид»
+    public const Symbol Overview = Symbol.Grid;     // circle.grid.2x2 — «общий вид»
     /// <summary>
     /// This is the same symbol as Folder, so the two can only be told apart by their labels.
     /// </summary>
     public const Symbol Files = Symbol.Folder;               // rectangle.split.3x1
     public const Symbol SpaceExplorer = Symbol.DataUsage;    // chart.pie; визуально родись к DriveSpace
-    public const Symbol DataBundle = Symbol.DocMultiple;     // shippingbox — норма/упаковка данных
+    public const Symbol DataBundle = Symbol.Archive;     // shippingbox — норма/упаковка данных
     public const Symbol Timeline = Symbol.Timer;             // clock.arrow.circlepath — «история»
     public const Symbol YearView = Symbol.CalendarClock;     // calendar.badge.clock — «по времени»
     public const Symbol Statistics = Symbol.Board;           // chart.bar.doc.horizontal
@@ -83,24 +83,24 @@ public static class Icons
     /// <summary>
     /// ForMessenger gives TextBubble to several apps, so it does not point to a single app.
     /// </summary>
-    public const Symbol Messengers = Symbol.TextBubble;      // byte; ориентир справочника
+    public const Symbol Messengers = Symbol.Chat;      // byte; ориентир справочника
     public const Symbol Contacts = Symbol.ContactCard;       // rectangle.portrait.and.arrow.right.fill
     /// <summary>
     /// ForMessenger gives Call to Viber as well.
     /// </summary>
     public const Symbol CallHistory = Symbol.Call;           // 1:1 ↔ phone.fill
-    public const Symbol Voicemail = Symbol.VoicemailCircle;  // recordingtape
+    public const Symbol Voicemail = Symbol.Voicemail;  // recordingtape
     public const Symbol Notes = Symbol.TextEditStyle;        // square.and.pencil
     public const Symbol VoiceMemos = Symbol.Mic;             // waveform
     public const Symbol Calendar = Symbol.CalendarMonth;     // 1:1 ↔ calendar
-    public const Symbol Safari = Symbol.Compass;             // safari
+    public const Symbol Safari = Symbol.CompassNorthwest;             // safari
     public const Symbol Recovered = Symbol.Archive;          // trash.fill; сигнал «была удалена»
     public const Symbol Health = Symbol.Heart;               // 1:1 ↔ heart.fill
     public const Symbol MoreData = Symbol.ShoppingBag;       // externaldrive
 
     public const Symbol BackingUp = Symbol.ArrowSync;            // 1:1 ↔ arrow.2.circlepath
     public const Symbol OpenFolder = Symbol.FolderArrowRight;
-    public const Symbol Extract = Symbol.ArrowExportLtr;         // 1:1 ↔ square.and.arrow.up
+    public const Symbol Extract = Symbol.ArrowExport;         // 1:1 ↔ square.and.arrow.up
     public const Symbol Search = Symbol.Search;                  // 1:1 ↔ magnifyingglass
     public const Symbol Dismiss = Symbol.Dismiss;                // 1:1 ↔ xmark
     public const Symbol Refresh = Symbol.ArrowClockwise;         // 1:1 ↔ arrow.clockwise
@@ -117,9 +117,9 @@ public static class Icons
     /// </summary>
     public const Symbol SortDescending = Symbol.ChevronDown;     // chevron.down
 
-    public const Symbol WindowMinimize = Symbol.WindowMinimize;
-    public const Symbol WindowMaximize = Symbol.WindowMaximize;
-    public const Symbol WindowRestore = Symbol.WindowMaximizeRestore;
+    public const Symbol WindowMinimize = Symbol.Subtract;
+    public const Symbol WindowMaximize = Symbol.Maximize;
+    public const Symbol WindowRestore = Symbol.SquareMultiple;
     /// <summary>
     /// This is the same symbol as Dismiss, so changing one does not change the other.
     /// </summary>
@@ -130,30 +130,30 @@ public static class Icons
     {
         MessengerAppId.IMessage => Symbol.Chat,              // message
         MessengerAppId.Viber => Symbol.Call,                 // phone.fill
-        MessengerAppId.WhatsApp => Symbol.TextBubble,        // byte
+        MessengerAppId.WhatsApp => Symbol.Chat,        // byte
         MessengerAppId.Telegram => Symbol.Send,              // paperplane.fill — telegram-app
         MessengerAppId.Threema => Symbol.LockClosed,         // lock.fill — основное Threema
         MessengerAppId.Signal => Symbol.Share,               // 1:1 ↔ link
         MessengerAppId.WeChat => Symbol.ChatBubblesQuestion, // ellipsis.bubble.fill — WeChat
-        MessengerAppId.X => Symbol.TextPillMagic,            // byte
-        MessengerAppId.Instagram => Symbol.CameraDev,        // camera.metering.multispot
+        MessengerAppId.X => Symbol.ChatSparkle,            // byte
+        MessengerAppId.Instagram => Symbol.Camera,        // camera.metering.multispot
         MessengerAppId.FacebookMessenger => Symbol.Comment,  // message.badge.filled.fill
         MessengerAppId.Skype => Symbol.VideoSwitch,          // video.fill
         MessengerAppId.KakaoTalk => Symbol.ChatMultiple,     // message.badge.filled.fill
-        MessengerAppId.Line => Symbol.Speech,                // message.badge.filled.fill
+        MessengerAppId.Line => Symbol.Comment,                // message.badge.filled.fill
         MessengerAppId.Gmail => Symbol.Mail,                 // 1:1 ↔ envelope
         MessengerAppId.Messenger => Symbol.Comment,          // message.badge.filled.fill
         MessengerAppId.TikTok => Symbol.VideoSwitch,         // video.fill
         MessengerAppId.Zoom => Symbol.VideoSwitch,           // video.fill
         MessengerAppId.Snapchat => Symbol.Comment,           // message.badge.filled.fill
-        MessengerAppId.VkTeams => Symbol.TextBubble,         // byte
-        MessengerAppId.MailRu => Symbol.TextBubble,          // byte
-        MessengerAppId.Mattermost => Symbol.Leaf,            // leaf.fill — mattermost-app
-        MessengerAppId.Pachca => Symbol.TextBubble,          // byte
-        MessengerAppId.IceChat => Symbol.Snowflake,          // snowflake
+        MessengerAppId.VkTeams => Symbol.Chat,         // byte
+        MessengerAppId.MailRu => Symbol.Chat,          // byte
+        MessengerAppId.Mattermost => Symbol.LeafOne,            // leaf.fill — mattermost-app
+        MessengerAppId.Pachca => Symbol.Chat,          // byte
+        MessengerAppId.IceChat => Symbol.WeatherSnowflake,          // snowflake
         MessengerAppId.Discord => Symbol.Comment,            // message.badge.filled.fill
-        MessengerAppId.Soniq => Symbol.TextBubble,           // byte
-        MessengerAppId.Happy => Symbol.BoardBulb,            // byte/bulb — «счастливый»
+        MessengerAppId.Soniq => Symbol.Chat,           // byte
+        MessengerAppId.Happy => Symbol.Lightbulb,            // byte/bulb — «счастливый»
         _ => Symbol.Chat,
     };
 
@@ -164,11 +164,11 @@ public static class Icons
         CategoryId.Messages => Symbol.Chat,             // message
         CategoryId.Contacts => Symbol.ContactCard,      // rectangle.portrait.and.arrow.right.fill
         CategoryId.Calls => Symbol.Call,                // phone.fill
-        CategoryId.Voicemail => Symbol.VoicemailCircle, // recordingtape
+        CategoryId.Voicemail => Symbol.Voicemail, // recordingtape
         CategoryId.Notes => Symbol.TextEditStyle,       // square.and.pencil
         CategoryId.VoiceMemos => Symbol.Mic,            // waveform
         CategoryId.Calendar => Symbol.CalendarMonth,    // calendar
-        CategoryId.Browsers => Symbol.Compass,          // safari
+        CategoryId.Browsers => Symbol.CompassNorthwest,          // safari
         CategoryId.RecoveredItems => Symbol.Archive,    // trash.fill
         CategoryId.HealthData => Symbol.Heart,          // heart.fill
         CategoryId.OtherAppData => Symbol.ShoppingBag,  // externaldrive — без привязки к типу

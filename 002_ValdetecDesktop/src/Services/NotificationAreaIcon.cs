@@ -37,6 +37,41 @@ public sealed class NotificationAreaIcon : ITrayPresence, IDisposable
         _notifier = notifier;
     }
 
+    /// <summary>
+    /// Puts the icon in the notification area for the main window: Open brings the window back,
+    /// Exit asks the window to end the program. Null where the system gave no icon.
+    /// </summary>
+    public static NotificationAreaIcon? TryInstall(ViewModels.ShellViewModel shell, Func<MainWindow> window)
+    {
+        ArgumentNullException.ThrowIfNull(shell);
+        ArgumentNullException.ThrowIfNull(window);
+        if (Application.Current is not { } application)
+            return null;
+
+        var tray = new NotificationAreaIcon(
+            () =>
+            {
+                var shown = window();
+                shown.Show();
+                if (shown.WindowState == WindowState.Minimized)
+                    shown.WindowState = WindowState.Normal;
+                shown.Activate();
+            },
+            () => window().RequestExit(),
+            NoAttentionNotifier.Instance);
+        try
+        {
+            tray.Show(application, window().Icon!);
+            return tray;
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or NotSupportedException or PlatformNotSupportedException)
+        {
+            Serilog.Log.Warning(exception, "The notification area icon is not available; closing the window ends Valdetec.");
+            tray.Dispose();
+            return null;
+        }
+    }
+
     public void Show(Application application, WindowIcon icon)
     {
         ArgumentNullException.ThrowIfNull(application);

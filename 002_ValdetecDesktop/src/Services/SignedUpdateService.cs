@@ -339,10 +339,10 @@ public sealed class SignedUpdateService : IUpdateService, IDisposable
 			throw new InvalidDataException("The signed update package type is not supported.");
 		// Never change this payload without adding a schema version; every client verifies this exact string.
 		byte[] sha256 = Convert.FromHexString(NormalizeSha256(manifest.Sha256));
-		byte[] signature = Array.Empty<byte>();
+		byte[] signature = new byte[64];
 		// The signature must be r||s in fixed-field form, which is 64 bytes for a 256-bit curve;
 		// DER-encoded signatures are rejected here.
-		if (!Base64Url.TryDecode(manifest.Signature ?? string.Empty, ref signature) || signature.Length != 64)
+		if (!System.Buffers.Text.Base64Url.TryDecodeFromChars(manifest.Signature ?? string.Empty, signature, out int signatureLength) || signatureLength != 64)
 			throw new InvalidDataException("The update manifest signature is malformed.");
 		using ECDsa ecdsa = ECDsa.Create();
 		ecdsa.ImportSubjectPublicKeyInfo(publicKey, out int bytesRead);

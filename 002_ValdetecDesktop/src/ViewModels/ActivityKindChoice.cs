@@ -85,14 +85,14 @@ public sealed partial class ActivityKindChoice : ViewModelBase
         // This tests CountOf in the log, not the count passed in. A filter that hides every entry
         // of a kind therefore does not grey it out, and a source that failed after counting some
         // entries stays selectable.
-        bool unreadable = status.State is ActivitySourceState.Missing or ActivitySourceState.Failed;
+        bool unreadable = status.State is ActivitySourceState.Unavailable or ActivitySourceState.Failed;
         IsAvailable = !unreadable || log.CountOf(kind) > 0;
-        // Missing or Failed shows the source's problem text even when the line stays available.
+        // Unavailable or Failed shows the source's problem text even when the line stays available.
         // Finished sources only get a note when some entries had no date.
         ToolTip = status.State switch
         {
-            ActivitySourceState.Pending or ActivitySourceState.Reading => status.Title + ": still being read.",
-            ActivitySourceState.Missing or ActivitySourceState.Failed => status.Problem,
+            ActivitySourceState.Waiting or ActivitySourceState.Reading => status.Title + ": still being read.",
+            ActivitySourceState.Unavailable or ActivitySourceState.Failed => status.Problem,
             _ => status.Undated > 0
                 ? string.Create(System.Globalization.CultureInfo.CurrentCulture,
                     $"{status.Undated:N0} with no date are not listed: a list by day cannot place them.")

@@ -19,16 +19,16 @@ internal static class BackupSearchSections
     {
         BackupSearchSection.Messages => CategoryId.Messages,
         BackupSearchSection.Contacts => CategoryId.Contacts,
-        BackupSearchSection.CallHistory => CategoryId.CallHistory,
-        BackupSearchSection.Voicemails => CategoryId.Voicemails,
+        BackupSearchSection.Calls => CategoryId.CallHistory,
+        BackupSearchSection.Voicemail => CategoryId.Voicemail,
         BackupSearchSection.Notes => CategoryId.Notes,
         BackupSearchSection.VoiceMemos => CategoryId.VoiceMemos,
         BackupSearchSection.Calendar => CategoryId.Calendar,
-        BackupSearchSection.Safari => CategoryId.Safari,
-        BackupSearchSection.RecentlyDeleted => CategoryId.RecentlyDeleted,
+        BackupSearchSection.Browsers => CategoryId.Safari,
+        BackupSearchSection.Recovered => CategoryId.Recovered,
         BackupSearchSection.Health => CategoryId.Health,
-        BackupSearchSection.Other => CategoryId.Other,
-        BackupSearchSection.MediaMetadata => CategoryId.MediaMetadata,
+        BackupSearchSection.MoreData => CategoryId.MoreData,
+        BackupSearchSection.Photos => CategoryId.Photos,
         _ => null,
     };
 
@@ -41,9 +41,9 @@ internal static class BackupSearchSections
     /// </summary>
     public static string Title(BackupSearchSection section) => section switch
     {
-        BackupSearchSection.OtherMessages => "Messengers",
-        BackupSearchSection.InstalledApps => "Apps",
-        BackupSearchSection.BackupFiles => "File System",
+        BackupSearchSection.Messengers => "Messengers",
+        BackupSearchSection.Apps => "Apps",
+        BackupSearchSection.Files => "File System",
         _ => Category(section) is { } category
             ? Icons.CategoryTitle(category)
             : section.ToString(),
@@ -53,21 +53,21 @@ internal static class BackupSearchSections
     public static string Noun(BackupSearchSection section) => section switch
     {
         BackupSearchSection.Messages => "messages and conversations",
-        BackupSearchSection.OtherMessages => "other apps' messages",
+        BackupSearchSection.Messengers => "other apps' messages",
         BackupSearchSection.Contacts => "contacts",
-        BackupSearchSection.CallHistory => "calls",
-        BackupSearchSection.Voicemails => "voicemails",
+        BackupSearchSection.Calls => "calls",
+        BackupSearchSection.Voicemail => "voicemails",
         BackupSearchSection.Notes => "notes",
         BackupSearchSection.VoiceMemos => "voice memos",
         BackupSearchSection.Calendar => "calendar events",
-        BackupSearchSection.Safari =>
+        BackupSearchSection.Browsers =>
             "bookmarks and browsing history",
-        BackupSearchSection.RecentlyDeleted => "deleted items",
+        BackupSearchSection.Recovered => "deleted items",
         BackupSearchSection.Health => "Health records",
-        BackupSearchSection.Other => "every other kind of data",
-        BackupSearchSection.MediaMetadata => "photo and video file names",
-        BackupSearchSection.InstalledApps => "apps",
-        BackupSearchSection.BackupFiles => "file and folder names",
+        BackupSearchSection.MoreData => "every other kind of data",
+        BackupSearchSection.Photos => "photo and video file names",
+        BackupSearchSection.Apps => "apps",
+        BackupSearchSection.Files => "file and folder names",
         _ => section.ToString(),
     };
 
@@ -80,9 +80,9 @@ internal static class BackupSearchSections
     /// </summary>
     public static Symbol Icon(BackupSearchSection section) => section switch
     {
-        BackupSearchSection.OtherMessages => Icons.Messengers,
-        BackupSearchSection.InstalledApps => Icons.Apps,
-        BackupSearchSection.BackupFiles => Icons.FileSystem,
+        BackupSearchSection.Messengers => Icons.Messengers,
+        BackupSearchSection.Apps => Icons.Apps,
+        BackupSearchSection.Files => Icons.FileSystem,
         _ => Category(section) is { } category
             ? Icons.ForCategory(category)
             : Symbol.Document,
@@ -91,9 +91,9 @@ internal static class BackupSearchSections
     /// <summary>Colour for a section, taken from the category palette.</summary>
     public static CategoryTint Tint(BackupSearchSection section) => section switch
     {
-        BackupSearchSection.OtherMessages => CategoryPalette.ForPage(Icons.Messengers),
-        BackupSearchSection.InstalledApps => CategoryPalette.ForPage(Icons.Apps),
-        BackupSearchSection.BackupFiles => CategoryPalette.ForPage(Icons.FileSystem),
+        BackupSearchSection.Messengers => CategoryPalette.ForPage(Icons.Messengers),
+        BackupSearchSection.Apps => CategoryPalette.ForPage(Icons.Apps),
+        BackupSearchSection.Files => CategoryPalette.ForPage(Icons.FileSystem),
         _ => Category(section) is { } category
             ? CategoryPalette.For(category)
             : CategoryPalette.ForPage(Symbol.Document),
@@ -106,25 +106,25 @@ internal static class BackupSearchSections
     /// </summary>
     public static int StartOrder(BackupSearchSection section) => section switch
     {
-        BackupSearchSection.InstalledApps => 0,
+        BackupSearchSection.Apps => 0,
         BackupSearchSection.Contacts => 1,
-        BackupSearchSection.CallHistory => 2,
-        BackupSearchSection.Voicemails => 3,
+        BackupSearchSection.Calls => 2,
+        BackupSearchSection.Voicemail => 3,
         BackupSearchSection.Notes => 4,
         BackupSearchSection.VoiceMemos => 5,
         BackupSearchSection.Calendar => 6,
-        BackupSearchSection.RecentlyDeleted => 7,
-        BackupSearchSection.Safari => 8,
-        BackupSearchSection.BackupFiles => 9,
+        BackupSearchSection.Recovered => 7,
+        BackupSearchSection.Browsers => 8,
+        BackupSearchSection.Files => 9,
         BackupSearchSection.Messages => 10,
         BackupSearchSection.Health => 11,
-        BackupSearchSection.MediaMetadata => 12,
-        BackupSearchSection.OtherMessages => 13,
+        BackupSearchSection.Photos => 12,
+        BackupSearchSection.Messengers => 13,
         _ => 14,
     };
 
     /// <summary>True when a text search can be run against the section's own
     /// page — everything except the Other and media metadata sections.</summary>
     public static bool PageSearches(BackupSearchSection section) =>
-        section is not (BackupSearchSection.Other or BackupSearchSection.MediaMetadata);
+        section is not (BackupSearchSection.MoreData or BackupSearchSection.Photos);
 }

@@ -189,6 +189,27 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
     }
 
     /// <summary>
+    /// Stops the background reads, waits for the session's work to return its leases, then
+    /// releases the pages and the backup itself.
+    /// </summary>
+    private async Task DisposeCoreAsync()
+    {
+        _background.Cancel();
+        _background.Dispose();
+        SessionPageViewModel[] pages = [.. _pages.Values];
+        await AsyncCleanup.RunAsync(
+            () => new ValueTask(_work.CloseAsync()),
+            async () =>
+            {
+                foreach (SessionPageViewModel page in pages)
+                {
+                    await DisposePageAsync(page).ConfigureAwait(true);
+                }
+            },
+            () => Session.DisposeAsync()).ConfigureAwait(true);
+    }
+
+    /// <summary>
     /// Enabled only when services exist and at least one category is available to export.
     /// </summary>
     private bool CanExportEverything =>
@@ -222,7 +243,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 // The listing must finish before CreateRequest, so the request sees the discovered
                 // sections. A cancelled picker returns null and no request is made.
                 await listing.ConfigureAwait(true);
-                dialog.Destination = chosen ?? string.Empty;
+                dialog.DestinationFolder = chosen ?? string.Empty;
                 request = chosen is not null ? dialog.CreateRequest() : null;
             }
         }
@@ -247,7 +268,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
         // null passed in place of category data.
         static ExportSectionViewModel Fixed(Valdetec.Desktop.Services.ExportAll.ExportSectionId id, string title, string description,
             Valdetec.Desktop.Services.CategoryTint tint, FluentIcons.Common.Symbol icon, bool isChecked) =>
-            new(id, title, description, icon, tint, Html(tint.Key), null) { IsChecked = isChecked };
+            new(id, title, description, icon, tint, Html(tint.Key), null) { IsSelected = isChecked };
 
         // List order is the order the sections appear in the dialog.
         var sections = new List<ExportSectionViewModel>
@@ -308,7 +329,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                     + "a manifest and checksums.",
                 FluentIcons.Common.Symbol.DataHistogram, Valdetec.Desktop.Services.CategoryPalette.Files,
                 Html(Valdetec.Desktop.Services.CategoryPalette.Files.Key),
-                [new ExportOptionViewModel("bundle-photos", "The photo and video files too", false)]) { IsChecked = false },
+                [new ExportOptionViewModel("bundle-photos", "The photo and video files too", false)]) { IsSelected = false },
         };
 
         // Single throws unless exactly one Apps section is in the list above.

@@ -39,7 +39,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                         request.Has(id, "jpg-copies"), request.Has(id, "live-videos"), request.Has(id, "hidden"),
                         request.Has(id, "recently-deleted"), request.Has(id, "kept-copies"));
                     PhotoExportResult result = await Task.Run(
-                        () => PhotoExporter.ExportAsync(photos, folder, title, options, progress, cancellationToken),
+                        () => PhotoLibraryExporter.ExportAsync(Session, photos, folder, options, progress, cancellationToken),
                         cancellationToken);
                     lines.AddRange(result.Lines);
                     return Saved();
@@ -50,7 +50,8 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 if (Provider<IMessagesProvider>() is { } messages)
                 {
                     lines.AddRange(await Task.Run(
-                        () => MessagesExporter.ExportAsync(messages, folder, title, progress, cancellationToken),
+                        () => MessagesExporter.ExportAsync(Session, messages, folder, request.Has(id, ExportOptionKeys.Attachments),
+                            request.Has(id, ExportOptionKeys.TextAndSpreadsheet), progress, cancellationToken),
                         cancellationToken));
                     return Saved();
                 }
@@ -76,7 +77,8 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 if (Provider<IContactsProvider>() is { } people)
                 {
                     lines.AddRange(await Task.Run(
-                        () => ContactsExporter.ExportAsync(people, folder, progress, cancellationToken), cancellationToken));
+                        () => RecordPagesExporter.ContactsAsync(people, folder, request.Has(id, ExportOptionKeys.ContactPhotos),
+                            FileListIntro(folder, ".vcf", null), cancellationToken), cancellationToken));
                 }
 
                 return Saved();
@@ -85,7 +87,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
             case ExportSectionId.Recovered:
             {
                 lines.AddRange(await RunRecordsAsync(
-                    id == ExportSectionId.Calls ? CategoryId.CallHistory : CategoryId.RecentlyDeletedMessages,
+                    id == ExportSectionId.Calls ? CategoryId.CallHistory : CategoryId.Recovered,
                     folder, title, steps, tablePage: true, cancellationToken));
                 // No index.html means RunRecordsAsync wrote no table page (no rows, or the page
                 // was unavailable). The folder is removed if empty and the outcome carries no
@@ -106,7 +108,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 lines.AddRange(await RunRecordsAsync(CategoryId.Voicemail, folder, title, steps, voicemail is null, cancellationToken));
                 if (voicemail is not null)
                 {
-                    lines.AddRange(await Task.Run(() => VoicemailExporter.CopyRecordingsAsync(voicemail, folder, cancellationToken), cancellationToken));
+                    lines.AddRange(await Task.Run(() => RecordingsExporter.ExportVoicemailAsync(Session, voicemail, folder, progress, cancellationToken), cancellationToken));
                 }
 
                 return Saved();
@@ -117,7 +119,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 lines.AddRange(await RunRecordsAsync(CategoryId.VoiceMemos, folder, title, steps, memos is null, cancellationToken));
                 if (memos is not null)
                 {
-                    lines.AddRange(await Task.Run(() => VoiceMemosExporter.CopyRecordingsAsync(memos, folder, cancellationToken), cancellationToken));
+                    lines.AddRange(await Task.Run(() => RecordingsExporter.ExportVoiceMemosAsync(Session, memos, folder, progress, cancellationToken), cancellationToken));
                 }
 
                 return Saved();
@@ -126,7 +128,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 lines.AddRange(await RunRecordsAsync(CategoryId.Notes, folder, title, steps, tablePage: false, cancellationToken));
                 if (Provider<INotesProvider>() is { } notes)
                 {
-                    lines.AddRange(await Task.Run(() => NotesExporter.CopyAttachmentsAsync(notes, folder, cancellationToken), cancellationToken));
+                    lines.AddRange(await Task.Run(() => RecordPagesExporter.NotesAsync(notes, folder, cancellationToken), cancellationToken));
                 }
 
                 return Saved();
@@ -143,7 +145,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                         }
                     }, cancellationToken);
                 // These names are taken after the page's own ics and csv exports but before
-                // CalendarExporter writes into the same folder, so they name only the page's
+                // the agenda page is written into the same folder, so they name only the page's
                 // files. When several match, which one FirstOrDefault picks depends on enumeration
                 // order.
                 string? ics = Directory.EnumerateFiles(folder, "*.ics").Select(Path.GetFileName).FirstOrDefault();
@@ -155,17 +157,10 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                     line.Contains("could not", StringComparison.OrdinalIgnoreCase) || line.Contains("did not", StringComparison.OrdinalIgnoreCase)));
                 if (Provider<ICalendarProvider>() is { } events)
                 {
-                    IReadOnlyList<AgendaDay> agenda = [];
                     string intro = FileListIntro(folder, ".ics",
                         "Open the .ics file to add every event to Outlook, Google Calendar or Apple Calendar.");
                     int count = await Task.Run(
-                        async () =>
-                        {
-                            agenda = await CalendarExporter.ExportAsync(events, folder, progress, cancellationToken);
-                            // The count is the sum of events over all agenda days, e.g. days with
-                            // 2, 0 and 5 events give 7.
-                            return agenda.Sum(day => day.Events.Count);
-                        }, cancellationToken);
+                        () => RecordPagesExporter.CalendarAgendaAsync(events, folder, intro, cancellationToken), cancellationToken);
                     if (ics is not null)
                     {
                         lines.Add(SizeFormat.Count(count, "event") + " in " + ics + ", which Outlook, Google Calendar and Apple Calendar import.");
@@ -191,8 +186,8 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 // Bookmarks are exported before the history page runs and count as 0 without a
                 // provider. In that case no bookmark line is added.
                 int bookmarks = browsers is null ? 0 : await Task.Run(
-                    () => WebBrowserExporter.ExportAsync(browsers, folder, progress, cancellationToken), cancellationToken);
-                lines.AddRange(await RunRecordsAsync(CategoryId.SafariHistory, folder, title, steps, tablePage: true, cancellationToken));
+                    () => RecordPagesExporter.BookmarksAsync(browsers, folder, cancellationToken), cancellationToken);
+                lines.AddRange(await RunRecordsAsync(CategoryId.Safari, folder, title, steps, tablePage: true, cancellationToken));
                 if (bookmarks > 0)
                 {
                     lines.Add(SizeFormat.Count(bookmarks, "bookmark") + " in Bookmarks.html, which Chrome, Edge and Firefox import (\"Import bookmarks from an HTML file\").");
@@ -216,12 +211,12 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 return Saved() with { StartPage = StartPageIn(root, folder) };
             }
             case ExportSectionId.Apps:
-                lines.AddRange(await Task.Run(() => AppsExporter.ExportAsync(Devices.Backup.BackupSideload.Apps(this, backupRoot), cancellationToken), cancellationToken));
+                lines.AddRange(await Task.Run(() => RecordPagesExporter.AppsAsync(Session.Apps, folder, cancellationToken), cancellationToken));
                 return Saved();
             case ExportSectionId.Files:
                 return await ExportFilesAsync(folder, progress, cancellationToken);
             case ExportSectionId.DataBundle:
-                lines.AddRange(await Task.Run(() => DataBundleExporter.ExportAsync(backupRoot, folder, cancellationToken), cancellationToken));
+                lines.AddRange(await Task.Run(() => DataBundleExporter.ExportAsync(Session, folder, request.Has(id, ExportOptionKeys.BundlePhotos), progress, cancellationToken), cancellationToken));
                 // The start page is the folder itself, with a trailing slash, not an index.html
                 // inside it.
                 return Saved() with { StartPage = SectionFolder(id) + "/" };
@@ -393,23 +388,8 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
         string days = Path.Combine(folder, "Daily totals"), records = Path.Combine(folder, "Health records"), data = Path.Combine(folder, "Health data");
 
         lines.AddRange(await RunPageAsync(
-            CategoryId.Health, folder, steps, async page =>
-            {
-                if (page is HealthPageViewModel health)
-                {
-                    await health.EnsureLoadedAsync();
-                    // Daily totals are saved into their own subfolder only when there is at least
-                    // one day.
-                    int total = await health.Totals.EnsureLoadedAsync();
-                    if (total > 0)
-                    {
-                        ExportOutcome daily = await ExportCategoryAsync(
-                            CategoryId.HealthDailyTotals, days, SizeFormat.Count(total, "day") + " in " + Path.GetFileName(days), null,
-                            request, progress, steps, cancellationToken);
-                        lines.AddRange(daily.Lines);
-                    }
-                }
-            }, cancellationToken));
+            CategoryId.Health, folder, steps, page => ExportHealthAsync(page, request, Provider<IHealthProvider>, progress,
+                folder, data, days, records, parts, lines, cancellationToken), cancellationToken));
 
         StringBuilder page = ExportHtml.Begin("Health", "Everything exported from the Health app.", new (string, string)[] { ("Everything", "../index.html") });
         page.Append("<div class=\"tiles\">\n");

@@ -234,7 +234,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
         // the page's boxes as they were.
         if (term is not null && SearchPage is { } page)
         {
-            page.Term = term;
+            page.Query = term;
         }
     }
 
@@ -346,7 +346,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                     }
                     break;
                 case BackupSearchHit<HealthRecord> record:
-                    await RevealHealthRecordAsync(record.Item).ConfigureAwait(true);
+                    await ShowHealthRecordAsync(record.Item).ConfigureAwait(true);
                     break;
                 case BackupSearchHit<DataSetMatch> data:
                     if (await ShowCategoryAsync(CategoryId.DataSets).ConfigureAwait(true) is MoreDataPageViewModel dataPage)
@@ -382,7 +382,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
     /// <summary>
     /// Null when no search page has been built yet.
     /// </summary>
-    private string? SearchedText() => new SearchWords(SearchPage?.Term).Text;
+    private string? SearchedText() => new SearchWords(SearchPage?.Query).Text;
 
 
     /// <summary>The page of one category's list, with the row found: a page

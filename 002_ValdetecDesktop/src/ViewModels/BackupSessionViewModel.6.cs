@@ -19,7 +19,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
     /// of</e> instead of ticking it — a section left ticked would only export a thing the
     /// backup does not have.
     /// </summary>
-    private ExportSectionViewModel CreateExportSection(CategoryId category, ExportSectionId id, string title, string description, params ExportOptionViewModel[] options)
+    private ExportSectionViewModel CategorySection(CategoryId category, ExportSectionId id, string title, string description, params ExportOptionViewModel[] options)
     {
         CategoryTint tint = CategoryPalette.For(category);
         var section = new ExportSectionViewModel(id, title, description, Icons.ForCategory(category), tint, Html(tint.Key), options);

@@ -235,8 +235,6 @@ public sealed partial class BubbleViewModel : ViewModelBase
 
     public bool IsInRecentlyDeleted { get; internal set; }
 
-    public CommunityToolkit.Mvvm.Input.IRelayCommand? ShowInConversationCommand { get; internal set; }
-
     public bool CanShowInConversation => ShowInConversationCommand is not null;
 
     /// <summary>Room above the row, wider at the start of each run.</summary>

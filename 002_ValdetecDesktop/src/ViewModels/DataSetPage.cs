@@ -47,14 +47,14 @@ public static class DataSetPage
             .ToArray();
 
         var page = new RecordsPageViewModel(
+            label: info.Title,
+            singular: info.Noun,
             title: info.Title,
-            itemKindNoun: info.Noun,
-            pageTitle: info.Title,
             columns: columns,
-            category: new DataSetCategory(dataSet, provider),
+            provider: new DataSetCategory(dataSet, provider),
             item: item,
             services: services,
-            dataSource: async cancellationToken =>
+            loader: async cancellationToken =>
             {
                 table = await provider.GetAsync(dataSet, cancellationToken).ConfigureAwait(false);
                 // The first Date column of the loaded table, or -1 when none; its index is applied
@@ -133,8 +133,8 @@ public static class DataSetPage
                               + " of those chosen could not be found in the backup's file list.";
                     })
                 : null,
-            dateColumn: row => dateColumn < 0 ? null : Cell(row, dateColumn) as DateTimeOffset?,
-            neverStoredNote: info.Description + " This backup holds none.")
+            defaultSortSortable: row => dateColumn < 0 ? null : Cell(row, dateColumn) as DateTimeOffset?,
+            empty: info.Description + " This backup holds none.")
         {
             RowLink = info.LinkLabel is { } linkLabel
                 ? new RecordsRowLink(linkLabel, row => table.Links is { } links && row < links.Count

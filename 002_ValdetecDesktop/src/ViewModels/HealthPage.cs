@@ -200,16 +200,16 @@ public static class HealthPage
 
         return new RecordsPageViewModel(
             Title,
-            itemSingular: "day",
-            emptyHeading: "Health daily totals",
+            singular: "day",
+            title: "Health daily totals",
             columns: columns,
-            category: provider,
+            provider: provider,
             item: navItem,
             services: services,
-            load: load,
-            extra: extra,
+            loader: load,
+            extraExport: extra,
             // Each day's detail is noon of that day.
-            detail: index => Noon(days[index].Date),
+            defaultSortSortable: index => Noon(days[index].Date),
             empty: empty);
     }
 

@@ -91,7 +91,7 @@ public static class HealthRecordsPage
 
         var filters = new List<RecordsFilterOption>
         {
-            new("All", null, AllRecords: true),
+            new("All", null, isDefault: true),
         };
         // Each option's value is the kind's name, the same text the Kind column shows. KindColumn
         // (1) must stay that column's index for the filter to match.
@@ -103,17 +103,17 @@ public static class HealthRecordsPage
             + "and only in an encrypted backup.";
         return new RecordsPageViewModel(
             HealthPage.Title,
-            itemSingular: "record",
-            emptyHeading: "Health records",
+            singular: "record",
+            title: "Health records",
             columns: columns,
-            category: category,
+            provider: category,
             item: item,
             services: services,
-            load: load,
-            filters: filters,
+            loader: load,
+            lists: filters,
             filterColumn: KindColumn,
             // A record's detail is the moment it falls at.
-            detail: index => When(records[index]),
+            defaultSortSortable: index => When(records[index]),
             empty: empty);
     }
 

@@ -221,9 +221,6 @@ public sealed partial class MessagesPageViewModel : SessionPageViewModel, IDispo
     public partial TranscriptViewModel? Current { get; set; }
 
     [ObservableProperty]
-    public partial string CountLine { get; set; } = string.Empty;
-
-    [ObservableProperty]
     public partial bool IsEmpty { get; set; }
 
     [ObservableProperty]

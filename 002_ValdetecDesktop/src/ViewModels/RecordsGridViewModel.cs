@@ -43,11 +43,16 @@ public sealed record RecordsExtraExport(
 
 public sealed record RecordsExtraExportResult(string? Path, long Count, string? Noun = null);
 
-public sealed record RecordsRowAction(
-    string Tooltip,
-    Func<int, bool> Show,
-    Func<RecordsRowViewModel, CancellationToken, Task> RunAsync
-);
+public sealed class RecordsRowAction(
+    string tooltip,
+    Func<int, bool> canRun,
+    Func<RecordsRowViewModel, CancellationToken, Task> run
+)
+{
+    public string Tooltip { get; } = tooltip;
+    public Func<int, bool> Show { get; } = canRun;
+    public Func<RecordsRowViewModel, CancellationToken, Task> RunAsync { get; } = run;
+}
 
 public sealed record RecordsSelectionAction(
     string Label,

@@ -208,7 +208,7 @@ public static class RecordsPages
                                 operation.CancellationToken).ConfigureAwait(true);
                             var message = $"Saved {SizeFormat.Count(chosen.Length, "call")} to {Path.GetFileName(path)}.";
                             operation.Complete(message);
-                            services.ShowToast($"Saved {SizeFormat.Count(chosen.Length, "call")} to {path}.");
+                            services.ShowToast($"Saved {SizeFormat.Count(chosen.Length, "call")} to {path}.", true);
                         }
                         catch (OperationCanceledException)
                         {
@@ -217,7 +217,7 @@ public static class RecordsPages
                         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                         {
                             operation.Fail(error.Message);
-                            services.ShowToast("The selected calls could not be saved there.", success: false);
+                            services.ShowToast("The selected calls could not be saved there.", false);
                         }
                         // The outcome is already reported through the operation and a toast, so no
                         // extra message is returned.
@@ -288,7 +288,7 @@ public static class RecordsPages
                     {
                         if (!VoicemailPlayer.IsSupported)
                         {
-                            services?.ShowToast(VoicemailPlayer.MissingSupportMessage, success: false);
+                            services?.ShowToast(VoicemailPlayer.MissingSupportMessage, false);
                             return;
                         }
                         // A second activation is the obvious pause control and must not decode the row again.
@@ -311,7 +311,7 @@ public static class RecordsPages
                         // MiB get the same message as audio that is absent.
                         if (entry is null || entry.Size > 64L * 1024 * 1024)
                         {
-                            services?.ShowToast("This voicemail's audio is not in this backup.", success: false);
+                            services?.ShowToast("This voicemail's audio is not in this backup.", false);
                             return;
                         }
                         // A stream names no length, so the decoder gets a buffer it can trust.
@@ -339,7 +339,7 @@ public static class RecordsPages
                             or InvalidOperationException or ArgumentException or IOException or NotSupportedException)
                         {
                             services?.ShowToast("This PC has no decoder for this voicemail's format — " +
-                                "save the .amr file from File System to listen in another app.", success: false);
+                                "save the .amr file from File System to listen in another app.", false);
                         }
                     }),
             selectionAction: provider is null
@@ -499,7 +499,7 @@ public static class RecordsPages
                                 }, chosen.Select(NoteExportCells), operation.CancellationToken)),
                                 operation.CancellationToken).ConfigureAwait(true);
                             operation.Complete($"Saved {SizeFormat.Count(chosen.Length, "note")} to {Path.GetFileName(path)}.");
-                            services.ShowToast($"Saved {SizeFormat.Count(chosen.Length, "note")} to {path}.");
+                            services.ShowToast($"Saved {SizeFormat.Count(chosen.Length, "note")} to {path}.", true);
                         }
                         catch (OperationCanceledException)
                         {
@@ -508,7 +508,7 @@ public static class RecordsPages
                         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                         {
                             operation.Fail(error.Message);
-                            services.ShowToast("The selected notes could not be saved there.", success: false);
+                            services.ShowToast("The selected notes could not be saved there.", false);
                         }
                         return null;
                     }),
@@ -543,7 +543,7 @@ public static class RecordsPages
             columns:
             [
                 new("Recorded", 150, numeric: true, sortable: true, RecordsSortKey.Date(index => records[index].RecordedAt)),
-                new("Title", 280, sortable: true, RecordsSortKey.Text(index => records[index].Title)),
+                new("Title", 280, sortable: true, sortKey: RecordsSortKey.Text(index => records[index].Title)),
                 new("Duration", 90, numeric: true, sortable: true, RecordsSortKey.Number(index => records[index].DurationSeconds)),
                 new("Folder", 150),
                 new("Audio", 180),
@@ -577,7 +577,7 @@ public static class RecordsPages
                 canRun: index => records[index].AudioInBackup,
                 run: async (row, cancellationToken) =>
                 {
-                    if (!VoicemailPlayer.IsSupported) { services?.ShowToast(VoicemailPlayer.MissingSupportMessage, success: false); return; }
+                    if (!VoicemailPlayer.IsSupported) { services?.ShowToast(VoicemailPlayer.MissingSupportMessage, false); return; }
                     // Activating the active list-row glyph is a Stop affordance; restart must remain reachable.
                     if (row.IsActive) { player.Stop(); row.IsActive = false; playing = null; return; }
                     if (playing is not null) { player.Stop(); playing.IsActive = false; }
@@ -588,7 +588,7 @@ public static class RecordsPages
                         : await session.Catalog.FindAsync(memo.AudioDomain, memo.AudioRelativePath, cancellationToken).ConfigureAwait(true);
                     // The audio is read fully into memory, so entries over 256 MiB are treated as
                     // unavailable.
-                    if (entry is null || entry.Size > 256L * 1024 * 1024) { services?.ShowToast("This Voice Memos recording is not stored locally in the backup.", success: false); return; }
+                    if (entry is null || entry.Size > 256L * 1024 * 1024) { services?.ShowToast("This Voice Memos recording is not stored locally in the backup.", false); return; }
                     using var audio = new MemoryStream();
                     await using (Stream source = await session.Files.OpenReadAsync(entry, cancellationToken).ConfigureAwait(true))
                     {
@@ -604,7 +604,7 @@ public static class RecordsPages
                     catch (Exception error) when (error is System.Runtime.InteropServices.COMException or InvalidOperationException
                         or ArgumentException or IOException or NotSupportedException)
                     {
-                        services?.ShowToast("Windows can't play this Voice Memos recording, but it can still be saved exactly as it is.", success: false);
+                        services?.ShowToast("Windows can't play this Voice Memos recording, but it can still be saved exactly as it is.", false);
                     }
                 }),
             selectionAction: provider is null ? null : new RecordsSelectionAction(
@@ -703,7 +703,7 @@ public static class RecordsPages
                                 operation.CancellationToken).ConfigureAwait(true);
                             var message = $"Saved {SizeFormat.Count(chosen.Length, "browser item")} to {Path.GetFileName(path)}.";
                             operation.Complete(message);
-                            services.ShowToast($"Saved {SizeFormat.Count(chosen.Length, "browser item")} to {path}.");
+                            services.ShowToast($"Saved {SizeFormat.Count(chosen.Length, "browser item")} to {path}.", true);
                         }
                         catch (OperationCanceledException)
                         {
@@ -712,7 +712,7 @@ public static class RecordsPages
                         catch (Exception error) when (error is IOException or UnauthorizedAccessException)
                         {
                             operation.Fail(error.Message);
-                            services.ShowToast("The selected browser data could not be saved there.", success: false);
+                            services.ShowToast("The selected browser data could not be saved there.", false);
                         }
                         return null;
                     }),

@@ -78,28 +78,33 @@ public sealed partial class RecordsColumn : ViewModelBase
     private double _layoutWidth;
 
     public RecordsColumn(
-        string Header,
-        double Width,
-        bool Numeric = false,
-        bool VisibleByDefault = true,
-        RecordsSortKey? Sort = null)
+        string header,
+        double width,
+        bool numeric = false,
+        bool sortable = true,
+        RecordsSortKey? sortKey = null,
+        bool defaultVisible = true)
     {
-        ArgumentException.ThrowIfNullOrEmpty(Header);
-        this.Header = Header;
+        ArgumentException.ThrowIfNullOrEmpty(header);
+        Header = header;
         // Clamped here so ResetWidth always restores an in-range width, e.g. 700 becomes 640 and
         // NaN becomes 72.
-        DefaultWidth = ConstrainWidth(Width);
+        DefaultWidth = ConstrainWidth(width);
         _width = DefaultWidth;
         _layoutWidth = DefaultWidth;
-        this.Numeric = Numeric;
-        this.VisibleByDefault = VisibleByDefault;
-        this.Sort = Sort;
+        Numeric = numeric;
+        Sortable = sortable;
+        VisibleByDefault = defaultVisible;
+        Sort = sortKey;
         // Runs before any handler can subscribe, so VisibilityChanged reaches nobody here.
         IsVisible = VisibleByDefault;
     }
 
     public string Header { get; }
     public RecordsSortKey? Sort { get; }
+
+    /// <summary>Whether the header sorts: by its own key, else by the text its cells show.</summary>
+    public bool Sortable { get; }
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsSorted))]
@@ -267,14 +272,14 @@ public sealed record RecordDetailField(string Label, string Value);
 /// One option in a filter list — a stage or a level, selectable by key, counted by meaning.
 /// Both lists above the table are instances of exactly this.
 /// </summary>
-public sealed partial class RecordsFilterOption(string label, string? key, bool selected = false) : ViewModelBase
+public sealed partial class RecordsFilterOption(string label, string? chip, bool isDefault = false) : ViewModelBase
 {
     public string Label { get; } = label;
-    public string? Key { get; } = key;
+    public string? Key { get; } = chip;
 
     /// <summary>Whether the option is part of the filter.</summary>
     [ObservableProperty]
-    public partial bool IsSelected { get; set; } = selected;
+    public partial bool IsSelected { get; set; } = isDefault;
 
     /// <summary>Matching rows, once the meaning has been counted.</summary>
     [ObservableProperty]

@@ -8,10 +8,15 @@ namespace Valdetec.Desktop.ViewModels;
 public sealed record RecordsRowLink(string Label, Func<int /* merged row index */, string?>? Address);
 
 /// <summary>The document formats a page offers, and what they do.</summary>
-/// <param name="Name">The file name for one merged row, so a GPS or health page can name the file by its day and type.</param>
-/// <param name="WriteOneFileAsync">Writes the rows as one file in the requested format.</param>
-/// <param name="WriteEachAsync">Writes one file per row into the folder and returns how many it wrote.</param>
-public sealed record RecordsDocuments(
-    Func<int /* merged row index */, string>? Name,
-    Func<IReadOnlyList<int>, RecordsDocumentFormat, string /* path */, CancellationToken, Task>? WriteOneFileAsync,
-    Func<IReadOnlyList<int>, RecordsDocumentFormat, string /* folder */, CancellationToken, Task<int>>? WriteEachAsync);
+/// <param name="header">The file name for one merged row, so a GPS or health page can name the file by its day and type.</param>
+/// <param name="saveAll">Writes the rows as one file in the requested format.</param>
+/// <param name="saveEach">Writes one file per row into the folder and returns how many it wrote.</param>
+public sealed class RecordsDocuments(
+    Func<int /* merged row index */, string>? header,
+    Func<IReadOnlyList<int>, RecordsDocumentFormat, string /* path */, CancellationToken, Task>? saveAll,
+    Func<IReadOnlyList<int>, RecordsDocumentFormat, string /* folder */, CancellationToken, Task<int>>? saveEach)
+{
+    public Func<int, string>? Name { get; } = header;
+    public Func<IReadOnlyList<int>, RecordsDocumentFormat, string, CancellationToken, Task>? WriteOneFileAsync { get; } = saveAll;
+    public Func<IReadOnlyList<int>, RecordsDocumentFormat, string, CancellationToken, Task<int>>? WriteEachAsync { get; } = saveEach;
+}

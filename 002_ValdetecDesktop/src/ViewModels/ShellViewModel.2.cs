@@ -122,7 +122,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 () => settings.ResolvedBackupDestination)
             {
                 Host = _host,
-                OpenBackup = OpenForICloudAsync,
+                OpenBackup = IngestBackupAsync,
             };
             Settings.ICloud = new ICloudSettingsViewModel(ICloudFetch, Settings);
             Welcome.ICloudLibrary = ICloudFetch.Library;

@@ -194,9 +194,8 @@ public sealed partial class UnlockDialogViewModel : DialogViewModelBase<UnlockOu
 
                 return new UnlockOutcome(
                     unlocked.Session,
-                    Remembered: true,
-                    RememberedStorageFailed: false,
-                    PasswordKey: stored ? _passwordKey : usedKey);
+                    PasswordRemembered: true,
+                    RememberedKey: stored ? _passwordKey : usedKey);
             case OpenResult.WrongPassword:
                 // Only the key the password was found under is removed; the other key is
                 // untouched.
@@ -238,7 +237,7 @@ public sealed partial class UnlockDialogViewModel : DialogViewModelBase<UnlockOu
         }
 
         return opened is OpenResult.Opened unlocked
-            ? new UnlockOutcome(unlocked.Session, Remembered: true, false, _deviceKey)
+            ? new UnlockOutcome(unlocked.Session, PasswordRemembered: true, RememberedKey: _deviceKey)
             : null;
     }
 
@@ -262,7 +261,7 @@ public sealed partial class UnlockDialogViewModel : DialogViewModelBase<UnlockOu
                         || await _passwords.TryStoreAsync(_passwordKey, Password, CancellationToken.None).ConfigureAwait(false);
                     // Cleared only after TryStoreAsync, which still reads Password.
                     Password = string.Empty;
-                    Complete(new UnlockOutcome(unlocked.Session, Remember, RememberedStorageFailed: !stored, PasswordKey: _passwordKey));
+                    Close(new UnlockOutcome(unlocked.Session, Remember && stored, PasswordJustSaved: Remember && stored, RememberedKey: _passwordKey));
                     return;
                 case OpenResult.WrongPassword:
                     // Never reset, so the forgotten-password help stays visible once two

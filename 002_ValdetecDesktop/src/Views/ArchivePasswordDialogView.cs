@@ -7,7 +7,7 @@ using FluentIcons.Common;
 
 namespace Valdetec.Desktop.Views;
 
-public sealed class ArchivePasswordDialogView : UserControl
+public sealed partial class ArchivePasswordDialogView : UserControl
 {
     public ArchivePasswordDialogView()
     {

@@ -3,7 +3,7 @@ using Avalonia.Markup.Xaml;
 
 namespace Valdetec.Desktop.Views;
 
-public sealed class BackupEncryptionCard : UserControl
+public sealed partial class BackupEncryptionCard : UserControl
 {
     public BackupEncryptionCard()
     {

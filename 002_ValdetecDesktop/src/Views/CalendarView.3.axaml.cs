@@ -137,12 +137,6 @@ public sealed partial class CalendarView : UserControl
         Rows = 6
     });
 
-    public CalendarView()
-    {
-        AvaloniaXamlLoader.Load(this);
-        DataContextChanged += OnDataContextChanged;
-    }
-
     private void OnDataContextChanged(object? sender, EventArgs e)
     {
         // Focus moves only when the DataContext is replaced; later changes to HasInspector are not

@@ -12,20 +12,6 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class CalendarView : UserControl
 {
-    public CalendarView()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
-    /// Inside the item templates the DataContext is a month item, so page-level members are reached
-    /// through the DataContext of the nearest enclosing UserControl.
-    /// </summary>
-    private static Binding FromPage(string path) =>
-        new($"DataContext.{path}")
-        {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) }
-        };
 
     private static ITemplate<Panel?> CreateYearMonthsPanel() =>
         new FuncTemplate<Panel?>(() =>
@@ -65,7 +51,7 @@ public sealed partial class CalendarView : UserControl
         // assistive tools.
         header.Bind(AutomationProperties.NameProperty, new Binding("AccessibleName"));
         // The command lives on the page, while its parameter comes from the month item.
-        header.Bind(Button.CommandProperty, FromPage("OpenMonthCommand"));
+        header.Bind(Button.CommandProperty, FromPage("DataContext.OpenMonthCommand"));
         header.Bind(Button.CommandParameterProperty, new Binding("Month"));
         header.Content = new StackPanel
         {
@@ -87,7 +73,7 @@ public sealed partial class CalendarView : UserControl
                 return name;
             })
         };
-        weekdays.Bind(ItemsControl.ItemsSourceProperty, FromPage("WeekdayNames"));
+        weekdays.Bind(ItemsControl.ItemsSourceProperty, FromPage("DataContext.WeekdayNames"));
         month.Children.Add(weekdays);
 
         // Seven columns by six rows gives 42 day cells per month.

@@ -13,10 +13,6 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class CalendarView : UserControl
 {
-    public CalendarView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     /// <summary>
     /// Every binding here is a path against the row's DataContext, which this method never sets.

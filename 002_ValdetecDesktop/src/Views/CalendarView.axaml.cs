@@ -19,6 +19,7 @@ public sealed partial class CalendarView : UserControl
     private bool _pendingAgendaAnchor;
     private KeyModifiers _pressModifiers;
     private bool _syncingAgenda;
+    private Button? _inspectorOpener;
 
     public CalendarView()
     {
@@ -29,6 +30,7 @@ public sealed partial class CalendarView : UserControl
         AddHandler(PointerPressedEvent, (_, e) => _pressModifiers = e.KeyModifiers, RoutingStrategies.Tunnel, handledEventsToo: true);
         AddHandler(Button.ClickEvent, OnCalendarClick, RoutingStrategies.Bubble);
         DataContextChanged += (_, _) => Attach(DataContext as CalendarPageViewModel);
+        DataContextChanged += OnDataContextChanged;
         TimeScroll.PropertyChanged += (_, e) =>
         {
             if (e.Property == ScrollViewer.ExtentProperty || e.Property == ScrollViewer.ViewportProperty || e.Property == IsVisibleProperty)

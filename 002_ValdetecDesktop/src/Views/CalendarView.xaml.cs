@@ -11,7 +11,7 @@ using Avalonia.Styling;
 
 namespace Valdetec.Desktop.Views;
 
-public sealed class CalendarView : UserControl
+public sealed partial class CalendarView : UserControl
 {
     private static IBrush Brush(object? key, IBrush fallback)
     {

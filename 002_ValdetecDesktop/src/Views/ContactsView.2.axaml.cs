@@ -20,7 +20,12 @@ public sealed partial class ContactsView : UserControl
     /// The whole visual tree is built in code. Every binding path below resolves against the
     /// ContactsPageViewModel set as DataContext.
     /// </summary>
-    public ContactsView() => BuildLayout();
+    public ContactsView()
+    {
+        // The markup holds only the row and detail templates; the layout is built here.
+        InitializeComponent();
+        BuildLayout();
+    }
 
     protected override void OnKeyDown(KeyEventArgs e)
     {

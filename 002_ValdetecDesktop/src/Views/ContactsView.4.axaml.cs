@@ -8,7 +8,6 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class ContactsView : UserControl
 {
-    public ContactsView() => InitializeComponent();
 
     private static Control BuildDetailRow()
     {

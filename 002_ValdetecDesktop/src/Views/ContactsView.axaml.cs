@@ -5,9 +5,4 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class ContactsView : UserControl
 {
-    public ContactsView()
-    {
-        // Loads the markup layout; named controls exist only after this call.
-        InitializeComponent();
-    }
 }

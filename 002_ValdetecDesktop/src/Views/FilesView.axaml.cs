@@ -21,6 +21,8 @@ namespace Valdetec.Desktop.Views
         {
             InitializeComponent();
             AddHandler(InputElement.DoubleTappedEvent, OnDoubleTapped, RoutingStrategies.Bubble);
+            // Tunnel routing lets shortcuts see keys before the search box or file table consume them.
+            AddHandler(InputElement.KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
             // Tunnelling runs this before the row's own handlers see the request, so the selection
             // is already settled when the menu acts on it.
             AddHandler(InputElement.ContextRequestedEvent, OnContextRequested, RoutingStrategies.Tunnel);

@@ -27,11 +27,6 @@ public sealed partial class HealthView : UserControl
     internal ScrollViewer ChartScroller = null!;
     internal ContentControl ChartDetail = null!;
 
-    public HealthView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole tree in code. The name scope is set on this view so the two named controls
     /// can be found by name; they are registered only after BuildBody has created them, and the

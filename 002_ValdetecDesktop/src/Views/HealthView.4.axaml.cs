@@ -11,9 +11,4 @@ namespace Valdetec.Desktop.Views;
 /// a row of links to each chart part, then the chart parts themselves.</summary>
 public sealed partial class HealthView : UserControl
 {
-    public HealthView()
-    {
-        // DataContext is not set here; the chart-part buttons cast it to HealthPageViewModel.
-        InitializeComponent();
-    }
 }

@@ -14,7 +14,6 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class HealthView : UserControl
 {
-    public HealthView() => InitializeComponent();
 
     /// <summary>
     /// Builds one tile with no data of its own. Every binding resolves against the DataContext the

@@ -13,10 +13,6 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class HealthView : UserControl
 {
-    public HealthView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Each instantiation calls build, so every item gets its own control tree and NameScope;

@@ -20,8 +20,6 @@ public sealed partial class ManagedLibraryView : UserControl
     private static readonly IDataTemplate ScheduleItemTemplate =
         new FuncDataTemplate<object>((_, _) => BuildScheduleItem());
 
-    public ManagedLibraryView() => InitializeComponent();
-
     private static Control BuildScheduleItem()
     {
         var border = new Border

@@ -12,7 +12,11 @@ public sealed partial class ManagedLibraryView : UserControl
 {
 	private ManagedLibraryViewModel? _observed;
 
-	public ManagedLibraryView() => InitializeComponent();
+	public ManagedLibraryView()
+	{
+		InitializeComponent();
+		ScheduleList.ItemTemplate = ScheduleItemTemplate;
+	}
 
 	protected override void OnDataContextChanged(EventArgs e)
 	{

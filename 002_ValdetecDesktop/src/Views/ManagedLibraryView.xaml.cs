@@ -9,9 +9,4 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class ManagedLibraryView : UserControl
 {
-    public ManagedLibraryView()
-    {
-        // Builds this control's content from its XAML markup before first use.
-        AvaloniaXamlLoader.Load(this);
-    }
 }

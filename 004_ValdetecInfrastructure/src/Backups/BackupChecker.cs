@@ -15,6 +15,7 @@ using Valdetec.Core.Files;
 using Valdetec.Core.Keybag;
 using Valdetec.Core.Manifest;
 using Valdetec.Core.Plist;
+using Valdetec.Infrastructure.Crypto;
 using Valdetec.Infrastructure.Sqlite;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32.SafeHandles;
@@ -667,7 +668,7 @@ public sealed class BackupChecker : IBackupCheck
         /// <summary>
         /// Rebuilds the ID from the stored bytes as lowercase hex.
         /// </summary>
-        public readonly FileId FileId() => Valdetec.Core.Files.FileId.Parse(Convert.ToHexStringLower((ReadOnlySpan<byte>)Id));
+        public readonly FileId FileId() => Valdetec.Core.Manifest.FileId.Parse(Convert.ToHexStringLower((ReadOnlySpan<byte>)Id));
     }
 
     /// <remarks>Tallies from many workers at once. Counters are bumped with Interlocked; the collections are guarded

@@ -453,6 +453,28 @@ public sealed partial class BackupLocator : IBackupLocator
     /// Searches every folder below a root that is already known not to be a backup, so the tree is
     /// walked once and a path is never probed twice.
     /// </summary>
+    /// <summary>
+    /// The backup a folder lies inside, such as one of its two-letter content folders: the nearest
+    /// of the folder's parents, up to <see cref="SearchDepth"/> levels, that is a backup or an
+    /// incomplete one. Null when none is.
+    /// </summary>
+    private async Task<ProbeResult?> EnclosingBackupAsync(string folder, CancellationToken cancellationToken)
+    {
+        var parent = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)));
+        for (var level = 0; parent is not null && level < SearchDepth; level++)
+        {
+            var probed = await ProbeAsync(parent, false, cancellationToken).ConfigureAwait(false);
+            if (probed is ProbeResult.Backup or ProbeResult.Incomplete)
+            {
+                return probed;
+            }
+
+            parent = Path.GetDirectoryName(parent);
+        }
+
+        return null;
+    }
+
     private async Task<ProbeResult> SearchBelowAsync(string root, CancellationToken cancellationToken)
     {
         var clock = Stopwatch.StartNew();

@@ -166,7 +166,7 @@ public sealed partial class SessionDatabases : IAsyncDisposable
     /// The first caller does the work; every later caller awaits the same task. The failure is
     /// part of the answer, not a thrown exception, so a consumer reports it in its own voice.
     /// </summary>
-    public Task< MaterializeResult > GetAsync( KnownDatabase database, CancellationToken cancellationToken )
+    public Task< MaterializeResult > GetAsync( KnownDatabase database, CancellationToken cancellationToken = default )
     {
         ArgumentNullException.ThrowIfNull( database );
         cancellationToken.ThrowIfCancellationRequested( );

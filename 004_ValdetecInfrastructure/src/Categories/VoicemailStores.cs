@@ -77,7 +77,7 @@ internal sealed class VoicemailStores
     {
         IReadOnlyList<BackupEntry> named = _catalog is IManifestFirstCatalog manifestFirst
             ? await manifestFirst.FindFilesByNameAsync(
-                    ["HomeDomain"], DatabaseName, requireUniqueDomain: false,
+                    ["HomeDomain"], DatabaseName, startsWith: false,
                     limit: 5000, CancellationToken.None)
                 .ConfigureAwait(false)
             : await _catalog.SearchAsync(
@@ -377,7 +377,7 @@ internal sealed class VoicemailStores
             try
             {
                 using var buffer = new MemoryStream();
-                await using (Stream opened = await _files.OpenReadAsync(new OpenFileRequest(file, true),
+                await using (Stream opened = await _files.OpenReadAsync(file,
                     CancellationToken.None).ConfigureAwait(false))
                 {
                     await opened.CopyToAsync(buffer, CancellationToken.None).ConfigureAwait(false);

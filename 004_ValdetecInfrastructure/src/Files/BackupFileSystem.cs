@@ -93,6 +93,44 @@ public sealed partial class BackupFileSystem : IBackupFileSystem
             return new BlobStatus(BlobHealthRules.Classify(recorded, info.Length, stored, keyAvailable), info.Length, recorded);
         }
 
+        /// <summary>Opens a blob for reading: as it is when stored plain, else through its unwrapped file key.</summary>
+        private Stream Open(FileId id, MbFileRecord record)
+        {
+            var path = GetBlobPath(id)!;
+            FileStream blob;
+            try
+            {
+                blob = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, FileOptions.Asynchronous | FileOptions.SequentialScan);
+            }
+            catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException)
+            {
+                throw new BackupIoException(BackupErrorCode.EntryUnreadable, "The file is listed in the backup but missing from its folder.", id.Hex, exception);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                throw new BackupIoException(BackupErrorCode.IoError, "The file could not be read from the backup folder.", id.Hex, exception);
+            }
+
+            if (!IsStoredEncrypted(record))
+                return blob;
+
+            Span<byte> key = stackalloc byte[32];
+            try
+            {
+                if (!record.HasKey || !_keys!.TryUnwrapItemKey(record.WrappedKey.Span, key, out _, out _))
+                {
+                    blob.Dispose();
+                    throw new BackupCryptoException(BackupErrorCode.EncryptedItem, "The file's key can't be unwrapped with this backup's keys.", id.Hex);
+                }
+
+                return new Crypto.AesCbcDecryptStream(blob, key, Math.Max(0, record.Size));
+            }
+            finally
+            {
+                System.Security.Cryptography.CryptographicOperations.ZeroMemory(key);
+            }
+        }
+
         private async Task<MbFileRecord?> ReadRecordAsync(FileId id, CancellationToken cancellationToken)
         {
             if (!id.IsValid)

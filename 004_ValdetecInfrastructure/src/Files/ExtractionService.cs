@@ -7,6 +7,7 @@ using Valdetec.Core.Errors;
 using Valdetec.Core.Files;
 using Valdetec.Core.Manifest;
 using Valdetec.Core.Paths;
+using SortKey = Valdetec.Core.Catalog.SortKey;
 
 // Copies what a backup contains into a folder the user chose. The backup is
 // only ever read. The backup's own location, and any other protected folder,

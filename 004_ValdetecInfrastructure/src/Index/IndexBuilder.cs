@@ -493,12 +493,12 @@ public sealed class IndexBuilder
                 children.Add(new Catalog.BackupEntry(
                     Id: index + 1, ParentId: parent + 1, Name: node.Name, Kind: node.Kind,
                     Domain: node.DomainId > 0 && domains.TryGetValue(node.DomainId, out var d) ? d : string.Empty,
-                    RelPath: node.RelPath,
+                    RelativePath: node.RelPath,
                     FileId: node.FileIdHex is { } hex && Manifest.FileId.TryParse(hex.AsSpan(), out var id) ? id : null,
                     Size: container ? node.TreeBytes : node.Size,
                     Modified: node.MtimeUnix is { } m ? DateTimeOffset.FromUnixTimeSeconds(m) : null,
                     ChildCount: node.ChildCount, FileCount: node.FileCount, HasKey: node.HasKey,
-                    ProtClass: node.ProtClass, Mode: node.Mode));
+                    ProtectionClass: node.ProtClass, Mode: node.Mode));
             }
 
             return new IndexTotals(

@@ -20,6 +20,10 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
     /// space, and a later write for the same row id replaces the earlier one.
     /// </summary>
     private readonly ConcurrentDictionary<string, MessengerMedia> _media = new(StringComparer.Ordinal);
+    private const string BundleIdentifier = "com.apple.MobileSMS";
+    /// <summary>The SHA-256 hex of a fixed descriptor of the sms.db reader's contract.</summary>
+    private static readonly string SchemaFingerprint =
+        Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData("apple-messages-sms-db:message,chat,handle,attachment"u8));
     public IReadOnlySet<string> BundleIdentifiers { get; } = new HashSet<string>([BundleIdentifier], StringComparer.Ordinal);
     public IReadOnlySet<string> SchemaFingerprints { get; } = new HashSet<string>([SchemaFingerprint], StringComparer.Ordinal);
     private readonly IMessagesProvider _messages;
@@ -44,7 +48,7 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
     }
 
     /// <inheritdoc />
-    public MessengerAppId App => MessengerAppId.Messages;
+    public MessengerAppId App => MessengerAppId.AppleMessages;
 
     /// <inheritdoc />
     public async Task<MessengerProbeResult> ProbeAsync(CancellationToken cancellationToken)
@@ -57,34 +61,36 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
         // Uninitialized.
         var schema = presence.Availability switch
         {
-            CategoryAvailability.Available or CategoryAvailability.Partial
-                => MessengerSchemaState.Compatible,
-            CategoryAvailability.CorruptData => MessengerSchemaState.Unavailable,
-            CategoryAvailability.UnsupportedVersion => MessengerSchemaState.Unsupported,
-            _ => MessengerSchemaState.Uninitialized
+            CategoryAvailability.Available or CategoryAvailability.Empty
+                => MessengerSchemaState.Recognized,
+            CategoryAvailability.Damaged => MessengerSchemaState.DatabaseAbsent,
+            CategoryAvailability.Locked => MessengerSchemaState.NewAppSchema,
+            _ => MessengerSchemaState.NewAppSchema
         };
         // A Compatible schema reports Complete even when availability was Partial. Unsupported and
         // Uninitialized report Partial.
         var completeness = schema switch
         {
-            MessengerSchemaState.Compatible => MessengerCompleteness.Complete,
-            MessengerSchemaState.Unavailable => MessengerCompleteness.Unavailable,
-            _ => MessengerCompleteness.Partial
+            MessengerSchemaState.Recognized => MessengerCompleteness.CompleteLocalStore,
+            MessengerSchemaState.DatabaseAbsent => MessengerCompleteness.LocalStoreNotBackedUp,
+            _ => MessengerCompleteness.PartialSynchronizedCache
         };
         return new MessengerProbeResult(
             App,
             BundleIdentifier,
             null,
-            schema == MessengerSchemaState.Compatible ? SchemaFingerprint : null,
+            schema == MessengerSchemaState.Recognized ? SchemaFingerprint : null,
             schema,
-            schema == MessengerSchemaState.Unavailable
-                ? MessengerProtectedStoreState.Inaccessible
+            schema == MessengerSchemaState.DatabaseAbsent
+                ? MessengerProtectedStoreState.DeviceBound
                 : MessengerProtectedStoreState.Unknown,
             completeness,
             container is null
                 ? []
-                : [new MessengerContainer(container.Domain, container.RelativePath, container.FileCount, container.Size)],
-            schema == MessengerSchemaState.Compatible,
+                : [new MessengerContainer(container.Domain, container.RelativePath, container.FileCount, container.Size, false)],
+            schema == MessengerSchemaState.Recognized,
+            0,
+            0,
             Limitation: presence.Reason);
     }
 
@@ -93,16 +99,16 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
     {
         var probe = await RequireAvailableAsync(cancellationToken).ConfigureAwait(false);
         return new MessengerCapabilities(
-            new HashSet<MessengerNodeKind> { MessengerNodeKind.Conversation, MessengerNodeKind.Media },
+            new HashSet<MessengerNodeKind> { MessengerNodeKind.Conversation, MessengerNodeKind.Folder },
             new HashSet<TimelineEventKind>
             {
                 TimelineEventKind.Message,
                 TimelineEventKind.Reaction,
                 TimelineEventKind.Edit,
                 TimelineEventKind.Deletion,
-                TimelineEventKind.Media,
-                TimelineEventKind.System,
-                TimelineEventKind.Member,
+                TimelineEventKind.Attachment,
+                TimelineEventKind.SystemNotice,
+                TimelineEventKind.Membership,
                 TimelineEventKind.Reply,
                 TimelineEventKind.Attachment
             },
@@ -110,12 +116,12 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
             new HashSet<MessengerExportFormat>
             {
                 MessengerExportFormat.Text,
-                MessengerExportFormat.Html,
-                MessengerExportFormat.PdfHtmlOnly,
+                MessengerExportFormat.RichHtmlSingleFile,
+                MessengerExportFormat.Pdf,
                 MessengerExportFormat.Csv,
                 MessengerExportFormat.Json,
-                MessengerExportFormat.Ndjson,
-                MessengerExportFormat.BundleZip
+                MessengerExportFormat.Json,
+                MessengerExportFormat.RichHtmlPortableFolder
             },
             probe.Completeness);
     }
@@ -135,9 +141,9 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
             return new([], null);
         var conversations = await _messages.ListConversationsAsync(cancellationToken).ConfigureAwait(false);
         return new([new MessengerNode(
-            "inbox", null, MessengerNodeKind.Conversation, "Messages",
-            ChildCount: conversations.Count,
-            Fields: EmptyFields)], null);
+            "inbox", null, MessengerNodeKind.Conversation, "Messages", null, null,
+            ChildCount: conversations.Count, false, false, false,
+            EmptyFields)], null);
     }
 
     /// <inheritdoc />
@@ -261,7 +267,7 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
             ? Task.FromResult(media)
             : Task.FromResult(new MessengerMedia(
                 mediaId,
-                MessengerMediaState.OriginalNotInBackup,
+                MessengerMediaState.Missing,
                 "attachment",
                 null,
                 null,
@@ -285,7 +291,7 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
             // shared cache.
             var timeline = ToTimeline(conversationId, message, names, cacheMedia: false);
             var media = message.Attachments.Select(ToMedia).ToList();
-            yield return new MessengerExportRecord(timeline, media, SchemaFingerprint, MessengerCompleteness.Complete);
+            yield return new MessengerExportRecord(timeline, media, SchemaFingerprint, MessengerCompleteness.CompleteLocalStore);
         }
     }
 
@@ -295,7 +301,7 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
         // Anything but Compatible throws, carrying the schema state and a default reason when the
         // probe gave none.
         var probe = await ProbeAsync(cancellationToken).ConfigureAwait(false);
-        if (probe.SchemaState != MessengerSchemaState.Compatible)
+        if (probe.SchemaState != MessengerSchemaState.Recognized)
             throw new MessengerContentUnavailableException(
                 probe.SchemaState,
                 probe.Limitation ?? "Messages is not available in this backup.");
@@ -322,11 +328,11 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
             conversation.LastMessageTime,
             conversation.LastMessagePreview,
             conversation.UnreadCount,
-            UnreadCountIsExact: false,
-            Visible: false,
+            IsPinned: false,
+            IsMuted: false,
             conversation.IsArchived,
-            Limitation: null,
-            MessengerCompleteness.Complete,
+            Draft: null,
+            MessengerCompleteness.CompleteLocalStore,
             new Dictionary<string, string>(StringComparer.Ordinal)
             {
                 ["service"] = conversation.Service ?? string.Empty,
@@ -446,19 +452,20 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
         if (message.Event is not null)
             fields["event"] = message.Event.Kind.ToString();
         var isSystemEvent = message.Event is
-            { Kind: MessageEventKind.GroupMembership or MessageEventKind.GroupName
-                or MessageEventKind.GroupAction };
+            { Kind: MessageEventKind.ParticipantAdded or MessageEventKind.ParticipantRemoved
+                or MessageEventKind.ParticipantLeft or MessageEventKind.Renamed
+                or MessageEventKind.GroupPhotoChanged or MessageEventKind.GroupPhotoRemoved };
         // Precedence matters. Group membership, name and action events are Member before any other
         // test. Unsent messages become Deletion before the media or reply checks. Media applies
         // only when there are attachments, no text and no app. A payment app becomes Attachment
         // ahead of Reply.
         var eventKind = isSystemEvent
-            ? TimelineEventKind.Member
-            : message.IsSystemEvent ? TimelineEventKind.System
+            ? TimelineEventKind.Membership
+            : message.IsSystemEvent ? TimelineEventKind.SystemNotice
             : message.IsUnsent ? TimelineEventKind.Deletion
             : attachments.Count > 0 && string.IsNullOrEmpty(message.Text) && app is null
-                ? TimelineEventKind.Media
-            : app is { Kind: MessageAppKind.Payment } ? TimelineEventKind.Attachment
+                ? TimelineEventKind.Attachment
+            : app is { Kind: MessageAppKind.ApplePay } ? TimelineEventKind.Attachment
             : message.ReplyTo is not null ? TimelineEventKind.Reply
             : TimelineEventKind.Message;
         var content = new MessageContent(text, [], app?.Url is { Length: > 0 } url ? [url] : [], [], attachments, replyId, fields);
@@ -479,8 +486,7 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
             fields,
             DeliveredAt: message.DeliveredAt,
             ReadAt: message.ReadAt,
-            RecipientAddress: message.IsFromMe ? null : message.SenderId,
-            RecipientAddressIsCanonical: false);
+            SenderAddress: message.IsFromMe ? null : message.SenderId);
     }
 
     private MessageAttachmentContent ToAttachment(MessageAttachment attachment, bool cacheMedia)
@@ -493,8 +499,8 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
             attachment.Name,
             attachment.MimeType,
             attachment.TotalBytes,
-            ThumbnailMediaId: null,
-            Fields: attachment.IsInICloud ? InICloudFields : EmptyFields);
+            Caption: null,
+            AppFields: attachment.IsInICloud ? InICloudFields : EmptyFields);
     }
 
     private static MessengerMedia ToMedia(MessageAttachment attachment)
@@ -503,11 +509,11 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
         // for iCloud attachments.
         var state = attachment.State switch
         {
-            AttachmentState.Available => MessengerMediaState.Available,
-            AttachmentState.Downloading => MessengerMediaState.Downloading,
-            AttachmentState.Failed => MessengerMediaState.OriginalNotInBackup,
-            _ when attachment.IsInICloud => MessengerMediaState.Unresolved,
-            _ => MessengerMediaState.OriginalNotInBackup
+            AttachmentState.Available => MessengerMediaState.Resolved,
+            AttachmentState.MissingFromBackup => MessengerMediaState.Missing,
+            AttachmentState.Damaged => MessengerMediaState.Missing,
+            _ when attachment.IsInICloud => MessengerMediaState.Missing,
+            _ => MessengerMediaState.Missing
         };
         return new MessengerMedia(
             attachment.RowId.ToString(CultureInfo.InvariantCulture),
@@ -606,4 +612,18 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
     /// </summary>
     private static readonly IReadOnlyDictionary<string, string> EmptyFields =
         new Dictionary<string, string>(StringComparer.Ordinal);
+}
+
+internal static class AppleMessagesFields
+{
+    /// <summary>
+    /// A one-to-one chat also records its single participant's handle as "address", so the
+    /// conversation can be matched to that person; group chats are left as they are.
+    /// </summary>
+    public static Dictionary<string, string> WithDirectAddress(this Dictionary<string, string> fields, Conversation conversation)
+    {
+        if (!conversation.IsGroup && conversation.Participants is [{ Length: > 0 } handle])
+            fields["address"] = handle;
+        return fields;
+    }
 }

@@ -17,6 +17,8 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
     /// </summary>
     private const int MaximumDatabases = 8;
 
+    private const string BundleIdentifier = "com.anthropic.claude";
+    private const string AppName = "Claude";
     private static readonly string[] RequiredConversationColumns = { "id", "name", "createdAt", "updatedAt" };
     private static readonly string[] RequiredMessageColumns = { "conversationId", "sender", "createdAt", "content" };
 
@@ -96,7 +98,7 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
         var readable = false;
         try
         {
-            foreach (MessengerContainerFile file in files.Entries)
+            foreach (BackupEntry file in files.Entries)
             {
                 MessengerSqliteDatabase database;
                 try
@@ -219,8 +221,8 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
         return Task.FromResult(new MessengerProbeResult(
             App, BundleIdentifier, _appVersion, Fingerprint,
             MessengerSchemaState.Recognized,
-            MessengerProtectedStoreState.Plain,
-            MessengerCompleteness.Exact,
+            MessengerProtectedStoreState.NotRequired,
+            MessengerCompleteness.CompleteLocalStore,
             _containers, false, _unknownTables, _unknownRecords, summary));
     }
 
@@ -230,14 +232,14 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
         return Task.FromResult(new MessengerCapabilities(
             new HashSet<MessengerNodeKind>
             {
-                MessengerNodeKind.Container,
-                MessengerNodeKind.ConversationList
+                MessengerNodeKind.Folder,
+                MessengerNodeKind.Inbox
             },
             new HashSet<TimelineEventKind>
             {
-                TimelineEventKind.Text,
+                TimelineEventKind.Message,
                 TimelineEventKind.Attachment,
-                TimelineEventKind.Lifecycle,
+                TimelineEventKind.SystemNotice,
                 TimelineEventKind.Unknown
             },
             new HashSet<string>(new[] { "text", "sender", "conversation", "attachment" }, StringComparer.Ordinal),
@@ -245,12 +247,12 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
             {
                 MessengerExportFormat.Csv,
                 MessengerExportFormat.Json,
-                MessengerExportFormat.Markdown,
-                MessengerExportFormat.JsonLines,
-                MessengerExportFormat.Archive,
-                MessengerExportFormat.Sqlite
+                MessengerExportFormat.Text,
+                MessengerExportFormat.Json,
+                MessengerExportFormat.RichHtmlPortableFolder,
+                MessengerExportFormat.OriginalMedia
             },
-            MessengerCompleteness.Exact));
+            MessengerCompleteness.CompleteLocalStore));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
@@ -268,7 +270,7 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
                 new[]
                 {
                     new MessengerNode(
-                        "inbox", null, MessengerNodeKind.ConversationList,
+                        "inbox", null, MessengerNodeKind.Inbox,
                         "Chats", null, null, _conversations.Count,
                         false, false, false, MessengerReaderSupport.EmptyFields)
                 },
@@ -421,10 +423,10 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
         // Ids that cannot be parsed, or whose row has no such file, end up here.
         if (media is null)
             return new MessengerMedia(
-                mediaId, MessengerMediaState.RemoteOnly, "attachment", null, null, null, null,
+                mediaId, MessengerMediaState.Missing, "attachment", null, null, null, null,
                 "This Claude attachment reference is not present in the local cache.");
         return new MessengerMedia(
-            mediaId, MessengerMediaState.RemoteOnly, media.FileName, media.MimeType,
+            mediaId, MessengerMediaState.Missing, media.FileName, media.MimeType,
             null, null, null,
             "Claude keeps uploaded files on Anthropic's servers. Its local cache records only the file name, so the file's bytes are not part of this backup. Valdetec does not download remote content.");
     }
@@ -462,7 +464,7 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
                 foreach (MessageAttachmentContent attachment in evidence.Content?.Attachments ?? Array.Empty<MessageAttachmentContent>())
                     media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
                 yield return new MessengerExportRecord(
-                    evidence, media, Fingerprint, MessengerCompleteness.Exact);
+                    evidence, media, Fingerprint, MessengerCompleteness.CompleteLocalStore);
             }
         }
     }
@@ -606,7 +608,7 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
             item.Id, "inbox", item.Title,
             new[] { AppName }, null, item.LatestTime, item.LatestPreview,
             0, item.IsStarred, false, false,
-            null, MessengerCompleteness.Exact, metadata, MessengerConversationKind.PeerChat);
+            null, MessengerCompleteness.CompleteLocalStore, metadata, MessengerConversationKind.Direct);
     }
 
     private TimelineEvent ToTimeline(ConversationEntry conversation, MessageRow row)
@@ -639,22 +641,22 @@ internal sealed partial class ClaudeMessengerAdapter : IMessengerAdapter, IAsync
             text = string.IsNullOrWhiteSpace(text) ? "Unrecognized Claude content" : text;
         }
         else if (!string.IsNullOrEmpty(text))
-            kind = TimelineEventKind.Text;
+            kind = TimelineEventKind.Message;
         else if (attachments.Count > 0)
             kind = TimelineEventKind.Attachment;
         else if (content.Tools.Count > 0)
         {
-            kind = TimelineEventKind.Lifecycle;
+            kind = TimelineEventKind.SystemNotice;
             text = "Tool use: " + string.Join(", ", content.Tools.Distinct(StringComparer.Ordinal));
         }
         else if (content.Omitted.Count > 0)
         {
-            kind = TimelineEventKind.Lifecycle;
+            kind = TimelineEventKind.SystemNotice;
             text = "Content not shown: " + string.Join(", ", content.Omitted.Keys.Order(StringComparer.Ordinal));
         }
         else
         {
-            kind = TimelineEventKind.Lifecycle;
+            kind = TimelineEventKind.SystemNotice;
             text = "Empty message";
             metadata["contentState"] = "empty";
         }

@@ -12,6 +12,18 @@ namespace Valdetec.Infrastructure.Messaging;
 
 internal sealed partial class DeepSeekMessengerAdapter : IMessengerAdapter
 {
+    private const string BundleIdentifier = "com.deepseek.chat";
+    private const string AppName = "DeepSeek";
+    private const string SessionsTable = "chat_session_list";
+    private const string SessionTablePrefix = "chat_message_";
+    private const string NoticePrefix = "deepseek-notice:";
+    private readonly IReadOnlyList<DeepSeekStore> _stores;
+    private readonly IReadOnlyList<MessengerContainer> _containers;
+    private readonly string? _appVersion;
+    private long _unknownTables;
+    private long _unknownRecords;
+    private long _offBranch;
+    private bool _truncated;
     private static readonly string[] RequiredSessionColumns = ["id", "title"];
     private static readonly string[] RequiredMessageColumns = ["id", "parentId", "role", "content"];
     private readonly List<ConversationEntry> _conversations = [];
@@ -34,6 +46,10 @@ internal sealed partial class DeepSeekMessengerAdapter : IMessengerAdapter
     }
 
     public MessengerAppId App => MessengerAppId.DeepSeek;
+
+    public IReadOnlySet<string> BundleIdentifiers { get; }
+
+    public IReadOnlySet<string> SchemaFingerprints { get; }
 
     /// <summary>
     /// DiscoverAsync constructs the adapter only when at least one store exists, so index 0 is
@@ -168,7 +184,7 @@ internal sealed partial class DeepSeekMessengerAdapter : IMessengerAdapter
         IReadOnlyList<MessengerContainer> containers,
         CancellationToken cancellationToken) =>
         MessengerReaderSupport.FindFilesAsync(catalog, containers, ".db",
-            entry => StorePath().IsMatch(entry.RelativePath), maximumFiles: 8, cancellationToken);
+            entry => StorePath().IsMatch(entry.RelativePath), maximumEntries: 8, cancellationToken);
 
     public Task<MessengerProbeResult> ProbeAsync(CancellationToken cancellationToken)
     {
@@ -176,8 +192,8 @@ internal sealed partial class DeepSeekMessengerAdapter : IMessengerAdapter
         // A chat counts as having messages only when a current path was rebuilt for it.
         var withMessages = _conversations.Count(item => item.PathIds.Count > 0);
         return Task.FromResult(new MessengerProbeResult(App, BundleIdentifier, _appVersion, Fingerprint,
-            MessengerSchemaState.Known, MessengerProtectedStoreState.NotProtected,
-            MessengerCompleteness.Partial, _containers, manualExportRequired: true, _unknownTables,
+            MessengerSchemaState.Recognized, MessengerProtectedStoreState.NotRequired,
+            MessengerCompleteness.PartialSynchronizedCache, _containers, UnknownCountsAreExact: true, _unknownTables,
             _unknownRecords,
             "DeepSeek chats are readable from the app's local database (" +
             $"{_conversations.Count.ToString(CultureInfo.InvariantCulture)} chats). " +
@@ -209,18 +225,18 @@ internal sealed partial class DeepSeekMessengerAdapter : IMessengerAdapter
             new HashSet<TimelineEventKind>
             {
                 TimelineEventKind.Message,
-                TimelineEventKind.MediaPlaceholder,
+                TimelineEventKind.Attachment,
                 TimelineEventKind.SystemNotice,
-                TimelineEventKind.UnsupportedRecord,
+                TimelineEventKind.Unknown,
             },
             new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
             new HashSet<MessengerExportFormat>
             {
-                MessengerExportFormat.Markdown, MessengerExportFormat.Html,
+                MessengerExportFormat.Text, MessengerExportFormat.RichHtmlSingleFile,
                 MessengerExportFormat.Json, MessengerExportFormat.Csv,
-                MessengerExportFormat.FilteredCopy, MessengerExportFormat.FilteredArchive,
+                MessengerExportFormat.OriginalMedia, MessengerExportFormat.RichHtmlPortableFolder,
             },
-            MessengerCompleteness.Partial));
+            MessengerCompleteness.PartialSynchronizedCache));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
@@ -346,7 +362,7 @@ internal sealed partial class DeepSeekMessengerAdapter : IMessengerAdapter
             foreach (var attachment in item.Content?.Attachments ?? [])
                 media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
             yield return new MessengerExportRecord(item, media, Fingerprint,
-                MessengerCompleteness.Partial);
+                MessengerCompleteness.PartialSynchronizedCache);
         }
     }
 
@@ -653,7 +669,7 @@ internal sealed partial class DeepSeekMessengerAdapter : IMessengerAdapter
         // notice.
         if (!outgoing && !assistant)
         {
-            kind = TimelineEventKind.UnsupportedRecord;
+            kind = TimelineEventKind.Unknown;
             metadata["contentState"] = "unrecognized";
             text = string.IsNullOrWhiteSpace(text) ? "Unrecognized DeepSeek content" : text;
         }
@@ -663,7 +679,7 @@ internal sealed partial class DeepSeekMessengerAdapter : IMessengerAdapter
         }
         else if (files.Count > 0)
         {
-            kind = TimelineEventKind.MediaPlaceholder;
+            kind = TimelineEventKind.Attachment;
         }
         else
         {
@@ -794,7 +810,7 @@ internal sealed partial class DeepSeekMessengerAdapter : IMessengerAdapter
         // Title-only chats get a fixed preview, since their LatestPreview is null.
         return new ConversationSummary(item.Id, "inbox", item.Title, [AppName], null, item.LatestTime,
             item.PathIds.Count == 0 ? "Messages kept on DeepSeek's servers" : item.LatestPreview, 0, false,
-            false, false, null, MessengerCompleteness.Partial, metadata);
+            false, false, null, MessengerCompleteness.PartialSynchronizedCache, metadata);
     }
 
     private static string Optional(string? column) => column is null ? "NULL" : MessengerReaderSupport.Quote(column);

@@ -62,19 +62,19 @@ internal sealed partial class DiscordMessengerAdapter : IMessengerAdapter
     {
         cancellationToken.ThrowIfCancellationRequested();bool withActors=_events.Values.SelectMany(events=>events).Any(item=>item.SenderId is not null||item.SenderDisplayName is not null);
         // The unrecognized count is clamped at zero.
-        return Task.FromResult(new MessengerProbeResult(App,BundleIdentifier,_appVersion,SchemaFingerprint,MessengerSchemaState.RecognizedStable,MessengerProtectedStoreState.NotRequired,MessengerCompleteness.VerifiedPartial,_containers,false,1,Math.Max(0,_sourceValues-_recognizedValues),"Locally cached Discord messages are readable from a plaintext, CRC-valid MMKV store. This is a synchronized cache rather than a complete account archive; remote-only and evicted content is not fabricated or fetched."+(withActors?string.Empty:" This cache does not retain a sender mapping or channel names for the recovered messages, so Valdetec labels those fields as unavailable instead of guessing.")));
+        return Task.FromResult(new MessengerProbeResult(App,BundleIdentifier,_appVersion,SchemaFingerprint,MessengerSchemaState.Recognized,MessengerProtectedStoreState.NotRequired,MessengerCompleteness.PartialSynchronizedCache,_containers,false,1,Math.Max(0,_sourceValues-_recognizedValues),"Locally cached Discord messages are readable from a plaintext, CRC-valid MMKV store. This is a synchronized cache rather than a complete account archive; remote-only and evicted content is not fabricated or fetched."+(withActors?string.Empty:" This cache does not retain a sender mapping or channel names for the recovered messages, so Valdetec labels those fields as unavailable instead of guessing.")));
     }
     public Task<MessengerCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(new MessengerCapabilities(new HashSet<MessengerNodeKind>{MessengerNodeKind.Container,MessengerNodeKind.Folder,MessengerNodeKind.Channel},new HashSet<TimelineEventKind>{TimelineEventKind.Text,TimelineEventKind.System,TimelineEventKind.Media,TimelineEventKind.File,TimelineEventKind.Unsupported},new HashSet<string>(["text","sender","channel","attachment"],StringComparer.Ordinal),new HashSet<MessengerExportFormat>{MessengerExportFormat.Csv,MessengerExportFormat.Json,MessengerExportFormat.Ndjson,MessengerExportFormat.Text,MessengerExportFormat.Markdown,MessengerExportFormat.Html,MessengerExportFormat.Zip},MessengerCompleteness.VerifiedPartial));
+        return Task.FromResult(new MessengerCapabilities(new HashSet<MessengerNodeKind>{MessengerNodeKind.Folder,MessengerNodeKind.Folder,MessengerNodeKind.Channel},new HashSet<TimelineEventKind>{TimelineEventKind.Message,TimelineEventKind.SystemNotice,TimelineEventKind.Attachment,TimelineEventKind.Attachment,TimelineEventKind.Unknown},new HashSet<string>(["text","sender","channel","attachment"],StringComparer.Ordinal),new HashSet<MessengerExportFormat>{MessengerExportFormat.Csv,MessengerExportFormat.Json,MessengerExportFormat.Json,MessengerExportFormat.Text,MessengerExportFormat.Text,MessengerExportFormat.RichHtmlSingleFile,MessengerExportFormat.RichHtmlPortableFolder},MessengerCompleteness.PartialSynchronizedCache));
     }
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(string? parentNodeId,MessengerCursor? after,int limit,CancellationToken cancellationToken)
     {
         ValidateLimit(limit);cancellationToken.ThrowIfCancellationRequested();
         // The root holds one "inbox" container on the first page only; any cursor yields an empty
         // page.
-        if (parentNodeId is null)return Task.FromResult(after is null?new MessengerPage<MessengerNode>([new MessengerNode("inbox",null,MessengerNodeKind.Container,"Discord",null,null,_conversations.Count,false,false,false,EmptyFields)],null):new MessengerPage<MessengerNode>(Array.Empty<MessengerNode>(),null));
+        if (parentNodeId is null)return Task.FromResult(after is null?new MessengerPage<MessengerNode>([new MessengerNode("inbox",null,MessengerNodeKind.Folder,"Discord",null,null,_conversations.Count,false,false,false,EmptyFields)],null):new MessengerPage<MessengerNode>(Array.Empty<MessengerNode>(),null));
         if (!string.Equals(parentNodeId,"inbox",StringComparison.Ordinal))return Task.FromResult(new MessengerPage<MessengerNode>(Array.Empty<MessengerNode>(),null));
         IReadOnlyList<DiscordConversation> pageItems=Page(_conversations,after,limit,out MessengerCursor? next);
         var values=new List<MessengerNode>();values.AddRange(pageItems.Select(item=>new MessengerNode(item.Id,"inbox",MessengerNodeKind.Channel,item.Title,item.LatestPreview,null,item.EventCount,false,false,false,new Dictionary<string,string>(StringComparer.Ordinal){["hierarchyState"]="channel-metadata-not-retained"})));
@@ -85,7 +85,7 @@ internal sealed partial class DiscordMessengerAdapter : IMessengerAdapter
         ValidateLimit(limit);cancellationToken.ThrowIfCancellationRequested();
         if (parentNodeId is not null&&!string.Equals(parentNodeId,"inbox",StringComparison.Ordinal))return Task.FromResult(new MessengerPage<ConversationSummary>(Array.Empty<ConversationSummary>(),null));
         IReadOnlyList<DiscordConversation> pageItems=Page(_conversations,after,limit,out MessengerCursor? next);
-        var values=new List<ConversationSummary>();values.AddRange(pageItems.Select(item=>new ConversationSummary(item.Id,"inbox",item.Title,item.Participants,null,item.LatestTime,item.LatestPreview,0,false,false,false,null,MessengerCompleteness.VerifiedPartial,new Dictionary<string,string>(StringComparer.Ordinal){["channelId"]=item.Id,["unreadState"]="not-retained",["channelMetadata"]="not-retained"},MessengerConversationKind.Channel)));
+        var values=new List<ConversationSummary>();values.AddRange(pageItems.Select(item=>new ConversationSummary(item.Id,"inbox",item.Title,item.Participants,null,item.LatestTime,item.LatestPreview,0,false,false,false,null,MessengerCompleteness.PartialSynchronizedCache,new Dictionary<string,string>(StringComparer.Ordinal){["channelId"]=item.Id,["unreadState"]="not-retained",["channelMetadata"]="not-retained"},MessengerConversationKind.Channel)));
         return Task.FromResult(new MessengerPage<ConversationSummary>(values,next));
     }
     public Task<MessengerPage<TimelineEvent>> GetTimelineAsync(string conversationId,MessengerCursor? before,int limit,CancellationToken cancellationToken)
@@ -105,18 +105,18 @@ internal sealed partial class DiscordMessengerAdapter : IMessengerAdapter
     public async Task<MessengerMedia> ResolveMediaAsync(string mediaId,CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(mediaId);
-        if(!_media.TryGetValue(mediaId,out DiscordMediaReference? reference))return new MessengerMedia(mediaId,MessengerMediaState.Unavailable,"attachment",null,null,null,null,"The media identifier is not present in the local Discord cache.");
+        if(!_media.TryGetValue(mediaId,out DiscordMediaReference? reference))return new MessengerMedia(mediaId,MessengerMediaState.Missing,"attachment",null,null,null,null,"The media identifier is not present in the local Discord cache.");
         // A match must sit in a container domain and carry the exact file name, ignoring case,
         // within the first 200 search hits. Only a single match counts as available; zero or
         // several leave the media unavailable.
-        HashSet<string> domains=_containers.Select(value=>value.Domain).ToHashSet(StringComparer.Ordinal);BackupEntry[] matches=(await _catalog.SearchAsync(reference.FileName,new SearchOptions(NodeKind:NodeKind.File,Limit:200),cancellationToken).ConfigureAwait(false)).Where(entry=>domains.Contains(entry.Domain)&&string.Equals(entry.Name,reference.FileName,StringComparison.OrdinalIgnoreCase)).ToArray();
-        return matches.Length==1?new MessengerMedia(mediaId,MessengerMediaState.Available,matches[0].Name,reference.MimeType,matches[0].Size,matches[0].Domain,matches[0].RelativePath):new MessengerMedia(mediaId,MessengerMediaState.Unavailable,reference.FileName,reference.MimeType,reference.ByteLength,null,null,"Discord retained attachment metadata but no byte-exact local file was found. Valdetec does not fetch the remote URL.");
+        HashSet<string> domains=_containers.Select(value=>value.Domain).ToHashSet(StringComparer.Ordinal);BackupEntry[] matches=(await _catalog.SearchAsync(reference.FileName,new SearchOptions(Kind:NodeKind.File,Limit:200),cancellationToken).ConfigureAwait(false)).Where(entry=>domains.Contains(entry.Domain)&&string.Equals(entry.Name,reference.FileName,StringComparison.OrdinalIgnoreCase)).ToArray();
+        return matches.Length==1?new MessengerMedia(mediaId,MessengerMediaState.Resolved,matches[0].Name,reference.MimeType,matches[0].Size,matches[0].Domain,matches[0].RelativePath,null):new MessengerMedia(mediaId,MessengerMediaState.Missing,reference.FileName,reference.MimeType,reference.ByteLength,null,null,"Discord retained attachment metadata but no byte-exact local file was found. Valdetec does not fetch the remote URL.");
     }
     /// <summary>
     /// Returns null unless the media resolved as available or partial with a domain and path that
     /// are still in the catalog.
     /// </summary>
-    public async Task<Stream?> OpenMediaAsync(string mediaId,CancellationToken cancellationToken){MessengerMedia media=await ResolveMediaAsync(mediaId,cancellationToken).ConfigureAwait(false);if(media.State is not MessengerMediaState.Available and not MessengerMediaState.Partial||media.Domain is null||media.RelativePath is null)return null;BackupEntry? entry=await _catalog.FindAsync(media.Domain,media.RelativePath,cancellationToken).ConfigureAwait(false);return entry is null?null:await _files.OpenReadAsync(entry,cancellationToken).ConfigureAwait(false);}
+    public async Task<Stream?> OpenMediaAsync(string mediaId,CancellationToken cancellationToken){MessengerMedia media=await ResolveMediaAsync(mediaId,cancellationToken).ConfigureAwait(false);if(media.State is not MessengerMediaState.Resolved and not MessengerMediaState.CachedPreview||media.Domain is null||media.RelativePath is null)return null;BackupEntry? entry=await _catalog.FindAsync(media.Domain,media.RelativePath,cancellationToken).ConfigureAwait(false);return entry is null?null:await _files.OpenReadAsync(entry,cancellationToken).ConfigureAwait(false);}
     public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(string conversationId,[EnumeratorCancellation]CancellationToken cancellationToken)
     {
         if(!_events.TryGetValue(conversationId,out IReadOnlyList<TimelineEvent>? events))yield break;
@@ -125,14 +125,14 @@ internal sealed partial class DiscordMessengerAdapter : IMessengerAdapter
         {
             cancellationToken.ThrowIfCancellationRequested();TimelineEvent item=events[index];var media=new List<MessengerMedia>();
             foreach(MessageAttachmentContent attachment in item.Content?.Attachments??[])media.Add(await ResolveMediaAsync(attachment.MediaId,cancellationToken).ConfigureAwait(false));
-            yield return new MessengerExportRecord(item,media,SchemaFingerprint,MessengerCompleteness.VerifiedPartial);
+            yield return new MessengerExportRecord(item,media,SchemaFingerprint,MessengerCompleteness.PartialSynchronizedCache);
         }
     }
     private static async Task<DiscordSnapshot> ReadSnapshotAsync(IReadOnlyList<MessengerContainer> containers,IBackupCatalog catalog,IBackupFileSystem files,CancellationToken cancellationToken)
     {
         // Candidates are files whose path contains "mmkv" inside the container domains. Sidecars
         // ending in ".crc" are excluded, since they are opened alongside their data file.
-        HashSet<string> domains=containers.Select(value=>value.Domain).ToHashSet(StringComparer.Ordinal);BackupEntry[] entries=(await catalog.SearchAsync("mmkv",new SearchOptions(NodeKind:NodeKind.File,Limit:5000),cancellationToken).ConfigureAwait(false)).Where(entry=>domains.Contains(entry.Domain)&&entry.RelativePath.Contains("mmkv",StringComparison.OrdinalIgnoreCase)&&!entry.RelativePath.EndsWith(".crc",StringComparison.Ordinal)).ToArray();
+        HashSet<string> domains=containers.Select(value=>value.Domain).ToHashSet(StringComparer.Ordinal);BackupEntry[] entries=(await catalog.SearchAsync("mmkv",new SearchOptions(Kind:NodeKind.File,Limit:5000),cancellationToken).ConfigureAwait(false)).Where(entry=>domains.Contains(entry.Domain)&&entry.RelativePath.Contains("mmkv",StringComparison.OrdinalIgnoreCase)&&!entry.RelativePath.EndsWith(".crc",StringComparison.Ordinal)).ToArray();
         var messages=new Dictionary<string,DiscordMessage>(StringComparer.Ordinal);var users=new Dictionary<string,DiscordUser>(StringComparer.Ordinal);var media=new Dictionary<string,DiscordMediaReference>(StringComparer.Ordinal);long sourceValues=0,recognizedValues=0;
         foreach(BackupEntry dataEntry in entries)
         {
@@ -315,6 +315,21 @@ internal sealed partial class DiscordMessengerAdapter : IMessengerAdapter
     /// Page size must be between 1 and 1000.
     /// </summary>
     private static void ValidateLimit(int limit){if(limit is<1 or>1_000)throw new ArgumentOutOfRangeException(nameof(limit));}
+    /// <summary>
+    /// Text wins over attachments for the kind; a message from the single flagged user is the
+    /// owner's. The Discord type and flags numbers are kept as app fields.
+    /// </summary>
+    private static TimelineEvent ToTimeline(DiscordMessage message,string? ownerId)
+    {
+        var fields=new Dictionary<string,string>(StringComparer.Ordinal);
+        if(message.Type is {} type)fields["discordType"]=type.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        if(message.Flags is {} flags)fields["discordFlags"]=flags.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        bool owner=ownerId is not null&&string.Equals(message.SenderId,ownerId,StringComparison.Ordinal);
+        TimelineEventKind kind=!string.IsNullOrWhiteSpace(message.Text)?(message.QuotedId is null?TimelineEventKind.Message:TimelineEventKind.Reply):message.Attachments.Count>0?TimelineEventKind.Attachment:TimelineEventKind.Unknown;
+        return new TimelineEvent(message.Id,message.ChannelId,kind,message.Timestamp,message.SenderId,message.Sender,owner,
+            new MessageContent(message.Text,Array.Empty<MessageMention>(),MessengerReaderSupport.ExtractLinks(message.Text),Array.Empty<string>(),message.Attachments,message.QuotedId is null?null:message.QuotedId,fields),
+            message.QuotedId is null?null:message.QuotedId,message.EditedTimestamp is not null,false,null,fields,SenderAddress:message.SenderAddress);
+    }
     private sealed record DiscordMessage(string Id,string ChannelId,DateTimeOffset? Timestamp,DateTimeOffset? EditedTimestamp,string? SenderId,string? Sender,string? SenderAddress,string? Text,string? QuotedId,IReadOnlyList<MessageAttachmentContent> Attachments,long? Type,long? Flags);
     private sealed record DiscordConversation(string Id,string Title,IReadOnlyList<string> Participants,DateTimeOffset? LatestTime,string? LatestPreview,long EventCount);
     private sealed record DiscordMediaReference(string FileName,string? MimeType,long? ByteLength);

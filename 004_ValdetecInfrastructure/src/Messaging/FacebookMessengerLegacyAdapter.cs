@@ -4,7 +4,6 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Valdetec.Core.Messaging;
-using Valdetec.Infrastructure.Data;
 using Microsoft.Data.Sqlite;
 
 namespace Valdetec.Infrastructure.Messaging;
@@ -16,6 +15,12 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
     /// clamped to it so an out-of-range value does not throw.
     /// </summary>
     private const long MaxUnixMilliseconds = 253402300799999L;
+    private const string BundleIdentifier = "com.facebook.Messenger";
+    private const string InboxNodeId = "inbox";
+    private const string MediaPrefix = "messenger-legacy:";
+    private const string UnknownPersonLabel = "Messenger user";
+    private const string RemoteMediaExplanation =
+        "Messenger keeps this attachment on its servers; the local cache records only its name and type, so the file is not part of this backup. Valdetec does not download remote content.";
     private static readonly IReadOnlyDictionary<string, string> EmptyFields =
         new Dictionary<string, string>(StringComparer.Ordinal);
 
@@ -78,7 +83,11 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
         SchemaFingerprints = new HashSet<string>([profile.SchemaFingerprint], StringComparer.Ordinal);
     }
 
-    public MessengerAppId App => MessengerAppId.Facebook;
+    public MessengerAppId App => MessengerAppId.FacebookMessenger;
+
+    public IReadOnlySet<string> BundleIdentifiers { get; }
+
+    public IReadOnlySet<string> SchemaFingerprints { get; }
     internal long MessageCount => _messageCount;
     internal long UnknownRecordCount => _profile.UnknownTableRecordCount + _undecodableMessages +
         _unregisteredMessages + _undecodableThreads + _reactionRows;
@@ -89,8 +98,8 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(new MessengerProbeResult(
             App, BundleIdentifier, _appVersion, _profile.SchemaFingerprint,
-            MessengerSchemaState.Supported, MessengerProtectedStoreState.NotApplicable,
-            MessengerCompleteness.Partial, _containers, databaseEncrypted: true,
+            MessengerSchemaState.Recognized, MessengerProtectedStoreState.NotRequired,
+            MessengerCompleteness.PartialSynchronizedCache, _containers, UnknownCountsAreExact: true,
             _profile.UnknownTableCount, UnknownRecordCount, Limitation()));
     }
 
@@ -98,20 +107,20 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
     {
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(new MessengerCapabilities(
-            new HashSet<MessengerNodeKind> { MessengerNodeKind.ChatList, MessengerNodeKind.Conversation },
+            new HashSet<MessengerNodeKind> { MessengerNodeKind.Inbox, MessengerNodeKind.Conversation },
             new HashSet<TimelineEventKind>
             {
-                TimelineEventKind.TextMessage, TimelineEventKind.Attachment, TimelineEventKind.Call,
-                TimelineEventKind.ThirdPartyApp, TimelineEventKind.Unsupported, TimelineEventKind.Deleted,
-                TimelineEventKind.Edited, TimelineEventKind.UndecodableRecord
+                TimelineEventKind.Message, TimelineEventKind.Attachment, TimelineEventKind.Call,
+                TimelineEventKind.Unknown, TimelineEventKind.Unknown, TimelineEventKind.Deletion,
+                TimelineEventKind.Edit, TimelineEventKind.Unknown
             },
             new HashSet<string>(new[] { "text", "sender", "conversation", "attachment" }, StringComparer.Ordinal),
             new HashSet<MessengerExportFormat>
             {
-                MessengerExportFormat.Markdown, MessengerExportFormat.Json, MessengerExportFormat.Csv,
-                MessengerExportFormat.Html, MessengerExportFormat.Text, MessengerExportFormat.PortableZip
+                MessengerExportFormat.Text, MessengerExportFormat.Json, MessengerExportFormat.Csv,
+                MessengerExportFormat.RichHtmlSingleFile, MessengerExportFormat.Text, MessengerExportFormat.RichHtmlPortableFolder
             },
-            MessengerCompleteness.Partial));
+            MessengerCompleteness.PartialSynchronizedCache));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
@@ -123,7 +132,7 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
         // page.
         return Task.FromResult(parentNodeId is null && after is null
             ? new MessengerPage<MessengerNode>([
-                new MessengerNode(InboxNodeId, null, MessengerNodeKind.ChatList, "Chats", null, null,
+                new MessengerNode(InboxNodeId, null, MessengerNodeKind.Inbox, "Chats", null, null,
                     _conversations.Count, false, false, false, EmptyFields)
             ], null)
             : new MessengerPage<MessengerNode>(Array.Empty<MessengerNode>(), null));
@@ -263,9 +272,9 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
         FacebookLegacyAttachment? attachment = _media.TryGetValue(mediaId, out FacebookLegacyAttachment? cached)
             ? cached : await LoadAttachmentAsync(mediaId, cancellationToken).ConfigureAwait(false);
         return attachment is null
-            ? new MessengerMedia(mediaId, MessengerMediaState.Unavailable, "Messenger attachment", null, null, null, null,
+            ? new MessengerMedia(mediaId, MessengerMediaState.Missing, "Messenger attachment", null, null, null, null,
                 "This attachment reference is not part of the local Messenger cache.")
-            : new MessengerMedia(mediaId, MessengerMediaState.Unavailable, attachment.FileName, attachment.MimeType,
+            : new MessengerMedia(mediaId, MessengerMediaState.Missing, attachment.FileName, attachment.MimeType,
                 attachment.ByteLength, null, null, RemoteMediaExplanation);
     }
 
@@ -296,7 +305,7 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
                 foreach (MessageAttachmentContent attachment in item.Content?.Attachments ?? [])
                     media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
                 yield return new MessengerExportRecord(item, media, _profile.SchemaFingerprint,
-                    MessengerCompleteness.Partial);
+                    MessengerCompleteness.PartialSynchronizedCache);
             }
         }
     }
@@ -503,9 +512,9 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
         List<string> participantIds = thread.PeopleIds().Where(id => !IsViewer(id)).ToList();
         MessengerConversationKind kind = thread.Subtype switch
         {
-            ThreadSubtype.Canonical => MessengerConversationKind.OneToOne,
+            ThreadSubtype.Canonical => MessengerConversationKind.Direct,
             ThreadSubtype.Group => MessengerConversationKind.Group,
-            ThreadSubtype.Montage => MessengerConversationKind.Broadcast,
+            ThreadSubtype.Montage => MessengerConversationKind.Group,
             _ => MessengerConversationKind.Unknown
         };
         Dictionary<string, string> fields = new(StringComparer.Ordinal)
@@ -517,7 +526,7 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
         };
         // isGroup is set only for one-to-one and group threads. Broadcast and unknown kinds leave
         // it absent.
-        if (kind is MessengerConversationKind.OneToOne or MessengerConversationKind.Group)
+        if (kind is MessengerConversationKind.Direct or MessengerConversationKind.Group)
             fields["isGroup"] = (kind == MessengerConversationKind.Group).ToString(CultureInfo.InvariantCulture);
         if (thread.FolderType is { } folder)
             fields["folderType"] = folder.ToString(CultureInfo.InvariantCulture);
@@ -586,7 +595,7 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
         row.IsMuted,
         row.IsArchived,
         null,
-        MessengerCompleteness.Partial,
+        MessengerCompleteness.PartialSynchronizedCache,
         row.Fields,
         row.Kind);
 
@@ -609,7 +618,7 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
             return new TimelineEvent(
                 messageId,
                 conversation.Key,
-                TimelineEventKind.UndecodableRecord,
+                TimelineEventKind.Unknown,
                 timestamp,
                 null,
                 null,
@@ -632,8 +641,8 @@ public sealed partial class FacebookMessengerLegacyAdapter : IMessengerAdapter, 
         TimelineEventKind kind = message.Kind;
         // Cached content in montage threads is reported as third-party content rather than as
         // ordinary messages.
-        if (conversation.IsMontage && kind is TimelineEventKind.TextMessage or TimelineEventKind.Attachment)
-            kind = TimelineEventKind.ThirdPartyApp;
+        if (conversation.IsMontage && kind is TimelineEventKind.Message or TimelineEventKind.Attachment)
+            kind = TimelineEventKind.Unknown;
         List<MessageAttachmentContent> attachments = new(message.Attachments.Count);
         foreach (FacebookLegacyAttachment attachment in message.Attachments)
         {

@@ -207,7 +207,7 @@ internal sealed class FacebookMessengerLegacyDirectory
 
         return new FacebookMessengerLegacyDirectory(names, viewer, viewer is null
             ? FacebookViewerSource.Unknown
-            : FacebookViewerSource.DatabaseOwner,
+            : FacebookViewerSource.ThreadParticipation,
             userStoreNames,
             omnistoreNames,
             storeState);
@@ -291,8 +291,8 @@ internal sealed class FacebookMessengerLegacyDirectory
             if (rows != 1)
             {
                 return (0, null, rows == 0
-                    ? FacebookContactStoreState.MissingCollection
-                    : FacebookContactStoreState.AmbiguousCollection);
+                    ? FacebookContactStoreState.NoContactCollection
+                    : FacebookContactStoreState.AmbiguousCollections);
             }
         }
 
@@ -318,8 +318,8 @@ internal sealed class FacebookMessengerLegacyDirectory
             // The viewer taken from the topic is still returned when the schema or table is
             // unusable.
             return (0, viewer, slots is null
-                ? FacebookContactStoreState.UnrecognizedSchema
-                : FacebookContactStoreState.MissingCollection);
+                ? FacebookContactStoreState.UnsupportedContactLayout
+                : FacebookContactStoreState.NoContactCollection);
         }
 
         long added = 0;

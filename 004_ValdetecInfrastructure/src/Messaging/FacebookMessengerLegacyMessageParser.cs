@@ -84,7 +84,7 @@ internal static partial class FacebookMessengerLegacyMessageParser
                     }
                     else if (share is not null || extensible)
                     {
-                        kind = TimelineEventKind.Link;
+                        kind = TimelineEventKind.SharedPost;
                         string? title = share?.TextField("name");
                         string? href = UnwrapFacebookRedirect(share?.TextField("href"));
                         // The unwrapped href is added only if the text did not already contain the
@@ -112,30 +112,30 @@ internal static partial class FacebookMessengerLegacyMessageParser
                     }
                     break;
                 case 2:
-                    kind = TimelineEventKind.ParticipantChange;
+                    kind = TimelineEventKind.Membership;
                     // With no log message the count is 0, not an absent field.
                     int affectedParticipants = log?.ListField("users").Count ?? 0;
                     fields["affectedParticipants"] = affectedParticipants.ToString(CultureInfo.InvariantCulture);
                     label = text ?? "Conversation update";
                     break;
                 case 4:
-                    kind = TimelineEventKind.System;
+                    kind = TimelineEventKind.SystemNotice;
                     fields["systemEvent"] = "group-photo-changed";
                     label = text ?? "Group photo changed";
                     break;
                 case 5:
-                    kind = TimelineEventKind.System;
+                    kind = TimelineEventKind.SystemNotice;
                     fields["systemEvent"] = "group-renamed";
                     label = text ?? "Group renamed";
                     break;
                 case 8:
-                    kind = TimelineEventKind.System;
+                    kind = TimelineEventKind.SystemNotice;
                     string? adminType = root.MapField("adminText")?.TextField("genericAdminTextType");
                     fields["systemEvent"] = adminType ?? "admin-notice";
                     label = text ?? "Messenger notice";
                     break;
                 case 13:
-                    kind = TimelineEventKind.CallSummary;
+                    kind = TimelineEventKind.Call;
                     label = DescribeCall(log, fields);
                     break;
                 default:

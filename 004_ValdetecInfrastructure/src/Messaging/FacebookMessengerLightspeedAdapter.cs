@@ -136,8 +136,8 @@ public sealed class FacebookMessengerLightspeedAdapter :
         if (_notes.Count > 0)
             message += " " + string.Join(" ", _notes);
         return Task.FromResult(new MessengerProbeResult(App, BundleIdentifier, _appVersion,
-            _database.Schema.Sha256, MessengerSchemaState.Known,
-            MessengerProtectedStoreState.NotRequired, MessengerCompleteness.Complete,
+            _database.Schema.Sha256, MessengerSchemaState.Recognized,
+            MessengerProtectedStoreState.NotRequired, MessengerCompleteness.CompleteLocalStore,
             _containers, false, _unknownTables, _unknownRecords, message));
     }
 
@@ -145,7 +145,7 @@ public sealed class FacebookMessengerLightspeedAdapter :
     {
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(new MessengerCapabilities(
-            new HashSet<MessengerNodeKind> { MessengerNodeKind.Inbox, MessengerNodeKind.Media },
+            new HashSet<MessengerNodeKind> { MessengerNodeKind.Inbox, MessengerNodeKind.Folder },
             new HashSet<TimelineEventKind>
             {
                 TimelineEventKind.Message, TimelineEventKind.Attachment, TimelineEventKind.Unknown
@@ -153,11 +153,11 @@ public sealed class FacebookMessengerLightspeedAdapter :
             new HashSet<string>(new[] { "text", "sender", "conversation", "attachment" }, StringComparer.Ordinal),
             new HashSet<MessengerExportFormat>
             {
-                MessengerExportFormat.Html, MessengerExportFormat.Txt, MessengerExportFormat.Csv,
-                MessengerExportFormat.Json, MessengerExportFormat.Xml, MessengerExportFormat.Apa,
-                MessengerExportFormat.Chicago
+                MessengerExportFormat.RichHtmlSingleFile, MessengerExportFormat.Text, MessengerExportFormat.Csv,
+                MessengerExportFormat.Json, MessengerExportFormat.Json, MessengerExportFormat.Text,
+                MessengerExportFormat.Text
             },
-            MessengerCompleteness.Complete));
+            MessengerCompleteness.CompleteLocalStore));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
@@ -286,11 +286,11 @@ public sealed class FacebookMessengerLightspeedAdapter :
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(mediaId);
         if (!_media.TryGetValue(mediaId, out var reference))
-            return new MessengerMedia(mediaId, MessengerMediaState.Unavailable, "Messenger attachment", null,
+            return new MessengerMedia(mediaId, MessengerMediaState.Missing, "Messenger attachment", null,
                 null, null, null, "Load the containing conversation before resolving this media.");
         // No persisted path means no local copy was recorded, and this reader never fetches one.
         if (reference.PersistedPath is null)
-            return new MessengerMedia(mediaId, MessengerMediaState.Unavailable, reference.FileName,
+            return new MessengerMedia(mediaId, MessengerMediaState.Missing, reference.FileName,
                 reference.MimeType, reference.ByteLength, null, null,
                 "Stored online only on Facebook's servers; Messenger did not keep this file in the backup. "
                 + "Valdetec does not download it.");
@@ -302,7 +302,7 @@ public sealed class FacebookMessengerLightspeedAdapter :
                 reference.ByteLength, null, null,
                 "Messenger recorded this encrypted-chat attachment in its local media bank, but the file is not "
                 + "in this backup.")
-            : new MessengerMedia(mediaId, MessengerMediaState.Available, reference.FileName,
+            : new MessengerMedia(mediaId, MessengerMediaState.Resolved, reference.FileName,
                 reference.MimeType ?? MimeFromName(entry.Name), entry.Size, entry.Domain, entry.RelativePath, null);
     }
 
@@ -311,7 +311,7 @@ public sealed class FacebookMessengerLightspeedAdapter :
         var resolved = await ResolveMediaAsync(mediaId, cancellationToken).ConfigureAwait(false);
         // Only media resolved as Available with both a domain and a relative path is opened;
         // anything else gives null rather than an exception.
-        if (resolved!.State != MessengerMediaState.Available || resolved.Domain is null
+        if (resolved!.State != MessengerMediaState.Resolved || resolved.Domain is null
             || resolved.RelativePath is null)
             return null;
         var entry = await _catalog.FindAsync(resolved.Domain, resolved.RelativePath, cancellationToken)
@@ -351,7 +351,7 @@ public sealed class FacebookMessengerLightspeedAdapter :
                     attachments.Add((await ResolveMediaAsync(attachment.MediaId, cancellationToken)
                         .ConfigureAwait(false))!);
                 yield return new MessengerExportRecord(evt, attachments, _database.Schema.Sha256,
-                    MessengerCompleteness.Complete);
+                    MessengerCompleteness.CompleteLocalStore);
             }
         }
     }
@@ -719,7 +719,7 @@ public sealed class FacebookMessengerLightspeedAdapter :
             }
         }
         var kind = participantsKnown
-            ? participants.Count == 1 ? MessengerConversationKind.OneToOne : MessengerConversationKind.Group
+            ? participants.Count == 1 ? MessengerConversationKind.Direct : MessengerConversationKind.Group
             : MessengerConversationKind.Unknown;
         var fields = new Dictionary<string, string>(StringComparer.Ordinal)
         {
@@ -1028,7 +1028,7 @@ public sealed class FacebookMessengerLightspeedAdapter :
         if (string.IsNullOrWhiteSpace(fileName)) return null;
         var domains = _containers.Select(value => value.Domain).ToHashSet(StringComparer.Ordinal);
         return (await _catalog.SearchAsync(fileName, new SearchOptions(
-                SearchScope: null, FoldAccents: true, Kind: NodeKind.File, Take: 200), cancellationToken)
+                ScopeId: null, Kind: NodeKind.File, Limit: 200), cancellationToken)
             .ConfigureAwait(false))
             .FirstOrDefault(entry => domains.Contains(entry.Domain)
                 && entry.Name.Equals(fileName, StringComparison.Ordinal)
@@ -1125,7 +1125,7 @@ public sealed class FacebookMessengerLightspeedAdapter :
     private ConversationSummary ToConversation(ConversationRow row) => new(row.Id, InboxNodeId, row.Title,
         row.Participants, null,
         row.RawTime > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(Math.Min(row.RawTime, 253402300799999L)) : null,
-        row.Preview, 0, false, false, false, null, MessengerCompleteness.Complete, row.Fields, row.Kind);
+        row.Preview, 0, false, false, false, null, MessengerCompleteness.CompleteLocalStore, row.Fields, row.Kind);
 
     public async ValueTask DisposeAsync()
     {

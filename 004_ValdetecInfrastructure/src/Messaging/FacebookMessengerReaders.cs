@@ -64,9 +64,9 @@ internal static class FacebookMessengerReaders
                 {
                     result = new FacebookMessengerReaderOutcome(
                         null,
-                        MessengerSchemaState.UnrecognizedSchema,
-                        MessengerProtectedStoreState.PlainSqlite,
-                        MessengerCompleteness.Undecidable,
+                        MessengerSchemaState.NewAppSchema,
+                        MessengerProtectedStoreState.NotRequired,
+                        MessengerCompleteness.PartialSynchronizedCache,
                         orca.Schema.Sha256,
                         "Messenger's legacy orca2 message cache is readable ordinary SQLite, but this exact table and column schema has not been registered. Valdetec does not call this an empty or cloud-only inbox and will not guess at its records; every store file remains available in File System.");
                 }
@@ -99,9 +99,9 @@ internal static class FacebookMessengerReaders
             {
                 result = new FacebookMessengerReaderOutcome(
                     null,
-                    MessengerSchemaState.UnrecognizedSchema,
-                    MessengerProtectedStoreState.PlainSqlite,
-                    MessengerCompleteness.Undecidable,
+                    MessengerSchemaState.NewAppSchema,
+                    MessengerProtectedStoreState.NotRequired,
+                    MessengerCompleteness.PartialSynchronizedCache,
                     orca?.Schema.Sha256,
                     $"Messenger's legacy orca2 message cache is present, but its required table contract is new. {exception.Message} Valdetec did not guess at records; every store file remains available in File System.");
             }
@@ -109,9 +109,9 @@ internal static class FacebookMessengerReaders
             {
                 result = new FacebookMessengerReaderOutcome(
                     null,
-                    MessengerSchemaState.Unreadable,
-                    MessengerProtectedStoreState.PlainSqlite,
-                    MessengerCompleteness.Undecidable,
+                    MessengerSchemaState.Damaged,
+                    MessengerProtectedStoreState.NotRequired,
+                    MessengerCompleteness.PartialSynchronizedCache,
                     orca?.Schema.Sha256,
                     "Messenger's legacy orca2 message cache is present, but its private session copy could not be read as ordinary SQLite. Valdetec did not interpret records; every store file remains available in File System.");
             }
@@ -167,7 +167,7 @@ internal static class FacebookMessengerReaders
                 omnistore,
                 omnistore is null
                     ? FacebookContactStoreState.Unreadable
-                    : FacebookContactStoreState.Present,
+                    : FacebookContactStoreState.Read,
                 cancellationToken).ConfigureAwait(false);
         }
         finally
@@ -219,9 +219,9 @@ internal static class FacebookMessengerReaders
             {
                 result = new FacebookMessengerReaderOutcome(
                     null,
-                    MessengerSchemaState.UnrecognizedSchema,
-                    MessengerProtectedStoreState.PlainSqlite,
-                    MessengerCompleteness.Complete,
+                    MessengerSchemaState.NewAppSchema,
+                    MessengerProtectedStoreState.NotRequired,
+                    MessengerCompleteness.CompleteLocalStore,
                     lightspeed?.Schema.Sha256 ?? facts.SchemaFingerprint,
                     $"Messenger's Lightspeed database has local message rows, but not every column Valdetec reads. {exception.Message} Valdetec counted the rows and will not guess at their meaning; all files remain available in File System.");
             }
@@ -229,9 +229,9 @@ internal static class FacebookMessengerReaders
             {
                 result = new FacebookMessengerReaderOutcome(
                     null,
-                    MessengerSchemaState.Unreadable,
-                    MessengerProtectedStoreState.PlainSqlite,
-                    MessengerCompleteness.Complete,
+                    MessengerSchemaState.Damaged,
+                    MessengerProtectedStoreState.NotRequired,
+                    MessengerCompleteness.CompleteLocalStore,
                     facts.SchemaFingerprint,
                     "Messenger's Lightspeed database has local message rows, but reading them as ordinary SQLite failed. Valdetec did not interpret records; all files remain available in File System.");
             }
@@ -253,9 +253,9 @@ internal static class FacebookMessengerReaders
     /// </summary>
     private static FacebookMessengerReaderOutcome Ready(IMessengerAdapter adapter) => new(
         adapter,
-        MessengerSchemaState.Supported,
-        MessengerProtectedStoreState.PlainSqlite,
-        MessengerCompleteness.Complete,
+        MessengerSchemaState.Recognized,
+        MessengerProtectedStoreState.NotRequired,
+        MessengerCompleteness.CompleteLocalStore,
         adapter.SchemaFingerprints.FirstOrDefault(),
         string.Empty);
 }

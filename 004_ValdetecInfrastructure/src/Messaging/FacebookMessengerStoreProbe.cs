@@ -37,7 +37,7 @@ internal sealed class FacebookMessengerStoreProbe
             // Zero records across all matching tables reports Empty even when such tables exist;
             // counts from a known schema are flagged exact.
             return new FacebookMessengerStoreFacts(
-                records == 0 ? FacebookMessengerStoreState.Empty : FacebookMessengerStoreState.PartiallyAvailable,
+                records == 0 ? FacebookMessengerStoreState.ReadableNoConversationStore : FacebookMessengerStoreState.ReadableLocalConversationState,
                 candidateCount, database.Schema.Sha256, tables, records, true);
         }
         // An unrecognised schema reports its total table count and zero records, flagged inexact,
@@ -99,7 +99,7 @@ ORDER BY name;
         var relativePath = orca.RelativePath[..index] + "messenger_contacts.v1/" + LegacyContactStoreName;
         var contact = await _catalog.FindAsync(orca.Domain, relativePath, cancellationToken).ConfigureAwait(false);
         // A directory or any other non-file entry at that path is treated as absent.
-        return contact?.Kind == NodeKind.RegularFile ? contact : null;
+        return contact?.Kind == NodeKind.File ? contact : null;
     }
 
     private static async Task<(long Tables, long Records)> CountConversationStateAsync(
@@ -161,7 +161,7 @@ ORDER BY name;
     internal static bool IsLightspeedUserDatabase(BackupEntry entry)
     {
         ArgumentNullException.ThrowIfNull(entry);
-        return entry.Kind == NodeKind.RegularFile
+        return entry.Kind == NodeKind.File
             && entry.RelativePath.Split('/').Contains(
                 "lightspeed-userDatabases", StringComparer.Ordinal)
             // The folder also holds companion files (`.db.pending`); only `.db` files count.

@@ -34,14 +34,14 @@ internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter, IAs
         switch (row.MessageType?.Trim())
         {
             case "2":
-                return new Shown(TimelineEventKind.Media, null, "Photo", null, fileRow);
+                return new Shown(TimelineEventKind.Attachment, null, "Photo", null, fileRow);
             case "6":
-                return new Shown(TimelineEventKind.Media, null, "Voice message", null, fileRow);
+                return new Shown(TimelineEventKind.Attachment, null, "Voice message", null, fileRow);
             case "22" when string.IsNullOrEmpty(content):
                 {
                     var blessing = OobText(row.Oob, "hello_msg");
                     return new Shown(
-                        TimelineEventKind.ApplicationMetadata,
+                        TimelineEventKind.SystemNotice,
                         "A greeting card from HelloTalk" + (blessing == null ? "" : "\n" + blessing),
                         null,
                         "greeting-card",
@@ -50,18 +50,18 @@ internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter, IAs
             // A 999 row that still has text or a file falls through and is labelled like any other
             // row.
             case "999" when string.IsNullOrEmpty(content) && fileLabel == null:
-                return new Shown(TimelineEventKind.ApplicationMetadata, "A HelloTalk notice with no text kept", null, "notice-without-text", null);
+                return new Shown(TimelineEventKind.SystemNotice, "A HelloTalk notice with no text kept", null, "notice-without-text", null);
         }
 
         // A file alongside real text stays attached, with its label as the caption.
         if (!string.IsNullOrEmpty(content) && !payload)
         {
-            return new Shown(TimelineEventKind.Text, content, fileLabel, null, fileRow);
+            return new Shown(TimelineEventKind.Message, content, fileLabel, null, fileRow);
         }
 
         if (fileLabel != null)
         {
-            return new Shown(TimelineEventKind.Media, null, fileLabel, payload ? "structured" : null, fileRow);
+            return new Shown(TimelineEventKind.Attachment, null, fileLabel, payload ? "structured" : null, fileRow);
         }
 
         if (!payload)
@@ -260,6 +260,4 @@ internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter, IAs
         string? FilesSize, string? FilesDuration, string? FilesUrl, string? FilesLocalPath);
 
     private static readonly string[] RequiredMessageColumns = ["FRIENDID", "CONTENT"];
-
-    private static readonly string[] NotChatTables = ["HTRECENTLYCHATLIST", "HTUSERLANG", "HTUSERLOCATION", "HTUSERSETTING"];
 }

@@ -43,26 +43,6 @@ internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter, IAs
             stores.DistinctBy(store => store.Database.Schema.Sha256).Sum(store => store.Database.EncryptedBytes));
     }
 
-    private sealed record MessageRow
-    {
-        public long RowId { get; init; }
-        public double SortTime { get; init; }
-        public string? Chat { get; init; }
-        public string? MessageId { get; init; }
-        public string? From { get; init; }
-        public string? TransferType { get; init; }
-        public string? Content { get; init; }
-        public object? Ts { get; init; }
-        public object? Time { get; init; }
-        public string? FileName { get; init; }
-        public string? Oob { get; init; }
-        public string? Nickname { get; init; }
-        public string? MessageType { get; init; }
-        public string? ExtendType { get; init; }
-        public string? TransferStatus { get; init; }
-        public string? Translation { get; init; }
-    }
-
     private sealed record HelloTalkMedia(string FileName, string? MimeType, long? ByteLength, IReadOnlyList<string> Tokens);
 
     private sealed class ChatStats

@@ -3,17 +3,16 @@ using System.Runtime.CompilerServices;
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Messaging;
 using Valdetec.Infrastructure.Sqlite;
-using Valdetec.Infrastructure.Utilities;
 
 namespace Valdetec.Infrastructure.Messaging;
 
 internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter
 {
-    public static async ValueTask<MessengerStoreDiscovery> TryCreateAsync(
-        MessengerContainerFileSet containers,
-        BackupCatalog catalog,
-        IMessengerSqliteDatabaseCoordinator databases,
+    internal static async Task<MessengerStoreDiscovery> DiscoverAsync(
+        IReadOnlyList<MessengerContainer> containers,
         string appVersion,
+        IBackupCatalog catalog,
+        MessengerProtectedDatabaseMaterializer databases,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(containers);
@@ -40,7 +39,7 @@ internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter
         bool adapterOwnsStores = false;
         try
         {
-            foreach (MessengerContainerFile account in stores.Entries)
+            foreach (BackupEntry account in stores.Entries)
             {
                 MessengerSqliteDatabase databaseSnapshot;
                 try
@@ -159,7 +158,7 @@ internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter
                     media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
                 }
 
-                yield return new MessengerExportRecord(timelineEvent, media, Fingerprint, MessengerCompleteness.Complete);
+                yield return new MessengerExportRecord(timelineEvent, media, Fingerprint, MessengerCompleteness.CompleteLocalStore);
             }
         }
     }

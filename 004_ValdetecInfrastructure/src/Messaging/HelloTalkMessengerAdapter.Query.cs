@@ -73,7 +73,7 @@ internal sealed partial class HelloTalkMessengerAdapter
 			false,
 			false,
 			null,
-			MessengerCompleteness.Complete,
+			MessengerCompleteness.CompleteLocalStore,
 			metadata,
 			item.IsRoom ? MessengerConversationKind.Group : MessengerConversationKind.Direct);
 	}

@@ -12,3 +12,16 @@ public enum KakaoTalkSchemaLayout
     /// <summary>The older relation whose "chat_id" is the nullable conversation reference.</summary>
     Classic,
 }
+
+/// <summary>
+/// A recognised KakaoTalk schema pair: the registration id and fingerprint, the two observed
+/// database hashes, the tables and records the profile does not claim, and the relation layout.
+/// </summary>
+public sealed record KakaoTalkSchemaProfile(
+    string Id,
+    string SchemaFingerprint,
+    string TalkSchemaSha256,
+    string MessageSchemaSha256,
+    long UnknownTableCount,
+    long UnknownRecordCount,
+    KakaoTalkSchemaLayout Layout);

@@ -60,7 +60,7 @@ public sealed class MessengerAdapterRegistry : IMessengerAdapterRegistry, IAsync
         ArgumentException.ThrowIfNullOrWhiteSpace(bundleIdentifier);
         if (!_byBundle.TryGetValue(bundleIdentifier, out var adapters))
         {
-            return new MessengerAdapterResolution(MessengerAdapterResolutionState.Unsupported, null, "No Valdetec messenger reader is registered for this app bundle.");
+            return new MessengerAdapterResolution(MessengerAdapterResolutionState.UnsupportedSelectedSchema, null, "No Valdetec messenger reader is registered for this app bundle.");
         }
 
         // A null fingerprint never matches an adapter, even on a known bundle.
@@ -71,11 +71,11 @@ public sealed class MessengerAdapterRegistry : IMessengerAdapterRegistry, IAsync
             var exact = adapters.FirstOrDefault(adapter => adapter.SchemaFingerprints.Contains(schemaFingerprint));
             if (exact is not null)
             {
-                return new MessengerAdapterResolution(MessengerAdapterResolutionState.Supported, exact, "The app bundle and database schema match a versioned reader.");
+                return new MessengerAdapterResolution(MessengerAdapterResolutionState.Resolved, exact, "The app bundle and database schema match a versioned reader.");
             }
         }
 
-        return new MessengerAdapterResolution(MessengerAdapterResolutionState.SchemaOrVersionUnsupported, null,
+        return new MessengerAdapterResolution(MessengerAdapterResolutionState.UnsupportedSelectedSchema, null,
             schemaFingerprint is null
                 ? "Valdetec can't read this app's chats yet. Its files are still in File System."
                 : "Valdetec can't read this version of the app's chats yet. Its files are still in File System.");

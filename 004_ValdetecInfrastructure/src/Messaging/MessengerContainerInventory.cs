@@ -50,7 +50,7 @@ internal sealed class MessengerContainerInventory
         }
         List<MessengerContainerCandidate> candidates = new();
         // Only the first 1000 root entries, in path order, are examined as groups.
-        ChildrenPage roots = await _catalog.ListChildrenAsync(_catalog.Root.Id, new ListOptions(SortKey.PathAscending, Limit: 1000, IncludeDirectoryCounts: true),
+        ChildrenPage roots = await _catalog.ListChildrenAsync(_catalog.Root.Id, new ListOptions(SortKey.Path, Limit: 1000),
             cancellationToken).ConfigureAwait(false);
         foreach (BackupEntry group in roots.Entries.Where(entry => entry.Kind == NodeKind.Directory))
         {
@@ -58,11 +58,11 @@ internal sealed class MessengerContainerInventory
             ChildrenPage page;
             do
             {
-                page = await _catalog.ListChildrenAsync(group.Id, new ListOptions(Offset: offset, Limit: PageSize, IncludeDirectoryCounts: true),
+                page = await _catalog.ListChildrenAsync(group.Id, new ListOptions(Offset: offset, Limit: PageSize),
                     cancellationToken).ConfigureAwait(false);
                 foreach (BackupEntry entry in page.Entries)
                     if (DomainClassifier.Classify(entry.Domain) is var (category, identifier) && identifier is not null && category is
-                        DomainCategory.MobileGroups or DomainCategory.MobileCalls or DomainCategory.MobileMessages)
+                        DomainCategory.AppGroup or DomainCategory.AppPlugin or DomainCategory.App)
                         candidates.Add(new MessengerContainerCandidate(entry, identifier, category));
                 // A short/empty page could otherwise spin forever until cancellation.
                 offset += page.Entries.Count;
@@ -78,7 +78,7 @@ internal sealed class MessengerContainerInventory
     {
         var (category, identifier) = DomainClassifier.Classify(entry.Domain);
         if (identifier is null || category is not
-            DomainCategory.MobileGroups and not DomainCategory.MobileCalls and not DomainCategory.MobileMessages)
+            DomainCategory.AppGroup and not DomainCategory.AppPlugin and not DomainCategory.App)
             return null;
         return new MessengerContainerCandidate(entry, identifier, category);
     }

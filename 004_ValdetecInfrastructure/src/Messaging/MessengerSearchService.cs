@@ -447,7 +447,7 @@ public sealed class MessengerSearchService : IMessengerSearchService, IAsyncDisp
                 MarkSkipped(adapter.App, $"Probe failed: {exception.Message}");
                 continue;
             }
-            if (probe.SchemaState != MessengerSchemaState.Supported)
+            if (probe.SchemaState != MessengerSchemaState.Recognized)
             {
                 MarkSkipped(adapter.App, probe.Limitation ?? probe.SchemaState.ToString());
                 continue;

@@ -30,16 +30,16 @@ internal sealed record MessengerStoreDiscovery(
     public static MessengerStoreDiscovery Ready(IMessengerAdapter adapter) => new(
         adapter,
         MessengerSchemaState.Recognized,
-        MessengerProtectedStoreState.Materialized,
-        MessengerCompleteness.Parsed,
+        MessengerProtectedStoreState.Available,
+        MessengerCompleteness.CompleteLocalStore,
         string.Empty);
 
     /// <summary>A protected store file is present but was not usable from the backup.</summary>
     public static MessengerStoreDiscovery StoreNotBackedUp(string limitation) => new(
         Adapter: null,
-        MessengerSchemaState.ProtectedStoreNotBackedUp,
-        MessengerProtectedStoreState.Materialized,
-        MessengerCompleteness.SchemaUnknown,
+        MessengerSchemaState.DatabaseAbsent,
+        MessengerProtectedStoreState.Available,
+        MessengerCompleteness.UnknownSchema,
         limitation,
         UnknownCountsAreExact: true);
 
@@ -49,14 +49,14 @@ internal sealed record MessengerStoreDiscovery(
     /// </summary>
     public static MessengerStoreDiscovery NewSchema(
         string limitation,
-        string schemaFingerprint,
-        long unknownTableCount,
-        long unknownRecordCount,
-        bool exact) => new(
+        string? schemaFingerprint = null,
+        long unknownTableCount = 0,
+        long unknownRecordCount = 0,
+        bool exact = false) => new(
             Adapter: null,
-            MessengerSchemaState.Unrecognized,
-            MessengerProtectedStoreState.Materialized,
-            MessengerCompleteness.SchemaChanged,
+            MessengerSchemaState.NewAppSchema,
+            MessengerProtectedStoreState.Available,
+            MessengerCompleteness.UnknownSchema,
             limitation,
             schemaFingerprint,
             unknownTableCount,
@@ -70,8 +70,8 @@ internal sealed record MessengerStoreDiscovery(
     public static MessengerStoreDiscovery Damaged(string limitation) => new(
         Adapter: null,
         MessengerSchemaState.Damaged,
-        MessengerProtectedStoreState.Materialized,
-        MessengerCompleteness.SchemaChanged,
+        MessengerProtectedStoreState.Available,
+        MessengerCompleteness.UnknownSchema,
         limitation);
 }
 
@@ -175,7 +175,7 @@ internal static class MessengerStoreReaders
         };
 
     /// <summary>Only Facebook currently has a non-path-located fallback.</summary>
-    public static bool HasFallback(MessengerAppId app) => app is MessengerAppId.Facebook;
+    public static bool HasFallback(MessengerAppId app) => app is MessengerAppId.FacebookMessenger;
 
     /// <summary>
     /// Apps without a fallback get a completed null task instead of an exception; the Facebook arm
@@ -190,7 +190,7 @@ internal static class MessengerStoreReaders
         string storeNote,
         CancellationToken cancellationToken) => app switch
         {
-            MessengerAppId.Facebook => FacebookMessengerNotificationAdapter.DiscoverAsync(
+            MessengerAppId.FacebookMessenger => FacebookMessengerNotificationAdapter.DiscoverAsync(
                 containers,
                 appVersion,
                 catalog,

@@ -82,7 +82,7 @@ internal sealed class MmkvStoreProbe
         // Exact directory/domain/suffix predicates make raw rows untrusted until revalidated.
         BackupEntry[] dataFiles = (await catalog.SearchAsync(
                 "mmkv",
-                new SearchOptions(NodeKind: NodeKind.File, Limit: 5000),
+                new SearchOptions(Kind: NodeKind.File, Limit: 5000),
                 cancellationToken).ConfigureAwait(false))
             .Where(entry => domains.Contains(entry.Domain)
                 && entry.RelativePath.Contains("mmkv", StringComparison.OrdinalIgnoreCase)
@@ -177,7 +177,7 @@ internal sealed class MmkvStoreProbe
         {
             return new(
                 crcValid,
-                actualSize == 0 ? MmkvFramingState.Empty : MmkvFramingState.CrcMismatch,
+                actualSize == 0 ? MmkvFramingState.Empty : MmkvFramingState.InvalidCrc,
                 hasEncryptionMetadata,
                 version,
                 actualSize,
@@ -273,7 +273,7 @@ internal sealed class MmkvStoreProbe
         }
 
         return data.Position == end
-            ? (MmkvFramingState.Complete, pairs, valueFamilies.ToFacts())
+            ? (MmkvFramingState.PlainMap, pairs, valueFamilies.ToFacts())
             : (MmkvFramingState.TrailingBytes, pairs, valueFamilies.ToFacts());
     }
 
@@ -545,5 +545,5 @@ internal sealed record MmkvStoreFacts(
 {
     /// <summary>True when the map is empty or framing completed exactly over a CRC-valid plaintext protobuf map.</summary>
     public bool PlainMapFraming => FramingState
-        is MmkvFramingState.Empty or MmkvFramingState.Complete;
+        is MmkvFramingState.Empty or MmkvFramingState.PlainMap;
 }

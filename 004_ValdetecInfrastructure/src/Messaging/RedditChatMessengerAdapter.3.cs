@@ -27,8 +27,6 @@ internal sealed partial class RedditChatMessengerAdapter : IMessengerAdapter, IA
         string? FailedReason,
         object? Timestamp);
 
-    private sealed record RedditMedia(string FileName, string MimeType);
-
     private sealed class ChannelStats(object key)
     {
         public object Key { get; } = key;

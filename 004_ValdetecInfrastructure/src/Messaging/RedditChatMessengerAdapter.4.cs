@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Messaging;
-using Valdetec.Infrastructure.Backup;
 using Valdetec.Infrastructure.Sqlite;
 using Microsoft.Data.Sqlite;
 
@@ -12,11 +11,11 @@ namespace Valdetec.Infrastructure.Messaging;
 
 internal sealed partial class RedditChatMessengerAdapter : IMessengerAdapter
 {
-    public static async Task<MessengerStoreDiscovery> DiscoverAsync(
-        IReadOnlyList<MessengerAppContainer> containers,
-        IBackupCatalog catalog,
-        MessengerDatabaseOpener databases,
+    internal static async Task<MessengerStoreDiscovery> DiscoverAsync(
+        IReadOnlyList<MessengerContainer> containers,
         string appVersion,
+        IBackupCatalog catalog,
+        MessengerProtectedDatabaseMaterializer databases,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(containers);

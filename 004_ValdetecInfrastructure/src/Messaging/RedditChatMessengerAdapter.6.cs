@@ -17,7 +17,7 @@ internal sealed partial class RedditChatMessengerAdapter : IMessengerAdapter
     private readonly ConcurrentDictionary<string, RedditMedia> _media = new(StringComparer.OrdinalIgnoreCase);
 
     private async Task<(RedditColumns? Columns, string? Problem, long Omitted)> InspectAsync(
-        SqliteReadConnection connection, CancellationToken cancellationToken)
+        Microsoft.Data.Sqlite.SqliteConnection connection, CancellationToken cancellationToken)
     {
         // A chat store is a SQLite database that *may* also hold other tables we never read.
         // An empty or unrelated database is not proof of a broken file, so we say plainly what
@@ -93,31 +93,10 @@ internal sealed partial class RedditChatMessengerAdapter : IMessengerAdapter
         // type and reason differ.
         return media is null
             ? new MessengerMedia(mediaId, MessengerMediaState.Missing, "attachment", null, null,
-                Reason: "This Reddit chat picture is not present in the local chat store.")
+                Explanation: "This Reddit chat picture is not present in the local chat store.")
             : new MessengerMedia(mediaId, MessengerMediaState.Missing, media.FileName, media.MimeType, null,
-                Reason: "Reddit shows chat pictures and GIFs from its servers. The phone keeps only their web address, so the file is not part of this backup. Valdetec does not download remote content.");
+                Explanation: "Reddit shows chat pictures and GIFs from its servers. The phone keeps only their web address, so the file is not part of this backup. Valdetec does not download remote content.");
     }
 
-    private sealed record RedditColumns(
-        string messagesTable, string id, string channel, string timestamp,
-        string? sender, string? body, string? image, string? gif, string? type, string? state, string? customType, string? failedReason,
-        string? contactsTable, string? contactKey, string? contactUser, string? contactUsername, string? contactRealName,
-        string? membersTable, string? memberChannel, string? memberContact,
-        string? channelsTable, string? channelId, string? channelName, string? channelOwner,
-        string? channelUnread, string? channelMembers, string? channelDraft, string? channelMuted, string? channelHidden, string? channelCreated);
     private sealed record RedditMedia(string FileName, string? MimeType);
-
-    private sealed class RedditStore(SqliteReadConnection database) : IAsyncDisposable
-    {
-        public SqliteReadConnection Database { get; } = database;
-        public SemaphoreSlim Gate { get; } = new(1, 1);
-        public async ValueTask DisposeAsync()
-        {
-            // Waiting on the gate lets an in-flight query finish before the connection is
-            // disposed.
-            await Gate.WaitAsync().ConfigureAwait(false);
-            try { await Database.DisposeAsync().ConfigureAwait(false); }
-            finally { Gate.Release(); Gate.Dispose(); }
-        }
-    }
 }

@@ -34,7 +34,7 @@ internal sealed partial class RedditChatMessengerAdapter
                 {
                     media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
                 }
-                yield return new MessengerExportRecord(message, media, Fingerprint, MessengerCompleteness.Complete);
+                yield return new MessengerExportRecord(message, media, Fingerprint, MessengerCompleteness.CompleteLocalStore);
             }
         }
     }

@@ -1,7 +1,6 @@
 using System.Data.Common;
 using System.Globalization;
 using Microsoft.Data.Sqlite;
-using Valdetec.Core.Directory;
 using Valdetec.Core.Messaging;
 
 namespace Valdetec.Infrastructure.Messaging;
@@ -189,7 +188,7 @@ ORDER BY {latestSortExpression}, m.rowid;
 
         return new(item.Id, "inbox", item.Title, item.Participants, null, item.LatestTime, item.LatestPreview,
             item.Channel?.Unread ?? 0, false, item.Channel?.Muted ?? false, item.Channel?.Hidden ?? false,
-            string.IsNullOrWhiteSpace(item.Channel?.Draft) ? null : item.Channel.Draft, MessengerCompleteness.Partial, fields,
+            string.IsNullOrWhiteSpace(item.Channel?.Draft) ? null : item.Channel.Draft, MessengerCompleteness.PartialSynchronizedCache, fields,
             item.IsGroup ? MessengerConversationKind.Group : MessengerConversationKind.Direct);
     }
 
@@ -216,10 +215,10 @@ ORDER BY {latestSortExpression}, m.rowid;
         // Text wins over media. A row with neither is kept as an Unsupported event with
         // placeholder text rather than dropped.
         if (!string.IsNullOrEmpty(body)) kind = TimelineEventKind.Message;
-        else if (attachments.Count > 0) kind = TimelineEventKind.Media;
+        else if (attachments.Count > 0) kind = TimelineEventKind.Attachment;
         else
         {
-            kind = TimelineEventKind.Unsupported; body = "Message with no text"; fields["contentState"] = "empty";
+            kind = TimelineEventKind.Unknown; body = "Message with no text"; fields["contentState"] = "empty";
         }
 
         var senderName = outgoing ? "You" : row.Sender is null ? null : store.NameOf(row.Sender);
@@ -321,5 +320,4 @@ ORDER BY {latestSortExpression}, m.rowid;
     private static string Optional(string? alias, string? column)
         => column is null ? "NULL" : $"{(alias is null ? string.Empty : $"{alias}.")}{MessengerReaderSupport.Quote(column)}";
 
-    private static readonly string[] RequiredMessageColumns = ["uniqueID", "channelID", "timestamp"];
 }

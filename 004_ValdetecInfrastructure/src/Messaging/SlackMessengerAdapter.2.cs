@@ -125,12 +125,12 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
                 var stat = stats.GetValueOrDefault(id) ?? new();
                 // A missing or unrecognised ZTYPE falls back to the first character of the id. Any
                 // other id is Unknown.
-                var kind = row?.Type switch { 2 => MessengerConversationKind.GroupDirect, 1 => MessengerConversationKind.PrivateChannel, 0 => MessengerConversationKind.PublicChannel, _ => id.StartsWith('D') ? MessengerConversationKind.GroupDirect : id.StartsWith('C') ? MessengerConversationKind.PublicChannel : MessengerConversationKind.Unknown };
+                var kind = row?.Type switch { 2 => MessengerConversationKind.Group, 1 => MessengerConversationKind.Channel, 0 => MessengerConversationKind.Channel, _ => id.StartsWith('D') ? MessengerConversationKind.Group : id.StartsWith('C') ? MessengerConversationKind.Channel : MessengerConversationKind.Unknown };
                 string[] participants;
                 string name;
                 // A direct conversation with a known partner is named after that partner. A
                 // partner who is the owner gets a "(you)" suffix.
-                if (kind == MessengerConversationKind.GroupDirect && row?.ImUser is { Length: > 0 } imUser)
+                if (kind == MessengerConversationKind.Group && row?.ImUser is { Length: > 0 } imUser)
                 {
                     name = store.IsOwner(imUser) ? $"{store.NameOf(imUser)} (you)" : store.NameOf(imUser);
                     participants = [store.NameOf(imUser)];

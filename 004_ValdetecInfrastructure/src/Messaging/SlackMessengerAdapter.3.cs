@@ -129,14 +129,14 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
 		var kind = row.Subtype switch
 		{
 			SubtypeJoin => TimelineEventKind.Membership,
-			SubtypeRename => TimelineEventKind.System,
+			SubtypeRename => TimelineEventKind.SystemNotice,
 			SubtypeThreadBroadcast => TimelineEventKind.Reply,
 			_ => isReply ? TimelineEventKind.Reply
 				: !string.IsNullOrEmpty(text)
-					? TimelineEventKind.Text
+					? TimelineEventKind.Message
 					: attachments.Count > 0
-						? TimelineEventKind.Media
-						: TimelineEventKind.System
+						? TimelineEventKind.Attachment
+						: TimelineEventKind.SystemNotice
 		};
 		// Any subtype other than join, rename, thread broadcast and -1 overrides the kind chosen
 		// above with System and marks the content "unrecognized".
@@ -147,7 +147,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
 			&& row.Subtype != SubtypeThreadBroadcast
 			&& row.Subtype != -1)
 		{
-			kind = TimelineEventKind.System;
+			kind = TimelineEventKind.SystemNotice;
 			fields["contentState"] = "unrecognized";
 		}
 
@@ -336,7 +336,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
 		=> new(
 			NodeId(index),
 			null,
-			MessengerNodeKind.Workspace,
+			MessengerNodeKind.Server,
 			store.WorkspaceName.Length > 0 ? store.WorkspaceName : "Workspace",
 			null,
 			null,
@@ -392,7 +392,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
 			false,
 			row?.IsArchived ?? false,
 			null,
-			MessengerCompleteness.IndexedWithContent,
+			MessengerCompleteness.CompleteLocalStore,
 			fields,
 			item.Kind);
 	}
@@ -441,7 +441,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
 				: null;
 	}
 
-	private sealed class SlackStore(
+	private sealed partial class SlackStore(
 		MessengerSqliteDatabase database,
 		SlackSchema schema,
 		string relativePath,

@@ -11,10 +11,11 @@ namespace Valdetec.Infrastructure.Messaging;
 internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncDisposable
 {
     internal static async Task<MessengerStoreDiscovery> DiscoverAsync(
-        SnapshotSource containers,
-        BackupCatalog catalog,
-        ISqliteDatabaseAccess databases,
-        CancellationToken cancellationToken, string appVersion)
+        IReadOnlyList<MessengerContainer> containers,
+        string appVersion,
+        IBackupCatalog catalog,
+        MessengerProtectedDatabaseMaterializer databases,
+        CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(containers);
         ArgumentNullException.ThrowIfNull(catalog);
@@ -115,13 +116,6 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
         }
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        // Repeated calls dispose the stores only once.
-        if (_disposed) return; _disposed = true;
-        foreach (var store in _stores) await store.DisposeAsync().ConfigureAwait(false);
-    }
-
     public async IAsyncEnumerable<MessengerExportRecord> ExportAsync(
         string conversationId,
         [EnumeratorCancellation] CancellationToken cancellationToken)
@@ -138,7 +132,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
                 Array.Empty<MessageAttachmentContent>())
                 media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken)
                     .ConfigureAwait(false));
-            yield return new MessengerExportRecord(message, media, Fingerprint, MessengerCompleteness.Complete);
+            yield return new MessengerExportRecord(message, media, Fingerprint, MessengerCompleteness.CompleteLocalStore);
         }
     }
 }

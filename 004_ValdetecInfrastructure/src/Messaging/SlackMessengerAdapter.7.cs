@@ -1,6 +1,4 @@
-using Valdetec.Core.Diagnostics;
 using Valdetec.Core.Messaging;
-using Valdetec.Infrastructure.Data;
 using Microsoft.Data.Sqlite;
 using System.Collections.Concurrent;
 using System.Data.Common;
@@ -83,23 +81,4 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
                 : new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     }
 
-    private sealed partial class SlackStore : IAsyncDisposable
-    {
-        public async ValueTask DisposeAsync()
-        {
-            // Waiting on the gate keeps the database from being disposed while another operation
-            // holds it.
-            await Gate.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                await Database.DisposeAsync().ConfigureAwait(false);
-            }
-            finally
-            {
-                Gate.Release();
-                // The gate is released before it is disposed, so it cannot be used after this.
-                Gate.Dispose();
-            }
-        }
-    }
 }

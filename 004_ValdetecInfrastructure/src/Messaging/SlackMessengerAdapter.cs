@@ -50,73 +50,6 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter
     [GeneratedRegex(":([a-z0-9_+\\-]+):", RegexOptions.CultureInvariant)]
     private static partial Regex Shortcode();
 
-    internal static async Task<MessengerStoreDiscovery> DiscoverAsync(
-        IReadOnlyList<MessengerContainer> containers,
-        string appVersion,
-        Valdetec.Core.Catalog.IBackupCatalog catalog,
-        MessengerProtectedDatabaseMaterializer databases,
-        CancellationToken cancellationToken)
-    {
-        // Asks for one more database than the limit so the loop can tell that more stores exist
-        // than it will read.
-        var candidates = catalog.FindFilesAsync(
-            containers[0].Identifier,
-            "Library/**/Slack_*_*/ModelDatabase/db.sqlite",
-            1,
-            MaximumDatabases + 1,
-            cancellationToken);
-        var openers = new List<Func<CancellationToken, Task<SlackStore>>>();
-        await foreach (var candidate in candidates)
-        {
-            cancellationToken.ThrowIfCancellationRequested();
-            var match = StorePath().Match(candidate.RelativePath);
-            // Paths that don't match StorePath, files without a content hash, and files marked by
-            // a deletion tombstone are skipped silently. None of them count toward the limit.
-            if (!match.Success
-                || string.IsNullOrWhiteSpace(candidate.Receipt.ContentSha256)
-                || await databases.ContainsDeletionTombstoneAsync(
-                    candidate.Receipt.ContentSha256,
-                    cancellationToken).ConfigureAwait(false))
-            {
-                continue;
-            }
-            // The check runs before adding. A valid candidate arriving after the limit is reached
-            // marks the result as truncated, and that candidate is never opened.
-            if (openers.Count == MaximumDatabases)
-            {
-                return new MessengerStoreDiscovery(openers, true, null);
-            }
-            // The user part of the folder name has to resolve to the app's group container. Any
-            // other domain, or no container at all, skips the file.
-            var account = await catalog.GetContainerByPatternAsync(
-                match.Groups["user"].Value,
-                cancellationToken).ConfigureAwait(false);
-            if (account?.Domain != "AppDomainGroup-group.com.tinyspeck.chatlyio")
-            {
-                continue;
-            }
-            var candidateCopy = candidate;
-            var workspaceCopy = match.Groups["team"].Value;
-            // Opening is deferred. Nothing is read until the caller invokes the opener, and each
-            // opener loads its own single-store adapter and returns the loaded store.
-            openers.Add(async token =>
-            {
-                var database = await databases.OpenRegularFileAsync(
-                    candidateCopy,
-                    "file:db.sqlite?mode=ro&immutable=1",
-                    true,
-                    token).ConfigureAwait(false);
-                var store = new SlackMessengerAdapter(
-                    [new SlackStore(database, workspaceCopy, [])],
-                    containers,
-                    appVersion);
-                var discovery = await store.LoadAsync(store._stores[0], true, token).ConfigureAwait(false);
-                return discovery.Stores[0];
-            });
-        }
-        return new MessengerStoreDiscovery(openers, false, null);
-    }
-
     public Task<MessengerProbeResult> ProbeAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -153,9 +86,9 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter
             BundleIdentifier,
             _appVersion,
             Fingerprint,
-            MessengerSchemaState.VerifiedKnownGood,
-            MessengerProtectedStoreState.Materialized,
-            MessengerCompleteness.Partial,
+            MessengerSchemaState.Recognized,
+            MessengerProtectedStoreState.Available,
+            MessengerCompleteness.PartialSynchronizedCache,
             _containers,
             true,
             _unknownTables,
@@ -171,29 +104,29 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter
             {
                 MessengerNodeKind.Account,
                 MessengerNodeKind.Conversation,
-                MessengerNodeKind.Attachment,
+                MessengerNodeKind.Folder,
             },
             new HashSet<TimelineEventKind>
             {
-                TimelineEventKind.Text,
+                TimelineEventKind.Message,
                 TimelineEventKind.Reaction,
-                TimelineEventKind.Edited,
+                TimelineEventKind.Edit,
                 TimelineEventKind.Attachment,
-                TimelineEventKind.Deleted,
-                TimelineEventKind.ThreadReply,
+                TimelineEventKind.Deletion,
+                TimelineEventKind.Reply,
                 TimelineEventKind.Unknown,
             },
             new HashSet<string>(new[] { "text", "sender", "conversation", "attachment" }, StringComparer.Ordinal),
             new HashSet<MessengerExportFormat>
             {
-                MessengerExportFormat.Txt,
+                MessengerExportFormat.Text,
                 MessengerExportFormat.Csv,
                 MessengerExportFormat.Json,
-                MessengerExportFormat.Html,
-                MessengerExportFormat.Eml,
+                MessengerExportFormat.RichHtmlSingleFile,
+                MessengerExportFormat.Text,
                 MessengerExportFormat.Pdf,
             },
-            MessengerCompleteness.Partial));
+            MessengerCompleteness.PartialSynchronizedCache));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
@@ -332,7 +265,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter
                 yield return new(
                     new MessengerItemRef(App, conversationNodeId, conversation.Id, item.Id),
                     conversationNodeId,
-                    MessengerNodeKind.Message,
+                    MessengerNodeKind.Thread,
                     null,
                     item.Text,
                     item.Timestamp,
@@ -368,7 +301,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter
         {
             return Task.FromResult(new MessengerMedia(
                 mediaId,
-                MessengerMediaState.Unavailable,
+                MessengerMediaState.Missing,
                 "file",
                 null,
                 null,
@@ -380,7 +313,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter
         // on the phone.
         return Task.FromResult(new MessengerMedia(
             mediaId,
-            MessengerMediaState.Unavailable,
+            MessengerMediaState.Missing,
             file.FileName,
             file.MimeType,
             file.ByteLength,

@@ -29,7 +29,7 @@ internal sealed class SnapchatStoreProbe
         // Domains are matched ordinally, so domains that differ only in case stay distinct.
         var domains = new HashSet<string>(containers.Select(static container => container.Domain), StringComparer.Ordinal);
         // Sorting on every key down to Id makes the visiting order independent of catalog order.
-        var stores = (await _catalog.ListEntriesAsync(cancellationToken).ConfigureAwait(false))
+        var stores = (await MessengerReaderSupport.FindFilesAsync(_catalog, containers, ".", static entry => IsDatabaseName(entry.Name), 5000, cancellationToken).ConfigureAwait(false)).Entries
             .Where(entry => domains.Contains(entry.Domain) && IsDatabaseName(entry.Name))
             .OrderBy(static entry => entry.Domain, StringComparer.Ordinal)
             .ThenBy(static entry => entry.Name, StringComparer.Ordinal)
@@ -55,7 +55,7 @@ internal sealed class SnapchatStoreProbe
                 // This is declared before the database, so the connection is disposed first and
                 // the materialized copy afterwards.
                 await using var _ = verified.ConfigureAwait(false);
-                using var database = await MessengerSqliteDatabase.OpenAsync(verified.DatabasePath, cancellationToken).ConfigureAwait(false);
+                await using var database = await MessengerSqliteDatabase.OpenAsync(verified.DatabasePath, cancellationToken).ConfigureAwait(false);
                 // A store counts as known once it opens, even if its schema then fails the sticker
                 // check, which also sets the unknown flag.
                 known++;
@@ -64,7 +64,7 @@ internal sealed class SnapchatStoreProbe
             catch { unknown = true; }
         }
         // A single unknown store makes the whole result UnknownSchemaOnly.
-        var state = unknown ? SnapchatStoreState.UnknownSchemaOnly : SnapchatStoreState.GenericPlatformStoresOnly;
+        var state = unknown ? SnapchatStoreState.UnknownSchema : SnapchatStoreState.NoConversationStore;
         // Only counts and the state go into the fingerprint, so no name, path or stored value
         // enters it.
         string fingerprint = MessengerArtifactContract.Sha256(["snapchat-store-probe", containers.Count.ToString(), stores.Length.ToString(), state.ToString()]);

@@ -100,9 +100,9 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
         {
             return new(
                 null,
-                MessengerSchemaState.NotApplicable,
-                MessengerProtectedStoreState.NotApplicable,
-                MessengerCompleteness.Unsupported,
+                MessengerSchemaState.DatabaseAbsent,
+                MessengerProtectedStoreState.NotRequired,
+                MessengerCompleteness.UnknownSchema,
                 "Threema's ThreemaData.sqlite is present but is not readable as ordinary SQLite. " +
                 "Threema's published client stores it as plain SQLite, so this copy is either " +
                 "damaged or protected in a way Valdetec has not seen; it did not interpret records, " +
@@ -132,9 +132,9 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
                 var messages = await CountAsync(connection.Connection, "SELECT count(*) FROM ZMESSAGE;", cancellationToken).ConfigureAwait(false);
                 return new MessengerStoreDiscovery(
                     null,
-                    MessengerSchemaState.NotApplicable,
-                    MessengerProtectedStoreState.Encrypted,
-                    MessengerCompleteness.Unsupported,
+                    MessengerSchemaState.DatabaseAbsent,
+                    MessengerProtectedStoreState.DeviceBound,
+                    MessengerCompleteness.UnknownSchema,
                     "This Threema store uses Threema Work's \"Remote Secret\": an administrator turned it on, and message text, " +
                     "captions, file names and media are encrypted with a key held by the organisation's Threema server, which no " +
                     "backup contains. The store holds " + messages.ToString("N0", CultureInfo.InvariantCulture) +
@@ -307,9 +307,9 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
             _detectedBundle,
             _appVersion,
             _database.Schema.Sha256,
-            MessengerSchemaState.Supported,
-            MessengerProtectedStoreState.Plaintext,
-            MessengerCompleteness.Partial,
+            MessengerSchemaState.Recognized,
+            MessengerProtectedStoreState.NotRequired,
+            MessengerCompleteness.PartialSynchronizedCache,
             _containers,
             false,
             _unknownTables,
@@ -320,21 +320,21 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
     public Task<MessengerCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        var roots = new HashSet<MessengerNodeKind> { MessengerNodeKind.Room, MessengerNodeKind.Contact, MessengerNodeKind.Media };
+        var roots = new HashSet<MessengerNodeKind> { MessengerNodeKind.Group, MessengerNodeKind.Conversation, MessengerNodeKind.Folder };
         var events = new HashSet<TimelineEventKind>
         {
-            TimelineEventKind.Message, TimelineEventKind.Image, TimelineEventKind.Video, TimelineEventKind.Audio,
-            TimelineEventKind.Vote, TimelineEventKind.Call, TimelineEventKind.Join, TimelineEventKind.Custom,
-            TimelineEventKind.File, TimelineEventKind.Location
+            TimelineEventKind.Message, TimelineEventKind.Attachment, TimelineEventKind.Attachment, TimelineEventKind.Attachment,
+            TimelineEventKind.Poll, TimelineEventKind.Call, TimelineEventKind.Membership, TimelineEventKind.Unknown,
+            TimelineEventKind.Attachment, TimelineEventKind.Location
         };
         var fields = new HashSet<string>(StringComparer.Ordinal) { "text", "sender", "conversation", "attachment" };
         var formats = new HashSet<MessengerExportFormat>
         {
-            MessengerExportFormat.Csv, MessengerExportFormat.Json, MessengerExportFormat.JsonLines,
-            MessengerExportFormat.Html, MessengerExportFormat.Markdown, MessengerExportFormat.PlainText, MessengerExportFormat.Zip
+            MessengerExportFormat.Csv, MessengerExportFormat.Json, MessengerExportFormat.Json,
+            MessengerExportFormat.RichHtmlSingleFile, MessengerExportFormat.Text, MessengerExportFormat.Text, MessengerExportFormat.RichHtmlPortableFolder
         };
         return Task.FromResult(new MessengerCapabilities(
-            roots, events, fields, formats, MessengerCompleteness.Partial));
+            roots, events, fields, formats, MessengerCompleteness.PartialSynchronizedCache));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
@@ -350,7 +350,7 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
                     new MessengerNode(
                         "inbox",
                         null,
-                        MessengerNodeKind.Room,
+                        MessengerNodeKind.Group,
                         "Chats",
                         null,
                         null,
@@ -474,17 +474,17 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
         // Attachments become known only after a timeline page that contains them has been read;
         // before that, the id is unknown here.
         if (!_media.TryGetValue(mediaId, out var media))
-            return new MessengerMedia(mediaId, MessengerMediaState.PresentUndecrypted, "attachment", null, null, null, null,
+            return new MessengerMedia(mediaId, MessengerMediaState.Encrypted, "attachment", null, null, null, null,
                 "Load the containing conversation before resolving this Threema attachment.");
         // A null table marks a row for which Threema stored neither the media nor a thumbnail.
         if (media.Table is null)
-            return new MessengerMedia(mediaId, MessengerMediaState.PresentUndecrypted, media.FileName,
+            return new MessengerMedia(mediaId, MessengerMediaState.Encrypted, media.FileName,
                 media.MimeType, media.ByteLength, null, null,
                 $"Threema recorded this {media.Noun}, but the phone never stored its data (it was not downloaded, or was removed in Threema).");
         var blob = await ReadBlobAsync(media, cancellationToken).ConfigureAwait(false);
         // When only Threema's thumbnail exists, the state is PreviewOnly even though bytes are
         // returned.
-        var present = media.IsPreview ? MessengerMediaState.PreviewOnly : MessengerMediaState.Available;
+        var present = media.IsPreview ? MessengerMediaState.CachedPreview : MessengerMediaState.Resolved;
         var previewNote = media.IsPreview ? $"Only Threema's small preview of this {media.Noun} is on the phone." : null;
         switch (blob.Kind)
         {
@@ -498,14 +498,14 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
                 var entry = await _catalog.FindAsync(_storeDomain, blob.RelativePath!, cancellationToken).ConfigureAwait(false);
                 return entry is null || entry.Kind != NodeKind.File
                     ? new MessengerMedia(
-                        mediaId, MessengerMediaState.Unavailable, media.FileName, media.MimeType, media.ByteLength, null, null,
+                        mediaId, MessengerMediaState.Missing, media.FileName, media.MimeType, media.ByteLength, null, null,
                         $"Threema kept this {media.Noun} in a separate file next to its database, and that file is not included in this backup.")
                     : new MessengerMedia(
                         mediaId, present, media.FileName, media.MimeType, entry.Size, entry.Domain, entry.RelativePath,
                         previewNote);
             default:
                 return new MessengerMedia(
-                    mediaId, MessengerMediaState.PresentUndecrypted, media.FileName, media.MimeType, media.ByteLength, null,
+                    mediaId, MessengerMediaState.Encrypted, media.FileName, media.MimeType, media.ByteLength, null,
                     null,
                     $"Threema recorded this {media.Noun}, but the phone never stored its data (it was not downloaded, or was removed in Threema).");
         }
@@ -547,7 +547,7 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
                     // mapping has registered them.
                     foreach (var attachment in item.Content?.Attachments ?? [])
                         media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
-                    yield return new MessengerExportRecord(item, media, _database.Schema.Sha256, MessengerCompleteness.Partial);
+                    yield return new MessengerExportRecord(item, media, _database.Schema.Sha256, MessengerCompleteness.PartialSynchronizedCache);
                 }
                 cursor = page.Next;
             }
@@ -639,7 +639,7 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
         {
             await using var command = connection.CreateCommand();
             command.CommandText =
-                $"SELECT {MessengerReaderSupport.Quote(membership.LinkColumn)}, {MessengerReaderSupport.Quote(membership.ContactColumn)} FROM {MessengerReaderSupport.Quote(membership.Table)} ORDER BY 1, 2;";
+                $"SELECT {MessengerReaderSupport.Quote(membership.Group)}, {MessengerReaderSupport.Quote(membership.Contact)} FROM {MessengerReaderSupport.Quote(membership.Table)} ORDER BY 1, 2;";
             await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                 AddMember(members, MessengerReaderSupport.GetInt64(reader, 0), MessengerReaderSupport.GetInt64(reader, 1));
@@ -963,9 +963,89 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
             false,
             item.IsArchived,
             null,
-            MessengerCompleteness.Partial,
+            MessengerCompleteness.PartialSynchronizedCache,
             metadata,
             item.Kind);
+    }
+
+    /// <summary>
+    /// One timeline event from a message row, by the row's Core Data entity: media rows carry their
+    /// attachment and caption, locations their place and coordinates, polls their title and chat
+    /// events their described text. The owner's rows have no sender.
+    /// </summary>
+    private TimelineEvent ToTimeline(ConversationEntry conversation, MessageRow row)
+    {
+        var entity = EntityName(row.Entity);
+        var fields = new Dictionary<string, string>(StringComparer.Ordinal);
+        if (entity is not null)
+            fields["entity"] = entity;
+        var attachments = new List<MessageAttachmentContent>();
+        var kind = TimelineEventKind.Message;
+        var text = row.Text;
+        var caption = FirstMeaningful(row.Caption, JsonCaption(row.Json));
+        switch (entity)
+        {
+            case "ImageMessage":
+                kind = TimelineEventKind.Attachment;
+                text = caption;
+                attachments.Add(Attachment(row, _schema.ImageDataTable, row.ImagePk, "image", ".jpg", "image/jpeg", row.ImageSize, "image"));
+                break;
+            case "VideoMessage":
+                kind = TimelineEventKind.Attachment;
+                text = caption;
+                attachments.Add(Attachment(row, _schema.VideoDataTable, row.VideoPk, "video", ".mp4", "video/mp4", row.VideoSize, "video"));
+                break;
+            case "AudioMessage":
+                kind = TimelineEventKind.Attachment;
+                text = caption;
+                attachments.Add(Attachment(row, _schema.AudioDataTable, row.AudioPk, "audio", ".m4a", "audio/mp4", row.AudioSize, "voice message"));
+                break;
+            case "FileMessage":
+                kind = TimelineEventKind.Attachment;
+                text = caption;
+                var fileName = row.FileName is null ? null : MessengerReaderSupport.SafeFileName(row.FileName, "file-" + row.RowId.ToString(CultureInfo.InvariantCulture));
+                attachments.Add(Attachment(row, _schema.FileDataTable, row.FilePk, "file", Path.GetExtension(fileName ?? string.Empty),
+                    row.MimeType ?? MessengerReaderSupport.MimeFromName(fileName), row.FileSize, "file", fileName));
+                break;
+            case "LocationMessage":
+                kind = TimelineEventKind.Location;
+                if (row.Latitude is { } latitude && row.Longitude is { } longitude)
+                {
+                    fields["latitude"] = latitude.ToString("R", CultureInfo.InvariantCulture);
+                    fields["longitude"] = longitude.ToString("R", CultureInfo.InvariantCulture);
+                }
+                text = FirstMeaningful(row.PoiName, row.PoiAddress, fields.TryGetValue("latitude", out var lat) ? lat + ", " + fields["longitude"] : null) ?? "Location";
+                break;
+            case "BallotMessage":
+                kind = TimelineEventKind.Poll;
+                text = FirstMeaningful(row.BallotTitle) ?? "Poll";
+                break;
+            case "SystemMessage":
+                (kind, text) = SystemText(row.SystemType, row.Arg);
+                break;
+        }
+        var quoted = row.QuotedRow?.ToString(CultureInfo.InvariantCulture);
+        if (quoted is not null && kind == TimelineEventKind.Message)
+            kind = TimelineEventKind.Reply;
+        long? sender = row.IsOwn ? null : row.Sender ?? conversation.ContactPk;
+        return new TimelineEvent(
+            row.RowId.ToString(CultureInfo.InvariantCulture),
+            conversation.Id,
+            kind,
+            row.RawDate >= 0 ? AppleTime(row.RawDate) : null,
+            sender?.ToString(CultureInfo.InvariantCulture),
+            sender is { } contact ? ContactLabel(contact) : null,
+            row.IsOwn,
+            new MessageContent(text, Array.Empty<MessageMention>(), MessengerReaderSupport.ExtractLinks(text), Array.Empty<string>(),
+                attachments, quoted, fields),
+            quoted,
+            row.LastEditedAt is not null,
+            row.DeletedAt is not null,
+            null,
+            fields,
+            row.DeliveryDate is { } delivered ? AppleTime(delivered) : null,
+            row.ReadDate is { } read ? AppleTime(read) : null,
+            sender is { } address && _contacts.TryGetValue(address, out var known) ? known.Identity : null);
     }
 
     // A missing column, blob or file is recorded as undecrypted or as a notice, never inferred.
@@ -1059,18 +1139,18 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
         // (type 99)"; a NULL type gives "Threema chat event".
         return type switch
         {
-            1 => (TimelineEventKind.Custom, Named("Group renamed to “{0}”", "Group renamed")),
-            2 => (TimelineEventKind.Join, Named("{0} left the group", "A member left the group")),
-            3 => (TimelineEventKind.Join, Named("{0} was added to the group", "A member was added to the group")),
-            4 => (TimelineEventKind.Join, Named("{0} was removed from the group", "A member was removed from the group")),
-            5 => (TimelineEventKind.Join, "You were added to the group"),
-            6 => (TimelineEventKind.Join, "You were removed from the group"),
-            16 => (TimelineEventKind.Join, "You left the group"),
-            19 => (TimelineEventKind.Join, "The group's creator left the group"),
-            17 => (TimelineEventKind.Custom, "This group has no other members (a notes group)"),
-            18 => (TimelineEventKind.Custom, "This group is no longer a notes group"),
-            20 => (TimelineEventKind.Vote, "Poll vote"),
-            30 => (TimelineEventKind.Vote, "Poll vote changed"),
+            1 => (TimelineEventKind.Unknown, Named("Group renamed to “{0}”", "Group renamed")),
+            2 => (TimelineEventKind.Membership, Named("{0} left the group", "A member left the group")),
+            3 => (TimelineEventKind.Membership, Named("{0} was added to the group", "A member was added to the group")),
+            4 => (TimelineEventKind.Membership, Named("{0} was removed from the group", "A member was removed from the group")),
+            5 => (TimelineEventKind.Membership, "You were added to the group"),
+            6 => (TimelineEventKind.Membership, "You were removed from the group"),
+            16 => (TimelineEventKind.Membership, "You left the group"),
+            19 => (TimelineEventKind.Membership, "The group's creator left the group"),
+            17 => (TimelineEventKind.Unknown, "This group has no other members (a notes group)"),
+            18 => (TimelineEventKind.Unknown, "This group is no longer a notes group"),
+            20 => (TimelineEventKind.Poll, "Poll vote"),
+            30 => (TimelineEventKind.Poll, "Poll vote changed"),
             7 => (TimelineEventKind.Call, "Missed call"),
             8 => (TimelineEventKind.Call, "Call declined"),
             9 => (TimelineEventKind.Call, "Call declined (busy)"),
@@ -1079,18 +1159,18 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
             12 => (TimelineEventKind.Call, "Call declined (calls turned off)"),
             13 => (TimelineEventKind.Call, "Call declined"),
             15 => (TimelineEventKind.Call, "Call declined (outside working hours)"),
-            14 => (TimelineEventKind.Custom, "This contact uses a different Threema app"),
-            32 => (TimelineEventKind.Custom, "Group picture changed"),
+            14 => (TimelineEventKind.Unknown, "This contact uses a different Threema app"),
+            32 => (TimelineEventKind.Unknown, "Group picture changed"),
             33 => (TimelineEventKind.Call, Named("{0} started a group call", "Group call started")),
             34 => (TimelineEventKind.Call, "Group call started"),
             35 => (TimelineEventKind.Call, "Group call ended"),
-            31 => (TimelineEventKind.Custom, "A message this version of Threema could not show"),
-            22 or 23 => (TimelineEventKind.Custom, "Forward secrecy established"),
-            25 => (TimelineEventKind.Custom, "Forward secrecy reset"),
-            27 => (TimelineEventKind.Custom, "Forward secrecy turned on"),
-            28 => (TimelineEventKind.Custom, "Forward secrecy turned off"),
-            21 or 24 or 26 or 29 or 36 or 37 => (TimelineEventKind.Custom, "Forward secrecy notice"),
-            _ => (TimelineEventKind.Custom, type is { } value
+            31 => (TimelineEventKind.Unknown, "A message this version of Threema could not show"),
+            22 or 23 => (TimelineEventKind.Unknown, "Forward secrecy established"),
+            25 => (TimelineEventKind.Unknown, "Forward secrecy reset"),
+            27 => (TimelineEventKind.Unknown, "Forward secrecy turned on"),
+            28 => (TimelineEventKind.Unknown, "Forward secrecy turned off"),
+            21 or 24 or 26 or 29 or 36 or 37 => (TimelineEventKind.Unknown, "Forward secrecy notice"),
+            _ => (TimelineEventKind.Unknown, type is { } value
                 ? "Threema chat event (type " + value.ToString(CultureInfo.InvariantCulture) + ")"
                 : "Threema chat event")
         };

@@ -1,17 +1,12 @@
 using System.Globalization;
 using System.Text.Json;
-using Valdetec.Core.Cache;
 using Valdetec.Core.Catalog;
-using Valdetec.Core.Diagnostics;
 using Valdetec.Core.Messaging;
-using Valdetec.Infrastructure.Apple;
 using Valdetec.Infrastructure.Sqlite;
 namespace Valdetec.Infrastructure.Messaging;
 
 internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsyncDisposable
 {
-    private sealed record ConversationEntry(string Id, int StoreIndex, string RawId, string Title, IReadOnlyList<string> Participants, string DirectPeer, DateTimeOffset? LatestTime, string SortKey, string LatestPreview, MessengerConversationKind Kind, long MessageCount);
-
     private sealed record MessageRow(long RowId, double SortSeconds, string Sender, string Content, object ServerCreated, byte[]? ContentPb = null, long? Type = null, bool Deleted = false);
 
     private sealed record TikTokMedia(string FileName, string MimeType);

@@ -9,11 +9,8 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Valdetec.Core.Backup;
 using Valdetec.Core.Catalog;
-using Valdetec.Core.Contacts;
 using Valdetec.Core.Messaging;
-using Valdetec.Core.Time;
 using Valdetec.Infrastructure.Sqlite;
 using Microsoft.Data.Sqlite;
 
@@ -29,7 +26,12 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsync
     /// recognized. Discovery returns a ready adapter only if at least one store opened and its
     /// index built. Otherwise it explains why nothing can be shown.
     /// </summary>
-    public static async Task<MessengerStoreDiscovery> DiscoverAsync(IBackupContainerSet containers, ICatalogReader catalog, IMessengerDatabaseSource? databases, string? appVersion, CancellationToken cancellationToken)
+    internal static async Task<MessengerStoreDiscovery> DiscoverAsync(
+        IReadOnlyList<MessengerContainer> containers,
+        string appVersion,
+        IBackupCatalog catalog,
+        MessengerProtectedDatabaseMaterializer databases,
+        CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(containers);
         ArgumentNullException.ThrowIfNull(catalog);
@@ -116,16 +118,9 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsync
                 {
                     media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
                 }
-                yield return new MessengerExportRecord(item, media, Fingerprint, MessengerCompleteness.Complete);
+                yield return new MessengerExportRecord(item, media, Fingerprint, MessengerCompleteness.CompleteLocalStore);
             }
         }
     }
 
-    public async ValueTask DisposeAsync()
-    {
-        // Repeated calls do nothing after the first.
-        if (_disposed) return;
-        _disposed = true;
-        foreach (var store in _stores) await store.DisposeAsync().ConfigureAwait(false);
-    }
 }

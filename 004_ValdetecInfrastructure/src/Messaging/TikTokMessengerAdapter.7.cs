@@ -9,9 +9,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Valdetec.Core.Messaging;
-using Valdetec.Infrastructure.MessengerContacts;
-using Valdetec.Infrastructure.Timeline;
-using Valdetec.Infrastructure.Tools;
 
 namespace Valdetec.Infrastructure.Messaging;
 
@@ -40,22 +37,4 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsync
     }
 
 
-    private sealed partial class TikTokStore : IAsyncDisposable
-    {
-        public async ValueTask DisposeAsync()
-        {
-            // Taking the gate lets any read holding it finish before the database is disposed.
-            await Gate.WaitAsync().ConfigureAwait(false);
-            try
-            {
-                await Database.DisposeAsync().ConfigureAwait(false);
-            }
-            finally
-            {
-                // The gate is released before it is disposed.
-                Gate.Release();
-                Gate.Dispose();
-            }
-        }
-    }
 }

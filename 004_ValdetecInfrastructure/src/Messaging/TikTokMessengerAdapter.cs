@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
-using Valdetec.Core.Backup;
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Messaging;
 using Valdetec.Infrastructure.Sqlite;
@@ -45,103 +44,6 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter
     [GeneratedRegex(@"^[0-9]+:1:([0-9]+):([0-9]+)$", RegexOptions.CultureInvariant)]
     private static partial Regex DirectConversation();
 
-    internal static async Task<MessengerStoreDiscovery> DiscoverAsync(
-        IReadOnlyList<MessengerContainer> containers, string appVersion, IBackupCatalog catalog,
-        MessengerProtectedDatabaseMaterializer databases, CancellationToken cancellationToken)
-    {
-        var locator = new MessengerStoreLocator(containers, catalog, databases);
-        var discoveredCandidates = new List<MessengerConversationStore>();
-        bool truncated = false;
-        var chatLocations = (await catalog.FindAllByWhitespaceTokensAsync("DisplayRelativePath", "/db.sqlite", cancellationToken)
-            .ConfigureAwait(false))
-            .Where(location => ChatPath().IsMatch(location.Row.DisplayRelativePath))
-            .OrderBy(location => location.Packaging.ArchivePath, StringComparer.Ordinal)
-            .ThenBy(location => location.Row.DisplayRelativePath, StringComparer.Ordinal)
-            .Take(MaximumDatabases + 1)
-            .ToArray();
-        foreach (var location in chatLocations)
-        {
-            // A chat store that cannot be opened is skipped, so one damaged account store does not
-            // hide the others.
-            try
-            {
-                var opened = await databases.OpenReadOnlyAsync(location, cancellationToken).ConfigureAwait(false);
-                var database = await ReadableDatabase.OpenProtectedAsync(opened.Path, location.Row.DisplayRelativePath, opened.Release, cancellationToken)
-                    .ConfigureAwait(false);
-                if (discoveredCandidates.Count < MaximumDatabases)
-                {
-                    discoveredCandidates.Add(new TikTokChatStore(location, locator.Container(location), database, None()));
-                }
-                else
-                {
-                    truncated = true;
-                    // The extra store is opened only to prove that more stores exist. It is closed
-                    // at once and never indexed.
-                    await database.DisposeAsync().ConfigureAwait(false);
-                }
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException || truncated
-                || !cancellationToken.IsCancellationRequested)
-            {
-            }
-        }
-        Dictionary<string, TikTokContact> contacts = new(StringComparer.Ordinal);
-        string? contactsNote = null;
-        var contactLocations = new List<BackupContentLocation>();
-        var exact = await catalog.FindAsync(ContactsDomain, ContactsRelative, cancellationToken).ConfigureAwait(false);
-        if (exact is not null)
-        {
-            contactLocations.Add(exact);
-        }
-        contactLocations.AddRange((await catalog.FindAllByWhitespaceTokensAsync(
-                "DisplayRelativePath", ContactsRelative, cancellationToken).ConfigureAwait(false))
-            .Where(location => ContactsPath().IsMatch(location.Row.DisplayRelativePath)));
-        // The container-wide search runs only when neither the exact lookup nor the path search
-        // found a contact file and the chat listing hit its cap.
-        if (contactLocations.Count == 0 && chatLocations.Length == MaximumDatabases + 1)
-        {
-            contactLocations.AddRange(await locator.FindAllAsync(
-                    location => ContactsPath().IsMatch(location.Row.DisplayRelativePath), cancellationToken)
-                .ConfigureAwait(false));
-        }
-        // AwemeIM.db is optional. An explicit container identity is safer than a single path match when an
-        // unexpected backup contains more than one copy of this compatibility path.
-        var contactLocation = contactLocations.GroupBy(location => locator.Container(location).Identity, StringComparer.Ordinal)
-            .Where(group => group.Count() == 1).Select(group => group.Single()).FirstOrDefault();
-        if (contactLocation is not null)
-        {
-            try
-            {
-                var opened = await databases.OpenReadOnlyAsync(contactLocation, cancellationToken).ConfigureAwait(false);
-                var database = await ReadableDatabase.OpenProtectedAsync(opened.Path, contactLocation.Row.DisplayRelativePath,
-                    opened.Release, cancellationToken).ConfigureAwait(false);
-                // The contact database is closed once its rows are copied into the dictionary, so
-                // no open handle to it is kept.
-                await using (database)
-                {
-                    var columns = await ResolveContactColumnsAsync(database.Connection, cancellationToken).ConfigureAwait(false);
-                    if (columns is not null)
-                    {
-                        contacts = await LoadContactsAsync(database, columns, cancellationToken).ConfigureAwait(false);
-                    }
-                    else
-                    {
-                        contactsNote = "The optional cached contact file could not be interpreted, so account ids are shown where no profile was available.";
-                    }
-                }
-            }
-            catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
-            {
-                contactsNote = $"The optional cached contact file could not be read safely ({ex.GetType().Name}).";
-            }
-        }
-        else if (contactLocations.Count > 1)
-        {
-            contactsNote = "More than one cached TikTok contact file was present and could not be selected safely; account ids are shown where no profile was available.";
-        }
-        return new MessengerStoreDiscovery(discoveredCandidates, contacts, truncated, contactsNote);
-    }
-
     public Task<MessengerProbeResult> ProbeAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -154,7 +56,7 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter
             " other tables in the message store are not interpreted; they remain available in File System." : string.Empty) +
             (!_truncated ? string.Empty : $" More than {MaximumDatabases.ToString(CultureInfo.InvariantCulture)} ChatFiles account stores exist; only the first {MaximumDatabases.ToString(CultureInfo.InvariantCulture)} were read.");
         return Task.FromResult(new MessengerProbeResult(App, BundleIdentifier, _appVersion, Fingerprint,
-            MessengerSchemaState.Supported, MessengerProtectedStoreState.Readable, MessengerCompleteness.Indexed,
+            MessengerSchemaState.Recognized, MessengerProtectedStoreState.Available, MessengerCompleteness.CompleteLocalStore,
             _containers, false, _unknownTables, _unknownRecords, detail));
     }
 
@@ -162,18 +64,18 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter
     {
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(new MessengerCapabilities(
-            new HashSet<MessengerNodeKind> { MessengerNodeKind.Thread, MessengerNodeKind.Attachment },
+            new HashSet<MessengerNodeKind> { MessengerNodeKind.Thread, MessengerNodeKind.Folder },
             new HashSet<TimelineEventKind>
             {
-                TimelineEventKind.Text, TimelineEventKind.Attachment, TimelineEventKind.Unknown,
-                TimelineEventKind.Sticker, TimelineEventKind.MediaCall,
+                TimelineEventKind.Message, TimelineEventKind.Attachment, TimelineEventKind.Unknown,
+                TimelineEventKind.Attachment, TimelineEventKind.Call,
             },
             new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
             new HashSet<MessengerExportFormat>
             {
-                MessengerExportFormat.JsonAll, MessengerExportFormat.JsonPage, MessengerExportFormat.CsvPage,
-                MessengerExportFormat.HtmlPage, MessengerExportFormat.MarkdownPage, MessengerExportFormat.TextPage,
-            }, MessengerCompleteness.Indexed));
+                MessengerExportFormat.Json, MessengerExportFormat.Json, MessengerExportFormat.Csv,
+                MessengerExportFormat.RichHtmlSingleFile, MessengerExportFormat.Text, MessengerExportFormat.Text,
+            }, MessengerCompleteness.CompleteLocalStore));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(string? parentNodeId, MessengerCursor? after, int limit,
@@ -302,102 +204,6 @@ LIMIT $limit;
         }
     }
 
-    public async IAsyncEnumerable<MessengerSearchDocument> EnumerateSearchDocumentsAsync(
-        [EnumeratorCancellation] CancellationToken cancellationToken)
-    {
-        foreach (var conversation in _conversations)
-        {
-            if (!string.IsNullOrEmpty(conversation.ConversationName))
-            {
-                yield return new MessengerSearchDocument(conversation.NodeId, MessengerNodeKind.Thread,
-                    conversation.ConversationName, $"TikTok {conversation.Subtitle}");
-            }
-        }
-        foreach (var store in _stores)
-        {
-            var columns = store.Columns;
-            // The gate stays held while documents are yielded, so timeline reads on the same store
-            // wait until this consumer finishes that store or disposes the enumerator.
-            await store.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-            try
-            {
-                using var interrupt = SqliteInterrupt.Attach(store.Database.Connection, cancellationToken);
-                await using var command = store.Database.Connection.CreateCommand();
-                const int limit = 500;
-                var sortTime = SortKeyExpression("m", columns.LocalCreated);
-                command.CommandText = $"""
-SELECT m.rowid, m.{MessengerReaderSupport.Quote(columns.Conversation)}, {sortTime}, m.{MessengerReaderSupport.Quote(columns.Sender)}, m.{MessengerReaderSupport.Quote(columns.Content)},
-       {Optional("m", columns.ServerCreated)}, {Optional("m", columns.ContentPb)}, {Optional("m", columns.Type)}, {Optional("m", columns.Deleted)}
-FROM {MessengerReaderSupport.Quote(columns.Table)} AS m
-WHERE (m.rowid > $after OR ($after = 0 AND m.rowid >= 0))
-ORDER BY m.rowid
-LIMIT $limit;
-""";
-                var after = 0L;
-                while (true)
-                {
-                    cancellationToken.ThrowIfCancellationRequested();
-                    // The command is reused across batches, so parameters are rebound each time.
-                    command.Parameters.Clear();
-                    command.Parameters.AddWithValue("$after", after);
-                    command.Parameters.AddWithValue("$limit", limit);
-                    var batch = new List<(long Ordinal, string Conversation, MessageRow Row)>(limit);
-                    // The try covers only the read, because C# does not allow `yield return`
-                    // inside a try block that has a catch clause; the batch is buffered so the
-                    // reader is closed before anything is yielded.
-                    try
-                    {
-                        await using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
-                        {
-                            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-                            {
-                                batch.Add((reader.GetInt64(0), reader.IsDBNull(1) ? string.Empty : reader[1]?.ToString() ?? string.Empty,
-                                    new MessageRow(reader.GetInt64(0), reader.IsDBNull(2) ? 0 : reader.GetDouble(2),
-                                        MessengerReaderSupport.GetText(reader, 3), MessengerReaderSupport.GetText(reader, 4),
-                                        reader.IsDBNull(5) ? null : reader.GetValue(5), reader.IsDBNull(6) ? null : reader.GetValue(6) as byte[],
-                                        reader.IsDBNull(7) ? null : reader.GetValue(7) is long kind ? kind : null,
-                                        !reader.IsDBNull(8) && reader.GetValue(8) is long deleted && deleted != 0)));
-                            }
-                        }
-                    }
-                    catch (SqliteException ex) when (SqliteInterrupt.IsInterrupt(ex))
-                    {
-                        throw new OperationCanceledException("The TikTok search read was cancelled.", ex, cancellationToken);
-                    }
-                    foreach (var item in batch)
-                    {
-                        // The key pairs container identity with the raw conversation id, so the
-                        // same id in two account stores stays distinct. Rows of conversations not
-                        // in the index are skipped.
-                        if (_conversationLookup.TryGetValue(new(store.Container.Identity, item.Conversation), out var conversation))
-                        {
-                            // Rows of type 7 or 2046 are indexed with a fixed sticker label
-                            // instead of a decoded preview.
-                            var body = item.Row.Type is 7 or 2046 ? "TikTok sticker message" : DecodePreview(item.Row);
-                            // Rows with an empty preview produce no search document.
-                            if (body.Length > 0)
-                            {
-                                yield return new MessengerSearchDocument($"{conversation.Id}/message/{item.Ordinal.ToString(CultureInfo.InvariantCulture)}",
-                                    MessengerNodeKind.Message, body, $"TikTok {conversation.Subtitle}");
-                            }
-                        }
-                    }
-                    // A short batch means the table is exhausted. A full batch always triggers one
-                    // more query, which may return nothing.
-                    if (batch.Count < limit)
-                    {
-                        break;
-                    }
-                    after = batch[^1].Ordinal;
-                }
-            }
-            finally
-            {
-                store.Gate.Release();
-            }
-        }
-    }
-
     public async Task<MessengerMedia> ResolveMediaAsync(string mediaId, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(mediaId);
@@ -410,12 +216,12 @@ LIMIT $limit;
         }
         if (media is null)
         {
-            return new MessengerMedia(mediaId, MessengerMediaState.NotPresent, "attachment", null, null, null, null,
+            return new MessengerMedia(mediaId, MessengerMediaState.Missing, "attachment", null, null, null, null,
                 "This TikTok media reference is not present in the local message store.");
         }
         // The state is always NotPresent. Only a name and MIME type are reported, and no bytes are
         // ever returned.
-        return new MessengerMedia(mediaId, MessengerMediaState.NotPresent, media.FileName, media.MimeType, null, null, null,
+        return new MessengerMedia(mediaId, MessengerMediaState.Missing, media.FileName, media.MimeType, null, null, null,
             "TikTok displays this item from a remote URL recorded in the message. Its bytes are not part of this backup, and Valdetec does not fetch remote content.");
     }
 

@@ -212,8 +212,8 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
             _appVersion,
             _database.Schema.Sha256,
             MessengerSchemaState.Recognized,
-            MessengerProtectedStoreState.Readable,
-            MessengerCompleteness.Complete,
+            MessengerProtectedStoreState.Available,
+            MessengerCompleteness.CompleteLocalStore,
             _containers,
             false,
             _unknownTables,
@@ -228,22 +228,22 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
             new HashSet<MessengerNodeKind>
             {
                 MessengerNodeKind.Conversation,
-                MessengerNodeKind.Media,
-                MessengerNodeKind.Call,
+                MessengerNodeKind.Folder,
+                MessengerNodeKind.Conversation,
             },
             new HashSet<TimelineEventKind>
             {
-                TimelineEventKind.Text,
+                TimelineEventKind.Message,
                 TimelineEventKind.Attachment,
                 TimelineEventKind.Location,
                 TimelineEventKind.Call,
-                TimelineEventKind.Service,
-                TimelineEventKind.System,
+                TimelineEventKind.SystemNotice,
+                TimelineEventKind.SystemNotice,
                 TimelineEventKind.Unknown,
             },
             new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
             new HashSet<MessengerExportFormat>((MessengerExportFormat[])Enum.GetValues(typeof(MessengerExportFormat))),
-            MessengerCompleteness.Complete));
+            MessengerCompleteness.CompleteLocalStore));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
@@ -502,7 +502,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
         {
             return new MessengerMedia(
                 mediaId,
-                MessengerMediaState.NotInBackup,
+                MessengerMediaState.Missing,
                 "attachment",
                 null,
                 null,
@@ -536,7 +536,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
         {
             return new MessengerMedia(
                 mediaId,
-                MessengerMediaState.Exact,
+                MessengerMediaState.Resolved,
                 preferred.Name,
                 media.MimeType ?? MessengerReaderSupport.MimeFromName(preferred.Name),
                 preferred.Size,
@@ -547,7 +547,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
 
         return new MessengerMedia(
             mediaId,
-            MessengerMediaState.Tombstoned,
+            MessengerMediaState.Missing,
             media.FileName,
             media.MimeType,
             media.ByteLength,
@@ -561,7 +561,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
         MessengerMedia media = await ResolveMediaAsync(mediaId, cancellationToken).ConfigureAwait(false);
         // Only an exact match is ever opened. The catalog entry is looked up again by domain and
         // path instead of being reused from the search.
-        if (media.State != MessengerMediaState.Exact || media.Domain == null || media.RelativePath == null)
+        if (media.State != MessengerMediaState.Resolved || media.Domain == null || media.RelativePath == null)
         {
             return null;
         }
@@ -623,7 +623,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
                     item,
                     media,
                     _database.Schema.Sha256,
-                    MessengerCompleteness.Complete);
+                    MessengerCompleteness.CompleteLocalStore);
             }
         }
     }
@@ -887,7 +887,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
                 // individual chat, none means unknown. Participants are deduplicated by label, so
                 // two members with the same label count once there but twice here.
                 MessengerConversationKind kind = members.Count > 1 ? MessengerConversationKind.Group :
-                    members.Count == 1 ? MessengerConversationKind.IndividualChat : MessengerConversationKind.Unknown;
+                    members.Count == 1 ? MessengerConversationKind.Direct : MessengerConversationKind.Unknown;
                 // max() over no messages is NULL, and a chat whose messages are all undated yields
                 // -1. Both leave the latest time empty.
                 double? rawDate = reader.IsDBNull(5) ? null : Convert.ToDouble(reader.GetValue(5), System.Globalization.CultureInfo.InvariantCulture);
@@ -898,7 +898,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
                 string id = rowId.ToString(System.Globalization.CultureInfo.InvariantCulture);
                 // Only an individual chat gets an address, and only when its single member has a
                 // loaded record.
-                string? address = kind == MessengerConversationKind.IndividualChat &&
+                string? address = kind == MessengerConversationKind.Direct &&
                     _members.TryGetValue(members[0], out ViberMember? only) ? only.Phone : null;
                 string? preview = MessengerReaderSupport.GetText(reader, 6);
                 var entry = new ConversationEntry(
@@ -1011,7 +1011,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
             false,
             false,
             null,
-            MessengerCompleteness.Complete,
+            MessengerCompleteness.CompleteLocalStore,
             fields,
             item.Kind);
     }
@@ -1103,7 +1103,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
         }
         else if (row.SystemType != null)
         {
-            kind = TimelineEventKind.System;
+            kind = TimelineEventKind.SystemNotice;
             body ??= row.SystemType;
             fields["systemType"] = row.SystemType;
         }
@@ -1111,11 +1111,11 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
         {
             if (body != null)
             {
-                kind = TimelineEventKind.Text;
+                kind = TimelineEventKind.Message;
             }
             else if (serviceText != null || metadataUrl != null)
             {
-                kind = TimelineEventKind.Service;
+                kind = TimelineEventKind.SystemNotice;
                 body = FirstMeaningful(serviceText, metadataUrl);
             }
             else
@@ -1127,7 +1127,7 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
 
         // An incoming message with no sender in a one-to-one chat with a single participant is
         // attributed to the conversation rather than to a member.
-        if (!outgoing && !row.Sender.HasValue && conversation.Kind == MessengerConversationKind.IndividualChat &&
+        if (!outgoing && !row.Sender.HasValue && conversation.Kind == MessengerConversationKind.Direct &&
             conversation.Participants.Count == 1)
         {
             fields["senderScope"] = "conversation";

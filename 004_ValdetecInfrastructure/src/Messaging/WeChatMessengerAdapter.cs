@@ -132,9 +132,9 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
             BundleIdentifier: BundleIdentifier,
             AppVersion: _appVersion,
             SchemaFingerprint: _profile.SchemaFingerprint,
-            SchemaState: MessengerSchemaState.Supported,
-            ProtectedStoreState: MessengerProtectedStoreState.NotProtected,
-            Completeness: MessengerCompleteness.Complete,
+            SchemaState: MessengerSchemaState.Recognized,
+            ProtectedStoreState: MessengerProtectedStoreState.NotRequired,
+            Completeness: MessengerCompleteness.CompleteLocalStore,
             Containers: _containers,
             Read: true,
             UnknownTableCount: _profile.UnknownTableCount,
@@ -148,9 +148,9 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
         return Task.FromResult(new MessengerCapabilities(
             NodeKinds: new HashSet<MessengerNodeKind>
             {
-                MessengerNodeKind.Root,
+                MessengerNodeKind.Inbox,
                 MessengerNodeKind.Conversation,
-                MessengerNodeKind.MediaFolder,
+                MessengerNodeKind.Folder,
             },
             EventKinds: new HashSet<TimelineEventKind>
             {
@@ -158,22 +158,22 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
                 TimelineEventKind.Attachment,
                 TimelineEventKind.Call,
                 TimelineEventKind.Location,
-                TimelineEventKind.Note,
-                TimelineEventKind.ConversationMetadata,
+                TimelineEventKind.SystemNotice,
+                TimelineEventKind.SystemNotice,
                 TimelineEventKind.Unknown,
             },
             FieldNames: new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
             ExportFormats: new HashSet<MessengerExportFormat>
             {
                 MessengerExportFormat.Json,
-                MessengerExportFormat.Ndjson,
+                MessengerExportFormat.Json,
                 MessengerExportFormat.Csv,
-                MessengerExportFormat.Html,
-                MessengerExportFormat.Txt,
-                MessengerExportFormat.Markdown,
-                MessengerExportFormat.Sqlite,
+                MessengerExportFormat.RichHtmlSingleFile,
+                MessengerExportFormat.Text,
+                MessengerExportFormat.Text,
+                MessengerExportFormat.OriginalMedia,
             },
-            Completeness: MessengerCompleteness.Complete));
+            Completeness: MessengerCompleteness.CompleteLocalStore));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken)
@@ -183,7 +183,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
         // Only the single root node exists. Any parent id or cursor gives an empty page.
         if (parentNodeId is null && after is null)
             return Task.FromResult(new MessengerPage<MessengerNode>([
-                new MessengerNode("inbox", null, MessengerNodeKind.Root, "Chats", null, null, _conversations.Count, false, false, false, EmptyFields),
+                new MessengerNode("inbox", null, MessengerNodeKind.Inbox, "Chats", null, null, _conversations.Count, false, false, false, EmptyFields),
             ], null));
         return Task.FromResult(new MessengerPage<MessengerNode>([], null));
     }
@@ -296,7 +296,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
         // from an event not yet loaded in this adapter instance is reported as unavailable, not
         // looked up.
         if (!_media.TryGetValue(mediaId, out var reference))
-            return new MessengerMedia(mediaId, MessengerMediaState.Unavailable, "attachment", null, null, null, null, "Load the containing event before resolving this media.");
+            return new MessengerMedia(mediaId, MessengerMediaState.Missing, "attachment", null, null, null, null, "Load the containing event before resolving this media.");
         // Results are cached per id. Two concurrent first calls may both resolve, and the later
         // store wins. Both results come from the same reference.
         if (_resolved.TryGetValue(mediaId, out var cached)) return cached;
@@ -368,7 +368,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
         if (reference.Kind != WeChatMediaKind.Sticker)
             return new MessengerMedia(mediaId, MessengerMediaState.Missing, reference.FileName, reference.MimeType, null, null, null,
                 "WeChat recorded this attachment, but no matching local media file is present in the backup.");
-        return new MessengerMedia(mediaId, MessengerMediaState.Unavailable, reference.FileName, reference.MimeType, null, null, null,
+        return new MessengerMedia(mediaId, MessengerMediaState.Missing, reference.FileName, reference.MimeType, null, null, null,
             "WeChat keeps a sticker only while it is in use; this one is not among the stickers in the backup.");
     }
 
@@ -451,7 +451,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
     public async Task<Stream?> OpenMediaAsync(string mediaId, CancellationToken cancellationToken)
     {
         var resolved = await ResolveMediaAsync(mediaId, cancellationToken).ConfigureAwait(false);
-        if (resolved.State is not (MessengerMediaState.Available or MessengerMediaState.ReportOnly) ||
+        if (resolved.State is not (MessengerMediaState.Resolved or MessengerMediaState.Missing) ||
             resolved.Domain is null || resolved.RelativePath is null)
             return null;
         var entry = await _catalog.FindAsync(resolved.Domain, resolved.RelativePath, cancellationToken).ConfigureAwait(false);
@@ -493,7 +493,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
                 var media = new List<MessengerMedia>();
                 foreach (var attachment in item.Content?.Attachments ?? [])
                     media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
-                yield return new MessengerExportRecord(item, media, _profile.SchemaFingerprint, MessengerCompleteness.Complete);
+                yield return new MessengerExportRecord(item, media, _profile.SchemaFingerprint, MessengerCompleteness.CompleteLocalStore);
             }
         }
     }
@@ -729,7 +729,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
         Archived: false,
         Pinned: false,
         Deferred: null,
-        Completeness: MessengerCompleteness.Complete,
+        Completeness: MessengerCompleteness.CompleteLocalStore,
         Fields: ConversationFields(row),
         Kind: row.IsGroup ? MessengerConversationKind.Group : MessengerConversationKind.Direct);
 
@@ -827,16 +827,16 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
         }
         var text = row.Type == 1 ? body
             : app is not null ? app.DisplayText(attachmentContents.Count > 0 && eventKind == TimelineEventKind.Attachment)
-            : eventKind == TimelineEventKind.ConversationMetadata ? SystemNoticeText(xml, body)
+            : eventKind == TimelineEventKind.SystemNotice ? SystemNoticeText(xml, body)
             : ExtractXmlText(xml, payload);
-        if (eventKind == TimelineEventKind.ConversationMetadata && string.IsNullOrWhiteSpace(text))
+        if (eventKind == TimelineEventKind.SystemNotice && string.IsNullOrWhiteSpace(text))
             text = body;
         text = WeChatEmoji.Replace(text);
         // Dictionary-required frames can decode to an empty text event; only
         // a genuinely nothing-readable event gets the explanatory notice.
         var unreadableFrame = string.IsNullOrWhiteSpace(text) && decoded.State == WeChatPayloadState.DictionaryRequired
             && attachmentContents.Count == 0
-            && eventKind is TimelineEventKind.Message or TimelineEventKind.Note or TimelineEventKind.Unknown;
+            && eventKind is TimelineEventKind.Message or TimelineEventKind.SystemNotice or TimelineEventKind.Unknown;
         if (unreadableFrame) text = CompressedMessageText;
         var fields = new Dictionary<string, string>(StringComparer.Ordinal)
         {
@@ -845,7 +845,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
             ["payloadState"] = PayloadStateName(decoded.State),
         };
         if (app is not null) fields["appMessageType"] = app.Type.ToString(CultureInfo.InvariantCulture);
-        if (eventKind == TimelineEventKind.Note && row.Type == 49)
+        if (eventKind == TimelineEventKind.SystemNotice && row.Type == 49)
             fields["contentLabel"] = AppMessage.Label(app?.Type);
         return new TimelineEvent(
             Id: string.Create(CultureInfo.InvariantCulture, $"{conversation.Table.DatabaseIndex}:{conversation.Table.ConversationHash}:{row.LocalId}"),
@@ -968,11 +968,11 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
         1 => TimelineEventKind.Message,
         3 or 34 or 43 or 47 or 62 => TimelineEventKind.Attachment,
         48 => TimelineEventKind.Location,
-        49 => app?.Type is 6 or 8 or 74 ? TimelineEventKind.Attachment : app?.Type is 1 or 57 ? TimelineEventKind.Message : TimelineEventKind.Note,
+        49 => app?.Type is 6 or 8 or 74 ? TimelineEventKind.Attachment : app?.Type is 1 or 57 ? TimelineEventKind.Message : TimelineEventKind.SystemNotice,
         50 or 51 => TimelineEventKind.Call,
-        53 => TimelineEventKind.Note,
-        10000 => TimelineEventKind.ConversationMetadata,
-        10002 => TimelineEventKind.ConversationMetadata,
+        53 => TimelineEventKind.SystemNotice,
+        10000 => TimelineEventKind.SystemNotice,
+        10002 => TimelineEventKind.SystemNotice,
         _ => TimelineEventKind.Unknown,
     };
 
@@ -1053,9 +1053,9 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
                 // previews are ReportOnly with an explanation.
                 yield return new MediaCandidate($"{account}Img/{chat}/{id}.pic_hd");
                 yield return new MediaCandidate($"{account}Img/{chat}/{id}.pic");
-                yield return new MediaCandidate($"{account}Img/{chat}/{id}.pic_mid", MessengerMediaState.ReportOnly,
+                yield return new MediaCandidate($"{account}Img/{chat}/{id}.pic_mid", MessengerMediaState.Missing,
                     Explanation: "Only WeChat's reduced copy of this photo is in the backup.");
-                yield return new MediaCandidate($"{account}Img/{chat}/{id}.pic_thum", MessengerMediaState.ReportOnly,
+                yield return new MediaCandidate($"{account}Img/{chat}/{id}.pic_thum", MessengerMediaState.Missing,
                     Explanation: "Only WeChat's small preview of this photo is in the backup.");
                 break;
             case WeChatMediaKind.Voice:
@@ -1063,12 +1063,12 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
                 break;
             case WeChatMediaKind.Video:
                 yield return new MediaCandidate($"{account}Video/{chat}/{id}.mp4");
-                yield return new MediaCandidate($"{account}Video/{chat}/{id}.mp4_temp", MessengerMediaState.ReportOnly,
+                yield return new MediaCandidate($"{account}Video/{chat}/{id}.mp4_temp", MessengerMediaState.Missing,
                     FileName: Path.GetFileNameWithoutExtension(reference.FileName) + "-partial.mp4", MimeType: "video/mp4",
                     Explanation: "Only the part of this video that WeChat had downloaded is in the backup.");
-                yield return new MediaCandidate($"{account}Video/{chat}/{id}.video_thum.hd", MessengerMediaState.ReportOnly, preview, "image/jpeg",
+                yield return new MediaCandidate($"{account}Video/{chat}/{id}.video_thum.hd", MessengerMediaState.Missing, preview, "image/jpeg",
                     "Only a still frame of this video is in the backup.");
-                yield return new MediaCandidate($"{account}Video/{chat}/{id}.video_thum", MessengerMediaState.ReportOnly, preview, "image/jpeg",
+                yield return new MediaCandidate($"{account}Video/{chat}/{id}.video_thum", MessengerMediaState.Missing, preview, "image/jpeg",
                     "Only a still frame of this video is in the backup.");
                 break;
             case WeChatMediaKind.VideoPoster:
@@ -1086,7 +1086,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
             // A sticker without a checksum yields no candidates, so it resolves as Unavailable.
             case WeChatMediaKind.Sticker when reference.Checksum is { } checksum:
                 foreach (var folder in StickerFolders(root)) yield return new MediaCandidate(folder + checksum + ".pic");
-                foreach (var previewFolder in StickerPreviewFolders(root)) yield return new MediaCandidate(previewFolder + checksum + ".pic.thumb", MessengerMediaState.ReportOnly,
+                foreach (var previewFolder in StickerPreviewFolders(root)) yield return new MediaCandidate(previewFolder + checksum + ".pic.thumb", MessengerMediaState.Missing,
                     Explanation: "Only WeChat's small preview of this sticker is in the backup.");
                 break;
             // WeChat names the local copy of a shared file "<localId>.<extension>".
@@ -1303,7 +1303,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
     private sealed record MediaRoot(string Domain, string AccountRoot, string? AccountName);
     private sealed record MediaReference(string FileName, string MimeType, MediaRoot? Root, string ConversationHash, long LocalId, WeChatMediaKind Kind, string? FileExtension, string? Checksum);
     private sealed record StoredAppFiles(string? FileExtension, bool HasPicture);
-    private sealed record MediaCandidate(string RelativePath, MessengerMediaState State = MessengerMediaState.Available, string? FileName = null, string? MimeType = null, string? Explanation = null);
+    private sealed record MediaCandidate(string RelativePath, MessengerMediaState State = MessengerMediaState.Resolved, string? FileName = null, string? MimeType = null, string? Explanation = null);
     /// <summary>What a sniff tells about a backed-up photo or sticker: its
     /// real extension and MIME type, and, when known, the length of the HEIC
     /// picture it is repackaged as.</summary>

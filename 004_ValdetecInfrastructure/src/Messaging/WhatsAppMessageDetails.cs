@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Valdetec.Core.Analysis;
-using Valdetec.Core.Services;
 
 namespace Valdetec.Infrastructure.Messaging;
 
@@ -169,3 +167,9 @@ internal sealed record WhatsAppPoll(string? Question, IReadOnlyList<string> Opti
 // Call metadata: whether the call was a video call, its raw outcome code, and
 // its duration (seconds). All optional, null where absent.
 internal sealed record WhatsAppCall(bool? IsVideo, long? OutcomeCode, long? DurationSeconds);
+
+/// <summary>
+/// One reaction from a message's reaction blob: the emoji, the reactor's bare JID (null for the
+/// owner or an anonymous reactor), whether the owner reacted, and when.
+/// </summary>
+internal sealed record WhatsAppReaction(string Emoji, string? Jid, bool FromOwner, DateTimeOffset? Time);

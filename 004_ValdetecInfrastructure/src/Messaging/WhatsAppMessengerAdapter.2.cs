@@ -107,7 +107,7 @@ ORDER BY page.sort_date DESC, page.Z_PK DESC;
     /// </summary>
     public Task<MessengerPage<TimelineEvent>> GetTimelineAsync(
         string conversationId, MessengerCursor? before, int limit, CancellationToken cancellationToken) =>
-        ReadTimelineAsync(conversationId, before, limit, true, null, cancellationToken);
+        ReadPageAsync(conversationId, limit, true, before, cancellationToken, null);
 
     public async Task<MessengerMedia> ResolveMediaAsync(string mediaId, CancellationToken cancellationToken)
     {
@@ -120,9 +120,9 @@ ORDER BY page.sort_date DESC, page.Z_PK DESC;
             : _media.TryGetValue(mediaId, out var cached) ? cached
             : await ReadMediaReferenceAsync(mediaId, cancellationToken).ConfigureAwait(false);
         return reference is null
-            ? new MessengerMedia(mediaId, MessengerMediaState.Unavailable, "attachment", null, null, null, null,
+            ? new MessengerMedia(mediaId, MessengerMediaState.Missing, "attachment", null, null, null, null,
                 "WhatsApp has no record of this media in the backup.")
-            : await ResolveReferenceAsync(mediaId, reference, cancellationToken).ConfigureAwait(false);
+            : await CompleteMediaAsync(reference, mediaId, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -145,10 +145,10 @@ ORDER BY page.sort_date DESC, page.Z_PK DESC;
             : await FindPathAsync(reference.ThumbnailPath, cancellationToken).ConfigureAwait(false);
         var name = reference is null ? "preview.jpg" : PreviewName(reference);
         return preview is null
-            ? new MessengerMedia(mediaId, MessengerMediaState.Unavailable, name, "image/jpeg", null, null, null,
+            ? new MessengerMedia(mediaId, MessengerMediaState.Missing, name, "image/jpeg", null, null, null,
                 "WhatsApp kept no preview picture for this item in the backup.")
             : new MessengerMedia(
-                mediaId, MessengerMediaState.Available, name, "image/jpeg",
+                mediaId, MessengerMediaState.Resolved, name, "image/jpeg",
                 preview.Size, preview.Domain, preview.RelativePath, null);
     }
 
@@ -157,7 +157,7 @@ ORDER BY page.sort_date DESC, page.Z_PK DESC;
         var media = await ResolveMediaAsync(mediaId, cancellationToken).ConfigureAwait(false);
         // Preview-only media is streamed as well. Both catalog coordinates must be present. A
         // catalog miss yields null rather than an error.
-        if (media.State is MessengerMediaState.Available or MessengerMediaState.PreviewOnly
+        if (media.State is MessengerMediaState.Resolved or MessengerMediaState.CachedPreview
             && media.Domain is not null && media.RelativePath is not null)
         {
             var entry = await _catalog.FindAsync(media.Domain, media.RelativePath, cancellationToken).ConfigureAwait(false);
@@ -192,7 +192,7 @@ ORDER BY page.sort_date DESC, page.Z_PK DESC;
             row.Id.ToString(CultureInfo.InvariantCulture), "inbox", title,
             string.IsNullOrWhiteSpace(row.ContactJid) ? [] : [row.ContactJid],
             avatarId, FromAppleSeconds(row.RawDate), ConversationPreview(row), Math.Max(0L, row.UnreadCount),
-            false, false, row.Archived, row.Draft, MessengerCompleteness.Complete,
+            false, false, row.Archived, row.Draft, MessengerCompleteness.CompleteLocalStore,
             ConversationFields(row, address), ClassifyConversationKind(row.ContactJid, row.SessionType));
     }
 
@@ -297,7 +297,7 @@ ORDER BY page.sort_date DESC, page.Z_PK DESC;
             text = "This message was deleted";
             fields["contentState"] = "deleted";
         }
-        else if (kind == TimelineEventKind.System && row.MessageType is GroupEventType or SystemType)
+        else if (kind == TimelineEventKind.SystemNotice && row.MessageType is GroupEventType or SystemType)
         {
             var actor = row.FromOwner ? "You" : senderName;
             fields["groupEvent"] = row.GroupEventType.ToString(CultureInfo.InvariantCulture);
@@ -335,7 +335,7 @@ ORDER BY page.sort_date DESC, page.Z_PK DESC;
             row.Id.ToString(CultureInfo.InvariantCulture), conversationId, kind, FromAppleSeconds(row.RawDate),
             row.FromOwner ? null : senderAddress, senderName, row.FromOwner,
             new MessageContent(text, [], [], [], attachments, parentId, fields),
-            parentId, extras.Edit is not null && kind != TimelineEventKind.Deleted, false, null,
+            parentId, extras.Edit is not null && kind != TimelineEventKind.Deletion, false, null,
             fields, null, null, senderAddress, row.Starred);
     }
 }

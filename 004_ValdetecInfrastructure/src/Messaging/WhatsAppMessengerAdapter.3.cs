@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
-using Valdetec.Core.ArchiveSeeking;
 using Valdetec.Core.Messaging;
-using Valdetec.Infrastructure.ArchiveSeeking;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -40,10 +38,12 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
             senderName,
             reaction.FromOwner,
             new MessageContent(reaction.Emoji, [], [], [reaction.Emoji], [], message.Id, extra),
-            MessageId: message.Id,
-            Extra: extra,
-            Address: sender,
-            AttributionIsTextual: false);
+            message.Id,
+            false,
+            false,
+            null,
+            extra,
+            SenderAddress: sender);
     }
 
     /// <summary>Flattens a poll into searchable conversation text: the question, then each option
@@ -134,12 +134,12 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
     private string? ResolveSenderName(WhatsAppMessengerAdapter.MessageRow row, string? senderAddress)
     {
         var jid = row.AuthorJid;
-        return DisplayText(row.MemberContactName, whatsAppPlaceholder: true)
+        return DisplayText(row.MemberContactName, rejectEncodedPayload: true)
             ?? _contactNames.Resolve(jid)
             ?? (senderAddress is not null ? _addressBook?.ResolveName(senderAddress) : null)
-            ?? DisplayText(row.PushName, whatsAppPlaceholder: true)
-            ?? DisplayText(row.ProfilePushName, whatsAppPlaceholder: true)
-            ?? DisplayText(row.MemberFirstName, whatsAppPlaceholder: true)
+            ?? DisplayText(row.PushName, rejectEncodedPayload: true)
+            ?? DisplayText(row.ProfilePushName, rejectEncodedPayload: true)
+            ?? DisplayText(row.MemberFirstName, rejectEncodedPayload: true)
             // The canonical phone number only reaches a label when nothing the user recognises
             // exists.
             ?? senderAddress;
@@ -153,7 +153,7 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
     {
         // Only non-owner rows whose stored push name is missing or a placeholder need the profile
         // lookup.
-        var jids = rows.Where(row => !row.FromOwner && DisplayText(row.PushName, whatsAppPlaceholder: true) is null
+        var jids = rows.Where(row => !row.FromOwner && DisplayText(row.PushName, rejectEncodedPayload: true) is null
                 && !string.IsNullOrWhiteSpace(row.AuthorJid))
             .Select(row => row.AuthorJid!)
             .Distinct(StringComparer.Ordinal)
@@ -189,7 +189,7 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
                 var jid = reader.GetString(0).Trim();
-                var name = DisplayText(reader.GetString(1), whatsAppPlaceholder: true);
+                var name = DisplayText(reader.GetString(1), rejectEncodedPayload: true);
                 if (name is not null)
                 {
                     names.TryAdd(jid, name);
@@ -233,7 +233,7 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
 
         if (IsBroadcastList(jid))
         {
-            return MessengerConversationKind.Broadcast;
+            return MessengerConversationKind.Group;
         }
 
         if (IsStatusFeed(jid))
@@ -243,7 +243,7 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
 
         return IsGroup(jid, sessionType)
             ? MessengerConversationKind.Group
-            : MessengerConversationKind.OneToOne;
+            : MessengerConversationKind.Direct;
     }
 
     private static string? WhatsAppAddress(string? jid)
@@ -291,15 +291,15 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
             PollType => TimelineEventKind.Poll,
             CallType => TimelineEventKind.Call,
             0 or 7 => row.ParentMessageId is null ? TimelineEventKind.Message : TimelineEventKind.Reply,
-            1 or 2 or 3 or 4 or 8 or 11 or 15 => TimelineEventKind.Media,
-            5 => TimelineEventKind.Notice,
-            14 => TimelineEventKind.Deleted,
-            38 or 39 or 53 => TimelineEventKind.Media,
-            _ when attachmentCount > 0 && row.MessageType != GroupEventType && string.IsNullOrWhiteSpace(row.Text) => TimelineEventKind.Media,
-            _ when row.GroupEventType != 0 => TimelineEventKind.Event,
-            _ when attachmentCount > 0 && string.IsNullOrWhiteSpace(row.Text) => TimelineEventKind.Media,
+            1 or 2 or 3 or 4 or 8 or 11 or 15 => TimelineEventKind.Attachment,
+            5 => TimelineEventKind.SystemNotice,
+            14 => TimelineEventKind.Deletion,
+            38 or 39 or 53 => TimelineEventKind.Attachment,
+            _ when attachmentCount > 0 && row.MessageType != GroupEventType && string.IsNullOrWhiteSpace(row.Text) => TimelineEventKind.Attachment,
+            _ when row.GroupEventType != 0 => TimelineEventKind.SystemNotice,
+            _ when attachmentCount > 0 && string.IsNullOrWhiteSpace(row.Text) => TimelineEventKind.Attachment,
             _ when row.ParentMessageId is not null => TimelineEventKind.Reply,
-            _ when string.IsNullOrWhiteSpace(row.Text) && attachmentCount == 0 => TimelineEventKind.SystemEvent,
+            _ when string.IsNullOrWhiteSpace(row.Text) && attachmentCount == 0 => TimelineEventKind.SystemNotice,
             _ => TimelineEventKind.Message,
         };
 
@@ -311,7 +311,7 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
         Func<string, string> person)
     {
         var who = actor ?? "Someone";
-        var text = DisplayText(row.Text, whatsAppPlaceholder: true);
+        var text = DisplayText(row.Text, rejectEncodedPayload: true);
         // The subject is only set when the whole text is a participant identifier, and then only
         // in its resolved form.
         var subject = text is not null && IsJid(text) ? person(text) : null;
@@ -479,8 +479,8 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
             // Keys are trimmed, so callers must look up trimmed JIDs.
             var jid = reader.GetString(0).Trim();
             // A non-string column value reads as null here rather than throwing.
-            var display = DisplayText(reader.IsDBNull(1) ? null : reader.GetValue(1) as string, whatsAppPlaceholder: true);
-            var first = DisplayText(reader.IsDBNull(2) ? null : reader.GetValue(2) as string, whatsAppPlaceholder: true);
+            var display = DisplayText(reader.IsDBNull(1) ? null : reader.GetValue(1) as string, rejectEncodedPayload: true);
+            var first = DisplayText(reader.IsDBNull(2) ? null : reader.GetValue(2) as string, rejectEncodedPayload: true);
             // A roster row without a contact name falls to the first-name tier. Only the first
             // usable value per JID survives in each tier.
             if (reader.GetInt64(3) == 0)

@@ -235,7 +235,7 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
         var domains = _containers.Select(container => container.Domain).ToHashSet(StringComparer.Ordinal);
         var matches = (await _catalog.SearchAsync(
                 fileName,
-                new SearchOptions(null, AllDomains: true, NodeKind.File, 200, 0, SortKey.Path, false),
+                new SearchOptions(null, false, NodeKind.File, 200, 0, Valdetec.Core.Catalog.SortKey.Path, false),
                 cancellationToken).ConfigureAwait(false))
             .Where(entry => domains.Contains(entry.Domain)
                 && entry.Name.Equals(fileName, StringComparison.OrdinalIgnoreCase))

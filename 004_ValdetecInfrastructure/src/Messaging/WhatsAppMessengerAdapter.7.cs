@@ -5,7 +5,7 @@ namespace Valdetec.Infrastructure.Messaging;
 
 public sealed partial class WhatsAppMessengerAdapter
 {
-    public async IAsyncEnumerable<MessengerExportRecord> ExportConversationAsync(string conversationId, [EnumeratorCancellation] CancellationToken cancellationToken)
+    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(string conversationId, [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         // The first pass only collects page cursors; null stands for the first page. The timeline
         // is paged without media so it can be replayed backwards.
@@ -13,7 +13,7 @@ public sealed partial class WhatsAppMessengerAdapter
         MessengerCursor? cursor = null;
         do
         {
-            cursor = (await ReadTimelineAsync(conversationId, cursor, 250, false, null, cancellationToken).ConfigureAwait(false)).Next;
+            cursor = (await ReadPageAsync(conversationId, 250, false, cursor, cancellationToken, null).ConfigureAwait(false)).Next;
             if (cursor is not null) cursors.Add(cursor);
         }
         while (cursor is not null);
@@ -25,7 +25,7 @@ public sealed partial class WhatsAppMessengerAdapter
             // A fresh map for each page, filled by this read, holds only that page's media
             // references.
             var mediaReferences = new Dictionary<string, MediaReference>(StringComparer.Ordinal);
-            var page = await ReadTimelineAsync(conversationId, cursors[pageIndex], 250, false, mediaReferences, cancellationToken).ConfigureAwait(false);
+            var page = await ReadPageAsync(conversationId, 250, false, cursors[pageIndex], cancellationToken, mediaReferences).ConfigureAwait(false);
             for (var itemIndex = page.Items.Count - 1; itemIndex >= 0; itemIndex--)
             {
                 var e = page.Items[itemIndex];
@@ -35,15 +35,15 @@ public sealed partial class WhatsAppMessengerAdapter
                     // Attachments without a reference on this page fall back to resolving by id
                     // alone.
                     media.Add(mediaReferences.TryGetValue(attachment.MediaId, out var reference)
-                        ? await ResolveReferenceAsync(attachment.MediaId, reference, cancellationToken).ConfigureAwait(false)
+                        ? await CompleteMediaAsync(reference, attachment.MediaId, cancellationToken).ConfigureAwait(false)
                         : await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
                 }
-                yield return new MessengerExportRecord(e, media, _profile.SchemaFingerprint, MessengerCompleteness.Complete);
+                yield return new MessengerExportRecord(e, media, _profile.SchemaFingerprint, MessengerCompleteness.CompleteLocalStore);
             }
         }
     }
 
-    private async IAsyncEnumerable<MessengerSearchDocument> EnumerateDocumentsAsync([EnumeratorCancellation] CancellationToken cancellationToken)
+    public async IAsyncEnumerable<MessengerSearchDocument> EnumerateSearchDocumentsAsync([EnumeratorCancellation] CancellationToken cancellationToken)
     {
         MessengerCursor? conversationCursor = null;
         do
@@ -54,12 +54,12 @@ public sealed partial class WhatsAppMessengerAdapter
                 MessengerCursor? cursor = null;
                 do
                 {
-                    var page = await ReadTimelineAsync(conversation.Id, cursor, 250, false, null, cancellationToken).ConfigureAwait(false);
+                    var page = await ReadPageAsync(conversation.Id, 250, false, cursor, cancellationToken, null).ConfigureAwait(false);
                     foreach (var e in page.Items)
                     {
                         cancellationToken.ThrowIfCancellationRequested();
                         // Info notices produce no search document.
-                        if (e.Kind == TimelineEventKind.InfoNotice) continue;
+                        if (e.Kind == TimelineEventKind.SystemNotice) continue;
                         var attachments = string.Join(' ', e.Content?.Attachments.Select(a => a.FileName) ?? Array.Empty<string>());
                         // Trim drops the stray separator when the text or the attachment names are
                         // empty.

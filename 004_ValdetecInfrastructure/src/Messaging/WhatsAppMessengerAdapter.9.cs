@@ -17,10 +17,10 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
     private async Task<MessengerMedia> CompleteMediaAsync(
         MediaReference reference, string mediaId, CancellationToken cancellationToken)
     {
-        var (source, preview) = await FindMediaAsync(reference, cancellationToken).ConfigureAwait(false);
+        var (source, preview) = await FindBackupAsync(reference, cancellationToken).ConfigureAwait(false);
         if (source is null)
         {
-            return new MessengerMedia(mediaId, MessengerMediaState.Unavailable, reference.FileName,
+            return new MessengerMedia(mediaId, MessengerMediaState.Missing, reference.FileName,
                 reference.MimeType, reference.ByteLength, null, null,
                 "WhatsApp recorded this media, but neither its original nor cached preview is present in the backup.");
         }
@@ -31,7 +31,7 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
             !reference.MimeType.StartsWith("image/", StringComparison.OrdinalIgnoreCase));
         // The recorded byte length is used only when the found file reports a size of zero or
         // less.
-        return new MessengerMedia(mediaId, preview ? MessengerMediaState.Preview : MessengerMediaState.Available,
+        return new MessengerMedia(mediaId, preview ? MessengerMediaState.CachedPreview : MessengerMediaState.Resolved,
             previewOnly ? PreviewName(reference) : reference.FileName, previewOnly ? "image/jpeg" : reference.MimeType,
             source.Size > 0 ? source.Size : reference.ByteLength, source.Domain, source.RelativePath,
             preview ? "Only WhatsApp's cached preview is present in the backup." : null);

@@ -432,14 +432,14 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
             _bundleIdentifier,
             _appVersion,
             _profile.SchemaFingerprint,
-            MessengerSchemaState.FullySupported,
-            MessengerProtectedStoreState.Readable,
-            MessengerCompleteness.Full,
+            MessengerSchemaState.Recognized,
+            MessengerProtectedStoreState.Available,
+            MessengerCompleteness.CompleteLocalStore,
             _containers,
-            LooksEncrypted: false,
-            StoreSchemaVersion: 0,
-            ModelVersion: 0,
-            Details: "Locally stored WhatsApp history is readable. Media that was evicted before backup " +
+            UnknownCountsAreExact: false,
+            UnknownTableCount: 0,
+            UnknownRecordCount: 0,
+            Limitation: "Locally stored WhatsApp history is readable. Media that was evicted before backup " +
                      "remains explicitly unavailable."));
     }
 
@@ -452,32 +452,32 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
                 MessengerNodeKind.Inbox,
                 MessengerNodeKind.Folder,
                 MessengerNodeKind.Conversation,
-                MessengerNodeKind.Sender,
+                MessengerNodeKind.Conversation,
             },
             new HashSet<TimelineEventKind>
             {
                 TimelineEventKind.Message,
                 TimelineEventKind.Edit,
                 TimelineEventKind.Reaction,
-                TimelineEventKind.ParticipantChange,
-                TimelineEventKind.GroupChange,
+                TimelineEventKind.Membership,
+                TimelineEventKind.Membership,
                 TimelineEventKind.Call,
-                TimelineEventKind.AttachmentReference,
-                TimelineEventKind.ForwardReference,
-                TimelineEventKind.LocationReference,
+                TimelineEventKind.Attachment,
+                TimelineEventKind.SharedPost,
+                TimelineEventKind.Location,
             },
             new HashSet<string>(new[] { "text", "sender", "conversation", "attachment" }, StringComparer.Ordinal),
             new HashSet<MessengerExportFormat>
             {
                 MessengerExportFormat.Csv,
                 MessengerExportFormat.Json,
-                MessengerExportFormat.Html,
+                MessengerExportFormat.RichHtmlSingleFile,
                 MessengerExportFormat.Pdf,
-                MessengerExportFormat.Markdown,
                 MessengerExportFormat.Text,
-                MessengerExportFormat.RangeReport,
+                MessengerExportFormat.Text,
+                MessengerExportFormat.Text,
             },
-            MessengerCompleteness.Full));
+            MessengerCompleteness.CompleteLocalStore));
     }
 
     /// <summary>

@@ -284,7 +284,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
         return new ConversationSummary(
             item.Id, "inbox", item.Title, item.Participants, null, item.LatestTime, item.LatestPreview,
             item.Listed?.Unread ?? 0, item.Listed?.Pinned ?? false, item.Listed?.Muted ?? false, false, null,
-            MessengerCompleteness.Rows, metadata, item.IsGroup ? MessengerConversationKind.Group : MessengerConversationKind.DirectMessage);
+            MessengerCompleteness.CompleteLocalStore, metadata, item.IsGroup ? MessengerConversationKind.Group : MessengerConversationKind.Direct);
     }
 
     private TimelineEvent ToTimeline(ConversationEntry conversation, XiaohongshuStore store, MessageRow row)
@@ -332,15 +332,15 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
             attachments.Add(AddAttachment(conversation.StoreIndex, row, part));
         if (shown.ContentState is not null)
             metadata["contentState"] = shown.ContentState;
-        if (shown.Kind == TimelineEventKind.SharedObject)
+        if (shown.Kind == TimelineEventKind.SharedPost)
             metadata["contentLabel"] = shown.Text ?? CannotShow;
-        else if (shown.Kind == TimelineEventKind.Post)
+        else if (shown.Kind == TimelineEventKind.SharedPost)
             metadata["contentLabel"] = "Shared a note";
 
         // Links in text content come from the shared extractor, plus those the row description
         // found; a media row whose content is a bare web address adds that address too.
         var links = new List<string>(MessengerReaderSupport.ExtractLinks(
-            shown.Kind == TimelineEventKind.Text ? shown.Text : null));
+            shown.Kind == TimelineEventKind.Message ? shown.Text : null));
         links.AddRange(shown.Links);
         if (shown.Media is not null && IsWebAddress(row.Content))
             links.Add(row.Content.Trim());

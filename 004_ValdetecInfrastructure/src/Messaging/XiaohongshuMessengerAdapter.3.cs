@@ -28,12 +28,12 @@ internal sealed partial class XiaohongshuMessengerAdapter(
                     ? new MediaPart("voice", "Voice message", row.VoiceName?.Trim(), false)
                     : null;
         if (media is not null)
-            return new Shown(TimelineEventKind.Media, null, media,
+            return new Shown(TimelineEventKind.Attachment, null, media,
                 native ? "structured" : null, []);
         if (string.IsNullOrEmpty(raw))
-            return new Shown(TimelineEventKind.Note, "An empty message", null, "empty", []);
+            return new Shown(TimelineEventKind.SystemNotice, "An empty message", null, "empty", []);
         if (!native)
-            return new Shown(TimelineEventKind.Plain, raw, null, null, []);
+            return new Shown(TimelineEventKind.Message, raw, null, null, []);
         // JsonDocument.Parse throws JsonException when the content passes IsJsonPayload but is
         // malformed.
         using var document = JsonDocument.Parse(raw);
@@ -43,22 +43,22 @@ internal sealed partial class XiaohongshuMessengerAdapter(
         // An online photo has no local file, so it is marked remote-only and its name comes from
         // the fallback.
         if (contentType == "2" || Has(json, "imageFileId") || Has(json, "imageDataMap"))
-            return new Shown(TimelineEventKind.Media, null,
+            return new Shown(TimelineEventKind.Attachment, null,
                 new MediaPart("image", "Photo", null, true), "online-photo",
                 WebAddresses(MessengerReaderSupport.JsonString(json, "link")));
         if (contentType == "3" || subType.Equals("note", StringComparison.OrdinalIgnoreCase))
             return SharedNote(json);
         if (contentType == "13" || subType.Equals("greeting", StringComparison.OrdinalIgnoreCase))
-            return new Shown(TimelineEventKind.Plain, "Sent a greeting sticker", null,
+            return new Shown(TimelineEventKind.Message, "Sent a greeting sticker", null,
                 "greeting-sticker", []);
         // An expression payload with no content text falls through to Unsupported.
         if (contentType == "14" || subType.Equals("expressionText", StringComparison.OrdinalIgnoreCase))
         {
             var content = MessengerReaderSupport.JsonString(json, "content")?.Trim();
             if (!string.IsNullOrEmpty(content))
-                return new Shown(TimelineEventKind.Plain, content, null, null, []);
+                return new Shown(TimelineEventKind.Message, content, null, null, []);
         }
-        return new Shown(TimelineEventKind.Unsupported, CannotShow, null, "unrecognized", []);
+        return new Shown(TimelineEventKind.Unknown, CannotShow, null, "unrecognized", []);
     }
 
     private static Shown SharedNote(JsonElement json)
@@ -82,7 +82,7 @@ internal sealed partial class XiaohongshuMessengerAdapter(
             addresses.Add("https://www.xiaohongshu.com/explore/" + id);
         // The built explore address comes before any link from the payload.
         addresses.AddRange(WebAddresses(MessengerReaderSupport.JsonString(json, "link")));
-        return new Shown(TimelineEventKind.Shared, body, null, "note", addresses);
+        return new Shown(TimelineEventKind.SharedPost, body, null, "note", addresses);
     }
 
     /// <summary>
@@ -142,17 +142,6 @@ internal sealed partial class XiaohongshuMessengerAdapter(
             transcript is { Length: > 0 } && !MessengerReaderSupport.IsJsonPayload(transcript)
                 ? transcript : null, metadata);
     }
-
-    private sealed record XiaohongshuColumns(
-        string MessagesTable, string ChatId, string Content, string Sender, string CreateTime,
-        string FormatTime, string GroupId, string GroupChat, string LocalChatUser, string MessageId,
-        string Receiver, string SenderName, string ContentType, string SubType, string SendStatus,
-        string Spam, string ImageName, string VoiceName, string VoiceDuration, string VideoName,
-        string VideoDuration, string VoiceText, string Translation, string QuotedContent,
-        string ChatsTable, string ListChatId, string ChatNickname, string ChatUserName,
-        string ChatLastContent, string ChatActivated, string ChatUnread, string ChatMuted,
-        string ChatBlocked, string ChatPinned, string ChatOwner, string UsersTable, string UserId,
-        string UserLocalId, string UserNickname, string UserName, string UserAccountName);
 
     private static readonly string[] RequiredMessageColumns = ["chat_id", "content", "sender_id"];
     private static readonly string[] NotChatTables = ["XYPMMessageChatSetModel", "XYPMMessageCenterModel"];

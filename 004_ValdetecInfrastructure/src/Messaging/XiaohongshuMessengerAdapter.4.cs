@@ -47,7 +47,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
         /// preview. Other kinds prefer the media label and fall back to the first line, so "a\nb"
         /// with no media previews as "a". The preview is null when both are null.
         /// </summary>
-        public string? Preview => Kind == TimelineEventKind.Text
+        public string? Preview => Kind == TimelineEventKind.Message
             ? MessengerReaderSupport.Truncate(Text ?? "", 240) : (Media?.Label ?? Text?.Split('\n')[0]);
     }
 }

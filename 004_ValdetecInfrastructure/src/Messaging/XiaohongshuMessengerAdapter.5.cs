@@ -1,7 +1,6 @@
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Messaging;
 using Valdetec.Infrastructure.Backups;
-using Valdetec.Infrastructure.Media;
 using Valdetec.Infrastructure.Sqlite;
 using Microsoft.Data.Sqlite;
 using System.Globalization;
@@ -15,7 +14,12 @@ namespace Valdetec.Infrastructure.Messaging;
 /// </summary>
 internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter
 {
-    public async ValueTask<MessengerStoreDiscovery> DiscoverAsync(IReadOnlyList<ContainerRecord> containers, BackupCatalog catalog, BackupDatabaseOpener databases, string? appVersion, CancellationToken cancellationToken)
+    internal static async Task<MessengerStoreDiscovery> DiscoverAsync(
+        IReadOnlyList<MessengerContainer> containers,
+        string appVersion,
+        IBackupCatalog catalog,
+        MessengerProtectedDatabaseMaterializer databases,
+        CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(containers);
         ArgumentNullException.ThrowIfNull(catalog);
@@ -62,11 +66,6 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter
             if (!ready) foreach (var store in stores) await store.DisposeAsync().ConfigureAwait(false);
         }
     }
-    /// <summary>
-    /// Repeated calls dispose the stores only once.
-    /// </summary>
-    public async ValueTask DisposeAsync() { if (_disposed) return; _disposed = true; foreach (var store in _stores) await store.DisposeAsync().ConfigureAwait(false); }
-
     public async IAsyncEnumerable<MessengerExportRecord> EnumerateAsync(string conversationId, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // The leading null stands for the first page, so index 0 is requested without a cursor.

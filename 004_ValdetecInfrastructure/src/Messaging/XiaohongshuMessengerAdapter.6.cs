@@ -95,20 +95,20 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter
         ArgumentException.ThrowIfNullOrWhiteSpace(mediaId);
         // An unknown id is reported as OutsideScope instead of throwing.
         if (!_media.TryGetValue(mediaId, out MediaDescriptor? media))
-            return new MessengerMedia(mediaId, MessengerMediaState.OutsideScope, "attachment", null, null, null, null, "Load the containing conversation before resolving this Xiaohongshu attachment.");
+            return new MessengerMedia(mediaId, MessengerMediaState.InvalidReference, "attachment", null, null, null, null, "Load the containing conversation before resolving this Xiaohongshu attachment.");
         // Remote-only photos are checked before the local name, so they report OutsideScope rather
         // than NotAvailable.
         if (media.RemoteOnly)
-            return new MessengerMedia(mediaId, MessengerMediaState.OutsideScope, media.FileName, media.MimeType, null, null, null, "Xiaohongshu shows this photo from its servers. The phone keeps only its web address, so the file is not part of this backup. Valdetec does not download remote content.");
+            return new MessengerMedia(mediaId, MessengerMediaState.InvalidReference, media.FileName, media.MimeType, null, null, null, "Xiaohongshu shows this photo from its servers. The phone keeps only its web address, so the file is not part of this backup. Valdetec does not download remote content.");
         if (media.LocalName is not { } localName || MessengerReaderSupport.FileNameFromCandidate(localName) is not { } fileName)
-            return new MessengerMedia(mediaId, MessengerMediaState.NotAvailable, media.FileName, media.MimeType, null, null, null, $"Xiaohongshu recorded this {media.Noun}, but its file is not included in this backup. Valdetec does not download remote content.");
+            return new MessengerMedia(mediaId, MessengerMediaState.Missing, media.FileName, media.MimeType, null, null, null, $"Xiaohongshu recorded this {media.Noun}, but its file is not included in this backup. Valdetec does not download remote content.");
         HashSet<string> domains = _containers.Select(static container => container.Domain).ToHashSet(StringComparer.Ordinal);
-        BackupEntry? match = MessengerReaderSupport.FindUnambiguousMediaMatch(await _catalog!.SearchAsync(fileName, new SearchOptions(NodeKind: NodeKind.File), cancellationToken).ConfigureAwait(false), domains, localName);
+        BackupEntry? match = MessengerReaderSupport.FindUnambiguousMediaMatch(await _catalog!.SearchAsync(fileName, new SearchOptions(Kind: NodeKind.File), cancellationToken).ConfigureAwait(false), domains, localName);
         // The recorded MIME type wins, and the type is guessed from the file name only when none
         // was recorded.
         if (match is not null)
-            return new MessengerMedia(mediaId, MessengerMediaState.Available, match.Name, media.MimeType ?? MessengerReaderSupport.MimeFromName(match.Name), match.Size, match.Domain, match.RelativePath, null);
-        return new MessengerMedia(mediaId, MessengerMediaState.NotAvailable, media.FileName, media.MimeType, null, null, null, $"Xiaohongshu recorded this {media.Noun}, but its file is not included in this backup. Valdetec does not download remote content.");
+            return new MessengerMedia(mediaId, MessengerMediaState.Resolved, match.Name, media.MimeType ?? MessengerReaderSupport.MimeFromName(match.Name), match.Size, match.Domain, match.RelativePath, null);
+        return new MessengerMedia(mediaId, MessengerMediaState.Missing, media.FileName, media.MimeType, null, null, null, $"Xiaohongshu recorded this {media.Noun}, but its file is not included in this backup. Valdetec does not download remote content.");
     }
 
     private sealed partial class XiaohongshuStore : IAsyncDisposable

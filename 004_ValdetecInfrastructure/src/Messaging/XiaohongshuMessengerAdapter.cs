@@ -46,151 +46,6 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
         RegexOptions.CultureInvariant)]
     private static partial Regex StorePath();
 
-    internal static async Task<MessengerStoreDiscovery> DiscoverAsync(
-        IReadOnlyList<MessengerContainer> containers,
-        string appVersion,
-        IBackupCatalog catalog,
-        MessengerProtectedDatabaseMaterializer databases,
-        CancellationToken cancellationToken)
-    {
-        // The pattern is matched against the container path joined to the entry path. Each [^/]+
-        // stays within one folder level, so copies of PrivateMessage.db nested deeper, or in
-        // another Files folder, are not taken.
-        Regex path = StorePath();
-        List<(MessengerContainer Container, CatalogImportEntry Entry)> sources = new();
-        // Stores are de-duplicated by content hash, so the same database reached through two
-        // containers is opened once. Hash case is ignored.
-        HashSet<string> seen = new(StringComparer.OrdinalIgnoreCase);
-
-        foreach (MessengerContainer container in Ordered(containers))
-        {
-            // MaximumStores caps the whole discovery, not each container. Once it is reached,
-            // later containers are not listed at all.
-            if (sources.Count >= MaximumStores)
-            {
-                break;
-            }
-
-            int page = 0;
-            while (sources.Count < MaximumStores)
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                ImportPage current = await catalog.ListAsync(container.Domain, container.RelativePath, ImportPageLimit, page, cancellationToken)
-                    .ConfigureAwait(false);
-                foreach (CatalogImportEntry entry in current.Entries)
-                {
-                    // Only plain or protected files that really sit under the container's base
-                    // path are considered. Directories and entries outside the base are dropped
-                    // before the path match.
-                    if (entry.Kind is not (ImportEntryKind.File or ImportEntryKind.ProtectedFile) ||
-                        !MessengerReaderSupport.UnderBase(container.RelativePath, entry.RelativePath))
-                    {
-                        continue;
-                    }
-
-                    string relative = $"{container.RelativePath}/{entry.RelativePath}";
-                    if (!path.IsMatch(relative) || !seen.Add(entry.ContentHash))
-                    {
-                        continue;
-                    }
-
-                    sources.Add((container, entry));
-                    if (sources.Count >= MaximumStores)
-                    {
-                        break;
-                    }
-                }
-
-                if (!current.HasMore)
-                {
-                    break;
-                }
-
-                page++;
-            }
-        }
-
-        List<XiaohongshuStore> stores = new(sources.Count);
-        try
-        {
-            for (int i = 0; i < sources.Count; i++)
-            {
-                (MessengerContainer container, CatalogImportEntry entry) = sources[i];
-                MessengerDatabaseHandle database = await databases.OpenAsync(
-                        container.Domain, entry.RelativePath, entry.ContentHash, cancellationToken)
-                    .ConfigureAwait(false);
-                IReadOnlySet<string> columns;
-                // The handle is not in stores yet, so the outer catch would not dispose it. It has
-                // to be disposed here before the cancellation propagates.
-                try
-                {
-                    columns = await MessageColumnsAsync(database.Connection, cancellationToken).ConfigureAwait(false);
-                }
-                catch (OperationCanceledException)
-                {
-                    await database.DisposeAsync().ConfigureAwait(false);
-                    throw;
-                }
-
-                stores.Add(new XiaohongshuStore(i, container.Domain, entry.RelativePath, database, columns));
-            }
-
-            // One store that needs unlocking marks the whole discovery as UnlockRequired, even if
-            // the other stores are readable.
-            MessengerProtectedStoreState protection = stores.Any(static store =>
-                    store.Database.Protection == MessengerProtectedStoreState.UnlockRequired)
-                ? MessengerProtectedStoreState.UnlockRequired
-                : MessengerProtectedStoreState.Readable;
-            // This is the index of the first store whose schema is not the expected one, or -1
-            // when all match. It selects which store's hash is reported as the migration gap.
-            int migrationGap = stores.FirstOrDefault(static store => !store.Database.Schema.IsExpected)?.Index ?? -1;
-            string canonical = stores.Count == 0
-                ? SchemaFingerprint.Unknown
-                : await WithGateAsync(stores[0], decode, cancellationToken).ConfigureAwait(false);
-            MessengerProbeResult probe = new(
-                MessengerAppId.XiaohongshuDirectMessages,
-                BundleIdentifier,
-                appVersion,
-                canonical,
-                protection == MessengerProtectedStoreState.UnlockRequired
-                    ? MessengerSchemaState.ProtectedSchemaUnknown
-                    : stores.Any(static store => store.Columns.Count > 0)
-                        ? MessengerSchemaState.KnownAndReadable
-                        : MessengerSchemaState.KnownButIncomplete,
-                protection,
-                MessengerCompleteness.Partial,
-                containers,
-                true,
-                0,
-                stores.Count == 0
-                    ? 0
-                    : await decode(stores[0], cancellationToken).ConfigureAwait(false),
-                "Xiaohongshu direct messages are read from the decrypted local message store.",
-                migrationGap == -1
-                    ? SchemaFingerprint.Unknown
-                    : stores[migrationGap].Database.Schema.Sha256,
-                stores.Count);
-            XiaohongshuMessengerAdapter adapter = new(stores, containers, catalog, appVersion);
-            return new MessengerStoreDiscovery(probe, adapter);
-
-            // Running the decode pass with no row output and an unbounded limit gives only a
-            // message count for the store.
-            ValueTask<long> decode(XiaohongshuStore store, CancellationToken token) =>
-                DecodeAsync(store, null, limit: long.MaxValue, rows: false, token);
-        }
-        catch
-        {
-            // Any failure after some stores were opened disposes every store collected so far. The
-            // exception is then rethrown, so no database handle outlives a failed discovery.
-            foreach (XiaohongshuStore store in stores)
-            {
-                await store.DisposeAsync().ConfigureAwait(false);
-            }
-
-            throw;
-        }
-    }
-
     public Task<MessengerProbeResult> ProbeAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
@@ -218,9 +73,9 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
             BundleIdentifier,
             _appVersion,
             Fingerprint,
-            MessengerSchemaState.KnownAndReadable,
-            MessengerProtectedStoreState.Readable,
-            MessengerCompleteness.Partial,
+            MessengerSchemaState.Recognized,
+            MessengerProtectedStoreState.Available,
+            MessengerCompleteness.PartialSynchronizedCache,
             _containers,
             true,
             _unknownTables,
@@ -232,26 +87,26 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
     {
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(new MessengerCapabilities(
-            new HashSet<MessengerNodeKind> { MessengerNodeKind.InboxSection, MessengerNodeKind.Conversation },
+            new HashSet<MessengerNodeKind> { MessengerNodeKind.Inbox, MessengerNodeKind.Conversation },
             new HashSet<TimelineEventKind>
             {
                 TimelineEventKind.Message,
                 TimelineEventKind.Attachment,
-                TimelineEventKind.CallState,
-                TimelineEventKind.Notice,
-                TimelineEventKind.ExportNotice
+                TimelineEventKind.Call,
+                TimelineEventKind.SystemNotice,
+                TimelineEventKind.SystemNotice
             },
             new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
             new HashSet<MessengerExportFormat>
             {
-                MessengerExportFormat.CSV,
-                MessengerExportFormat.Jsonl,
-                MessengerExportFormat.HTML,
-                MessengerExportFormat.Markdown,
-                MessengerExportFormat.XLSX,
-                MessengerExportFormat.Docx
+                MessengerExportFormat.Csv,
+                MessengerExportFormat.Json,
+                MessengerExportFormat.RichHtmlSingleFile,
+                MessengerExportFormat.Text,
+                MessengerExportFormat.Csv,
+                MessengerExportFormat.Text
             },
-            MessengerCompleteness.Partial));
+            MessengerCompleteness.PartialSynchronizedCache));
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
@@ -270,7 +125,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
                     new MessengerNode(
                         "inbox",
                         null,
-                        MessengerNodeKind.InboxSection,
+                        MessengerNodeKind.Inbox,
                         "Messages",
                         null,
                         null,
@@ -462,7 +317,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
         {
             return new MessengerMedia(
                 mediaId,
-                MessengerMediaState.Unavailable,
+                MessengerMediaState.Missing,
                 "attachment",
                 null,
                 null,
@@ -477,7 +332,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
         {
             return new MessengerMedia(
                 mediaId,
-                MessengerMediaState.Unavailable,
+                MessengerMediaState.Missing,
                 media.FileName,
                 media.MimeType,
                 null,
@@ -504,7 +359,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
             {
                 return new MessengerMedia(
                     mediaId,
-                    MessengerMediaState.Available,
+                    MessengerMediaState.Resolved,
                     match.Name,
                     media.MimeType ?? MessengerReaderSupport.MimeFromName(match.Name),
                     match.Size,

@@ -78,7 +78,7 @@ public sealed class ResidueTable
     /// are listed too and can be told apart by their <c>hidden</c> value.
     /// </remarks>
     public static async Task<ResidueTable?> ReadAsync(
-        SqliteConnection connection, string table, int? minimumStoredColumns, CancellationToken cancellationToken)
+        SqliteConnection connection, string table, int? minimumStoredColumns = null, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(connection);
         ArgumentException.ThrowIfNullOrEmpty(table);

@@ -24,8 +24,8 @@ public static class SqliteResidueScanner
     public static IReadOnlyList<ResidueRecord> Scan(
         string databasePath,
         IReadOnlyList<ResidueTable> tables,
-        Func<ResidueRecord, bool>? accept,
-        CancellationToken cancellationToken)
+        Func<ResidueRecord, bool>? accept = null,
+        CancellationToken cancellationToken = default)
     {
         ArgumentException.ThrowIfNullOrEmpty(databasePath);
         ArgumentNullException.ThrowIfNull(tables);
@@ -44,8 +44,8 @@ public static class SqliteResidueScanner
     public static IReadOnlyList<ResidueRecord> Scan(
         Stream database,
         IReadOnlyList<ResidueTable> tables,
-        Func<ResidueRecord, bool>? accept,
-        CancellationToken cancellationToken)
+        Func<ResidueRecord, bool>? accept = null,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(database);
         ArgumentNullException.ThrowIfNull(tables);

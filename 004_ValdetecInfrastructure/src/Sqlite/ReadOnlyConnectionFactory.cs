@@ -176,7 +176,7 @@ public sealed class ReadOnlyConnectionFactory
     /// provider exception, which each extractor translates into a report entry --
     /// it is not something to swallow here.
     /// </summary>
-    public async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken)
+    public async Task<SqliteConnection> OpenAsync(CancellationToken cancellationToken = default)
     {
         // Created outside the try so the catch can dispose it whether opening or configuring
         // fails.

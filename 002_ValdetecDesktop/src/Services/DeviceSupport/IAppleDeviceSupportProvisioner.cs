@@ -27,6 +27,7 @@ public enum DeviceSupportOutcomeKind
 public enum DeviceSupportStepState
 {
     Pending,
+    NotStarted = Pending,
     Running,
     WaitingForPermission,
     Succeeded,

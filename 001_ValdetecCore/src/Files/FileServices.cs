@@ -1,0 +1,27 @@
+using Valdetec.Core.Catalog;
+using Valdetec.Core.Manifest;
+
+namespace Valdetec.Core.Files;
+
+/// <summary>Reads the stored contents of a backup's files, decrypting them where the backup is encrypted.</summary>
+public interface IBackupFileSystem
+{
+    Task<Stream> OpenReadAsync(BackupEntry entry, CancellationToken cancellationToken);
+
+    Task<Stream> OpenReadAsync(FileId id, CancellationToken cancellationToken);
+
+    /// <summary>The path of a file's stored copy in the backup folder, or null when it has none.</summary>
+    string? GetBlobPath(FileId id);
+
+    Task<BlobStatus> GetBlobStatusAsync(FileId id, CancellationToken cancellationToken);
+}
+
+/// <summary>Copies chosen files out of a backup.</summary>
+public interface IExtractionService
+{
+    /// <summary>Counts what a request would write, without writing.</summary>
+    Task<ExtractionPlan> PlanAsync(ExtractionRequest request, CancellationToken cancellationToken);
+
+    Task<ExtractionReport> ExtractAsync(
+        ExtractionRequest request, IProgress<ExtractionProgress>? progress, CancellationToken cancellationToken);
+}
