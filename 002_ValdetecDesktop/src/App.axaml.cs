@@ -76,6 +76,12 @@ public sealed partial class App : Application, IDisposable
         StartupTimeline.Mark("ready-to-show");
 
         var settings = SettingsStore.Load(paths.SettingsFile);
+        // The library is where Settings last chose; a change there takes effect at the next start.
+        if (settings.ManagedLibraryLocation is { Length: > 0 } library)
+        {
+            paths = new AppDataPaths(paths.Root, library);
+            paths.EnsureCreated();
+        }
         settings.ApplyStartupHardening();
         var previousScratchSession = ScratchRegistry.AdoptOrphans(paths.Scratch);
         // The leftovers are found on the startup thread. Only the sweep, which may block on locked
@@ -199,7 +205,7 @@ public sealed partial class App : Application, IDisposable
         }, TimeSpan.FromMilliseconds(750));
     }
 
-    private static ServiceProvider BuildServices(AppDataPaths paths, SettingsStore settings, MainWindow window)
+    internal static ServiceProvider BuildServices(AppDataPaths paths, SettingsStore settings, MainWindow window)
     {
         var services = new ServiceCollection();
         services.AddLogging(builder => builder.AddSerilog());

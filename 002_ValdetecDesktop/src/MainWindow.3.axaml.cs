@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
 
         Border tile = new();
         tile.Classes.Add("iconTile");
-        tile.Bind(Border.BackgroundProperty, new Binding("Accent.Background"));
+        tile.Bind(Border.BackgroundProperty, new Binding("Tint.Fill"));
         tile.Bind(Visual.OpacityProperty, new Binding("IconOpacity"));
 
         Panel iconPanel = new();
@@ -48,9 +48,9 @@ public sealed partial class MainWindow : Window
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        symbol.Bind(SymbolIcon.SymbolProperty, new Binding("Symbol"));
-        symbol.Bind(TemplatedControl.ForegroundProperty, new Binding("Accent.Foreground"));
-        symbol.Bind(Visual.IsVisibleProperty, new Binding("ShowSymbol"));
+        symbol.Bind(SymbolIcon.SymbolProperty, new Binding("Icon"));
+        symbol.Bind(TemplatedControl.ForegroundProperty, new Binding("Tint.Glyph"));
+        symbol.Bind(Visual.IsVisibleProperty, new Binding("ShowSymbolIcon"));
         iconPanel.Children.Add(symbol);
 
         // UniformToFill crops non-square artwork to fill the tile.
@@ -58,8 +58,8 @@ public sealed partial class MainWindow : Window
         {
             Stretch = Stretch.UniformToFill,
         };
-        artwork.Bind(Image.SourceProperty, new Binding("Artwork"));
-        artwork.Bind(Visual.IsVisibleProperty, new Binding("HasArtwork"));
+        artwork.Bind(Image.SourceProperty, new Binding("RecoveredIcon"));
+        artwork.Bind(Visual.IsVisibleProperty, new Binding("HasRecoveredIcon"));
         iconPanel.Children.Add(artwork);
 
         tile.Child = iconPanel;
@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
         Grid.SetColumn(title, 1);
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
         // The "muted" class is present only while IsMuted is true.
-        title.BindClass("muted", new Binding("IsMuted"), null);
+        title.BindClass("muted", new Binding("IsDimmed"), null);
         grid.Children.Add(title);
 
         TextBlock count = new()
@@ -100,8 +100,8 @@ public sealed partial class MainWindow : Window
         status.Bind(SymbolIcon.SymbolProperty, new Binding("StatusSymbol"));
         // A resource observable re-reads "TextSecondary" when the theme changes.
         status.Bind(TemplatedControl.ForegroundProperty, status.GetResourceObservable("TextSecondary"));
-        status.Bind(ToolTip.TipProperty, new Binding("StatusToolTip"));
-        status.Bind(Visual.IsVisibleProperty, new Binding("HasStatus"));
+        status.Bind(ToolTip.TipProperty, new Binding("RailStatusText"));
+        status.Bind(Visual.IsVisibleProperty, new Binding("ShowRailStatus"));
         grid.Children.Add(status);
 
         return grid;

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window
       var pillContent = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 5 };
       pill.Child = pillContent;
       pillContent.Children.Add(CreateIcon(FluentIcons.Common.Symbol.CheckmarkCircle, "IsDone"));
-      pillContent.Children.Add(CreateIcon(FluentIcons.Common.Symbol.StopCircle, "IsCancelled"));
+      pillContent.Children.Add(CreateIcon(FluentIcons.Common.Symbol.RecordStop, "IsCancelled"));
       pillContent.Children.Add(CreateIcon(FluentIcons.Common.Symbol.ErrorCircle, "IsFailed"));
       var status = new TextBlock();
       status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
       plan.Bind(Visual.IsVisibleProperty, new Binding("ExplainPlan") { Converter = ObjectConverters.IsNotNull });
       details.Children.Add(plan);
 
-      var planIcon = CreateIcon(FluentIcons.Common.Symbol.BulletedList, "HasPlan");
+      var planIcon = CreateIcon(FluentIcons.Common.Symbol.TextBulletList, "HasPlan");
       planIcon.VerticalAlignment = VerticalAlignment.Center;
       // Follows the TextSecondary resource through an observable, so the colour tracks theme
       // changes like a DynamicResource.

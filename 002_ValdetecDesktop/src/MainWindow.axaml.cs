@@ -1,3 +1,4 @@
+using Avalonia.Input.Platform;
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
@@ -203,6 +204,14 @@ public sealed partial class MainWindow : Window
         LibraryHost.Content = CreateManagedLibraryView();
         SettingsHost.Content = BuildSettingsSurface();
         SessionNav.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSidebarItem(), true);
+        // Support's "copy" goes to this window's clipboard.
+        shell.Settings.Support.CopyText = async text =>
+        {
+            if (Clipboard is { } clipboard)
+            {
+                await clipboard.SetTextAsync(text);
+            }
+        };
         DataContext = shell;
     }
 

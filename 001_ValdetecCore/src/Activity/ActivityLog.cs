@@ -329,6 +329,53 @@ public sealed class ActivityLog
         }
     }
 
+    /// <summary>
+    /// The events a filter leaves in, in log order, with how many of each kind there are: kinds,
+    /// the From/To range, the person, the messenger app and the words.
+    /// </summary>
+    public ActivityView Query(ActivityFilter filter, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(filter);
+        var (start, end) = Range(filter);
+        var indices = new List<int>();
+        var kindCounts = new long[ActivityKinds.Count];
+        for (var index = start; index < end; index++)
+        {
+            if ((index & 0xFFF) == 0) cancellationToken.ThrowIfCancellationRequested();
+            ref readonly var item = ref _events[index];
+            if (!filter.Kinds.Has(item.Kind) || !Passes(in item, filter)) continue;
+            indices.Add(index);
+            kindCounts[(int)item.Kind]++;
+        }
+
+        return new ActivityView(this, [.. indices], kindCounts);
+    }
+
+    /// <summary>
+    /// For each local day (in <see cref="Zone"/>) with an event the filter leaves in, how many of
+    /// each kind it holds, indexed by the kind's value.
+    /// </summary>
+    public IReadOnlyDictionary<DateOnly, IReadOnlyList<int>> CountDays(ActivityFilter filter, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(filter);
+        var (start, end) = Range(filter);
+        var days = new Dictionary<DateOnly, int[]>();
+        for (var index = start; index < end; index++)
+        {
+            if ((index & 0xFFF) == 0) cancellationToken.ThrowIfCancellationRequested();
+            ref readonly var item = ref _events[index];
+            if (!filter.Kinds.Has(item.Kind) || !Passes(in item, filter)) continue;
+            var day = DateOnly.FromDateTime(When(in item).DateTime);
+            if (!days.TryGetValue(day, out var counts)) days[day] = counts = new int[ActivityKinds.Count];
+            counts[(int)item.Kind]++;
+        }
+
+        return days.ToDictionary(static pair => pair.Key, static pair => (IReadOnlyList<int>)pair.Value);
+    }
+
+    /// <summary>The messenger app of the section an event was read from, or null for the phone's own kinds.</summary>
+    internal MessengerAppId? AppOf(in ActivityEvent item) => _blocks[item.Source].Source.App;
+
     /// <summary>The range of events a filter leaves in, walked without loading any section again.</summary>
     private (int Start, int End) Range(ActivityFilter filter)
     {

@@ -40,4 +40,4 @@ public enum MessageAppKind
 public sealed record MessageEvent(MessageEventKind Kind, string? ActorId, bool ActorIsMe, string? TargetId, string? Title);
 
 /// <param name="Preview">A preview image for the content.</param>
-public sealed record MessageAppContent(MessageAppKind Kind, string? BundleId, string? Title, string? Summary, string? Url, string? SiteName, MessageAttachment? Preview);
+public sealed record MessageAppContent(MessageAppKind Kind, string? BundleId, string? Title = null, string? Summary = null, string? Url = null, string? SiteName = null, MessageAttachment? Preview = null);

@@ -20,7 +20,7 @@ public static class ChartImage
 	{
 		context.FillRectangle(palette.Surface, new Rect(size));
 
-		var title = ChartRenderer.Text(model.Title, palette, 20, palette.TextPrimary, bold: true);
+		var title = ChartRenderer.Text(model.Title, palette, 20, palette.TextPrimary, strong: true);
 		context.DrawText(title, new Point(Margin, 24));
 		var top = 24 + title.Height + 6;
 		foreach (var line in new[] { headline, detail })

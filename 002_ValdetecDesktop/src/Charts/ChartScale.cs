@@ -57,8 +57,8 @@ public sealed record ChartScale(double Minimum, double Maximum, IReadOnlyList<do
 
         if (model.Band is { } band)
         {
-            Take(band.Lowest, ref lowest, ref highest);
-            Take(band.Highest, ref lowest, ref highest);
+            Take(band.Low, ref lowest, ref highest);
+            Take(band.High, ref lowest, ref highest);
         }
 
         // A bar drawn not from zero misstates the relation entirely — the plot drops a bar's baseline to zero and labels that,

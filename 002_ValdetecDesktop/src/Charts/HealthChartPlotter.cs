@@ -141,7 +141,7 @@ public static class HealthChartPlotter
 
             series.Add(new ChartSeries(
                 part.Name, ColorOf(chart, index), values, lowest, highest,
-                Cap: chart.Kind != HealthChartKind.Stacked || index < chart.Series.Count - 1));
+                InTotal: chart.Kind != HealthChartKind.Stacked || index < chart.Series.Count - 1));
         }
 
         var daily = period == ChartPeriod.Day;
@@ -243,7 +243,7 @@ public static class HealthChartPlotter
 
         var total = 0.0;
         // The last series of a stacked chart is left out of the night's total, as in Summary. It
-        // is also the one series given Cap false.
+        // is also the one series given InTotal false.
         for (var part = 0; part < chart.Series.Count - 1; part++)
         {
             total += chart.Series[part].Values[index];

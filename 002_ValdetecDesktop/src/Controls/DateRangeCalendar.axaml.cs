@@ -534,6 +534,23 @@ public sealed partial class DateRangeCalendar : UserControl
         dragging = false;
     }
 
+    /// <summary>Whether the first end of a range is picked and the second is awaited.</summary>
+    public bool IsChoosingEnd => anchor is not null;
+
+    /// <summary>
+    /// Starts a range at a day, or with null drops the half-picked one; the preview goes with it.
+    /// </summary>
+    private void SetAnchor(DateTime? day)
+    {
+        var wasChoosing = IsChoosingEnd;
+        anchor = day;
+        preview = day;
+        if (wasChoosing != IsChoosingEnd)
+        {
+            IsChoosingEndChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
     private void SetPreview(DateTime day)
     {
         // Moves also fire within one cell; redrawing only on a real change avoids needless work.

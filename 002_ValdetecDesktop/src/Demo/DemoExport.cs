@@ -66,15 +66,15 @@ internal static class DemoExport
     /// </summary>
     /// <remarks>
     /// Several conversations, or a selection within one, are refused, and so is every package
-    /// other than the organized JSON and the conversation archive.
+    /// other than the organized folder (the portable folder) and the conversation archive (the ZIP).
     /// </remarks>
     public static DemoExportScope? AllowConversationExport(
         MessengerExportPackage package,
         bool severalConversations,
         bool selection) =>
         AllowWhen(!severalConversations && !selection && package is
-            MessengerExportPackage.OrganizedJson
-            or MessengerExportPackage.ConversationArchive);
+            MessengerExportPackage.PortableFolder
+            or MessengerExportPackage.Zip);
 
     /// <summary>
     /// Ends the save an allowance let through, and lets the next one gate itself again.

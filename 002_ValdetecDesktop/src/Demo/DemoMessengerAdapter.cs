@@ -104,7 +104,7 @@ internal sealed class DemoMessengerAdapter(IMessengerAdapter inner, TimeProvider
         long hidden = 0;
         foreach (var item in events)
         {
-            if (item.Kind == TimelineEventKind.System
+            if (item.Kind == TimelineEventKind.SystemNotice
                 && item.Id.StartsWith(NoticePrefix, StringComparison.Ordinal)
                 && item.AppFields.TryGetValue(OlderTotalField, out var total)
                 && long.TryParse(total, NumberStyles.None, CultureInfo.InvariantCulture, out var value))
@@ -291,7 +291,7 @@ internal sealed class DemoMessengerAdapter(IMessengerAdapter inner, TimeProvider
             }
             var media = await inner.ResolveMediaAsync(attachment.MediaId, cancellationToken)
                 .ConfigureAwait(false);
-            if (media.State is MessengerMediaState.Available or MessengerMediaState.Resolved)
+            if (media.State is MessengerMediaState.Resolved)
             {
                 return true;
             }
@@ -310,14 +310,19 @@ internal sealed class DemoMessengerAdapter(IMessengerAdapter inner, TimeProvider
         => new(
             NoticePrefix + conversationId,
             conversationId,
-            TimelineEventKind.System,
+            TimelineEventKind.SystemNotice,
             at,
+            SenderId: null,
+            SenderDisplayName: null,
+            IsFromOwner: false,
             Content: Text(DemoRules.OlderMessengerItems(
                 older.Readable,
                 older.Notifications,
                 older.Other)),
-            IsMeaningful: false,
-            ShowsWhenDeleted: false,
+            RelatedEventId: null,
+            IsEdited: false,
+            IsDeleted: false,
+            ExpiresAt: null,
             AppFields: new ReadOnlyDictionary<string, string>(new Dictionary<string, string>
             {
                 [OlderTotalField] = older.Total.ToString(CultureInfo.InvariantCulture),

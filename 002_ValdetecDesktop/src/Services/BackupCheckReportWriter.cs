@@ -125,8 +125,8 @@ public static class BackupCheckReportWriter
         // Any verdict other than these two gets the problems style.
         var verdictClass = report.Verdict switch
         {
-            BackupCheckVerdict.Verified => "verdict",
-            BackupCheckVerdict.NecessaryChangedFiles => "verdict notes",
+            BackupCheckVerdict.Healthy => "verdict",
+            BackupCheckVerdict.HealthyWithNotes => "verdict notes",
             _ => "verdict problems",
         };
         html.Append("<div class=\"").Append(verdictClass).Append("\"><strong>").Append(E(report.Headline)).Append("</strong><br>")

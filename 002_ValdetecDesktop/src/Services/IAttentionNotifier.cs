@@ -5,6 +5,9 @@ namespace Valdetec.Desktop.Services;
 /// </summary>
 public interface IAttentionNotifier
 {
+    /// <summary>Whether the program's window is where the user is now, so no alert is needed.</summary>
+    bool IsAppInForeground { get; }
+
     void Notify(string title, string message, AttentionKind kind);
 }
 
@@ -16,6 +19,9 @@ public sealed class NoAttentionNotifier : IAttentionNotifier
     private NoAttentionNotifier()
     {
     }
+
+    /// <summary>Without notifications the window cannot be watched either, so it never counts as in front.</summary>
+    public bool IsAppInForeground => false;
 
     public void Notify(string title, string message, AttentionKind kind)
     {

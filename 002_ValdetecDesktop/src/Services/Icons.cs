@@ -169,9 +169,9 @@ public static class Icons
         CategoryId.VoiceMemos => Symbol.Mic,            // waveform
         CategoryId.Calendar => Symbol.CalendarMonth,    // calendar
         CategoryId.Browsers => Symbol.CompassNorthwest,          // safari
-        CategoryId.RecoveredItems => Symbol.Archive,    // trash.fill
-        CategoryId.HealthData => Symbol.Heart,          // heart.fill
-        CategoryId.OtherAppData => Symbol.ShoppingBag,  // externaldrive — без привязки к типу
+        CategoryId.Recovered => Symbol.Archive,    // trash.fill
+        CategoryId.Health => Symbol.Heart,          // heart.fill
+        CategoryId.MoreData => Symbol.ShoppingBag,  // externaldrive — без привязки к типу
         _ => Symbol.Tag,
     };
 
@@ -187,9 +187,9 @@ public static class Icons
         CategoryId.VoiceMemos => "Voice Memos",
         CategoryId.Calendar => "Calendar",
         CategoryId.Browsers => "Browsers",
-        CategoryId.RecoveredItems => "Deleted items",
-        CategoryId.HealthData => "Health",
-        CategoryId.OtherAppData => "More data",
+        CategoryId.Recovered => "Deleted items",
+        CategoryId.Health => "Health",
+        CategoryId.MoreData => "More data",
         _ => category.ToString(),
     };
 
@@ -197,10 +197,10 @@ public static class Icons
     public static Symbol ForKind(NodeKind kind) => kind switch
     {
         NodeKind.Backup => Symbol.Backpack,             // externaldrive — резервная копия
-        NodeKind.Category => Symbol.Tag,               // folder.badge.magnifyingglass → ярлык категории
+        NodeKind.Group => Symbol.Tag,                  // folder.badge.magnifyingglass → ярлык категории
         NodeKind.Domain => Symbol.AppFolder,            // folder
         NodeKind.Directory => Symbol.Folder,            // folder
-        NodeKind.Archive => Symbol.Folder,              // тот же тип ресурса — папка
+        NodeKind.SynthesizedDirectory => Symbol.Folder,             // тот же тип ресурса — папка
         NodeKind.Symlink => Symbol.Link,                // link.badge.plus
         _ => Symbol.Document,                           // doc — файл до распознавания
     };

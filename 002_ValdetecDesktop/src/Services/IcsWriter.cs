@@ -311,14 +311,14 @@ public static partial class IcsWriter {
 
             var line = new StringBuilder("ATTENDEE").Append(CommonName(person.Name));
             string? role = person.Role switch {
-                CalendarParticipantRole.RequiredParticipant => "REQ-PARTICIPANT",
-                CalendarParticipantRole.OptionalParticipant => "OPT-PARTICIPANT",
-                CalendarParticipantRole.Chairperson => "CHAIR",
+                CalendarParticipantRole.Required => "REQ-PARTICIPANT",
+                CalendarParticipantRole.Optional => "OPT-PARTICIPANT",
+                CalendarParticipantRole.Chair => "CHAIR",
                 CalendarParticipantRole.NonParticipant => "NON-PARTICIPANT",
                 _ => null,
             };
             string? status = person.Status switch {
-                CalendarParticipantStatus.NeedsAction => "NEEDS-ACTION",
+                CalendarParticipantStatus.Pending => "NEEDS-ACTION",
                 CalendarParticipantStatus.Accepted => "ACCEPTED",
                 CalendarParticipantStatus.Declined => "DECLINED",
                 CalendarParticipantStatus.Tentative => "TENTATIVE",

@@ -56,21 +56,21 @@ internal static class MessengerEventPresentation
 
     public static string CompletenessSentence(MessengerCompleteness completeness) => completeness switch
     {
-        MessengerCompleteness.ImportedCompleteHistory =>
+        MessengerCompleteness.CompleteLocalStore =>
             "Every message this iPhone kept for this chat is included.",
-        MessengerCompleteness.PartialLocalCache =>
+        MessengerCompleteness.PartialSynchronizedCache =>
             "Only part of the history is included. This app keeps older messages online, and the iPhone had only a recent copy.",
-        MessengerCompleteness.LocalMessagesServerMediaMissing =>
+        MessengerCompleteness.PartiallyEvictedMedia =>
             "All messages the iPhone kept are included. Some photos, videos or files were stored only online and could not be included.",
-        MessengerCompleteness.ServerBackedNoLocalCache =>
+        MessengerCompleteness.CloudOnly =>
             "This app keeps its history online, so the backup has little or none of it.",
-        MessengerCompleteness.LocalMessagesEndToEndEncrypted =>
+        MessengerCompleteness.ProtectedKeyUnavailable =>
             "Some of this history is locked by the app and could not be read.",
-        MessengerCompleteness.LiveObservationOnly =>
+        MessengerCompleteness.UnknownSchema =>
             "This app's history was read on a best-effort basis.",
-        MessengerCompleteness.AppInstalledNoConversationsDiscovered =>
+        MessengerCompleteness.LocalStoreNotBackedUp =>
             "This app's message history was not part of the iPhone backup.",
-        MessengerCompleteness.NotificationDerivedFragments =>
+        MessengerCompleteness.NotificationCopiesOnly =>
             "These chats were rebuilt from the app's notifications on this iPhone: messages it alerted you to, your messages someone reacted to, and the photos it saved. The app's own chat history was not part of the iPhone backup, so most messages are missing.",
 
         _ => "This app's history was read on a best-effort basis."
@@ -85,14 +85,14 @@ internal static class MessengerEventPresentation
         TimelineEventKind.Deletion => "deleted message",
         TimelineEventKind.Attachment => "attachment",
         TimelineEventKind.Call => "call",
-        TimelineEventKind.MembershipChange => "membership change",
+        TimelineEventKind.Membership => "membership change",
         TimelineEventKind.Poll => "poll",
         TimelineEventKind.Location => "location",
-        TimelineEventKind.SharedContent => "shared post",
-        TimelineEventKind.ConversationStateChange => "conversation update",
-        TimelineEventKind.StoryReference => "story or status",
+        TimelineEventKind.SharedPost => "shared post",
+        TimelineEventKind.SystemNotice => "conversation update",
+        TimelineEventKind.StoryOrStatus => "story or status",
         TimelineEventKind.ChannelPost => "channel post",
-        TimelineEventKind.Other => "other",
+        TimelineEventKind.Unknown => "other",
         _ => "other"
     };
 
@@ -131,15 +131,15 @@ internal static class MessengerEventPresentation
             // A tombstone carries no text; say what happened rather than the generic line.
             TimelineEventKind.Deletion => "Message deleted",
             TimelineEventKind.Call => "Call",
-            TimelineEventKind.MembershipChange => "Conversation update",
-            TimelineEventKind.ConversationStateChange => "Conversation update",
+            TimelineEventKind.Membership => "Conversation update",
+            TimelineEventKind.SystemNotice => "Conversation update",
             TimelineEventKind.Reaction => "Reaction",
             TimelineEventKind.Attachment => item.Content?.Attachments.Count > 0 ? string.Empty : "Attachment",
             TimelineEventKind.Location => "Shared a location",
             TimelineEventKind.Poll => "Poll",
-            TimelineEventKind.StoryReference => "Replied to a story",
-            TimelineEventKind.SharedContent => "Shared a post",
-            TimelineEventKind.Other => item.AppFields.TryGetValue("contentLabel", out var contentLabel) && !string.IsNullOrWhiteSpace(contentLabel) ? contentLabel : "Valdetec can't show this kind of message yet",
+            TimelineEventKind.StoryOrStatus => "Replied to a story",
+            TimelineEventKind.SharedPost => "Shared a post",
+            TimelineEventKind.Unknown => item.AppFields.TryGetValue("contentLabel", out var contentLabel) && !string.IsNullOrWhiteSpace(contentLabel) ? contentLabel : "Valdetec can't show this kind of message yet",
             // An edit without the revised text has nothing of its own to show.
             TimelineEventKind.Edit => "Edited a message",
             // A channel post without text is media only; the attachment row carries it.

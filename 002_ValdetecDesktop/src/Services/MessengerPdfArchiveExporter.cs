@@ -91,7 +91,7 @@ public static class MessengerPdfArchiveExporter
                     // recorded as skipped.
                     if (appConversationCount == 0)
                         throw new MessengerContentUnavailableException(
-                            MessengerSchemaState.Unsupported,
+                            MessengerSchemaState.DatabaseAbsent,
                             "No locally stored structured conversations were reported.");
                     var probe = await source.Adapter.ProbeAsync(cancellationToken).ConfigureAwait(false);
                     // Totals change only after an app has fully exported and been probed, so an
@@ -295,7 +295,7 @@ public static class MessengerPdfArchiveExporter
             return string.Equals(selection.QuerySignature, signature, StringComparison.Ordinal);
         string prefix = conversationId + "/";
         return selection.Included.Any(key => key.App == app
-            && key.Kind == MessengerSelectionKind.Events
+            && key.Kind == MessengerSelectionKind.Event
             && key.Id.StartsWith(prefix, StringComparison.Ordinal));
     }
 

@@ -202,7 +202,7 @@ public static class MessengerPdfExporter
             _isGroup = conversation.Kind switch
             {
                 MessengerConversationKind.Direct => false,
-                MessengerConversationKind.Group or MessengerConversationKind.Community => true,
+                MessengerConversationKind.Group or MessengerConversationKind.Channel => true,
                 _ => conversation.Participants.Count > 1
             };
             (_pageWidth, _pageHeight) = PdfPaper.Points(options.Paper);

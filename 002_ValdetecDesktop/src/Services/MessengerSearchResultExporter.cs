@@ -296,7 +296,7 @@ public static class MessengerSearchResultExporter
                                     return contains.ExecuteScalar() is not null;
                                 },
                                 cancellationToken,
-                                tracking: null,
+                                resolveName: null,
                                 pdf).ConfigureAwait(false);
                             appConversationCount++;
                             appEventCount += result.EventCount;

@@ -1,11 +1,7 @@
 using System.IO.Compression;
 using System.Security;
-using Valdetec.Core.Cloud;
-using Valdetec.Core.Content;
 using Valdetec.Core.Devices;
-using Valdetec.Core.Evidence.OriginalBytes;
 using Valdetec.Core.Messaging;
-using Valdetec.Core.Transfer.Evidence;
 
 namespace Valdetec.Desktop.Services;
 

@@ -1,7 +1,9 @@
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Files;
 using Valdetec.Core.Messaging;
+using Valdetec.Core.Errors;
 using Valdetec.Core.Plist;
+using Valdetec.Infrastructure.Plist;
 
 namespace Valdetec.Desktop.Services;
 
@@ -63,7 +65,7 @@ internal sealed class MessengerThemePreferenceReader(IBackupCatalog catalog, IBa
 
     private async Task<MessengerRecoveredTheme?> ReadOneAsync(BackupEntry entry, CancellationToken cancellationToken)
     {
-        Stream stream = await files.OpenAsync(entry, cancellationToken).ConfigureAwait(false);
+        Stream stream = await files.OpenReadAsync(entry, cancellationToken).ConfigureAwait(false);
         await using (stream)
         {
             // The buffer is sized from the catalog entry. A stream shorter than that throws
@@ -73,15 +75,15 @@ internal sealed class MessengerThemePreferenceReader(IBackupCatalog catalog, IBa
             catch (EndOfStreamException) { return null; }
 
             PlistValue value;
-            try { value = PlistDecoder.Decode(data); }
-            catch (PlistFormatException) { return null; }
-            if (value is not PlistDictionary root) return null;
+            try { value = PlistDocumentReader.Read(data, null, entry.RelativePath); }
+            catch (BackupFormatException) { return null; }
+            if (value is not PlistDict root) return null;
 
             // Keys are tried in array order and the first one present decides. An unrecognised
             // value there gives null without trying later keys.
             foreach (string key in PreferenceKeys)
             {
-                if (RootDictionaryParser.Entries(root).TryGetValue(key, out PlistValue? raw))
+                if (root.Items.TryGetValue(key, out PlistValue? raw))
                 {
                     if (Decode(raw) is { } theme)
                         return new MessengerRecoveredTheme(theme, key);

@@ -263,7 +263,28 @@ public sealed partial class OperationHandle : ObservableObject, IDisposable
     }
 
     [RelayCommand(CanExecute = nameof(IsFinished))]
-    public void Dismiss() => _tracker.Remove(this);
+    public void Dismiss()
+    {
+        IsClosedByUser = true;
+        _tracker.Remove(this);
+    }
+
+    /// <summary>Whether the user took the row away from the tray.</summary>
+    public bool IsClosedByUser { get; private set; }
+
+    /// <summary>
+    /// Ends a run the user closed without an outcome of its own: it leaves the tray without a
+    /// summary, as if it never ran.
+    /// </summary>
+    public void Abandon()
+    {
+        using (_gate.EnterScope())
+        {
+            if (!IsFinished)
+                State = OperationState.Cancelled;
+        }
+        _tracker.Remove(this);
+    }
 
     /// <summary>
     /// Raise the elapsed-time display once a second. Elapsed time is the only property that moves

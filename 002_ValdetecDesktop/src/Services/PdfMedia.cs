@@ -79,7 +79,7 @@ internal sealed class PdfPictureCache(string folder, BackupSession? session) : I
         CancellationToken cancellationToken)
     {
         // Any other media state is never opened, and the null is cached like any other failure.
-        if (media.State is not (MessengerMediaState.Available or MessengerMediaState.Downloadable)) return null;
+        if (media.State is not (MessengerMediaState.Resolved or MessengerMediaState.CachedPreview)) return null;
         var bytes = await ReadAsync(adapter, media, cancellationToken).ConfigureAwait(false);
         if (bytes is null) return null;
 

@@ -40,6 +40,12 @@ internal sealed class PdfPages : IDisposable
     public SKPaint Stripe { get; } = new() { Color = new SKColor(0xF8, 0xF8, 0xF6), IsAntialias = true };
     public SKPaint Accent { get; } = new() { Color = new SKColor(0x08, 0x7F, 0x7A), IsAntialias = true };
 
+    /// <summary>A4 portrait with the margin the other reports use; the title runs in the footer.</summary>
+    public PdfPages(Stream output, string title, IReadOnlyList<string>? languages = null)
+        : this(output, A4Short, A4Long, 44, title, languages)
+    {
+    }
+
     public PdfPages(Stream output, float width, float height, float margin, string footer,
         IReadOnlyList<string>? languages = null)
     {

@@ -17,5 +17,5 @@ internal sealed record RecycleCheck(string? Refusal, string Question = "", long 
     /// <summary>
     /// The cancel button reads "Keep it", so declining leaves the backup in place.
     /// </summary>
-    public ConfirmDialogViewModel Dialog() => new(Title, Question, MoveLabel, Destructive: true, Cancel: KeepLabel);
+    public ConfirmDialogViewModel Dialog() => new(Title, Question, MoveLabel, destructive: true, denyLabel: KeepLabel);
 }

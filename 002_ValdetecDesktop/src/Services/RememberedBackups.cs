@@ -61,7 +61,7 @@ internal sealed record RememberedBackup(
         ManifestSchemaVersion: null,
         ProtectionAssessed: false,
         Date,
-        new DeviceInfo(Name, DisplayName, ProductType, ProductName, ProductVersion: null, ActivationState: null, SerialNumber: null, Udid),
+        new DeviceInfo(Name, DisplayName, ProductType, ProductName, ProductVersion: null, BuildVersion: null, SerialNumber: null, Udid),
         ManifestDbLength,
         ManifestDbLastWriteUtc,
         Array.Empty<BackupWarning>());

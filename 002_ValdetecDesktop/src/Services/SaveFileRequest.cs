@@ -20,6 +20,13 @@ public sealed record SaveFileRequest(string Title, string SuggestedName, string 
                 extension.TrimStart('.').ToUpperInvariant() + " file");
     }
 
+    /// <summary>The chosen path, with this request's extension added when the path does not end in it.</summary>
+    public string WithExtension(string path)
+    {
+        ArgumentNullException.ThrowIfNull(path);
+        return Extension.Length == 0 || path.EndsWith(Extension, StringComparison.OrdinalIgnoreCase) ? path : path + Extension;
+    }
+
     /// <summary>
     /// The name an app recorded for a file, when it has one, keeping the stored file's extension
     /// when the recorded name lacks it; otherwise the stored name.

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Text.Json;
+using Valdetec.Desktop.Demo;
 using Valdetec.Infrastructure.Storage;
 
 namespace Valdetec.Desktop.Services;
@@ -214,6 +215,33 @@ public sealed class SettingsStore
             break;
         }
         return store;
+    }
+
+    /// <summary>
+    /// Turns off, before anything reads them, the settings this edition does not allow: device
+    /// changes and automatic backups on connect, so a settings file from another edition cannot
+    /// switch them on. The file is saved only when something was turned off.
+    /// </summary>
+    public void ApplyStartupHardening()
+    {
+        var changed = false;
+        if (EnableDeviceChanges && !DemoEdition.AllowsDeviceChanges)
+        {
+            EnableDeviceChanges = false;
+            changed = true;
+        }
+        if (!DemoEdition.AllowsAutomaticBackups)
+        {
+            foreach (var (udid, record) in _devices.ToArray())
+            {
+                if (!record.AutoBackup)
+                    continue;
+                _devices[udid] = record with { AutoBackup = false };
+                changed = true;
+            }
+        }
+        if (changed)
+            Save();
     }
 
     /// <summary>

@@ -473,7 +473,7 @@ public static partial class TranscriptExporter
     /// <summary>One attachment, with whatever its state explains.</summary>
     private static string Describe(MessageAttachment attachment) => attachment.State switch {
         AttachmentState.Available => attachment.Name,
-        AttachmentState.NotInBackup => attachment.IsInICloud
+        AttachmentState.MissingFromBackup => attachment.IsInICloud
             ? attachment.Name + " — kept in iCloud, not on the iPhone"
             : attachment.Name + " — not in this backup",
         AttachmentState.Locked => attachment.Name + " — locked to its device",
@@ -743,7 +743,7 @@ public static partial class TranscriptExporter
         CancellationToken cancellationToken, ExportDateRange? dates = null, HandleResolver? names = null) {
         ArgumentNullException.ThrowIfNull(provider);
         ArgumentNullException.ThrowIfNull(conversations);
-        var counts = await WriteAtomicAsync(path, async output => {
+        (long Conversations, long Messages) counts = await WriteAtomicAsync(path, async output => {
             long conversationCount = 0, messageCount = 0;
             // The same byte-order mark and CRLF row ends as the per-conversation CSV.
             await using var writer = new StreamWriter(output, new UTF8Encoding(true), bufferSize: -1, leaveOpen: true) {

@@ -15,7 +15,7 @@ internal static class ActivityLooks
     public static string Title(ActivityKind kind) => kind switch
     {
         ActivityKind.Message => "Messages",
-        ActivityKind.OtherApp => "Other apps",
+        ActivityKind.Messenger => "Other apps",
         ActivityKind.Call => "Calls",
         ActivityKind.Voicemail => "Voicemail",
         ActivityKind.Photo => "Photos",
@@ -27,11 +27,11 @@ internal static class ActivityLooks
     public static Symbol Icon(ActivityKind kind) => kind switch
     {
         ActivityKind.Message => Symbol.Chat,
-        ActivityKind.OtherApp => Symbol.ChatMultiple,
+        ActivityKind.Messenger => Symbol.ChatMultiple,
         ActivityKind.Call => Symbol.Call,
         ActivityKind.Voicemail => Symbol.Voicemail,
         ActivityKind.Photo => Symbol.Image,
-        ActivityKind.Note => Symbol.TaskListSquareLtr,
+        ActivityKind.Note => Icons.Notes,
         _ => Symbol.Globe,
     };
 
@@ -39,12 +39,12 @@ internal static class ActivityLooks
     public static CategoryTint Tint(ActivityKind kind) => kind switch
     {
         ActivityKind.Message => CategoryPalette.For(CategoryId.Messages),
-        ActivityKind.OtherApp => CategoryPalette.Messengers,
-        ActivityKind.Call => CategoryPalette.For(CategoryId.Phone),
+        ActivityKind.Messenger => CategoryPalette.Messengers,
+        ActivityKind.Call => CategoryPalette.For(CategoryId.CallHistory),
         ActivityKind.Voicemail => CategoryPalette.For(CategoryId.Voicemail),
-        ActivityKind.Photo => CategoryPalette.For(CategoryId.Media),
+        ActivityKind.Photo => CategoryPalette.For(CategoryId.Photos),
         ActivityKind.Note => CategoryPalette.For(CategoryId.Notes),
-        _ => CategoryPalette.For(CategoryId.WebHistory),
+        _ => CategoryPalette.For(CategoryId.Safari),
     };
 
     /// <summary>How many of it, as it reads: "30 messages", "1 note".</summary>
@@ -53,7 +53,7 @@ internal static class ActivityLooks
         (string one, string many) = kind switch
         {
             ActivityKind.Message => ("message", "messages"),
-            ActivityKind.OtherApp => ("message in another app", "messages in other apps"),
+            ActivityKind.Messenger => ("message in another app", "messages in other apps"),
             ActivityKind.Call => ("call", "calls"),
             ActivityKind.Voicemail => ("voicemail", "voicemails"),
             ActivityKind.Photo => ("photo or video", "photos and videos"),

@@ -78,10 +78,10 @@ public sealed class AttachmentChipViewModel : ViewModelBase, IDisposable
     public string? StateNote => _attachment.State switch
     {
         AttachmentState.Available => null,
-        AttachmentState.Deferred => _attachment.IsInICloud
+        AttachmentState.MissingFromBackup => _attachment.IsInICloud
             ? "kept in iCloud, not on the iPhone"
             : "not in this backup",
-        AttachmentState.Encrypted => "locked to its device",
+        AttachmentState.Locked => "locked to its device",
         _ => "damaged"
     };
 

@@ -117,7 +117,7 @@ public sealed partial class BackupCheckViewModel : ViewModelBase
 
     public bool IsHealthy => Report?.Verdict == BackupCheckVerdict.Healthy;
 
-    public bool HasNotes => Report?.Verdict == BackupCheckVerdict.Notes;
+    public bool HasNotes => Report?.Verdict == BackupCheckVerdict.HealthyWithNotes;
 
     public bool HasProblems => Report?.Verdict == BackupCheckVerdict.Problems;
 
@@ -125,7 +125,7 @@ public sealed partial class BackupCheckViewModel : ViewModelBase
     public Symbol VerdictSymbol => Report?.Verdict switch
     {
         BackupCheckVerdict.Healthy => Symbol.ShieldCheckmark,
-        BackupCheckVerdict.Notes => Symbol.ShieldError,
+        BackupCheckVerdict.HealthyWithNotes => Symbol.ShieldError,
         _ => Symbol.ShieldDismiss,
     };
 
@@ -181,7 +181,15 @@ public sealed partial class BackupCheckViewModel : ViewModelBase
             return;
         }
 
-        OperationHandle operation = new("Checking the backup", _session.PathShownToUser);
+        // The card's own tracker stands in where no session services were handed over.
+        OperationHandle? operation = Services is { } services
+            ? services.TryStartOperation("Checking the backup", _session.Descriptor.Location.Root)
+            : (_localTracker ??= new OperationTracker()).Start("Checking the backup", _session.Descriptor.Location.Root);
+        if (operation is null)
+        {
+            return;
+        }
+
         Operation = operation;
         // Cleared so the first report of every run posts its phase wording, even if the previous
         // run ended in the same phase.
@@ -202,11 +210,11 @@ public sealed partial class BackupCheckViewModel : ViewModelBase
                 .ConfigureAwait(true);
 
             ShowReport(report);
-            operation.Complete($"{report.Headline} {BackupCheckSummary.Outcome(report.Verdict)}");
+            operation.Complete($"{report.Headline} {BackupCheckSummary.VerdictText(report)}");
             Message = report.Verdict switch
             {
                 BackupCheckVerdict.Healthy => "Every file your iPhone listed is here and the backup finished.",
-                BackupCheckVerdict.Notes => "Nothing is wrong with the files themselves, but part of them can go back only to the original device.",
+                BackupCheckVerdict.HealthyWithNotes => "Nothing is wrong with the files themselves, but part of them can go back only to the original device.",
                 _ => "The backup is not safe to restore from.",
             };
         }
@@ -365,7 +373,7 @@ public sealed partial class BackupCheckViewModel : ViewModelBase
         // Only the per-file phases have a measurable fraction, and only when the total is above
         // zero, so an empty list never divides by zero. For example, 250 of 1,000 files gives
         // 0.25. The clamp holds a count that overshoots its total at 1.
-        double? fraction = value.Phase is BackupCheckPhase.Present or BackupCheckPhase.Keys && value.FilesTotal > 0
+        double? fraction = value.Phase is BackupCheckPhase.Files or BackupCheckPhase.Decryption && value.FilesTotal > 0
             ? Math.Clamp(value.FilesChecked / (double)value.FilesTotal, 0d, 1d)
             : null;
         return new OperationProgress(
@@ -382,9 +390,9 @@ public sealed partial class BackupCheckViewModel : ViewModelBase
     private string PhaseText(BackupCheckProgress value) => value.Phase switch
     {
         BackupCheckPhase.Markers => MarkersPhase,
-        BackupCheckPhase.ManifestDb => $"Checking the backup's file list for damage ({SizeFormat.Bytes(_session.Descriptor.ManifestDbLength)}). The bar pauses until this finishes, usually a few seconds.",
-        BackupCheckPhase.Listed => "Listing the backup folder",
-        BackupCheckPhase.Present => "Checking every file your iPhone listed is in the backup folder",
+        BackupCheckPhase.ManifestIntegrity => $"Checking the backup's file list for damage ({SizeFormat.Bytes(_session.Descriptor.ManifestDbLength)}). The bar pauses until this finishes, usually a few seconds.",
+        BackupCheckPhase.Inventory => "Listing the backup folder",
+        BackupCheckPhase.Files => "Checking every file your iPhone listed is in the backup folder",
         _ => "Testing that every encrypted file opens with this backup's password",
     };
 }

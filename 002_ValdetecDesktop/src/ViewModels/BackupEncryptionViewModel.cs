@@ -35,6 +35,12 @@ public sealed partial class BackupEncryptionViewModel : ViewModelBase
     public bool IsWaitingForSwitch => !DeviceChangeFeatures.IsEnabled(_services.Settings);
 
     /// <summary>
+    /// The card is offered once device changes are switched on and the iPhone has said whether it
+    /// encrypts its backups; until then the page shows the switch hint instead.
+    /// </summary>
+    public bool IsOffered => !IsWaitingForSwitch && _device.WillEncrypt is not null;
+
+    /// <summary>
     /// WillEncrypt is a nullable bool. When it is unknown, both IsOn and IsOff are false, so no
     /// change command can run.
     /// </summary>
@@ -55,7 +61,7 @@ public sealed partial class BackupEncryptionViewModel : ViewModelBase
             + " with a password you choose.";
 
     /// <summary>Why a change has to wait while there is one to wait for, otherwise null.</summary>
-    public string? BusyNote => _device.State is DeviceUiState.Preparing or DeviceUiState.Running
+    public string? BusyNote => _device.State is DeviceUiState.BackingUp or DeviceUiState.Restoring
         ? "Encryption can be changed once the backup has finished — a phone must not change its keys"
             + " in the middle of one."
         : null;
@@ -281,7 +287,7 @@ public sealed partial class BackupEncryptionViewModel : ViewModelBase
                 current = remembered;
             }
 
-            handle.EnterPhase("Connecting to " + Name, determinate: true);
+            handle.EnterPhase("Connecting to " + Name);
             await using var connection = await _services.Connector
                 .ConnectAsync(_device.Serial, handle.CancellationToken).ConfigureAwait(true);
 
@@ -295,7 +301,7 @@ public sealed partial class BackupEncryptionViewModel : ViewModelBase
             }
 
             WorkingText = Waiting(BackupPasswordChangeStage.Sending);
-            handle.EnterPhase(WorkingText, determinate: true);
+            handle.EnterPhase(WorkingText);
             // Progress<T> posts each report to the context it was created on, so a report can
             // arrive after the finally block has run. The IsWorking check stops such a late report
             // from bringing the wait text back.
@@ -304,7 +310,7 @@ public sealed partial class BackupEncryptionViewModel : ViewModelBase
                 if (IsWorking)
                 {
                     WorkingText = Waiting(p.Stage);
-                    handle.EnterPhase(WorkingText, determinate: true);
+                    handle.EnterPhase(WorkingText);
                 }
             });
 

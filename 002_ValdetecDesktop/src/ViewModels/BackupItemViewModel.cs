@@ -115,7 +115,7 @@ public sealed class BackupItemViewModel : ViewModelBase
     public CategoryTint Tint => CategoryPalette.ForName(Descriptor.Device.Udid ?? Descriptor.Device.DisplayLabel);
 
     /// <summary>The Lock symbol: closed when the backup is encrypted, open when it is not.</summary>
-    public Symbol LockSymbol => Descriptor.IsEncrypted ? Symbol.Lock : Symbol.LockOpen;
+    public Symbol LockSymbol => Descriptor.IsEncrypted ? Symbol.LockClosed : Symbol.LockOpen;
 
     /// <summary>
     /// The completion symbol — a checkmark when the backup is complete, an info symbol otherwise.
@@ -129,8 +129,8 @@ public sealed class BackupItemViewModel : ViewModelBase
     public string CompletenessText =>
         Descriptor.Completion switch
         {
-            BackupCompletion.Complete => "Complete backup",
-            BackupCompletion.Incomplete => "Incomplete backup",
+            BackupCompletion.Finished => "Complete backup",
+            BackupCompletion.NotFinished => "Incomplete backup",
             _ => "May be incomplete"
         };
 
@@ -140,7 +140,7 @@ public sealed class BackupItemViewModel : ViewModelBase
     public string StateText =>
         Descriptor.Completion switch
         {
-            BackupCompletion.Incomplete => "Backup did not finish",
+            BackupCompletion.NotFinished => "Backup did not finish",
             BackupCompletion.Unknown => "Can't tell if it finished",
             _ => Descriptor.IsEncrypted ? "Encrypted" : "Not encrypted"
         };

@@ -289,7 +289,7 @@ public sealed partial class BackupRekeyDialogViewModel : DialogViewModelBase<Bac
         try
         {
             string? current = UseRemembered
-                ? await _passwords.TryGetAsync(_rememberedKey!).ConfigureAwait(true)
+                ? await _passwords.TryGetAsync(_rememberedKey!, CancellationToken.None).ConfigureAwait(true)
                 : CurrentPassword;
             // Null means the store could not give back the remembered password. Switching to
             // typing shows the current-password box, so the user can go on without reopening the
@@ -378,7 +378,7 @@ public sealed partial class BackupRekeyDialogViewModel : DialogViewModelBase<Bac
 
         // Stored only once ForgetFolderPasswordAsync has run — it clears the same key, so storing
         // first would have the new password forgotten straight away.
-        bool saved = asked ? await _passwords.TryStoreAsync(FolderKey, NewPassword).ConfigureAwait(true) : asked;
+        bool saved = asked ? await _passwords.TryStoreAsync(FolderKey, NewPassword, CancellationToken.None).ConfigureAwait(true) : asked;
 
         // Clears the typed passwords from the view model once they are no longer needed. These
         // setters also clear Error.
@@ -542,10 +542,10 @@ public sealed partial class BackupRekeyDialogViewModel : DialogViewModelBase<Bac
         string legacy = Fingerprint.Compute(_descriptor);
         // Read before removing, because whether anything was there is what callers report. Once
         // the folder entry is found, the legacy entry is not read. Both are removed either way.
-        bool had = await _passwords.TryGetAsync(FolderKey).ConfigureAwait(true) is not null
-                   || await _passwords.TryGetAsync(legacy).ConfigureAwait(true) is not null;
-        await _passwords.RemoveAsync(FolderKey).ConfigureAwait(true);
-        await _passwords.RemoveAsync(legacy).ConfigureAwait(true);
+        bool had = await _passwords.TryGetAsync(FolderKey, CancellationToken.None).ConfigureAwait(true) is not null
+                   || await _passwords.TryGetAsync(legacy, CancellationToken.None).ConfigureAwait(true) is not null;
+        await _passwords.RemoveAsync(FolderKey, CancellationToken.None).ConfigureAwait(true);
+        await _passwords.RemoveAsync(legacy, CancellationToken.None).ConfigureAwait(true);
         return had;
     }
 

@@ -81,8 +81,8 @@ internal static class BackupSearchSections
     public static Symbol Icon(BackupSearchSection section) => section switch
     {
         BackupSearchSection.Messengers => Icons.Messengers,
-        BackupSearchSection.Apps => Icons.Apps,
-        BackupSearchSection.Files => Icons.FileSystem,
+        BackupSearchSection.Apps => Icons.AppMark,
+        BackupSearchSection.Files => Icons.Files,
         _ => Category(section) is { } category
             ? Icons.ForCategory(category)
             : Symbol.Document,
@@ -92,8 +92,8 @@ internal static class BackupSearchSections
     public static CategoryTint Tint(BackupSearchSection section) => section switch
     {
         BackupSearchSection.Messengers => CategoryPalette.ForPage(Icons.Messengers),
-        BackupSearchSection.Apps => CategoryPalette.ForPage(Icons.Apps),
-        BackupSearchSection.Files => CategoryPalette.ForPage(Icons.FileSystem),
+        BackupSearchSection.Apps => CategoryPalette.ForPage(Icons.AppMark),
+        BackupSearchSection.Files => CategoryPalette.ForPage(Icons.Files),
         _ => Category(section) is { } category
             ? CategoryPalette.For(category)
             : CategoryPalette.ForPage(Symbol.Document),

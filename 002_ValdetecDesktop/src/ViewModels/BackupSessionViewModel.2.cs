@@ -441,11 +441,9 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
     /// </summary>
     private static int WarmupPriority(SessionNavItemViewModel item) => item.Category switch
     {
-        CategoryId.Files => 0,
         CategoryId.Messages => 1,
         CategoryId.Notes => 2,
-        CategoryId.Reminders => 3,
-        CategoryId.Apps => 4,
+        CategoryId.MoreData => 3,
         CategoryId.Calls => 5,
         CategoryId.Contacts => 6,
         CategoryId.Calendar => 7,

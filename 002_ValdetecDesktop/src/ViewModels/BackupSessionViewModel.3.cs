@@ -206,6 +206,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                     await DisposePageAsync(page).ConfigureAwait(true);
                 }
             },
+            () => _activity?.DisposeAsync() ?? ValueTask.CompletedTask,
             () => Session.DisposeAsync()).ConfigureAwait(true);
     }
 

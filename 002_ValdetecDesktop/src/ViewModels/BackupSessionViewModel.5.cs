@@ -13,7 +13,6 @@ using CommunityToolkit.Mvvm.Input;
 using Valdetec.Core.Activity;
 using Valdetec.Core.Backups;
 using Valdetec.Core.Categories;
-using Valdetec.Core.Categories.Queries;
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Files;
 using SkiaSharp;
@@ -68,7 +67,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
         // clash renames the new file and leaves the existing one.
         ExtractionRequest request = new(
             [Session.Catalog.Root.Id], folder, CollisionPolicy.RenameNew, SymlinkPolicy.RecreateInsideBackup,
-            IncludeHidden: true, Layout: ExtractionLayout.Nested);
+            Layout: ExtractionLayout.Nested);
         // With no byte total the fraction is null rather than a division by zero. For example, 250
         // of 1000 bytes reports 0.25.
         DirectProgress<ExtractionProgress> step = new(detail => progress.Report(new OperationProgress(
@@ -337,7 +336,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                     await RevealRowAsync(CategoryId.Safari, bookmark.Index).ConfigureAwait(true);
                     break;
                 case BackupSearchHit<RecoveredItem> recovered:
-                    await RevealRowAsync(CategoryId.Deleted, recovered.Index).ConfigureAwait(true);
+                    await RevealRowAsync(CategoryId.Recovered, recovered.Index).ConfigureAwait(true);
                     break;
                 case BackupSearchHit<CalendarEvent> calendarEvent:
                     if (await ShowCategoryAsync(CategoryId.Calendar).ConfigureAwait(true) is CalendarPageViewModel calendar)
@@ -349,7 +348,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                     await ShowHealthRecordAsync(record.Item).ConfigureAwait(true);
                     break;
                 case BackupSearchHit<DataSetMatch> data:
-                    if (await ShowCategoryAsync(CategoryId.DataSets).ConfigureAwait(true) is MoreDataPageViewModel dataPage)
+                    if (await ShowCategoryAsync(CategoryId.MoreData).ConfigureAwait(true) is MoreDataPageViewModel dataPage)
                     {
                         await dataPage.RevealAsync(data.Item.DataSet, data.Item.Row).ConfigureAwait(true);
                     }

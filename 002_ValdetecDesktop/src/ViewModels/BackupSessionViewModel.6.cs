@@ -40,9 +40,9 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
         else
             section.MarkUnavailable(nav.Reason ?? nav.Availability switch
             {
-                CategoryAvailability.Unsupported => "The backup holds none.",
-                CategoryAvailability.NeedsBackupPassword => "It is locked to the iPhone it came from.",
-                CategoryAvailability.Unreadable => "Its file in the backup cannot be read.",
+                CategoryAvailability.Empty => "The backup holds none.",
+                CategoryAvailability.Locked => "It is locked to the iPhone it came from.",
+                CategoryAvailability.Damaged => "Its file in the backup cannot be read.",
                 _ => "This backup does not hold it.",
             });
 

@@ -1,12 +1,12 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using ActivityKind = Valdetec.Core.Activity.ActivityKind;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valdetec.Core.Activity; using Valdetec.Core.Backups;
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Categories;
 using Valdetec.Core.Messaging;
-using Valdetec.Core.People;
 using Valdetec.Core.Sessions;
 using Valdetec.Desktop.Services;
 using FluentIcons.Common;
@@ -178,10 +178,10 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
     /// </summary>
     private static CategoryId? RecordsCategory(ActivityKind kind) => kind switch
     {
-        ActivityKind.Call => CategoryId.Calls,
-        ActivityKind.Contact => CategoryId.Contacts,
-        ActivityKind.InstalledApp => CategoryId.InstalledApps,
-        ActivityKind.WalletPayment => CategoryId.Wallet,
+        ActivityKind.Call => CategoryId.CallHistory,
+        ActivityKind.Voicemail => CategoryId.Voicemail,
+        ActivityKind.Note => CategoryId.Notes,
+        ActivityKind.WebVisit => CategoryId.Safari,
         _ => null
     };
 
@@ -364,7 +364,7 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
             _overviewItem,
             .. session.Categories.Providers.Select(p => new SessionNavItemViewModel(
                 Icons.CategoryTitle(p.Id), Icons.ForCategory(p.Id), p,
-                InstalledApp: FindCategoryApp(p.Id))),
+                installedApp: FindCategoryApp(p.Id))),
             _messengersItem,
             _appsItem,
             _filesItem

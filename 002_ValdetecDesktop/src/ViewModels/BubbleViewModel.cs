@@ -60,13 +60,13 @@ public sealed partial class BubbleViewModel : ViewModelBase
             AppTitle = app.Kind == MessageAppKind.Link ? app.Title ?? app.Url : app.Title;
             AppSubtitle = app.Kind == MessageAppKind.Link ? LinkSite(app) : null;
             AppUrl = app.Url;
-            if (app.Preview is { State: AttachmentState.Present } preview)
+            if (app.Preview is { State: AttachmentState.Available } preview)
             {
                 // This with-expression builds a separate attachment, leaving the stored preview
                 // unchanged. A missing MIME type is labelled image/jpeg.
                 AppPreview = new AttachmentChipViewModel(
                     preview with { MimeType = preview.MimeType ?? "image/jpeg" },
-                    thumbnails, openAttachment, saveAttachment, isFromMe: false);
+                    thumbnails, openAttachment, saveAttachment, fromOwner: false);
             }
         }
         if (message.ReplyTo is { } reply)

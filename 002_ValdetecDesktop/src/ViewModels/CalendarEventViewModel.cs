@@ -144,8 +144,8 @@ public sealed partial class CalendarEventViewModel : System.ComponentModel.INoti
     public bool IsCancelled => string.Equals(Item.Status, "Cancelled", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>Birthday or repeat cue. Timed one-off entries keep their color-bar UI.</summary>
-    public Symbol KindSymbol => IsBirthday ? Symbol.Gift : IsRepeat ? Symbol.ArrowRepeatAll : Symbol.CalendarLtr;
-    public bool ShowKindSymbol => IsBirthday || IsRepeat;
+    public Symbol KindSymbol => IsBirthday ? Symbol.Gift : HasRepeatText ? Symbol.ArrowRepeatAll : Symbol.Calendar;
+    public bool ShowKindSymbol => IsBirthday || HasRepeatText;
 
     /// <summary>Human preview/tooltip text; the visible row keeps its existing framed preview.</summary>
     public string PreviewText =>
@@ -485,7 +485,7 @@ public sealed partial class CalendarEventViewModel : System.ComponentModel.INoti
             CalendarParticipantStatus.Accepted => "Accepted",
             CalendarParticipantStatus.Declined => "Declined",
             CalendarParticipantStatus.Tentative => "Maybe",
-            CalendarParticipantStatus.NeedsAction => "No reply",
+            CalendarParticipantStatus.Pending => "No reply",
             CalendarParticipantStatus.Delegated => "Delegated",
             _ => string.Empty
         };
@@ -493,7 +493,7 @@ public sealed partial class CalendarEventViewModel : System.ComponentModel.INoti
         {
             CalendarParticipantStatus.Accepted => Symbol.Checkmark,
             CalendarParticipantStatus.Declined => Symbol.Dismiss,
-            CalendarParticipantStatus.NeedsAction or CalendarParticipantStatus.Tentative
+            CalendarParticipantStatus.Pending or CalendarParticipantStatus.Tentative
                 => Symbol.CalendarQuestionMark,
             _ => Symbol.PersonCircle
         };

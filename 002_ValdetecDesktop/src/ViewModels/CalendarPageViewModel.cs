@@ -590,7 +590,7 @@ public sealed partial class CalendarPageViewModel : SessionPageViewModel, IDispo
         {
             // Anything short of stored entries gets the unavailable page rather than an
             // enumeration that may throw.
-            if (_provider is null || await _provider.PresenceAsync(cancellationToken) is not CategoryPresence.Entries)
+            if (_provider is null || (await _provider.ProbeAsync(cancellationToken)).Availability is not CategoryAvailability.Available)
             {
                 Unavailable = "This backup has no calendar data.";
                 _all = [];
@@ -651,9 +651,8 @@ public sealed partial class CalendarPageViewModel : SessionPageViewModel, IDispo
             RebuildModeView();
             UpdatePeriodCount();
             SelectionUpdated();
-            // The failure path alone calls EndLoad. A cancellation raised there is ignored, so the
-            // error message still shows.
-            try { _navItem.EndLoad(cancellationToken); } catch (OperationCanceledException) { }
+            // The failure path alone marks the rail row as unreadable, with the same message.
+            _navItem.Apply(new CategoryPresence(CategoryAvailability.Damaged, Unavailable));
         }
         finally
         {
@@ -672,9 +671,9 @@ public sealed partial class CalendarPageViewModel : SessionPageViewModel, IDispo
         {
             return [];
         }
-        var contactPresence = await _contacts.PresenceAsync(cancellationToken);
-        // An Unknown presence is still read. Only a definite absence skips Contacts.
-        if (contactPresence is not (CategoryPresence.Entries or CategoryPresence.Unknown))
+        var contactPresence = (await _contacts.ProbeAsync(cancellationToken)).Availability;
+        // Only Contacts that hold entries are read.
+        if (contactPresence is not CategoryAvailability.Available)
         {
             return [];
         }
@@ -746,12 +745,11 @@ public sealed partial class CalendarPageViewModel : SessionPageViewModel, IDispo
 
     static int AccountOrder(CalendarInfo calendar) => calendar.Kind switch
     {
-        CalendarKind.CalDav => string.Equals(calendar.Account, "iCloud", StringComparison.OrdinalIgnoreCase) ? 0 : 1,
+        CalendarKind.Synced => string.Equals(calendar.Account, "iCloud", StringComparison.OrdinalIgnoreCase) ? 0 : 1,
         CalendarKind.Exchange => 2,
         CalendarKind.Local => 3,
         CalendarKind.Subscribed => 4,
         CalendarKind.Birthdays => 5,
-        CalendarKind.Holidays => 6,
         _ => 7,
     };
 
@@ -1020,7 +1018,7 @@ public sealed partial class CalendarPageViewModel : SessionPageViewModel, IDispo
     static async Task WriteEachAsync(
         string folder, IReadOnlyList<(string Name, IReadOnlyList<CalendarEvent> Events)> calendars, CancellationToken cancellationToken)
     {
-        var names = new ExportAll.ExportNames();
+        var names = new Services.ExportAll.ExportNames();
         foreach (var (name, events) in calendars)
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -1036,7 +1034,7 @@ public sealed partial class CalendarPageViewModel : SessionPageViewModel, IDispo
             }
             catch
             {
-                ExportAll.ExportFiles.TryDelete(stage);
+                Services.ExportAll.ExportFiles.TryDelete(stage);
                 throw;
             }
         }

@@ -78,6 +78,9 @@ public sealed partial class ContactRowViewModel(
 
     public string CreatedText => FormatDate(Contact.CreatedAt);
     public string ModifiedText => FormatDate(Contact.ModifiedAt);
+    public bool HasCreated => Contact.CreatedAt is not null;
+    public bool HasModified => Contact.ModifiedAt is not null;
+    public bool HasBirthday => Contact.Birthday is not null;
     /// <summary>
     /// Years at or below 1604 show month and day only. Year 2000 is a leap year, so a Feb 29
     /// birthday still builds a valid date.

@@ -176,10 +176,10 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
 
         try
         {
-            CategoryPresence probe = await provider.ProbeAsync().ConfigureAwait(true);
-            if (probe.Availability is CategoryAvailability.NotPresent
-                or CategoryAvailability.Unsupported
-                or CategoryAvailability.Unreadable)
+            CategoryPresence probe = await provider.ProbeAsync(CancellationToken.None).ConfigureAwait(true);
+            if (probe.Availability is CategoryAvailability.NotInBackup
+                or CategoryAvailability.Locked
+                or CategoryAvailability.Damaged)
             {
                 Unavailable = probe.Reason ?? "The contacts in this backup cannot be read.";
                 return;
@@ -197,10 +197,10 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
             }
 
             // Reading everything and the summary are off the UI thread.
-            IReadOnlyList<Contact> contacts = await Task.Run(() => provider.ListAsync())
+            IReadOnlyList<Contact> contacts = await Task.Run(() => provider.ListAsync(CancellationToken.None))
                                                        .ConfigureAwait(true);
 
-            CategorySummary summary = await CatalogTask.Run(provider.SummarizeAsync)
+            CategorySummary summary = await CatalogTask.Run(provider.SummarizeAsync, CancellationToken.None)
                                                        .ConfigureAwait(true);
 
             // One closure shared by every row.
@@ -336,7 +336,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
             string done = $"Saved {SizeFormat.Count(contacts.Count, "contact")} to {Path.GetFileName(path)}.";
             operation.Complete(done);
             _services.ShowToast($"Saved {SizeFormat.Count(contacts.Count, "contact")} to {path}.",
-                                succeeded: true);
+                                true);
         }
         catch (OperationCanceledException)
         {
@@ -345,7 +345,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             operation.Fail(exception.Message);
-            _services.ShowToast("The contacts could not be saved there.", succeeded: false);
+            _services.ShowToast("The contacts could not be saved there.", false);
         }
     }
 
@@ -452,7 +452,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
 
             string done = $"Saved {SizeFormat.Count(contacts.Count, "contact")} to {Path.GetFileName(path)}.";
             operation.Complete(done);
-            _services.ShowToast($"Saved {SizeFormat.Count(contacts.Count, "contact")} to {path}.", succeeded: true);
+            _services.ShowToast($"Saved {SizeFormat.Count(contacts.Count, "contact")} to {path}.", true);
         }
         catch (OperationCanceledException)
         {
@@ -461,7 +461,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             operation.Fail(exception.Message);
-            _services.ShowToast("The contacts could not be saved there.", succeeded: false);
+            _services.ShowToast("The contacts could not be saved there.", false);
         }
     }
 
@@ -504,7 +504,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
                       .ConfigureAwait(true);
 
             operation.Complete($"Saved {SizeFormat.Count(contacts.Count, "contact")} to {Path.GetFileName(path)}.");
-            _services.ShowToast($"Saved {SizeFormat.Count(contacts.Count, "contact")} to {path}.", succeeded: true);
+            _services.ShowToast($"Saved {SizeFormat.Count(contacts.Count, "contact")} to {path}.", true);
         }
         catch (OperationCanceledException)
         {
@@ -514,7 +514,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
                                                        or BackupException)
         {
             operation.Fail(exception.Message);
-            _services.ShowToast("The contacts could not be saved there.", succeeded: false);
+            _services.ShowToast("The contacts could not be saved there.", false);
         }
     }
 
@@ -572,7 +572,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
                     cancellationToken)), cancellationToken).ConfigureAwait(true);
 
             operation.Complete($"Saved {Path.GetFileName(path)}.");
-            _services.ShowToast($"Saved contact to {path}.", succeeded: true);
+            _services.ShowToast($"Saved contact to {path}.", true);
         }
         catch (OperationCanceledException)
         {
@@ -581,7 +581,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             operation.Fail(exception.Message);
-            _services.ShowToast("The contact could not be saved there.", succeeded: false);
+            _services.ShowToast("The contact could not be saved there.", false);
         }
     }
 
@@ -603,7 +603,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
         {
             // The picture is read before any dialog opens, so a contact without one gets a toast
             // instead of an empty file. A read failure counts as no picture.
-            photo = await CatalogTask.Run(token => provider.GetPhotoAsync(photoRecordId, token))
+            photo = await CatalogTask.Run(token => provider.GetPhotoAsync(photoRecordId, token), CancellationToken.None)
                                      .ConfigureAwait(true);
         }
         catch (BackupException)
@@ -613,7 +613,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
 
         if (photo == null)
         {
-            _services.ShowToast("This contact has no picture saved in the backup.", succeeded: false);
+            _services.ShowToast("This contact has no picture saved in the backup.", false);
             return;
         }
 
@@ -647,7 +647,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
             }, operation.CancellationToken)).ConfigureAwait(true);
 
             operation.Complete($"Saved {Path.GetFileName(path)}.");
-            _services.ShowToast($"Saved contact picture to {path}.", succeeded: true);
+            _services.ShowToast($"Saved contact picture to {path}.", true);
         }
         catch (OperationCanceledException)
         {
@@ -656,7 +656,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             operation.Fail(exception.Message);
-            _services.ShowToast("The contact picture could not be saved there.", succeeded: false);
+            _services.ShowToast("The contact picture could not be saved there.", false);
         }
     }
 
@@ -710,7 +710,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
 
     [RelayCommand(CanExecute = nameof(CanExport))]
     private Task ExportGoogleCsvAsync() =>
-        ExportPresetAsync(ContactCsvPreset.Google, "Contacts (Google)", "Google Contacts");
+        ExportPresetAsync(ContactCsvPreset.GoogleContacts, "Contacts (Google)", "Google Contacts");
 
     [RelayCommand(CanExecute = nameof(CanExport))]
     private Task ExportOutlookCsvAsync() =>
@@ -762,7 +762,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
             string done = $"Saved {SizeFormat.Count(contacts.Count, "contact")} to {Path.GetFileName(path)}.{movedToNotes}";
             operation.Complete(done);
             _services.ShowToast($"Saved {SizeFormat.Count(contacts.Count, "contact")} for {target} to {path}.{movedToNotes}",
-                                succeeded: true);
+                                true);
         }
         catch (OperationCanceledException)
         {
@@ -771,7 +771,7 @@ public sealed partial class ContactsPageViewModel : SessionPageViewModel
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
             operation.Fail(exception.Message);
-            _services.ShowToast("The contacts could not be saved there.", succeeded: false);
+            _services.ShowToast("The contacts could not be saved there.", false);
         }
     }
 }

@@ -206,10 +206,10 @@ public sealed partial class ConversationRowViewModel : ViewModelBase
             || Conversation.DisplayName.Contains(term, StringComparison.CurrentCultureIgnoreCase)
             || Conversation.Participants.Any(participant =>
                    participant.Contains(term, StringComparison.OrdinalIgnoreCase)
-                   || (_names?.Matches(participant, term) ?? false))
+                   || _names?.ResolveName(participant)?.Contains(term, StringComparison.CurrentCultureIgnoreCase) == true)
             || (!Conversation.IsGroup
                 && !Conversation.HasCustomName
-                && (_names?.Matches(Conversation.DisplayName, term) ?? false));
+                && _names?.ResolveName(Conversation.DisplayName)?.Contains(term, StringComparison.CurrentCultureIgnoreCase) == true);
 
     // ----- Per-thread tick -----
 

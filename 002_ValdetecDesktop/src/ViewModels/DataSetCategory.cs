@@ -11,7 +11,7 @@ internal sealed class DataSetCategory(IDataSet dataSet, IDataSetsProvider provid
     /// <summary>
     /// The shared identity of every dataset's category.
     /// </summary>
-    public CategoryId Id => CategoryId.Data;
+    public CategoryId Id => CategoryId.MoreData;
 
     /// <summary>
     /// Presence is whatever the dataset's own probe answers.

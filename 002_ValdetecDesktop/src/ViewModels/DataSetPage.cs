@@ -206,12 +206,12 @@ public static class DataSetPage
             // file was written.
             if (file is null)
             {
-                services.ShowToast(report);
+                services.ShowToast(report, true);
                 await services.RevealInExplorer(destination).ConfigureAwait(true);
             }
             else if (result.Files == 1)
             {
-                services.ShowToast($"Saved {Path.GetFileName(file)} to {Path.GetDirectoryName(file)}.");
+                services.ShowToast($"Saved {Path.GetFileName(file)} to {Path.GetDirectoryName(file)}.", true);
             }
             // Only the first problem is quoted in the message.
             return result.Problems.Count == 0

@@ -203,7 +203,7 @@ public sealed partial class DeviceSupportSetupViewModel : ViewModelBase
         DeviceSupportOutcomeKind.AlreadyReady or DeviceSupportOutcomeKind.Ready => Symbol.Checkmark,
         DeviceSupportOutcomeKind.InstalledPendingService => Symbol.ArrowSync,
         DeviceSupportOutcomeKind.Declined or DeviceSupportOutcomeKind.ManualStepsNeeded => Symbol.ArrowExport,
-        _ => Symbol.PhoneLink
+        _ => Symbol.PhoneLaptop
     };
 
     /// <summary>The panel's title, matched to what just happened (or the before-state).</summary>

@@ -53,8 +53,8 @@ public sealed partial class DeviceSupportStepViewModel : ViewModelBase
     /// </summary>
     public Symbol StateSymbol => State switch
     {
-        DeviceSupportStepState.Running => Symbol.Sync,
-        DeviceSupportStepState.WaitingForPermission => Symbol.ShieldChecked,
+        DeviceSupportStepState.Running => Symbol.ArrowSync,
+        DeviceSupportStepState.WaitingForPermission => Symbol.ShieldCheckmark,
         DeviceSupportStepState.Succeeded => Symbol.Checkmark,
         DeviceSupportStepState.Skipped => Symbol.PauseCircle,
         DeviceSupportStepState.Failed => Symbol.ErrorCircle,

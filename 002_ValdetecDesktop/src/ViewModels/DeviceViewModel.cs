@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valdetec.Core.Devices;
+using Valdetec.Devices;
 using Valdetec.Desktop.Demo;
 using Valdetec.Desktop.Services;
 using FluentIcons.Common;

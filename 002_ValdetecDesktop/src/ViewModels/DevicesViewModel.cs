@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valdetec.Core.Devices;
+using Valdetec.Devices;
 using Valdetec.Desktop.Services;
 using Serilog;
 

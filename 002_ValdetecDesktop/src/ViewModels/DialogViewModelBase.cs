@@ -57,6 +57,9 @@ public abstract class DialogViewModelBase<TResult> : ViewModelBase, IDismissable
     /// </remarks>
     public virtual void RequestClose() => Dismiss();
 
+    /// <summary>The host's chrome (Esc, the Close button) leaves the dialog the way the user asked to.</summary>
+    void IDismissableDialog.RequestDismiss() => RequestClose();
+
     /// <inheritdoc />
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)
     {

@@ -43,6 +43,41 @@ public sealed partial class ExtractDialogViewModel : DialogViewModelBase<Extract
     private int _spaceGeneration;
     private ExtractionPlan? _plan;
 
+    /// <param name="entries">What was selected to extract.</param>
+    /// <param name="lastDestination">The folder offered first: where the last extraction went.</param>
+    /// <param name="sourceRoot">The backup's own folder, which can never be the destination.</param>
+    /// <param name="takenDates">When each photo was taken, where known, for the by-month layout.</param>
+    /// <param name="cancellationToken">Ends the dialog's own work, as when the backup closes.</param>
+    public ExtractDialogViewModel(IReadOnlyList<BackupEntry> entries, IExtractionService extraction,
+        Func<Task<string?>> pickFolder, string? lastDestination, string? sourceRoot,
+        IReadOnlyDictionary<long, DateTimeOffset>? takenDates = null, CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(entries);
+        ArgumentNullException.ThrowIfNull(extraction);
+        ArgumentNullException.ThrowIfNull(pickFolder);
+        _entries = entries;
+        _extraction = extraction;
+        _pickFolder = pickFolder;
+        _sourceRoot = sourceRoot;
+        _takenDates = takenDates;
+        _lifetime = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        _cancellationToken = _lifetime.Token;
+        Layouts = [.. new[] { ExtractionLayout.Preserve, ExtractionLayout.PreserveWithoutFirstFolder, ExtractionLayout.ByMonthModified }
+            .Select(LayoutOption)];
+        Collisions = [.. new[] { CollisionPolicy.Skip, CollisionPolicy.KeepBoth }
+            .Select(policy => new ExtractOption<CollisionPolicy>(policy, DescribeCollision(policy)))];
+        // The recommended choices, and what an extraction request does unless told otherwise.
+        SelectedLayout = Layouts[0];
+        SelectedCollision = Collisions[0];
+        PreserveTimestamps = true;
+        VerifyWrites = true;
+        OpenWhenDone = true;
+        PlanText = "Measuring what you selected…";
+        IsPlanning = true;
+        Destination = lastDestination ?? string.Empty;
+        Planning = LoadPlanAsync();
+    }
+
     internal Task Planning { get; }
 
     /// <summary>The selection's total size, once the plan is known.</summary>

@@ -69,7 +69,7 @@ public sealed partial class FileDetailsViewModel : ViewModelBase
     /// </summary>
     public string ProtectionText => Entry.HasKey
         ? $"Encrypted (protection class {Entry.ProtectionClass})"
-        : _session.Files.IsEncrypted ? "No key recorded" : "Not encrypted";
+        : _session.Descriptor.IsEncrypted ? "No key recorded" : "Not encrypted";
 
     /// <summary>The lock icon matching <see cref="ProtectionText"/>.</summary>
     public Symbol ProtectionSymbol => Entry.HasKey ? Symbol.LockClosed : Symbol.LockOpen;

@@ -45,16 +45,16 @@ public sealed class FileRowViewModel
     public string TypeText => Entry.Kind switch
     {
         NodeKind.Backup => "Backup",
-        NodeKind.Category => "Category",
+        NodeKind.Group => "Category",
         NodeKind.Domain => "Domain",
-        NodeKind.Package => "Folder",
-        NodeKind.Folder => "Folder",
-        NodeKind.Link => "Link",
+        NodeKind.SynthesizedDirectory => "Folder",
+        NodeKind.Directory => "Folder",
+        NodeKind.Symlink => "Link",
         _ => Extension is { Length: > 0 } extension ? extension.ToUpperInvariant() + " file" : "File"
     };
 
     /// <summary>The file's size; a folder's is the cached sum of its descendants.</summary>
-    public string SizeText => Entry.Kind == NodeKind.Link
+    public string SizeText => Entry.Kind == NodeKind.Symlink
         ? "—"
         : SizeFormat.Bytes(Entry.Size);
 

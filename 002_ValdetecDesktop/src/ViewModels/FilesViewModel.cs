@@ -1,5 +1,6 @@
 using System.Collections.Specialized;
 using System.Globalization;
+using SortKey = Valdetec.Core.Catalog.SortKey;
 using Avalonia.Collections;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -382,7 +383,7 @@ public sealed partial class FilesViewModel : SessionPageViewModel
             // The refusal is decided from the name alone, before anything is copied.
             _services.ShowToast(
                 SessionFileMaterializer.RefusalText(entry.Name, "Use Extract to save a copy"),
-                erred: false);
+                false);
             return;
         }
 
@@ -407,7 +408,7 @@ public sealed partial class FilesViewModel : SessionPageViewModel
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or BackupException)
         {
             operation.Fail(exception.Message);
-            _services.ShowToast($"{entry.Name} could not be opened.", erred: false);
+            _services.ShowToast($"{entry.Name} could not be opened.", false);
         }
     }
 
@@ -862,7 +863,7 @@ public sealed partial class FilesViewModel : SessionPageViewModel
             long? scopeId = !SearchInFolderOnly ? null : SelectedFolder?.Id;
 
             var options = new SearchOptions(scopeId, SearchPaths, Limit: FirstPageSize,
-                Sort: _sort, SortDescending: _sortDescending);
+                Sort: _sort, Descending: _sortDescending);
             var matches = await SearchAsync(trimmed, options, cancellation).ConfigureAwait(true);
             if (Superseded(generation))
             {
@@ -931,7 +932,7 @@ public sealed partial class FilesViewModel : SessionPageViewModel
     private Task<ChildrenPage> ListAsync(long folderId, long offset, int limit, CancellationToken cancellationToken) =>
         CatalogTask.Run(
             token => _session.Catalog.ListChildrenAsync(
-                folderId, new ListOptions(_sort, _sortDescending, FoldersFirst: true, offset, limit, MaskedOnly: false), token),
+                folderId, new ListOptions(_sort, _sortDescending, DirectoriesFirst: true, offset, limit, ContainersOnly: false), token),
             cancellationToken);
 
     private Task<IReadOnlyList<BackupEntry>> SearchAsync(

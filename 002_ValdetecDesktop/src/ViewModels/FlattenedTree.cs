@@ -37,7 +37,7 @@ public sealed partial class TreeRowViewModel : CommunityToolkit.Mvvm.ComponentMo
 
     // The icon is computed from stored state rather than being its own observable field, so a
     // changed glyph is always paired with an explicit change notification from the expanded flag.
-    public Symbol IconSymbol => Entry.Kind is NodeKind.Arti or NodeKind.Unity && IsExpanded ? Symbol.FolderOpen : Icons.ForKind(Entry.Kind);
+    public Symbol IconSymbol => Entry.Kind is NodeKind.Directory or NodeKind.SynthesizedDirectory && IsExpanded ? Symbol.FolderOpen : Icons.ForKind(Entry.Kind);
 
     /// <summary>
     /// Recomputed only when IsExpanded raises its change notification.
@@ -178,7 +178,7 @@ public sealed class FlattenedTree
                     .Run(
                         token => _catalog.ListChildrenAsync(
                             row.Id,
-                            new ListOptions(SortKey.Name, Descending: false, FoldersFirst: true, 0, MaxChildrenPerFolder, true),
+                            new ListOptions(SortKey.Name, Descending: false, DirectoriesFirst: true, 0, MaxChildrenPerFolder, true),
                             token),
                         cancellationToken)
                     .ConfigureAwait(true);

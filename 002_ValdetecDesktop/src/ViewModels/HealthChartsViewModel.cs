@@ -114,11 +114,11 @@ public sealed partial class HealthChartsViewModel : ViewModelBase
         IsLoading = true;
         try
         {
-            // Only a Complete or Partial probe goes on to read charts. Any other result returns
+            // Only an Available probe goes on to read charts. Any other result returns
             // with no cards, no failure and IsEmpty still false, so every Shows* flag stays false
             // and the page shows none of its states.
             CategoryAvailability availability = (await _provider.ProbeAsync(CancellationToken.None).ConfigureAwait(true)).Availability;
-            if (availability != CategoryAvailability.Complete && availability != CategoryAvailability.Partial)
+            if (availability != CategoryAvailability.Available)
             {
                 // This return still runs the finally block below, but it skips the notification
                 // and Rebuild after it.
@@ -230,6 +230,53 @@ public sealed partial class HealthChartsViewModel : ViewModelBase
 
     /// <summary>A bulk export needs somewhere to put everything.</summary>
     private bool CanExportGraphs => _services is not null && HasCharts;
+
+    /// <summary>
+    /// Every chart the search shows, as a picture with a spreadsheet of its numbers beside it, in a
+    /// folder of their own under the folder picked.
+    /// </summary>
+    [RelayCommand(CanExecute = nameof(CanExportGraphs))]
+    private async Task ExportGraphsAsync()
+    {
+        if (_services is null || await (PickGraphsFolder ?? _services.PickFolder)().ConfigureAwait(true) is not { } parent)
+        {
+            return;
+        }
+
+        using OperationHandle? operation = _services.TryStartOperation("Saving the Health charts", parent);
+        if (operation is null)
+        {
+            return;
+        }
+
+        HealthChartCardViewModel[] cards = [.. Shown.Where(card => card.Model is not null)];
+        string folder = UniqueFolder(parent, ExportFolderName);
+        HashSet<string> used = new(StringComparer.OrdinalIgnoreCase);
+        try
+        {
+            Directory.CreateDirectory(folder);
+            for (int index = 0; index < cards.Length; index++)
+            {
+                HealthChartCardViewModel card = cards[index];
+                string name = FileName(PictureName(card.Title, card.Chart.Days[0], card.Chart.Days[^1]), folder, used);
+                await WriteAsync(card.Model!, card.Headline, card.Caption, card.Detail, card.Look.Color,
+                    Path.Combine(folder, name + ".png"), Path.Combine(folder, name + ".csv"), operation.CancellationToken).ConfigureAwait(true);
+                operation.Report((index + 1) / (double)cards.Length, card.Title);
+            }
+
+            operation.Complete($"Saved {SizeFormat.Count(cards.Length, "chart")}.");
+            _services.ShowToast($"Saved {SizeFormat.Count(cards.Length, "chart")} to {folder}.", true);
+        }
+        catch (OperationCanceledException)
+        {
+            operation.ReportCancelled("Saving stopped.");
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            operation.Fail(exception.Message);
+            _services.ShowToast("The charts could not be saved there.", false);
+        }
+    }
 
     /// <summary>The same picture and table a completed report gives its graphs, for one chart on its own.</summary>
     private async Task SaveOneAsync(HealthChartDetailViewModel chart)

@@ -45,8 +45,8 @@ public static class HealthPage
 
         // The distance and the energy columns take the unit of the region, and the table is
         // built before the load has read the backup, so the units are known at build time.
-        var distance = HealthDataTypes.Find(HealthDataType.DistanceWalkingRunning).UnitFor(metric);
-        var energy = HealthDataTypes.Find(HealthDataType.ActiveEnergyBurned).UnitFor(metric);
+        var distance = HealthDataTypes.Find(HealthDataTypes.DistanceWalkingRunning).UnitFor(metric);
+        var energy = HealthDataTypes.Find(HealthDataTypes.ActiveEnergyBurned).UnitFor(metric);
 
         // Replaced wholesale by the load. The sort keys and the detail capture this variable
         // rather than a list, so they always read the latest load; before a load they index an

@@ -121,9 +121,9 @@ public static class HealthRecordsPage
     private static string Group(HealthRecord record) => record.Kind switch
     {
         HealthRecordKind.LabResult
-            => HealthTestFamilies.Classify(record.Panel, record.Name, record.Department).Group,
+            => HealthChartCatalog.Title(HealthTestFamilies.Classify(record.Panel, record.Name, record.Department).Group),
         HealthRecordKind.Report
-            => HealthTestFamilies.Classify(record.Name, string.Empty, string.Empty).Group,
+            => HealthChartCatalog.Title(HealthTestFamilies.Classify(record.Name, string.Empty, string.Empty).Group),
         _ => string.Empty,
     };
 

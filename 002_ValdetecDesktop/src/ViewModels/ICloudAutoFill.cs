@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Messaging;
 using Serilog;
 using Valdetec.Core.Errors;
-using Valdetec.Core.Icloud;
 using Valdetec.Core.Sessions;
 using Valdetec.Desktop.Services;
 
@@ -240,7 +239,7 @@ public sealed partial class ICloudAutoFill : ObservableObject
     {
         // Only a false result while something is kept asks for sign-in. ConfigureAwait(true) keeps
         // the continuation on the captured context, so State and Refresh run there.
-        if (await ICloud.RefreshSessionAsync().ConfigureAwait(true) is false && IsOn)
+        if (await ICloud.RefreshSessionAsync(CancellationToken.None).ConfigureAwait(true) is false && IsOn)
         {
             State = ICloudAutoFillState.NeedsSignIn;
         }

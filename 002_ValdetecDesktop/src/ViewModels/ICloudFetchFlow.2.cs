@@ -427,7 +427,7 @@ public sealed partial class ICloudFetchFlow
         {
             // A daily check changes nothing until the user comes back, so it is waiting rather than
             // failing.
-            return new ICloudFillRun(0, null, WaitingForSignIn: true,
+            return new ICloudFillRun(0, null, NeedsSignIn: true,
                 "Waiting for you to sign in to iCloud.");
         }
 
@@ -604,7 +604,7 @@ public sealed partial class ICloudFetchFlow
         // whose backup lacks nothing sees "Nothing new" rather than a wait.
         if (!ICloud.IsSignedIn)
         {
-            return new ICloudFillRun(0, null, WaitingForSignIn: true,
+            return new ICloudFillRun(0, null, NeedsSignIn: true,
                 string.Create(culture, $"{toFetch:N0} to download once you sign in. ") + onThisPc);
         }
 
@@ -652,10 +652,28 @@ public sealed partial class ICloudFetchFlow
     /// <summary>
     /// Opens the iCloud Photos library for a fetch, saying so in the operation's phase.
     /// </summary>
+    /// <summary>
+    /// What the backup lacks, through the fill that shares the reading; WalkEnded when the backup
+    /// closed before its photo library was read to the end.
+    /// </summary>
+    private static async Task<(BackupGapsResult? Gaps, bool WalkEnded)> GapsAsync(
+        OperationHandle handle, ICloudSessionFill fill, CancellationToken cancellationToken)
+    {
+        handle.EnterPhase("Finding what this backup lacks");
+        try
+        {
+            return (await fill.GapsAsync().WaitAsync(cancellationToken).ConfigureAwait(true), false);
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            return (null, true);
+        }
+    }
+
     private static async Task<(CloudPhotoLibrary? Library, CloudFailure? Failure)> OpenLibraryAsync(
         OperationHandle handle, ICloudConnection connection, CancellationToken cancellationToken)
     {
-        handle.EnterPhase("Opening your iCloud Photos library", showSubBar: false);
+        handle.EnterPhase("Opening your iCloud Photos library");
         return await CloudPhotoLibrary.OpenAsync(connection.Client, cancellationToken).ConfigureAwait(false);
     }
 
@@ -716,7 +734,7 @@ public sealed partial class ICloudFetchFlow
             if (there.Find(item.LocalId) is { } copy && !reported.Contains(copy.ItemName))
             {
                 result.Files.Add(
-                    new FetchedFile(copy.ItemName, FetchOutcome.AlreadyHad, copy.Path, 0, null, item.FileName,
+                    new FetchedFile(copy.ItemName, FetchOutcome.AlreadyThere, copy.Path, 0, null, item.FileName,
                         item.Taken));
             }
         }
@@ -752,8 +770,8 @@ public sealed partial class ICloudFetchFlow
     {
         // A sign-out can arrive as a failure before the fetch or as the reason it stopped, and
         // either one marks the run as waiting.
-        bool signedOut = report.Failure?.Problem == CloudProblem.NotSignedIn
-            || report.Result?.Stopped?.Problem == CloudProblem.NotSignedIn;
+        bool signedOut = report.Failure?.Problem == CloudProblem.SessionNotAccepted
+            || report.Result?.Stopped?.Problem == CloudProblem.SessionNotAccepted;
         int saved = (report.Result?.Saved ?? 0) + (report.Result?.VideosSaved ?? 0);
         // With no result at all the run is never clean, so a run that failed before fetching
         // always keeps its footer entry.
@@ -873,11 +891,10 @@ public sealed partial class ICloudFetchFlow
         var csv = new StringBuilder("File,Taken,Why it was not fetched\r\n");
         foreach (var file in missed)
         {
-            csv.Append(Core.Text.CsvCell.Encode(file.FileName, formula: false)).Append(',')
+            csv.Append(Core.Text.CsvCell.Encode(file.FileName)).Append(',')
                 .Append(Core.Text.CsvCell.Encode(
-                    file.Taken?.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture),
-                    formula: false)).Append(',')
-                .Append(Core.Text.CsvCell.Encode(file.Reason, formula: false)).Append("\r\n");
+                    file.Taken?.ToLocalTime().ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture))).Append(',')
+                .Append(Core.Text.CsvCell.Encode(file.Reason)).Append("\r\n");
         }
 
         // Created here because a run that saved nothing may not have created the folder.
@@ -974,7 +991,7 @@ public sealed partial class ICloudFetchFlow
 
             if (outcome.Failure is { } failure)
             {
-                if (failure.Problem == CloudProblem.NotSignedIn)
+                if (failure.Problem == CloudProblem.SessionNotAccepted)
                 {
                     ICloud.ForgetSession();
                 }
@@ -1008,7 +1025,7 @@ public sealed partial class ICloudFetchFlow
                 result.Failed + result.TooLarge, result.NotAttempted, result.Stopped?.Problem.ToString() ?? result.StoppedBecause ?? "no", quiet);
 
             // An account that turned out to be signed out is forgotten here.
-            if (result.Stopped?.Problem == CloudProblem.NotSignedIn)
+            if (result.Stopped?.Problem == CloudProblem.SessionNotAccepted)
             {
                 ICloud.ForgetSession();
             }
@@ -1215,9 +1232,9 @@ public sealed partial class ICloudFetchFlow
         bool agreed = await _dialogs.ShowAsync<bool>(new ConfirmDialogViewModel(
             "Use iCloud Photos with Valdetec?",
             Notice,
-            PrimaryText: "Turn on and continue",
-            Question: false,
-            SecondaryText: "Not now")).ConfigureAwait(true);
+            "Turn on and continue",
+            destructive: false,
+            denyLabel: "Not now")).ConfigureAwait(true);
 
         // "Not now" leaves IsEnabled off, so the question comes back on the next fetch.
         if (agreed)

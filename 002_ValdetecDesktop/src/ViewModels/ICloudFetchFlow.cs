@@ -9,7 +9,7 @@ namespace Valdetec.Desktop.ViewModels;
 /// </summary>
 public sealed record ICloudFillRun(int Saved, string? Problem, bool NeedsSignIn, string Text);
 
-internal sealed record ICloudFetchChoice(string Folder, bool IncludeLivePhotoVideos, bool OpenWhenDone);
+internal sealed record ICloudFetchChoice(string Folder, bool IncludeLivePhotoVideos, bool OpenWhenDone = false);
 
 // Access to a backup for an iCloud run: its session, the work scope held, and
 // what kept it from being opened, if anything.

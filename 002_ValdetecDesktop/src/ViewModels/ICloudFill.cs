@@ -134,7 +134,7 @@ internal sealed partial class ICloudSessionFill : ObservableObject
 			_again = false;
 			// Read again on every pass because a newly recorded fetch may have written into a
 			// folder not seen before.
-			var folders = _icloud.FetchedFolders(Root);
+			var folders = _icloud.FoldersFor(Root);
 			// Waits on the shared comparison, which stays cached once it succeeds, so a repeat
 			// pass redoes only the cheap match against the folders. Resuming on the captured
 			// context means Fetched is set and _again is read where the pass began.

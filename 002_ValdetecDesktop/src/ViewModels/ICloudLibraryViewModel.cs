@@ -45,10 +45,10 @@ public sealed partial class ICloudLibraryViewModel : ViewModelBase
 
         // A message is sent when a copy has just finished: the busy flag has dropped before
         // it arrives.
-        WeakReferenceMessenger.Default.Register<ICloudFetchRecorded>(this, (card, _) => card.Refresh());
+        WeakReferenceMessenger.Default.Register<ICloudLibraryViewModel, ICloudFetchRecorded>(this, (card, _) => card.Refresh());
 
         // An automatic check can change whether a sign-in is needed.
-        WeakReferenceMessenger.Default.Register<ICloudAutoChecked>(this, (card, _) => card.Refresh());
+        WeakReferenceMessenger.Default.Register<ICloudLibraryViewModel, ICloudAutoChecked>(this, (card, _) => card.Refresh());
     }
 
     private ICloudPhotos ICloud => _flow.ICloud;

@@ -59,7 +59,7 @@ public sealed partial class ICloudSettingsViewModel : ViewModelBase
         }
 
         // A finished download changes what the kept rows show.
-        WeakReferenceMessenger.Default.Register<ICloudFetchRecorded>(this, static (recipient, _) => recipient.RebuildKept());
+        WeakReferenceMessenger.Default.Register<ICloudSettingsViewModel, ICloudFetchRecorded>(this, static (recipient, _) => recipient.RebuildKept());
         // Fills the rows once, since no change event has arrived yet.
         RebuildKept();
     }

@@ -518,10 +518,14 @@ public sealed partial class ManagedLibraryViewModel : ViewModelBase
             // A non-null local for the lambda to capture in place of the nullable operation
             // variable.
             var running = operation;
-            var result = await SaveAs.WriteAsync(destination, fresh => archives.ExportAsync(
-                row.Id, fresh,
-                new ArchiveExportOptions(encrypted, secret is null ? default : secret),
-                running.CancellationToken)).ConfigureAwait(true);
+            var result = await SaveAs.WriteAsync(destination, async fresh =>
+            {
+                await using var file = File.Create(fresh);
+                return await archives.ExportAsync(
+                    row.Id, file,
+                    new ArchiveExportOptions(encrypted, secret is null ? default : secret),
+                    running.CancellationToken).ConfigureAwait(false);
+            }).ConfigureAwait(true);
             operation.Complete($"Saved {SizeFormat.Count(result.FileCount, "file")} to {destination}.");
             notify("Saved " + Path.GetFileName(destination) + ".", true);
         }
@@ -1088,6 +1092,25 @@ public sealed partial class ManagedLibraryViewModel : ViewModelBase
             + SizeFormat.Count(count) + " to Trash, where they stay for " + TrashDays + " days; files shared with "
             + "backups you keep are not deleted."
         : "Every scheduled backup is kept until you move it to Trash yourself.";
+
+    /// <summary>
+    /// Reloads the schedule list from the store, each named by the device its newest library backup has.
+    /// </summary>
+    private async Task RefreshSchedulesAsync()
+    {
+        var list = await CatalogTask.Run(schedules.ListAsync, CancellationToken.None).ConfigureAwait(true);
+        ScheduleRows.Clear();
+        foreach (var schedule in list)
+        {
+            var name = allSnapshots
+                .Where(row => string.Equals(row.Descriptor.DeviceId, schedule.DeviceId, StringComparison.OrdinalIgnoreCase))
+                .OrderByDescending(row => row.Descriptor.CreatedAt)
+                .Select(row => row.DeviceName)
+                .FirstOrDefault() ?? schedule.DeviceId;
+            ScheduleRows.Add(new BackupScheduleRowViewModel(schedule, name));
+        }
+        HasSchedules = ScheduleRows.Count > 0;
+    }
 
     /// <summary>
     /// Rounded to a whole number: 29.6 days would show "30".

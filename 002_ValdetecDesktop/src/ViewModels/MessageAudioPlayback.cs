@@ -75,7 +75,7 @@ public sealed class MessageAudioPlayback : IDisposable
 
     /// <summary>The player for one attachment, when it is a local recording this PC can play.</summary>
     internal MessageAudioViewModel? For(MessageAttachment attachment) =>
-        attachment.State == AttachmentState.IncludedInBackup
+        attachment.State == AttachmentState.Available
         && (attachment.IsAudioMessage || AudioClipFormat.IsAudio(attachment.MimeType, attachment.Name))
             ? new MessageAudioViewModel(attachment, this)
             : null;

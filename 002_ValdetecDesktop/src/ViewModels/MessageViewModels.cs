@@ -67,9 +67,9 @@ public sealed partial class MessengerAttachmentViewModel : ViewModelBase, IDispo
 
     /// <summary>
     /// Until a load reports a state, _state is null and export stays allowed. Only a Missing or
-    /// UnsafePath result turns it off.
+    /// InvalidReference result turns it off.
     /// </summary>
-    public bool CanExport => owner.CanExportAttachment && !_disposed && _state is not (MessengerMediaState.Missing or MessengerMediaState.UnsafePath);
+    public bool CanExport => owner.CanExportAttachment && !_disposed && _state is not (MessengerMediaState.Missing or MessengerMediaState.InvalidReference);
 
     public string OpenLabel => "Expand " + DisplayName;
 
@@ -209,8 +209,8 @@ public static class MessengerConversationClassifier
             return false;
         return conversation.Kind switch
         {
-            MessengerConversationKind.OneToOne => false,
-            MessengerConversationKind.Group or MessengerConversationKind.DirectoryPlaceholder => true,
+            MessengerConversationKind.Direct => false,
+            MessengerConversationKind.Group or MessengerConversationKind.Channel => true,
             _ => UnknownKindIsGroup(conversation),
         };
     }
@@ -225,7 +225,7 @@ public static class MessengerConversationClassifier
         return conversation.Kind switch
         {
             MessengerConversationKind.Group => true,
-            MessengerConversationKind.OneToOne or MessengerConversationKind.DirectoryPlaceholder => false,
+            MessengerConversationKind.Direct or MessengerConversationKind.Channel => false,
             _ => UnknownKindIsGroup(conversation),
         };
     }

@@ -290,7 +290,7 @@ public sealed partial class MessagesPageViewModel : SessionPageViewModel, IDispo
         try
         {
             var presence = await _provider.ProbeAsync(CancellationToken.None).ConfigureAwait(true);
-            if (presence.Availability is CategoryAvailability.NeedsPassword or CategoryAvailability.Unreadable or CategoryAvailability.Unsupported)
+            if (presence.Availability is CategoryAvailability.Locked or CategoryAvailability.Damaged)
             {
                 Unavailable = presence.Reason ?? "The messages in this backup cannot be read.";
                 return;
@@ -726,7 +726,7 @@ public sealed partial class MessagesPageViewModel : SessionPageViewModel, IDispo
                 // The resolved display name replaces the conversation's own name, so the PDF is
                 // titled as the list shows it.
                 var summary = await conversationSource.SummarizeAsync(selected.Conversation with { DisplayName = selected.DisplayName }, operation.CancellationToken).ConfigureAwait(false);
-                return await SaveAs.WriteThroughFolderAsync(path, folder => MessengerPdfExporter.ExportAsync(conversationSource, summary, MessagesPdfProfile(), folder, cancellationToken: operation.CancellationToken, options: options), written => written.Path).ConfigureAwait(false);
+                return await SaveAs.WriteThroughFolderAsync(path, folder => MessengerPdfExporter.ExportAsync(conversationSource, summary, MessagesPdfProfile(), folder, selection: null, cancellationToken: operation.CancellationToken, options: options), written => written.Path).ConfigureAwait(false);
             }, operation.CancellationToken).ConfigureAwait(true);
 
             var message = $"Saved {SizeFormat.Count(result.EventCount, "message")} on {SizeFormat.Count(result.PageCount, "page")} to {Path.GetFileName(path)}.";
@@ -1168,17 +1168,24 @@ public sealed partial class MessagesPageViewModel : SessionPageViewModel, IDispo
         var cancellation = combined.Token;
         try
         {
-            var entry = await _session.Catalog.FindAsync(content.MediaId!, Inventory.VideoAttachmentDomain, content.FileName, cancellation).ConfigureAwait(true);
+            var attachment = _expandedAttachment;
+            var entry = attachment is null || content.MediaId != attachment.RowId.ToString(CultureInfo.InvariantCulture)
+                ? null
+                : await _session.Catalog.FindAsync(attachment.Domain, attachment.RelativePath, cancellation).ConfigureAwait(true);
             if (entry is null)
             {
                 return MessengerAttachmentPreview.Unavailable("it is not in this backup.");
             }
 
-            // A video shows its poster frame. Anything else goes through the size-capped decode
-            // below, and a null bitmap from either path is reported as undecodable.
-            Bitmap? bitmap = content.MimeType is { } mime && VideoPosterReader.IsVideo(mime, content.FileName)
-                ? await Task.Run(() => _session.Files.ReadAsync(entry, view => VideoPosterReader.ReadPoster(entry, view, FullImageLimits.Default), cancellation), cancellation).ConfigureAwait(true)
-                : await DecodeExpandedImageAsync(entry, cancellation).ConfigureAwait(true);
+            // A video has no picture of its own to show; it can still be saved and played elsewhere.
+            if (content.MimeType is { } mime && mime.StartsWith("video/", StringComparison.OrdinalIgnoreCase))
+            {
+                return MessengerAttachmentPreview.Unavailable("it is a video. Save it to play it.");
+            }
+
+            // Anything else goes through the size-capped decode below, and a null bitmap is
+            // reported as undecodable.
+            Bitmap? bitmap = await DecodeExpandedImageAsync(entry, cancellation).ConfigureAwait(true);
             return bitmap is null
                 ? MessengerAttachmentPreview.Unavailable("it could not be decompressed or decoded.")
                 : MessengerAttachmentPreview.Image(bitmap);
@@ -1437,7 +1444,7 @@ public sealed partial class MessagesPageViewModel : SessionPageViewModel, IDispo
         var options = new MessengerPdfOptions(Paper.Size, dates) { Session = _session };
         var conversationSource = new AppleMessagesAdapter(provider, _session.Catalog, _session.Names);
         var summary = await conversationSource.SummarizeAsync(conversation, cancellationToken).ConfigureAwait(false);
-        return (await SaveAs.WriteThroughFolderAsync(path, folder => MessengerPdfExporter.ExportAsync(conversationSource, summary, MessagesPdfProfile(), folder, cancellationToken: cancellationToken, options: options), written => written.Path).ConfigureAwait(false)).EventCount;
+        return (await SaveAs.WriteThroughFolderAsync(path, folder => MessengerPdfExporter.ExportAsync(conversationSource, summary, MessagesPdfProfile(), folder, selection: null, cancellationToken: cancellationToken, options: options), written => written.Path).ConfigureAwait(false)).EventCount;
     }
 
     /// <summary>The conversation’s own name with its first and last message times, so the file sits somewhere a chronological sort finds.</summary>

@@ -254,9 +254,9 @@ public sealed partial class MessengerEventViewModel : ViewModelBase, IDisposable
         TimeText = item.Timestamp?.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) ?? string.Empty;
         ShortTimeText = item.Timestamp?.ToLocalTime().ToString("t", CultureInfo.CurrentCulture) ?? string.Empty;
         LocalDay = item.Timestamp?.ToLocalTime().Date;
-        IsNotice = item.Kind is TimelineEventKind.System or TimelineEventKind.ControlUpdate;
+        IsNotice = item.Kind is TimelineEventKind.SystemNotice or TimelineEventKind.Membership;
         IsReaction = item.Kind == TimelineEventKind.Reaction;
-        IsDeleted = item.IsDeleted || item.Kind == TimelineEventKind.Deleted;
+        IsDeleted = item.IsDeleted || item.Kind == TimelineEventKind.Deletion;
         IsCall = item.Kind == TimelineEventKind.Call;
         HorizontalAlignment = IsNotice || IsReaction ? HorizontalAlignment.Center : item.IsFromOwner
             ? HorizontalAlignment.Right
@@ -485,8 +485,8 @@ public sealed partial class MessengerEventViewModel : ViewModelBase, IDisposable
     {
         return item.Kind switch
         {
-            TimelineEventKind.Deleted => "Deleted message",
-            TimelineEventKind.Media => item.Content?.AppFields.TryGetValue(
+            TimelineEventKind.Deletion => "Deleted message",
+            TimelineEventKind.Attachment => item.Content?.AppFields.TryGetValue(
                                                        "mediaLabel", out string? mediaLabel)
                                                    == true && !string.IsNullOrWhiteSpace(mediaLabel)
                 ? mediaLabel
@@ -498,11 +498,11 @@ public sealed partial class MessengerEventViewModel : ViewModelBase, IDisposable
                 && bool.TryParse(live, out bool value) && value
                     ? "Live location"
                     : "Location",
-            TimelineEventKind.Shared => item.AppFields.TryGetValue("contentLabel", out string? label)
+            TimelineEventKind.SharedPost => item.AppFields.TryGetValue("contentLabel", out string? label)
                                         && !string.IsNullOrWhiteSpace(label)
                 ? label
                 : "Shared post",
-            TimelineEventKind.Status => "Story",
+            TimelineEventKind.StoryOrStatus => "Story",
             TimelineEventKind.ChannelPost => "Channel post",
             _ => string.Empty,
         };
@@ -513,7 +513,7 @@ public sealed partial class MessengerEventViewModel : ViewModelBase, IDisposable
         List<string> states = new(3);
         // When the kind is already Deleted, the kind label says so, so this state would only
         // repeat it.
-        if (item.IsDeleted && item.Kind != TimelineEventKind.Deleted)
+        if (item.IsDeleted && item.Kind != TimelineEventKind.Deletion)
         {
             states.Add("Deleted locally");
         }

@@ -338,7 +338,7 @@ public sealed partial class MessengerHubPageViewModel : SessionPageViewModel, ID
                     waiter.TrySetResult(source);
                 // Themes are read only from readable schemas. This happens after the selection and
                 // the waiter have been released, so it never delays the first conversation list.
-                if (probe.SchemaState == MessengerSchemaState.Readable)
+                if (probe.SchemaState == MessengerSchemaState.Recognized)
                 {
                     var recoveredTheme = await themePreferences.ReadAsync(
                         probe.BundleIdentifier, probe.Containers, cancellationToken).ConfigureAwait(true);
@@ -448,8 +448,8 @@ public sealed partial class MessengerHubPageViewModel : SessionPageViewModel, ID
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
             Serilog.Log.Warning(exception, "Checking {App} in this backup failed.", adapter.App);
-            return new MessengerProbeResult(adapter.App, adapter.BundleIdentifiers.FirstOrDefault() ?? adapter.App.ToString(), null, null, MessengerSchemaState.Corrupt, MessengerProtectedStoreState.NotRequired,
-                MessengerCompleteness.Unsupported, [], false, 0, 0, "Valdetec couldn't check this app's data in this backup.");
+            return new MessengerProbeResult(adapter.App, adapter.BundleIdentifiers.FirstOrDefault() ?? adapter.App.ToString(), null, null, MessengerSchemaState.Damaged, MessengerProtectedStoreState.NotRequired,
+                MessengerCompleteness.UnknownSchema, [], false, 0, 0, "Valdetec couldn't check this app's data in this backup.");
         }
     }
 
@@ -989,7 +989,7 @@ public sealed partial class MessengerHubPageViewModel : SessionPageViewModel, ID
             // Readability is checked again at export time. One unreadable app fails the whole
             // export rather than silently dropping its matches.
             var probe = await adapter.ProbeAsync(cancellationToken).ConfigureAwait(false);
-            if (probe.SchemaState != MessengerSchemaState.Readable)
+            if (probe.SchemaState != MessengerSchemaState.Recognized)
             {
                 Serilog.Log.Warning("{App} is no longer readable for a search export: {Limitation}",
                     adapter.App, probe.Limitation);
@@ -1017,10 +1017,10 @@ public sealed partial class MessengerHubPageViewModel : SessionPageViewModel, ID
             return;
         }
         // Batch mode applies when more than one conversation is exported, or the selection
-        // includes a Project key, or it selects all matching under a query signature containing
+        // includes a Node key, or it selects all matching under a query signature containing
         // "|conversations|". && binds tighter than ||, so the last condition needs both
         // SelectsAllMatching and that signature.
-        var batch = conversations.Count > 1 || selection?.Included.Any(key => key.Kind == MessengerSelectionKind.Project) == true
+        var batch = conversations.Count > 1 || selection?.Included.Any(key => key.Kind == MessengerSelectionKind.Node) == true
                     || selection?.SelectsAllMatching == true && selection.QuerySignature?.Contains("|conversations|", StringComparison.Ordinal) == true;
         using var demo = DemoExport.AllowConversationExport(
             package, batch, selection is not null);

@@ -80,7 +80,7 @@ public sealed partial class MessengerImageViewerViewModel(
             }
             Image = preview.Preview;
             // Only complete or partial media enables saving the original.
-            _exportable = preview.State is MessengerMediaState.Complete or MessengerMediaState.Partial;
+            _exportable = preview.State is MessengerMediaState.Resolved or MessengerMediaState.Original;
             ExportCommand.NotifyCanExecuteChanged();
             StatusText = preview.Preview is null && preview.StatusText.Length == 0
                 ? "This image cannot be previewed. You can still save available original bytes."

@@ -292,7 +292,7 @@ public sealed partial class MessengerPhoneViewModel : ViewModelBase, IDisposable
     /// <summary>
     /// A single Conversations folder is not shown as a hierarchy.
     /// </summary>
-    public bool HasHierarchy => Nodes.Count > 1 || (Nodes.Count == 1 && Nodes[0].Node.Kind != MessengerNodeKind.Conversations);
+    public bool HasHierarchy => Nodes.Count > 1 || (Nodes.Count == 1 && Nodes[0].Node.Kind != MessengerNodeKind.Inbox);
     public bool HasMoreRootNodes => _rootNodeCursor is not null;
 
     [NotifyPropertyChangedFor(nameof(ShowConversationList))]
@@ -1039,7 +1039,7 @@ public sealed partial class MessengerPhoneViewModel : ViewModelBase, IDisposable
             await LoadRootNodePageAsync(null).ConfigureAwait(true);
             // The Conversations folder is preferred as the starting folder, since the conversation
             // list is read under the current folder.
-            CurrentNode = Nodes.FirstOrDefault(node => node.Node.Kind == MessengerNodeKind.Conversations) ?? Nodes.FirstOrDefault();
+            CurrentNode = Nodes.FirstOrDefault(node => node.Node.Kind == MessengerNodeKind.Inbox) ?? Nodes.FirstOrDefault();
             OnPropertyChanged(nameof(HasHierarchy));
         }
         catch (MessengerContentUnavailableException)
@@ -1492,6 +1492,53 @@ public sealed partial class MessengerPhoneViewModel : ViewModelBase, IDisposable
 
             return (items, cursor);
         }, cancellationToken);
+
+    /// <summary>
+    /// Reads the rest of an open conversation in the background, a chunk at a time, until its history ends, the
+    /// preload window is full, or the conversation or its version changes.
+    /// </summary>
+    private async Task PreloadRemainingTimelineAsync(MessengerConversationRowViewModel conversation, int version)
+    {
+        IsTimelinePreloading = true;
+        try
+        {
+            while (!_disposed && version == _timelinePreloadVersion && CurrentConversation?.Id == conversation.Id
+                   && _timelineCursor is { } cursor && Events.Count < TimelinePreloadWindow)
+            {
+                await Task.Delay(TimelinePreloadDelay, _lifetimeToken).ConfigureAwait(true);
+                if (_loadingTimeline)
+                {
+                    continue;
+                }
+
+                var (items, next) = await ReadTimelineChunkAsync(conversation.Id, cursor, null, _lifetimeToken).ConfigureAwait(true);
+                // A read or a jump that started meanwhile owns the timeline now.
+                if (version != _timelinePreloadVersion || CurrentConversation?.Id != conversation.Id || _timelineCursor != cursor)
+                {
+                    return;
+                }
+
+                PrependRows(CreateRows(Enumerable.Reverse(items)));
+                SetTimelineCursor(next);
+                StatusText = SizeFormat.Count(Events.Count, "message");
+            }
+        }
+        catch (OperationCanceledException)
+        {
+            // The view closed.
+        }
+        catch (Exception ex) when (version == _timelinePreloadVersion)
+        {
+            ReportTimelineFailure(ex, "Older messages couldn't be read from this backup.");
+        }
+        finally
+        {
+            if (version == _timelinePreloadVersion)
+            {
+                IsTimelinePreloading = false;
+            }
+        }
+    }
 
     private void ReportTimelineFailure(Exception ex, string plainText)
     {

@@ -65,7 +65,7 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
     public bool HasVersion => VersionText.Length > 0;
     public IBrush AccentBrush { get; }
     public IBrush AccentForegroundBrush { get; }
-    public bool CanBrowse => Probe.SchemaState == MessengerSchemaState.Supported;
+    public bool CanBrowse => Probe.SchemaState == MessengerSchemaState.Recognized;
     public bool HasContainer => Probe.Containers.Count > 0;
     public bool CanShowFiles => HasContainer;
 
@@ -90,21 +90,21 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
     {
         get
         {
-            if (Probe.SchemaState == MessengerSchemaState.Supported)
+            if (Probe.SchemaState == MessengerSchemaState.Recognized)
             {
-                return Probe.Completeness == MessengerCompleteness.NotificationRecovered
+                return Probe.Completeness == MessengerCompleteness.NotificationCopiesOnly
                     ? "Only notifications"
                     : "Chats ready";
             }
             // A missing keychain key is reported before any schema-specific reason. Those reasons
             // also require a container.
-            if (Probe.Completeness == MessengerCompleteness.KeychainKeyMissing) return "Chats not in this backup";
-            if (Probe.SchemaState == MessengerSchemaState.EncryptedOrCustom && HasContainer)
+            if (Probe.Completeness == MessengerCompleteness.ProtectedKeyUnavailable) return "Chats not in this backup";
+            if (Probe.SchemaState == MessengerSchemaState.Protected && HasContainer)
                 return "Chats locked by the app";
-            if (Probe.SchemaState == MessengerSchemaState.UnsupportedVersion && HasContainer)
+            if (Probe.SchemaState == MessengerSchemaState.NewAppSchema && HasContainer)
                 return "This version isn't supported yet";
-            if (Probe.SchemaState == MessengerSchemaState.FilesOnly && HasContainer) return "Only cached files";
-            if (Probe.SchemaState == MessengerSchemaState.Corrupt && HasContainer) return "Chats couldn't be read";
+            if (Probe.SchemaState == MessengerSchemaState.DatabaseAbsent && HasContainer) return "Only cached files";
+            if (Probe.SchemaState == MessengerSchemaState.Damaged && HasContainer) return "Chats couldn't be read";
             // Everything left over falls through to here. The wording depends only on whether the
             // app is installed.
             return _installed is null ? "Not in this backup" : "App installed · no data backed up";
@@ -119,21 +119,21 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
     {
         get
         {
-            if (Probe.SchemaState == MessengerSchemaState.Supported)
+            if (Probe.SchemaState == MessengerSchemaState.Recognized)
             {
                 switch (Probe.Completeness)
                 {
-                    case MessengerCompleteness.Complete:
+                    case MessengerCompleteness.CompleteLocalStore:
                         return "Every conversation this iPhone kept is here to read, search and export.";
-                    case MessengerCompleteness.Partial:
+                    case MessengerCompleteness.PartialSynchronizedCache:
                         return "Messages are here to read, search and export. " +
                             "Some older photos and files were no longer on the iPhone when this backup was made.";
-                    case MessengerCompleteness.InCloudOnly:
+                    case MessengerCompleteness.CloudOnly:
                         return $"{Title} keeps older messages online, so this backup has the messages the iPhone had stored.";
-                    case MessengerCompleteness.NotificationRecovered:
+                    case MessengerCompleteness.NotificationCopiesOnly:
                         return $"These chats were rebuilt from {Title}'s notifications on this iPhone: messages it alerted you to, your messages someone reacted to, and the photos it saved. {Title}'s own chat history wasn't in this backup, so most messages aren't here.";
                 }
-                // This also covers Supported completeness values that have no case of their own.
+                // This also covers Recognized completeness values that have no case of their own.
                 return "Messages are here to read, search and export.";
             }
             // The end-to-end encrypted backup reason takes precedence over schema state. The File
@@ -144,20 +144,20 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
                     $"while it is on, {Title} keeps its chats out of the iPhone's backup. To include them next time, open {Title} " +
                     "on the iPhone, go to Settings > Chats > Chat Backup > End-to-end Encrypted Backup and turn it off, then back up the iPhone again. You can turn it on again afterwards." +
                     (HasContainer ? $" {Title}'s other files are still in File System." : string.Empty);
-            if (Probe.Completeness == MessengerCompleteness.KeychainKeyMissing)
+            if (Probe.Completeness == MessengerCompleteness.ProtectedKeyUnavailable)
                 return
                     $"{Title}'s chat history wasn't included in this backup. Its other files are still in File System.";
             switch (Probe.SchemaState)
             {
-                case MessengerSchemaState.UnsupportedVersion:
+                case MessengerSchemaState.NewAppSchema:
                     return $"Valdetec can't read this version of {Title}'s chats yet. Its files are still in File System.";
-                case MessengerSchemaState.FilesOnly:
+                case MessengerSchemaState.DatabaseAbsent:
                     return HasContainer
                         ? $"This backup has {Title}'s cached files, but not its chat history."
                         : $"{Title} isn't in this backup.";
-                case MessengerSchemaState.EncryptedOrCustom:
+                case MessengerSchemaState.Protected:
                     return $"{Title} locks its chats with a key that isn't in this backup.";
-                // This branch also covers Corrupt and any state not listed above.
+                // This branch also covers Damaged and any state not listed above.
                 default:
                     return $"{Title}'s chat database is in the backup but couldn't be opened. Its files are still in File System.";
             }
@@ -174,7 +174,7 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
     /// A history note is shown only for browsable sources whose history is known to be incomplete.
     /// </summary>
     public bool HasHistoryNote => CanBrowse && Probe.Completeness is
-        MessengerCompleteness.Partial or MessengerCompleteness.InCloudOnly or MessengerCompleteness.NotificationRecovered;
+        MessengerCompleteness.PartialSynchronizedCache or MessengerCompleteness.CloudOnly or MessengerCompleteness.NotificationCopiesOnly;
 
     public Bitmap? Icon
     {
@@ -265,7 +265,7 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
             if (source is null)
             {
                 var media = await Adapter.ResolveMediaAsync(previewId!, cancellationToken).ConfigureAwait(false);
-                if (media.State is not (MessengerMediaState.Available or MessengerMediaState.Preview) ||
+                if (media.State is not (MessengerMediaState.Resolved or MessengerMediaState.CachedPreview) ||
                     media.Domain is null || media.RelativePath is null || _catalog is null || _files is null)
                     return null;
                 var entry = await _catalog.FindAsync(media.Domain, media.RelativePath, cancellationToken)
@@ -339,7 +339,7 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
         }
         // For media that can't be shown, only the app's preview is tried, with the camera roll
         // search off. The state and text still describe the original media.
-        if (media.State is not (MessengerMediaState.Available or MessengerMediaState.Preview))
+        if (media.State is not (MessengerMediaState.Resolved or MessengerMediaState.CachedPreview))
         {
             var fallback = attachment.PreviewMediaId is { } previewMediaId
                 ? await LoadPreviewFromAsync(attachment, previewMediaId, decodeWidth, false, cancellationToken)
@@ -353,7 +353,7 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
         // Which sentence appears depends on the state: a Preview whose decode failed has nothing
         // else to offer, while an Available original can still be exported.
         var message = bitmap is null
-            ? media.State == MessengerMediaState.Preview
+            ? media.State == MessengerMediaState.CachedPreview
                 ? "The preview couldn't be shown."
                 : "Preview unavailable; the original remains available to export."
             : MediaStateText(media);
@@ -387,7 +387,7 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
     private static string StateText(MessageAttachmentContent attachment, MessengerMedia media) =>
         media.State switch
         {
-            MessengerMediaState.Available or MessengerMediaState.Preview => MediaStateText(media),
+            MessengerMediaState.Resolved or MessengerMediaState.CachedPreview => MediaStateText(media),
             _ =>
                 attachment.IsRemoteOnly ? RemoteOnlyText :
                 attachment.IsInICloud ? InICloudText : MediaStateText(media)
@@ -397,16 +397,16 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
     /// own sentence.
     /// </summary>
     internal static string MediaStateText(MessengerMedia media) =>
-        media.State == MessengerMediaState.Preview &&
+        media.State == MessengerMediaState.CachedPreview &&
         (media.MimeType?.StartsWith("video/", StringComparison.OrdinalIgnoreCase) ?? false)
             ? "Only part of this video was on the phone when the backup was made."
             : MediaStateText(media.State);
 
     internal static string MediaStateText(MessengerMediaState state) => state switch
     {
-        MessengerMediaState.Available => "",
-        MessengerMediaState.Preview => "Only a small preview was backed up.",
-        MessengerMediaState.Remote => "This photo or file was no longer on the phone when the backup was made.",
+        MessengerMediaState.Resolved => "",
+        MessengerMediaState.CachedPreview => "Only a small preview was backed up.",
+        MessengerMediaState.Evicted => "This photo or file was no longer on the phone when the backup was made.",
         MessengerMediaState.Missing => "This photo or file isn't in the backup.",
         MessengerMediaState.Encrypted => "This photo or file is encrypted.",
         _ => "This photo or file isn't in the backup."
@@ -434,7 +434,7 @@ public sealed class MessengerSourceViewModel : ViewModelBase, IDisposable
         }
         // Only Remote and Missing are skipped here. Encrypted and other states still get a decode
         // attempt, which returns null if it fails.
-        if (media.State is MessengerMediaState.Remote or MessengerMediaState.Missing) return null;
+        if (media.State is MessengerMediaState.Evicted or MessengerMediaState.Missing) return null;
         // The synthetic attachment has no PreviewMediaId, so it is previewed only if its MIME type
         // or file extension marks it as a picture.
         return await LoadAttachmentPreviewAsync(new MessageAttachmentContent(

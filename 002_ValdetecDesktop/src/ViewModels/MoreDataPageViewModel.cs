@@ -159,6 +159,42 @@ public sealed partial class MoreDataPageViewModel : SessionPageViewModel, IDispo
     }
 
     /// <summary>
+    /// Asks each data set whether this backup holds it and marks its row, then counts the present ones in
+    /// the background. A session without a data-set provider has no rows, so nothing is asked.
+    /// </summary>
+    async Task LoadAsync()
+    {
+        IsLoading = true;
+        try
+        {
+            foreach (var row in Rows)
+            {
+                // Dispose can run between awaits, so this check stops probing once the page is gone.
+                if (_disposed)
+                    return;
+                if (row.DataSet is not { } dataSet || row.Item is not { } item)
+                    continue;
+                try
+                {
+                    item.Apply(await CatalogTask.Run(dataSet.ProbeAsync, CancellationToken.None).ConfigureAwait(true));
+                }
+                catch (Exception error) when (error is BackupException or IOException or UnauthorizedAccessException
+                                                  or InvalidDataException or Microsoft.Data.Sqlite.SqliteException)
+                {
+                    // One set that can't be probed never empties the hub.
+                    Serilog.Log.Warning(error, "Probing {DataSet} on the More data page failed.", dataSet.Info.Id);
+                }
+            }
+            PresentCount = Rows.Count(row => row.Item?.Availability == CategoryAvailability.Available);
+        }
+        finally
+        {
+            IsLoading = false;
+        }
+        _counting = CountAllAsync();
+    }
+
+    /// <summary>
     /// Counts every present table one after another and fills each page's shared
     /// <see cref="SessionNavItemViewModel.CountText"/>; a table that already has a count is skipped.
     /// </summary>
@@ -312,9 +348,9 @@ public sealed partial class MoreDataPageViewModel : SessionPageViewModel, IDispo
     /// </summary>
     static Symbol GroupIcon(DataSetGroup group) => group switch
     {
-        DataSetGroup.Contacts => Symbol.PersonContact,
-        DataSetGroup.Media => Symbol.Image,
-        DataSetGroup.Web => Symbol.Globe,
-        _ => Symbol.ActivityItem,
+        DataSetGroup.Social => Symbol.ContactCard,
+        DataSetGroup.MusicVideoAndBooks => Symbol.Image,
+        DataSetGroup.BrowsingAndSearch => Symbol.Globe,
+        _ => Symbol.Apps,
     };
 }

@@ -165,7 +165,7 @@ public sealed partial class OlderBackupsViewModel : ViewModelBase
             // Every known backup goes in, as a snapshot taken now, so the check weighs this one
             // against the rest.
             check = await _tidying.Recycler
-                .CheckAsync(item.Descriptor, item.MeasuredBytes, _known().Select(row => row.Descriptor).ToArray());
+                .CheckAsync(item.Descriptor, item.MeasuredBytes, _known().Select(row => row.Descriptor).ToArray(), CancellationToken.None);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
@@ -221,7 +221,7 @@ public sealed partial class OlderBackupsViewModel : ViewModelBase
     private async Task<string?> NewerProblemAsync()
     {
         var open = _session.Descriptor;
-        if (open.Completion != BackupCompletion.Complete)
+        if (open.Completion != BackupCompletion.Finished)
         {
             return "The open backup didn't record that it finished.";
         }
@@ -255,17 +255,17 @@ public sealed partial class OlderBackupsViewModel : ViewModelBase
 
         try
         {
-            var presence = await CatalogTask.Run(provider.ProbeAsync);
-            // Incomplete still counts as readable. Only an availability outside these two stops
+            var presence = await CatalogTask.Run(provider.ProbeAsync, CancellationToken.None);
+            // Empty still counts as readable. Only an availability outside these two stops
             // the move.
-            if (presence.Availability is not (CategoryAvailability.Available or CategoryAvailability.Incomplete))
+            if (presence.Availability is not (CategoryAvailability.Available or CategoryAvailability.Empty))
             {
                 return "The open backup's Messages database can't be read.";
             }
 
             // The probe alone does not open every table. Summarizing reads the database through,
             // so a copy cut short throws here and is caught below.
-            await CatalogTask.Run(provider.SummarizeAsync);
+            await CatalogTask.Run(provider.SummarizeAsync, CancellationToken.None);
             return null;
         }
         catch (Exception exception) when (exception is not OperationCanceledException)

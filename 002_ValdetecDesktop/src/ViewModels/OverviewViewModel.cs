@@ -93,7 +93,7 @@ public sealed partial class OverviewViewModel : SessionPageViewModel
     /// </summary>
     public string EncryptionText => Descriptor.IsEncrypted ? IsPasswordRemembered ? "Encrypted — unlocked with the password remembered on this PC" : _passwordNote
         ?? (PasswordForgotten ? "Encrypted — password forgotten; you will be asked for it next time" : "Encrypted — unlocked while this backup is open (your password is not stored)") : "Not encrypted";
-    public bool CanChangePassword => Descriptor.IsEncrypted && Descriptor.Format != BackupFormat.Mbdb;
+    public bool CanChangePassword => Descriptor.IsEncrypted && Descriptor.Format != BackupFormat.LegacyMbdb;
     public string? PasswordChangeUnavailableText => Descriptor.IsEncrypted && !CanChangePassword ? "Valdetec can't change the password of a backup made by iOS 9 or earlier." : null;
     /// <summary>
     /// Once forgotten, _rememberedPassword is kept but no key is exposed, because this is gated on
@@ -125,16 +125,16 @@ public sealed partial class OverviewViewModel : SessionPageViewModel
     public FluentIcons.Common.Symbol EncryptionSymbol => Descriptor.IsEncrypted ? FluentIcons.Common.Symbol.LockClosed : FluentIcons.Common.Symbol.LockOpen;
     public string CompletenessText => Descriptor.Completion switch
     {
-        BackupCompletion.CompleteAndVerified => "This backup finished normally",
-        BackupCompletion.MarkedInProgress => "This backup didn't finish, so some files may be missing. Connect the iPhone and back it up again to get a complete copy.",
+        BackupCompletion.Finished => "This backup finished normally",
+        BackupCompletion.NotFinished => "This backup didn't finish, so some files may be missing. Connect the iPhone and back it up again to get a complete copy.",
         _ => "Valdetec couldn't find a readable record of whether this backup finished, so some files may be missing."
     };
     public string IncompleteTitle => Descriptor.Completion != BackupCompletion.Unknown ? "This backup is incomplete" : "This backup may be incomplete";
     public bool IsIncomplete => !Descriptor.IsComplete;
     /// <summary>
-    /// These three warning codes are left out of the list. A new array is built on each read.
+    /// A new array is built on each read.
     /// </summary>
-    public IReadOnlyList<BackupWarning> Warnings => Descriptor.Warnings.Where(warning => warning.Code is not (BackupWarningCode.EncryptionChangePartial or BackupWarningCode.IndexCorrupt or BackupWarningCode.IndexClassMismatch)).ToArray();
+    public IReadOnlyList<BackupWarning> Warnings => Descriptor.Warnings.ToArray();
     public bool HasWarnings => Warnings.Count > 0;
     public string AppCountText => SizeFormat.Count(_session.Apps.Apps.Count) + " apps";
     public bool HasStorageShares => StorageShares.Count > 0;

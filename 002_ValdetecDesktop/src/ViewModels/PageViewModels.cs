@@ -6,23 +6,17 @@ using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valdetec.Cloud;
-using Valdetec.Cloud.Icloud.Drive;
-using Valdetec.Cloud.Icloud.Photos;
 using Valdetec.Core;
 using Valdetec.Core.Activity;
 using Valdetec.Core.Backups;
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Devices;
-using Valdetec.Core.Discovery;
-using Valdetec.Core.Inspection;
-using Valdetec.Core.Maintenance;
-using Valdetec.Core.Photos;
-using Valdetec.Core.Transfer;
 using Valdetec.Desktop;
 using Valdetec.Desktop.Services;
 using FluentIcons.Common;
 using Microsoft.Extensions.DependencyInjection;
 using System.Diagnostics;
+using ActivityKind = Valdetec.Core.Activity.ActivityKind;
 using System.Globalization;
 using System.Runtime.Versioning;
 
@@ -56,11 +50,11 @@ public static class SpaceIcons
         // remaining kinds go by the file name's extension.
         return catalogKind switch
         {
-            NodeKind.Folder => Symbol.Folder,
-            NodeKind.Package => Symbol.Box,
-            NodeKind.Link => Symbol.Link,
-            NodeKind.Volume or NodeKind.Share => Symbol.HardDrive,
-            NodeKind.Device => Symbol.Phone,
+            NodeKind.Directory or NodeKind.SynthesizedDirectory => Symbol.Folder,
+            NodeKind.Group => Symbol.Box,
+            NodeKind.Symlink => Symbol.Link,
+            NodeKind.DomainRoot => Symbol.HardDrive,
+            NodeKind.Root => Symbol.Phone,
             _ => For(FileKinds.ForName(node.Entry!.Name)),
         };
     }
@@ -68,13 +62,13 @@ public static class SpaceIcons
     /// <summary>The icon for one file kind, shared by the space-usage bars and the rings' legend.</summary>
     public static Symbol For(FileKind kind) => kind switch
     {
-        FileKind.Image => Symbol.Image,
-        FileKind.Video => Symbol.Video,
-        FileKind.Music => Symbol.Music,
-        FileKind.Document => Symbol.DocumentText,
-        FileKind.Archive => Symbol.Archive,
-        FileKind.System => Symbol.Settings,
-        FileKind.Code => Symbol.Code,
+        FileKind.Photos => Symbol.Image,
+        FileKind.Videos => Symbol.Video,
+        FileKind.Audio => Symbol.MusicNote1,
+        FileKind.Documents => Symbol.DocumentText,
+        FileKind.Archives => Symbol.Archive,
+        FileKind.Settings => Symbol.Settings,
+        FileKind.Databases => Symbol.Code,
         _ => Symbol.Document,
     };
 }
@@ -250,12 +244,12 @@ public sealed partial class StatisticsPageViewModel : SessionPageViewModel, IDis
     {
         // Any count above zero means the category is shown with its facts, whatever state the
         // source reports.
-        var problem = Missing(log, ActivityKind.Messages, messages.Total);
+        var problem = Missing(log, ActivityKind.Message, messages.Total);
         if (problem is not null)
         {
             // A problem section carries no facts and no ranks, so HasFacts and HasRanked hide
             // those parts and only the reason shows.
-            return new StatisticsSectionViewModel(ActivityKind.Messages, problem, Array.Empty<StatisticsFact>(), string.Empty, Array.Empty<StatisticsRank>());
+            return new StatisticsSectionViewModel(ActivityKind.Message, problem, Array.Empty<StatisticsFact>(), string.Empty, Array.Empty<StatisticsRank>());
         }
 
         var facts = new List<StatisticsFact>
@@ -300,31 +294,31 @@ public sealed partial class StatisticsPageViewModel : SessionPageViewModel, IDis
 
         facts.Add(new("First and last", Span(messages.First, messages.Last)));
 
-        return new StatisticsSectionViewModel(ActivityKind.Messages, null, facts, "Most messages", Ranks(messages.TopConversations));
+        return new StatisticsSectionViewModel(ActivityKind.Message, null, facts, "Most messages", Ranks(messages.TopConversations));
     }
 
     private static StatisticsSectionViewModel Apps(ActivityLog log, IReadOnlyList<AppMessageStatistics> apps)
     {
         // The apps count as missing only when every app's total is zero.
-        var problem = Missing(log, ActivityKind.MessagesByApp, apps.Sum(app => app.Total));
+        var problem = Missing(log, ActivityKind.Messenger, apps.Sum(app => app.Total));
         if (problem is not null)
         {
-            return new StatisticsSectionViewModel(ActivityKind.MessagesByApp, problem, Array.Empty<StatisticsFact>(), string.Empty, Array.Empty<StatisticsRank>());
+            return new StatisticsSectionViewModel(ActivityKind.Messenger, problem, Array.Empty<StatisticsFact>(), string.Empty, Array.Empty<StatisticsRank>());
         }
 
         var facts = apps.Select(app => new StatisticsFact(
             app.Name,
             $"{Count(app.Total)} · {Count(app.Sent)} sent · {Count(app.Received)} received · {SizeFormat.Count(app.Conversations, "conversation")} · {Span(app.First, app.Last)}")).ToArray();
 
-        return new StatisticsSectionViewModel(ActivityKind.MessagesByApp, null, facts, string.Empty, Array.Empty<StatisticsRank>());
+        return new StatisticsSectionViewModel(ActivityKind.Messenger, null, facts, string.Empty, Array.Empty<StatisticsRank>());
     }
 
     private static StatisticsSectionViewModel Calls(ActivityLog log, CallStatistics calls)
     {
-        var problem = Missing(log, ActivityKind.Calls, calls.Total);
+        var problem = Missing(log, ActivityKind.Call, calls.Total);
         if (problem is not null)
         {
-            return new StatisticsSectionViewModel(ActivityKind.Calls, problem, Array.Empty<StatisticsFact>(), string.Empty, Array.Empty<StatisticsRank>());
+            return new StatisticsSectionViewModel(ActivityKind.Call, problem, Array.Empty<StatisticsFact>(), string.Empty, Array.Empty<StatisticsRank>());
         }
 
         var facts = new List<StatisticsFact>
@@ -341,15 +335,15 @@ public sealed partial class StatisticsPageViewModel : SessionPageViewModel, IDis
             new("First and last", Span(calls.First, calls.Last)),
         };
 
-        return new StatisticsSectionViewModel(ActivityKind.Calls, null, facts, "Most calls", Ranks(calls.MostCalled));
+        return new StatisticsSectionViewModel(ActivityKind.Call, null, facts, "Most calls", Ranks(calls.MostCalled));
     }
 
     private static StatisticsSectionViewModel Photos(ActivityLog log, PhotoStatistics photos)
     {
-        var problem = Missing(log, ActivityKind.Photos, photos.Total);
+        var problem = Missing(log, ActivityKind.Photo, photos.Total);
         if (problem is not null)
         {
-            return new StatisticsSectionViewModel(ActivityKind.Photos, problem, Array.Empty<StatisticsFact>(), string.Empty, Array.Empty<StatisticsRank>());
+            return new StatisticsSectionViewModel(ActivityKind.Photo, problem, Array.Empty<StatisticsFact>(), string.Empty, Array.Empty<StatisticsRank>());
         }
 
         var facts = new[]
@@ -360,7 +354,7 @@ public sealed partial class StatisticsPageViewModel : SessionPageViewModel, IDis
             new StatisticsFact("Left out", "Hidden photos and Recently Deleted, as on the Photos page"),
         };
 
-        return new StatisticsSectionViewModel(ActivityKind.Photos, null, facts, string.Empty, Array.Empty<StatisticsRank>());
+        return new StatisticsSectionViewModel(ActivityKind.Photo, null, facts, string.Empty, Array.Empty<StatisticsRank>());
     }
 
     /// <summary>The page's honesty about a category it could not count: its reason, or plainly that the backup has none.</summary>
@@ -377,8 +371,8 @@ public sealed partial class StatisticsPageViewModel : SessionPageViewModel, IDis
         var status = log.StatusOf(kind);
         return status?.State switch
         {
-            ActivitySourceState.Planned or ActivitySourceState.Reading => "Still being read.",
-            ActivitySourceState.Damaged or ActivitySourceState.Unreadable => status.Problem ?? "This backup has none.",
+            ActivitySourceState.Waiting or ActivitySourceState.Reading => "Still being read.",
+            ActivitySourceState.Failed => status.Problem ?? "This backup has none.",
             _ => "This backup has none.",
         };
     }

@@ -234,7 +234,7 @@ public sealed partial class PersonHistoryPageViewModel : SessionPageViewModel, I
             EmptyDetail = IsEmpty
                 ? string.Join(Environment.NewLine, log.Sources
                     .Where(status => status.Source.App is null &&
-                                    ActivityKinds.Has(ActivityKindSet.Conversations, status.Source.Kind) &&
+                                    ActivityKinds.Has(ActivityKindSet.Message | ActivityKindSet.Messenger, status.Source.Kind) &&
                                     status.Problem is not null)
                     .Select(status => status.Title + ": " + status.Problem))
                 : string.Empty;

@@ -78,7 +78,7 @@ public sealed partial class PersonHistoryViewModel : ViewModelBase, IDisposable
             new ActivityKindChoice(null) { IsSelected = true },
         ];
         kinds.AddRange(ActivityKinds.All
-            .Where(kind => ActivityKinds.Has(ActivityKinds.Searchable, kind))
+            .Where(kind => ActivityKinds.Has(ActivityKinds.WithPeople, kind))
             .Select(kind => new ActivityKindChoice(kind)));
         Kinds = new AvaloniaList<ActivityKindChoice>(kinds);
 

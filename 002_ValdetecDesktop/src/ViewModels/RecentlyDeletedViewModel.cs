@@ -260,7 +260,7 @@ public sealed class RecentlyDeletedViewModel : ViewModelBase, IDisposable
                 // Messages are grouped by local calendar day. The marker sits at local midnight of
                 // that day.
                 var day = bubble.Message.Time?.LocalDateTime.Date;
-                var marker = day == null ? null : new DateTimeOffset(day.Value);
+                var marker = day == null ? (DateTimeOffset?)null : new DateTimeOffset(day.Value);
                 if (marker != null && marker != markedDay)
                 {
                     markedDay = marker;
@@ -302,7 +302,11 @@ public sealed class RecentlyDeletedViewModel : ViewModelBase, IDisposable
             senders.Count == 0 ? "Deleted conversation" : string.Join(", ", senders),
             service,
             senders,
-            senders.Count > 1);
+            senders.Count > 1,
+            messages.Count,
+            messages.Max(item => item.Message.Time),
+            null,
+            false);
     }
 
     /// <summary>True where the backup was made before iOS 16. "15.8.4" is 15.</summary>

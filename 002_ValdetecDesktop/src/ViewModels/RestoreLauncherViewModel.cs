@@ -4,6 +4,7 @@ using Valdetec.Core.Backups;
 using Valdetec.Core.Library;
 using Valdetec.Desktop.Services;
 using Valdetec.Infrastructure.Index;
+using Valdetec.Infrastructure.Library;
 using Valdetec.Infrastructure.Secrets;
 using Serilog;
 
@@ -130,7 +131,7 @@ public sealed partial class RestoreLauncherViewModel : ViewModelBase
         descriptor.Date,
         descriptor.Device.ProductVersion,
         descriptor.IsEncrypted,
-        descriptor.IsComplete && descriptor.Format == BackupFormat.HostUnderRoot,
+        descriptor.IsComplete && descriptor.Format == BackupFormat.ManifestDatabase,
         descriptor.Device.Udid,
         descriptor.Location.Root,
         descriptor);
@@ -236,10 +237,10 @@ public sealed partial class RestoreLauncherViewModel : ViewModelBase
             taskbar.Dispose();
             device.Operation = null;
             // The state is undone only if it is still Restoring, so a state set elsewhere during
-            // the restore is kept. A detached device becomes MissingLocally.
+            // the restore is kept. A detached device becomes Unavailable.
             if (device.State == DeviceUiState.Restoring)
             {
-                device.State = device.IsAttached ? DeviceUiState.Connected : DeviceUiState.MissingLocally;
+                device.State = device.IsAttached ? DeviceUiState.Ready : DeviceUiState.Unavailable;
             }
 
             if (result is not null)

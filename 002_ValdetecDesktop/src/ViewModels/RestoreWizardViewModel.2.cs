@@ -5,6 +5,7 @@ using Valdetec.Core.Categories;
 using Valdetec.Core.Library;
 using System.Security;
 using Valdetec.Desktop.Services;
+using Valdetec.Infrastructure.Library;
 
 namespace Valdetec.Desktop.ViewModels;
 
@@ -658,11 +659,3 @@ public sealed partial class RestoreWizardViewModel : DialogViewModelBase<Restore
         };
     }
 }
-
-/// <summary>
-/// What the dialog returns when Restore is pressed. Cancel returns null instead.
-/// </summary>
-public sealed record RestoreWizardChoice(
-    RestoreRequest Request,
-    RestorePlanPreview Preview,
-    RestoreSourceOption Source);

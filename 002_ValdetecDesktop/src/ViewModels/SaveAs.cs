@@ -44,6 +44,8 @@ internal static class SaveAs
         {
             T result = await write(fresh).ConfigureAwait(false);
             File.Move(fresh, path, overwrite: true);
+            // The edition's own limits apply to every finished save.
+            await Demo.DemoExport.FinishAsync(path).ConfigureAwait(false);
             return result;
         }
         finally
@@ -72,6 +74,7 @@ internal static class SaveAs
             if (written(result) is { } file)
             {
                 File.Move(file, path, overwrite: true);
+                await Demo.DemoExport.FinishAsync(path).ConfigureAwait(false);
             }
             else
             {

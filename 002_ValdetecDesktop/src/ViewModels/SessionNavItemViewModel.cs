@@ -106,16 +106,16 @@ public sealed partial class SessionNavItemViewModel : ViewModelBase
     /// <summary>
     /// True once it is known the backup cannot satisfy this category.
     /// </summary>
-    public bool IsDimmed => Availability is CategoryAvailability.AbsentByDesign
-        or CategoryAvailability.NeedsHardwareKey or CategoryAvailability.Unsupported;
+    public bool IsDimmed => Availability is CategoryAvailability.NotInBackup
+        or CategoryAvailability.Locked or CategoryAvailability.Damaged;
 
     public double IconOpacity => IsDimmed ? 0.55 : 1;
 
     public Symbol StatusSymbol => Availability switch
     {
-        CategoryAvailability.NeedsHardwareKey => Symbol.LockClosed,
-        CategoryAvailability.AbsentByDesign => Symbol.Dismiss,
-        CategoryAvailability.Unsupported => Symbol.Dismiss,
+        CategoryAvailability.Locked => Symbol.LockClosed,
+        CategoryAvailability.NotInBackup => Symbol.Dismiss,
+        CategoryAvailability.Damaged => Symbol.Dismiss,
         _ => Symbol.Document,
     };
 
@@ -125,9 +125,9 @@ public sealed partial class SessionNavItemViewModel : ViewModelBase
     /// </summary>
     public string? RailStatusText => Availability switch
     {
-        CategoryAvailability.NeedsHardwareKey => "Locked",
-        CategoryAvailability.AbsentByDesign => "Not in backup",
-        CategoryAvailability.Unsupported => "Damaged",
+        CategoryAvailability.Locked => "Locked",
+        CategoryAvailability.NotInBackup => "Not in backup",
+        CategoryAvailability.Damaged => "Damaged",
         _ => null,
     };
 
@@ -144,9 +144,9 @@ public sealed partial class SessionNavItemViewModel : ViewModelBase
     /// </summary>
     public string TileText => CountText ?? Availability switch
     {
-        CategoryAvailability.NeedsHardwareKey => "Locked to its device",
-        CategoryAvailability.AbsentByDesign => "Not in this backup",
-        CategoryAvailability.Unsupported => "Damaged",
+        CategoryAvailability.Locked => "Locked to its device",
+        CategoryAvailability.NotInBackup => "Not in this backup",
+        CategoryAvailability.Damaged => "Damaged",
         _ => "…",
     };
 
@@ -163,9 +163,9 @@ public sealed partial class SessionNavItemViewModel : ViewModelBase
         ArgumentNullException.ThrowIfNull(presence);
         Availability = presence.Availability;
         Reason = presence.Reason;
-        // Missing is not a dimmed state, so it shows as an empty category counted "0". Other
+        // Empty is not a dimmed state, so it shows as an empty category counted "0". Other
         // availabilities leave any existing count as it was.
-        if (presence.Availability == CategoryAvailability.Missing)
+        if (presence.Availability == CategoryAvailability.Empty)
             CountText = "0";
     }
 

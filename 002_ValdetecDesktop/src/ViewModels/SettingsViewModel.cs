@@ -61,7 +61,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
         // built. Support is told whether updates are configured.
         var service = updateService ?? DisabledUpdateService.Instance;
         Updates = new UpdateSettingsViewModel(service, revealInExplorer, openUri ?? (_ => Task.CompletedTask),
-            settings: settings, isPortableInstall: Valdetec.Infrastructure.Storage.AppDataPaths.IsPortableCopy);
+            settings: settings, portableCopy: Valdetec.Infrastructure.Storage.AppDataPaths.IsPortableCopy);
         Support = new SupportViewModel(settings.DataPaths.Logs, revealInExplorer, service.IsConfigured);
         // This sets BackupDestination, which starts the free-space load, and starts every row's
         // availability check.
@@ -303,7 +303,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
             return;
         }
 
-        var problem = BackupDestinationGuard.RefusalFor(folder, _settings);
+        var problem = BackupDestinationGuard.RefusalFor(folder, _settings, null, null);
         if (problem is not null)
         {
             Problem = problem;
@@ -521,7 +521,7 @@ public sealed partial class SettingsViewModel : ViewModelBase
             userChosen: false,
             OpenLocationAsync,
             RemoveLocationAsync,
-            note: "Built in · always checked"));
+            groupHeading: "Built in · always checked"));
 
         var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
         var profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);

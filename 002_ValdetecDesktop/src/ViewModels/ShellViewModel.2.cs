@@ -15,6 +15,7 @@ using Valdetec.Desktop.Demo;
 using Valdetec.Desktop.Services.DeviceSupport;
 using Valdetec.Infrastructure.Library;
 using Valdetec.Infrastructure.Storage;
+using Valdetec.Devices;
 using FluentIcons.Common;
 
 namespace Valdetec.Desktop.ViewModels;

@@ -6,14 +6,11 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Valdetec.Cloud.LockedVault;
 using Valdetec.Core.Backups;
 using Valdetec.Core.Categories;
-using Valdetec.Core.Configuration;
 using Valdetec.Core.Devices;
 using Valdetec.Core.Errors;
 using Valdetec.Core.Library;
-using Valdetec.Core.Models;
 using Valdetec.Core.Sessions;
 using Valdetec.Desktop.Services;
 using Microsoft.Data.Sqlite;
@@ -121,7 +118,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             if (!descriptor.IsEncrypted)
             {
                 var openResult = await _sessions
-                    .OpenAsync(descriptor, cancellationToken: cancellationToken)
+                    .OpenAsync(descriptor, null, new Progress<OpenProgress>(), cancellationToken)
                     .ConfigureAwait(true);
                 opened2 = (openResult as OpenResult.Opened)?.Session;
                 failure = opened2 is null ? "could not be opened" : null;
@@ -185,6 +182,62 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
     internal sealed partial class DeviceBackupRun
     {
+        private readonly TimeProvider jmm;
+        private readonly Lock _passcodeGate = new();
+        private bool _awaitingPasscode;
+        private ITimer? _passcodeTimer;
+        private long _filesBefore;
+        private long _bytesBefore;
+        private DeviceBackupProgress? _last;
+        private bool _transferring;
+        private long _transferStarted;
+
+        /// <summary>One backup of a device, across however many attempts the reconnects take.</summary>
+        public DeviceBackupRun(TimeProvider clock) => jmm = clock;
+
+        /// <summary>What the device said it sent, over every attempt.</summary>
+        public DeviceBackupReceipt Receipt { get; } = new();
+
+        /// <summary>Files received over every attempt.</summary>
+        public long Files { get; private set; }
+
+        /// <summary>Bytes received over every attempt.</summary>
+        public long Bytes { get; private set; }
+
+        /// <summary>How long files were actually flowing, over every attempt.</summary>
+        public TimeSpan TransferTime { get; private set; }
+
+        /// <summary>Whether the finished backup was recorded as the device's latest.</summary>
+        public bool Recorded { get; set; }
+
+        /// <summary>
+        /// Takes one report of the running attempt: the totals, the file the device has just sent, whether files are
+        /// flowing, and whether the phone waits for its passcode. True when the phone starts waiting for it.
+        /// </summary>
+        public bool Observe(DeviceBackupProgress update, TimeSpan? passcodeWait, CancellationTokenSource? attempt)
+        {
+            if (update.FilesReceived > (_last?.FilesReceived ?? 0) && update.CurrentFile is { } file)
+            {
+                Receipt.Add(file);
+            }
+
+            Files = _filesBefore + update.FilesReceived;
+            Bytes = _bytesBefore + update.BytesReceived;
+            var copying = update.Phase == BackupPhase.Copying;
+            if (copying && !_transferring)
+            {
+                _transferStarted = jmm.GetTimestamp();
+                _transferring = true;
+            }
+            else if (!copying && _transferring)
+            {
+                TransferTime += jmm.GetElapsedTime(_transferStarted);
+                _transferring = false;
+            }
+
+            _last = update;
+            return WatchPasscode(update.Phase == BackupPhase.Waiting, passcodeWait, attempt);
+        }
         /// <summary>
         /// Records whether the attempt is waiting on the user. Its
         /// transitions are serialized under the gate; the timer belongs to
@@ -248,7 +301,6 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 _awaitingPasscode = false;
             }
             // Counters are snapshotted so the next attempt measures its progress from here.
-            Receipt.EndAttempt();
             _filesBefore = Files;
             _bytesBefore = Bytes;
             _last = null;
@@ -259,5 +311,19 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 _transferring = false;
             }
         }
+    }
+
+    /// <summary>The files the device reported as sent during one backup, by the path it wrote them to.</summary>
+    internal sealed class DeviceBackupReceipt
+    {
+        private readonly HashSet<string> _files = new(StringComparer.Ordinal);
+
+        public long FilesReceived => _files.Count;
+
+        public IReadOnlyCollection<string> Files => _files;
+
+        public bool Contains(string path) => _files.Contains(path);
+
+        internal void Add(string path) => _files.Add(path);
     }
 }

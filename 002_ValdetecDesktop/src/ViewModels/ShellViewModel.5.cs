@@ -65,10 +65,10 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         if (!interrupted && run.Receipt.FilesReceived > 0)
         {
             handle.EnterPhase("Checking that every file your iPhone sent is on this drive");
-            var legacy = descriptor?.Format == BackupFormat.Legacy;
+            var legacy = descriptor?.Format == BackupFormat.LegacyMbdb;
             try
             {
-                arrival = await Task.Run(() => BackupArrivalChecker.For(result.Location, legacy).Check(run.Receipt.Contains), stop).ConfigureAwait(true);
+                arrival = await Task.Run(() => BackupArrivalChecker.For(result.BackupDirectory, legacy).Check(run.Receipt.Files), stop).ConfigureAwait(true);
             }
             catch (OperationCanceledException)
             {
@@ -87,12 +87,12 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         // session, where opening did not fail, counts as skipped for encryption. Otherwise the
         // state is interrupted or unreadable. A successful check overwrites it.
         var fullCheck = descriptor is { IsEncrypted: true } && session is null && !openFailed
-            ? BackupFullCheckState.SkippedForEncryption
-            : interrupted ? BackupFullCheckState.Interrupted : BackupFullCheckState.Unreadable;
+            ? BackupFullCheckState.NoPassword
+            : interrupted ? BackupFullCheckState.Stopped : BackupFullCheckState.Unavailable;
         if (!interrupted && session?.Check is { } saved)
         {
             var manifestBytes = session.Descriptor.ManifestDbLength;
-            handle.EnterPhase(FullCheckPhase(BackupCheckPhase.Manifest, manifestBytes));
+            handle.EnterPhase(FullCheckPhase(BackupCheckPhase.ManifestIntegrity, manifestBytes));
             BackupCheckPhase? phase = null;
             long? newest = null;
             var checking = true;
@@ -103,30 +103,29 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                     phase = update.Phase;
                     handle.EnterPhase(FullCheckPhase(update.Phase, manifestBytes));
                 }
-                // Updates without a current file keep the last count, so the shown count can trail
-                // the checked total.
-                if (update.CurrentFile is not null)
-                    newest = update.CheckedFiles;
-                handle.Report(new OperationProgress(update.Percent,
-                    BackupCheckProgress.RateLine(update.CheckedFiles, update.TotalFiles, update.BytesPerSecond, newest),
-                    newest > 0 ? $"{newest:N0} of {update.TotalFiles:N0} · {BackupCheckProgress.RateLine(update.CheckedFiles, update.TotalFiles, update.BytesPerSecond, newest)}" : null,
-                    Cancellable.No));
+                newest = update.FilesChecked;
+                handle.Report(new OperationProgress(
+                    update.FilesTotal > 0 ? Math.Clamp((double)update.FilesChecked / update.FilesTotal, 0, 1) : null,
+                    null,
+                    newest > 0 ? $"{newest:N0} of {update.FilesTotal:N0}" : null,
+                    update.FilesChecked,
+                    update.FilesTotal));
             });
             try
             {
-                var options = new BackupCheckOptions(SuspectLimit: 200_000, SetAside: run.Receipt.Contains);
-                check = await Task.Run(() => saved.VerifyAsync(options, progress, stop), stop).ConfigureAwait(true);
-                fullCheck = BackupFullCheckState.Completed;
+                var options = new BackupCheckOptions(MaxListedIssues: 200_000);
+                check = await Task.Run(() => saved.RunAsync(options, progress, stop), stop).ConfigureAwait(true);
+                fullCheck = BackupFullCheckState.Ran;
             }
             catch (OperationCanceledException)
             {
-                fullCheck = BackupFullCheckState.Interrupted;
+                fullCheck = BackupFullCheckState.Stopped;
                 interrupted = true;
             }
             catch (Exception e)
             {
                 Log.Warning(e, "A finished device backup could not be checked file by file.");
-                fullCheck = BackupFullCheckState.Unreadable;
+                fullCheck = BackupFullCheckState.Unavailable;
             }
             finally { Volatile.Write(ref checking, false); }
         }
@@ -146,6 +145,21 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             completeness is { IsComplete: false });
     }
 
+    /// <summary>How many of the new backup's photos and videos are saved in full; null when that can't be measured.</summary>
+    private static async Task<PhotoLibraryCompleteness?> CountPhotosAsync(IPhotosProvider photos, CancellationToken stop)
+    {
+        try
+        {
+            return await Task.Run(() => photos.MeasureCompletenessAsync(stop), stop).ConfigureAwait(true);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException
+                                      or Microsoft.Data.Sqlite.SqliteException or Valdetec.Core.Errors.BackupException)
+        {
+            Log.Warning(e, "The photos of a finished device backup could not be counted.");
+            return null;
+        }
+    }
+
     private async Task<UnlockOutcome?> OpenWithStoredKeyAsync(BackupDescriptor descriptor)
     {
         var fingerprint = Fingerprint.Compute(descriptor);
@@ -158,17 +172,17 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             var outcome = await dialog.TryRememberedAsync(() =>
             {
                 // The callback may run more than once. Each run disposes the previous operation
-                // and its registration, so only the latest operation is tracked and cancelled
-                // along with _stop.
+                // and its registration, so only the latest operation is tracked, and stopping it
+                // stops the attempt.
                 operation?.Dispose();
-                operation = Operation.Start(
-                    OperationKind.Open,
-                    $"Opening {descriptor.Folder.Name}{(descriptor.Device?.Name is null ? "" : $" from {descriptor.Device.Name}")}",
-                    "Valdetec opens the iPhone backup in place. Nothing is unpacked to another folder.",
-                    cancellable: false);
+                var opening = _operations.Start(
+                    $"Opening {descriptor.Location.FolderName}{(descriptor.Device?.Name is null ? "" : $" from {descriptor.Device.Name}")}",
+                    "Valdetec opens the iPhone backup in place. Nothing is unpacked to another folder.");
+                opening.IsStoppable = false;
+                operation = opening;
                 stopWithOperation.Dispose();
-                stopWithOperation = _stop.Token.Register(() => operation.RequestCancel());
-                return operation.ReportTo<OpenProgress>();
+                stopWithOperation = opening.CancellationToken.Register(stop.Cancel);
+                return new DirectProgress<OpenProgress>(p => opening.Report(new OperationProgress(p.Fraction, Describe(p.Phase), p.Detail)));
             }, stop.Token).ConfigureAwait(true);
             if (outcome is not null)
             {

@@ -217,7 +217,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         BackupEncryptionViewModel? card = device.EncryptionCard;
         // A device without a card returns false without running anything, so the backup keeps its
         // current encryption.
-        return card is not null && await card.RunAsync(BackupPasswordChangeKind.Turn);
+        return card is not null && await card.RunAsync(BackupPasswordChangeKind.TurnOn);
     }
 
     /// <summary>
@@ -417,11 +417,11 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
     /// </summary>
     private static string FullCheckPhase(BackupCheckPhase phase, long manifestBytes) => phase switch
     {
-        BackupCheckPhase.Committed => "Checking that the backup finished",
-        BackupCheckPhase.ListOpens =>
+        BackupCheckPhase.Markers => "Checking that the backup finished",
+        BackupCheckPhase.ManifestIntegrity =>
             $"Checking the new backup's list of files for damage ({SizeFormat.Bytes(manifestBytes)}). The bar pauses until this finishes, usually a few seconds.",
-        BackupCheckPhase.Scanning => "Listing the backup folder",
-        BackupCheckPhase.Verifying => "Checking that every file in the backup is on this drive",
+        BackupCheckPhase.Inventory => "Listing the backup folder",
+        BackupCheckPhase.Files => "Checking that every file in the backup is on this drive",
         _ => "Testing that every encrypted file opens with the backup's password",
     };
 

@@ -29,7 +29,7 @@ namespace Valdetec.Desktop.ViewModels;
 /// when it is first visited, and the result is kept for later visits. All
 /// catalogue work goes through CatalogTask.
 /// </summary>
-public sealed class SpaceExplorerViewModel : SessionPageViewModel, IDisposable
+public sealed partial class SpaceExplorerViewModel : SessionPageViewModel, IDisposable
 {
     /// <summary>The page's label, also its heading.</summary>
     public const string Title = "Space Explorer";
@@ -1171,7 +1171,7 @@ public sealed class SpaceExplorerViewModel : SessionPageViewModel, IDisposable
         NodeKind.Backup => "The whole backup",
         NodeKind.Group => "A group of domains",
         NodeKind.Domain => "A backup domain",
-        NodeKind.Directory or NodeKind.Container => "Folder",
+        NodeKind.Directory or NodeKind.SynthesizedDirectory => "Folder",
         NodeKind.Symlink => "Link",
         _ => FileKinds.Label(FileKinds.ForName(entry.Name)) + (FileKinds.ExtensionOf(entry.Name) is { Length: > 0 } extension ? $" (.{extension})" : string.Empty),
     };

@@ -234,7 +234,7 @@ public sealed record SpaceKindRowViewModel(FileKindTotal Total, string Extension
 public sealed record SpaceLegendItem(string Name, IBrush Colour, string PercentText);
 
 /// <summary>One step of where the listing is: a link to that level, or the page itself.</summary>
-public sealed class SpaceCrumbViewModel : ViewModelBase
+public sealed partial class SpaceCrumbViewModel : ViewModelBase
 {
     private readonly Action<SpaceNode>? _go;
 

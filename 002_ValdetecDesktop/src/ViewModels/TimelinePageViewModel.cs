@@ -5,7 +5,6 @@ using CommunityToolkit.Mvvm.Input;
 using Valdetec.Core.Activity;
 using Valdetec.Core.Search;
 using Valdetec.Desktop.Services;
-using Valdetec.Desktop.State;
 
 namespace Valdetec.Desktop.ViewModels;
 
@@ -70,7 +69,7 @@ public sealed partial class TimelinePageViewModel : SessionPageViewModel, IDispo
         // which stalls the window.
         var all = new List<ActivityKindChoice> { new(null) { IsSelected = true } };
         all.AddRange(ActivityKinds.All.Select(static kind => new ActivityKindChoice(kind)));
-        Kinds = new ListChoices<ActivityKindChoice>(all);
+        Kinds = all;
 
         // Counts track the feed, so the kinds that were empty when the page opened are not still
         // reading zero once their data has arrived. The range only moves through DateFilter, so it is

@@ -272,7 +272,7 @@ public sealed partial class UnlockDialogViewModel : DialogViewModelBase<UnlockOu
                     // Caps Lock hint never arms.
                     Password = string.Empty;
                     PasswordRejected = true;
-                    Error = ReasonFor.PasswordMismatch(Descriptor.Encryption).Reason;
+                    Error = ReasonFor.PasswordMismatch(Descriptor).Reason;
                     return;
                 case OpenResult.Unsupported unsupported:
                     Password = string.Empty;
@@ -324,13 +324,13 @@ public sealed partial class UnlockDialogViewModel : DialogViewModelBase<UnlockOu
         // Phases not listed here show "Ready".
         Status = value.Phase switch
         {
-            OpenPhase.Reading => "Reading the backup's details",
-            OpenPhase.Deriving => "Checking the password. Apple makes this deliberately slow, so a few seconds is normal.",
-            OpenPhase.Decrypting => "Decrypting the file list",
-            OpenPhase.Verifying => "Checking the file list",
-            OpenPhase.IndexFromFiles => "Loading the file index",
-            OpenPhase.Indexing => "Building the file index",
-            OpenPhase.Installed => "Reading installed apps",
+            OpenPhase.ReadingMetadata => "Reading the backup's details",
+            OpenPhase.DerivingKey => "Checking the password. Apple makes this deliberately slow, so a few seconds is normal.",
+            OpenPhase.DecryptingManifest => "Decrypting the file list",
+            OpenPhase.VerifyingManifest => "Checking the file list",
+            OpenPhase.LoadingIndex => "Loading the file index",
+            OpenPhase.BuildingIndex => "Building the file index",
+            OpenPhase.ReadingApps => "Reading installed apps",
             _ => "Ready",
         };
     }

@@ -16,7 +16,7 @@ public readonly record struct WebVisit(string? Site, int? Hour)
     public static WebVisit? From(SafariBookmark record)
     {
         ArgumentNullException.ThrowIfNull(record);
-        if (record.Kind != SafariRecordKind.Link)
+        if (record.Kind != SafariRecordKind.History)
         {
             return null;
         }
@@ -100,7 +100,7 @@ public sealed partial class WebHistoryOverviewViewModel : ViewModelBase
     {
         ArgumentNullException.ThrowIfNull(visit);
         _visit = visit;
-        BarFill = CategoryPalette.For(CategoryId.Web).Fill;
+        BarFill = CategoryPalette.For(CategoryId.Browsers).Fill;
         HourMarks = [.. new[] { 0, 6, 12, 18 }.Select(WebHourBar.HourName)];
     }
 

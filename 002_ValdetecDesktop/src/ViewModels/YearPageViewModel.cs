@@ -40,6 +40,20 @@ public sealed partial class YearPageViewModel : SessionPageViewModel, IDisposabl
     private bool _choosing;
     private bool _disposed;
 
+    public YearPageViewModel(ActivityFeed feed, Func<DateOnly, Task> openDay, Func<string, string, Task> openPerson)
+    {
+        ArgumentNullException.ThrowIfNull(feed);
+        _feed = feed;
+        _openDay = openDay;
+        _openPerson = openPerson;
+        // Every kind is counted unless one is chosen.
+        var kinds = new List<ActivityKindChoice> { new(null) { IsSelected = true } };
+        kinds.AddRange(ActivityKinds.All.Select(static kind => new ActivityKindChoice(kind)));
+        Kinds = kinds;
+        // The year follows the feed as more of the backup is read.
+        _feed.Updated += OnFeedUpdated;
+    }
+
     public static string Title => PageTitle;
 
     public IReadOnlyList<ActivityKindChoice> Kinds { get; }

@@ -96,7 +96,7 @@ public sealed partial class CalendarView : UserControl
 
         var slots = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<CalendarSlotViewModel>((_, _) => BuildSlotView())
+            ItemTemplate = new FuncDataTemplate<CalendarSlotViewModel>((_, _) => BuildEventBar())
         };
         slots.Bind(ItemsControl.ItemsSourceProperty, new Binding("Slots"));
         // Added last, so the DockPanel gives the slots all space below the header.

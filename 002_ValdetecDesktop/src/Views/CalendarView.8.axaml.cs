@@ -80,7 +80,7 @@ public sealed partial class CalendarView : UserControl
         var days = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel?>(() => new UniformGrid { Columns = 7, Rows = 6 }),
-            ItemTemplate = new FuncDataTemplate<CalendarYearDayViewModel>((_, _) => BuildYearDay())
+            ItemTemplate = new FuncDataTemplate<CalendarYearDayViewModel>((_, _) => BuildYearDayCell())
         };
         days.Bind(ItemsControl.ItemsSourceProperty, new Binding("Days"));
         month.Children.Add(days);

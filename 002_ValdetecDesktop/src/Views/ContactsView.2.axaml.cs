@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -55,7 +56,7 @@ public sealed partial class ContactsView : UserControl
         // not the page view-model, is ignored.
         if (DataContext is ContactsPageViewModel view &&
             sender is Control control && control.DataContext is ContactRowViewModel row)
-            view.SelectedContact = row;
+            view.Selected = row;
     }
 
     private void BuildLayout()
@@ -307,10 +308,10 @@ public sealed partial class ContactsView : UserControl
             Child = new ListBox
             {
                 Classes = { "plain" },
-                [!ItemsControl.ItemsSourceProperty] = new Binding("Contacts"),
-                [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedContact") { Mode = BindingMode.TwoWay },
+                [!ItemsControl.ItemsSourceProperty] = new Binding("Rows"),
+                [!SelectingItemsControl.SelectedItemProperty] = new Binding("Selected") { Mode = BindingMode.TwoWay },
                 [AutomationProperties.NameProperty] = "Contacts",
-                ItemTemplate = new FuncDataTemplate<ContactRowViewModel>((row, _) => BuildContactRow(row)),
+                ItemTemplate = new FuncDataTemplate<ContactRowViewModel>((_, _) => BuildContactRow()),
             },
         };
 
@@ -337,15 +338,15 @@ public sealed partial class ContactsView : UserControl
                                 // visibility flags decide which one shows. With no selection the
                                 // fallbacks show an empty initials block and hide the image.
                                 Classes = { "contactInitials" },
-                                [!TextBlock.TextProperty] = new Binding("SelectedContact.Initials") { FallbackValue = "" },
+                                [!TextBlock.TextProperty] = new Binding("Selected.Initials") { FallbackValue = "" },
                                 FontSize = 24,
-                                [!IsVisibleProperty] = new Binding("SelectedContact.ShowInitials") { FallbackValue = true },
+                                [!IsVisibleProperty] = new Binding("Selected.ShowInitials") { FallbackValue = true },
                             },
                             new Image
                             {
-                                [!Image.SourceProperty] = new Binding("SelectedContact.Photo"),
+                                [!Image.SourceProperty] = new Binding("Selected.Photo"),
                                 Stretch = Stretch.UniformToFill,
-                                [!IsVisibleProperty] = new Binding("SelectedContact.ShowPhoto") { FallbackValue = false },
+                                [!IsVisibleProperty] = new Binding("Selected.ShowPhoto") { FallbackValue = false },
                             },
                         },
                     },
@@ -362,14 +363,14 @@ public sealed partial class ContactsView : UserControl
                             // An empty-string fallback keeps the text blank instead of showing a
                             // binding error while nothing is selected.
                             Classes = { "h1" },
-                            [!TextBlock.TextProperty] = new Binding("SelectedContact.DisplayName") { FallbackValue = "" },
+                            [!TextBlock.TextProperty] = new Binding("Selected.DisplayName") { FallbackValue = "" },
                             TextWrapping = TextWrapping.Wrap,
                         },
                         new TextBlock
                         {
                             Classes = { "muted" },
-                            [!TextBlock.TextProperty] = new Binding("SelectedContact.Contact.Organization") { FallbackValue = null },
-                            [!IsVisibleProperty] = new Binding("SelectedContact.Contact.Organization")
+                            [!TextBlock.TextProperty] = new Binding("Selected.Contact.Organization") { FallbackValue = null },
+                            [!IsVisibleProperty] = new Binding("Selected.Contact.Organization")
                             {
                                 Converter = ObjectConverters.IsNotNull,
                                 FallbackValue = false,
@@ -378,8 +379,8 @@ public sealed partial class ContactsView : UserControl
                         new TextBlock
                         {
                             Classes = { "muted" },
-                            [!TextBlock.TextProperty] = new Binding("SelectedContact.Subtitle") { FallbackValue = "" },
-                            [!IsVisibleProperty] = new Binding("SelectedContact.HasSubtitle") { FallbackValue = false },
+                            [!TextBlock.TextProperty] = new Binding("Selected.Subtitle") { FallbackValue = "" },
+                            [!IsVisibleProperty] = new Binding("Selected.HasSubtitle") { FallbackValue = false },
                         },
                         history,
                     },
@@ -403,7 +404,7 @@ public sealed partial class ContactsView : UserControl
                         {
                             Content = "Save picture…",
                             [!Button.CommandProperty] = new Binding("SavePhotoCommand"),
-                            [!IsVisibleProperty] = new Binding("SelectedContact.HasPhoto") { FallbackValue = false },
+                            [!IsVisibleProperty] = new Binding("Selected.HasPhoto") { FallbackValue = false },
                         },
                     },
                 },
@@ -413,7 +414,7 @@ public sealed partial class ContactsView : UserControl
         var phones = new StackPanel
         {
             Spacing = 8,
-            [!IsVisibleProperty] = new Binding("SelectedContact.Contact.Phones.Count") { FallbackValue = false },
+            [!IsVisibleProperty] = new Binding("Selected.Contact.Phones.Count") { FallbackValue = false },
             Children =
             {
                 new TextBlock { Classes = { "caption" }, Text = "PHONE" },
@@ -427,9 +428,9 @@ public sealed partial class ContactsView : UserControl
                             Classes = { "inset" },
                             Child = new ItemsControl
                             {
-                                [!ItemsControl.ItemsSourceProperty] = new Binding("SelectedContact.PhoneRows") { FallbackValue = null },
+                                [!ItemsControl.ItemsSourceProperty] = new Binding("Selected.PhoneRows") { FallbackValue = null },
                                 [AutomationProperties.NameProperty] = "Phone numbers",
-                                ItemTemplate = new FuncDataTemplate<ContactPointRow>((point, _) => BuildPhoneRow(point)),
+                                ItemTemplate = new FuncDataTemplate<ContactPointRow>((_, _) => BuildDetailRow()),
                             },
                         },
                     },
@@ -440,7 +441,7 @@ public sealed partial class ContactsView : UserControl
         var emails = new StackPanel
         {
             Spacing = 8,
-            [!IsVisibleProperty] = new Binding("SelectedContact.Contact.Emails.Count") { FallbackValue = false },
+            [!IsVisibleProperty] = new Binding("Selected.Contact.Emails.Count") { FallbackValue = false },
             Children =
             {
                 new TextBlock { Classes = { "caption" }, Text = "EMAIL" },
@@ -454,9 +455,9 @@ public sealed partial class ContactsView : UserControl
                             Classes = { "inset" },
                             Child = new ItemsControl
                             {
-                                [!ItemsControl.ItemsSourceProperty] = new Binding("SelectedContact.EmailRows") { FallbackValue = null },
+                                [!ItemsControl.ItemsSourceProperty] = new Binding("Selected.EmailRows") { FallbackValue = null },
                                 [AutomationProperties.NameProperty] = "Email addresses",
-                                ItemTemplate = new FuncDataTemplate<ContactPointRow>((point, _) => BuildEmailRow(point)),
+                                ItemTemplate = new FuncDataTemplate<ContactPointRow>((_, _) => BuildDetailRow()),
                             },
                         },
                     },
@@ -469,7 +470,7 @@ public sealed partial class ContactsView : UserControl
         var details = new StackPanel
         {
             Spacing = 9,
-            [!IsVisibleProperty] = new Binding("SelectedContact.HasDetails") { FallbackValue = false },
+            [!IsVisibleProperty] = new Binding("Selected.HasDetails") { FallbackValue = false },
             Children =
             {
                 new TextBlock { Classes = { "caption" }, Text = "DETAILS" },
@@ -477,14 +478,14 @@ public sealed partial class ContactsView : UserControl
                 {
                     ColumnDefinitions = new ColumnDefinitions("120,*"),
                     ColumnSpacing = 14,
-                    [!IsVisibleProperty] = new Binding("SelectedContact.HasNickname") { FallbackValue = false },
+                    [!IsVisibleProperty] = new Binding("Selected.HasNickname") { FallbackValue = false },
                     Children =
                     {
                         new TextBlock { Classes = { "label" }, Text = "Nickname" },
                         new SelectableTextBlock
                         {
                             [Grid.ColumnProperty] = 1,
-                            [!TextBlock.TextProperty] = new Binding("SelectedContact.Contact.Nickname") { FallbackValue = "" },
+                            [!TextBlock.TextProperty] = new Binding("Selected.Contact.Nickname") { FallbackValue = "" },
                         },
                     },
                 },
@@ -492,7 +493,7 @@ public sealed partial class ContactsView : UserControl
                 {
                     ColumnDefinitions = new ColumnDefinitions("120,*"),
                     ColumnSpacing = 14,
-                    [!IsVisibleProperty] = new Binding("SelectedContact.HasBirthday") { FallbackValue = false },
+                    [!IsVisibleProperty] = new Binding("Selected.HasBirthday") { FallbackValue = false },
                     Children =
                     {
                         new TextBlock { Classes = { "label" }, Text = "Birthday" },
@@ -500,16 +501,16 @@ public sealed partial class ContactsView : UserControl
                         {
                             Classes = { "numeric" },
                             [Grid.ColumnProperty] = 1,
-                            [!TextBlock.TextProperty] = new Binding("SelectedContact.BirthdayText") { FallbackValue = "" },
+                            [!TextBlock.TextProperty] = new Binding("Selected.BirthdayText") { FallbackValue = "" },
                         },
                     },
                 },
                 new TextBlock
                 {
                     Classes = { "muted" },
-                    [!TextBlock.TextProperty] = new Binding("SelectedContact.OtherDetails") { FallbackValue = "" },
+                    [!TextBlock.TextProperty] = new Binding("Selected.OtherDetails") { FallbackValue = "" },
                     TextWrapping = TextWrapping.Wrap,
-                    [!IsVisibleProperty] = new Binding("SelectedContact.HasOtherDetails") { FallbackValue = false },
+                    [!IsVisibleProperty] = new Binding("Selected.HasOtherDetails") { FallbackValue = false },
                 },
             },
         };
@@ -517,13 +518,13 @@ public sealed partial class ContactsView : UserControl
         var note = new StackPanel
         {
             Spacing = 8,
-            [!IsVisibleProperty] = new Binding("SelectedContact.HasNote") { FallbackValue = false },
+            [!IsVisibleProperty] = new Binding("Selected.HasNote") { FallbackValue = false },
             Children =
             {
                 new TextBlock { Classes = { "caption" }, Text = "NOTE" },
                 new SelectableTextBlock
                 {
-                    [!TextBlock.TextProperty] = new Binding("SelectedContact.Contact.Note") { FallbackValue = "" },
+                    [!TextBlock.TextProperty] = new Binding("Selected.Contact.Note") { FallbackValue = "" },
                     TextWrapping = TextWrapping.Wrap,
                 },
             },
@@ -534,7 +535,7 @@ public sealed partial class ContactsView : UserControl
         var dates = new StackPanel
         {
             Spacing = 9,
-            [!IsVisibleProperty] = new Binding("SelectedContact.HasDates") { FallbackValue = false },
+            [!IsVisibleProperty] = new Binding("Selected.HasDates") { FallbackValue = false },
             Children =
             {
                 new TextBlock { Classes = { "caption" }, Text = "ADDED AND CHANGED" },
@@ -542,7 +543,7 @@ public sealed partial class ContactsView : UserControl
                 {
                     ColumnDefinitions = new ColumnDefinitions("120,*"),
                     ColumnSpacing = 14,
-                    [!IsVisibleProperty] = new Binding("SelectedContact.HasCreated") { FallbackValue = false },
+                    [!IsVisibleProperty] = new Binding("Selected.HasCreated") { FallbackValue = false },
                     Children =
                     {
                         new TextBlock { Classes = { "label" }, Text = "Created" },
@@ -550,7 +551,7 @@ public sealed partial class ContactsView : UserControl
                         {
                             Classes = { "numeric" },
                             [Grid.ColumnProperty] = 1,
-                            [!TextBlock.TextProperty] = new Binding("SelectedContact.CreatedText") { FallbackValue = "" },
+                            [!TextBlock.TextProperty] = new Binding("Selected.CreatedText") { FallbackValue = "" },
                         },
                     },
                 },
@@ -558,7 +559,7 @@ public sealed partial class ContactsView : UserControl
                 {
                     ColumnDefinitions = new ColumnDefinitions("120,*"),
                     ColumnSpacing = 14,
-                    [!IsVisibleProperty] = new Binding("SelectedContact.HasModified") { FallbackValue = false },
+                    [!IsVisibleProperty] = new Binding("Selected.HasModified") { FallbackValue = false },
                     Children =
                     {
                         new TextBlock { Classes = { "label" }, Text = "Modified" },
@@ -566,7 +567,7 @@ public sealed partial class ContactsView : UserControl
                         {
                             Classes = { "numeric" },
                             [Grid.ColumnProperty] = 1,
-                            [!TextBlock.TextProperty] = new Binding("SelectedContact.ModifiedText") { FallbackValue = "" },
+                            [!TextBlock.TextProperty] = new Binding("Selected.ModifiedText") { FallbackValue = "" },
                         },
                     },
                 },

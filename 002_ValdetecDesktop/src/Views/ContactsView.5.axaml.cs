@@ -7,9 +7,8 @@ using Avalonia.Media;
 
 namespace Valdetec.Desktop.Views;
 
-public sealed partial class MessagesView : UserControl
+public sealed partial class ContactsView : UserControl
 {
-    public MessagesView() => InitializeComponent();
 
     private static Control BuildContactRow()
     {

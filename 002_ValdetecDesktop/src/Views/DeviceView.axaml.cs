@@ -15,6 +15,13 @@ using FluentIcons.Common;
 
 public sealed partial class DeviceView : UserControl
 {
+    public DeviceView()
+    {
+        // The markup is empty; the page is built in code.
+        InitializeComponent();
+        BuildLayout();
+    }
+
     private void BuildLayout()
     {
         // A local scope is used because controls built in code are not registered by name on their
@@ -566,8 +573,8 @@ public sealed partial class DeviceView : UserControl
         // its DeviceFact through the DataContext that ItemsControl assigns to each item.
         var facts = new ItemsControl
         {
-            ItemsPanel = new FuncTemplate<Panel?>(BuildFactsPanel),
-            ItemTemplate = new FuncDataTemplate<DeviceFact>((_, _) => BuildFactRow()),
+            ItemsPanel = DetailsPanelTemplate,
+            ItemTemplate = DetailRowTemplate,
         };
         // A null Facts shows no rows. The card itself is governed separately by HasFacts.
         facts.Bind(ItemsControl.ItemsSourceProperty, new Binding("Facts"));

@@ -71,7 +71,7 @@ public sealed partial class FilesView : UserControl
         {
             VerticalAlignment = VerticalAlignment.Center
         };
-        title.Bind(TextBlock.TextProperty, new Binding(nameof(SortHeaderViewModel.Header)));
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(SortHeaderViewModel.Text)));
         content.Children.Add(title);
 
         var icon = new SymbolIcon
@@ -80,9 +80,9 @@ public sealed partial class FilesView : UserControl
             FontSize = 10,
             VerticalAlignment = VerticalAlignment.Center
         };
-        icon.Bind(SymbolIcon.SymbolProperty, new Binding(nameof(SortHeaderViewModel.SortIcon)));
+        icon.Bind(SymbolIcon.SymbolProperty, new Binding(nameof(SortHeaderViewModel.DirectionSymbol)));
         // The icon takes no space when the column is unsorted.
-        icon.Bind(Visual.IsVisibleProperty, new Binding(nameof(SortHeaderViewModel.IsSorted)));
+        icon.Bind(Visual.IsVisibleProperty, new Binding(nameof(SortHeaderViewModel.IsActive)));
         content.Children.Add(icon);
 
         button.Content = content;

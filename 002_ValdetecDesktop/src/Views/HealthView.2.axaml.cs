@@ -383,7 +383,7 @@ public sealed partial class HealthView : UserControl
         ChartDetail = new ContentControl
         {
             Name = nameof(ChartDetail),
-            ContentTemplate = new FuncDataTemplate<HealthChartDetailViewModel>(BuildChartDetail),
+            ContentTemplate = new FuncDataTemplate<HealthChartDetailViewModel>((_, _) => BuildChartDetail()),
         };
         Bound(ChartDetail, ContentControl.ContentProperty, "Charts.SelectedDetail");
         Bound(ChartDetail, IsVisibleProperty, "Charts.IsDetailOpen");

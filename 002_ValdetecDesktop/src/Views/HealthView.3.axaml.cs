@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using FluentIcons.Avalonia;
 using Valdetec.Desktop.ViewModels;
-using Valdetec.Health;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Valdetec.Desktop.Views;

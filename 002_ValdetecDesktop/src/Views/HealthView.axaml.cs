@@ -4,6 +4,12 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Presenters;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using FluentIcons.Avalonia;
+using Valdetec.Desktop.Controls;
 using Avalonia.Input;
 using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
@@ -130,5 +136,95 @@ public sealed partial class HealthView : UserControl
 
         // A cancelled picker returns an empty list.
         return folders.Count == 0 ? null : folders[0].TryGetLocalPath();
+    }
+
+    /// <summary>Where a focused chart is marked: a ring in the accent colour.</summary>
+    private static Control BuildChartFocusAdorner()
+    {
+        var ring = new Border { BorderThickness = new Thickness(2), CornerRadius = new CornerRadius(8), Margin = new Thickness(-3) };
+        ring.Bind(Border.BorderBrushProperty, ring.GetResourceObservable("AccentBrush"));
+        return ring;
+    }
+
+    private static Panel BuildSectionLinksPanel() => new WrapPanel();
+
+    /// <summary>A link to one section; choosing it scrolls the page there.</summary>
+    private static Control BuildSectionLink(HealthChartSectionViewModel section, INameScope scope)
+    {
+        var link = new Button { Margin = new Thickness(0, 0, 6, 6), CommandParameter = section };
+        link.Classes.Add("quiet");
+        link.Bind(ContentControl.ContentProperty, new Binding(nameof(HealthChartSectionViewModel.Title)));
+        link.Bind(Button.CommandProperty, new Binding("DataContext.Charts.GoToCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
+        });
+        return link;
+    }
+
+    private static Panel BuildSectionsPanel() => new StackPanel { Spacing = 24 };
+
+    /// <summary>One section: its title and count, over its chart cards.</summary>
+    private static Control BuildSection(HealthChartSectionViewModel section, INameScope scope)
+    {
+        var title = new TextBlock();
+        title.Classes.Add("h2");
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(HealthChartSectionViewModel.Title)));
+        var count = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        count.Classes.Add("caption");
+        count.Bind(TextBlock.TextProperty, new Binding(nameof(HealthChartSectionViewModel.Count)));
+        var cards = new ItemsControl
+        {
+            ItemsPanel = new FuncTemplate<Panel?>(BuildChartPanel),
+            ItemTemplate = CreateTemplate<HealthChartCardViewModel>(BuildChartCard),
+        };
+        cards.Bind(ItemsControl.ItemsSourceProperty, new Binding(nameof(HealthChartSectionViewModel.ShownCards)));
+        return new StackPanel
+        {
+            Spacing = 8,
+            Children = { new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, Children = { title, count } }, cards },
+        };
+    }
+
+    /// <summary>A card's face: the chart's name, its latest value and day, and its recent line.</summary>
+    private static Control BuildChartCardContent()
+    {
+        var title = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        title.Classes.Add("strong");
+        title.Bind(TextBlock.TextProperty, new Binding(nameof(HealthChartCardViewModel.Title)));
+        var value = new TextBlock();
+        value.Classes.Add("h2");
+        value.Bind(TextBlock.TextProperty, new Binding(nameof(HealthChartCardViewModel.LatestValue)));
+        var unit = new TextBlock { VerticalAlignment = VerticalAlignment.Bottom };
+        unit.Classes.Add("caption");
+        unit.Bind(TextBlock.TextProperty, new Binding(nameof(HealthChartCardViewModel.LatestUnit)));
+        var day = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        day.Classes.Add("caption");
+        day.Bind(TextBlock.TextProperty, new Binding(nameof(HealthChartCardViewModel.LatestDay)));
+        var line = new SparklineView { Height = 28, Margin = new Thickness(0, 6, 0, 0) };
+        line.Bind(SparklineView.ValuesProperty, new Binding(nameof(HealthChartCardViewModel.Recent)));
+        line.Bind(SparklineView.IsLineProperty, new Binding(nameof(HealthChartCardViewModel.IsLine)));
+        line.Bind(SparklineView.StrokeProperty, new Binding("Look.Brush"));
+        return new StackPanel
+        {
+            Spacing = 2,
+            Children = { title, new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4, Children = { value, unit } }, day, line },
+        };
+    }
+
+    private static Panel BuildRangeOptionsPanel() => new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
+
+    /// <summary>One range a chart can show; the detail's SelectRange command picks it.</summary>
+    private static Control BuildRangeOption()
+    {
+        var option = new Avalonia.Controls.Primitives.ToggleButton();
+        option.Bind(ContentControl.ContentProperty, new Binding(nameof(HealthChartRangeOption.Label)));
+        option.Bind(Avalonia.Controls.Primitives.ToggleButton.IsCheckedProperty,
+            new Binding(nameof(HealthChartRangeOption.IsSelected)) { Mode = BindingMode.OneWay });
+        option.Bind(Button.CommandProperty, new Binding("DataContext.SelectRangeCommand")
+        {
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) },
+        });
+        option.Bind(Button.CommandParameterProperty, new Binding());
+        return option;
     }
 }

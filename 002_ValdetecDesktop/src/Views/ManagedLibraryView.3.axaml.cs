@@ -42,7 +42,7 @@ public sealed partial class ManagedLibraryView : UserControl
 
         var icon = new SymbolIcon
         {
-            Symbol = Symbol.Backup,
+            Symbol = Symbol.ArchiveClock,
             IconVariant = IconVariant.Regular,
             FontSize = 18,
             VerticalAlignment = VerticalAlignment.Top,

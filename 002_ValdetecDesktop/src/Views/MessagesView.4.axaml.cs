@@ -13,7 +13,6 @@ using Avalonia.Markup.Xaml;
 /// </summary>
 public sealed partial class MessagesView : UserControl
 {
-    public MessagesView() => InitializeComponent();
 
     /// <summary>Horizontal strip that lays out the pills of a row.</summary>
     private static readonly FuncTemplate<Panel?> PillPanelTemplate = new(() => new StackPanel

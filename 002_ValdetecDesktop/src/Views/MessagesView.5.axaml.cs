@@ -123,44 +123,4 @@ public sealed partial class MessagesView : UserControl
 
     internal static readonly FuncTemplate<Panel?> MessageItemsPanel =
         new(() => new VirtualizingStackPanel());
-
-    public MessagesView()
-    {
-        InitializeComponent();
-
-        // ItemsSource is set only when the DataContext is a MessagesPageViewModel. Any other
-        // DataContext leaves the list as it was.
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is MessagesPageViewModel vm)
-                ConversationList.ItemsSource = vm.Conversations;
-        };
-
-        // Wheel and pointer-release input on the message list re-run UpdateMessageFollow after the
-        // user scrolls.
-        MessageList.AddHandler(
-            Avalonia.Input.InputElement.PointerWheelChangedEvent,
-            (_, _) => UpdateMessageFollow(),
-            Avalonia.Interactivity.RoutingStrategies.Bubble);
-        MessageList.AddHandler(
-            Avalonia.Input.InputElement.PointerReleasedEvent,
-            (_, _) => UpdateMessageFollow(),
-            Avalonia.Interactivity.RoutingStrategies.Bubble);
-
-        DataContextChanged += (_, _) =>
-        {
-            if (DataContext is MessagesPageViewModel { Messages: var messages })
-            {
-                messages.CollectionChanged += (_, e) =>
-                {
-                    // Only Replace and Reset set the flag. Adds and removes leave it unchanged.
-                    if (e.Action is System.Collections.Specialized.NotifyCollectionChangedAction.Replace or
-                        System.Collections.Specialized.NotifyCollectionChangedAction.Reset)
-                    {
-                        _messagesCollectionChanged = true;
-                    }
-                };
-            }
-        };
-    }
 }

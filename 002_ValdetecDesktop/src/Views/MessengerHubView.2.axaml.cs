@@ -145,7 +145,7 @@ public sealed partial class MessengerHubView : UserControl
 
         var messengerList = new ListBox
         {
-            ItemTemplate = new FuncDataTemplate<MessengerSourceViewModel>((_, _) => CreateMessengerListItem())
+            ItemTemplate = new FuncDataTemplate<MessengerSourceViewModel>((_, _) => BuildMessengerRow())
         };
         Grid.SetRow(messengerList, 2);
         messengerList.Classes.Add("plain");
@@ -180,7 +180,7 @@ public sealed partial class MessengerHubView : UserControl
         otherSourcesExpander.Content = diagnosticSourcesScroll;
         var otherSourcesList = new ItemsControl
         {
-            ItemTemplate = new FuncDataTemplate<MessengerSourceViewModel>((_, _) => CreateOtherSourceItem())
+            ItemTemplate = new FuncDataTemplate<MessengerSourceViewModel>((_, _) => BuildMessengerAppRow())
         };
         otherSourcesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("OtherSources"));
         diagnosticSourcesScroll.Content = otherSourcesList;

@@ -1,4 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
 
 namespace Valdetec.Desktop.Views;
 
@@ -8,5 +11,60 @@ public sealed partial class MessengerHubView : UserControl
     {
         // Loads the paired AXAML markup; named controls are null before this call.
         InitializeComponent();
+        // The markup is empty; the page is built in code.
+        BuildLayout();
+    }
+
+    /// <summary>A choice that shows by its label (search scope, media filter).</summary>
+    private static Control CreateLabelItem()
+    {
+        var text = new TextBlock();
+        text.Bind(TextBlock.TextProperty, new Binding("Label"));
+        return text;
+    }
+
+    private static Control CreateSearchScopeItem() => CreateLabelItem();
+
+    private static Control CreateMediaFilterItem() => CreateLabelItem();
+
+    /// <summary>One search hit: the app, the sender and the date, over the matching text.</summary>
+    private static Control CreateSearchHitItem()
+    {
+        var header = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
+        header.Classes.Add("caption");
+        header.Inlines =
+        [
+            new Avalonia.Controls.Documents.Run { [!Avalonia.Controls.Documents.Run.TextProperty] = new Binding("AppText") },
+            new Avalonia.Controls.Documents.Run(" · "),
+            new Avalonia.Controls.Documents.Run { [!Avalonia.Controls.Documents.Run.TextProperty] = new Binding("SenderText") },
+            new Avalonia.Controls.Documents.Run(" · "),
+            new Avalonia.Controls.Documents.Run { [!Avalonia.Controls.Documents.Run.TextProperty] = new Binding("DateText") },
+        ];
+        var snippet = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
+        snippet.Bind(TextBlock.TextProperty, new Binding("Snippet"));
+        return new StackPanel { Spacing = 2, Margin = new Avalonia.Thickness(0, 4), Children = { header, snippet } };
+    }
+
+    /// <summary>A messenger opened from the hub fills the page as its expanded surface.</summary>
+    private static Control CreatePhoneContent() => new MessengerExpandedSurface();
+
+    /// <summary>The open messenger's saves, beside the hub's own toolbar.</summary>
+    private static Control CreatePhoneToolbarContent()
+    {
+        var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        foreach (var (label, command) in new[]
+        {
+            ("Save as folder…", "ExportPortableCommand"),
+            ("Save as ZIP…", "ExportZipCommand"),
+            ("Save as HTML…", "ExportSingleHtmlCommand"),
+            ("Save as PDF…", "ExportPdfCommand"),
+            ("Save as spreadsheet…", "ExportSpreadsheetCommand"),
+        })
+        {
+            var button = new Button { Content = label };
+            button.Bind(Button.CommandProperty, new Binding(command));
+            panel.Children.Add(button);
+        }
+        return panel;
     }
 }

@@ -11,10 +11,6 @@ namespace Valdetec.Desktop.Views;
 /// </summary>
 public sealed partial class PhotosView : UserControl
 {
-    public PhotosView()
-    {
-        InitializeComponent();
-    }
 
     /// <summary>
     /// Passes the width less 16 (300 becomes 284); does nothing unless DataContext is a

@@ -14,10 +14,6 @@ namespace Valdetec.Desktop.Views;
 /// </summary>
 public sealed partial class PhotosView : UserControl
 {
-    public PhotosView()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
 
     private static ITemplate<Panel?> CreateTilePanelTemplate() =>
         new FuncTemplate<Panel?>(() => new WrapPanel { Orientation = Orientation.Horizontal });

@@ -105,7 +105,7 @@ public sealed partial class PhotosView : UserControl
         var strip = new ItemsControl
         {
             ItemsPanel = new FuncTemplate<Panel>(BuildTileStripPanel),
-            ItemTemplate = new FuncDataTemplate<TileViewModel>((_, _) => BuildTile()),
+            ItemTemplate = new FuncDataTemplate<TileViewModel>((_, scope) => BuildPhotoTile(scope)),
         };
         strip.Bind(ItemsControl.ItemsSourceProperty, new Binding("Tiles"));
         return strip;

@@ -10,7 +10,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Valdetec.Desktop.ViewModels;
-using Valdetec.Desktop.ViewModels.Dialogs;
 using FluentIcons.Avalonia;
 using FluentIcons.Common;
 using System.Collections.Concurrent;
@@ -24,10 +23,6 @@ namespace Valdetec.Desktop.Views
     /// </summary>
     public sealed partial class RecordsView : UserControl
     {
-        public RecordsView()
-        {
-            InitializeComponent();
-        }
 
         /// <summary>
         /// Builds one header cell. Bindings expect a DataContext with Header and Column; the sort

@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Valdetec.Desktop.ViewModels;
-using Valdetec.Core.Records;
 
 namespace Valdetec.Desktop.Views;
 

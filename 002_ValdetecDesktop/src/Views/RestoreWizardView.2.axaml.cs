@@ -10,8 +10,4 @@ namespace Valdetec.Desktop.Views;
 /// </summary>
 public sealed partial class RestoreWizardView : UserControl
 {
-    /// <summary>
-    /// Загружает XAML-разметку представления
-    /// </summary>
-    private void InitializeComponent() => AvaloniaXamlLoader.Load(this);
 }

@@ -11,7 +11,6 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class RestoreWizardView : UserControl
 {
-    public RestoreWizardView() => AvaloniaXamlLoader.Load(this);
 
     /// <summary>
     /// Each call builds a new row and ignores the arguments. The bindings resolve against the row's

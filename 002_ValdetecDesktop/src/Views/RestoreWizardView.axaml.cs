@@ -835,4 +835,64 @@ public sealed partial class RestoreWizardView : UserControl
     {
         PageScroller.ScrollToHome();
     }
+
+    private static Panel StackedPanel() => new StackPanel { Spacing = 6 };
+
+    private static Panel CategoryPanel() => new WrapPanel();
+
+    private static Panel NotOfferedPanel() => StackedPanel();
+
+    private static Panel BlockerPanel() => StackedPanel();
+
+    private static Panel WarningPanel() => StackedPanel();
+
+    private static Panel PassedPanel() => StackedPanel();
+
+    private static Panel StepPanel() => new StackPanel { Spacing = 8 };
+
+    /// <summary>A line of text bound to the row, in the classes given.</summary>
+    private static TextBlock Line(string path, params string[] classes)
+    {
+        var text = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        foreach (var name in classes)
+            text.Classes.Add(name);
+        text.Bind(TextBlock.TextProperty, new Binding(path));
+        return text;
+    }
+
+    /// <summary>An icon beside a title and a caption, all bound to the row.</summary>
+    private static Control IconRow(string iconPath, string titlePath, string detailPath)
+    {
+        var icon = new SymbolIcon { FontSize = 16, VerticalAlignment = VerticalAlignment.Top };
+        icon.Bind(SymbolIcon.SymbolProperty, new Binding(iconPath));
+        var texts = new StackPanel { Spacing = 1, Children = { Line(titlePath, "strong"), Line(detailPath, "caption") } };
+        Grid.SetColumn(texts, 1);
+        return new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 10, Children = { icon, texts } };
+    }
+
+    private static Control SourceRow() =>
+        new StackPanel { Spacing = 1, Children = { Line("DeviceName", "strong"), Line("DetailText", "caption") } };
+
+    private static Control TargetRow() =>
+        new StackPanel { Spacing = 1, Children = { Line("Name", "strong"), Line("DetailText", "caption") } };
+
+    private static Control CategoryRow()
+    {
+        var box = new CheckBox { Margin = new Thickness(0, 0, 12, 6) };
+        box.Bind(ToggleButton.IsCheckedProperty, new Binding("IsSelected"));
+        box.Bind(ToolTip.TipProperty, new Binding("Description"));
+        box.Bind(ContentControl.ContentProperty, new Binding("Title"));
+        return box;
+    }
+
+    private static Control NotOfferedRow() =>
+        new StackPanel { Spacing = 1, Children = { Line("Title", "strong"), Line("Reason", "caption") } };
+
+    private static Control BlockerRow() => IconRow("Icon", "Title", "Detail");
+
+    private static Control WarningRow() => IconRow("Icon", "Title", "Detail");
+
+    private static Control PassedRow() => IconRow("Icon", "Title", "Detail");
+
+    private static Control StepRow() => BuildStepRow();
 }

@@ -15,6 +15,11 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class SettingsView : UserControl
 {
+    public SettingsView()
+    {
+        InitializeComponent();
+    }
+
     /// <summary>
     /// Recycling is on, so one control tree is reused for different items. Every per-item value
     /// must therefore come from a binding and never be set once in code.

@@ -87,10 +87,10 @@ public sealed partial class SpaceExplorerView : UserControl
         // ColumnDefinition is not in the visual tree, so barGrid is passed as the anchor that
         // supplies the DataContext; without it the binding has no source. If the widths are star
         // values such as 3* and 7*, the fill takes 30% of the track.
-        fillColumn.Bind(ColumnDefinition.WidthProperty, new Binding("FillWidth"), barGrid);
+        fillColumn.Bind(ColumnDefinition.WidthProperty, new Binding("DataContext.FillWidth") { Source = barGrid });
         barGrid.ColumnDefinitions.Add(fillColumn);
         var restColumn = new ColumnDefinition();
-        restColumn.Bind(ColumnDefinition.WidthProperty, new Binding("RestWidth"), barGrid);
+        restColumn.Bind(ColumnDefinition.WidthProperty, new Binding("DataContext.RestWidth") { Source = barGrid });
         barGrid.ColumnDefinitions.Add(restColumn);
 
         // With no column set, the fill sits in column 0, the FillWidth column.

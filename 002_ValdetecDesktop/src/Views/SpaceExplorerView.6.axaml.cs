@@ -9,7 +9,6 @@ namespace Valdetec.Desktop.Views
     using Avalonia.Media;
     using Avalonia.Media.Immutable;
     using Avalonia.Styling;
-    using Valdetec.Desktop.Models;
     using FluentIcons.Avalonia;
     using FluentIcons.Common;
 

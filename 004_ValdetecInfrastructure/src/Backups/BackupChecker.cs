@@ -150,13 +150,13 @@ public sealed class BackupChecker : IBackupCheck
             // Info.plist does not decide whether a restore can use the backup, so its absence is only a warning.
             missing: new BackupCheckStep("Backup details", BackupCheckOutcome.Warning,
                 "Missing. Finder and iTunes may not list this backup; Valdetec read the iPhone's details from the backup's settings instead.",
-                detail: "Info.plist is missing; the device details came from Manifest.plist.", kind: BackupCheckStepKind.InfoPlist),
+                Technical: "Info.plist is missing; the device details came from Manifest.plist.", Kind: BackupCheckStepKind.InfoPlist),
             unreadable: "Present but can't be read. Finder and iTunes may not list this backup.");
 
         yield return MarkerStep(BackupCheckStepKind.ManifestPlist, "Backup settings", "Manifest.plist", location.ManifestPlistPath,
             unreadableWarning: warnings.Contains(BackupWarningCode.ManifestPlistUnreadable),
             missing: new BackupCheckStep("Backup settings", BackupCheckOutcome.Critical,
-                "Missing. It holds the backup's encryption settings, so a restore can't use this backup.", detail: "Manifest.plist (encryption flag and keybag) is missing.", kind: BackupCheckStepKind.ManifestPlist),
+                "Missing. It holds the backup's encryption settings, so a restore can't use this backup.", Technical: "Manifest.plist (encryption flag and keybag) is missing.", Kind: BackupCheckStepKind.ManifestPlist),
             unreadable: "Present but can't be read. A restore may not be able to use this backup.");
 
         string? snapshot = _descriptor.SnapshotState;
@@ -164,10 +164,10 @@ public sealed class BackupChecker : IBackupCheck
         // Checked in order: absent file, unreadable file, then the recorded finished state.
         if (!File.Exists(location.StatusPlistPath))
             yield return new BackupCheckStep("Backup finished", BackupCheckOutcome.Warning,
-                "Nothing records whether this backup finished, so some files may be missing.", detail: "Status.plist is missing.", kind: BackupCheckStepKind.Status);
+                "Nothing records whether this backup finished, so some files may be missing.", Technical: "Status.plist is missing.", Kind: BackupCheckStepKind.Status);
         else if (warnings.Contains(BackupWarningCode.StatusPlistUnreadable))
             yield return new BackupCheckStep("Backup finished", BackupCheckOutcome.Warning,
-                "The record of whether this backup finished can't be read.", detail: "Status.plist is not a readable property list.", kind: BackupCheckStepKind.Status);
+                "The record of whether this backup finished can't be read.", Technical: "Status.plist is not a readable property list.", Kind: BackupCheckStepKind.Status);
         else if (_descriptor.IsComplete)
             yield return new BackupCheckStep("Backup finished", BackupCheckOutcome.Trusted,
                 "The iPhone recorded this backup as finished.", reading, BackupCheckStepKind.Status);
@@ -183,8 +183,8 @@ public sealed class BackupChecker : IBackupCheck
         // Existence is checked first, so a missing file never reports as unreadable.
         if (!info.Exists) return missing;
         return unreadableWarning
-            ? new BackupCheckStep(title, BackupCheckOutcome.Warning, unreadable, detail: $"{fileName} is not a readable property list.", kind: kind)
-            : new BackupCheckStep(title, BackupCheckOutcome.Trusted, "Present and readable.", detail: $"{fileName}, {Bytes(info.Length)}.", kind: kind);
+            ? new BackupCheckStep(title, BackupCheckOutcome.Warning, unreadable, Technical: $"{fileName} is not a readable property list.", Kind: kind)
+            : new BackupCheckStep(title, BackupCheckOutcome.Trusted, "Present and readable.", Technical: $"{fileName}, {Bytes(info.Length)}.", Kind: kind);
     }
 
     /// <summary>SQLite's own integrity check, read-only, like everything else the app does with the
@@ -194,7 +194,7 @@ public sealed class BackupChecker : IBackupCheck
         if (_legacy)
             return new BackupCheckStep("File list", BackupCheckOutcome.Unavailable,
                 "This older backup (iOS 9 or earlier) keeps its file list in an older format. Every entry was read and checked when the backup opened.",
-                detail: "Manifest.mbdb, which is not SQLite: every record was parsed, with bounds checks, at open.", kind: BackupCheckStepKind.Preflight);
+                Technical: "Manifest.mbdb, which is not SQLite: every record was parsed, with bounds checks, at open.", Kind: BackupCheckStepKind.Preflight);
 
         // Wait for the background open to finish before reading the manifest.
         await DeferredManifestDatabase.WhenReadyAsync(_manifest, cancellationToken).ConfigureAwait(false);
@@ -241,7 +241,7 @@ public sealed class BackupChecker : IBackupCheck
             {
                 return new BackupCheckStep("File list", BackupCheckOutcome.Critical,
                     "The backup's list of files is damaged, so some files may not be found or restored.",
-                    detail: string.Create(CultureInfo.InvariantCulture, $"SQLite could not check Manifest.db (error {exception.SqliteErrorCode})."), kind: BackupCheckStepKind.Preflight);
+                    Technical: string.Create(CultureInfo.InvariantCulture, $"SQLite could not check Manifest.db (error {exception.SqliteErrorCode})."), Kind: BackupCheckStepKind.Preflight);
             }
         }
 
@@ -250,13 +250,13 @@ public sealed class BackupChecker : IBackupCheck
         if (findings.Count == 1 && findings[0].Equals("ok", StringComparison.OrdinalIgnoreCase))
             return new BackupCheckStep("File list", BackupCheckOutcome.Trusted,
                 "The backup's list of files is undamaged.",
-                detail: $"SQLite's integrity_check found no errors in Manifest.db ({Bytes(size)}, {app}).", kind: BackupCheckStepKind.Preflight);
+                Technical: $"SQLite's integrity_check found no errors in Manifest.db ({Bytes(size)}, {app}).", Kind: BackupCheckStepKind.Preflight);
         // integrity_check(20) stops after 20 messages, so 20 means at least 20. Only the first
         // three are quoted.
         return new BackupCheckStep("File list", BackupCheckOutcome.Critical,
             "The backup's list of files is damaged, so some files may not be found or restored.",
-            detail: string.Create(CultureInfo.InvariantCulture, $"SQLite's integrity_check reported {findings.Count}{(findings.Count >= 20 ? " or more" : string.Empty)} ") +
-                    $"problems in Manifest.db, beginning: {string.Join("; ", findings.Take(3))}.", kind: BackupCheckStepKind.Preflight);
+            Technical: string.Create(CultureInfo.InvariantCulture, $"SQLite's integrity_check reported {findings.Count}{(findings.Count >= 20 ? " or more" : string.Empty)} ") +
+                    $"problems in Manifest.db, beginning: {string.Join("; ", findings.Take(3))}.", Kind: BackupCheckStepKind.Preflight);
     }
 
     /// <summary>Streams the manifest through a bounded channel to workers that match each file against the folder
@@ -595,16 +595,16 @@ public sealed class BackupChecker : IBackupCheck
     {
         if (inventory.UnlistedShards.Count > 0)
             yield return new BackupCheckStep("Backup folder", BackupCheckOutcome.Warning,
-                $"{inventory.UnlistedShards.Count} of the backup's folders couldn't be listed, so their files were checked one at a time.", kind: BackupCheckStepKind.Inventory);
+                $"{inventory.UnlistedShards.Count} of the backup's folders couldn't be listed, so their files were checked one at a time.", Kind: BackupCheckStepKind.Inventory);
         if (orphans > 0)
             yield return new BackupCheckStep("Unlisted files", BackupCheckOutcome.Accounted,
                 $"{orphans:N0} {(orphans == 1 ? "file" : "files")} in the backup folder {(orphans == 1 ? "isn't" : "aren't")} in the backup's list of files. " +
                 "Nothing refers to them, so neither a restore nor Valdetec uses them; they are leftovers, not damage.",
-                detail: "Not listed in Manifest.db.", kind: BackupCheckStepKind.Orphan);
+                Technical: "Not listed in Manifest.db.", Kind: BackupCheckStepKind.Orphan);
         if (inventory.OtherFiles > 0)
             yield return new BackupCheckStep("Other files", BackupCheckOutcome.Accounted,
                 $"{inventory.OtherFiles:N0} files in the backup folder aren't named like backup content. " +
-                "Something other than the iPhone left them there, and they are ignored.", kind: BackupCheckStepKind.OtherFile);
+                "Something other than the iPhone left them there, and they are ignored.", Kind: BackupCheckStepKind.OtherFile);
     }
 
     private static BackupCheckStep UnencryptedStep() =>
@@ -612,7 +612,7 @@ public sealed class BackupChecker : IBackupCheck
             "This backup is not encrypted. iOS leaves saved passwords, Wi-Fi settings, website history, call history and " +
             "Health data out of unencrypted backups, and protects the keychain it does include with a key only this iPhone " +
             "has, so those items can go back only to the same iPhone.",
-            kind: BackupCheckStepKind.Encryption);
+            Kind: BackupCheckStepKind.Encryption);
 
     private BackupCheckStep ProtectionStep(Tally tally)
     {

@@ -89,7 +89,7 @@ public sealed class CategoryRegistry : ICategoryRegistry, IAsyncDisposable
 
         // Providers go first because they borrow the session's databases and may still use them
         // while disposing. Only providers that implement IAsyncDisposable take part.
-        actions.AddRange(Providers.OfType<IAsyncDisposable>().Select(provider => provider.DisposeAsync));
+        actions.AddRange(Providers.OfType<IAsyncDisposable>().Select(provider => (Func<ValueTask>)provider.DisposeAsync));
 
         // The databases are added last so they close only after every provider has been handed its
         // disposal.

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.IO.Compression;
 using System.Text;
 using Microsoft.Data.Sqlite;
-using Valdetec.Core.Models;
 
 namespace Valdetec.Infrastructure.Categories;
 internal sealed partial class HealthExporter

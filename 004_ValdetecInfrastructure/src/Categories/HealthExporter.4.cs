@@ -76,8 +76,4 @@ internal sealed partial class HealthExporter
 
         return exported;
     }
-
-    private sealed record HearingTest(
-        long Id,
-        double Start, double End, long Provenance, double? Created, List<HearingPoint> Points);
 }

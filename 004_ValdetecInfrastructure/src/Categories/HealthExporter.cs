@@ -146,7 +146,7 @@ internal sealed partial class HealthExporter
                         WriteHearingTest(export, test);
                     }
                     progress?.Report(new HealthExportProgress("Workouts", written, total));
-                    workouts = await ReadWorkoutsAsync(connection, cancellationToken).ConfigureAwait(false);
+                    workouts = await LoadWorkoutsAsync(connection, cancellationToken).ConfigureAwait(false);
                     foreach (var workout in workouts)
                     {
                         WriteWorkout(export, workout);
@@ -177,8 +177,8 @@ internal sealed partial class HealthExporter
             }
 
             progress?.Report(new HealthExportProgress("ECG recordings", written, total));
-            recordings = await WriteRecordingsAsync(connection, archive,
-                Path.Combine(root, "Electrocardiograms"), cancellationToken).ConfigureAwait(false);
+            recordings = await ExportElectrocardiogramsAsync(connection,
+                Path.Combine(root, "Electrocardiograms"), archive, cancellationToken).ConfigureAwait(false);
 
             progress?.Report(new HealthExportProgress("Clinical records", written, total));
             clinical = await ReadClinicalAsync(connection, cancellationToken).ConfigureAwait(false);
@@ -202,9 +202,9 @@ internal sealed partial class HealthExporter
             .ConfigureAwait(false);
         var (profile, medical) = await WriteProfileAsync(root, cancellationToken).ConfigureAwait(false);
         progress?.Report(new HealthExportProgress("Clinical attachments", written, total));
-        var (attachments, unreadAttachments) = await WriteAttachmentsAsync(connection,
+        var (attachments, unreadAttachments) = await ExportFilesAsync(connection,
             Path.Combine(root, "Clinical attachments"), cancellationToken).ConfigureAwait(false);
-        var signed = await WriteSignedRecordsAsync(connection, Path.Combine(root, "Signed health records"),
+        var signed = await ExportHealthCardsAsync(connection, Path.Combine(root, "Signed health records"),
             cancellationToken).ConfigureAwait(false);
         var schedules = await WriteSleepSchedulesAsync(connection,
             Path.Combine(root, "Sleep schedules.csv"), cancellationToken).ConfigureAwait(false);

@@ -97,10 +97,10 @@ internal static class MessagePayloads
             if (image is null && archive.List(archive.Member(meta, "images")) is { Count: > 0 } images)
                 image = archive.Integer(archive.Member(images[0], "richLinkImageAttachmentSubstituteIndex"));
             var content = new MessageAppContent(kind, bundleId,
-                title: Clip(archive.Text(archive.Member(meta, "title")), MaximumTitle),
-                secondary: Clip(archive.Text(archive.Member(meta, "summary")), MaximumSummary),
-                url: url,
-                siteName: Clip(archive.Text(archive.Member(meta, "siteName")), MaximumTitle));
+                Title: Clip(archive.Text(archive.Member(meta, "title")), MaximumTitle),
+                Summary: Clip(archive.Text(archive.Member(meta, "summary")), MaximumSummary),
+                Url: url,
+                SiteName: Clip(archive.Text(archive.Member(meta, "siteName")), MaximumTitle));
             // Only indexes 0 to 63 survive. Anything else, including a negative or huge number
             // from the archive, becomes null, so the payload cannot point the reader at an
             // arbitrary attachment row.
@@ -128,10 +128,10 @@ internal static class MessagePayloads
                     ? ldText
                     : null;
             var content = new MessageAppContent(kind, bundleId,
-                title: headline,
-                secondary: detail,
-                url: Clip(archive.Text(archive.Member(root, "URL")), MaximumUrl),
-                siteName: appName);
+                Title: headline,
+                Summary: detail,
+                Url: Clip(archive.Text(archive.Member(root, "URL")), MaximumUrl),
+                SiteName: appName);
             return (content, null);
         }
     }

@@ -34,6 +34,4 @@ public sealed partial class MessagesProvider : IMessagesProvider
     /// date, the unread count and the first date.</summary>
     private readonly record struct ConversationHead(long Count, long MessageId, long? Date, long Unread, long? FirstDate);
 
-    /// <summary>One message row as read from the database.</summary>
-    private sealed partial record MessageRow(long RowId, string? Guid, long RawDate, bool HasNullDate, long RawDateDelivered, long RawDateRead, bool IsFromMe, string? SenderId, string? Text, byte[]? Body, bool HadOversizeBody, string? Service, long DateEdited, long DateRetracted, long ItemType, string? BalloonBundleId, long PayloadLength, byte[]? Payload, long GroupActionType, string? GroupTitle, string? OtherHandleId, long ShareStatus, long ShareDirection, bool HasShareDirection, string? ThreadOriginatorGuid, byte[]? SummaryInfo, string? ExpressiveSendStyleId, bool IsAudioMessage);
 }

@@ -6,37 +6,6 @@ namespace Valdetec.Infrastructure.Categories;
 
 public sealed partial class MessagesProvider : IMessagesProvider
 {
-    public async IAsyncEnumerable<MessageActivity> EnumerateActivityAsync(
-        [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
-    {
-        using var operation = EnterOperation(cancellationToken);
-        // From here on, every call uses the operation's token instead of the caller's.
-        cancellationToken = operation.Token;
-        // WaitAsync abandons only this wait on cancellation. The shared schema task keeps running
-        // for other callers.
-        var schema = await StartShared(_schema).WaitAsync(cancellationToken).ConfigureAwait(false);
-        await using var connection = await GuardAsync(() => OpenChatDatabaseAsync(_layout.ChatDatabasePath, cancellationToken), cancellationToken).ConfigureAwait(false);
-        // Declared after the connection so that it is disposed before the connection is.
-        using var interruptRegistration = SqliteInterrupt.Attach(connection, cancellationToken);
-        await using var command = connection.CreateCommand();
-        // When the message table has no cache_has_attachments column, a literal 0 stands in for
-        // it. This keeps the second column at the same position for the reader. The query has no
-        // ORDER BY, so activity arrives in whatever order SQLite returns it.
-        command.CommandText = $"SELECT j.chat_id, {(schema.MessageColumns.Contains("cache_has_attachments") ? "m.cache_has_attachments" : "0")}, {SelectMessageColumns(schema, includeChatGuid: true)}\r\nFROM chat_message_join j\r\nJOIN message m ON m.ROWID = j.message_id\r\nLEFT JOIN handle h ON h.ROWID = m.handle_id\r\nWHERE {VisiblePredicate(schema)}";
-        await using var reader = await GuardAsync(() => command.ExecuteReaderAsync(cancellationToken), cancellationToken).ConfigureAwait(false);
-        IReadOnlyList<MessageActivity> batch;
-        // An empty batch ends the stream.
-        while ((batch = await GuardAsync(() => ReadActivityBatchAsync(reader, cancellationToken), cancellationToken).ConfigureAwait(false)).Count > 0)
-        {
-            foreach (var item in batch)
-            {
-                // Checked per item because each batch is fully read before any of it is yielded.
-                cancellationToken.ThrowIfCancellationRequested();
-                yield return item;
-            }
-        }
-    }
-
     public async IAsyncEnumerable<Message> ReadChatMessagesAsync(
         long chatRowId,
         [System.Runtime.CompilerServices.EnumeratorCancellation] CancellationToken cancellationToken = default)
@@ -44,7 +13,7 @@ public sealed partial class MessagesProvider : IMessagesProvider
         using var operation = EnterOperation(cancellationToken);
         cancellationToken = operation.Token;
         var schema = await StartShared(_schema).WaitAsync(cancellationToken).ConfigureAwait(false);
-        await using var connection = await GuardAsync(() => OpenChatDatabaseAsync(_layout.ChatDatabasePath, cancellationToken), cancellationToken).ConfigureAwait(false);
+        await using var connection = await GuardAsync(() => schema.Connections.OpenAsync(cancellationToken), cancellationToken).ConfigureAwait(false);
         using var interruptRegistration = SqliteInterrupt.Attach(connection, cancellationToken);
         await using var command = connection.CreateCommand();
         command.CommandText = $"SELECT j.chat_id, {(schema.MessageColumns.Contains("cache_has_attachments") ? "m.cache_has_attachments" : "0")}, {SelectMessageColumns(schema)}\r\nFROM chat_message_join j\r\nJOIN message m ON m.ROWID = j.message_id\r\nLEFT JOIN handle h ON h.ROWID = m.handle_id\r\nWHERE j.chat_id = $chat AND {VisiblePredicate(schema)}\r\nORDER BY m.ROWID ASC";

@@ -25,14 +25,14 @@ public sealed partial class MessagesProvider : IMessagesProvider, IAsyncDisposab
         // awaiting.
         Schema schema = await StartShared(_schema).WaitAsync(cancellationToken).ConfigureAwait(false);
         await using SqliteConnection connection = await GuardAsync(
-            () => Open(_options.ChatDatabase, readWrite: false, withSchemaMacros: true),
+            () => schema.Connections.OpenAsync(cancellationToken),
             cancellationToken).ConfigureAwait(false);
         using IDisposable sqliteInterrupt = SqliteInterrupt.Attach(connection, cancellationToken);
         await using SqliteCommand command = connection.CreateCommand();
         // ROWID breaks ties between messages with equal dates, so repeated reads give the same
         // order.
         command.CommandText =
-            $"SELECT {SelectMessageColumns(schema, dateOnly: false)}\r\n" +
+            $"SELECT {SelectMessageColumns(schema)}\r\n" +
             "FROM chat_message_join j\r\n" +
             "JOIN message m ON m.ROWID = j.message_id\r\n" +
             "LEFT JOIN handle h ON h.ROWID = m.handle_id\r\n" +
@@ -43,7 +43,7 @@ public sealed partial class MessagesProvider : IMessagesProvider, IAsyncDisposab
         while (true)
         {
             List<Message> batch = await GuardAsync(
-                () => ReadMessagesAsync(reader, cancellationToken, allowUncheckpointedTail: true),
+                () => ReadMessageBatchAsync(reader, cancellationToken, firstColumn: 0),
                 cancellationToken).ConfigureAwait(false);
             // An empty batch means the reader is exhausted.
             if (batch.Count is 0)

@@ -1,13 +1,9 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Xml.Serialization;
-using Valdetec.Core.Archives;
 using Valdetec.Core.Categories;
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Files;
-using Valdetec.Infrastructure.IndexedDb;
-using Valdetec.Infrastructure.Plists;
-using Valdetec.Infrastructure.Proto;
 using Valdetec.Infrastructure.Sqlite;
 using Microsoft.Data.Sqlite;
 

@@ -29,10 +29,9 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
     {
         /// <summary>
         /// Stays null until a face is recorded for the group, so readers must handle a group with
-        /// no best face. The tuple elements are unnamed, so code that writes it and code that reads
-        /// it must agree on the element order.
+        /// no best face.
         /// </summary>
-        public (long, long, double, double, double, bool)? Best { get; set; }
+        public (long Span, long Asset, double X, double Y, double Size, bool Key)? Best { get; set; }
 
         /// <summary>
         /// A set, so an asset holding several faces from the same group is kept only once. It is
@@ -73,7 +72,7 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
         string Duration,
         string Width,
         string Height,
-        ResourceSchema Resources,
+        ResourceSchema? Resources,
         string SavedType,
         bool RecordsOriginals,
         string? KindSubtype = null,

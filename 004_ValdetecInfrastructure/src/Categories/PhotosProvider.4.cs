@@ -10,7 +10,7 @@ namespace Valdetec.Infrastructure.Categories;
 /// </summary>
 public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider, IAsyncDisposable
 {
-    private async Task<IReadOnlyList<PhotoPerson>> LoadPeopleAsync(PhotosSchema schema, PhotosFaceSchema faces, CancellationToken cancellationToken)
+    private async Task<IReadOnlyList<PhotoPerson>> LoadPeopleAsync(Schema schema, FaceSchema faces, CancellationToken cancellationToken)
     {
         await using var connection5 = await schema.Connections.OpenAsync(cancellationToken).ConfigureAwait(false);
         using var interruptScope = SqliteInterrupt.Attach(connection5, cancellationToken);
@@ -91,7 +91,7 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
 
         // Only best-crop assets are read, each once. People with no usable face contribute nothing
         // here.
-        var photos = await ReadAssetsAsync(connection5, schema, faceGroups.Values.Select(group => group.Best is { } best ? best.Asset : (long?)null).OfType<long>().Distinct().ToArray(), cancellationToken).ConfigureAwait(false);
+        var photos = await ReadAssetsAsync(faceGroups.Values.Select(group => group.Best is { } best ? best.Asset : (long?)null).OfType<long>().Distinct().ToArray(), connection5, schema, cancellationToken).ConfigureAwait(false);
 
         var result = new List<PhotoPerson>();
         // A person with several faces on one picture counts it once. Named people sort before

@@ -28,10 +28,10 @@ public sealed partial class PhotosProvider : IPhotosProvider
 			long hidden = await ScalarAsync(assets, $"SELECT COUNT(*) FROM ZASSET WHERE {schema.Trashed} = 0 AND {schema.Hidden} = 1", cancellationToken).ConfigureAwait(false);
 			long trashed = await ScalarAsync(assets, $"SELECT COUNT(*) FROM ZASSET WHERE {schema.Trashed} = 1", cancellationToken).ConfigureAwait(false);
 			// Without an album table, the summary shows only the active count.
-			if (schema.Album is not { } album)
-				return new CategorySummary($"{active:N0} items", FindingSeverity.Info);
-			long albums = await ScalarAsync(assets, $"SELECT COUNT(*) FROM {album.Description} WHERE {album.Kind} = 2", cancellationToken).ConfigureAwait(false);
-			return new CategorySummary($"{active:N0} items · {albums:N0} albums · {hidden:N0} hidden", FindingSeverity.Info);
+			if (schema.Albums is not { } album)
+				return new CategorySummary(active, "item", schema.Note);
+			long albums = await ScalarAsync(assets, $"SELECT COUNT(*) FROM {album.Table} WHERE {album.Kind} = 2", cancellationToken).ConfigureAwait(false);
+			return new CategorySummary(active, "item", $"{albums:N0} albums · {hidden:N0} hidden");
 		}, cancellationToken).ConfigureAwait(false);
 	}
 
@@ -159,10 +159,9 @@ public sealed partial class PhotosProvider : IPhotosProvider
 			if (hasMore)
 				assets = assets.Take(pageSize).ToArray();
 			var next = hasMore && rows.Count > 0
-				? PhotoAssetCursor.After(rows[pageSize - 1].AppleSeconds, rows[pageSize - 1].Id)
+				? new PhotoAssetCursor(rows[pageSize - 1].AppleDate, rows[pageSize - 1].Id)
 				: null;
-			var complete = !hasMore || next is not null;
-			return new PhotoAssetPage(assets, next, counts, complete);
+			return new PhotoAssetPage(assets, next, counts?.TotalCount, counts?.VideoCount, schema.Note);
 		}, cancellationToken).ConfigureAwait(false);
 	}
 
@@ -244,11 +243,11 @@ public sealed partial class PhotosProvider : IPhotosProvider
 			Id: reader.GetInt64(0),
 			Directory: reader.IsDBNull(1) ? string.Empty : reader.GetString(1),
 			FileName: reader.GetString(2),
-			AppleSeconds: reader.IsDBNull(3) ? null : reader.GetDouble(3),
+			AppleDate: reader.IsDBNull(3) ? null : reader.GetDouble(3),
 			Kind: !reader.IsDBNull(4) && reader.GetInt64(4) == 1 ? AssetKind.Video : AssetKind.Photo,
-			Favorite: !reader.IsDBNull(5) && reader.GetInt64(5) != 0,
-			Hidden: !reader.IsDBNull(6) && reader.GetInt64(6) != 0,
-			Trashed: !reader.IsDBNull(7) && reader.GetInt64(7) != 0,
+			IsFavorite: !reader.IsDBNull(5) && reader.GetInt64(5) != 0,
+			IsHidden: !reader.IsDBNull(6) && reader.GetInt64(6) != 0,
+			IsTrashed: !reader.IsDBNull(7) && reader.GetInt64(7) != 0,
 			Duration: reader.IsDBNull(8) ? 0 : reader.GetDouble(8),
 			Width: reader.IsDBNull(9) ? 0 : (int)reader.GetInt64(9),
 			Height: reader.IsDBNull(10) ? 0 : (int)reader.GetInt64(10),

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Valdetec.Core.Categories;
 using Valdetec.Core.Errors;
+using Valdetec.Infrastructure.Sessions;
 using Valdetec.Infrastructure.Sqlite;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.Logging;

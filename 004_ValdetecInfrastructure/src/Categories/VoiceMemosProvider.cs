@@ -128,6 +128,130 @@ public sealed partial class VoiceMemosProvider(
             () => ReadLibraryAsync(handle, catalog, cancellationToken)).ConfigureAwait(false);
     }
 
+    /// <summary>Reads every recording with its folder, and finds each one's audio in the backup.</summary>
+    private static async Task<Library> ReadLibraryAsync(SimpleCategoryDatabase.Handle handle, IBackupCatalog catalog,
+        CancellationToken cancellationToken)
+    {
+        await using var connection = await handle.Connections.OpenAsync(cancellationToken).ConfigureAwait(false);
+        // The current library keeps ZCLOUDRECORDING; iOS versions before it kept ZRECORDING.
+        bool classic = !await SimpleCategoryDatabase.TableExistsAsync(connection, "ZCLOUDRECORDING").ConfigureAwait(false);
+        string table = classic ? "ZRECORDING" : "ZCLOUDRECORDING";
+        if (classic && !await SimpleCategoryDatabase.TableExistsAsync(connection, table).ConfigureAwait(false))
+            return new Library([], [], handle.Note, classic);
+
+        var columns = await ReadColumnNamesAsync(connection, table, cancellationToken).ConfigureAwait(false);
+        string id = CandidateColumn(["Z_PK"], columns);
+        string date = CandidateColumn("NULL", ["ZDATE"], columns);
+        string duration = CandidateColumn("NULL", ["ZDURATION", "ZLOCALDURATION"], columns);
+        string label = CandidateColumn("NULL", ["ZCUSTOMLABEL"], columns);
+        string title = CandidateColumn("NULL", ["ZENCRYPTEDTITLE"], columns);
+        string path = CandidateColumn("NULL", ["ZPATH"], columns);
+        string unique = CandidateColumn("NULL", ["ZUNIQUEID"], columns);
+        string flags = CandidateColumn("NULL", ["ZFLAGS"], columns);
+        string folder = CandidateColumn("NULL", ["ZFOLDER"], columns);
+        string eviction = CandidateColumn("NULL", ["ZEVICTIONDATE"], columns);
+
+        var folders = await ReadFoldersAsync(connection, cancellationToken).ConfigureAwait(false);
+        var folderNames = folders.ToDictionary(item => item.Id, item => item.Name);
+        var raw = new List<(long Id, double? Date, double? Duration, string? Title, string? Path, string? Unique, double? Flags, long? Folder, double? Eviction)>();
+        using (var command = connection.CreateCommand())
+        {
+            command.CommandText = $"""
+                SELECT {id}, {date}, {duration}, COALESCE(NULLIF({title}, ''), NULLIF({label}, '')), {path}, {unique}, {flags}, {folder}, {eviction}
+                FROM {table}
+                ORDER BY {date} DESC, {id} DESC
+                """;
+            await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+            {
+                if (reader.IsDBNull(0)) continue;
+                double? folderNumber = Number(reader, 7);
+                raw.Add((reader.GetInt64(0), Number(reader, 1), Number(reader, 2), reader.GetValue(3) as string,
+                    reader.GetValue(4) as string, reader.GetValue(5) as string, Number(reader, 6),
+                    folderNumber is { } f ? (long)f : null, Number(reader, 8)));
+            }
+        }
+
+        var rows = new List<VoiceMemoRecord>(raw.Count);
+        foreach (var row in raw)
+        {
+            var audio = await FindAudioAsync(catalog, row.Path, row.Unique, cancellationToken).ConfigureAwait(false);
+            string name = FileName(row.Path) ?? (row.Unique is { Length: > 0 } u ? u + ".m4a" : row.Id.ToString(CultureInfo.InvariantCulture) + ".m4a");
+            DateTimeOffset? deletedAt = row.Eviction is { } evicted ? SimpleCategoryDatabase.AppleSeconds(evicted) : null;
+            rows.Add(new VoiceMemoRecord(
+                row.Id,
+                row.Date is { } recorded ? SimpleCategoryDatabase.AppleSeconds(recorded) : null,
+                row.Title?.Trim() is { Length: > 0 } text ? text : Path.GetFileNameWithoutExtension(name),
+                row.Duration is { } seconds && double.IsFinite(seconds) ? Math.Max(0, seconds) : 0,
+                row.Unique ?? string.Empty,
+                audio?.Domain ?? Domains[0],
+                audio?.RelativePath ?? "Recordings/" + name,
+                audio is { Kind: NodeKind.File, Size: > 0 },
+                HasBit(row.Flags, AudioOnlyInICloudFlag),
+                row.Folder is { } folderId ? folderNames.GetValueOrDefault(folderId) : null,
+                HasBit(row.Flags, FavoriteSharedFlag),
+                deletedAt is not null,
+                deletedAt));
+        }
+
+        string? note = classic ? "This backup holds the Voice Memos library of an older iOS version." : null;
+        note = handle.Note is { Length: > 0 } handleNote ? (note is null ? handleNote : handleNote + " " + note) : note;
+        return new Library(rows, folders.Select(item => item.Name).ToList(), note, classic);
+    }
+
+    /// <summary>
+    /// The transcripts iOS writes into each recording's audio file, in a "tsrp" box that holds the
+    /// text as JSON runs. Recordings without one, or whose audio is not in the backup, are left out.
+    /// </summary>
+    private async Task<IReadOnlyDictionary<long, string>> ReadTranscriptsAsync()
+    {
+        var transcripts = new Dictionary<long, string>();
+        if (_files is null)
+            return transcripts;
+        var library = await _library.Value.ConfigureAwait(false);
+        foreach (var memo in library.Rows.Where(row => row.AudioInBackup))
+        {
+            var entry = await _catalog.FindAsync(memo.AudioDomain, memo.AudioRelativePath, CancellationToken.None).ConfigureAwait(false);
+            if (entry is not { Kind: NodeKind.File, Size: > 0 and < 256L * 1024 * 1024 })
+                continue;
+            try
+            {
+                using var buffer = new MemoryStream();
+                await using (var audio = await _files.OpenReadAsync(entry, CancellationToken.None).ConfigureAwait(false))
+                    await audio.CopyToAsync(buffer).ConfigureAwait(false);
+                if (TranscriptText(buffer.GetBuffer().AsSpan(0, (int)buffer.Length)) is { Length: > 0 } text)
+                    transcripts[memo.Id] = text;
+            }
+            catch (Exception exception) when (exception is IOException or BackupException or System.Text.Json.JsonException)
+            {
+                // A recording that can't be read has no transcript to show.
+            }
+        }
+        return transcripts;
+    }
+
+    private static string? TranscriptText(ReadOnlySpan<byte> audio)
+    {
+        int box = audio.IndexOf("tsrp"u8);
+        if (box < 4)
+            return null;
+        int size = System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(audio[(box - 4)..]);
+        if (size < 8 || box - 4 + size > audio.Length)
+            return null;
+        using var json = System.Text.Json.JsonDocument.Parse(audio.Slice(box + 4, size - 8).ToArray());
+        if (!json.RootElement.TryGetProperty("attributedString", out var attributed))
+            return null;
+        var runs = attributed.ValueKind == System.Text.Json.JsonValueKind.Object && attributed.TryGetProperty("runs", out var found) ? found : attributed;
+        if (runs.ValueKind != System.Text.Json.JsonValueKind.Array)
+            return null;
+        // The runs alternate between a piece of text and the index of its attributes.
+        var text = new System.Text.StringBuilder();
+        foreach (var run in runs.EnumerateArray())
+            if (run.ValueKind == System.Text.Json.JsonValueKind.String)
+                text.Append(run.GetString());
+        return text.ToString().Trim();
+    }
+
     private static double? Number(SqliteDataReader reader, int index)
     {
         if (!reader.IsDBNull(index))

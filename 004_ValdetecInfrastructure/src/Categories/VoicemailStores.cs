@@ -358,13 +358,13 @@ internal sealed class VoicemailStores
         var results = new Dictionary<long, string>(loaded.Rows.Count);
         foreach (var row in loaded.Rows)
         {
-            if (row.Transcript is null)
+            if (row.TranscriptRelativePath is null)
             {
                 continue;
             }
 
             BackupEntry? entry = await _catalog.FindAsync(
-                    "HomeDomain", row.Transcript, CancellationToken.None)
+                    "HomeDomain", row.TranscriptRelativePath, CancellationToken.None)
                 .ConfigureAwait(false);
             // A transcript whose size is unknown is still read; only a known size over the limit
             // is skipped.

@@ -27,16 +27,16 @@ internal static class AppleAppDataSets
     /// </summary>
     private static readonly DataSetColumn[] ReminderColumns =
     [
-        new("Title", DataSetValueKind.Text, BestFirst: true, Width: 320),
-        new("List", DataSetValueKind.Text, BestFirst: true, Width: 160),
-        new("Done", DataSetValueKind.Yes, BestFirst: true, Width: 80),
-        new("Due", DataSetValueKind.Date, BestFirst: true, Width: 170),
-        new("Completed", DataSetValueKind.Date, BestFirst: true, Width: 170),
-        new("Priority", DataSetValueKind.Text, BestFirst: true, Width: 100),
-        new("Flagged", DataSetValueKind.Yes, BestFirst: false, Width: 170),
-        new("Notes", DataSetValueKind.Text, BestFirst: true, Width: 320),
-        new("Created", DataSetValueKind.Date, BestFirst: false, Width: 170),
-        new("Changed", DataSetValueKind.Date, BestFirst: false, Width: 170)
+        new("Title", DataSetValueKind.Text, VisibleByDefault: true, Width: 320),
+        new("List", DataSetValueKind.Text, VisibleByDefault: true, Width: 160),
+        new("Done", DataSetValueKind.Yes, VisibleByDefault: true, Width: 80),
+        new("Due", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+        new("Completed", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+        new("Priority", DataSetValueKind.Text, VisibleByDefault: true, Width: 100),
+        new("Flagged", DataSetValueKind.Yes, VisibleByDefault: false, Width: 170),
+        new("Notes", DataSetValueKind.Text, VisibleByDefault: true, Width: 320),
+        new("Created", DataSetValueKind.Date, VisibleByDefault: false, Width: 170),
+        new("Changed", DataSetValueKind.Date, VisibleByDefault: false, Width: 170)
     ];
 
     /// <summary>
@@ -364,10 +364,10 @@ internal static class AppleAppDataSets
         // The bookmarks export reads these by index: 0 title, 1 address, 2 last viewed.
         DataSetColumn[] columns =
         [
-            new("Title", DataSetValueKind.Text, BestFirst: true, Width: 320),
-            new("Address", DataSetValueKind.Text, BestFirst: true, Width: 380),
-            new("Last viewed", DataSetValueKind.Date, BestFirst: true, Width: 170),
-            new("Private", DataSetValueKind.Yes, BestFirst: true, Width: 90)
+            new("Title", DataSetValueKind.Text, VisibleByDefault: true, Width: 320),
+            new("Address", DataSetValueKind.Text, VisibleByDefault: true, Width: 380),
+            new("Last viewed", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+            new("Private", DataSetValueKind.Yes, VisibleByDefault: true, Width: 90)
         ];
         return new DataSet(info, columns,
             ProbeAsync: ct => source.ProbeFirstAsync(TabStores, "list of Safari's open tabs", ct),
@@ -447,14 +447,14 @@ internal static class AppleAppDataSets
         // The OPML writer reads these by index: 0 show, 2 following, 5 feed, 6 web page.
         DataSetColumn[] columns =
         [
-            new("Show", DataSetValueKind.Text, BestFirst: true, Width: 300),
-            new("Author", DataSetValueKind.Text, BestFirst: true, Width: 200),
-            new("Following", DataSetValueKind.Yes, BestFirst: true, Width: 100),
-            new("Category", DataSetValueKind.Text, BestFirst: true, Width: 150),
-            new("Added", DataSetValueKind.Date, BestFirst: true, Width: 170),
-            new("Feed address", DataSetValueKind.Text, BestFirst: true, Width: 360),
-            new("Web page", DataSetValueKind.Text, BestFirst: false, Width: 170),
-            new("Description", DataSetValueKind.Text, BestFirst: false, Width: 360)
+            new("Show", DataSetValueKind.Text, VisibleByDefault: true, Width: 300),
+            new("Author", DataSetValueKind.Text, VisibleByDefault: true, Width: 200),
+            new("Following", DataSetValueKind.Yes, VisibleByDefault: true, Width: 100),
+            new("Category", DataSetValueKind.Text, VisibleByDefault: true, Width: 150),
+            new("Added", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+            new("Feed address", DataSetValueKind.Text, VisibleByDefault: true, Width: 360),
+            new("Web page", DataSetValueKind.Text, VisibleByDefault: false, Width: 170),
+            new("Description", DataSetValueKind.Text, VisibleByDefault: false, Width: 360)
         ];
         return new DataSet(info, columns,
             ProbeAsync: ct => PodcastPresenceAsync(source, ct),
@@ -532,22 +532,22 @@ internal static class AppleAppDataSets
         var info = new DataSetInfo(
             "podcast-episodes", "Podcasts: episodes", "episode", DataSetGroup.Plaintext,
             "Every episode the Podcasts app knows of the shows followed: whether it was played, how far, and when, and whether it was saved or downloaded.",
-            "com.apple.podcasts", OpenVerb: "Open episode");
+            "com.apple.podcasts", LinkLabel: "Open episode");
         DataSetColumn[] columns =
         [
-            new("Episode", DataSetValueKind.Text, BestFirst: true, Width: 340),
-            new("Show", DataSetValueKind.Text, BestFirst: true, Width: 220),
-            new("Published", DataSetValueKind.Date, BestFirst: true, Width: 170),
-            new("Status", DataSetValueKind.Text, BestFirst: true, Width: 120),
-            new("Played to", DataSetValueKind.Duration, BestFirst: true, Width: 100),
-            new("Length", DataSetValueKind.Duration, BestFirst: true, Width: 100),
-            new("Last played", DataSetValueKind.Date, BestFirst: true, Width: 170),
-            new("Times played", DataSetValueKind.Number, BestFirst: false, Width: 170),
-            new("Audio address", DataSetValueKind.Text, BestFirst: false, Width: 360),
-            new("Description", DataSetValueKind.Text, BestFirst: false, Width: 360),
-            new("Saved", DataSetValueKind.Yes, BestFirst: true, Width: 80),
-            new("Downloaded", DataSetValueKind.Yes, BestFirst: true, Width: 110),
-            new("Episode page", DataSetValueKind.Text, BestFirst: false, Width: 360)
+            new("Episode", DataSetValueKind.Text, VisibleByDefault: true, Width: 340),
+            new("Show", DataSetValueKind.Text, VisibleByDefault: true, Width: 220),
+            new("Published", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+            new("Status", DataSetValueKind.Text, VisibleByDefault: true, Width: 120),
+            new("Played to", DataSetValueKind.Duration, VisibleByDefault: true, Width: 100),
+            new("Length", DataSetValueKind.Duration, VisibleByDefault: true, Width: 100),
+            new("Last played", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+            new("Times played", DataSetValueKind.Number, VisibleByDefault: false, Width: 170),
+            new("Audio address", DataSetValueKind.Text, VisibleByDefault: false, Width: 360),
+            new("Description", DataSetValueKind.Text, VisibleByDefault: false, Width: 360),
+            new("Saved", DataSetValueKind.Yes, VisibleByDefault: true, Width: 80),
+            new("Downloaded", DataSetValueKind.Yes, VisibleByDefault: true, Width: 110),
+            new("Episode page", DataSetValueKind.Text, VisibleByDefault: false, Width: 360)
         ];
         return new DataSet(info, columns,
             ProbeAsync: ct => PodcastPresenceAsync(source, ct),
@@ -681,16 +681,16 @@ internal static class AppleAppDataSets
             "com.apple.iBooks");
         DataSetColumn[] columns =
         [
-            new("Title", DataSetValueKind.Text, BestFirst: true, Width: 320),
-            new("Author", DataSetValueKind.Text, BestFirst: true, Width: 200),
-            new("Kind", DataSetValueKind.Text, BestFirst: true, Width: 110),
-            new("Genre", DataSetValueKind.Text, BestFirst: true, Width: 150),
-            new("Added", DataSetValueKind.Date, BestFirst: true, Width: 170),
-            new("Last opened", DataSetValueKind.Date, BestFirst: true, Width: 170),
-            new("Bought", DataSetValueKind.Date, BestFirst: false, Width: 170),
-            new("Pages", DataSetValueKind.Number, BestFirst: false, Width: 170),
-            new("File on the iPhone", DataSetValueKind.Text, BestFirst: false, Width: 320),
-            new("Store number", DataSetValueKind.Text, BestFirst: false, Width: 170)
+            new("Title", DataSetValueKind.Text, VisibleByDefault: true, Width: 320),
+            new("Author", DataSetValueKind.Text, VisibleByDefault: true, Width: 200),
+            new("Kind", DataSetValueKind.Text, VisibleByDefault: true, Width: 110),
+            new("Genre", DataSetValueKind.Text, VisibleByDefault: true, Width: 150),
+            new("Added", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+            new("Last opened", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+            new("Bought", DataSetValueKind.Date, VisibleByDefault: false, Width: 170),
+            new("Pages", DataSetValueKind.Number, VisibleByDefault: false, Width: 170),
+            new("File on the iPhone", DataSetValueKind.Text, VisibleByDefault: false, Width: 320),
+            new("Store number", DataSetValueKind.Text, VisibleByDefault: false, Width: 170)
         ];
         return new DataSet(info, columns,
             ProbeAsync: async ct =>
@@ -766,13 +766,13 @@ internal static class AppleAppDataSets
         // The Markdown writer reads these by index: 0 book, 1 text, 2 note, 3 made, 4 author.
         DataSetColumn[] columns =
         [
-            new("Book", DataSetValueKind.Text, BestFirst: true, Width: 260),
-            new("Highlighted text", DataSetValueKind.Text, BestFirst: true, Width: 420),
-            new("Note", DataSetValueKind.Text, BestFirst: true, Width: 280),
-            new("Made", DataSetValueKind.Date, BestFirst: true, Width: 170),
-            new("Author", DataSetValueKind.Text, BestFirst: false, Width: 170),
-            new("Changed", DataSetValueKind.Date, BestFirst: false, Width: 170),
-            new("Place in the book", DataSetValueKind.Text, BestFirst: false, Width: 240)
+            new("Book", DataSetValueKind.Text, VisibleByDefault: true, Width: 260),
+            new("Highlighted text", DataSetValueKind.Text, VisibleByDefault: true, Width: 420),
+            new("Note", DataSetValueKind.Text, VisibleByDefault: true, Width: 280),
+            new("Made", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+            new("Author", DataSetValueKind.Text, VisibleByDefault: false, Width: 170),
+            new("Changed", DataSetValueKind.Date, VisibleByDefault: false, Width: 170),
+            new("Place in the book", DataSetValueKind.Text, VisibleByDefault: false, Width: 240)
         ];
         return new DataSet(info, columns,
             ProbeAsync: async ct =>
@@ -920,10 +920,10 @@ internal static class AppleAppDataSets
             "The places saved in the Weather app.", "com.apple.weather");
         DataSetColumn[] columns =
         [
-            new("City", DataSetValueKind.Text, BestFirst: true, Width: 240),
-            new("Country", DataSetValueKind.Text, BestFirst: true, Width: 180),
-            new("Latitude", DataSetValueKind.Number, BestFirst: true, Width: 170),
-            new("Longitude", DataSetValueKind.Number, BestFirst: true, Width: 170)
+            new("City", DataSetValueKind.Text, VisibleByDefault: true, Width: 240),
+            new("Country", DataSetValueKind.Text, VisibleByDefault: true, Width: 180),
+            new("Latitude", DataSetValueKind.Number, VisibleByDefault: true, Width: 170),
+            new("Longitude", DataSetValueKind.Number, VisibleByDefault: true, Width: 170)
         ];
         return new DataSet(info, columns,
             ProbeAsync: ct => source.ProbeAsync(WeatherGroup, WeatherPath, "Weather app's saved places", ct),
@@ -959,9 +959,9 @@ internal static class AppleAppDataSets
             "The symbols followed in the Stocks app, in the order they were listed.", "com.apple.stocks");
         DataSetColumn[] columns =
         [
-            new("Symbol", DataSetValueKind.Text, BestFirst: true, Width: 120),
-            new("Name", DataSetValueKind.Text, BestFirst: true, Width: 300),
-            new("Exchange", DataSetValueKind.Text, BestFirst: true, Width: 160)
+            new("Symbol", DataSetValueKind.Text, VisibleByDefault: true, Width: 120),
+            new("Name", DataSetValueKind.Text, VisibleByDefault: true, Width: 300),
+            new("Exchange", DataSetValueKind.Text, VisibleByDefault: true, Width: 160)
         ];
         return new DataSet(info, columns,
             ProbeAsync: ct => source.ProbeAsync(StocksGroup, StocksPath, "Stocks app's watchlist", ct),

@@ -9,10 +9,10 @@ internal sealed class DataSet : IDataSet
     private readonly Func<CancellationToken, Task<DataSetTable>> _read;
     private Task<CategoryPresence>? _presence;
 
-    public DataSet(DataSetInfo info, IReadOnlyList<DataSetColumn> columns, Func<CancellationToken, Task<CategoryPresence>> probe, Func<CancellationToken, Task<DataSetTable>> read)
+    public DataSet(DataSetInfo info, IReadOnlyList<DataSetColumn> columns, Func<CancellationToken, Task<CategoryPresence>> ProbeAsync, Func<CancellationToken, Task<DataSetTable>> ReadAsync)
     {
-        _probe = probe;
-        _read = read;
+        _probe = ProbeAsync;
+        _read = ReadAsync;
         Info = info;
         Columns = columns;
     }

@@ -67,14 +67,14 @@ internal static class FileDataSets
     {
         var info = new DataSetInfo("app-documents", "Documents inside apps", "file", DataSetGroup.Extracted,
             "PDFs, office documents, recordings, videos and other files saved inside apps, in the Files app's \"On My iPhone\" and in iCloud Drive files the iPhone had downloaded. Select some to save them as files.",
-            BundleIdentifier: "com.apple.DocumentsApp",
-            SelectionActionTitle: "Save selected files…");
+            BundleId: "com.apple.DocumentsApp",
+            SelectionLabel: "Save selected files…");
 
         DataSetColumn[] columns =
         [
             new("Name", Width: 320), new("App", Width: 200), new("Kind", Width: 150),
             new("Size", DataSetValueKind.Size, Width: 100), new("Changed", DataSetValueKind.Date, Width: 170),
-            new("Folder", IsVisible: false, Width: 320),
+            new("Folder", VisibleByDefault: false, Width: 320),
         ];
 
         async Task<IReadOnlyList<BackupEntry>> FindDocumentEntries(CancellationToken ct, int limit)
@@ -130,7 +130,7 @@ internal static class FileDataSets
             }
 
             return new DataSetTable(columns, rows,
-                Notice: files.Count > MaxRows
+                Note: files.Count > MaxRows
                     ? $"Showing the {MaxRows:N0} most recently changed; the File System page has every file."
                     : null,
                 Files: savePaths);
@@ -268,13 +268,13 @@ internal static class FileDataSets
     {
         var info = new DataSetInfo("app-databases", "Databases inside apps", "database", DataSetGroup.Extracted,
             "Every app's own database, for apps Valdetec has no reader for. Select some to save each of their tables as a spreadsheet file, exactly as the app stored it.",
-            SelectionActionTitle: "Save selected as spreadsheets…");
+            SelectionLabel: "Save selected as spreadsheets…");
 
         DataSetColumn[] columns =
         [
             new("App", Width: 220), new("Database", Width: 260), new("Size", DataSetValueKind.Size, Width: 100),
             new("Changed", DataSetValueKind.Date, Width: 170), new("Folder", Width: 320),
-            new("Identifier", IsVisible: false, Width: 170),
+            new("Identifier", VisibleByDefault: false, Width: 170),
         ];
 
         async Task<IReadOnlyList<BackupEntry>> FindDatabaseEntries(CancellationToken ct, int limit)
@@ -320,8 +320,8 @@ internal static class FileDataSets
             }
 
             return new DataSetTable(columns, rows,
-                Notice: files.Count > MaxRows ? $"Showing {MaxRows:N0} databases; the File System page has every file." : null,
-                Export: new DataSetSelectionExport((chosen, folder, progress, token) =>
+                Note: files.Count > MaxRows ? $"Showing {MaxRows:N0} databases; the File System page has every file." : null,
+                SelectionExport: new DataSetSelectionExport((chosen, folder, progress, token) =>
                     SaveTablesAsync(source, shown, chosen, folder, progress, token)));
         }
 

@@ -52,14 +52,14 @@ internal static class MapsDataSets
             "com.apple.Maps");
         DataSetColumn[] columns =
         [
-            new("Name", DataSetValueKind.Text, Primary: true, Width: 260),
-            new("Address", DataSetValueKind.Text, Primary: true, Width: 320),
-            new("Saved in", DataSetValueKind.Text, Primary: true, Width: 140),
-            new("Category", DataSetValueKind.Text, Primary: true, Width: 150),
-            new("Note", DataSetValueKind.Text, Primary: true, Width: 240),
-            new("Saved", DataSetValueKind.DateTime, Primary: true, Width: 170),
-            new("Latitude", DataSetValueKind.Number, Primary: false, Width: 170),
-            new("Longitude", DataSetValueKind.Number, Primary: false, Width: 170),
+            new("Name", DataSetValueKind.Text, VisibleByDefault: true, Width: 260),
+            new("Address", DataSetValueKind.Text, VisibleByDefault: true, Width: 320),
+            new("Saved in", DataSetValueKind.Text, VisibleByDefault: true, Width: 140),
+            new("Category", DataSetValueKind.Text, VisibleByDefault: true, Width: 150),
+            new("Note", DataSetValueKind.Text, VisibleByDefault: true, Width: 240),
+            new("Saved", DataSetValueKind.DateTime, VisibleByDefault: true, Width: 170),
+            new("Latitude", DataSetValueKind.Number, VisibleByDefault: false, Width: 170),
+            new("Longitude", DataSetValueKind.Number, VisibleByDefault: false, Width: 170),
         ];
         return new DataSet(
             info,
@@ -114,16 +114,16 @@ internal static class MapsDataSets
             "com.apple.Maps");
         DataSetColumn[] columns =
         [
-            new("Name", DataSetValueKind.Text, Primary: true, Width: 260),
-            new("Address", DataSetValueKind.Text, Primary: true, Width: 320),
-            new("City", DataSetValueKind.Text, Primary: true, Width: 150),
-            new("Category", DataSetValueKind.Text, Primary: true, Width: 150),
-            new("Visits", DataSetValueKind.Number, Primary: true, Width: 80),
-            new("Last visit", DataSetValueKind.DateTime, Primary: true, Width: 170),
-            new("First recorded", DataSetValueKind.DateTime, Primary: false, Width: 170),
-            new("Hidden in Maps", DataSetValueKind.Flag, Primary: false, Width: 170),
-            new("Latitude", DataSetValueKind.Number, Primary: false, Width: 170),
-            new("Longitude", DataSetValueKind.Number, Primary: false, Width: 170),
+            new("Name", DataSetValueKind.Text, VisibleByDefault: true, Width: 260),
+            new("Address", DataSetValueKind.Text, VisibleByDefault: true, Width: 320),
+            new("City", DataSetValueKind.Text, VisibleByDefault: true, Width: 150),
+            new("Category", DataSetValueKind.Text, VisibleByDefault: true, Width: 150),
+            new("Visits", DataSetValueKind.Number, VisibleByDefault: true, Width: 80),
+            new("Last visit", DataSetValueKind.DateTime, VisibleByDefault: true, Width: 170),
+            new("First recorded", DataSetValueKind.DateTime, VisibleByDefault: false, Width: 170),
+            new("Hidden in Maps", DataSetValueKind.Flag, VisibleByDefault: false, Width: 170),
+            new("Latitude", DataSetValueKind.Number, VisibleByDefault: false, Width: 170),
+            new("Longitude", DataSetValueKind.Number, VisibleByDefault: false, Width: 170),
         ];
         return new DataSet(
             info,
@@ -171,13 +171,13 @@ internal static class MapsDataSets
             "com.apple.Maps");
         DataSetColumn[] columns =
         [
-            new("Searched for", DataSetValueKind.Text, Primary: true, Width: 260),
-            new("Place", DataSetValueKind.Text, Primary: true, Width: 260),
-            new("Kind", DataSetValueKind.Text, Primary: true, Width: 180),
-            new("When", DataSetValueKind.DateTime, Primary: true, Width: 170),
-            new("Last used", DataSetValueKind.DateTime, Primary: false, Width: 170),
-            new("Latitude", DataSetValueKind.Number, Primary: false, Width: 170),
-            new("Longitude", DataSetValueKind.Number, Primary: false, Width: 170),
+            new("Searched for", DataSetValueKind.Text, VisibleByDefault: true, Width: 260),
+            new("Place", DataSetValueKind.Text, VisibleByDefault: true, Width: 260),
+            new("Kind", DataSetValueKind.Text, VisibleByDefault: true, Width: 180),
+            new("When", DataSetValueKind.DateTime, VisibleByDefault: true, Width: 170),
+            new("Last used", DataSetValueKind.DateTime, VisibleByDefault: false, Width: 170),
+            new("Latitude", DataSetValueKind.Number, VisibleByDefault: false, Width: 170),
+            new("Longitude", DataSetValueKind.Number, VisibleByDefault: false, Width: 170),
         ];
         return new DataSet(
             info,

@@ -43,10 +43,10 @@ internal static class OtherAppDataSets
         // This name appears in the probe and query messages for this page.
         string description = $"{info.Title} data";
         return new DataSet(info, columns,
-            detect: async ct => await find(ct).ConfigureAwait(false) is [var entry, ..]
+            ProbeAsync: async ct => await find(ct).ConfigureAwait(false) is [var entry, ..]
                 ? await source.ProbeAsync(entry.Domain, entry.RelativePath, description, ct).ConfigureAwait(false)
                 : DataSetSource.NotInBackup(description),
-            load: async ct =>
+            ReadAsync: async ct =>
             {
                 IReadOnlyList<BackupEntry> entries = await find(ct).ConfigureAwait(false);
                 List<IReadOnlyList<object?>> rows = new();
@@ -86,22 +86,22 @@ internal static class OtherAppDataSets
                 // title is cut at its first colon, so "Shazam: songs identified" is named
                 // "Shazam".
                 return understood
-                    ? new DataSetTable(columns, rows, documents: documents?.Invoke(rows))
+                    ? new DataSetTable(columns, rows, Documents: documents?.Invoke(rows))
                     : DataSetTable.Empty(columns, $"This version of {info.Title.Split(':')[0]} keeps its data in a form Valdetec does not read yet. Its database can still be saved from Databases inside apps.");
             });
     }
 
     private static DataSet Shazam(DataSetSource source) => FromTable(source,
         new DataSetInfo("shazam", "Shazam: songs identified", "song", DataSetGroup.MediaAndReading,
-            "The songs Shazam recognised on this iPhone, with when and, if location was allowed, where.", bundle: "com.shazam.Shazam"),
+            "The songs Shazam recognised on this iPhone, with when and, if location was allowed, where.", BundleId: "com.shazam.Shazam"),
         new[] { ("AppDomainGroup-group.com.shazam", "shazam/ShazamDataModel.sqlite") }, string.Empty, Array.Empty<string>(),
         new[] {
             new DataSetColumn("Song", DataSetValueKind.Text, Width: 300),
             new DataSetColumn("Artist", DataSetValueKind.Text, Width: 240),
             new DataSetColumn("Identified", DataSetValueKind.DateTime, Width: 170),
-            new DataSetColumn("Latitude", DataSetValueKind.Measure, IncludedByDefault: false, Width: 170),
-            new DataSetColumn("Longitude", DataSetValueKind.Measure, IncludedByDefault: false, Width: 170),
-            new DataSetColumn("Shazam page", DataSetValueKind.Text, IncludedByDefault: false, Width: 320),
+            new DataSetColumn("Latitude", DataSetValueKind.Measure, VisibleByDefault: false, Width: 170),
+            new DataSetColumn("Longitude", DataSetValueKind.Measure, VisibleByDefault: false, Width: 170),
+            new DataSetColumn("Shazam page", DataSetValueKind.Text, VisibleByDefault: false, Width: 320),
             new DataSetColumn("Where", DataSetValueKind.Text, Width: 200)
         },
         async (connection, _, ct) =>
@@ -178,7 +178,7 @@ internal static class OtherAppDataSets
 
     private static DataSet GoogleTranslate(DataSetSource source) => FromTable(source,
         new DataSetInfo("google-translate", "Google Translate: history", "translation", DataSetGroup.PlacesAndSocial,
-            "What was typed into Google Translate on this iPhone and what it was translated to.", bundle: "com.google.Translate"),
+            "What was typed into Google Translate on this iPhone and what it was translated to.", BundleId: "com.google.Translate"),
         new[] { ("AppDomain-com.google.Translate", "Documents/translate.db") }, "history", new[] { "sourcetext", "targettext" },
         new[] {
             new DataSetColumn("Text", DataSetValueKind.Text, Width: 320),
@@ -202,7 +202,7 @@ internal static class OtherAppDataSets
 
     private static DataSet Speedtest(DataSetSource source) => FromTable(source,
         new DataSetInfo("speedtest", "Speedtest: results", "test", DataSetGroup.PeopleMoneyAndTime,
-            "Every internet speed test run with Ookla's Speedtest on this iPhone: download, upload, ping, and the network it ran on.", bundle: "com.ookla.speedtest"),
+            "Every internet speed test run with Ookla's Speedtest on this iPhone: download, upload, ping, and the network it ran on.", BundleId: "com.ookla.speedtest"),
         new[] { ("AppDomain-com.ookla.speedtest", "Documents/speedtest.sqlite") }, "ZSPEEDTESTRESULT", new[] { "ZDATE", "ZDOWNLOAD", "ZUPLOAD" },
         new[] {
             new DataSetColumn("When", DataSetValueKind.DateTime, Width: 170),
@@ -212,9 +212,9 @@ internal static class OtherAppDataSets
             new DataSetColumn("Provider", DataSetValueKind.Text, Width: 200),
             new DataSetColumn("Wi-Fi network", DataSetValueKind.Text, Width: 180),
             new DataSetColumn("Test server", DataSetValueKind.Text, Width: 200),
-            new DataSetColumn("Latitude", DataSetValueKind.Measure, IncludedByDefault: false, Width: 170),
-            new DataSetColumn("Longitude", DataSetValueKind.Measure, IncludedByDefault: false, Width: 170),
-            new DataSetColumn("Public address", DataSetValueKind.Text, IncludedByDefault: false, Width: 170)
+            new DataSetColumn("Latitude", DataSetValueKind.Measure, VisibleByDefault: false, Width: 170),
+            new DataSetColumn("Longitude", DataSetValueKind.Measure, VisibleByDefault: false, Width: 170),
+            new DataSetColumn("Public address", DataSetValueKind.Text, VisibleByDefault: false, Width: 170)
         },
         async (connection, has, ct) =>
         {
@@ -239,14 +239,14 @@ internal static class OtherAppDataSets
 
     private static DataSet Todoist(DataSetSource source) => FromTable(source,
         new DataSetInfo("todoist", "Todoist: tasks", "task", DataSetGroup.PeopleMoneyAndTime,
-            "The tasks Todoist kept on this iPhone, with project, due date and whether each was done.", bundle: "com.todoist.ios"),
+            "The tasks Todoist kept on this iPhone, with project, due date and whether each was done.", BundleId: "com.todoist.ios"),
         new[] { ("AppDomain-com.todoist.ios", "Documents/Todoist.sqlite") }, "ZITEM", new[] { "ZCONTENT" },
         new[] {
             new DataSetColumn("Task", DataSetValueKind.Text, Width: 380),
             new DataSetColumn("Project", DataSetValueKind.Text, Width: 180),
             new DataSetColumn("Done", DataSetValueKind.Flag, Width: 80),
             new DataSetColumn("Due", DataSetValueKind.DateTime, Width: 170),
-            new DataSetColumn("Due, as typed", DataSetValueKind.Text, IncludedByDefault: false, Width: 170),
+            new DataSetColumn("Due, as typed", DataSetValueKind.Text, VisibleByDefault: false, Width: 170),
             new DataSetColumn("Priority", DataSetValueKind.Text, Width: 100)
         },
         async (connection, has, ct) =>
@@ -268,7 +268,7 @@ internal static class OtherAppDataSets
 
     private static DataSet OperaHistory(DataSetSource source) => FromTable(source,
         new DataSetInfo("opera-history", "Opera Mini: history", "page", DataSetGroup.WebAndBrowsing,
-            "The pages visited in the Opera Mini browser, with when each was last opened.", bundle: "com.opera.OperaMini"),
+            "The pages visited in the Opera Mini browser, with when each was last opened.", BundleId: "com.opera.OperaMini"),
         new[] { ("AppDomain-com.opera.OperaMini", "Documents/history.db") }, "history", new[] { "url", "last_visit" },
         new[] {
             new DataSetColumn("Title", DataSetValueKind.Text, Width: 320),
@@ -309,7 +309,7 @@ internal static class OtherAppDataSets
         };
         return FromTables(source,
             new DataSetInfo("instant-heart-rate", "Instant Heart Rate: readings", "reading", DataSetGroup.HealthAndBody,
-                "The pulse readings taken with the Instant Heart Rate app, with the note and tags saved beside each.", bundle: "si.modula.instantheartrate.free"),
+                "The pulse readings taken with the Instant Heart Rate app, with the note and tags saved beside each.", BundleId: "si.modula.instantheartrate.free"),
             // Both the `.sqlite` layout and the `default.store` layout are read, since a phone may carry both.
             async ct =>
             {

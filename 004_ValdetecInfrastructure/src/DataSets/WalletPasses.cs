@@ -36,16 +36,16 @@ internal static class WalletPasses
 
     private static readonly DataSetColumn[] Columns =
     [
-        new("Issuer", DataSetValueKind.Text, Default: true, WidthPx: 200),
-        new("Pass", DataSetValueKind.Text, Default: true, WidthPx: 240),
-        new("Kind", DataSetValueKind.Text, Default: true, WidthPx: 120),
-        new("Details", DataSetValueKind.Text, Default: true, WidthPx: 320),
-        new("Date", DataSetValueKind.Date, Default: true, WidthPx: 170),
-        new("Expires", DataSetValueKind.Date, Default: false, WidthPx: 170),
-        new("Voided", DataSetValueKind.Boolean, Default: false, WidthPx: 80),
-        new("Every field", DataSetValueKind.Text, Default: false, WidthPx: 400),
-        new("Barcode", DataSetValueKind.Text, Default: false, WidthPx: 200),
-        new("Serial number", DataSetValueKind.Text, Default: false, WidthPx: 160),
+        new("Issuer", DataSetValueKind.Text, VisibleByDefault: true, Width: 200),
+        new("Pass", DataSetValueKind.Text, VisibleByDefault: true, Width: 240),
+        new("Kind", DataSetValueKind.Text, VisibleByDefault: true, Width: 120),
+        new("Details", DataSetValueKind.Text, VisibleByDefault: true, Width: 320),
+        new("Date", DataSetValueKind.Date, VisibleByDefault: true, Width: 170),
+        new("Expires", DataSetValueKind.Date, VisibleByDefault: false, Width: 170),
+        new("Voided", DataSetValueKind.Boolean, VisibleByDefault: false, Width: 80),
+        new("Every field", DataSetValueKind.Text, VisibleByDefault: false, Width: 400),
+        new("Barcode", DataSetValueKind.Text, VisibleByDefault: false, Width: 200),
+        new("Serial number", DataSetValueKind.Text, VisibleByDefault: false, Width: 160),
     ];
 
     internal static IDataSet Create(DataSetSource source)
@@ -54,7 +54,7 @@ internal static class WalletPasses
         // keeps the row order the same on every listing.
         async Task<IReadOnlyList<BackupEntry>> PassFilesAsync(CancellationToken ct) =>
         [
-            .. (await source.FindByPathAsync(".pkpass/pass.json", ct, maxRows: 5_000).ConfigureAwait(false))
+            .. (await source.FindByPathAsync(".pkpass/pass.json", ct, limit: 5_000).ConfigureAwait(false))
                 .Where(file => file.Domain == Home && file.RelativePath.StartsWith(PassesFolder, StringComparison.Ordinal))
                 .OrderBy(file => file.RelativePath, StringComparer.Ordinal),
         ];

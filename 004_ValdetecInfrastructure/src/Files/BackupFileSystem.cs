@@ -78,14 +78,14 @@ public sealed partial class BackupFileSystem : IBackupFileSystem
             // throwing. That also keeps the GetBlobPath call below from ever seeing an invalid id.
             var record = await ReadRecordAsync(id, cancellationToken).ConfigureAwait(false);
             if (record is null)
-                return new BlobStatus(BlobHealth.NotInManifest, ResidentLength: 0, RecordedLength: 0);
+                return new BlobStatus(BlobHealth.NotInManifest, BlobLength: 0, ExpectedSize: 0);
             var recorded = Math.Max(0, record.Size);
             // Negative recorded sizes are clamped to zero above. An empty file is reported
             // resident without touching the disk.
             if (recorded == 0)
-                return new BlobStatus(BlobHealth.Resident, ResidentLength: 0, RecordedLength: 0);  // zero bytes carry no envelope
+                return new BlobStatus(BlobHealth.Resident, BlobLength: 0, ExpectedSize: 0);  // zero bytes carry no envelope
             if (GetBlobPath(id) is not { } path || new FileInfo(path) is not { Exists: true } info)
-                return new BlobStatus(BlobHealth.Missing, ResidentLength: 0, RecordedLength: recorded);
+                return new BlobStatus(BlobHealth.Missing, BlobLength: 0, ExpectedSize: recorded);
             var stored = IsStoredEncrypted(record);
             // The null-forgiving operator holds because a record counts as stored encrypted only
             // when class keys exist. A plain blob always counts as having its key.

@@ -225,7 +225,7 @@ public sealed class ExtractionService : IExtractionService
                 }
                 finally
                 {
-                    Done(assignment.Entry.DisplayName);
+                    Done(assignment.Entry.Name);
                 }
             }).ConfigureAwait(false);
         }

@@ -57,6 +57,8 @@ public interface IObjectStore
     Task<Stream> OpenReadAsync(string sha256, CancellationToken cancellationToken);
 
     bool TryGetPhysicalPath(string sha256, out string? path);
+
+    Task DeleteIfExistsAsync(string sha256, CancellationToken cancellationToken);
 }
 
 public interface IIntegrityVerifier
@@ -102,7 +104,7 @@ public interface IScheduleStore
 public interface ISnapshotFinalizer
 {
     Task<SnapshotFinalizationResult> FinalizeAsync(
-        SnapshotFinalizationRequest request, IProgress<(long Files, long Bytes)>? progress, CancellationToken cancellationToken);
+        SnapshotFinalizationRequest request, IProgress<(long Files, long Bytes)>? progress = null, CancellationToken cancellationToken = default);
 }
 
 public interface ISelectiveSnapshotDerivationService
@@ -121,8 +123,11 @@ public interface IExactReplacementRestoreGate
     Task<ExactReplacementRestoreGateDecision> InspectAsync(RestorePlan plan, CancellationToken cancellationToken);
 }
 
-public interface IRestoreOperationJournal
+public interface IRestoreOperationJournal : IAsyncDisposable
 {
+    /// <summary>Where the journal is kept.</summary>
+    string Path { get; }
+
     Task<RestoreJournalEntry> AppendAsync(RestoreOperationState state, string code, string detail, CancellationToken cancellationToken);
 
     Task<IReadOnlyList<RestoreJournalEntry>> ReadAllAsync(CancellationToken cancellationToken);
@@ -136,6 +141,7 @@ public interface IRestoreJournalFactory
 /// <summary>Prepares, inside the operation's own folder, what a restore sends to the device.</summary>
 public interface IRestoreStagingService
 {
+    Task<RestoreStageResult> StageAsync(RestorePlan plan, CancellationToken cancellationToken);
 }
 
 public interface IRestoreCoordinator
@@ -161,6 +167,8 @@ public interface IRestoreWorkflow
 
     Task<RestorePlanPreview> PreviewAsync(RestoreRequest request, CancellationToken cancellationToken);
 
+    Task<RestoreResult> RunAsync(RestoreRequest request, IProgress<RestoreProgress>? progress, CancellationToken cancellationToken);
+
     Task<IReadOnlyList<InterruptedRestore>> FindInterruptedAsync(CancellationToken cancellationToken);
 
     Task AcknowledgeInterruptedAsync(Guid operationId, CancellationToken cancellationToken);
@@ -180,6 +188,23 @@ public sealed class RestoreWorkflowOptions
     public Func<string> BackupDestination { get; init; } = () => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
 
     public TimeProvider Clock { get; init; } = TimeProvider.System;
+
+    /// <summary>How fast a device takes a restore, for the time a preview estimates.</summary>
+    public long DeviceBytesPerSecond { get; init; } = 25L * 1024 * 1024;
+
+    /// <summary>How fast this PC's disk copies, for the time a preview estimates.</summary>
+    public long DiskBytesPerSecond { get; init; } = 100L * 1024 * 1024;
+
+    /// <summary>How long the iPhone may take to come back after it restarts.</summary>
+    public TimeSpan ReconnectTimeout { get; init; } = TimeSpan.FromMinutes(20);
+
+    /// <summary>How long after the restore the iPhone is expected to be gone while it restarts.</summary>
+    public TimeSpan RestartGracePeriod { get; init; } = TimeSpan.FromMinutes(2);
+
+    public TimeSpan ReconnectPollInterval { get; init; } = TimeSpan.FromSeconds(5);
+
+    /// <summary>How long to wait once the iPhone is back before talking to it.</summary>
+    public TimeSpan SettleAfterReconnect { get; init; } = TimeSpan.FromSeconds(10);
 
     /// <summary>Free bytes on the volume that holds a path.</summary>
     public Func<string, long> FreeSpace { get; init; } = path => new DriveInfo(Path.GetPathRoot(Path.GetFullPath(path))!).AvailableFreeSpace;

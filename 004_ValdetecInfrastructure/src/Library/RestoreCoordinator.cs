@@ -59,6 +59,65 @@ public sealed partial class RestoreCoordinator : IRestoreCoordinator
             : throw new InvalidOperationException("The exact-replacement M6B coordinator requires a plan with remove enabled.");
     }
 
+    /// <summary>
+    /// Checks the plan, stages the snapshot and hands it to the device, recording each step in the
+    /// operation's journal so an interruption can be told about afterwards.
+    /// </summary>
+    private async Task<RestoreExecutionResult> ExecuteAsync(
+        RestoreExecutionRequest request,
+        bool exactReplacement,
+        IProgress<RestoreExecutionProgress>? progress,
+        CancellationToken cancellationToken)
+    {
+        var plan = request.Plan;
+        await using var journal = await journals.OpenAsync(plan.OperationId, cancellationToken).ConfigureAwait(false);
+        var unstaged = new RestoreStageResult(plan.SourceSnapshotId, plan.StagingDirectory, plan.TargetDeviceId, 0, 0);
+        await journal.AppendAsync(RestoreOperationState.Started, exactReplacement ? "exact_replacement" : "non_pruning",
+            "Restore started.", cancellationToken).ConfigureAwait(false);
+        Report(progress, RestoreOperationState.Started, "Checking the backup and the iPhone", null, RestoreCancellationBoundary.BeforeCommitBoundary);
+
+        var compatibility = await preflight.InspectAsync(plan, cancellationToken).ConfigureAwait(false);
+        if (!compatibility.CanStage || !compatibility.CanRestore)
+        {
+            var reason = string.Join(" ", compatibility.Issues.Select(issue => issue.Message));
+            await journal.AppendAsync(RestoreOperationState.Failed, "preflight_blocked", reason, CancellationToken.None).ConfigureAwait(false);
+            return new RestoreExecutionResult(plan.OperationId, RestoreOperationState.Failed, journal.Path, unstaged,
+                new DeviceRestoreResult(DeviceRestoreOutcome.Failed, reason, TransferStarted: false), reason);
+        }
+
+        RestoreStageResult stage;
+        try
+        {
+            Report(progress, RestoreOperationState.Starting, "Preparing the backup to send", null, RestoreCancellationBoundary.BeforeCommitBoundary);
+            stage = await staging.StageAsync(plan, cancellationToken).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException)
+        {
+            await AppendCancellationAsync(journal).ConfigureAwait(false);
+            throw;
+        }
+
+        await journal.AppendAsync(RestoreOperationState.Prepared, "staged",
+            $"{stage.FileCount} files staged.", cancellationToken).ConfigureAwait(false);
+
+        await using var connection = await devices.ConnectAsync(request.DeviceSerial, cancellationToken).ConfigureAwait(false);
+        if (!string.Equals(connection.Device.Name, request.ConfirmationDeviceName, StringComparison.Ordinal))
+        {
+            const string mismatch = "The connected iPhone is not the one named when the restore was confirmed.";
+            await journal.AppendAsync(RestoreOperationState.Failed, "device_mismatch", mismatch, CancellationToken.None).ConfigureAwait(false);
+            return new RestoreExecutionResult(plan.OperationId, RestoreOperationState.Failed, journal.Path, stage,
+                new DeviceRestoreResult(DeviceRestoreOutcome.Failed, mismatch, Failure: DeviceRestoreFailure.DeviceRejected, TransferStarted: false), mismatch);
+        }
+
+        // The device connection of this build offers no way to send a backup to the iPhone, so the
+        // restore ends here, before anything on the device changes.
+        const string unavailable = "This build can't send a backup to an iPhone, so nothing on it was changed.";
+        await journal.AppendAsync(RestoreOperationState.Failed, "device_restore_unavailable", unavailable, CancellationToken.None).ConfigureAwait(false);
+        Report(progress, RestoreOperationState.Failed, unavailable, null, RestoreCancellationBoundary.BeforeCommitBoundary);
+        return new RestoreExecutionResult(plan.OperationId, RestoreOperationState.Failed, journal.Path, stage,
+            new DeviceRestoreResult(DeviceRestoreOutcome.Failed, unavailable, TransferStarted: false), unavailable);
+    }
+
     private static async Task AppendCancellationAsync(
         IRestoreOperationJournal journal)
     {

@@ -1,4 +1,5 @@
 using Valdetec.Core.Catalog;
+using Valdetec.Core.Messaging;
 using Microsoft.Data.Sqlite;
 
 namespace Valdetec.Infrastructure.Messaging;
@@ -25,6 +26,56 @@ internal sealed class FacebookMessengerStoreProbe
         _materializer = materializer;
     }
     private static ReadOnlySpan<byte> SqliteHeader => "SQLite format 3\0"u8;
+
+    /// <summary>
+    /// Finds Messenger's message store in its containers: the legacy orca2.db cache (with its
+    /// fbomnistore.db contacts) first, then the Lightspeed user databases, counting message rows.
+    /// A store that is no SQLite file, or has no messages, is described rather than read.
+    /// </summary>
+    public async Task<FacebookMessengerStoreFacts> ProbeAsync(
+        IReadOnlyList<MessengerContainer> containers, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(containers);
+        var legacy = await MessengerReaderSupport.FindFilesAsync(_catalog, containers, LegacyMessageStoreName,
+            static entry => entry.Name.Equals(LegacyMessageStoreName, StringComparison.OrdinalIgnoreCase), 8, cancellationToken)
+            .ConfigureAwait(false);
+        if (legacy.Entries.Count > 0)
+        {
+            var orca = legacy.Entries[0];
+            return await HasSqliteHeaderAsync(orca, cancellationToken).ConfigureAwait(false)
+                ? new FacebookMessengerStoreFacts(FacebookMessengerStoreState.LegacyMessageStorePresent, legacy.Entries.Count, null,
+                    MessageStore: orca, ContactStore: await FindLegacyContactStoreAsync(orca, cancellationToken).ConfigureAwait(false))
+                : new FacebookMessengerStoreFacts(FacebookMessengerStoreState.UnreadableOpaqueEnvelope, legacy.Entries.Count, null);
+        }
+
+        var lightspeed = await MessengerReaderSupport.FindFilesAsync(_catalog, containers, "lightspeed-userDatabases",
+            IsLightspeedUserDatabase, 8, cancellationToken).ConfigureAwait(false);
+        FacebookMessengerStoreFacts? described = null;
+        foreach (var entry in lightspeed.Entries)
+        {
+            if (!await HasSqliteHeaderAsync(entry, cancellationToken).ConfigureAwait(false))
+            {
+                described ??= new FacebookMessengerStoreFacts(FacebookMessengerStoreState.UnreadableOpaqueEnvelope, lightspeed.Entries.Count, null);
+                continue;
+            }
+            try
+            {
+                await using var database = await _materializer.OpenPlainAsync(entry, cancellationToken).ConfigureAwait(false);
+                var rows = await CountLightspeedMessageRowsAsync(database.Connection, cancellationToken).ConfigureAwait(false);
+                if (rows > 0)
+                {
+                    return new FacebookMessengerStoreFacts(FacebookMessengerStoreState.ReadableLightspeedMessages, lightspeed.Entries.Count,
+                        database.Schema.Sha256, CandidateRecordCount: rows, CountsAreExact: true, MessageStore: entry);
+                }
+                described ??= await ClassifyAsync(database, lightspeed.Entries.Count, cancellationToken).ConfigureAwait(false);
+            }
+            catch (Exception exception) when (exception is IOException or InvalidDataException or SqliteException)
+            {
+                described ??= new FacebookMessengerStoreFacts(FacebookMessengerStoreState.UnreadableSqliteEnvelope, lightspeed.Entries.Count, null);
+            }
+        }
+        return described ?? new FacebookMessengerStoreFacts(FacebookMessengerStoreState.NoPrimaryStore, 0, null);
+    }
 
     private static async Task<FacebookMessengerStoreFacts> ClassifyAsync(
         MessengerSqliteDatabase database, long candidateCount,

@@ -10,18 +10,6 @@ namespace Valdetec.Infrastructure.Messaging;
 
 internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter, IAsyncDisposable
 {
-    /// Tables that cannot be a conversation.
-    private static readonly string[] NotChatTables =
-    [
-        "CHAT_HELP_CACHE",
-        "CHAT_WELCOME",
-        "CONFIG",
-        "FIXED_PHRASES",
-        "outbox_message",
-        "recentEmojiTable",
-        "user_data_version"
-    ];
-
     public MessengerTypes Type => MessengerTypes.HelloTalk;
 
     public async Task<MessengerProfile?> DescribeBackupAsync(MetadataLookup lookup, CancellationToken ct)
@@ -43,14 +31,4 @@ internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter, IAs
             stores.DistinctBy(store => store.Database.Schema.Sha256).Sum(store => store.Database.EncryptedBytes));
     }
 
-    private sealed record HelloTalkMedia(string FileName, string? MimeType, long? ByteLength, IReadOnlyList<string> Tokens);
-
-    private sealed class ChatStats
-    {
-        /// <summary>
-        /// Ordinal comparison keeps sender IDs that differ only in case or culture as separate
-        /// senders.
-        /// </summary>
-        public HashSet<string> Senders { get; } = new(StringComparer.Ordinal);
-    }
 }

@@ -129,7 +129,7 @@ internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter
         foreach (HelloTalkStore store in _stores) await store.DisposeAsync().ConfigureAwait(false);
     }
 
-    public async IAsyncEnumerable<MessengerExportRecord> GetExportRecordsAsync(string conversationId, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(string conversationId, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // HelloTalk's visible stream is expanded one message at a time so each page becomes a
         // complete record. Every page uses the same bounded store read as interactive timeline reads.

@@ -88,7 +88,7 @@ internal sealed partial class HelloTalkMessengerAdapter : IMessengerAdapter, IAs
                     rows[rows.Count - 1].RowId.ToString(CultureInfo.InvariantCulture));
             }
 
-            return new MessengerPage<TimelineEvent>([.. rows.Select(row => ToTimelineEvent(conversation, store, row))], next);
+            return new MessengerPage<TimelineEvent>([.. rows.Select(row => ToTimeline(conversation, store, row))], next);
         }
         catch (SqliteException ex) when (SqliteInterrupt.IsInterrupt(ex))
         {

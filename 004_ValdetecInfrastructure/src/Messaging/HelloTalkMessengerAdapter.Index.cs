@@ -29,7 +29,7 @@ internal sealed partial class HelloTalkMessengerAdapter
 					SELECT {MessengerReaderSupport.Quote(c.UserId)}, {Column(null, c.UserNoteName)}, {Column(null, c.UserNickname)}, {Column(null, c.UserName)}
 					FROM {MessengerReaderSupport.Quote(c.UsersTable)};
 					""";
-				await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+				await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
 				while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
 				{
 					// Ids are trimmed before they are used as keys, and blank ids are skipped.
@@ -72,7 +72,7 @@ internal sealed partial class HelloTalkMessengerAdapter
 					       {Column(null, c.FilesUrl)}, {Column(null, c.FilesLocalPath)}
 					FROM {MessengerReaderSupport.Quote(c.FilesTable)};
 					""";
-				await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+				await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
 				while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
 				{
 					string? name = MessengerReaderSupport.GetText(reader, 0);
@@ -100,7 +100,7 @@ internal sealed partial class HelloTalkMessengerAdapter
 					       {Column(null, c.LastUnread)}, {Column(null, c.LastTs)}, {Column(null, c.LastTime)}
 					FROM {MessengerReaderSupport.Quote(c.LastTable)};
 					""";
-				await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+				await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
 				while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
 				{
 					string? chat = MessengerReaderSupport.GetText(reader, 0);
@@ -123,7 +123,7 @@ internal sealed partial class HelloTalkMessengerAdapter
 				// Rows arrive ordered by chat key and row id. Latest and Preview therefore end as
 				// the last non-null values in row order, not necessarily the greatest time.
 				command.CommandText = "SELECT * FROM (" + RowsSql(c) + ") ORDER BY k, rid;";
-				await using DbDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+				await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
 				while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
 				{
 					MessageRow row = ReadRow(reader);

@@ -52,7 +52,7 @@ internal sealed class MessengerContainerInventory
         // Only the first 1000 root entries, in path order, are examined as groups.
         ChildrenPage roots = await _catalog.ListChildrenAsync(_catalog.Root.Id, new ListOptions(SortKey.Path, Limit: 1000),
             cancellationToken).ConfigureAwait(false);
-        foreach (BackupEntry group in roots.Entries.Where(entry => entry.Kind == NodeKind.Directory))
+        foreach (BackupEntry group in roots.Entries.Where(entry => entry.Kind == NodeKind.Group))
         {
             long offset = 0;
             ChildrenPage page;

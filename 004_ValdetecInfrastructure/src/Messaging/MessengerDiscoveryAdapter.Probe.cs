@@ -45,6 +45,10 @@ internal sealed partial class MessengerDiscoveryAdapter
                 return await ProbeDiscordAsync(containers, appVersion, cancellationToken).ConfigureAwait(false);
             case MessengerAppId.KakaoTalk or MessengerAppId.Line:
                 return await ProbeProfiledStoreAsync(containers, appVersion, cancellationToken).ConfigureAwait(false);
+            case MessengerAppId.Snapchat when _protectedDatabases is not null:
+                return await ProbeSnapchatAsync(containers, appVersion, cancellationToken).ConfigureAwait(false);
+            case MessengerAppId.FacebookMessenger when _protectedDatabases is not null:
+                return await ProbeFacebookMessengerAsync(containers, appVersion, cancellationToken).ConfigureAwait(false);
         }
 
         if (MessengerStoreReaders.HasFallback(App) && _protectedDatabases is not null)
@@ -145,6 +149,66 @@ internal sealed partial class MessengerDiscoveryAdapter
             // The contact names are read into memory while the adapter is built.
             if (contacts is not null) await contacts.DisposeAsync().ConfigureAwait(false);
         }
+    }
+
+    /// <summary>
+    /// Messenger's own message store is read when one is found; otherwise its notification copies
+    /// stand in, with what was found of the store as their note.
+    /// </summary>
+    private async Task<MessengerProbeResult> ProbeFacebookMessengerAsync(
+        IReadOnlyList<MessengerContainer> containers, string appVersion, CancellationToken cancellationToken)
+    {
+        var facts = await new FacebookMessengerStoreProbe(_catalog, _protectedDatabases!).ProbeAsync(containers, cancellationToken)
+            .ConfigureAwait(false);
+        string storeNote;
+        MessengerProbeResult? described = null;
+        if (facts.State is FacebookMessengerStoreState.LegacyMessageStorePresent or FacebookMessengerStoreState.ReadableLightspeedMessages)
+        {
+            var outcome = await FacebookMessengerReaders.CreateAsync(facts, _protectedDatabases!, _catalog, containers, appVersion, cancellationToken)
+                .ConfigureAwait(false);
+            if (outcome.Adapter is { } adapter)
+                return await UseAdapterAsync(adapter, cancellationToken).ConfigureAwait(false);
+            storeNote = outcome.Limitation;
+            described = Result(appVersion, outcome.SchemaFingerprint, outcome.SchemaState, outcome.ProtectedState,
+                outcome.Completeness, containers, false, 0, 0, outcome.Limitation);
+        }
+        else
+        {
+            storeNote = facts.State == FacebookMessengerStoreState.NoPrimaryStore
+                ? "Messenger's message store is not in this backup."
+                : "Messenger's message store is present, but it holds no message Valdetec can read.";
+        }
+        var fallback = await MessengerStoreReaders.DiscoverFallbackAsync(
+            App, containers, appVersion, _catalog, _protectedDatabases!, storeNote, cancellationToken).ConfigureAwait(false);
+        if (fallback is not null)
+            return await FromDiscoveryAsync(fallback, containers, appVersion, cancellationToken).ConfigureAwait(false);
+        if (facts.SchemaFingerprint is { } fingerprint) _schemaFingerprints.Add(fingerprint);
+        return described ?? Result(appVersion, facts.SchemaFingerprint,
+            facts.State == FacebookMessengerStoreState.NoPrimaryStore ? MessengerSchemaState.DatabaseAbsent : MessengerSchemaState.NewAppSchema,
+            MessengerProtectedStoreState.Available,
+            facts.State == FacebookMessengerStoreState.NoPrimaryStore ? MessengerCompleteness.LocalStoreNotBackedUp : MessengerCompleteness.UnknownSchema,
+            containers, facts.CountsAreExact, facts.CandidateTableCount, facts.CandidateRecordCount, storeNote);
+    }
+
+    /// <summary>Snapchat keeps chats on its servers; its local stores are only described.</summary>
+    private async Task<MessengerProbeResult> ProbeSnapchatAsync(
+        IReadOnlyList<MessengerContainer> containers, string appVersion, CancellationToken cancellationToken)
+    {
+        var facts = await new SnapchatStoreProbe(_catalog, _protectedDatabases!).ProbeAsync(containers, cancellationToken).ConfigureAwait(false);
+        return facts.State switch
+        {
+            SnapchatStoreState.NoConversationStore => Result(appVersion, null, MessengerSchemaState.DatabaseAbsent,
+                MessengerProtectedStoreState.NotRequired, MessengerCompleteness.CloudOnly, containers, true, 0, 0,
+                "Snapchat keeps chats on its servers. Its containers hold " +
+                facts.KnownNonConversationStoreCount.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                " platform databases and no conversation store. All files remain available in File System."),
+            SnapchatStoreState.UnknownSchema => Result(appVersion, facts.UnknownSchemaFingerprint, MessengerSchemaState.NewAppSchema,
+                MessengerProtectedStoreState.Available, MessengerCompleteness.UnknownSchema, containers, false, 0, 0,
+                "Snapchat's containers hold a database Valdetec has not verified, so its records are not interpreted. All files remain available in File System."),
+            _ => Result(appVersion, facts.UnknownSchemaFingerprint, MessengerSchemaState.Damaged, MessengerProtectedStoreState.Unknown,
+                MessengerCompleteness.UnknownSchema, containers, false, 0, 0,
+                "A Snapchat database in this backup could not be opened as SQLite. All files remain available in File System.")
+        };
     }
 
     private async Task<MessengerProbeResult> ProbeWeChatAsync(
@@ -282,8 +346,13 @@ internal sealed partial class MessengerDiscoveryAdapter
     {
         var facts = await _protobufStores.ProbeContainersAsync(containers, cancellationToken).ConfigureAwait(false);
         var files = containers.Sum(container => container.FileCount);
+        // Key-value stores in MMKV framing count as unknown tables, their framed pairs as records.
+        var mmkv = _protectedDatabases is null
+            ? []
+            : await new MmkvStoreProbe(_catalog, _protectedDatabases.FileSystem).ProbeContainersAsync(containers, cancellationToken).ConfigureAwait(false);
         return Result(appVersion, null, MessengerSchemaState.NewAppSchema, MessengerProtectedStoreState.Unknown,
-            MessengerCompleteness.UnknownSchema, containers, false, facts.ValidFileCount, facts.TopLevelFieldCount,
+            MessengerCompleteness.UnknownSchema, containers, false, facts.ValidFileCount + mmkv.Count,
+            facts.TopLevelFieldCount + mmkv.Sum(static store => store.FramedPairCount),
             $"This app's containers ({files.ToString(System.Globalization.CultureInfo.InvariantCulture)} files) are in this backup, " +
             "but Valdetec has no verified reader for its conversation store. All files remain available in File System.");
     }

@@ -1,12 +1,13 @@
 using Valdetec.Core.Catalog;
 using Valdetec.Core.Files;
+using Microsoft.Data.Sqlite;
 
 namespace Valdetec.Infrastructure.Messaging;
 
 /// <summary>
 /// Gives the messenger readers a private, read-only SQLite copy of a database held in the backup.
-/// The file (decrypted by the backup file system when the backup is encrypted) and its -wal
-/// companion, when the backup holds one, are copied into the scratch directory; the copy belongs
+/// The file (decrypted by the backup file system when the backup is encrypted) is copied into the
+/// scratch directory, with its -wal companion folded in when the backup holds one; the copy belongs
 /// to the opened database and is deleted when that database is disposed.
 /// </summary>
 public sealed class MessengerProtectedDatabaseMaterializer
@@ -59,8 +60,9 @@ public sealed class MessengerProtectedDatabaseMaterializer
             if (wal is { Kind: NodeKind.File, Size: > 0 })
             {
                 walBytes = await CopyFileAsync(wal, databasePath + "-wal", cancellationToken).ConfigureAwait(false);
+                await MergeWriteAheadLogAsync(databasePath, cancellationToken).ConfigureAwait(false);
             }
-            return new MessengerSqliteOverlayVfs(directory, databasePath, walBytes > 0,
+            return new MessengerSqliteOverlayVfs(directory, databasePath, false,
                 new MessengerSqliteOverlayStatistics(1, bytes, 0, bytes, walBytes > 0 ? 1 : 0, walBytes, walBytes));
         }
         catch
@@ -68,6 +70,25 @@ public sealed class MessengerProtectedDatabaseMaterializer
             MessengerSqliteOverlayVfs.DeleteDirectory(directory);
             throw;
         }
+    }
+
+    /// <summary>
+    /// Folds the copied -wal into the private copy, so rows the app had not yet checkpointed are
+    /// read too; a read-only connection cannot replay a write-ahead log without its shared-memory
+    /// index. Only the scratch copy is written, never the backup.
+    /// </summary>
+    private static async Task MergeWriteAheadLogAsync(string databasePath, CancellationToken cancellationToken)
+    {
+        await using var connection = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = databasePath,
+            Mode = SqliteOpenMode.ReadWrite,
+            Pooling = false
+        }.ToString());
+        await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = connection.CreateCommand();
+        command.CommandText = "PRAGMA trusted_schema=OFF; PRAGMA journal_mode=DELETE;";
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 
     private async Task<long> CopyFileAsync(BackupEntry entry, string destination, CancellationToken cancellationToken)
@@ -80,9 +101,9 @@ public sealed class MessengerProtectedDatabaseMaterializer
 }
 
 /// <summary>
-/// The private copy a messenger database is read from: the database file and any -wal beside it
-/// in their own scratch folder, removed on dispose. The default SQLite file system reads it, so no
-/// VFS name is set.
+/// The private copy a messenger database is read from, in its own scratch folder that is removed
+/// on dispose. A -wal from the backup is already folded in, so HasWal is false; the default SQLite
+/// file system reads it, so no VFS name is set.
 /// </summary>
 internal sealed class MessengerSqliteOverlayVfs : IAsyncDisposable
 {

@@ -131,7 +131,7 @@ internal static partial class MessengerReaderSupport
     };
 
     public static async Task<IReadOnlyList<string>> TableNamesAsync(
-        SqliteConnection connection, CancellationToken cancellationToken)
+        DbConnection connection, CancellationToken cancellationToken)
     {
         await using var command = connection.CreateCommand();
         command.CommandText = "SELECT name FROM sqlite_master WHERE type = 'table' ORDER BY name;";
@@ -146,11 +146,14 @@ internal static partial class MessengerReaderSupport
 
     /// <summary>Column names of a table, looked up ignoring case; each value is the name as stored.</summary>
     public static async Task<IReadOnlyDictionary<string, string>> TableColumnsAsync(
-        SqliteConnection connection, string table, CancellationToken cancellationToken)
+        DbConnection connection, string table, CancellationToken cancellationToken)
     {
         await using var command = connection.CreateCommand();
         command.CommandText = "SELECT name FROM pragma_table_info($table);";
-        command.Parameters.AddWithValue("$table", table);
+        var parameter = command.CreateParameter();
+        parameter.ParameterName = "$table";
+        parameter.Value = table;
+        command.Parameters.Add(parameter);
         var columns = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))

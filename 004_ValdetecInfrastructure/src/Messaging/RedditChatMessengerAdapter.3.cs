@@ -40,5 +40,8 @@ internal sealed partial class RedditChatMessengerAdapter : IMessengerAdapter, IA
         /// </summary>
         public DateTimeOffset? FirstAt { get; set; }
         public DateTimeOffset? LastAt { get; set; }
+        /// <summary>The raw timestamp value of the channel's newest message.</summary>
+        public object? LatestValue { get; set; }
+        public string? Preview { get; set; }
     }
 }

@@ -78,7 +78,7 @@ internal sealed partial class RedditChatMessengerAdapter : IMessengerAdapter
                 long versionTotal = 0;
                 try
                 {
-                    (columns, reason, versionTotal) = await ResolveColumnsAsync(
+                    (columns, reason, versionTotal) = await InspectAsync(
                         database.Connection, cancellationToken).ConfigureAwait(false);
                 }
                 catch (SqliteException exception)

@@ -11,7 +11,7 @@ namespace Valdetec.Infrastructure.Messaging;
 internal sealed partial class RedditChatMessengerAdapter :
     IMessengerAdapter, IAsyncDisposable
 {
-    public async IAsyncEnumerable<MessengerSearchDocument> StreamSearchDocumentsAsync(
+    public async IAsyncEnumerable<MessengerSearchDocument> EnumerateSearchDocumentsAsync(
         [System.Runtime.CompilerServices.EnumeratorCancellation]
         CancellationToken cancellationToken = default)
     {
@@ -30,7 +30,7 @@ internal sealed partial class RedditChatMessengerAdapter :
         }
     }
 
-    private async Task<MessengerPage<TimelineEvent>> GetTimelineAsync(
+    public async Task<MessengerPage<TimelineEvent>> GetTimelineAsync(
         string conversationId, MessengerCursor? before, int limit,
         CancellationToken cancellationToken)
     {
@@ -53,8 +53,8 @@ internal sealed partial class RedditChatMessengerAdapter :
                     nameof(before));
             }
         }
-        StoreRuntime store = _stores[conversation.StoreIndex];
-        Columns c = store.Columns;
+        RedditStore store = _stores[conversation.StoreIndex];
+        RedditColumns c = store.Columns;
         // Each store's connection is used by one command at a time; the gate is released in
         // finally even on cancellation.
         await store.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -121,7 +121,7 @@ internal sealed partial class RedditChatMessengerAdapter :
                     rows[^1].RowId.ToString(CultureInfo.InvariantCulture));
             }
             var events = new List<TimelineEvent>();
-            events.AddRange(rows.Select(row => ToTimeline(store, conversation, row)));
+            events.AddRange(rows.Select(row => ToTimeline(conversation, store, row)));
             return new(new ReadOnlyListView<TimelineEvent>(events), next);
         }
         catch (Microsoft.Data.Sqlite.SqliteException exception)
@@ -149,7 +149,7 @@ internal sealed partial class RedditChatMessengerAdapter :
         {
             return;
         }
-        StoreRuntime store = _stores[storeIndex];
+        RedditStore store = _stores[storeIndex];
         string? column = parts[3] switch
         {
             "image" => store.Columns.Image,

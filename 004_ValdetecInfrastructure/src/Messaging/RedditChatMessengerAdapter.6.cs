@@ -16,7 +16,7 @@ internal sealed partial class RedditChatMessengerAdapter : IMessengerAdapter
     /// </summary>
     private readonly ConcurrentDictionary<string, RedditMedia> _media = new(StringComparer.OrdinalIgnoreCase);
 
-    private async Task<(RedditColumns? Columns, string? Problem, long Omitted)> InspectAsync(
+    private static async Task<(RedditColumns? Columns, string? Problem, long Omitted)> InspectAsync(
         Microsoft.Data.Sqlite.SqliteConnection connection, CancellationToken cancellationToken)
     {
         // A chat store is a SQLite database that *may* also hold other tables we never read.
@@ -77,7 +77,7 @@ internal sealed partial class RedditChatMessengerAdapter : IMessengerAdapter
         }
     }
 
-    public async Task<MessengerMedia> FindMediaAsync(string mediaId, CancellationToken cancellationToken)
+    public async Task<MessengerMedia> ResolveMediaAsync(string mediaId, CancellationToken cancellationToken)
     {
         // A null, empty or whitespace id throws here, before the cache is consulted.
         ArgumentException.ThrowIfNullOrWhiteSpace(mediaId);
@@ -92,9 +92,9 @@ internal sealed partial class RedditChatMessengerAdapter : IMessengerAdapter
         // Both replies are Missing, because the backup never holds the file itself. Only the name,
         // type and reason differ.
         return media is null
-            ? new MessengerMedia(mediaId, MessengerMediaState.Missing, "attachment", null, null,
+            ? new MessengerMedia(mediaId, MessengerMediaState.Missing, "attachment", null, null, null, null,
                 Explanation: "This Reddit chat picture is not present in the local chat store.")
-            : new MessengerMedia(mediaId, MessengerMediaState.Missing, media.FileName, media.MimeType, null,
+            : new MessengerMedia(mediaId, MessengerMediaState.Missing, media.FileName, media.MimeType, null, null, null,
                 Explanation: "Reddit shows chat pictures and GIFs from its servers. The phone keeps only their web address, so the file is not part of this backup. Valdetec does not download remote content.");
     }
 

@@ -5,7 +5,7 @@ namespace Valdetec.Infrastructure.Messaging;
 
 internal sealed partial class RedditChatMessengerAdapter
 {
-    public async IAsyncEnumerable<MessengerExportRecord> ExportAsync(
+    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(
         string conversationId,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {

@@ -117,7 +117,7 @@ ORDER BY {latestSortExpression}, m.rowid;
                         !string.IsNullOrWhiteSpace(MessengerReaderSupport.GetText(reader, 5)) ? "GIF" : null;
                     var sender = MessengerReaderSupport.GetText(reader, 3);
                     if (sender is not null && sender.Length > 0) stats.Senders.Add(sender);
-                    stats.Count++;
+                    stats.MessageCount++;
                     stats.LatestValue = reader.IsDBNull(1) ? null : reader.GetValue(1);
                     // A later message with no text, photo or GIF keeps the earlier preview instead
                     // of clearing it. LatestValue, by contrast, is always overwritten.
@@ -152,7 +152,7 @@ ORDER BY {latestSortExpression}, m.rowid;
                 // "0:abc" and "1:abc". TryAdd keeps only the first entry if an id repeats.
                 var item = new ConversationEntry($"{storeIndex.ToString(CultureInfo.InvariantCulture)}:{channel}", storeIndex,
                     stats.Key, title, participants, sortTime, MessengerReaderSupport.TimeSortKey(sortTime), stats.Preview,
-                    stats.Count, isGroup, channelRow);
+                    stats.MessageCount, isGroup, channelRow);
                 if (_byId.TryAdd(item.Id, item)) _conversations.Add(item);
             }
         }
@@ -227,7 +227,7 @@ ORDER BY {latestSortExpression}, m.rowid;
             conversation.Id, kind, MessengerReaderSupport.FromSqliteValue(row.Timestamp), row.Sender, senderName, outgoing,
             new(string.IsNullOrEmpty(body) ? null : body, [],
                 [.. MessengerReaderSupport.ExtractLinks(body).Concat(extraLinks).Distinct(StringComparer.Ordinal)],
-                [], attachments, null, fields), Fields: fields);
+                [], attachments, null, fields), null, false, false, null, fields);
     }
 
     private void AddRemote(int storeIndex, long rowId, string? url, string part,

@@ -116,7 +116,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
         }
     }
 
-    public async IAsyncEnumerable<MessengerExportRecord> ExportAsync(
+    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(
         string conversationId,
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {

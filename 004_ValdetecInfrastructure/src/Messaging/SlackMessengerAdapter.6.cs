@@ -8,7 +8,7 @@ namespace Valdetec.Infrastructure.Messaging;
 internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncDisposable
 {
     public async Task<IReadOnlyList<TimelineEvent>> ReadConversationAsync(
-        Conversation conversation, CancellationToken cancellationToken)
+        ConversationEntry conversation, CancellationToken cancellationToken)
     {
         var store = _stores[conversation.StoreIndex];
         var schema = store.Schema;
@@ -111,7 +111,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
         return events;
     }
 
-    private static async Task LoadFilesAsync(OpenStore store, CancellationToken cancellationToken)
+    private static async Task LoadFilesAsync(SlackStore store, CancellationToken cancellationToken)
     {
         var schema = store.Schema;
         if (schema.File("ZTSID") is null)
@@ -148,7 +148,7 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter, IAsyncD
         }
     }
 
-    private static async Task LoadUsersAsync(OpenStore store, CancellationToken cancellationToken)
+    private static async Task LoadUsersAsync(SlackStore store, CancellationToken cancellationToken)
     {
         var schema = store.Schema;
         if (schema.User("ZTSID") is null)

@@ -234,53 +234,6 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter
             .ToArray(), next);
     }
 
-    public async IAsyncEnumerable<MessengerSearchDocument> EnumerateSearchDocumentsAsync(
-        [EnumeratorCancellation] CancellationToken cancellationToken)
-    {
-        // Field paths record positions in _conversations and in each event list. They stay
-        // meaningful only while both orders remain stable.
-        for (var index = 0; index < _conversations.Count; index++)
-        {
-            var conversation = _conversations[index];
-            var conversationNodeId = NodeId(conversation.StoreIndex);
-            var fields = MessengerReaderSupport.ConversationFields(conversation.Title);
-            yield return new(
-                new MessengerItemRef(App, conversationNodeId, conversation.Id, null),
-                conversationNodeId,
-                MessengerNodeKind.Conversation,
-                conversation.Title,
-                conversation.Preview,
-                conversation.LatestDateMs ?? conversation.CreatedMs ?? 0,
-                conversation.Title,
-                conversation.Preview,
-                null,
-                conversation.WorkspaceName,
-                fields,
-                fields.ToDictionary(static field => field.Key, _ => $"conversation/{index}"));
-            var entry = conversation;
-            var linked = await EventsAsync(entry, cancellationToken).ConfigureAwait(false);
-            for (var eventIndex = 0; eventIndex < linked.Count; eventIndex++)
-            {
-                var item = linked[eventIndex];
-                yield return new(
-                    new MessengerItemRef(App, conversationNodeId, conversation.Id, item.Id),
-                    conversationNodeId,
-                    MessengerNodeKind.Thread,
-                    null,
-                    item.Text,
-                    item.Timestamp,
-                    conversation.Title,
-                    conversation.Preview,
-                    item.Text,
-                    entry.WorkspaceName,
-                    item.Fields,
-                    item.Fields.ToDictionary(
-                        static field => field.Key,
-                        _ => $"event/{index}/{eventIndex}"));
-            }
-        }
-    }
-
     public Task<MessengerMedia> ResolveMediaAsync(string mediaId, CancellationToken cancellationToken)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(mediaId);
@@ -322,41 +275,6 @@ internal sealed partial class SlackMessengerAdapter : IMessengerAdapter
             file.IsDeleted
                 ? "This file was deleted from Slack before the backup; only a placeholder for it remains."
                 : "Slack keeps shared files on its servers. Its message store on the phone records the file's name, type and size, so the file itself is not part of this backup. Valdetec does not download remote content."));
-    }
-
-    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(
-        string? conversationId,
-        [EnumeratorCancellation] CancellationToken cancellationToken)
-    {
-        // A full export runs in ascending SortKey order. An unknown conversation id exports
-        // nothing.
-        ConversationEntry[] conversations = conversationId is null
-            ? _conversations.OrderBy(item => item.SortKey, StringComparer.Ordinal).ToArray()
-            : _byId.TryGetValue(conversationId, out var selected)
-                ? [selected]
-                : [];
-        foreach (var conversation in conversations)
-        {
-            foreach (var item in await EventsAsync(conversation, cancellationToken).ConfigureAwait(false))
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                var media = item.Media is null
-                    ? null
-                    : await ResolveMediaAsync(item.Media.Id, cancellationToken).ConfigureAwait(false);
-                yield return new(
-                    item.Sender,
-                    conversation.Title,
-                    item.Timestamp,
-                    item.Text,
-                    item.DeletedAt,
-                    item.EditedAt,
-                    item.ReplyToId,
-                    item.Reactions,
-                    media is null ? [] : [media],
-                    [.. item.Fields.Keys.Order(StringComparer.Ordinal)],
-                    [.. item.Leaves.Keys.Order(StringComparer.Ordinal)]);
-            }
-        }
     }
 
     public async ValueTask DisposeAsync()

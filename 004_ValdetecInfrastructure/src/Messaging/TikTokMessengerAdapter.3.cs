@@ -51,7 +51,7 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsync
                 || string.CompareOrdinal(item.SortKey, cursor.Value.SortKey) < 0
                 || string.Equals(item.SortKey, cursor.Value.SortKey, StringComparison.Ordinal) && string.CompareOrdinal(item.Id, cursor.Value.Id) < 0;
 
-    private Func<MessageRow, TimelineEvent> ToTimelineEvent(MessengerConversation conversation, TikTokStore store) =>
+    private Func<MessageRow, TimelineEvent> ToTimelineEvent(ConversationEntry conversation, TikTokStore store) =>
         row => ToTimeline(conversation, store, row);
 
     private static Func<string, bool> IsMissingColumn(IReadOnlyDictionary<string, string> columns) => name => !columns.ContainsKey(name);

@@ -67,12 +67,12 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsync
             // problems[0] exists.
             if (opened.Count == 0) return damaged && problems.Count == 0 ? MessengerStoreDiscovery.Damaged("TikTok's ChatFiles message database is present, but its private session copy could not be opened as ordinary SQLite. Valdetec did not interpret records; all files remain available in File System.") : MessengerStoreDiscovery.NewSchema($"TikTok's ChatFiles message database is readable SQLite, but {problems[0]} Valdetec will not guess at records; all files remain available in File System.", sha, tables);
             var contacts = await ReadContactsAsync(catalog, containers, databases, cancellationToken).ConfigureAwait(false);
-            var adapter = new TikTokMessengerAdapter(opened, contacts.Contacts, containers, appVersion, tables, contacts.Fingerprint);
+            var adapter = new TikTokMessengerAdapter(opened, contacts.Contacts, containers, appVersion, tables, contacts.Note);
             // Set when the number of matching databases exceeded MaximumDatabases.
             adapter._truncated = files.Truncated;
             try
             {
-                await adapter.BuildIndexAsync(cancellationToken).ConfigureAwait(false);
+                await adapter.LoadAsync(cancellationToken).ConfigureAwait(false);
             }
             catch (SqliteException exception) when (!SqliteInterrupt.IsInterrupt(exception))
             {
@@ -94,7 +94,7 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsync
         }
     }
 
-    public async IAsyncEnumerable<MessengerExportRecord> ExportAsync(string conversationId, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(string conversationId, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // The first pass records the cursor of every page, starting with the null first-page
         // cursor. The second pass replays those pages last to first, each in reverse, so records

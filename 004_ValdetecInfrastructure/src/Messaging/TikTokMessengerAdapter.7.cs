@@ -22,7 +22,7 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsync
         ArgumentException.ThrowIfNullOrWhiteSpace(mediaId);
         if (!_media.TryGetValue(mediaId, out var item))
         {
-            await LoadMediaRowAsync(mediaId, cancellationToken).ConfigureAwait(false);
+            await LoadMediaAsync(mediaId, cancellationToken).ConfigureAwait(false);
             // A second lookup after loading; if no row matched, item stays null and the
             // not-present message is returned.
             _media.TryGetValue(mediaId, out item);

@@ -211,7 +211,7 @@ LIMIT $limit;
         // several resolves may fill it at once.
         if (!_media.TryGetValue(mediaId, out var media))
         {
-            await LoadMediaRowAsync(mediaId, cancellationToken).ConfigureAwait(false);
+            await LoadMediaAsync(mediaId, cancellationToken).ConfigureAwait(false);
             _media.TryGetValue(mediaId, out media);
         }
         if (media is null)
@@ -223,42 +223,6 @@ LIMIT $limit;
         // ever returned.
         return new MessengerMedia(mediaId, MessengerMediaState.Missing, media.FileName, media.MimeType, null, null, null,
             "TikTok displays this item from a remote URL recorded in the message. Its bytes are not part of this backup, and Valdetec does not fetch remote content.");
-    }
-
-    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(string? conversationId,
-        [EnumeratorCancellation] CancellationToken cancellationToken)
-    {
-        foreach (var conversation in _conversations)
-        {
-            if (conversationId is not null && !string.Equals(conversationId, conversation.Id, StringComparison.Ordinal))
-            {
-                continue;
-            }
-            await using var stream = new AdapterReadStream(64 * 1024);
-            // The task is created cold and started inside the try, so the finally can always abort
-            // it. It is LongRunning because it blocks on the bounded stream until the reader
-            // drains it.
-            var writer = new Task<MessengerArchiveTransferResult>(
-                () => StreamConversationJson(conversation, stream, cancellationToken), cancellationToken,
-                TaskCreationOptions.LongRunning);
-            var finished = false;
-            var settled = Task.WhenAll(writer);
-            try
-            {
-                writer.Start(TaskScheduler.Default);
-                yield return new MessengerExportRecord(conversation.NodeId, conversation.NodeId,
-                    conversation.ConversationName ?? MessengerReaderSupport.GenericConversationTitle, stream, writer);
-                finished = true;
-            }
-            finally
-            {
-                if (!finished)
-                {
-                    AdapterReadStream.Abort(stream);
-                    await settled.ConfigureAwait(false);
-                }
-            }
-        }
     }
 
     public async ValueTask DisposeAsync()

@@ -136,23 +136,23 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
             ProtectedStoreState: MessengerProtectedStoreState.NotRequired,
             Completeness: MessengerCompleteness.CompleteLocalStore,
             Containers: _containers,
-            Read: true,
+            UnknownCountsAreExact: true,
             UnknownTableCount: _profile.UnknownTableCount,
             UnknownRecordCount: _profile.UnknownRecordCount,
-            Diagnostic: coverage));
+            Limitation: coverage));
     }
 
     public Task<MessengerCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
         return Task.FromResult(new MessengerCapabilities(
-            NodeKinds: new HashSet<MessengerNodeKind>
+            Hierarchy: new HashSet<MessengerNodeKind>
             {
                 MessengerNodeKind.Inbox,
                 MessengerNodeKind.Conversation,
                 MessengerNodeKind.Folder,
             },
-            EventKinds: new HashSet<TimelineEventKind>
+            EventFamilies: new HashSet<TimelineEventKind>
             {
                 TimelineEventKind.Message,
                 TimelineEventKind.Attachment,
@@ -162,7 +162,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
                 TimelineEventKind.SystemNotice,
                 TimelineEventKind.Unknown,
             },
-            FieldNames: new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
+            SearchFields: new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
             ExportFormats: new HashSet<MessengerExportFormat>
             {
                 MessengerExportFormat.Json,
@@ -718,19 +718,19 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
 
     private ConversationSummary ToConversation(ConversationRow row) => new(
         Id: row.Id,
-        ParentId: "inbox",
+        ParentNodeId: "inbox",
         Title: row.Title,
         Participants: row.Title == "Unnamed WeChat chat" ? [] : [row.Title],
-        Preview: null,
-        Timestamp: FromWeChatTime(row.RawTime),
+        AvatarMediaId: null,
+        LatestEventTime: FromWeChatTime(row.RawTime),
         LatestEventPreview: row.Preview,
-        MessageCount: 0,
-        Unread: false,
-        Archived: false,
-        Pinned: false,
-        Deferred: null,
+        UnreadCount: 0,
+        IsPinned: false,
+        IsMuted: false,
+        IsArchived: false,
+        Draft: null,
         Completeness: MessengerCompleteness.CompleteLocalStore,
-        Fields: ConversationFields(row),
+        AppFields: ConversationFields(row),
         Kind: row.IsGroup ? MessengerConversationKind.Group : MessengerConversationKind.Direct);
 
     private async Task<StoredAppFiles?> FindStoredAppFilesAsync(ConversationRow conversation, MessageRow row, CancellationToken cancellationToken)
@@ -853,11 +853,11 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
             Kind: eventKind,
             Timestamp: FromWeChatTime(row.RawTime),
             SenderId: sender,
-            SenderLabel: senderLabel,
+            SenderDisplayName: senderLabel,
             IsFromOwner: row.FromOwner,
             Content: new MessageContent(text, [], ExtractLinks(text), [], attachmentContents, null, fields),
-            Delivery: null, Edited: false, Recalled: false, EditedAt: null, Fields: fields,
-            null, null, senderAddress, false);
+            RelatedEventId: null, IsEdited: false, IsDeleted: false, ExpiresAt: null, AppFields: fields,
+            DeliveredAt: null, ReadAt: null, SenderAddress: senderAddress, IsStarred: false);
     }
 
     /// <summary>

@@ -354,7 +354,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
             outgoing,
             new MessageContent(
                 shown.Text, [], links.Distinct(StringComparer.Ordinal).ToArray(),
-                [], attachments, ReplyToSourceId: replySourceId, Metadata: metadata),
-            cursor: null, metadata: metadata);
+                [], attachments, replySourceId, metadata),
+            replySourceId, false, false, null, metadata);
     }
 }

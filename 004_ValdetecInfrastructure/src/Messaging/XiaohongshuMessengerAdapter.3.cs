@@ -5,10 +5,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Valdetec.Infrastructure.Messaging;
 
-internal sealed partial class XiaohongshuMessengerAdapter(
-    XiaohongshuMessengerAccount account,
-    IMessengerStore store,
-    ILogger<XiaohongshuMessengerAdapter> logger) : IMessengerAdapter, IAsyncDisposable
+internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, IAsyncDisposable
 {
     /// <summary>
     /// Order matters. Media columns win over any content, then empty content, then non-JSON text,

@@ -66,7 +66,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter
             if (!ready) foreach (var store in stores) await store.DisposeAsync().ConfigureAwait(false);
         }
     }
-    public async IAsyncEnumerable<MessengerExportRecord> EnumerateAsync(string conversationId, [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(string conversationId, [EnumeratorCancellation] CancellationToken cancellationToken = default)
     {
         // The leading null stands for the first page, so index 0 is requested without a cursor.
         var cursors = new List<MessengerCursor?> { null };
@@ -88,7 +88,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter
                 var item = page.Items[itemIndex]; var media = new List<MessengerMedia>();
                 // A message without content yields an empty media list.
                 foreach (var attachment in item.Content?.Attachments ?? Array.Empty<MessageAttachmentContent>()) media.Add(await ResolveMediaAsync(attachment.MediaId, cancellationToken).ConfigureAwait(false));
-                yield return new MessengerExportRecord(item, media, Fingerprint, MessengerCompleteness.Authentic1To1);
+                yield return new MessengerExportRecord(item, media, Fingerprint, MessengerCompleteness.CompleteLocalStore);
             }
         }
     }

@@ -94,7 +94,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(mediaId);
         // An unknown id is reported as OutsideScope instead of throwing.
-        if (!_media.TryGetValue(mediaId, out MediaDescriptor? media))
+        if (!_media.TryGetValue(mediaId, out XiaohongshuMedia? media))
             return new MessengerMedia(mediaId, MessengerMediaState.InvalidReference, "attachment", null, null, null, null, "Load the containing conversation before resolving this Xiaohongshu attachment.");
         // Remote-only photos are checked before the local name, so they report OutsideScope rather
         // than NotAvailable.

@@ -220,7 +220,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
         await store.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
-            using CancellationTokenRegistration interruptRegistration =
+            using IDisposable interruptRegistration =
                 SqliteInterrupt.Attach(store.Database.Connection, cancellationToken);
             using SqliteCommand command = store.Database.Connection.CreateCommand();
             command.CommandText =
@@ -351,7 +351,7 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
                 .ToHashSet(StringComparer.Ordinal);
             IReadOnlyList<BackupEntry> found = await _catalog.SearchAsync(
                     fileName,
-                    new SearchOptions(KindFilter: NodeKind.File, Limit: 200),
+                    new SearchOptions(Kind: NodeKind.File, Limit: 200),
                     cancellationToken)
                 .ConfigureAwait(false);
             BackupEntry? match = MessengerReaderSupport.FindUnambiguousMediaMatch(found, domains, token);
@@ -379,62 +379,6 @@ internal sealed partial class XiaohongshuMessengerAdapter : IMessengerAdapter, I
             null,
             $"Xiaohongshu recorded this {media.Noun}, but its file is not included in this backup. " +
             "Valdetec does not download remote content.");
-    }
-
-    public async IAsyncEnumerable<MessengerExportRecord> EnumerateExportAsync(
-        string conversationId,
-        [System.Runtime.CompilerServices.EnumeratorCancellation]
-        CancellationToken cancellationToken)
-    {
-        if (!_byId.TryGetValue(conversationId, out ConversationEntry? conversation))
-        {
-            yield break;
-        }
-
-        XiaohongshuStore store = _stores[conversation.StoreIndex];
-        // The gate is held for the whole export enumeration, including while the caller handles
-        // each record.
-        await store.Gate.WaitAsync(cancellationToken).ConfigureAwait(false);
-        try
-        {
-            using CancellationTokenRegistration interruptRegistration =
-                SqliteInterrupt.Attach(store.Database.Connection, cancellationToken);
-            using SqliteCommand command = store.Database.Connection.CreateCommand();
-            // No ORDER BY is used, so records come in whatever order the store yields them.
-            command.CommandText =
-                $"""
-                SELECT * FROM ({RowsSql(store.Columns)}) WHERE chat = $chat;
-                """;
-            command.Parameters.AddWithValue("$chat", conversation.Key);
-            // An interrupt can surface either when the reader opens or on any later read. Both
-            // calls are wrapped so each reports cancellation the same way.
-            await using SqliteDataReader reader = await ExportInterruptibleAsync(
-                    () => command.ExecuteReaderAsync(cancellationToken),
-                    cancellationToken)
-                .ConfigureAwait(false);
-            while (await ExportInterruptibleAsync(() => reader.ReadAsync(cancellationToken), cancellationToken)
-                .ConfigureAwait(false))
-            {
-                MessageRow row = ReadRow(reader);
-                // Rows without text or attachment have nothing to export and are skipped.
-                if (!row.HasPayload)
-                {
-                    continue;
-                }
-
-                XiaohongshuMedia? media = row.Media is null ? null : _media.GetValueOrDefault(row.Media.Id);
-                yield return new MessengerExportRecord(
-                    row.Sender is null ? null : PersonName(_byUser, row),
-                    row.SentAt,
-                    row.Text,
-                    row.Media?.Id,
-                    media is null ? null : BackupUri(media.Domain, media.Path));
-            }
-        }
-        finally
-        {
-            store.Gate.Release();
-        }
     }
 
     private static async Task<T> ExportInterruptibleAsync<T>(

@@ -19,6 +19,10 @@ internal static class SqliteFailure
     private const int Full = 13;
     private const int NotADatabase = 26;
 
+    /// <summary>Whether the failure is a property of the database file: damaged, or not a database at all.</summary>
+    internal static bool IsCorruption(Exception exception) =>
+        exception is SqliteException sqlite && (sqlite.SqliteErrorCode & 0xff) is Corrupt or NotADatabase;
+
     internal static BackupException ToBackupException(SqliteException exception, string description)
     {
         ArgumentNullException.ThrowIfNull(exception);

@@ -55,8 +55,8 @@ internal static class BulkCopy
     public static async Task<long> CopyAsync(
         Stream source,
         Stream destination,
-        IProgress<long>? copied,
-        CancellationToken cancellationToken,
+        IProgress<long>? copied = null,
+        CancellationToken ct = default,
         Func<ReadOnlyMemory<byte>, CancellationToken, ValueTask>? alsoWrite = null)
     {
         ArgumentNullException.ThrowIfNull(source);
@@ -70,17 +70,17 @@ internal static class BulkCopy
             {
                 // ReadAtLeastAsync fills the whole block unless the stream ends, so every block
                 // but the last is a full 4 MiB. Zero means end of stream.
-                var read = await source.ReadAtLeastAsync(block.AsMemory(0, BlockBytes), BlockBytes, throwOnEndOfStream: false, cancellationToken)
+                var read = await source.ReadAtLeastAsync(block.AsMemory(0, BlockBytes), BlockBytes, throwOnEndOfStream: false, ct)
                     .ConfigureAwait(false);
                 if (read == 0)
                     break;
 
-                await destination.WriteAsync(block.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
+                await destination.WriteAsync(block.AsMemory(0, read), ct).ConfigureAwait(false);
                 // The same bytes into a second stream, while they are still in the buffer - so
                 // something can be computed across a copy that is going to be written anyway,
                 // instead of reading the result straight back off the disk afterwards.
                 if (alsoWrite is not null)
-                    await alsoWrite(block.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
+                    await alsoWrite(block.AsMemory(0, read), ct).ConfigureAwait(false);
                 total += read;
                 // Reports the running total, not the block size. A 10 MiB copy reports 4 MiB, 8
                 // MiB, then 10 MiB, in bytes.

@@ -95,6 +95,18 @@ internal static class ExportHtml
         return Encode(string.Join('/', parts.Select(part => part is "" or "." or ".." ? part : Uri.EscapeDataString(part))));
     }
 
+    /// <summary>
+    /// A link with encoded text. A web address is kept as it is; a path relative to the page is
+    /// escaped segment by segment, as <see cref="Href"/> does.
+    /// </summary>
+    public static string Link(string text, string href)
+    {
+        ArgumentNullException.ThrowIfNull(href);
+        var target = Uri.TryCreate(href, UriKind.Absolute, out var web) && web.Scheme is "http" or "https"
+            ? Encode(href) : Href(href);
+        return "<a href=\"" + target + "\">" + Encode(text) + "</a>";
+    }
+
     /// <summary>Start a page: the shared head, then the heading. Crumbs are (label, href) pairs, each href relative to this page's folder.</summary>
     public static StringBuilder Begin(string title, string? subtitle, IReadOnlyList<(string Label, string Href)>? crumbs = null)
     {

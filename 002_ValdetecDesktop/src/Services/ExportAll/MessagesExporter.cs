@@ -4,6 +4,7 @@ using System.Globalization;
 using Valdetec.Core.Categories;
 using Valdetec.Core.Errors;
 using Valdetec.Core.Sessions;
+using Valdetec.Infrastructure.Sessions;
 using Valdetec.Desktop.ViewModels;
 
 /// <summary>
@@ -143,7 +144,7 @@ internal static class MessagesExporter
             {
                 // Out of space rules the rest out; it stops this whole operation. Every other
                 // failure costs one conversation and is set out in the start page.
-                if (exception is IOException io && PhotoLibraryExporter.IsDiskFull(io))
+                if (exception is IOException io && ScratchSpace.IsDiskFull(io))
                 {
                     // Rethrown as is. No further conversation is tried and no start page is
                     // written.
@@ -206,7 +207,7 @@ internal static class MessagesExporter
             string.Create(
                 CultureInfo.CurrentCulture,
                 $"{rows.Count:N0} conversations, newest first. Each folder holds the conversation and its attachments."),
-            ("Everything", "../index.html"));
+            [("Everything", "../index.html")]);
 
         builder.Append("<div class=\"table\"><table>" +
             "<thead><tr><th>Conversation</th><th>Messages</th><th>First message</th>" +

@@ -25,7 +25,7 @@ internal static class RecordPagesExporter
         INotesProvider provider, string folder, CancellationToken cancellationToken)
     {
         var notes = await CatalogTask.Run(
-            token => provider.ListAsync(query: null, token), cancellationToken).ConfigureAwait(false);
+            token => provider.ListAsync(token), cancellationToken).ConfigureAwait(false);
         var names = new ExportNames();
         StringBuilder html = ExportHtml.Begin("Notes",
             SizeFormat.Count(notes.Count, "note") + ".",
@@ -61,7 +61,7 @@ internal static class RecordPagesExporter
                 var body = ExportHtml.Begin(title,
                     modified.Length > 0 ? folderName + " · " + modified : folderName,
                     [("Notes", "index.html")]);
-                body.Append("<div class=\"note-body\"><pre>").Append(ExportHtml.Encode(note.Text)).Append("</pre></div>\n");
+                body.Append("<div class=\"note-body\"><pre>").Append(ExportHtml.Encode(string.IsNullOrEmpty(note.Body) ? note.Snippet : note.Body)).Append("</pre></div>\n");
                 body.Append(RecordsTableWriter.FooterLine()).Append('\n');
                 // Each page is written before its index row, and the index is written only after
                 // all pages. A cancelled run therefore leaves pages with no index.
@@ -322,8 +322,8 @@ internal static class RecordPagesExporter
         html.Append(RecordsTableWriter.FooterLine()).Append('\n');
         await ExportHtml.WriteAsync(Path.Combine(folder, "index.html"), ExportHtml.End(html), cancellationToken).ConfigureAwait(false);
 
-        // The spreadsheet lists every link in backup order, ungrouped, with the visits, dates and
-        // notes the page leaves out.
+        // The spreadsheet lists every link in backup order, ungrouped, with the visits and the
+        // last visit the page leaves out.
         var rows = new List<IReadOnlyList<string>>(links.Length);
         foreach (var record in links)
         {
@@ -333,14 +333,12 @@ internal static class RecordPagesExporter
                 record.Kind == SafariRecordKind.ReadingList ? "Reading List" : "Bookmark",
                 record.Title, record.Url, record.Folder,
                 record.VisitCount is { } visits ? visits.ToString(CultureInfo.CurrentCulture) : string.Empty,
-                record.LastVisitedAt is { } last ? last.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) : string.Empty,
-                record.AddedAt is { } added ? added.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) : string.Empty,
+                record.VisitedAt is { } last ? last.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) : string.Empty,
                 record.Browser,
-                record.Note
             });
         }
         await CsvWriter.WriteAsync(Path.Combine(folder, "Safari.csv"),
-            new[] { "Kind", "Title", "Address", "Folder", "Visits", "Last visited", "Added", "Browser", "Note" },
+            new[] { "Kind", "Title", "Address", "Folder", "Visits", "Last visited", "Browser" },
             rows, cancellationToken).ConfigureAwait(false);
         return links.Length;
     }

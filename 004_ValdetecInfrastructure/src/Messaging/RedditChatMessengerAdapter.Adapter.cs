@@ -1,0 +1,115 @@
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Valdetec.Core.Messaging;
+
+namespace Valdetec.Infrastructure.Messaging;
+
+/// <summary>
+/// The adapter's state and listing surface: one or more per-account chat stores, their
+/// conversations newest first under a single "inbox" node.
+/// </summary>
+internal sealed partial class RedditChatMessengerAdapter
+{
+    private const string BundleIdentifier = "com.reddit.Reddit";
+    private const string AppName = "Reddit";
+    /// <summary>Reddit user ids carry this prefix; account folders may name the bare id.</summary>
+    private const string AccountPrefix = "t2_";
+    private const int MaximumDatabases = 8;
+    private readonly IReadOnlyList<RedditStore> _stores;
+    private readonly IReadOnlyList<MessengerContainer> _containers;
+    private readonly string _appVersion;
+    private readonly List<ConversationEntry> _conversations = [];
+    private readonly Dictionary<string, ConversationEntry> _byId = new(StringComparer.Ordinal);
+    private bool _truncated;
+    private long _unknownTables;
+    private bool _disposed;
+
+    private RedditChatMessengerAdapter(
+        IReadOnlyList<RedditStore> stores, IReadOnlyList<MessengerContainer> containers, string appVersion)
+    {
+        _stores = stores;
+        _containers = containers;
+        _appVersion = appVersion;
+        BundleIdentifiers = new HashSet<string>([BundleIdentifier], StringComparer.Ordinal);
+        SchemaFingerprints = new HashSet<string>(stores.Select(static store => store.Database.Schema.Sha256), StringComparer.Ordinal);
+    }
+
+    public MessengerAppId App => MessengerAppId.RedditChat;
+
+    public IReadOnlySet<string> BundleIdentifiers { get; }
+
+    public IReadOnlySet<string> SchemaFingerprints { get; }
+
+    /// <summary>Discovery only builds the adapter with at least one store.</summary>
+    private string Fingerprint => _stores[0].Database.Schema.Sha256;
+
+    /// <summary>accountData/&lt;account&gt;/chat/v&lt;n&gt;/chat.sqlite, at any depth, ignoring case.</summary>
+    [GeneratedRegex(@"(^|/)accountData/(?<account>[^/]+)/chat/v(?<version>[0-9]+)/chat\.sqlite$",
+        RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    private static partial Regex StorePath();
+
+    public Task<MessengerProbeResult> ProbeAsync(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        var limitation =
+            "Reddit chats are readable from the app's local chat store (" +
+            _conversations.Count.ToString(CultureInfo.InvariantCulture) + " chats). Pictures and GIFs are kept on Reddit's servers " +
+            "and are listed by reference only." +
+            (_unknownTables > 0
+                ? " " + _unknownTables.ToString(CultureInfo.InvariantCulture) + " other tables are not interpreted; they remain available in File System."
+                : string.Empty) +
+            (_truncated
+                ? $" More than {MaximumDatabases.ToString(CultureInfo.InvariantCulture)} Reddit chat stores exist; only the first {MaximumDatabases.ToString(CultureInfo.InvariantCulture)} were read."
+                : string.Empty);
+        return Task.FromResult(new MessengerProbeResult(
+            App, BundleIdentifier, _appVersion, Fingerprint,
+            MessengerSchemaState.Recognized, MessengerProtectedStoreState.NotRequired,
+            MessengerCompleteness.CompleteLocalStore, _containers, false, _unknownTables, 0, limitation));
+    }
+
+    public Task<MessengerCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(new MessengerCapabilities(
+            new HashSet<MessengerNodeKind> { MessengerNodeKind.Inbox, MessengerNodeKind.Conversation },
+            new HashSet<TimelineEventKind>
+            {
+                TimelineEventKind.Message, TimelineEventKind.Attachment, TimelineEventKind.SystemNotice, TimelineEventKind.Unknown
+            },
+            new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
+            new HashSet<MessengerExportFormat>((MessengerExportFormat[])Enum.GetValues(typeof(MessengerExportFormat))),
+            MessengerCompleteness.CompleteLocalStore));
+    }
+
+    public Task<MessengerPage<MessengerNode>> ListNodesAsync(
+        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken)
+    {
+        MessengerReaderSupport.ValidateLimit(limit);
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(parentNodeId is null && after is null
+            ? new MessengerPage<MessengerNode>(
+                [new MessengerNode("inbox", null, MessengerNodeKind.Inbox, "Chats", null, null, _conversations.Count,
+                    false, false, false, MessengerReaderSupport.EmptyFields)],
+                null)
+            : new MessengerPage<MessengerNode>([], null));
+    }
+
+    public Task<MessengerPage<ConversationSummary>> ListConversationsAsync(
+        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken)
+    {
+        MessengerReaderSupport.ValidateLimit(limit);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (parentNodeId is not null && !string.Equals(parentNodeId, "inbox", StringComparison.Ordinal))
+            return Task.FromResult(new MessengerPage<ConversationSummary>([], null));
+        (string Sort, string Id)? cursor = after is null ? null : MessengerReaderSupport.ParseCursor(after, AppName);
+        var page = _conversations
+            .Where(item => cursor is null ||
+                string.CompareOrdinal(item.SortKey, cursor.Value.Sort) < 0 ||
+                (string.Equals(item.SortKey, cursor.Value.Sort, StringComparison.Ordinal) &&
+                 string.CompareOrdinal(item.Id, cursor.Value.Id) < 0))
+            .Take(limit + 1)
+            .ToArray();
+        var next = page.Length > limit ? MessengerReaderSupport.Cursor(page[limit - 1].SortKey, page[limit - 1].Id) : null;
+        return Task.FromResult(new MessengerPage<ConversationSummary>([.. page.Take(limit).Select(ToSummary)], next));
+    }
+}
