@@ -10,6 +10,10 @@ public enum BackupFormat
     ManifestDatabase,
 
     LegacyMbdb,
+
+    AppleBackup = ManifestDatabase,
+
+    Legacy = LegacyMbdb,
 }
 
 public enum BackupArrivalIssueKind
@@ -30,6 +34,12 @@ public enum BackupCheckDecryption
     EveryFile,
 
     NamedFilesOnly,
+
+    NotApplicable = NotEncrypted,
+
+    Complete = EveryFile,
+
+    Scoped = NamedFilesOnly,
 }
 
 public enum BackupCheckIssueKind
@@ -75,6 +85,14 @@ public enum BackupCheckOutcome
     Failed,
 
     Mismatch = Failed,
+
+    Trusted = Passed,
+
+    Accounted = Note,
+
+    Unavailable = Skipped,
+
+    Critical = Failed,
 }
 
 public enum BackupCheckPhase
@@ -88,6 +106,12 @@ public enum BackupCheckPhase
     Files,
 
     Decryption,
+
+    Folder = Markers,
+
+    Manifest = ManifestIntegrity,
+
+    Decrypting = Decryption,
 }
 
 public enum BackupCheckStepKind
@@ -111,6 +135,22 @@ public enum BackupCheckStepKind
     Encryption,
 
     DeviceBound,
+
+    InfoPlist = BackupDetails,
+
+    ManifestPlist = BackupSettings,
+
+    Status = Finished,
+
+    Preflight = FileList,
+
+    Inventory = Folder,
+
+    Orphan = UnlistedFiles,
+
+    OtherFile = OtherFiles,
+
+    Protection = DeviceBound,
 }
 
 /// <summary>

@@ -22,6 +22,16 @@ public enum NodeKind
     Backup = Root,
 
     Domain = DomainRoot,
+
+    DomainGroup = Root,
+
+    Folder = Directory,
+
+    Placeholder = SynthesizedDirectory,
+
+    BundleDirectory = SynthesizedDirectory,
+
+    Database = File,
 }
 
 public enum SortKey

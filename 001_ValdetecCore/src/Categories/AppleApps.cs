@@ -17,6 +17,18 @@ public enum CategoryAvailability
     Locked,
 
     Damaged,
+
+    Present = Available,
+
+    ReadableNow = Available,
+
+    Absent = NotInBackup,
+
+    Missing = NotInBackup,
+
+    NotApplicable = NotInBackup,
+
+    LockedToOriginalDevice = Locked,
 }
 
 public enum CategoryId
@@ -35,4 +47,7 @@ public enum CategoryId
     MoreData,
     Calls = CallHistory,
     Browsers = Safari,
+    Browsing = Safari,
+    RecoveredItems = Recovered,
+    VoiceMail = Voicemail,
 }

@@ -19,6 +19,10 @@ public enum CalendarKind
     Other,
     /// <summary>An account-backed calendar.</summary>
     Account,
+    TaskList,
+    Subscription = Subscribed,
+    Suggestions = FoundInApps,
+    Unknown = Other,
 }
 
 /// <summary>

@@ -12,6 +12,7 @@ public enum CalendarParticipantRole
     Optional,
     Chair,
     NonParticipant,
+    Observer = NonParticipant,
 }
 
 public enum CalendarParticipantStatus
@@ -24,4 +25,5 @@ public enum CalendarParticipantStatus
     Delegated,
     Completed,
     InProcess,
+    NeedsAction = Pending,
 }

@@ -16,4 +16,5 @@ public enum CallDirection
     Incoming,
     Outgoing,
     Missed,
+    Unanswered = Missed,
 }

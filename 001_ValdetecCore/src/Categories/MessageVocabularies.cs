@@ -33,7 +33,12 @@ public enum MessageAppKind
     Link,
     CheckIn,
     FindMy,
-    Poll
+    Poll,
+    None,
+    ThirdParty = GamePigeonOrThirdParty,
+    Payment = ApplePay,
+    Safety = CheckIn,
+    LinkPreview = Link,
 }
 
 /// <param name="Title">The rename, or an empty value when the conversation's name was removed.</param>

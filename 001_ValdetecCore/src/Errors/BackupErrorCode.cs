@@ -28,5 +28,7 @@ public enum BackupErrorCode
     Cancelled = Canceled,
     IoError = IoFailure,
     DestinationFull = DiskFull,
-    DestinationOccupied = DestinationAlreadyExists
+    DestinationOccupied = DestinationAlreadyExists,
+    DatabaseQueryFailed,
+    NotEnoughDiskSpace = DiskFull,
 }

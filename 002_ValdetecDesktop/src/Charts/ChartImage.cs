@@ -1,5 +1,7 @@
 using Avalonia;
 using Avalonia.Media;
+using Avalonia.Media.Imaging;
+using Avalonia.Styling;
 
 namespace Valdetec.Desktop.Charts;
 
@@ -15,6 +17,25 @@ public static class ChartImage
 	private const double Scale = 2;
 
 	private const double Margin = 28;
+
+	/// <summary>
+	/// The chart as a PNG of <see cref="Pixels"/>, in the application's current colours with the
+	/// main series in <paramref name="accent"/>, its title above and the two lines under it.
+	/// </summary>
+	public static byte[] Png(ChartModel model, string headline, string detail, Color accent)
+	{
+		ArgumentNullException.ThrowIfNull(model);
+		var application = Application.Current;
+		var palette = ChartPalette.For(application, application?.ActualThemeVariant ?? ThemeVariant.Light).WithMain(accent);
+		using var bitmap = new RenderTargetBitmap(Pixels, new Vector(96 * Scale, 96 * Scale));
+		using (var context = bitmap.CreateDrawingContext())
+		{
+			Draw(context, new Size(Pixels.Width / Scale, Pixels.Height / Scale), model, headline, detail, palette);
+		}
+		using var png = new MemoryStream();
+		bitmap.Save(png);
+		return png.ToArray();
+	}
 
 	internal static void Draw(DrawingContext context, Size size, ChartModel model, string headline, string detail, ChartPalette palette)
 	{

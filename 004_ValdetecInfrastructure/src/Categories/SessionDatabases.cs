@@ -309,7 +309,7 @@ public sealed partial class SessionDatabases : IAsyncDisposable
         // The waiting step is shown only when the read really has to wait and is one that reports.
         if ( !queue.IsCompleted && description is not null )
         {
-            using ( Activity.Begin( "Waiting to read the " + description + ": the backup's drive is busy with another section", 0L, reportsCompletion: false, category ) )
+            using ( Activity.Begin( "Waiting to read the " + description + ": the backup's drive is busy with another section", 0L, isBytes: false, category ) )
             {
                 await queue.ConfigureAwait( false );
             }
@@ -340,7 +340,7 @@ public sealed partial class SessionDatabases : IAsyncDisposable
             }
 
             // A source that cannot seek gives the step a total of 0.
-            using var step = Activity.Begin( "Reading the " + description + " from the backup", source.CanSeek ? source.Length : 0L, reportsCompletion: true, category );
+            using var step = Activity.Begin( "Reading the " + description + " from the backup", source.CanSeek ? source.Length : 0L, isBytes: true, category );
             var copied = await BulkCopy.CopyAsync( source, target, new StepProgress( step ), ct: CancellationToken.None )
                 .ConfigureAwait( false );
 

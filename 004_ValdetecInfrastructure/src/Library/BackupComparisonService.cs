@@ -122,6 +122,6 @@ public sealed class BackupComparisonService : IBackupComparisonService
     /// <summary>
     /// The left hash and length stay null, so summaries count the size as zero.
     /// </summary>
-    private static BackupDifference Added(SnapshotObjectReference file) => new(file.Domain, file.RelativePath, BackupDifferenceKind.Added, rightSha256: file.Sha256, rightLength: file.Length);
-    private static BackupDifference Removed(SnapshotObjectReference file) => new(file.Domain, file.RelativePath, BackupDifferenceKind.Removed, leftSha256: file.Sha256, leftLength: file.Length);
+    private static BackupDifference Added(SnapshotObjectReference file) => new(file.Domain, file.RelativePath, BackupDifferenceKind.Added, null, file.Sha256, null, file.Length);
+    private static BackupDifference Removed(SnapshotObjectReference file) => new(file.Domain, file.RelativePath, BackupDifferenceKind.Removed, file.Sha256, null, file.Length, null);
 }

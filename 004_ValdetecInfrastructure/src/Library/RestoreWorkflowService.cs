@@ -1423,7 +1423,7 @@ public sealed partial class RestoreWorkflowService(
                         new SnapshotLineage(null, null), backup.BackupDirectory, DeviceTransport.UsbDevice,
                         safetyDescriptor.IsEncrypted,
                         [SafetyTag, $"operation:{operationId:N}"]),
-                    backup.BackupDirectory, SealOriginal: true),
+                    backup.BackupDirectory, PreserveSource: true),
                 finalizeProgress, cancellationToken)
             .ConfigureAwait(false);
 

@@ -150,11 +150,11 @@ internal sealed class DeletedBrowsingReader : DeletedRowReader
             items.Add(new RecoveredItem(
                 RecoveredKind.Visit,
                 When: when,
-                Primary: Host(address),
-                Secondary: label ?? address ?? string.Empty,
-                Excerpt: address ?? "Page title only; its address was not recovered",
+                Who: Host(address),
+                Text: label ?? address ?? string.Empty,
+                Detail: address ?? "Page title only; its address was not recovered",
                 IsComplete: record.IsComplete && address is not null,
-                Source: From(record.Origin)));
+                From: From(record.Origin)));
         }
 
         // Deleted address rows that no surviving visit names still say what was on the device:
@@ -168,11 +168,11 @@ internal sealed class DeletedBrowsingReader : DeletedRowReader
                 items.Add(new RecoveredItem(
                     RecoveredKind.Visit,
                     When: null,
-                    Primary: Host(address),
-                    Secondary: address,
-                    Excerpt: "Address only; the visit's time was not recovered",
+                    Who: Host(address),
+                    Text: address,
+                    Detail: "Address only; the visit's time was not recovered",
                     IsComplete: false,
-                    Source: From(record.Origin)));
+                    From: From(record.Origin)));
             }
         }
 

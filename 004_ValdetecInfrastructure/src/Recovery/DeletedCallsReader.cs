@@ -110,11 +110,11 @@ internal sealed class DeletedCallsReader : DeletedRowReader
             items.Add(new RecoveredItem(
                 RecoveredKind.Call,
                 When: SimpleCategoryDatabase.AppleSeconds(seconds),
-                Primary: destination,
-                Secondary: label,
-                Excerpt: detail,
+                Who: destination,
+                Text: label,
+                Detail: detail,
                 record.IsComplete,
-                Source: From(record.Origin)));
+                From: From(record.Origin)));
         }
 
         return items;

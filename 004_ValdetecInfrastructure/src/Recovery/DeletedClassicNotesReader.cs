@@ -143,13 +143,13 @@ internal sealed class DeletedClassicNotesReader : DeletedRowReader
             items.Add(new RecoveredItem(
                 RecoveredKind.Note,
                 when,
-                Key: string.Empty,
-                Preview: id
+                Who: string.Empty,
+                Text: id
                     ?? (Text(record, summary) is { Length: > 0 } summaryText ? $"{name}\n{summaryText}" : name),
-                Caveat: id is null
+                Detail: id is null
                     ? "Title and preview only; the note's full text was not recovered"
                     : "Note text",
-                Complete: record.IsComplete && id is not null,
+                IsComplete: record.IsComplete && id is not null,
                 From: From(record.Origin)));
         }
 
@@ -163,9 +163,9 @@ internal sealed class DeletedClassicNotesReader : DeletedRowReader
             }
 
             items.Add(new RecoveredItem(
-                RecoveredKind.Note, null, Key: string.Empty, Preview: text,
-                Caveat: "Note text; its title and date were not recovered",
-                Complete: record.IsComplete, From: From(record.Origin)));
+                RecoveredKind.Note, null, Who: string.Empty, Text: text,
+                Detail: "Note text; its title and date were not recovered",
+                IsComplete: record.IsComplete, From: From(record.Origin)));
         }
 
         return items;

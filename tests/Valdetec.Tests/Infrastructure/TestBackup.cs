@@ -103,19 +103,19 @@ internal static class TestBackup
         var file = new NSDictionary
         {
             { "Size", size }, { "Mode", mode }, { "ProtectionClass", wrappedKey is null ? 0 : 4 }, { "LastModified", 1700000000 },
-            { "UserID", 501 }, { "GroupID", 501 }, { "$class", new UID("c", (byte)2) },
+            { "UserID", 501 }, { "GroupID", 501 }, { "$class", new UID((byte)2) },
         };
         var objects = new NSArray(new NSString("$null"), file,
             new NSDictionary { { "$classname", "MBFile" }, { "$classes", new NSArray(new NSString("MBFile"), new NSString("NSObject")) } });
         if (wrappedKey is not null)
         {
-            file.Add("EncryptionKey", new UID("k", (byte)3));
+            file.Add("EncryptionKey", new UID((byte)3));
             objects.Add(new NSDictionary { { "NS.data", new NSData(wrappedKey) } });
         }
 
         return BinaryPropertyListWriter.WriteToArray(new NSDictionary
         {
-            { "$version", 100000 }, { "$archiver", "NSKeyedArchiver" }, { "$top", new NSDictionary { { "root", new UID("r", (byte)1) } } },
+            { "$version", 100000 }, { "$archiver", "NSKeyedArchiver" }, { "$top", new NSDictionary { { "root", new UID((byte)1) } } },
             { "$objects", objects },
         });
     }
