@@ -13,7 +13,7 @@ internal sealed record MissingOriginal(
 	bool IsVideo);
 
 /// <summary>
-/// What reading a backup said was missing: the originals it lacks, and how many of them carry no
-/// iCloud name, so they cannot be asked for.
+/// What reading a backup said of its photo library: the originals it lacks, how many of them carry
+/// no iCloud name, so they cannot be asked for, and how many originals it holds.
 /// </summary>
-internal sealed record BackupGapsResult(IReadOnlyList<MissingOriginal> Missing, int WithoutItemName);
+internal sealed record BackupGapsResult(IReadOnlyList<MissingOriginal> Missing, int WithoutItemName, long InBackup);

@@ -295,11 +295,9 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
             CategorySection(CategoryId.Calls, Valdetec.Desktop.Services.ExportAll.ExportSectionId.Calls, "Calls",
                 "Every call as a spreadsheet and a page."),
             CategorySection(CategoryId.Voicemail, Valdetec.Desktop.Services.ExportAll.ExportSectionId.Voicemail, "Voicemail",
-                "The list as a spreadsheet and a page that plays each message.",
-                new ExportOptionViewModel("recordings", "The recordings, with a copy any player can play", true)),
+                "The list as a spreadsheet and a page that plays each message."),
             CategorySection(CategoryId.VoiceMemos, Valdetec.Desktop.Services.ExportAll.ExportSectionId.VoiceMemos, "Voice Memos",
-                "The list as a spreadsheet and a page that plays each recording.",
-                new ExportOptionViewModel("recordings", "The recordings, named by date and title", true)),
+                "The list as a spreadsheet and a page that plays each recording."),
             CategorySection(CategoryId.Notes, Valdetec.Desktop.Services.ExportAll.ExportSectionId.Notes, "Notes",
                 "Each note as a web page and a text file, in a folder for each Notes folder."),
             CategorySection(CategoryId.Calendar, Valdetec.Desktop.Services.ExportAll.ExportSectionId.Calendar, "Calendar",
@@ -332,6 +330,13 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 Html(Valdetec.Desktop.Services.CategoryPalette.Files.Key),
                 [new ExportOptionViewModel("bundle-photos", "The photo and video files too", false)]) { IsSelected = false },
         };
+
+        // The photo library and the data bundle exporters are left out of this build (see README).
+        foreach (ExportSectionViewModel unbuilt in sections.Where(section =>
+            section.Id is Valdetec.Desktop.Services.ExportAll.ExportSectionId.Photos or Valdetec.Desktop.Services.ExportAll.ExportSectionId.DataBundle))
+        {
+            unbuilt.MarkUnavailable("Not part of this version of Valdetec.");
+        }
 
         // Single throws unless exactly one Apps section is in the list above.
         var apps = sections.Single(section => section.Id == Valdetec.Desktop.Services.ExportAll.ExportSectionId.Apps);

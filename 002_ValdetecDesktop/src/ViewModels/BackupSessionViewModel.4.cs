@@ -31,20 +31,8 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
         switch (id)
         {
             case ExportSectionId.Photos:
-                // Without the provider this breaks out to the shared "The backup holds none."
-                // outcome at the end.
-                if (Provider<IPhotosProvider>() is { } photos)
-                {
-                    PhotoExportOptions options = new(
-                        request.Has(id, "jpg-copies"), request.Has(id, "live-videos"), request.Has(id, "hidden"),
-                        request.Has(id, "recently-deleted"), request.Has(id, "kept-copies"));
-                    PhotoExportResult result = await Task.Run(
-                        () => PhotoLibraryExporter.ExportAsync(Session, photos, folder, options, progress, cancellationToken),
-                        cancellationToken);
-                    lines.AddRange(result.Lines);
-                    return Saved();
-                }
-
+                // The photo library's exporter is left out of this build (see README): the dialog
+                // offers Photos as unavailable, and anything else falls to the outcome at the end.
                 break;
             case ExportSectionId.Messages:
                 if (Provider<IMessagesProvider>() is { } messages)
@@ -106,10 +94,6 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 // The table page is written only when no recordings are copied, either because
                 // they were not asked for or because there is no provider.
                 lines.AddRange(await RunRecordsAsync(CategoryId.Voicemail, folder, title, steps, voicemail is null, cancellationToken));
-                if (voicemail is not null)
-                {
-                    lines.AddRange(await Task.Run(() => RecordingsExporter.ExportVoicemailAsync(Session, voicemail, folder, progress, cancellationToken), cancellationToken));
-                }
 
                 return Saved();
             }
@@ -117,10 +101,6 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
             {
                 IVoiceMemosProvider? memos = request.Has(id, "recordings") ? Provider<IVoiceMemosProvider>() : null;
                 lines.AddRange(await RunRecordsAsync(CategoryId.VoiceMemos, folder, title, steps, memos is null, cancellationToken));
-                if (memos is not null)
-                {
-                    lines.AddRange(await Task.Run(() => RecordingsExporter.ExportVoiceMemosAsync(Session, memos, folder, progress, cancellationToken), cancellationToken));
-                }
 
                 return Saved();
             }
@@ -215,11 +195,6 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 return Saved();
             case ExportSectionId.Files:
                 return await ExportFilesAsync(folder, progress, cancellationToken);
-            case ExportSectionId.DataBundle:
-                lines.AddRange(await Task.Run(() => DataBundleExporter.ExportAsync(Session, folder, request.Has(id, ExportOptionKeys.BundlePhotos), progress, cancellationToken), cancellationToken));
-                // The start page is the folder itself, with a trailing slash, not an index.html
-                // inside it.
-                return Saved() with { StartPage = SectionFolder(id) + "/" };
         }
 
         // Reached only when Photos or Messages has no provider, or for an id no case handles.

@@ -1,7 +1,8 @@
 using Claunia.PropertyList;
+using Valdetec.Core.Backups;
 using Valdetec.Core.Devices;
-using Valdetec.Core.Plist;
 using Valdetec.Devices;
+using Valdetec.Infrastructure.Backups;
 
 namespace Valdetec.Tests.Devices;
 
@@ -95,11 +96,8 @@ public sealed class StandInPhoneTests : IDisposable
         Assert.Equal(Path.Combine(_root, "backups", Udid), backup.BackupDirectory);
         Assert.Empty(backup.Problems);
         Assert.Equal((5, 100), (progress[^1].FilesReceived, progress[^1].DevicePercent));
-        // Read back the way a backup's metadata is read: a finished snapshot of this phone.
-        var manifest = BinaryPlistReader.Parse(await File.ReadAllBytesAsync(Path.Combine(backup.BackupDirectory, "Manifest.plist"), timeout.Token));
-        var status = BinaryPlistReader.Parse(await File.ReadAllBytesAsync(Path.Combine(backup.BackupDirectory, "Status.plist"), timeout.Token));
-        Assert.Equal(Udid, manifest.Get("Lockdown").Get("UniqueDeviceID").AsString());
-        Assert.Equal("finished", status.Get("SnapshotState").AsString());
+        var probe = await new BackupLocator().ProbeAsync(backup.BackupDirectory, timeout.Token);
+        Assert.Equal(Udid, Assert.IsType<ProbeResult.Backup>(probe).Descriptor.Device.Udid);
     }
 
     [Fact]
