@@ -30,6 +30,10 @@ public sealed partial class MainWindow : Window
 {
     public MainWindow()
     {
+        // Built before the markup's name scope exists, which completes as the markup loads: these
+        // parts then skip registering their names.
+        _shellContent = BuildShellContent();
+        _settingsSurface = BuildSettingsSurface();
         InitializeComponent();
         DataContextChanged += OnDataContextChanged;
         UpdateRanges();
@@ -187,6 +191,8 @@ public sealed partial class MainWindow : Window
 
     private bool _bound;
     private bool _exitRequested;
+    private readonly Control _shellContent;
+    private readonly Control _settingsSurface;
     private ShellViewModel? _shell;
     private readonly HashSet<Control> _versionCards = [];
 
@@ -200,9 +206,9 @@ public sealed partial class MainWindow : Window
         _shell = shell;
         Dialogs.Template = CreateDialogHostTemplate();
         WelcomeHost.Content = CreateWelcomeView();
-        SessionHost.Content = BuildShellContent();
+        SessionHost.Content = _shellContent;
         LibraryHost.Content = CreateManagedLibraryView();
-        SettingsHost.Content = BuildSettingsSurface();
+        SettingsHost.Content = _settingsSurface;
         SessionNav.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSidebarItem(), true);
         // Support's "copy" goes to this window's clipboard.
         shell.Settings.Support.CopyText = async text =>

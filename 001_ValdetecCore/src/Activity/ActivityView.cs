@@ -39,4 +39,17 @@ public sealed class ActivityView
     /// end throws.
     /// </summary>
     public long CountOf (ActivityKind kind) => _kindCounts[(byte) kind];
+
+    /// <summary>
+    /// The number of entries from <paramref name="position"/> on whose events fall on the same local
+    /// day as the one at <paramref name="position"/>; at least 1 for any position below Count.
+    /// </summary>
+    public int DayRun (int position)
+    {
+        var day = _log.Events[_indices[position]].Day;
+        var end = position + 1;
+        while (end < _indices.Length && _log.Events[_indices[end]].Day == day)
+            end++;
+        return end - position;
+    }
 }

@@ -158,7 +158,9 @@ public sealed class ActivityEngine : IAsyncDisposable
     private async Task<List<IMessengerAdapter>> HeldAppsAsync(CancellationToken cancellationToken)
     {
         List<IMessengerAdapter> held = [];
-        foreach (IMessengerAdapter adapter in _messengers?.Adapters ?? [])
+        // Apple's own Messages are read once, as messages, not again as another app's chats.
+        foreach (IMessengerAdapter adapter in (_messengers?.Adapters ?? []).Where(adapter => adapter.App is not (MessengerAppId.Unknown
+            or MessengerAppId.None or MessengerAppId.AppleMessages or MessengerAppId.Messages or MessengerAppId.IMessage)))
         {
             try
             {

@@ -31,13 +31,19 @@ internal static class BackupGaps
         IReadOnlyDictionary<long, string> cloudNames = await ReadCloudNamesAsync(session, cancellationToken).ConfigureAwait(false);
         List<MissingOriginal> missing = [];
         int withoutName = 0;
+        long inBackup = 0;
         foreach (PhotoAsset asset in assets)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            if (asset.Recovery is not null
-                || (asset.OriginalRelativePath is { } path
-                    && await session.Catalog.FindAsync(Domain, path, cancellationToken).ConfigureAwait(false) is not null))
+            if (asset.Recovery is not null)
             {
+                continue;
+            }
+
+            if (asset.OriginalRelativePath is { } path
+                && await session.Catalog.FindAsync(Domain, path, cancellationToken).ConfigureAwait(false) is not null)
+            {
+                inBackup++;
                 continue;
             }
 
@@ -50,7 +56,7 @@ internal static class BackupGaps
             missing.Add(new MissingOriginal(asset.Id, name, asset.FileName, asset.Taken, null, asset.Kind == AssetKind.Video));
         }
 
-        return new BackupGapsResult(missing, withoutName);
+        return new BackupGapsResult(missing, withoutName, inBackup);
     }
 
     /// <summary>Each asset's iCloud name, by its row in the library; empty when the library records none.</summary>

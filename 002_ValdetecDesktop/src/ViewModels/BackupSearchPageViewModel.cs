@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Valdetec.Core.Errors;
 using Valdetec.Core.Search;
 using Valdetec.Desktop.Services;
 
@@ -195,7 +194,7 @@ public sealed partial class BackupSearchPageViewModel : SessionPageViewModel, ID
 
             group.Apply(result);
         }
-        catch (Exception exception) when (exception is BackupException or IOException or InvalidOperationException)
+        catch (Exception exception) when (exception is not OperationCanceledException)
         {
             if (token.IsCancellationRequested)
             {

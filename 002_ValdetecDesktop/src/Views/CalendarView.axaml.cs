@@ -32,6 +32,7 @@ public sealed partial class CalendarView : UserControl
         AddHandler(Button.ClickEvent, OnCalendarClick, RoutingStrategies.Bubble);
         DataContextChanged += (_, _) => Attach(DataContext as CalendarPageViewModel);
         DataContextChanged += OnDataContextChanged;
+        AttachedToVisualTree += OnAttachedToVisualTree;
         TimeScroll.PropertyChanged += (_, e) =>
         {
             if (e.Property == ScrollViewer.ExtentProperty || e.Property == ScrollViewer.ViewportProperty || e.Property == IsVisibleProperty)

@@ -21,7 +21,7 @@ public sealed partial class RecordsView : UserControl
     // edges and a fixed slot each for the row checkbox and the row action.
     private const double RowEdges = 44;
     private const double SlotWidth = 38;
-    internal const double ColumnGap = 12;
+    public const double ColumnGap = 12;
     private const double SidewaysBarStrip = 14;
     private const double DetailsShare = 0.55;
     private const double DetailsLeastHeight = 220;

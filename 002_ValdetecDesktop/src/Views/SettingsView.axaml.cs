@@ -24,22 +24,22 @@ public sealed partial class SettingsView : UserControl
     /// Recycling is on, so one control tree is reused for different items. Every per-item value
     /// must therefore come from a binding and never be set once in code.
     /// </summary>
-    internal static IDataTemplate ScanFolderItemTemplate { get; } =
+    public static IDataTemplate ScanFolderItemTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildScanFolderItem(), true);
 
     /// <summary>
     /// This shares its builder with the dark panel, and each call returns a new WrapPanel instance.
     /// </summary>
-    internal static ITemplate<Panel?> LightSchemesPanelTemplate { get; } =
+    public static ITemplate<Panel?> LightSchemesPanelTemplate { get; } =
         new FuncTemplate<Panel?>(BuildSchemePanel);
 
-    internal static IDataTemplate LightSchemeTemplate { get; } =
+    public static IDataTemplate LightSchemeTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildSchemePicture("LightScheme"), true);
 
-    internal static ITemplate<Panel?> DarkSchemesPanelTemplate { get; } =
+    public static ITemplate<Panel?> DarkSchemesPanelTemplate { get; } =
         new FuncTemplate<Panel?>(BuildSchemePanel);
 
-    internal static IDataTemplate DarkSchemeTemplate { get; } =
+    public static IDataTemplate DarkSchemeTemplate { get; } =
         new FuncDataTemplate<object>((_, _) => BuildSchemePicture("DarkScheme"), true);
 
     private static Control BuildScanFolderItem()

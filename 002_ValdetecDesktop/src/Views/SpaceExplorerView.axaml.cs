@@ -1,3 +1,5 @@
+using Avalonia;
+using Avalonia.Threading;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
@@ -77,5 +79,14 @@ public sealed partial class SpaceExplorerView : UserControl
         // Focus moves to the map only once a view model is bound.
         if (Model == null) return;
         SpaceMap?.Focus();
+    }
+
+    /// <summary>The folder menu takes the keyboard as it opens, so its items answer the arrow keys.</summary>
+    private void OnMenuAttachedToVisualTree(object? sender, VisualTreeAttachmentEventArgs e)
+    {
+        if (sender is MenuFlyoutPresenter menu)
+        {
+            Dispatcher.UIThread.Post(() => menu.Focus());
+        }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the Netimobiledevice library (see README.md): only what Valdetec calls. Parsing is
-// handed on to the plist-cil package; the nodes model strings, integers, booleans, data and
+// handed on to the plist-cil package; the nodes model strings, integers, booleans and
 // dictionaries, and other values are left out of the dictionaries built here.
 using Claunia.PropertyList;
 
@@ -24,22 +24,11 @@ public sealed class BooleanNode(bool value) : PropertyNode
     public bool Value { get; } = value;
 }
 
-public sealed class DataNode(byte[] value) : PropertyNode
-{
-    public byte[] Value { get; } = value;
-}
-
 public sealed class DictionaryNode : PropertyNode
 {
     private readonly Dictionary<string, PropertyNode> _items = new(StringComparer.Ordinal);
 
-    public PropertyNode this[string key]
-    {
-        get => _items[key];
-        set => _items[key] = value;
-    }
-
-    public IEnumerable<string> Keys => _items.Keys;
+    internal void Add(string key, PropertyNode value) => _items[key] = value;
 
     public bool TryGetValue(string key, out PropertyNode? value) =>
         _items.TryGetValue(key, out value);
@@ -72,14 +61,12 @@ public static class PropertyList
                 return new BooleanNode(flag.ToBool());
             case NSNumber number when number.isInteger():
                 return new IntegerNode(number.ToLong());
-            case NSData data:
-                return new DataNode(data.Bytes);
             case NSDictionary dictionary:
                 var node = new DictionaryNode();
                 foreach (var (key, item) in dictionary)
                 {
                     if (Convert(item) is { } converted)
-                        node[key] = converted;
+                        node.Add(key, converted);
                 }
                 return node;
             default:
