@@ -38,7 +38,7 @@ namespace Valdetec.Desktop.Views
                 FontSize = 15,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            icon.Bind(SymbolIcon.SymbolProperty, new Binding("Symbol"));
+            icon.Bind(SymbolIcon.SymbolProperty, new Binding("IconSymbol"));
             // Bound to the resource observable rather than set once, so the brush follows theme
             // changes as DynamicResource does in the XAML row.
             icon.Bind(TemplatedControl.ForegroundProperty, icon.GetResourceObservable("TextSecondary"));
@@ -52,8 +52,8 @@ namespace Valdetec.Desktop.Views
             // The name sits in the star column, so it takes the remaining width and trims while
             // the icon keeps its size.
             Grid.SetColumn(name, 1);
-            name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
-            name.Bind(ToolTip.TipProperty, new Binding("DisplayName"));
+            name.Bind(TextBlock.TextProperty, new Binding("Name"));
+            name.Bind(ToolTip.TipProperty, new Binding("Name"));
             grid.Children.Add(name);
 
             return grid;

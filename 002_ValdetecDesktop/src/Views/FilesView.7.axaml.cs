@@ -31,9 +31,9 @@ public sealed partial class FilesView : UserControl
         status.Classes.Add("block");
         // Each flag toggles its own class independently. When none is true the badge keeps only
         // the base pill styling.
-        status.BindClass("success", new Binding("StatusIsSuccess"), null);
-        status.BindClass("danger", new Binding("StatusIsDanger"), null);
-        status.BindClass("warning", new Binding("StatusIsWarning"), null);
+        status.BindClass("success", new Binding("ContentIsRecoverable"), null);
+        status.BindClass("danger", new Binding("ContentIsLost"), null);
+        status.BindClass("warning", new Binding("ContentNeedsAttention"), null);
         details.Children.Add(status);
 
         var statusGrid = new Grid
@@ -45,7 +45,7 @@ public sealed partial class FilesView : UserControl
 
         var statusIcon = new SymbolIcon { IconVariant = IconVariant.Regular, FontSize = 14 };
         statusIcon.Classes.Add("glyph");
-        statusIcon.Bind(SymbolIcon.SymbolProperty, new Binding("StatusSymbol"));
+        statusIcon.Bind(SymbolIcon.SymbolProperty, new Binding("ContentSymbol"));
         statusGrid.Children.Add(statusIcon);
 
         var statusText = new TextBlock
@@ -56,7 +56,7 @@ public sealed partial class FilesView : UserControl
         // The icon keeps the default column 0, the Auto column. The text takes the remaining width
         // and wraps there.
         Grid.SetColumn(statusText, 1);
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("ContentStatus"));
         statusGrid.Children.Add(statusText);
 
         // There is one row per fact: Type, Size, Modified and Domain. Adding a fact needs another
@@ -111,7 +111,7 @@ public sealed partial class FilesView : UserControl
         var pathValue = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
         pathValue.Classes.Add("value");
         pathValue.Classes.Add("mono");
-        pathValue.Bind(TextBlock.TextProperty, new Binding("Path") { Converter = PathText.Wrapping });
+        pathValue.Bind(TextBlock.TextProperty, new Binding("RelativePath") { Converter = PathText.Wrapping });
         pathSection.Children.Add(pathValue);
         details.Children.Add(pathSection);
 
@@ -120,7 +120,7 @@ public sealed partial class FilesView : UserControl
         var idValue = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
         idValue.Classes.Add("value");
         idValue.Classes.Add("mono");
-        idValue.Bind(TextBlock.TextProperty, new Binding("FileId"));
+        idValue.Bind(TextBlock.TextProperty, new Binding("FileIdText"));
         idSection.Children.Add(idValue);
         details.Children.Add(idSection);
 
@@ -129,7 +129,7 @@ public sealed partial class FilesView : UserControl
         var permissionsValue = new TextBlock();
         permissionsValue.Classes.Add("value");
         permissionsValue.Classes.Add("mono");
-        permissionsValue.Bind(TextBlock.TextProperty, new Binding("Permissions"));
+        permissionsValue.Bind(TextBlock.TextProperty, new Binding("ModeText"));
         permissionsSection.Children.Add(permissionsValue);
         details.Children.Add(permissionsSection);
 
@@ -142,14 +142,14 @@ public sealed partial class FilesView : UserControl
             FontSize = 14,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        encryptionIcon.Bind(SymbolIcon.SymbolProperty, new Binding("EncryptionSymbol"));
+        encryptionIcon.Bind(SymbolIcon.SymbolProperty, new Binding("ProtectionSymbol"));
         // This follows the TextSecondary resource as an observable, so the icon colour updates
         // when that resource changes, such as on a theme switch.
         encryptionIcon.Bind(TemplatedControl.ForegroundProperty, encryptionIcon.GetResourceObservable("TextSecondary"));
         encryptionRow.Children.Add(encryptionIcon);
         var encryptionText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         encryptionText.Classes.Add("value");
-        encryptionText.Bind(TextBlock.TextProperty, new Binding("EncryptionText"));
+        encryptionText.Bind(TextBlock.TextProperty, new Binding("ProtectionText"));
         encryptionRow.Children.Add(encryptionText);
         encryptionSection.Children.Add(encryptionRow);
         details.Children.Add(encryptionSection);
@@ -157,13 +157,13 @@ public sealed partial class FilesView : UserControl
         var storedSection = new StackPanel { Spacing = 4 };
         // The whole section, label included, is hidden while StoredPath is null. It shows only
         // when a stored location is known.
-        storedSection.Bind(Visual.IsVisibleProperty, new Binding("StoredPath") { Converter = ObjectConverters.IsNotNull });
+        storedSection.Bind(Visual.IsVisibleProperty, new Binding("BlobPath") { Converter = ObjectConverters.IsNotNull });
         storedSection.Children.Add(Label("Stored at"));
         var storedValue = new SelectableTextBlock { FontSize = 11, TextWrapping = TextWrapping.Wrap };
         storedValue.Classes.Add("value");
         storedValue.Classes.Add("mono");
         // This uses the same converter as Path, so both paths are displayed the same way.
-        storedValue.Bind(TextBlock.TextProperty, new Binding("StoredPath") { Converter = PathText.Wrapping });
+        storedValue.Bind(TextBlock.TextProperty, new Binding("BlobPath") { Converter = PathText.Wrapping });
         storedSection.Children.Add(storedValue);
         details.Children.Add(storedSection);
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
@@ -29,6 +30,17 @@ namespace Valdetec.Desktop.Views
             // Tunnelling lets Enter reach this handler before the table's own key handling can
             // consume it.
             FileTable?.AddHandler(InputElement.KeyDownEvent, OnTableKeyDown, RoutingStrategies.Tunnel);
+            // The cell, header and details templates are built in code (FilesView.3, .5 and .7).
+            if (FileTable is TableView table)
+            {
+                foreach (var column in table.Columns.Where(column => column.HeaderTemplate is not null))
+                {
+                    column.HeaderTemplate = SortHeaderTemplate;
+                }
+                table.Columns[0].CellTemplate = EntryRowTemplate;
+                table.Columns[1].CellTemplate = EncryptedBadgeTemplate;
+            }
+            DetailsHost.ContentTemplate = new FuncDataTemplate<FileDetailsViewModel>((_, _) => BuildFileDetails());
         }
 
         public void FocusSearch()

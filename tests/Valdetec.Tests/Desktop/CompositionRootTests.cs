@@ -1,0 +1,44 @@
+using Avalonia.Headless;
+using Microsoft.Extensions.DependencyInjection;
+using Valdetec.Desktop;
+using Valdetec.Desktop.Demo;
+using Valdetec.Desktop.Services;
+using Valdetec.Desktop.ViewModels;
+using Valdetec.Infrastructure.Storage;
+
+namespace Valdetec.Tests.Desktop;
+
+public sealed class CompositionRootTests
+{
+    /// <summary>The shell comes out of App's services as the start builds them, its dialogs and pickers the window's.</summary>
+    [Fact]
+    public async Task TheCompositionRootResolvesTheShell()
+    {
+        using var session = HeadlessUnitTestSession.StartNew(typeof(App));
+        var root = Directory.CreateTempSubdirectory("valdetec-root-");
+        try
+        {
+            await session.Dispatch(() =>
+            {
+                var paths = new AppDataPaths(root.FullName);
+                paths.EnsureCreated();
+                var settings = SettingsStore.Load(paths.SettingsFile);
+                var window = new MainWindow();
+                using var services = App.BuildServices(paths, settings, window);
+
+                var shell = services.GetRequiredService<ShellViewModel>();
+
+                Assert.Same(window.Dialogs, services.GetRequiredService<IDialogHost>());
+                Assert.Same(shell, services.GetRequiredService<ShellViewModel>());
+                Assert.NotNull(shell.Welcome);
+                // The demo gives the shell no iCloud source and no update checks.
+                Assert.Equal(DemoEdition.FetchesFromICloud, shell.ICloudFetch is not null);
+                Assert.IsType<DisabledUpdateService>(services.GetRequiredService<IUpdateService>());
+            }, CancellationToken.None);
+        }
+        finally
+        {
+            root.Delete(recursive: true);
+        }
+    }
+}

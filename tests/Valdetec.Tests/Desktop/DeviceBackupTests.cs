@@ -1,0 +1,113 @@
+using Claunia.PropertyList;
+using Valdetec.Core.Backups;
+using Valdetec.Core.Devices;
+using Valdetec.Desktop.Demo;
+using Valdetec.Desktop.Services;
+using Valdetec.Desktop.ViewModels;
+using Valdetec.Devices;
+using Valdetec.Infrastructure.Backups;
+using Valdetec.Infrastructure.Index;
+using Valdetec.Infrastructure.Secrets;
+using Valdetec.Infrastructure.Sessions;
+using Valdetec.Infrastructure.Storage;
+
+namespace Valdetec.Tests.Desktop;
+
+/// <summary>
+/// "Back up this iPhone" through the shell with the stand-in phone (issue 14, job 3). The phone is named by a
+/// setting of the whole process, so these run in the stand-in phone's collection, one at a time.
+/// </summary>
+[Collection("StandInPhoneTests")]
+public sealed class DeviceBackupTests : IDisposable
+{
+    private const string Udid = "00008110-000A1B2C3D4E5F60";
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-device-backup-").FullName;
+
+    public DeviceBackupTests()
+    {
+        var phone = Path.Combine(_root, "phone");
+        Directory.CreateDirectory(Path.Combine(phone, "3d"));
+        File.WriteAllText(Path.Combine(phone, "Info.plist"), new NSDictionary
+        {
+            { "Device Name", "Test iPhone" }, { "Unique Identifier", Udid }, { "Target Identifier", Udid },
+            { "Product Type", "iPhone14,2" }, { "Product Version", "17.5.1" }, { "Build Version", "21F90" },
+        }.ToXmlPropertyList());
+        File.WriteAllBytes(Path.Combine(phone, "Manifest.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
+        {
+            { "IsEncrypted", false }, { "Version", "10.0" }, { "Date", DateTime.UtcNow },
+            { "Lockdown", new NSDictionary { { "DeviceName", "Test iPhone" }, { "UniqueDeviceID", Udid }, { "SerialNumber", "F2LXK0AAAAAA" } } },
+        }));
+        File.WriteAllBytes(Path.Combine(phone, "Status.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
+        {
+            { "SnapshotState", "finished" }, { "IsFullBackup", false }, { "Version", "3.3" }, { "Date", DateTime.UtcNow },
+        }));
+        File.WriteAllBytes(Path.Combine(phone, "Manifest.db"), [1, 2, 3]);
+        File.WriteAllBytes(Path.Combine(phone, "3d", "3d0d7e5fb2ce288813306e4d4636395e047a3d28"), new byte[4096]);
+        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", phone);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", null);
+        try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
+
+    private sealed class NoUsbmuxd : IUsbmuxdProbe
+    {
+        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(new UsbmuxdStatus(true, "Listening"));
+    }
+
+    /// <summary>Presses Start in the destination dialog; any other dialog is declined.</summary>
+    private sealed class StartingDialogs : IDialogHost
+    {
+        public Task<TResult> ShowAsync<TResult>(DialogViewModelBase<TResult> dialog)
+        {
+            if (dialog is BackupDestinationDialogViewModel destination)
+            {
+                destination.StartCommand.Execute(null);
+            }
+            else
+            {
+                dialog.Dismiss();
+            }
+            return dialog.Completion;
+        }
+    }
+
+    [Fact]
+    public async Task A_trusted_phone_is_backed_up_into_the_destination_and_the_welcome_page_lists_the_backup()
+    {
+        var paths = new AppDataPaths(Path.Combine(_root, "data"));
+        paths.EnsureCreated();
+        var settings = SettingsStore.Load(paths.SettingsFile);
+        var destination = Path.Combine(_root, "destination");
+        settings.BackupDestination = destination;
+        var operations = new OperationTracker();
+        var shell = new ShellViewModel(new BackupLocator(),
+            DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),
+            PasswordStore.Create(paths), new NoUsbmuxd(), operations, new StartingDialogs(), settings,
+            () => Task.FromResult<string?>(null), _ => Task.CompletedTask,
+            new UsbmuxDeviceMonitor(), new UsbmuxDeviceConnector(Path.Combine(_root, "pairing")));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));
+
+        await shell.Devices!.StartAsync(timeout.Token);
+        var device = Assert.Single(shell.Devices.Devices);
+        if (!device.IsReady)
+        {
+            await device.TrustCommand.ExecuteAsync(null);
+        }
+        Assert.True(device.IsReady);
+
+        await device.BackUpCommand.ExecuteAsync(null);
+
+        var backup = Assert.Single(operations.Operations);
+        Assert.Equal(OperationState.Completed, backup.State);
+        var folder = Path.Combine(destination, Udid);
+        Assert.IsType<ProbeResult.Backup>(await new BackupLocator().ProbeAsync(folder, timeout.Token));
+        Assert.Contains(shell.Welcome.Backups, row => row.FolderText == folder);
+        Assert.NotNull(settings.DeviceRecord(Udid).LastSuccessfulBackup);
+        shell.Devices.Stop();
+        await shell.DisposeAsync();
+    }
+}

@@ -1,0 +1,78 @@
+using FluentIcons.Common;
+using Valdetec.Desktop.ViewModels;
+
+namespace Valdetec.Tests.Desktop;
+
+/// <summary>The records table every record page (calls, voicemail, notes, browsers, deleted items) is built on.</summary>
+public sealed class RecordsPageTests
+{
+    private static readonly DateTimeOffset Day = new(2026, 5, 1, 12, 0, 0, TimeSpan.Zero);
+
+    private static RecordsPageViewModel Page(params (string Who, string Direction, int DaysAgo)[] calls)
+    {
+        return new RecordsPageViewModel(
+            label: "Calls",
+            singular: "call",
+            title: "Calls",
+            columns:
+            [
+                new("When", 150, numeric: true, sortable: true, RecordsSortKey.Date(index => Day.AddDays(-calls[index].DaysAgo))),
+                new("Name", 160),
+                new("Direction", 90),
+            ],
+            provider: null,
+            item: new SessionNavItemViewModel("Calls", Symbol.Call),
+            services: null,
+            loader: _ => Task.FromResult<IReadOnlyList<IReadOnlyList<string>>>(
+                calls.Select(call => (IReadOnlyList<string>)[$"{call.DaysAgo} days ago", call.Who, call.Direction]).ToList()),
+            lists:
+            [
+                new RecordsFilterOption("All", chip: null, isDefault: true),
+                new RecordsFilterOption("Missed", chip: "Missed"),
+            ],
+            filterColumn: 2,
+            defaultSortSortable: index => Day.AddDays(-calls[index].DaysAgo));
+    }
+
+    [Fact]
+    public async Task Rows_come_newest_first_and_a_list_chip_and_a_search_narrow_them()
+    {
+        var page = Page(("Ann", "Incoming", 5), ("Bob", "Missed", 1), ("Cy", "Missed", 9));
+        await page.EnsureLoadedAsync();
+
+        Assert.Equal(["Bob", "Ann", "Cy"], page.Rows.Select(row => row.Cells[1].Text));
+
+        page.ToggleFilterCommand.Execute(page.Lists[1]);
+        Assert.Equal(["Bob", "Cy"], page.Rows.Select(row => row.Cells[1].Text));
+        Assert.Equal("2 of 3 calls", page.CountText);
+
+        page.SearchTerm = "cy";
+        Assert.Equal(["Cy"], page.Rows.Select(row => row.Cells[1].Text));
+
+        page.SearchTerm = "nobody";
+        Assert.True(page.ShowEmpty);
+        Assert.Equal("No call matches.", page.EmptyText);
+    }
+
+    [Fact]
+    public async Task A_date_column_sorts_newest_first_then_oldest_then_back_to_the_page_order()
+    {
+        var page = Page(("Ann", "Incoming", 5), ("Bob", "Missed", 1), ("Cy", "Missed", 9));
+        await page.EnsureLoadedAsync();
+        var when = page.Columns[0];
+
+        page.SortColumnCommand.Execute(when);
+        Assert.Equal(["Bob", "Ann", "Cy"], page.Rows.Select(row => row.Cells[1].Text));
+        page.SortColumnCommand.Execute(when);
+        Assert.Equal(["Cy", "Ann", "Bob"], page.Rows.Select(row => row.Cells[1].Text));
+        page.SortColumnCommand.Execute(when);
+        Assert.False(when.IsSorted);
+    }
+
+    [Fact]
+    public void A_note_body_that_repeats_the_title_is_split_at_the_title()
+    {
+        Assert.Equal(("Shopping", "\nmilk"), RecordsPageViewModel.SplitBody("Shopping", "Shopping\nmilk"));
+        Assert.Equal((string.Empty, "Shopping list\nmilk"), RecordsPageViewModel.SplitBody("Shop", "Shopping list\nmilk"));
+    }
+}
