@@ -5,45 +5,44 @@ using System.Text;
 namespace Valdetec.Desktop;
 
 /// <summary>
-/// One window per data folder: the first start holds a named mutex and listens on a named pipe;
-/// a later start finds the mutex taken, knocks on the pipe so the first window comes forward,
-/// and ends.
+/// One window per data folder: the first start holds a lock file open and listens on a named
+/// pipe; a later start finds the file held, knocks on the pipe so the first window comes forward,
+/// and ends. The lock goes with the process, however it ends.
 /// </summary>
 internal sealed class SingleInstance : IDisposable
 {
     private static readonly TimeSpan SignalTimeout = TimeSpan.FromSeconds(2);
 
-    private readonly Mutex _mutex;
+    private readonly FileStream? _lock;
     private readonly string _pipeName;
     private readonly CancellationTokenSource _stop = new();
 
-    private SingleInstance(Mutex mutex, string pipeName, bool isPrimary)
+    private SingleInstance(FileStream? held, string pipeName)
     {
-        _mutex = mutex;
+        _lock = held;
         _pipeName = pipeName;
-        IsPrimary = isPrimary;
     }
 
     /// <summary>True for the first start on this data folder.</summary>
-    public bool IsPrimary { get; }
+    public bool IsPrimary => _lock is not null;
 
     /// <summary>Takes the instance for the data folder, or finds it taken. A null folder is the default one.</summary>
     public static SingleInstance Acquire(string? dataRoot)
     {
         var key = Path.GetFullPath(dataRoot ?? "default") + "|" + Environment.UserName;
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..16];
-        var mutex = new Mutex(false, "Local\\Valdetec.Instance." + hash);
-        bool primary;
+        FileStream? held;
         try
         {
-            primary = mutex.WaitOne(0);
+            held = new FileStream(Path.Combine(Path.GetTempPath(), "Valdetec.Instance." + hash + ".lock"),
+                FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         }
-        catch (AbandonedMutexException)
+        catch (IOException)
         {
-            // The earlier holder ended without releasing it: this start is the first now.
-            primary = true;
+            // Another start holds it.
+            held = null;
         }
-        return new SingleInstance(mutex, "Valdetec.Instance." + hash, primary);
+        return new SingleInstance(held, "Valdetec.Instance." + hash);
     }
 
     /// <summary>Asks the first start to come forward. A first start that does not answer in time is left alone.</summary>
@@ -97,10 +96,6 @@ internal sealed class SingleInstance : IDisposable
     {
         _stop.Cancel();
         _stop.Dispose();
-        if (IsPrimary)
-        {
-            _mutex.ReleaseMutex();
-        }
-        _mutex.Dispose();
+        _lock?.Dispose();
     }
 }

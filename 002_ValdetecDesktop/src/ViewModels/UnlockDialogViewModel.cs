@@ -251,14 +251,14 @@ public sealed partial class UnlockDialogViewModel : DialogViewModelBase<UnlockOu
         try
         {
             OpenResult opened = await _sessions.OpenProgressivelyAsync(
-                Descriptor, Password, new Progress<OpenProgress>(OnPhase), cancellationToken).ConfigureAwait(false);
+                Descriptor, Password, new Progress<OpenProgress>(OnPhase), cancellationToken).ConfigureAwait(true);
             switch (opened)
             {
                 case OpenResult.Opened unlocked:
                     // When Remember is off, nothing is stored and stored stays true, so the
                     // outcome never reports a storage failure.
                     bool stored = !Remember
-                        || await _passwords.TryStoreAsync(_passwordKey, Password, CancellationToken.None).ConfigureAwait(false);
+                        || await _passwords.TryStoreAsync(_passwordKey, Password, CancellationToken.None).ConfigureAwait(true);
                     // Cleared only after TryStoreAsync, which still reads Password.
                     Password = string.Empty;
                     Close(new UnlockOutcome(unlocked.Session, Remember && stored, PasswordJustSaved: Remember && stored, RememberedKey: _passwordKey));

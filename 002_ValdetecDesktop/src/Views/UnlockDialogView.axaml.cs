@@ -11,7 +11,7 @@ public sealed partial class UnlockDialogView : UserControl
         InitializeComponent();
 
         // Land the caret straight in the box so a user can start typing immediately.
-        AttachedToVisualTree += (_, _) => PasswordBox?.Focus();
+        Loaded += (_, _) => PasswordBox?.Focus();
     }
 
     protected override void OnKeyDown(KeyEventArgs e)

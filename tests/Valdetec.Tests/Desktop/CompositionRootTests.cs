@@ -24,7 +24,7 @@ public sealed class CompositionRootTests
                 paths.EnsureCreated();
                 var settings = SettingsStore.Load(paths.SettingsFile);
                 var window = new MainWindow();
-                using var services = App.BuildServices(paths, settings, window);
+                var services = App.BuildServices(paths, settings, window);
 
                 var shell = services.GetRequiredService<ShellViewModel>();
 
@@ -34,6 +34,8 @@ public sealed class CompositionRootTests
                 // The demo gives the shell no iCloud source and no update checks.
                 Assert.Equal(DemoEdition.FetchesFromICloud, shell.ICloudFetch is not null);
                 Assert.IsType<DisabledUpdateService>(services.GetRequiredService<IUpdateService>());
+                // The shell disposes only asynchronously; the App's teardown path does so within its budget.
+                Assert.True(App.TryDisposeServiceProvider(services, TimeSpan.FromSeconds(10)));
             }, CancellationToken.None);
         }
         finally

@@ -1,4 +1,6 @@
 using FluentIcons.Common;
+using Valdetec.Desktop.Demo;
+using Valdetec.Desktop.Services;
 using Valdetec.Desktop.ViewModels;
 
 namespace Valdetec.Tests.Desktop;
@@ -8,7 +10,9 @@ public sealed class RecordsPageTests
 {
     private static readonly DateTimeOffset Day = new(2026, 5, 1, 12, 0, 0, TimeSpan.Zero);
 
-    private static RecordsPageViewModel Page(params (string Who, string Direction, int DaysAgo)[] calls)
+    private static RecordsPageViewModel Page(params (string Who, string Direction, int DaysAgo)[] calls) => Page(null, calls);
+
+    private static RecordsPageViewModel Page(SessionServices? services, params (string Who, string Direction, int DaysAgo)[] calls)
     {
         return new RecordsPageViewModel(
             label: "Calls",
@@ -22,7 +26,7 @@ public sealed class RecordsPageTests
             ],
             provider: null,
             item: new SessionNavItemViewModel("Calls", Symbol.Call),
-            services: null,
+            services: services,
             loader: _ => Task.FromResult<IReadOnlyList<IReadOnlyList<string>>>(
                 calls.Select(call => (IReadOnlyList<string>)[$"{call.DaysAgo} days ago", call.Who, call.Direction]).ToList()),
             lists:
@@ -74,5 +78,33 @@ public sealed class RecordsPageTests
     {
         Assert.Equal(("Shopping", "\nmilk"), RecordsPageViewModel.SplitBody("Shopping", "Shopping\nmilk"));
         Assert.Equal((string.Empty, "Shopping list\nmilk"), RecordsPageViewModel.SplitBody("Shop", "Shopping list\nmilk"));
+    }
+
+    [Fact]
+    public async Task The_demo_cuts_a_saved_table_to_ten_rows_and_marks_them()
+    {
+        var folder = Directory.CreateTempSubdirectory("valdetec-records-").FullName;
+        try
+        {
+            var path = Path.Combine(folder, "Calls.csv");
+            var services = DemoEdition.Restrict(new SessionServices(new OperationTracker(),
+                () => Task.FromResult<string?>(folder), (_, _) => { }, _ => Task.CompletedTask)
+            {
+                PickSaveFile = _ => Task.FromResult<string?>(path),
+            });
+            var page = Page(services, [.. Enumerable.Range(1, 12).Select(day => ($"Caller {day}", "Incoming", day))]);
+            await page.EnsureLoadedAsync();
+
+            await page.ExportCsvCommand.ExecuteAsync(null);
+
+            var lines = File.ReadAllLines(path);
+            Assert.Equal(11, lines.Length);
+            Assert.Contains("Caller 1", lines[1]);
+            Assert.NotEqual("When,Name,Direction", lines[0].TrimStart('\uFEFF'));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
     }
 }
