@@ -141,15 +141,21 @@ public sealed partial class App : Application, IDisposable
             ? null
             : "Startup could not check private library workspaces left by a previous session. New workspaces still stay out of the backup folder.";
         // Posted rather than awaited, so the shell initializes after framework start-up finishes.
-        Dispatcher.UIThread.Post(() => InitializeShellAsync(shell, libraryUnavailableNotice));
+        var args = (ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.Args;
+        Dispatcher.UIThread.Post(() => InitializeShellAsync(shell, libraryUnavailableNotice, args));
 
         base.OnFrameworkInitializationCompleted();
         StartupTimeline.Mark("framework-complete");
     }
 
-    private static async Task InitializeShellAsync(ShellViewModel shell, string? libraryUnavailableNotice)
+    private static async Task InitializeShellAsync(ShellViewModel shell, string? libraryUnavailableNotice, string[]? args)
     {
         await shell.InitializeAsync();
+        // A backup folder named on the command line is opened once the shell is ready.
+        if (args?.FirstOrDefault(arg => !arg.StartsWith("--", StringComparison.Ordinal)) is { } folder)
+        {
+            await shell.OpenPathAsync(Path.GetFullPath(folder));
+        }
         // A toast set during InitializeAsync takes precedence; the notice never replaces it.
         if (libraryUnavailableNotice is not null && shell.Toast is null)
         {

@@ -208,6 +208,7 @@ public sealed partial class MainWindow : Window
         WelcomeHost.Content = CreateWelcomeView();
         SessionHost.Content = _shellContent;
         LibraryHost.Content = CreateManagedLibraryView();
+        DeviceHost.Content = CreateDeviceView();
         SettingsHost.Content = _settingsSurface;
         SessionNav.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSidebarItem(), true);
         // Support's "copy" goes to this window's clipboard.

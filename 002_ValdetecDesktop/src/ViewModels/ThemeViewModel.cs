@@ -100,8 +100,8 @@ public sealed partial class ThemeViewModel : ViewModelBase
 
     private void ApplySchemes()
     {
-        // Without a running Application nothing is applied, but ChooseScheme still saves.
-        if (Avalonia.Application.Current is { } app)
+        // Without a running Application on this thread nothing is applied, but ChooseScheme still saves.
+        if (Avalonia.Application.Current is { } app && app.CheckAccess())
         {
             ColorSchemes.Apply(app, SelectedLight.Scheme, SelectedDark.Scheme);
         }
@@ -109,7 +109,7 @@ public sealed partial class ThemeViewModel : ViewModelBase
 
     private static void Apply(ThemeChoice choice)
     {
-        if (Avalonia.Application.Current is { } app)
+        if (Avalonia.Application.Current is { } app && app.CheckAccess())
         {
             // System maps to Default, which leaves the variant to follow the OS.
             app.RequestedThemeVariant = choice switch

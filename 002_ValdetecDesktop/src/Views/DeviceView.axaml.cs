@@ -39,7 +39,7 @@ public sealed partial class DeviceView : UserControl
         homeButton.Classes.Add("quiet");
         // Comes from the shell because navigation belongs to the window, not to the device bound
         // here.
-        homeButton.Bind(Button.CommandProperty, FromShell("Navigator.GoHomeCommand"));
+        homeButton.Bind(Button.CommandProperty, FromShell("Devices.DeselectCommand"));
         homeButton.Content = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -56,7 +56,7 @@ public sealed partial class DeviceView : UserControl
         var header = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 16 };
         var avatar = new Border { Width = 64, Height = 64, CornerRadius = new CornerRadius(16) };
         // Avatar colours come from the device's Tone, so each state can tint the tile.
-        avatar.Bind(Border.BackgroundProperty, new Binding("Tone.Background"));
+        avatar.Bind(Border.BackgroundProperty, new Binding("Tint.Fill"));
         var avatarIcon = new SymbolIcon
         {
             Symbol = Symbol.Phone,
@@ -65,7 +65,7 @@ public sealed partial class DeviceView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             VerticalAlignment = VerticalAlignment.Center,
         };
-        avatarIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("Tone.Foreground"));
+        avatarIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("Tint.Glyph"));
         avatar.Child = avatarIcon;
         header.Children.Add(avatar);
 
@@ -74,13 +74,13 @@ public sealed partial class DeviceView : UserControl
         Grid.SetColumn(headerText, 1);
         var title = new TextBlock { TextWrapping = TextWrapping.Wrap };
         title.Classes.Add("display");
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
         headerText.Children.Add(title);
 
         var statusRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         var subtitle = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
         subtitle.Classes.Add("muted");
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("ModelLine"));
         statusRow.Children.Add(subtitle);
 
         var pill = new Border { VerticalAlignment = VerticalAlignment.Center };
@@ -91,9 +91,9 @@ public sealed partial class DeviceView : UserControl
         pill.BindClass("warning", new Binding("NeedsAttention"), null!);
         var statusIcon = new SymbolIcon { IconVariant = IconVariant.Regular, FontSize = 13 };
         statusIcon.Classes.Add("glyph");
-        statusIcon.Bind(SymbolIcon.SymbolProperty, new Binding("StatusSymbol"));
+        statusIcon.Bind(SymbolIcon.SymbolProperty, new Binding("StateSymbol"));
         var statusText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StateText"));
         pill.Child = new StackPanel
         {
             Orientation = Orientation.Horizontal,
@@ -111,12 +111,12 @@ public sealed partial class DeviceView : UserControl
         errorBanner.Classes.Add("danger");
         // IsNotNull hides the banner only for null. An empty string still shows an empty red
         // banner.
-        errorBanner.Bind(Visual.IsVisibleProperty, new Binding("ErrorMessage") { Converter = ObjectConverters.IsNotNull });
+        errorBanner.Bind(Visual.IsVisibleProperty, new Binding("Problem") { Converter = ObjectConverters.IsNotNull });
         var errorGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 10 };
         errorGrid.Children.Add(new SymbolIcon { Symbol = Symbol.ErrorCircle, IconVariant = IconVariant.Regular, FontSize = 16, VerticalAlignment = VerticalAlignment.Top });
         var errorText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(errorText, 1);
-        errorText.Bind(TextBlock.TextProperty, new Binding("ErrorMessage"));
+        errorText.Bind(TextBlock.TextProperty, new Binding("Problem"));
         errorGrid.Children.Add(errorText);
         errorBanner.Child = errorGrid;
         root.Children.Add(errorBanner);
@@ -136,7 +136,7 @@ public sealed partial class DeviceView : UserControl
         backupTitle.Classes.Add("h2");
         // StringFormat wraps the name. A DisplayName of "Work iPhone" reads "Backing up Work
         // iPhone".
-        backupTitle.Bind(TextBlock.TextProperty, new Binding("DisplayName") { StringFormat = "Backing up {0}" });
+        backupTitle.Bind(TextBlock.TextProperty, new Binding("Name") { StringFormat = "Backing up {0}" });
         backupBody.Children.Add(backupTitle);
 
         var backupSummary = new TextBlock { TextWrapping = TextWrapping.Wrap };
@@ -156,14 +156,14 @@ public sealed partial class DeviceView : UserControl
         progressPanel.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
             Converter = BoolConverters.And,
-            Bindings = { new Binding("ShowsProgress"), shellProgressHidden },
+            Bindings = { new Binding("HasOperation"), shellProgressHidden },
         });
         // Maximum 1 means Operation.Progress is a fraction. For example, 0.42 fills 42% of the
         // bar. MinWidth 0 lets the bar shrink with the card in narrow windows.
         var progressBar = new ProgressBar { Height = 4, MinWidth = 0, Maximum = 1 };
         // With no Operation, the bar falls back to indeterminate instead of showing a fixed 0.
         progressBar.Bind(ProgressBar.IsIndeterminateProperty, new Binding("Operation.IsIndeterminate") { FallbackValue = "True" });
-        progressBar.Bind(RangeBase.ValueProperty, new Binding("Operation.Progress") { FallbackValue = "0" });
+        progressBar.Bind(RangeBase.ValueProperty, new Binding("Operation.Fraction") { FallbackValue = "0" });
         progressPanel.Children.Add(progressBar);
 
         var progressText = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 12 };
@@ -175,7 +175,7 @@ public sealed partial class DeviceView : UserControl
         var currentItemText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(currentItemText, 1);
         currentItemText.Classes.Add("caption");
-        currentItemText.Bind(TextBlock.TextProperty, new Binding("Operation.CurrentItem") { FallbackValue = "" });
+        currentItemText.Bind(TextBlock.TextProperty, new Binding("Operation.Detail") { FallbackValue = "" });
         progressText.Children.Add(currentItemText);
         progressPanel.Children.Add(progressText);
         backupBody.Children.Add(progressPanel);
@@ -183,7 +183,7 @@ public sealed partial class DeviceView : UserControl
         var stopBackupButton = new Button { HorizontalAlignment = HorizontalAlignment.Left, Content = "Stop backup" };
         // This button, Stop waiting and Stop restore all invoke the same Operation.StopCommand.
         // The null fallback leaves the button without a command when no Operation exists.
-        stopBackupButton.Bind(Button.CommandProperty, new Binding("Operation.StopCommand") { FallbackValue = null });
+        stopBackupButton.Bind(Button.CommandProperty, new Binding("Operation.CancelCommand") { FallbackValue = null });
         // Hidden unless the operation reports it can stop, and also hidden when there is no
         // Operation at all.
         stopBackupButton.Bind(Visual.IsVisibleProperty, new Binding("Operation.CanStop") { FallbackValue = "False" });
@@ -196,7 +196,7 @@ public sealed partial class DeviceView : UserControl
         // Waiting for the phone to be plugged back in
         var reconnectCard = new Border();
         reconnectCard.Classes.Add("card");
-        reconnectCard.Bind(Visual.IsVisibleProperty, new Binding("IsWaitingForReconnect"));
+        reconnectCard.Bind(Visual.IsVisibleProperty, new Binding("IsWaitingToReconnect"));
         var reconnectGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 14 };
         var reconnectTile = new Border { Child = new SymbolIcon { Symbol = Symbol.PlugDisconnected } };
         reconnectTile.Classes.Add("dialogTile");
@@ -207,16 +207,16 @@ public sealed partial class DeviceView : UserControl
         Grid.SetColumn(reconnectBody, 1);
         var reconnectTitle = new TextBlock { TextWrapping = TextWrapping.Wrap };
         reconnectTitle.Classes.Add("h2");
-        reconnectTitle.Bind(TextBlock.TextProperty, new Binding("DisplayName") { StringFormat = "Plug {0} back in" });
+        reconnectTitle.Bind(TextBlock.TextProperty, new Binding("Name") { StringFormat = "Plug {0} back in" });
         reconnectBody.Children.Add(reconnectTitle);
         var reconnectMessage = new TextBlock { TextWrapping = TextWrapping.Wrap };
         reconnectMessage.Classes.Add("muted");
-        reconnectMessage.Bind(TextBlock.TextProperty, new Binding("ReconnectMessage"));
+        reconnectMessage.Bind(TextBlock.TextProperty, new Binding("ReconnectText"));
         reconnectBody.Children.Add(reconnectMessage);
         var stopWaitingButton = new Button { HorizontalAlignment = HorizontalAlignment.Left, Content = "Stop waiting" };
         // Unlike the other two stop buttons, this one is not gated by CanStop. It stays visible
         // whenever the reconnect card is.
-        stopWaitingButton.Bind(Button.CommandProperty, new Binding("Operation.StopCommand") { FallbackValue = null });
+        stopWaitingButton.Bind(Button.CommandProperty, new Binding("Operation.CancelCommand") { FallbackValue = null });
         reconnectBody.Children.Add(stopWaitingButton);
         reconnectGrid.Children.Add(reconnectBody);
         reconnectCard.Child = reconnectGrid;
@@ -252,15 +252,15 @@ public sealed partial class DeviceView : UserControl
             TextWrapping = TextWrapping.Wrap,
         };
         trustTitle.Classes.Add("h1");
-        trustTitle.Bind(TextBlock.TextProperty, new Binding("TrustTitle"));
+        trustTitle.Bind(TextBlock.TextProperty, new Binding("TrustHeadline"));
         trustBody.Children.Add(trustTitle);
         var trustMessage = new TextBlock { TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center };
         trustMessage.Classes.Add("muted");
-        trustMessage.Bind(TextBlock.TextProperty, new Binding("TrustMessage"));
+        trustMessage.Bind(TextBlock.TextProperty, new Binding("TrustDetail"));
         trustBody.Children.Add(trustMessage);
         var trustButton = new Button { HorizontalAlignment = HorizontalAlignment.Center, Content = "Ask my iPhone to trust this PC" };
         trustButton.Classes.Add("accent");
-        trustButton.Bind(Button.CommandProperty, new Binding("RequestTrustCommand"));
+        trustButton.Bind(Button.CommandProperty, new Binding("TrustCommand"));
         trustBody.Children.Add(trustButton);
         var trustNote = new TextBlock
         {
@@ -295,7 +295,7 @@ public sealed partial class DeviceView : UserControl
         var backupInfo = new StackPanel { Spacing = 14 };
         // Groups the last-backup line and the encryption hint under one flag, so hiding it removes
         // both.
-        backupInfo.Bind(Visual.IsVisibleProperty, new Binding("ShowsBackupInfo"));
+        backupInfo.Bind(Visual.IsVisibleProperty, new Binding("ShowsBackupPreferences"));
         var lastBackupText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         lastBackupText.Classes.Add("muted");
         lastBackupText.Bind(TextBlock.TextProperty, new Binding("LastBackupText"));
@@ -319,7 +319,7 @@ public sealed partial class DeviceView : UserControl
         readyBody.Children.Add(backupInfo);
 
         var encryptionWarning = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 8 };
-        encryptionWarning.Bind(Visual.IsVisibleProperty, new Binding("HasEncryptionWarning"));
+        encryptionWarning.Bind(Visual.IsVisibleProperty, new Binding("ShowsReadOnlyEncryptionNote"));
         var warningIcon = new SymbolIcon
         {
             Symbol = Symbol.Warning,
@@ -334,7 +334,7 @@ public sealed partial class DeviceView : UserControl
         var encryptionWarningText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(encryptionWarningText, 1);
         encryptionWarningText.Classes.Add("muted");
-        encryptionWarningText.Bind(TextBlock.TextProperty, new Binding("EncryptionWarning"));
+        encryptionWarningText.Bind(TextBlock.TextProperty, new Binding("EncryptionText"));
         encryptionWarning.Children.Add(encryptionWarningText);
         readyBody.Children.Add(encryptionWarning);
 
@@ -361,7 +361,7 @@ public sealed partial class DeviceView : UserControl
         var encryptionCard = new BackupEncryptionCard();
         // The card's DataContext is the Encryption sub-object, not the device. The outer panel's
         // visibility is bound separately, on the device's ShowsEncryptionCard.
-        encryptionCard.Bind(DataContextProperty, new Binding("Encryption"));
+        encryptionCard.Bind(DataContextProperty, new Binding("EncryptionCard"));
         encryptionPanel.Children.Add(encryptionCard);
         root.Children.Add(encryptionPanel);
 
@@ -472,7 +472,7 @@ public sealed partial class DeviceView : UserControl
         var stopRestoreButton = new Button { HorizontalAlignment = HorizontalAlignment.Left, Content = "Stop restore" };
         // Once CanStop turns false, for example after the phone accepts the restore, the button
         // disappears rather than being disabled.
-        stopRestoreButton.Bind(Button.CommandProperty, new Binding("Operation.StopCommand") { FallbackValue = null });
+        stopRestoreButton.Bind(Button.CommandProperty, new Binding("Operation.CancelCommand") { FallbackValue = null });
         stopRestoreButton.Bind(Visual.IsVisibleProperty, new Binding("Operation.CanStop") { FallbackValue = "False" });
         ToolTip.SetTip(stopRestoreButton, "Stops before anything is sent to the iPhone. The safety backup made so far is kept.");
         restoring.Children.Add(stopRestoreButton);
@@ -485,7 +485,7 @@ public sealed partial class DeviceView : UserControl
         // Automatic backup
         var autoBackupCard = new Border();
         autoBackupCard.Classes.Add("card");
-        autoBackupCard.Bind(Visual.IsVisibleProperty, new Binding("ShowsAutoBackup"));
+        autoBackupCard.Bind(Visual.IsVisibleProperty, new Binding("ShowsBackupPreferences"));
         var autoBackupBody = new StackPanel { Spacing = 10 };
         // The three columns are tile, title and switch. The middle star column lets the title wrap
         // while the switch stays at the right edge.
@@ -522,27 +522,26 @@ public sealed partial class DeviceView : UserControl
 
         var autoBackupDescription = new TextBlock { TextWrapping = TextWrapping.Wrap };
         autoBackupDescription.Classes.Add("muted");
-        autoBackupDescription.Bind(TextBlock.TextProperty, new Binding("AutoBackupDescription"));
+        autoBackupDescription.Bind(TextBlock.TextProperty, new Binding("AutoBackupDetail"));
         autoBackupBody.Children.Add(autoBackupDescription);
 
         var autoBackupStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
         autoBackupStatus.Classes.Add("caption");
-        autoBackupStatus.Bind(TextBlock.TextProperty, new Binding("AutoBackupStatus"));
-        // A null AutoBackupStatus collapses the caption entirely, so no blank line remains.
-        autoBackupStatus.Bind(Visual.IsVisibleProperty, new Binding("AutoBackupStatus") { Converter = ObjectConverters.IsNotNull });
+        autoBackupStatus.Bind(TextBlock.TextProperty, new Binding("LastBackupText"));
+        // A null LastBackupText collapses the caption entirely, so no blank line remains.
+        autoBackupStatus.Bind(Visual.IsVisibleProperty, new Binding("LastBackupText") { Converter = ObjectConverters.IsNotNull });
         autoBackupBody.Children.Add(autoBackupStatus);
 
         var autoBackupBanner = new Border();
         autoBackupBanner.Classes.Add("banner");
         autoBackupBanner.Classes.Add("warning");
-        // The warning banner shows whenever AutoBackupWarning is non-null, independent of the
-        // switch state.
-        autoBackupBanner.Bind(Visual.IsVisibleProperty, new Binding("AutoBackupWarning") { Converter = ObjectConverters.IsNotNull });
+        // The warning banner shows whenever AutoBackupNote is non-null.
+        autoBackupBanner.Bind(Visual.IsVisibleProperty, new Binding("AutoBackupNote") { Converter = ObjectConverters.IsNotNull });
         var autoBackupBannerGrid = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 10 };
         autoBackupBannerGrid.Children.Add(new SymbolIcon { Symbol = Symbol.Warning, IconVariant = IconVariant.Regular, FontSize = 16, VerticalAlignment = VerticalAlignment.Top });
         var autoBackupWarningText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(autoBackupWarningText, 1);
-        autoBackupWarningText.Bind(TextBlock.TextProperty, new Binding("AutoBackupWarning"));
+        autoBackupWarningText.Bind(TextBlock.TextProperty, new Binding("AutoBackupNote"));
         autoBackupBannerGrid.Children.Add(autoBackupWarningText);
         autoBackupBanner.Child = autoBackupBannerGrid;
         autoBackupBody.Children.Add(autoBackupBanner);
@@ -606,7 +605,7 @@ public sealed partial class DeviceView : UserControl
     private static Button CreateOpenSettingsButton()
     {
         var button = new Button { HorizontalAlignment = HorizontalAlignment.Left };
-        var command = FromShell("OpenSettingsCommand");
+        var command = FromShell("ToggleSettingsCommand");
         command.FallbackValue = null;
         button.Bind(Button.CommandProperty, command);
         button.Content = new StackPanel

@@ -8,6 +8,14 @@ using Valdetec.Infrastructure.Storage;
 
 namespace Valdetec.Tests.Desktop;
 
+/// <summary>Tests that build the window run alone: Avalonia's headless platform is one per process at a time.</summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public sealed class WindowTests
+{
+    public const string Name = "Window";
+}
+
+[Collection(WindowTests.Name)]
 public sealed class CompositionRootTests
 {
     /// <summary>The shell comes out of App's services as the start builds them, its dialogs and pickers the window's.</summary>
