@@ -302,7 +302,8 @@ public sealed partial class App : Application, IDisposable
             updateService: provider.GetRequiredService<IUpdateService>(),
             openUri: OpenExternalUriAsync,
             icloud: DemoEdition.FetchesFromICloud ? provider.GetService<ICloudPhotos>() : null,
-            pickSaveFile: window.PickSaveFileAsync));
+            pickSaveFile: window.PickSaveFileAsync,
+            restoreWorkflow: provider.GetService<IRestoreWorkflow>()));
 
         return services.BuildServiceProvider();
     }

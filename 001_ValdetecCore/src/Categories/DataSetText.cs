@@ -8,8 +8,9 @@ namespace Valdetec.Core.Categories;
 /// </summary>
 public static class DataSetText
 {
-    public static string ForScreen(object value, DataSetValueKind kind) => value switch
+    public static string ForScreen(object? value, DataSetValueKind kind) => value switch
     {
+        null => string.Empty,
         DateTimeOffset moment => moment.ToLocalTime().ToString("g", CultureInfo.CurrentCulture),
         DateTime moment => moment.ToString("g", CultureInfo.CurrentCulture),
         DateOnly day => day.ToString("d", CultureInfo.CurrentCulture),
@@ -22,8 +23,9 @@ public static class DataSetText
         _ => value.ToString() ?? string.Empty,
     };
 
-    public static string ForFile(object value, DataSetValueKind kind) => value switch
+    public static string ForFile(object? value, DataSetValueKind kind) => value switch
     {
+        null => string.Empty,
         DateTimeOffset moment => moment.ToString("o", CultureInfo.InvariantCulture),
         DateTime moment => moment.ToString("o", CultureInfo.InvariantCulture),
         DateOnly day => day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),

@@ -35,7 +35,7 @@ public sealed class AppRowViewModel : ViewModelBase
     public string BundleId => App.BundleId;
 
     /// <summary>The version as a line of text, empty when the record names none.</summary>
-    public string VersionText => App.ShortVersion ?? App.Version ?? string.Empty;
+    public string VersionText => App.ShortVersion is { Length: > 0 } shortVersion ? shortVersion : App.Version ?? string.Empty;
 
     /// <summary>Whether there is a version line to print at all.</summary>
     public bool HasVersion => VersionText.Length > 0;

@@ -67,7 +67,7 @@ public sealed partial class BackupCheckViewModel : ViewModelBase
 
     /// <summary>The completed run's verdict, saved steps, and per-area breakdown; null until a run has finished successfully.</summary>
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(Headline), nameof(VerdictText), nameof(IsHealthy), nameof(HasNotes), nameof(HasProblems), nameof(FooterText))]
+    [NotifyPropertyChangedFor(nameof(Headline), nameof(VerdictText), nameof(IsHealthy), nameof(HasNotes), nameof(HasProblems), nameof(FooterText), nameof(VerdictSymbol))]
     public partial BackupCheckReport? Report { get; set; }
 
     /// <summary>The most recent notice about a run: the result, what stopped it, or what could not start it.</summary>

@@ -237,6 +237,10 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
         }
     }
 
+    /// <summary>The rail's search button: the page with its boxes as the viewer left them.</summary>
+    [RelayCommand]
+    private Task OpenSearch() => ShowSearchAsync();
+
     /// <summary>Built on first use: it needs the session's queries and the
     /// rail's categories, which only this backup has. Messenger names are
     /// given as a lookup, so they cost only when they are shown.</summary>

@@ -75,7 +75,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         Func<Uri, Task>? openUri = null,
         BackupHostServices? host = null,
         ICloudPhotos? icloud = null,
-        Func<SaveFileRequest, Task<string?>>? pickSaveFile = null)
+        Func<SaveFileRequest, Task<string?>>? pickSaveFile = null,
+        IRestoreWorkflow? restoreWorkflow = null)
     {
         _locator = locator;
         _sessions = sessions;
@@ -181,7 +182,24 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             }
             AttachEncryptionCards();
         }
+
+        // The restore launcher exists only where the composition root hands in the workflow; the
+        // device-changes switch is its gate.
+        if (restoreWorkflow is not null)
+        {
+            _restore = new RestoreLauncherViewModel(restoreWorkflow, new RestoreShellServices(settings, Settings.DeviceChanges,
+                operations, dialogs, passwords, _host, () => Devices,
+                () => [.. Welcome.Backups.Select(row => row.Descriptor)], () => Session?.Descriptor,
+                (text, good) => { ToastIsGood = good; Toast = text; }, (message, detail) => { Error = message; ErrorDetail = detail; },
+                () => IsOperationsOpen = true, Welcome.RefreshAsync));
+        }
     }
+
+    /// <summary>The restore launcher the Overview, the library and the device page reach; null without a workflow.</summary>
+    public RestoreLauncherViewModel? RestoreFlow => _restore;
+
+    /// <summary>The banner of a restore that did not finish, found at start; null when there is none.</summary>
+    public RestoreInterruptionViewModel? RestoreInterruption => _restoreInterruption;
 
     /// <summary>
     /// A portable copy registers no background task, so it gets the no-op registration.

@@ -57,6 +57,18 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         {
             await Devices.StartAsync(CancellationToken.None).ConfigureAwait(true);
         }
+        if (_restore?.Workflow is { } restores
+            && (await restores.FindInterruptedAsync(CancellationToken.None).ConfigureAwait(true)).FirstOrDefault() is { } interrupted)
+        {
+            _restoreInterruption = new RestoreInterruptionViewModel(interrupted, _revealInExplorer,
+                id => restores.AcknowledgeInterruptedAsync(id, CancellationToken.None));
+            _restoreInterruption.Dismissed += (_, _) =>
+            {
+                _restoreInterruption = null;
+                OnPropertyChanged(nameof(RestoreInterruption));
+            };
+            OnPropertyChanged(nameof(RestoreInterruption));
+        }
     }
 
     private async Task<ICloudBackupAccess> IngestBackupAsync(string root,

@@ -70,7 +70,7 @@ public sealed partial class ContactsView : UserControl
             Width = 240,
             PlaceholderText = "Search name, number or email",
             [Grid.ColumnProperty] = 4,
-            [!TextBox.TextProperty] = new Binding("SearchText") { Mode = BindingMode.TwoWay },
+            [!TextBox.TextProperty] = new Binding("SearchTerm") { Mode = BindingMode.TwoWay },
             [!IsVisibleProperty] = new Binding("!IsUnavailable"),
         };
 
@@ -125,7 +125,7 @@ public sealed partial class ContactsView : UserControl
                     VerticalAlignment = VerticalAlignment.Center,
                     Margin = new Thickness(0, 3, 0, 0),
                     [Grid.ColumnProperty] = 2,
-                    [!TextBlock.TextProperty] = new Binding("SummaryText"),
+                    [!TextBlock.TextProperty] = new Binding("CountLine"),
                 },
                 search,
                 new Button
@@ -133,7 +133,7 @@ public sealed partial class ContactsView : UserControl
                     Classes = { "accent" },
                     VerticalAlignment = VerticalAlignment.Center,
                     [Grid.ColumnProperty] = 6,
-                    [!IsEnabledProperty] = new Binding("HasContacts"),
+                    [!IsEnabledProperty] = new Binding("HasRows"),
                     [!IsVisibleProperty] = new Binding("!IsUnavailable"),
                     Flyout = new MenuFlyout
                     {
@@ -146,12 +146,12 @@ public sealed partial class ContactsView : UserControl
                                 // all contacts, and the button is disabled when HasContacts is
                                 // false.
                                 Header = "Web page to read or print (.html)",
-                                [!MenuItem.CommandProperty] = new Binding("ExportHtmlCommand"),
+                                [!MenuItem.CommandProperty] = new Binding("ExportWebPageCommand"),
                             },
                             new MenuItem
                             {
                                 Header = "Contact cards (.vcf)",
-                                [!MenuItem.CommandProperty] = new Binding("ExportVcardCommand"),
+                                [!MenuItem.CommandProperty] = new Binding("ExportVCardCommand"),
                             },
                             new MenuItem
                             {
@@ -196,7 +196,7 @@ public sealed partial class ContactsView : UserControl
             Classes = { "banner", "warning" },
             Margin = new Thickness(0, 12, 0, 0),
             [Grid.RowProperty] = 1,
-            [!IsVisibleProperty] = new Binding("HasWarning"),
+            [!IsVisibleProperty] = new Binding("HasNote"),
             Child = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -207,7 +207,7 @@ public sealed partial class ContactsView : UserControl
                     new TextBlock
                     {
                         [Grid.ColumnProperty] = 1,
-                        [!TextBlock.TextProperty] = new Binding("WarningText"),
+                        [!TextBlock.TextProperty] = new Binding("Note"),
                         TextWrapping = TextWrapping.Wrap,
                     },
                 },
@@ -255,7 +255,7 @@ public sealed partial class ContactsView : UserControl
                             new TextBlock
                             {
                                 Classes = { "muted" },
-                                [!TextBlock.TextProperty] = new Binding("UnavailableReason"),
+                                [!TextBlock.TextProperty] = new Binding("Unavailable"),
                                 TextWrapping = TextWrapping.Wrap,
                             },
                         },
@@ -291,7 +291,7 @@ public sealed partial class ContactsView : UserControl
         {
             Classes = { "emptyState" },
             Margin = new Thickness(0, 56, 0, 0),
-            [!IsVisibleProperty] = new Binding("NoMatches"),
+            [!IsVisibleProperty] = new Binding("NothingMatches"),
             Children =
             {
                 new SymbolIcon { Symbol = Symbol.DocumentSearch },
@@ -344,9 +344,9 @@ public sealed partial class ContactsView : UserControl
                             },
                             new Image
                             {
-                                [!Image.SourceProperty] = new Binding("Selected.Photo"),
+                                [!Image.SourceProperty] = new Binding("Selected.Avatar"),
                                 Stretch = Stretch.UniformToFill,
-                                [!IsVisibleProperty] = new Binding("Selected.ShowPhoto") { FallbackValue = false },
+                                [!IsVisibleProperty] = new Binding("Selected.HasAvatar") { FallbackValue = false },
                             },
                         },
                     },
@@ -379,8 +379,8 @@ public sealed partial class ContactsView : UserControl
                         new TextBlock
                         {
                             Classes = { "muted" },
-                            [!TextBlock.TextProperty] = new Binding("Selected.Subtitle") { FallbackValue = "" },
-                            [!IsVisibleProperty] = new Binding("Selected.HasSubtitle") { FallbackValue = false },
+                            [!TextBlock.TextProperty] = new Binding("Selected.DetailLine") { FallbackValue = "" },
+                            [!IsVisibleProperty] = new Binding("Selected.HasDetail") { FallbackValue = false },
                         },
                         history,
                     },
@@ -398,13 +398,13 @@ public sealed partial class ContactsView : UserControl
                             // This button sets no visibility binding. Whether it can run is left
                             // to the command's CanExecute, which Button reflects in IsEnabled.
                             Content = "Save contact…",
-                            [!Button.CommandProperty] = new Binding("SaveContactCommand"),
+                            [!Button.CommandProperty] = new Binding("ExportSelectedVCardCommand"),
                         },
                         new Button
                         {
                             Content = "Save picture…",
-                            [!Button.CommandProperty] = new Binding("SavePhotoCommand"),
-                            [!IsVisibleProperty] = new Binding("Selected.HasPhoto") { FallbackValue = false },
+                            [!Button.CommandProperty] = new Binding("ExportSelectedPhotoCommand"),
+                            [!IsVisibleProperty] = new Binding("Selected.HasAvatar") { FallbackValue = false },
                         },
                     },
                 },
@@ -508,9 +508,9 @@ public sealed partial class ContactsView : UserControl
                 new TextBlock
                 {
                     Classes = { "muted" },
-                    [!TextBlock.TextProperty] = new Binding("Selected.OtherDetails") { FallbackValue = "" },
+                    [!TextBlock.TextProperty] = new Binding("Selected.LinkedCardsText") { FallbackValue = "" },
                     TextWrapping = TextWrapping.Wrap,
-                    [!IsVisibleProperty] = new Binding("Selected.HasOtherDetails") { FallbackValue = false },
+                    [!IsVisibleProperty] = new Binding("Selected.HasLinkedCards") { FallbackValue = false },
                 },
             },
         };
@@ -535,7 +535,7 @@ public sealed partial class ContactsView : UserControl
         var dates = new StackPanel
         {
             Spacing = 9,
-            [!IsVisibleProperty] = new Binding("Selected.HasDates") { FallbackValue = false },
+            [!IsVisibleProperty] = new Binding("Selected.HasHistory") { FallbackValue = false },
             Children =
             {
                 new TextBlock { Classes = { "caption" }, Text = "ADDED AND CHANGED" },
@@ -598,7 +598,7 @@ public sealed partial class ContactsView : UserControl
         var browser = new Grid
         {
             ColumnDefinitions = new ColumnDefinitions("330,18,*"),
-            [!IsVisibleProperty] = new Binding("HasContacts"),
+            [!IsVisibleProperty] = new Binding("HasRows"),
             Children = { contactList, detailPane },
         };
 

@@ -71,8 +71,8 @@ public sealed partial class ContactsView : UserControl
             Classes = { "caption", "rowText" },
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        preview.Bind(TextBlock.TextProperty, new Binding("Preview"));
-        preview.Bind(Visual.IsVisibleProperty, new Binding("HasPreview"));
+        preview.Bind(TextBlock.TextProperty, new Binding("DetailLine"));
+        preview.Bind(Visual.IsVisibleProperty, new Binding("HasDetail"));
 
         var middle = new StackPanel
         {

@@ -319,7 +319,7 @@ public sealed partial class DeviceView : UserControl
         readyBody.Children.Add(backupInfo);
 
         var encryptionWarning = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,*"), ColumnSpacing = 8 };
-        encryptionWarning.Bind(Visual.IsVisibleProperty, new Binding("ShowsReadOnlyEncryptionNote"));
+        encryptionWarning.Bind(Visual.IsVisibleProperty, new Binding("EncryptionText") { Converter = ObjectConverters.IsNotNull });
         var warningIcon = new SymbolIcon
         {
             Symbol = Symbol.Warning,

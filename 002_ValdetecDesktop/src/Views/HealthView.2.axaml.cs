@@ -46,14 +46,14 @@ public sealed partial class HealthView : UserControl
             Margin = new Thickness(24, 20, 24, 10),
             Children = { BuildHeader(), BuildNavigation(), BuildBody(), BuildReadOnlyNotice() },
         };
-        Bound(chartPage, IsVisibleProperty, "ShowCharts");
+        Bound(chartPage, IsVisibleProperty, "ShowsCharts");
 
         Content = new Panel
         {
             Children =
             {
-                Bound(new Panel { Children = { Bound(new RecordsView(), DataContextProperty, "Records") } }, IsVisibleProperty, "ShowRecords"),
-                Bound(new Panel { Children = { Bound(new RecordsView(), DataContextProperty, "RawRecords") } }, IsVisibleProperty, "ShowRawRecords"),
+                Bound(new Panel { Children = { Bound(new RecordsView(), DataContextProperty, "Table") } }, IsVisibleProperty, "ShowsTable"),
+                Bound(new Panel { Children = { Bound(new RecordsView(), DataContextProperty, "Records") } }, IsVisibleProperty, "ShowsRecords"),
                 chartPage,
             },
         };
@@ -202,18 +202,18 @@ public sealed partial class HealthView : UserControl
 
         var viewSwitch = new PageViewSwitchView { Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(viewSwitch, 1);
-        Bound(viewSwitch, DataContextProperty, "ViewSwitch");
+        Bound(viewSwitch, DataContextProperty, "Views");
 
         var search = new TextBox { Classes = { "search" }, Width = 200, PlaceholderText = "Search charts" };
         Grid.SetColumn(search, 3);
         // Two-way, so typing in the box writes back to Charts.SearchText.
-        Bound(search, TextBox.TextProperty, new Binding("Charts.SearchText") { Mode = BindingMode.TwoWay });
-        Bound(search, IsVisibleProperty, "Charts.IsSearchVisible");
+        Bound(search, TextBox.TextProperty, new Binding("Charts.SearchTerm") { Mode = BindingMode.TwoWay });
+        Bound(search, IsVisibleProperty, "Charts.ShowsSearch");
 
         var action = new Button { VerticalAlignment = VerticalAlignment.Center };
-        Bound(action, Button.CommandProperty, "Records.ActionCommand");
-        Bound(action, IsVisibleProperty, "Records.HasAction");
-        Bound(action, ContentControl.ContentProperty, "Records.ActionLabel");
+        Bound(action, Button.CommandProperty, "Table.ExportExtraCommand");
+        Bound(action, IsVisibleProperty, "Table.HasExtraExport");
+        Bound(action, ContentControl.ContentProperty, "Table.ExtraExportLabel");
 
         var export = new Button
         {
@@ -237,7 +237,7 @@ public sealed partial class HealthView : UserControl
         Grid.SetColumn(actions, 5);
         // A leading "!" negates the bound value, so both buttons disappear when the category is
         // unsupported.
-        Bound(actions, IsVisibleProperty, "!Records.IsUnsupported");
+        Bound(actions, IsVisibleProperty, "!Table.Item.IsDimmed");
 
         // The columns are: tile and title, view switch, a star spacer that pushes the rest right,
         // search, a 10-pixel gap, then the actions.
@@ -277,7 +277,7 @@ public sealed partial class HealthView : UserControl
         // they stay level with each other beside the links.
         var count = new TextBlock { Classes = { "caption", "numeric" }, Margin = new Thickness(0, 6, 0, 0), VerticalAlignment = VerticalAlignment.Top };
         Grid.SetColumn(count, 2);
-        Bound(count, TextBlock.TextProperty, "Charts.ChartCountText");
+        Bound(count, TextBlock.TextProperty, "Charts.Summary");
 
         var goTo = new Grid
         {
@@ -294,7 +294,7 @@ public sealed partial class HealthView : UserControl
 
         var warningText = new TextBlock { TextWrapping = TextWrapping.Wrap };
         Grid.SetColumn(warningText, 1);
-        Bound(warningText, TextBlock.TextProperty, "Records.WarningText");
+        Bound(warningText, TextBlock.TextProperty, "Table.LoadError");
 
         var warning = new Border
         {
@@ -310,13 +310,13 @@ public sealed partial class HealthView : UserControl
                 },
             },
         };
-        Bound(warning, IsVisibleProperty, "Records.HasWarning");
+        Bound(warning, IsVisibleProperty, new Binding("Table.LoadError") { Converter = ObjectConverters.IsNotNull });
 
         var navigation = new StackPanel { Margin = new Thickness(0, 12, 0, 0), Spacing = 8, Children = { goTo, warning } };
         Grid.SetRow(navigation, 1);
         // ShowNavigation hides the whole strip, even when goTo or the warning would be visible on
         // their own.
-        return Bound(navigation, IsVisibleProperty, "Charts.ShowNavigation");
+        return Bound(navigation, IsVisibleProperty, "Charts.ShowsOverview");
     }
 
     private Control BuildBody()
@@ -326,17 +326,17 @@ public sealed partial class HealthView : UserControl
         var progress = new ProgressBar { Maximum = 1 };
         Bound(progress, ProgressBar.IsIndeterminateProperty, new Binding("Records.Progress") { Converter = ObjectConverters.IsNull });
         Bound(progress, RangeBase.ValueProperty, new Binding("Records.Progress") { FallbackValue = 0d });
-
+        
         var progressText = new TextBlock { Classes = { "muted" } };
-        Bound(progressText, IsVisibleProperty, "Records.HasProgress");
-        Bound(progressText, TextBlock.TextProperty, "Records.ProgressText");
+        Bound(progressText, IsVisibleProperty, new Binding("Table.ReadStatus") { Converter = ObjectConverters.IsNotNull });
+        Bound(progressText, TextBlock.TextProperty, "Table.ReadStatus");
 
         var loading = new StackPanel
         {
             Classes = { "loadingState" },
             Children =
             {
-                Bound(new TextBlock { Classes = { "muted" }, Text = "Reading every kind of Health record…" }, IsVisibleProperty, "!Records.HasProgress"),
+                Bound(new TextBlock { Classes = { "muted" }, Text = "Reading every kind of Health record…" }, IsVisibleProperty, new Binding("Table.ReadStatus") { Converter = ObjectConverters.IsNull }),
                 progressText,
                 progress,
             },
@@ -366,7 +366,7 @@ public sealed partial class HealthView : UserControl
                 new TextBlock { Classes = { "muted" }, Text = "No chart matches that search." },
             },
         };
-        Bound(noMatches, IsVisibleProperty, "Charts.NoSearchMatches");
+        Bound(noMatches, IsVisibleProperty, "Charts.NothingMatches");
 
         var sections = new ItemsControl
         {
@@ -378,14 +378,14 @@ public sealed partial class HealthView : UserControl
         Bound(sections, ItemsControl.ItemsSourceProperty, "Charts.Sections");
 
         ChartScroller = new ScrollViewer { Name = nameof(ChartScroller), Classes = { "contentScroll" }, Content = sections };
-        Bound(ChartScroller, IsVisibleProperty, "Charts.HasCharts");
+        Bound(ChartScroller, IsVisibleProperty, "Charts.ShowsOverview");
 
         ChartDetail = new ContentControl
         {
             Name = nameof(ChartDetail),
             ContentTemplate = new FuncDataTemplate<HealthChartDetailViewModel>((_, _) => BuildChartDetail()),
         };
-        Bound(ChartDetail, ContentControl.ContentProperty, "Charts.SelectedDetail");
+        Bound(ChartDetail, ContentControl.ContentProperty, "Charts.Detail");
         Bound(ChartDetail, IsVisibleProperty, "Charts.IsDetailOpen");
 
         // All body states share one cell. Later children draw on top, so the chart detail covers
@@ -395,8 +395,8 @@ public sealed partial class HealthView : UserControl
             Margin = new Thickness(0, 10, 0, 0),
             Children =
             {
-                BuildNoticeCard("This category cannot be shown from this backup", "Records.UnsupportedReason", "Records.IsUnsupported"),
-                BuildNoticeCard("The charts could not be drawn from this backup", "Charts.ErrorMessage", "Charts.HasError"),
+                BuildNoticeCard("This category cannot be shown from this backup", "Table.Item.Reason", "Table.Item.IsDimmed"),
+                BuildNoticeCard("The charts could not be drawn from this backup", "Charts.Failure", "Charts.HasFailure"),
                 loading,
                 empty,
                 noMatches,
@@ -471,7 +471,7 @@ public sealed partial class HealthView : UserControl
         // Row 3 is the last Auto row, so the notice stays below the body instead of scrolling with
         // it.
         Grid.SetRow(row, 3);
-        return Bound(row, IsVisibleProperty, "Records.ShowReadOnlyNotice");
+        return Bound(row, IsVisibleProperty, "Table.IsLoaded");
     }
 
     /// <summary>

@@ -52,7 +52,7 @@ public sealed partial class HealthView : UserControl
         // This resolves against the enclosing UserControl's DataContext, not this panel's own,
         // because the overview command sits on Health while every other binding here reads the
         // shown chart's properties.
-        backButton.Bind(Button.CommandProperty, new Binding("DataContext.Health.ShowAllChartsCommand")
+        backButton.Bind(Button.CommandProperty, new Binding("DataContext.Charts.CloseDetailCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) },
         });
@@ -75,7 +75,7 @@ public sealed partial class HealthView : UserControl
         {
             Content = new TextBlock { VerticalAlignment = VerticalAlignment.Center, Text = "Save numbers…" },
         };
-        saveNumbersButton.Bind(Button.CommandProperty, new Binding("ExportCsvCommand"));
+        saveNumbersButton.Bind(Button.CommandProperty, new Binding("SaveNumbersCommand"));
         ToolTip.SetTip(saveNumbersButton, "Save the numbers behind this chart, as shown, as a spreadsheet (.csv)");
         exportPanel.Children.Add(saveNumbersButton);
 
@@ -98,7 +98,7 @@ public sealed partial class HealthView : UserControl
                 },
             },
         };
-        savePictureButton.Bind(Button.CommandProperty, new Binding("ExportImageCommand"));
+        savePictureButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
         ToolTip.SetTip(savePictureButton, "Save this chart, as shown, as a picture");
         exportPanel.Children.Add(savePictureButton);
 
@@ -115,11 +115,11 @@ public sealed partial class HealthView : UserControl
         Grid.SetRow(titleRow, 1);
 
         var tileIcon = new SymbolIcon();
-        tileIcon.Bind(SymbolIcon.SymbolProperty, new Binding("Metric.Icon"));
+        tileIcon.Bind(SymbolIcon.SymbolProperty, new Binding("Look.Icon"));
         var tile = new Border { Child = tileIcon };
         tile.Classes.Add("healthTile");
         tile.Classes.Add("page");
-        tile.Bind(Border.BackgroundProperty, new Binding("Metric.TileBackground"));
+        tile.Bind(Border.BackgroundProperty, new Binding("Look.Tint.Fill"));
         titleRow.Children.Add(tile);
 
         var titleText = new TextBlock();
@@ -127,7 +127,7 @@ public sealed partial class HealthView : UserControl
         titleText.Bind(TextBlock.TextProperty, new Binding("Title"));
         var subtitleText = new TextBlock();
         subtitleText.Classes.Add("caption");
-        subtitleText.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitleText.Bind(TextBlock.TextProperty, new Binding("Section"));
         titleRow.Children.Add(new StackPanel
         {
             VerticalAlignment = VerticalAlignment.Center,
@@ -149,7 +149,7 @@ public sealed partial class HealthView : UserControl
             ItemsPanel = new FuncTemplate<Panel>(BuildRangeOptionsPanel),
             ItemTemplate = new FuncDataTemplate<HealthChartRangeOption>((_, _) => BuildRangeOption()),
         };
-        rangeOptions.Bind(ItemsControl.ItemsSourceProperty, new Binding("RangeOptions"));
+        rangeOptions.Bind(ItemsControl.ItemsSourceProperty, new Binding("Ranges"));
         rangeRow.Children.Add(rangeOptions);
 
         var periodPanel = new StackPanel
@@ -166,7 +166,7 @@ public sealed partial class HealthView : UserControl
             Content = new SymbolIcon { Symbol = Symbol.ChevronLeft, IconVariant = IconVariant.Regular, FontSize = 14 },
         };
         earlierButton.Classes.Add("quiet");
-        earlierButton.Bind(Button.CommandProperty, new Binding("PreviousPeriodCommand"));
+        earlierButton.Bind(Button.CommandProperty, new Binding("EarlierCommand"));
         // An icon-only button has no text of its own, so this name is the only thing screen
         // readers can announce.
         AutomationProperties.SetName(earlierButton, "Earlier");
@@ -182,7 +182,7 @@ public sealed partial class HealthView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
         };
         periodText.Classes.Add("numeric");
-        periodText.Bind(TextBlock.TextProperty, new Binding("PeriodLabel"));
+        periodText.Bind(TextBlock.TextProperty, new Binding("Dates"));
         periodPanel.Children.Add(periodText);
 
         var laterButton = new Button
@@ -191,7 +191,7 @@ public sealed partial class HealthView : UserControl
             Content = new SymbolIcon { Symbol = Symbol.ChevronRight, IconVariant = IconVariant.Regular, FontSize = 14 },
         };
         laterButton.Classes.Add("quiet");
-        laterButton.Bind(Button.CommandProperty, new Binding("NextPeriodCommand"));
+        laterButton.Bind(Button.CommandProperty, new Binding("LaterCommand"));
         AutomationProperties.SetName(laterButton, "Later");
         ToolTip.SetTip(laterButton, "Later");
         periodPanel.Children.Add(laterButton);
@@ -205,13 +205,13 @@ public sealed partial class HealthView : UserControl
         // The headline label goes in row 0 by default, above the value, the summary and the chart.
         var valueLabel = new TextBlock();
         valueLabel.Classes.Add("label");
-        valueLabel.Bind(TextBlock.TextProperty, new Binding("ValueLabel"));
+        valueLabel.Bind(TextBlock.TextProperty, new Binding("Caption"));
         cardGrid.Children.Add(valueLabel);
 
         var valueText = new TextBlock { FontSize = 30, FontWeight = FontWeight.SemiBold };
         Grid.SetRow(valueText, 1);
         valueText.Classes.Add("numeric");
-        valueText.Bind(TextBlock.TextProperty, new Binding("ValueText"));
+        valueText.Bind(TextBlock.TextProperty, new Binding("Headline"));
         cardGrid.Children.Add(valueText);
 
         // The summary stays on one line and ends in an ellipsis when it is wider than the card, so
@@ -220,18 +220,18 @@ public sealed partial class HealthView : UserControl
         Grid.SetRow(summaryText, 2);
         summaryText.Classes.Add("caption");
         summaryText.Classes.Add("numeric");
-        summaryText.Bind(TextBlock.TextProperty, new Binding("SummaryText"));
+        summaryText.Bind(TextBlock.TextProperty, new Binding("Detail"));
         cardGrid.Children.Add(summaryText);
 
         // The chart sits in the card's star row, so it fills whatever height the three text rows
         // leave.
         var chart = new ChartView { Margin = new Thickness(0, 14, 0, 0) };
         Grid.SetRow(chart, 3);
-        chart.Bind(ChartView.ModelProperty, new Binding("Chart"));
-        chart.Bind(ChartView.AccentProperty, new Binding("Metric.Accent"));
+        chart.Bind(ChartView.ModelProperty, new Binding("Model"));
+        chart.Bind(ChartView.AccentProperty, new Binding("Look.Tint.Key"));
         // The chart is drawn, not made of text, so its bound description is the only content
         // assistive tools can read from it.
-        chart.Bind(AutomationProperties.NameProperty, new Binding("ChartDescription"));
+        chart.Bind(AutomationProperties.NameProperty, new Binding("Spoken"));
         cardGrid.Children.Add(chart);
 
         var card = new Border { Margin = new Thickness(0, 12, 0, 0), Child = cardGrid };

@@ -136,11 +136,11 @@ public sealed partial class MessengerHubView : UserControl
         };
         // Only the bar hides when IsStarting turns false. The status text stays visible with
         // whatever StartingStatus holds.
-        startingProgress.Bind(Visual.IsVisibleProperty, new Binding("IsStarting"));
+        startingProgress.Bind(Visual.IsVisibleProperty, new Binding("IsLoading"));
         startingPanel.Children.Add(startingProgress);
         var startingStatus = new TextBlock { TextWrapping = TextWrapping.Wrap };
         startingStatus.Classes.Add("caption");
-        startingStatus.Bind(TextBlock.TextProperty, new Binding("StartingStatus"));
+        startingStatus.Bind(TextBlock.TextProperty, new Binding("DiscoveryStatusText"));
         startingPanel.Children.Add(startingStatus);
 
         var messengerList = new ListBox
@@ -149,10 +149,10 @@ public sealed partial class MessengerHubView : UserControl
         };
         Grid.SetRow(messengerList, 2);
         messengerList.Classes.Add("plain");
-        messengerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Messengers"));
+        messengerList.Bind(ItemsControl.ItemsSourceProperty, new Binding("AvailableSources"));
         // TwoWay means a click updates SelectedMessenger, and a selection set by the view model
         // moves the highlight.
-        messengerList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMessenger") { Mode = BindingMode.TwoWay });
+        messengerList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSource") { Mode = BindingMode.TwoWay });
         sourcesGrid.Children.Add(messengerList);
 
         // MaxHeight 260 keeps an expanded list of other sources from crowding the messenger list
@@ -165,7 +165,7 @@ public sealed partial class MessengerHubView : UserControl
             IsExpanded = false
         };
         Grid.SetRow(otherSourcesExpander, 3);
-        otherSourcesExpander.Bind(Visual.IsVisibleProperty, new Binding("HasOtherSources"));
+        otherSourcesExpander.Bind(Visual.IsVisibleProperty, new Binding("HasDiagnosticSources"));
         ToolTip.SetTip(otherSourcesExpander, "Backed-up messenger data that Valdetec detected but cannot yet present as conversations.");
         sourcesGrid.Children.Add(otherSourcesExpander);
 
@@ -182,7 +182,7 @@ public sealed partial class MessengerHubView : UserControl
         {
             ItemTemplate = new FuncDataTemplate<MessengerSourceViewModel>((_, _) => BuildMessengerAppRow())
         };
-        otherSourcesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("OtherSources"));
+        otherSourcesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("DiagnosticSources"));
         diagnosticSourcesScroll.Content = otherSourcesList;
 
         // Main area
@@ -200,7 +200,7 @@ public sealed partial class MessengerHubView : UserControl
         messengerToolbar.Classes.Add("card");
         // This uses the same HasNoSources flag as NoSourcesState below, inverted, so the search
         // toolbar and the empty-backup card never show together.
-        messengerToolbar.Bind(Visual.IsVisibleProperty, new Binding("HasNoSources") { Converter = BoolConverters.Not });
+        messengerToolbar.Bind(Visual.IsVisibleProperty, new Binding("ShowNoSourcesState") { Converter = BoolConverters.Not });
         mainGrid.Children.Add(messengerToolbar);
 
         var toolbarGrid = new Grid
@@ -234,7 +234,7 @@ public sealed partial class MessengerHubView : UserControl
         messengerSearchBox.Classes.Add("search");
         ToolTip.SetTip(messengerSearchBox, "Searches messages, people and attachments in every messenger app in this backup.");
         AutomationProperties.SetName(messengerSearchBox, "Search all messengers");
-        messengerSearchBox.Bind(TextBox.TextProperty, new Binding("MessengerQuery") { Mode = BindingMode.TwoWay });
+        messengerSearchBox.Bind(TextBox.TextProperty, new Binding("UnifiedSearchTerm") { Mode = BindingMode.TwoWay });
         searchToolbarGrid.Children.Add(messengerSearchBox);
 
         var searchScopeSelector = new ComboBox
@@ -248,7 +248,7 @@ public sealed partial class MessengerHubView : UserControl
         Grid.SetColumn(searchScopeSelector, 1);
         ToolTip.SetTip(searchScopeSelector, "Where the search looks");
         AutomationProperties.SetName(searchScopeSelector, "Where to search");
-        searchScopeSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("MessengerSearchScopes"));
+        searchScopeSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("SearchScopes"));
         searchScopeSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSearchScope") { Mode = BindingMode.TwoWay });
         searchToolbarGrid.Children.Add(searchScopeSelector);
 
@@ -280,7 +280,7 @@ public sealed partial class MessengerHubView : UserControl
         // phone controls only while CurrentView has that type.
         var toolbarContent = new ContentControl { VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(toolbarContent, 3);
-        toolbarContent.Bind(ContentControl.ContentProperty, new Binding("CurrentView"));
+        toolbarContent.Bind(ContentControl.ContentProperty, new Binding("Phone"));
         toolbarContent.DataTemplates.Add(new FuncDataTemplate<MessengerPhoneViewModel>((_, _) => CreatePhoneToolbarContent()));
         searchToolbarGrid.Children.Add(toolbarContent);
 
@@ -297,7 +297,7 @@ public sealed partial class MessengerHubView : UserControl
 
         var senderFilterBox = new TextBox { PlaceholderText = "Sender or contact" };
         ToolTip.SetTip(senderFilterBox, "Type a name, or \"me\" for messages you sent.");
-        senderFilterBox.Bind(TextBox.TextProperty, new Binding("MessengerSenderQuery") { Mode = BindingMode.TwoWay });
+        senderFilterBox.Bind(TextBox.TextProperty, new Binding("SearchSender") { Mode = BindingMode.TwoWay });
         advancedFiltersGrid.Children.Add(senderFilterBox);
 
         var dateFilter = new DateFilterView();
@@ -330,7 +330,7 @@ public sealed partial class MessengerHubView : UserControl
         };
         ToolTip.SetTip(mediaFilterSelector, "Show only results with this kind of media");
         AutomationProperties.SetName(mediaFilterSelector, "Media");
-        mediaFilterSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("MessengerMediaFilters"));
+        mediaFilterSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("SearchMediaFilters"));
         mediaFilterSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMessengerMediaFilter") { Mode = BindingMode.TwoWay });
         mediaFilterPanel.Children.Add(mediaFilterSelector);
 
@@ -343,7 +343,7 @@ public sealed partial class MessengerHubView : UserControl
         };
         nameScope.Register("StarredOnlyFilter", starredOnlyFilter);
         ToolTip.SetTip(starredOnlyFilter, "Show only messages you starred in the app. With no search words, lists all of them.");
-        starredOnlyFilter.Bind(ToggleButton.IsCheckedProperty, new Binding("MessengerOnlyStarred") { Mode = BindingMode.TwoWay });
+        starredOnlyFilter.Bind(ToggleButton.IsCheckedProperty, new Binding("SearchStarredOnly") { Mode = BindingMode.TwoWay });
         mediaFilterPanel.Children.Add(starredOnlyFilter);
 
         // Search results
@@ -356,7 +356,7 @@ public sealed partial class MessengerHubView : UserControl
         Grid.SetRow(searchResultsCard, 1);
         searchResultsCard.Classes.Add("card");
         searchResultsCard.Classes.Add("raised");
-        searchResultsCard.Bind(Visual.IsVisibleProperty, new Binding("ShowMessengerSearchResults"));
+        searchResultsCard.Bind(Visual.IsVisibleProperty, new Binding("ShowSearchPanel"));
         mainGrid.Children.Add(searchResultsCard);
 
         var searchResultsGrid = new Grid { RowDefinitions = new RowDefinitions("Auto,*") };
@@ -370,20 +370,20 @@ public sealed partial class MessengerHubView : UserControl
         };
         nameScope.Register("MessengerSearchStatus", messengerSearchStatus);
         messengerSearchStatus.Classes.Add("caption");
-        messengerSearchStatus.Bind(TextBlock.TextProperty, new Binding("MessengerSearchSummary"));
+        messengerSearchStatus.Bind(TextBlock.TextProperty, new Binding("SearchStatusText"));
         searchResultsGrid.Children.Add(messengerSearchStatus);
 
         var searchHitsScroll = new ScrollViewer();
         Grid.SetRow(searchHitsScroll, 1);
         // The hit list hides when there are no hits, while the summary line above stays. The card
         // can therefore show a status with no list.
-        searchHitsScroll.Bind(Visual.IsVisibleProperty, new Binding("HasMessengerSearchHits"));
+        searchHitsScroll.Bind(Visual.IsVisibleProperty, new Binding("HasSearchResults"));
         searchResultsGrid.Children.Add(searchHitsScroll);
         var searchHitsList = new ItemsControl
         {
             ItemTemplate = new FuncDataTemplate<MessengerSearchHitViewModel>((_, _) => CreateSearchHitItem())
         };
-        searchHitsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("MessengerSearchHits"));
+        searchHitsList.Bind(ItemsControl.ItemsSourceProperty, new Binding("SearchResults"));
         searchHitsScroll.Content = searchHitsList;
 
         // Content area
@@ -395,7 +395,7 @@ public sealed partial class MessengerHubView : UserControl
         // the phone toolbar template. Each ContentControl carries its own DataTemplates, so the
         // same view model yields two different controls.
         var messengerContent = new ContentControl();
-        messengerContent.Bind(ContentControl.ContentProperty, new Binding("CurrentView"));
+        messengerContent.Bind(ContentControl.ContentProperty, new Binding("Phone"));
         messengerContent.DataTemplates.Add(new FuncDataTemplate<MessengerPhoneViewModel>((_, _) => CreatePhoneContent()));
         contentPanel.Children.Add(messengerContent);
 
@@ -407,7 +407,7 @@ public sealed partial class MessengerHubView : UserControl
             Spacing = 10
         };
         nameScope.Register("FindingSourcesState", findingSourcesState);
-        findingSourcesState.Bind(Visual.IsVisibleProperty, new Binding("IsFindingSources"));
+        findingSourcesState.Bind(Visual.IsVisibleProperty, new Binding("ShowFindingSourcesState"));
         contentPanel.Children.Add(findingSourcesState);
         findingSourcesState.Children.Add(new ProgressBar
         {
@@ -441,7 +441,7 @@ public sealed partial class MessengerHubView : UserControl
         };
         nameScope.Register("NoSourcesState", noSourcesState);
         noSourcesState.Classes.Add("card");
-        noSourcesState.Bind(Visual.IsVisibleProperty, new Binding("HasNoSources"));
+        noSourcesState.Bind(Visual.IsVisibleProperty, new Binding("ShowNoSourcesState"));
         contentPanel.Children.Add(noSourcesState);
 
         var noSourcesContent = new StackPanel { Spacing = 10 };
@@ -471,7 +471,7 @@ public sealed partial class MessengerHubView : UserControl
 
         var noSourcesMessage = new TextBlock { TextWrapping = TextWrapping.Wrap };
         noSourcesMessage.Classes.Add("muted");
-        noSourcesMessage.Bind(TextBlock.TextProperty, new Binding("NoSourcesMessage"));
+        noSourcesMessage.Bind(TextBlock.TextProperty, new Binding("NoSourcesDetail"));
         noSourcesContent.Children.Add(noSourcesMessage);
 
         var noSourcesActions = new StackPanel

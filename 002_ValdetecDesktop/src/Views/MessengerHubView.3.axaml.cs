@@ -39,7 +39,7 @@ public sealed partial class MessengerHubView : UserControl
             MinHeight = 46,
         };
         row.Bind(Visual.OpacityProperty, new Binding("RowOpacity"));
-        row.Bind(ToolTip.TipProperty, new Binding("StatusTooltip"));
+        row.Bind(ToolTip.TipProperty, new Binding("TechnicalDetails"));
 
         // App badge: a symbol or the app's own image, clipped to a rounded square.
         var symbolIcon = new SymbolIcon
@@ -49,15 +49,15 @@ public sealed partial class MessengerHubView : UserControl
             FontSize = 21,
             IconVariant = IconVariant.Filled,
         };
-        symbolIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("IconBrush"));
-        symbolIcon.Bind(SymbolIcon.SymbolProperty, new Binding("Symbol"));
-        symbolIcon.Bind(Visual.IsVisibleProperty, new Binding("ShowSymbol"));
+        symbolIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("AccentForegroundBrush"));
+        symbolIcon.Bind(SymbolIcon.SymbolProperty, new Binding("FallbackIcon"));
+        symbolIcon.Bind(Visual.IsVisibleProperty, new Binding("ShowFallbackIcon"));
 
         // UniformToFill fills the square badge and crops whatever overflows from non-square
         // images.
         var appImage = new Image { Stretch = Stretch.UniformToFill };
-        appImage.Bind(Image.SourceProperty, new Binding("AppIcon"));
-        appImage.Bind(Visual.IsVisibleProperty, new Binding("HasAppIcon"));
+        appImage.Bind(Image.SourceProperty, new Binding("Icon"));
+        appImage.Bind(Visual.IsVisibleProperty, new Binding("HasIcon"));
 
         // The 34-pixel badge sits inside the 36-pixel first column.
         var badge = new Border
@@ -86,7 +86,7 @@ public sealed partial class MessengerHubView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
         texts.Children.Add(title);
 
         var caption = new TextBlock

@@ -40,7 +40,7 @@ public sealed partial class MessengerHubView : UserControl
         };
         // Set on the root, so the opacity and tooltip cover both buttons.
         root.Bind(Visual.OpacityProperty, new Binding("RowOpacity"));
-        root.Bind(ToolTip.TipProperty, new Binding("ToolTipText"));
+        root.Bind(ToolTip.TipProperty, new Binding("TechnicalDetails"));
 
         var openButton = new Button { HorizontalContentAlignment = HorizontalAlignment.Stretch };
         openButton.Classes.Add("quiet");
@@ -82,16 +82,16 @@ public sealed partial class MessengerHubView : UserControl
             FontSize = 21,
             IconVariant = IconVariant.Filled
         };
-        symbolIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("IconForeground"));
-        symbolIcon.Bind(SymbolIcon.SymbolProperty, new Binding("IconSymbol"));
+        symbolIcon.Bind(TemplatedControl.ForegroundProperty, new Binding("AccentForegroundBrush"));
+        symbolIcon.Bind(SymbolIcon.SymbolProperty, new Binding("FallbackIcon"));
         // Symbol and image overlay each other in one panel; the two flags pick which shows. If
         // both are true, the image draws on top because it is added later.
-        symbolIcon.Bind(Visual.IsVisibleProperty, new Binding("ShowsSymbol"));
+        symbolIcon.Bind(Visual.IsVisibleProperty, new Binding("ShowFallbackIcon"));
         iconPanel.Children.Add(symbolIcon);
 
         var iconImage = new Image { Stretch = Stretch.UniformToFill };
-        iconImage.Bind(Image.SourceProperty, new Binding("IconImage"));
-        iconImage.Bind(Visual.IsVisibleProperty, new Binding("HasIconImage"));
+        iconImage.Bind(Image.SourceProperty, new Binding("Icon"));
+        iconImage.Bind(Visual.IsVisibleProperty, new Binding("HasIcon"));
         iconPanel.Children.Add(iconImage);
 
         var textPanel = new StackPanel
@@ -107,7 +107,7 @@ public sealed partial class MessengerHubView : UserControl
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        title.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        title.Bind(TextBlock.TextProperty, new Binding("Title"));
         textPanel.Children.Add(title);
 
         var summary = new TextBlock
@@ -116,7 +116,7 @@ public sealed partial class MessengerHubView : UserControl
             TextWrapping = TextWrapping.Wrap
         };
         summary.Classes.Add("caption");
-        summary.Bind(TextBlock.TextProperty, new Binding("Summary"));
+        summary.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         textPanel.Children.Add(summary);
 
         var showFilesButton = new Button
@@ -127,8 +127,8 @@ public sealed partial class MessengerHubView : UserControl
         // Column 1 of the root (Auto), not of the inner content grid.
         Grid.SetColumn(showFilesButton, 1);
         showFilesButton.Classes.Add("quiet");
-        showFilesButton.Bind(Visual.IsVisibleProperty, new Binding("CanShowInFileSystem"));
-        showFilesButton.Bind(Button.CommandProperty, HubBinding("ShowInFileSystemCommand"));
+        showFilesButton.Bind(Visual.IsVisibleProperty, new Binding("CanShowFiles"));
+        showFilesButton.Bind(Button.CommandProperty, HubBinding("ShowFilesCommand"));
         showFilesButton.Bind(Button.CommandParameterProperty, new Binding());
         ToolTip.SetTip(showFilesButton, "Show this app's backed-up files in File System.");
         showFilesButton.Content = new SymbolIcon

@@ -98,7 +98,7 @@ internal static class TestBackup
     }
 
     /// <summary>An MBFile record as a keyed archive, the form Manifest.db keeps it in.</summary>
-    private static byte[] Record(long size, int mode, byte[]? wrappedKey)
+    internal static byte[] Record(long size, int mode, byte[]? wrappedKey)
     {
         var file = new NSDictionary
         {

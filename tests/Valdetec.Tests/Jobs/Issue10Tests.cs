@@ -1,0 +1,27 @@
+using Valdetec.Desktop.Services;
+
+namespace Valdetec.Tests.Jobs;
+
+/// <summary>Issue 10: the Messengers hub finds its apps by looking every adapter up in the profile registry.</summary>
+public sealed class Issue10Tests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue10-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task Every_messenger_the_session_checks_has_an_experience_profile()
+    {
+        var session = await JobSession.OpenAsync(_root);
+        var profiles = new AppExperienceProfileRegistry();
+        var device = session.Descriptor.Device;
+
+        foreach (var adapter in session.Messengers.Adapters)
+        {
+            Assert.Equal(adapter.App, profiles.Select(adapter.App, null, device.ProductVersion, device.ProductType, device.ModelName).App);
+        }
+    }
+}

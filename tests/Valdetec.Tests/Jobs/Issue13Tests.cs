@@ -1,0 +1,74 @@
+using Valdetec.Core.Devices;
+using Valdetec.Desktop.Demo;
+using Valdetec.Desktop.Services;
+using Valdetec.Desktop.ViewModels;
+using Valdetec.Infrastructure.Backups;
+using Valdetec.Infrastructure.Index;
+using Valdetec.Infrastructure.Secrets;
+using Valdetec.Infrastructure.Sessions;
+using Valdetec.Infrastructure.Storage;
+using Valdetec.Tests.Infrastructure;
+
+namespace Valdetec.Tests.Jobs;
+
+/// <summary>Search across the whole backup, and the demo's refusal of Export everything (issue 13).</summary>
+public sealed class Issue13Tests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue13-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
+
+    private sealed class NoUsbmuxd : IUsbmuxdProbe
+    {
+        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(new UsbmuxdStatus(false, "Not running"));
+    }
+
+    private sealed class NoDialogs : IDialogHost
+    {
+        public Task<TResult> ShowAsync<TResult>(DialogViewModelBase<TResult> dialog)
+        {
+            dialog.Dismiss();
+            return dialog.Completion;
+        }
+    }
+
+    private async Task<ShellViewModel> OpenAsync()
+    {
+        var paths = new AppDataPaths(Path.Combine(_root, "data"));
+        paths.EnsureCreated();
+        var shell = new ShellViewModel(new BackupLocator(),
+            DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),
+            PasswordStore.Create(paths), new NoUsbmuxd(), new OperationTracker(), new NoDialogs(), SettingsStore.Load(paths.SettingsFile),
+            () => Task.FromResult<string?>(null), _ => Task.CompletedTask);
+        await shell.OpenPathAsync(TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "backups")).FullName));
+        Assert.NotNull(shell.Session);
+        return shell;
+    }
+
+    [Fact]
+    public async Task A_number_is_found_in_the_calls_section()
+    {
+        await using var shell = await OpenAsync();
+
+        await shell.Session!.ShowSearchAsync("4155550123");
+        var page = Assert.IsType<BackupSearchPageViewModel>(shell.Session.SearchPage);
+        await page.SearchCommand.ExecuteAsync(null);
+
+        var calls = Assert.Single(page.ResultGroups, group => group.HasHits);
+        Assert.Equal(1, calls.HitCount);
+    }
+
+    [Fact]
+    public async Task Export_everything_is_refused_with_the_demo_sentence()
+    {
+        await using var shell = await OpenAsync();
+
+        await shell.Session!.ExportEverythingCommand.ExecuteAsync(null);
+
+        Assert.Equal(DemoRules.NotInDemo(DemoEdition.Name(DemoFeature.ExportEverything)), shell.Toast);
+    }
+}

@@ -1,0 +1,90 @@
+using Claunia.PropertyList;
+using Valdetec.Core.Devices;
+using Valdetec.Desktop.Demo;
+using Valdetec.Desktop.Services;
+using Valdetec.Desktop.ViewModels;
+using Valdetec.Devices;
+using Valdetec.Infrastructure.Backups;
+using Valdetec.Infrastructure.Index;
+using Valdetec.Infrastructure.Secrets;
+using Valdetec.Infrastructure.Sessions;
+using Valdetec.Infrastructure.Storage;
+
+namespace Valdetec.Tests.Jobs;
+
+/// <summary>A phone on USB (issue 14): it appears, is trusted, keeps the demo's gates, and goes when unplugged.</summary>
+[Collection("StandInPhoneTests")]
+public sealed class Issue14Tests : IDisposable
+{
+    private const string Udid = "00008110-000A1B2C3D4E5F61";
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue14-").FullName;
+    private readonly string _phone;
+
+    public Issue14Tests()
+    {
+        _phone = Directory.CreateDirectory(Path.Combine(_root, "phone")).FullName;
+        File.WriteAllText(Path.Combine(_phone, "Info.plist"), new NSDictionary
+        {
+            { "Device Name", "Test iPhone" }, { "Unique Identifier", Udid }, { "Product Type", "iPhone14,2" }, { "Product Version", "17.5.1" },
+        }.ToXmlPropertyList());
+        File.WriteAllBytes(Path.Combine(_phone, "Manifest.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
+        {
+            { "IsEncrypted", false },
+            { "Lockdown", new NSDictionary { { "DeviceName", "Test iPhone" }, { "UniqueDeviceID", Udid }, { "SerialNumber", "F2LXK0AAAAAB" } } },
+        }));
+        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", _phone);
+    }
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", null);
+        try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
+
+    private sealed class Running : IUsbmuxdProbe
+    {
+        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(new UsbmuxdStatus(true, "Listening"));
+    }
+
+    private sealed class NoDialogs : IDialogHost
+    {
+        public Task<TResult> ShowAsync<TResult>(DialogViewModelBase<TResult> dialog)
+        {
+            dialog.Dismiss();
+            return dialog.Completion;
+        }
+    }
+
+    [Fact]
+    public async Task The_phone_is_listed_trusted_kept_behind_the_demo_gates_and_gone_when_unplugged()
+    {
+        var paths = new AppDataPaths(Path.Combine(_root, "data"));
+        paths.EnsureCreated();
+        await using var shell = new ShellViewModel(new BackupLocator(),
+            DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),
+            PasswordStore.Create(paths), new Running(), new OperationTracker(), new NoDialogs(), SettingsStore.Load(paths.SettingsFile),
+            () => Task.FromResult<string?>(null), _ => Task.CompletedTask,
+            new UsbmuxDeviceMonitor(), new UsbmuxDeviceConnector(Path.Combine(_root, "pairing")));
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+
+        await shell.Devices!.StartAsync(timeout.Token);
+        var device = Assert.Single(shell.Devices.Devices);
+        Assert.Equal("Test iPhone", device.Name);
+        await device.TrustCommand.ExecuteAsync(null);
+        Assert.True(device.IsReady);
+
+        // Encryption changes and automatic backups stay off in this edition; the switch only shows its note.
+        Assert.NotEqual(true, device.EncryptionCard?.IsOffered);
+        device.AutoBackupEnabled = true;
+        Assert.Equal(DemoEdition.AutoBackupNote(true), device.AutoBackupNote);
+        Assert.NotNull(device.AutoBackupNote);
+
+        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", null);
+        while (shell.Devices.Devices.Count > 0)
+        {
+            await Task.Delay(100, timeout.Token);
+        }
+        shell.Devices.Stop();
+    }
+}

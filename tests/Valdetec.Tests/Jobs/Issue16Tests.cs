@@ -1,0 +1,71 @@
+using Valdetec.Core.Devices;
+using Valdetec.Desktop.Demo;
+using Valdetec.Desktop.Services;
+using Valdetec.Desktop.ViewModels;
+using Valdetec.Infrastructure.Backups;
+using Valdetec.Infrastructure.Index;
+using Valdetec.Infrastructure.Secrets;
+using Valdetec.Infrastructure.Sessions;
+using Valdetec.Infrastructure.Storage;
+
+namespace Valdetec.Tests.Jobs;
+
+/// <summary>The program's shell (issue 16): settings kept across starts, and the demo's gates on device changes and updates.</summary>
+public sealed class Issue16Tests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue16-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
+
+    private sealed class NoUsbmuxd : IUsbmuxdProbe
+    {
+        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(new UsbmuxdStatus(false, "Not running"));
+    }
+
+    private sealed class NoDialogs : IDialogHost
+    {
+        public Task<TResult> ShowAsync<TResult>(DialogViewModelBase<TResult> dialog)
+        {
+            dialog.Dismiss();
+            return dialog.Completion;
+        }
+    }
+
+    /// <summary>The shell as the start builds it, its folder picker answering each pick in turn.</summary>
+    private ShellViewModel Shell(AppDataPaths paths, Queue<string> picks) => new(new BackupLocator(),
+        DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),
+        PasswordStore.Create(paths), new NoUsbmuxd(), new OperationTracker(), new NoDialogs(), SettingsStore.Load(paths.SettingsFile),
+        () => Task.FromResult<string?>(picks.Count > 0 ? picks.Dequeue() : null), _ => Task.CompletedTask);
+
+    [Fact]
+    public async Task Settings_chosen_on_the_page_are_read_back_at_the_next_start()
+    {
+        var paths = new AppDataPaths(Path.Combine(_root, "data"));
+        paths.EnsureCreated();
+        var scan = Directory.CreateDirectory(Path.Combine(_root, "scan")).FullName;
+        var destination = Directory.CreateDirectory(Path.Combine(_root, "destination")).FullName;
+        await using (var shell = Shell(paths, new Queue<string>([scan, destination])))
+        {
+            await shell.Settings.AddScanLocationCommand.ExecuteAsync(null);
+            await shell.Settings.ChangeDestinationCommand.ExecuteAsync(null);
+            shell.Settings.ChooseCloseBehaviorCommand.Execute(CloseBehavior.Exit);
+            shell.Settings.Theme.ChooseCommand.Execute(ThemeChoice.Dark);
+            // The demo keeps device changes off, whatever the switch says.
+            shell.Settings.DeviceChanges.IsOptedIn = true;
+            Assert.False(shell.Settings.DeviceChanges.IsEnabled);
+            Assert.False(shell.Settings.Updates.IsConfigured);
+        }
+
+        var next = SettingsStore.Load(paths.SettingsFile);
+        Assert.Contains(scan, next.BackupSearchLocations);
+        Assert.Equal(destination, next.BackupDestination);
+        Assert.Equal(CloseBehavior.Exit, next.CloseBehavior);
+        Assert.Equal(ThemeChoice.Dark, next.Theme);
+        next.ApplyStartupHardening();
+        Assert.False(DeviceChangeFeatures.IsEnabled(next));
+    }
+}
