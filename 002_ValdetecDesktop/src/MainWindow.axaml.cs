@@ -209,6 +209,7 @@ public sealed partial class MainWindow : Window
         SessionHost.Content = _shellContent;
         LibraryHost.Content = CreateManagedLibraryView();
         DeviceHost.Content = CreateDeviceView();
+        RestoreInterruptionHost.Content = new RestoreInterruptionCard();
         SettingsHost.Content = _settingsSurface;
         SessionNav.ItemTemplate = new FuncDataTemplate<object>((_, _) => CreateSidebarItem(), true);
         // Support's "copy" goes to this window's clipboard.

@@ -64,14 +64,12 @@ public enum SnapshotIntegrity
 public enum SnapshotState
 {
     Discovered,
-    External,
     Copying,
     Organizing,
     Incomplete,
     Interrupted,
     InterruptedButValid,
     Complete,
-    Sealed,
     Verified,
     Managed,
     EncryptionPending,
@@ -82,7 +80,11 @@ public enum SnapshotState
     Damaged,
     Trashed,
     Deleted,
-    Orphaned
+    Orphaned,
+    // Infrastructure registers a found backup as External and seals an adopted one; the Library
+    // page reads the same two states as Discovered and Managed.
+    External = Discovered,
+    Sealed = Managed
 }
 
 public enum ScheduleFrequency

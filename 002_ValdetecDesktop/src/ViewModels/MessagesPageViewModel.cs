@@ -860,7 +860,7 @@ public sealed partial class MessagesPageViewModel : SessionPageViewModel, IDispo
         }
     }
 
-    private AppExperienceProfile MessagesPdfProfile() => new AppExperienceProfileRegistry().Select(MessengerAppId.Messages, null, _session.Descriptor.Device.ProductVersion, _session.Descriptor.Device.ProductType, _session.Descriptor.Device.ModelName);
+    private AppExperienceProfile MessagesPdfProfile() => new AppExperienceProfileRegistry().Select(MessengerAppId.AppleMessages, null, _session.Descriptor.Device.ProductVersion, _session.Descriptor.Device.ProductType, _session.Descriptor.Device.ModelName);
 
     /// <summary>Every conversation written into one HTML archive, each with a working image viewer – see <see cref="TranscriptExporter.WriteHtmlArchiveAsync"/>.</summary>
     [RelayCommand(CanExecute = nameof(CanExportAll))]

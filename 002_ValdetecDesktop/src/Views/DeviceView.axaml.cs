@@ -406,7 +406,7 @@ public sealed partial class DeviceView : UserControl
         restoreReady.Bind(Visual.IsVisibleProperty, new Binding("IsReady"));
 
         var restoreAllowed = new StackPanel { Spacing = 10 };
-        var writingAllowed = FromShell("RestoreFlow.IsWritingAllowed");
+        var writingAllowed = FromShell("RestoreFlow.IsAvailable");
         writingAllowed.FallbackValue = "False";
         // Without a Window, this panel falls back to hidden, so the restore button cannot appear
         // without its shell command.
@@ -419,7 +419,7 @@ public sealed partial class DeviceView : UserControl
         restoreIntro.Classes.Add("muted");
         restoreAllowed.Children.Add(restoreIntro);
         var restoreButton = new Button { HorizontalAlignment = HorizontalAlignment.Left };
-        var restoreCommand = FromShell("RestoreFlow.RestoreCommand");
+        var restoreCommand = FromShell("RestoreFlow.RestoreToDeviceCommand");
         restoreCommand.FallbackValue = null;
         restoreButton.Bind(Button.CommandProperty, restoreCommand);
         // An empty Binding passes this view's own DataContext, the device, as the parameter. That
@@ -440,7 +440,7 @@ public sealed partial class DeviceView : UserControl
 
         var restoreSwitchHint = new StackPanel { Name = "RestoreSwitchHint", Spacing = 10 };
         nameScope.Register("RestoreSwitchHint", restoreSwitchHint);
-        var writingBlocked = FromShell("RestoreFlow.IsWritingBlocked");
+        var writingBlocked = FromShell("RestoreFlow.IsOff");
         writingBlocked.FallbackValue = "False";
         restoreSwitchHint.Bind(Visual.IsVisibleProperty, writingBlocked);
         var restoreHintText = new TextBlock

@@ -196,11 +196,14 @@ public sealed class LibraryWriteCoordinator
     {
         try
         {
-            // WaitAny returns 0 when the mutex is taken and 1 when the token fires, so any result
-            // other than 1 means this thread now owns the mutex.
-            return WaitHandle.WaitAny([mutex, cancellationToken.WaitHandle]) != 1
-                ? true
-                : throw new OperationCanceledException(cancellationToken);
+            // A named mutex can't join WaitAny off Windows, so the wait looks at the token between
+            // short waits instead.
+            while (!mutex.WaitOne(100))
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+            }
+
+            return true;
         }
         catch (AbandonedMutexException)
         {

@@ -12,7 +12,7 @@ public sealed class RecordsPageTests
 
     private static RecordsPageViewModel Page(params (string Who, string Direction, int DaysAgo)[] calls) => Page(null, calls);
 
-    private static RecordsPageViewModel Page(SessionServices? services, params (string Who, string Direction, int DaysAgo)[] calls)
+    internal static RecordsPageViewModel Page(SessionServices? services, params (string Who, string Direction, int DaysAgo)[] calls)
     {
         return new RecordsPageViewModel(
             label: "Calls",
@@ -79,7 +79,13 @@ public sealed class RecordsPageTests
         Assert.Equal(("Shopping", "\nmilk"), RecordsPageViewModel.SplitBody("Shopping", "Shopping\nmilk"));
         Assert.Equal((string.Empty, "Shopping list\nmilk"), RecordsPageViewModel.SplitBody("Shop", "Shopping list\nmilk"));
     }
+}
 
+/// <summary>A saved records table under the demo. The demo's note on a finished export is one for the whole process,
+/// so this runs apart from the other saves that read it.</summary>
+[Collection("DemoExport")]
+public sealed class RecordsCsvTests
+{
     [Fact]
     public async Task The_demo_cuts_a_saved_table_to_ten_rows_and_marks_them()
     {
@@ -92,7 +98,7 @@ public sealed class RecordsPageTests
             {
                 PickSaveFile = _ => Task.FromResult<string?>(path),
             });
-            var page = Page(services, [.. Enumerable.Range(1, 12).Select(day => ($"Caller {day}", "Incoming", day))]);
+            var page = RecordsPageTests.Page(services, [.. Enumerable.Range(1, 12).Select(day => ($"Caller {day}", "Incoming", day))]);
             await page.EnsureLoadedAsync();
 
             await page.ExportCsvCommand.ExecuteAsync(null);
