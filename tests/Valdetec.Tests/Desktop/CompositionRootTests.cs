@@ -1,4 +1,3 @@
-using Avalonia.Headless;
 using Microsoft.Extensions.DependencyInjection;
 using Valdetec.Desktop;
 using Valdetec.Desktop.Demo;
@@ -8,7 +7,7 @@ using Valdetec.Infrastructure.Storage;
 
 namespace Valdetec.Tests.Desktop;
 
-/// <summary>Tests that build the window run alone: Avalonia's headless platform is one per process at a time.</summary>
+/// <summary>Tests that build the window run alone.</summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
 public sealed class WindowTests
 {
@@ -22,11 +21,10 @@ public sealed class CompositionRootTests
     [Fact]
     public async Task TheCompositionRootResolvesTheShell()
     {
-        using var session = HeadlessUnitTestSession.StartNew(typeof(App));
         var root = Directory.CreateTempSubdirectory("valdetec-root-");
         try
         {
-            await session.Dispatch(() =>
+            await UiThread.Session.Dispatch(() =>
             {
                 var paths = new AppDataPaths(root.FullName);
                 paths.EnsureCreated();

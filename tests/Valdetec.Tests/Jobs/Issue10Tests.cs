@@ -1,4 +1,6 @@
+using Valdetec.Desktop.Demo;
 using Valdetec.Desktop.Services;
+using Valdetec.Desktop.ViewModels;
 
 namespace Valdetec.Tests.Jobs;
 
@@ -23,5 +25,19 @@ public sealed class Issue10Tests : IDisposable
         {
             Assert.Equal(adapter.App, profiles.Select(adapter.App, null, device.ProductVersion, device.ProductType, device.ModelName).App);
         }
+    }
+
+    [Theory]
+    [InlineData(MessengerExportPackage.PortableFolder, true)]
+    [InlineData(MessengerExportPackage.Zip, true)]
+    [InlineData(MessengerExportPackage.SingleFileHtml, false)]
+    [InlineData(MessengerExportPackage.Pdf, false)]
+    [InlineData(MessengerExportPackage.Spreadsheet, false)]
+    public void The_demo_lets_one_whole_conversation_out_only_as_the_organized_folder_or_the_archive(MessengerExportPackage package, bool allowed)
+    {
+        using var scope = DemoExport.AllowConversationExport(package, severalConversations: false, selection: false);
+
+        Assert.Equal(allowed, scope is not null);
+        Assert.Null(DemoExport.AllowConversationExport(package, severalConversations: true, selection: false));
     }
 }

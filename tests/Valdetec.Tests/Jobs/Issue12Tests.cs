@@ -1,4 +1,6 @@
 using FluentIcons.Common;
+using Valdetec.Core.Categories;
+using Valdetec.Desktop.Charts;
 using Valdetec.Desktop.ViewModels;
 
 namespace Valdetec.Tests.Jobs;
@@ -24,5 +26,19 @@ public sealed class Issue12Tests : IDisposable
         Assert.True(page.ShowsCharts);
         Assert.False(page.Charts.HasCharts);
         Assert.Empty(page.Table.Rows);
+    }
+
+    [Fact]
+    public void A_chart_range_without_readings_says_so()
+    {
+        DateOnly[] days = [new(2026, 1, 1), new(2026, 1, 2), new(2026, 1, 3)];
+        var chart = new HealthChart(HealthChart.IdOf(HealthDataTypes.StepCount), "Steps", HealthChartGroup.Activity, HealthChartKind.Bars,
+            HealthDataTypes.Find(HealthDataTypes.StepCount), "steps", days, [new HealthChartSeries("Steps", [1200, 5400, 8000])]);
+
+        var inRange = HealthChartPlotter.Plot(chart, new(2026, 1, 1), new(2026, 1, 7), ChartPeriod.Day, metric: true);
+        var empty = HealthChartPlotter.Plot(chart, new(2026, 3, 1), new(2026, 3, 7), ChartPeriod.Day, metric: true);
+
+        Assert.Equal(3, inRange.Days);
+        Assert.False(empty.HasData);
     }
 }
