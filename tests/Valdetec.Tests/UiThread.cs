@@ -6,13 +6,17 @@ namespace Valdetec.Tests;
 
 /// <summary>
 /// Avalonia's UI thread is one per process: the first thread that touches it keeps it. One headless
-/// session, started as the test assembly loads, owns and pumps it for every test, so that the shell's
-/// work marshalled to the UI thread runs whichever test thread asks.
+/// session, started as the test assembly loads, owns it and keeps pumping it for every test, so that
+/// the shell's work marshalled to the UI thread runs whichever test thread asks.
 /// </summary>
 internal static class UiThread
 {
-    public static HeadlessUnitTestSession Session { get; private set; } = null!;
+    private static HeadlessUnitTestSession? _session;
 
     [ModuleInitializer]
-    internal static void Start() => Session = HeadlessUnitTestSession.StartNew(typeof(App));
+    internal static void Start()
+    {
+        _session = HeadlessUnitTestSession.StartNew(typeof(App));
+        _ = _session.Dispatch(() => new TaskCompletionSource<int>().Task, CancellationToken.None);
+    }
 }

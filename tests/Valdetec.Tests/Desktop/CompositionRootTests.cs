@@ -1,3 +1,4 @@
+using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
 using Valdetec.Desktop;
 using Valdetec.Desktop.Demo;
@@ -24,7 +25,7 @@ public sealed class CompositionRootTests
         var root = Directory.CreateTempSubdirectory("valdetec-root-");
         try
         {
-            await UiThread.Session.Dispatch(() =>
+            await Dispatcher.UIThread.InvokeAsync(() =>
             {
                 var paths = new AppDataPaths(root.FullName);
                 paths.EnsureCreated();
@@ -42,7 +43,7 @@ public sealed class CompositionRootTests
                 Assert.IsType<DisabledUpdateService>(services.GetRequiredService<IUpdateService>());
                 // The shell disposes only asynchronously; the App's teardown path does so within its budget.
                 Assert.True(App.TryDisposeServiceProvider(services, TimeSpan.FromSeconds(10)));
-            }, CancellationToken.None);
+            });
         }
         finally
         {

@@ -29,6 +29,19 @@ public sealed class Issue12Tests : IDisposable
     }
 
     [Fact]
+    public void A_weekly_event_repeats_across_a_month_boundary()
+    {
+        var start = new DateTimeOffset(2026, 1, 20, 10, 0, 0, TimeSpan.Zero);
+        var standUp = new CalendarEvent(1, start, start.AddMinutes(15), "Team stand-up", "Work", false,
+            Rule: new CalendarRecurrence(CalendarFrequency.Weekly));
+
+        var shown = CalendarOccurrences.Expand([standUp], new(2026, 1, 25, 0, 0, 0, TimeSpan.Zero), new(2026, 2, 15, 0, 0, 0, TimeSpan.Zero));
+
+        Assert.Equal([new DateTime(2026, 1, 27), new DateTime(2026, 2, 3), new DateTime(2026, 2, 10)],
+            shown.Select(occurrence => occurrence.Start.UtcDateTime.Date));
+    }
+
+    [Fact]
     public void A_chart_range_without_readings_says_so()
     {
         DateOnly[] days = [new(2026, 1, 1), new(2026, 1, 2), new(2026, 1, 3)];
