@@ -65,6 +65,26 @@ public sealed partial class MessengerHubView : UserControl
             button.Bind(Button.CommandProperty, new Binding(command));
             panel.Children.Add(button);
         }
+        // The library, all-apps and search-result exports are the hub's own commands.
+        var more = new MenuFlyout();
+        foreach (var (label, command) in new[]
+        {
+            ("This app's library…", "ExportCurrentAppLibraryCommand"),
+            ("This app as PDF archive…", "ExportCurrentAppPdfArchiveCommand"),
+            ("All messengers…", "ExportAllMessengersCommand"),
+            ("All messengers as PDF archive…", "ExportAllMessengersPdfArchiveCommand"),
+            ("Search results…", "ExportSearchResultsCommand"),
+            ("Search results as PDF…", "ExportSearchResultsPdfCommand"),
+        })
+        {
+            var item = new MenuItem { Header = label };
+            item.Bind(MenuItem.CommandProperty, new Binding("DataContext." + command)
+            {
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MessengerHubView) },
+            });
+            more.Items.Add(item);
+        }
+        panel.Children.Add(new Button { Content = "More exports…", Flyout = more });
         return panel;
     }
 }
