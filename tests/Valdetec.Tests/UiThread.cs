@@ -2,6 +2,9 @@ using System.Runtime.CompilerServices;
 using Avalonia.Headless;
 using Valdetec.Desktop;
 
+// The program's settings, demo notes and UI thread are one per process: the tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Valdetec.Tests;
 
 /// <summary>

@@ -80,11 +80,11 @@ public sealed partial class MessengerHubView : UserControl
             var item = new MenuItem { Header = label };
             item.Bind(MenuItem.CommandProperty, new Binding("DataContext." + command)
             {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MessengerHubView) },
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(MessengerHubView), Tree = TreeType.Logical },
             });
             more.Items.Add(item);
         }
-        panel.Children.Add(new Button { Content = "More exports…", Flyout = more });
+        panel.Children.Insert(0, new Button { Content = "More exports…", Flyout = more });
         return panel;
     }
 }

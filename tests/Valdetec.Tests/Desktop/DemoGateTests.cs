@@ -6,6 +6,7 @@ using Valdetec.Desktop.ViewModels;
 namespace Valdetec.Tests.Desktop;
 
 /// <summary>The demo's limits on saves, as the program's own gate and cut apply them.</summary>
+[Collection("DemoExport")]
 public class DemoGateTests
 {
     [Theory]

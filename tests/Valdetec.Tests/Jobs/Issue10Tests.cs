@@ -5,6 +5,7 @@ using Valdetec.Desktop.ViewModels;
 namespace Valdetec.Tests.Jobs;
 
 /// <summary>Issue 10: the Messengers hub finds its apps by looking every adapter up in the profile registry.</summary>
+[Collection("DemoExport")]
 public sealed class Issue10Tests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue10-").FullName;

@@ -68,20 +68,20 @@ public sealed class Issue15Tests : IDisposable
     {
         var backup = TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "backups")).FullName);
         var (shell, paths) = Shell();
-        await shell.OpenPathAsync(backup).WaitAsync(TimeSpan.FromSeconds(20)); Console.Error.WriteLine("T1");
-        await shell.CloseBackupCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(20)); Console.Error.WriteLine("T2");
+        await shell.OpenPathAsync(backup);
+        await shell.CloseBackupCommand.ExecuteAsync(null);
         var library = Assert.IsType<ManagedLibraryViewModel>(shell.Library);
 
-        await library.RefreshAsync().WaitAsync(TimeSpan.FromSeconds(20)); Console.Error.WriteLine("T3");
+        await library.RefreshAsync();
         var found = Assert.Single(library.Snapshots, row => row.IsExternal);
         library.SetSelection([found]);
-        await library.AdoptCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(20)); Console.Error.WriteLine("T4");
+        await library.AdoptCommand.ExecuteAsync(null);
         var stored = Directory.EnumerateFiles(paths.ObjectStore, "*", SearchOption.AllDirectories).Count();
 
         Assert.Single(library.Snapshots, row => row.IsManaged);
         Assert.True(stored > 0);
         library.SetSelection([Assert.Single(library.Snapshots, row => row.IsExternal)]);
-        await library.AdoptCommand.ExecuteAsync(null).WaitAsync(TimeSpan.FromSeconds(20)); Console.Error.WriteLine("T4");
+        await library.AdoptCommand.ExecuteAsync(null);
         Assert.Equal(2, library.Snapshots.Count(row => row.IsManaged));
         Assert.Equal(stored, Directory.EnumerateFiles(paths.ObjectStore, "*", SearchOption.AllDirectories).Count());
         await shell.DisposeAsync();

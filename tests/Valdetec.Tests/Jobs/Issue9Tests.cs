@@ -7,6 +7,7 @@ using Valdetec.Desktop.ViewModels;
 namespace Valdetec.Tests.Jobs;
 
 /// <summary>Issue 9: Messages read, search, recently deleted and exports, in the demo's 30-day window.</summary>
+[Collection("DemoExport")]
 public sealed class Issue9Tests
 {
     private static readonly DateTimeOffset AppleEpoch = new(2001, 1, 1, 0, 0, 0, TimeSpan.Zero);
