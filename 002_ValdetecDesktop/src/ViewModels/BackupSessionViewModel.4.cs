@@ -27,6 +27,17 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
 
         // Every Saved() shares this one lines list, so lines added before the call are included.
         ExportOutcome Saved() => new(id, title, SectionColor(id), start, lines);
+        // The recordings' own page, when one was written, is where the section starts.
+        ExportOutcome RecordingsPage(IReadOnlyList<string> pages)
+        {
+            if (pages.Count == 0)
+            {
+                return Saved();
+            }
+
+            lines.Add("A page that plays each recording, with the recordings beside it.");
+            return Saved() with { StartPage = SectionFolder(id) + "/" + Path.GetFileName(pages[0]) };
+        }
 
         switch (id)
         {
@@ -94,6 +105,11 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 // The table page is written only when no recordings are copied, either because
                 // they were not asked for or because there is no provider.
                 lines.AddRange(await RunRecordsAsync(CategoryId.Voicemail, folder, title, steps, voicemail is null, cancellationToken));
+                if (voicemail is not null)
+                {
+                    return RecordingsPage(await Task.Run(() => RecordingsExporter.ExportVoicemailAsync(
+                        Session, voicemail, folder, progress, cancellationToken), cancellationToken));
+                }
 
                 return Saved();
             }
@@ -101,6 +117,11 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
             {
                 IVoiceMemosProvider? memos = request.Has(id, "recordings") ? Provider<IVoiceMemosProvider>() : null;
                 lines.AddRange(await RunRecordsAsync(CategoryId.VoiceMemos, folder, title, steps, memos is null, cancellationToken));
+                if (memos is not null)
+                {
+                    return RecordingsPage(await Task.Run(() => RecordingsExporter.ExportVoiceMemosAsync(
+                        Session, memos, folder, progress, cancellationToken), cancellationToken));
+                }
 
                 return Saved();
             }

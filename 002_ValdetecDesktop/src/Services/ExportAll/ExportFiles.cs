@@ -235,4 +235,17 @@ internal sealed class ExportNames
             return candidate;
         }
     }
+
+    /// <summary>
+    /// Writes <paramref name="bytes"/> into <paramref name="subfolder"/> of <paramref name="folder"/> under a
+    /// claimed name and returns that name.
+    /// </summary>
+    public async Task<string> WriteAsync(string folder, string subfolder, string wanted, byte[] bytes, CancellationToken cancellationToken)
+    {
+        var target = Path.Combine(folder, subfolder);
+        Directory.CreateDirectory(target);
+        var name = Claim(target, wanted);
+        await File.WriteAllBytesAsync(Path.Combine(target, name), bytes, cancellationToken).ConfigureAwait(false);
+        return name;
+    }
 }

@@ -39,9 +39,10 @@ internal static class RecordingsExporter
         BackupSession session, IVoicemailProvider provider, string folder,
         IProgress<OperationProgress>? progress, CancellationToken cancellationToken)
     {
-        var records = await provider.EnumerateAsync(cancellationToken).ConfigureAwait(false);
-        var voicemail = await provider.ReadVoicemailAsync(cancellationToken).ConfigureAwait(false);
-        var resolver = await session.LoadResolverAsync(cancellationToken).ConfigureAwait(false);
+        var records = await provider.ListAsync(cancellationToken).ConfigureAwait(false);
+        var resolver = await session.Names.GetAsync(cancellationToken).ConfigureAwait(false);
+        // A sender with no contact keeps the number or address the backup recorded.
+        string For(string sender) => resolver?.ResolveName(sender) ?? sender;
         var names = new ExportNames();
         var throttle = new ThrottledProgress(progress, records.Count);
 
@@ -53,7 +54,7 @@ internal static class RecordingsExporter
         {
             // A record whose recording is absent still gets a row, and is counted for the note
             // below the table.
-            var source = voicemail.GetValueOrDefault(record.ExternalId);
+            var source = await session.Catalog.FindAsync(VoicemailRecord.Domain, record.AudioPath, cancellationToken).ConfigureAwait(false);
             string? original = null, playable = null;
             if (source is not null)
             {
@@ -66,30 +67,29 @@ internal static class RecordingsExporter
                 // A path mentioning "amr" anywhere is named .amr whatever extension storage
                 // reports. Otherwise the stored extension is lowercased, defaulting to .m4a.
                 var extension = source.RelativePath.Contains("amr", StringComparison.OrdinalIgnoreCase)
-                    ? ".amr" : (source.StorageExtension ?? ".m4a").ToLowerInvariant();
-                var name = Stem(record.When, resolver.For(record.Sender)) + extension;
-                original = await names.WriteAsync(folder, RecordingsFolder, "Voicemail", name, bytes, cancellationToken).ConfigureAwait(false);
+                    ? ".amr" : Extension(source);
+                var name = Stem(record.When, For(record.From)) + extension;
+                original = await names.WriteAsync(folder, RecordingsFolder, name, bytes, cancellationToken).ConfigureAwait(false);
                 // The WAVE copy shares the original's stem and differs only in extension.
                 if (wav is not null)
-                    playable = await names.WriteAsync(folder, RecordingsFolder, "Voicemail", Stem(record.When, resolver.For(record.Sender)) + ".wav", wav, cancellationToken).ConfigureAwait(false);
+                    playable = await names.WriteAsync(folder, RecordingsFolder, Stem(record.When, For(record.From)) + ".wav", wav, cancellationToken).ConfigureAwait(false);
             }
             else
             {
                 missing++;
             }
-            rows.Append("<tr><td>").Append(ExportHtml.Encode(resolver.For(record.Sender)))
+            rows.Append("<tr><td>").Append(ExportHtml.Encode(For(record.From)))
                 .Append("</td><td>").Append(ExportHtml.Encode(record.When?.ToLocalTime().ToString("D", CultureInfo.CurrentCulture) ?? ""))
-                .Append("</td><td>").Append(ExportHtml.Encode(Duration(record.Duration))).Append("</td><td>");
+                .Append("</td><td>").Append(ExportHtml.Encode(Duration(record.DurationSeconds))).Append("</td><td>");
             AppendPlayer(rows, RecordingsFolder, playable, original, "this recording is no longer present");
             rows.Append("</td></tr>");
-            throttle.Advance(resolver.For(record.Sender));
+            throttle.Advance(For(record.From));
         }
         // Every record appends a row, so this is empty only when there were no records.
         if (rows.Length == 0)
             return [];
 
-        var page = "<!doctype html><html><head><meta charset=\"utf-8\"><title>Voicemail</title>" + ExportHtml.Style + "</head><body>"
-            + ExportHtml.SearchScript + "<h1>Voicemail</h1>"
+        var page = ExportHtml.Begin("Voicemail", null)
             + "<table><tr><th>From</th><th>Received</th><th>Duration</th><th>Recording</th></tr>" + rows + "</table>";
         if (undecodable > 0)
             page += "<p>" + (undecodable == 1 ? "One recording is" : undecodable.ToString("N0", CultureInfo.CurrentCulture) + " recordings are")
@@ -97,8 +97,8 @@ internal static class RecordingsExporter
         if (missing > 0)
             page += "<p>" + (missing == 1 ? "One voicemail's recording is" : missing.ToString("N0", CultureInfo.CurrentCulture) + " voicemails' recordings are")
                 + " no longer on the device; the rows still carry every field the backup recorded.</p>";
-        await session.Files.WriteTextFileAsync(folder + "/Voicemail.html", page + "</body></html>", cancellationToken).ConfigureAwait(false);
-        return [folder + "/Voicemail.html"];
+        await ExportHtml.WriteAsync(Path.Combine(folder, "Voicemail.html"), ExportHtml.End(new System.Text.StringBuilder(page)), cancellationToken).ConfigureAwait(false);
+        return [Path.Combine(folder, "Voicemail.html")];
     }
 
     /// <summary>Voice Memos — the same player, but one flat row per recording and no folders.</summary>
@@ -106,8 +106,7 @@ internal static class RecordingsExporter
         BackupSession session, IVoiceMemosProvider provider, string folder,
         IProgress<OperationProgress>? progress, CancellationToken cancellationToken)
     {
-        var records = await provider.EnumerateAsync(cancellationToken).ConfigureAwait(false);
-        var recordings = await provider.ReadRecordingsAsync(cancellationToken).ConfigureAwait(false);
+        var records = await provider.ListAsync(cancellationToken).ConfigureAwait(false);
         var names = new ExportNames();
         var throttle = new ThrottledProgress(progress, records.Count);
 
@@ -116,7 +115,7 @@ internal static class RecordingsExporter
         var undecodable = 0;
         foreach (var record in records.OrderByDescending(static record => record.RecordedAt ?? DateTimeOffset.MinValue))
         {
-            var source = recordings.GetValueOrDefault(record.ExternalId);
+            var source = await session.Catalog.FindAsync(record.AudioDomain, record.AudioRelativePath, cancellationToken).ConfigureAwait(false);
             string? original = null, playback = null;
             if (source is not null)
             {
@@ -124,26 +123,26 @@ internal static class RecordingsExporter
                 var wav = TryWav(bytes);
                 if (wav is null)
                     undecodable++;
-                var extension = (source.StorageExtension ?? ".m4a").ToLowerInvariant();
+                var extension = Extension(source);
                 original = await names.WriteAsync(
-                    folder, PluginSchema.RecordingsSegment, PluginSchema.RecordingsFile,
+                    folder, RecordingsFolder,
                     Stem(record.RecordedAt, record.Title) + extension, bytes, cancellationToken).ConfigureAwait(false);
                 if (wav is not null)
                     playback = await names.WriteAsync(
-                        folder, PluginSchema.RecordingsSegment, PluginSchema.RecordingsFile,
+                        folder, RecordingsFolder,
                         Stem(record.RecordedAt, record.Title) + ".wav", wav, cancellationToken).ConfigureAwait(false);
             }
 
-            // Untitled memos fall back to their ExternalId, here and in the progress label.
-            rows.Append("<tr><td>").Append(ExportHtml.Encode(record.Title ?? record.ExternalId)).Append("</td><td>")
+            // Untitled memos fall back to their Id, here and in the progress label.
+            rows.Append("<tr><td>").Append(ExportHtml.Encode(record.Title ?? record.Id.ToString(CultureInfo.InvariantCulture))).Append("</td><td>")
                 .Append(ExportHtml.Encode(record.RecordedAt?.ToLocalTime().ToString("D", CultureInfo.CurrentCulture) ?? "")).Append("</td><td>")
-                .Append(ExportHtml.Encode(Duration(record.Duration))).Append("</td><td><audio controls preload=\"none\"");
+                .Append(ExportHtml.Encode(Duration(record.DurationSeconds))).Append("</td><td><audio controls preload=\"none\"");
             // With a WAVE copy the player uses it and shows the original's name as fallback text.
             // Otherwise the original itself is the source.
             if (playback is not null)
-                rows.Append(" src=\"").Append(ExportHtml.Href(folder + "/" + playback)).Append("\">").Append(ExportHtml.Encode(original!)).Append("</audio>");
+                rows.Append(" src=\"").Append(ExportHtml.Href(RecordingsFolder + "/" + playback)).Append("\">").Append(ExportHtml.Encode(original!)).Append("</audio>");
             else if (original is not null)
-                rows.Append(" src=\"").Append(ExportHtml.Href(folder + "/" + original)).Append("\"></audio>");
+                rows.Append(" src=\"").Append(ExportHtml.Href(RecordingsFolder + "/" + original)).Append("\"></audio>");
             else
             {
                 // A missing memo still gets an empty player, closed with the notice below. Only
@@ -154,21 +153,20 @@ internal static class RecordingsExporter
             if (original is null)
                 rows.Append(" Not in this backup.</audio>");
             rows.Append("</td></tr>");
-            throttle.Advance(record.Title ?? record.ExternalId);
+            throttle.Advance(record.Title ?? record.Id.ToString(CultureInfo.InvariantCulture));
         }
         if (rows.Length == 0)
             return [];
 
-        var list = "<!doctype html><html><head><meta charset=\"utf-8\"><title>Voice Memos</title>" + ExportHtml.Style + "</head><body>"
-            + ExportHtml.SearchScript + "<h1>Voice Memos</h1><table><tr><th>Name</th><th>Recorded</th><th>Length</th><th>Recording</th></tr>" + rows + "</table>";
+        var list = ExportHtml.Begin("Voice Memos", null) + "<table><tr><th>Name</th><th>Recorded</th><th>Length</th><th>Recording</th></tr>" + rows + "</table>";
         if (undecodable > 0)
             list += "<p>" + (undecodable == 1 ? "One recording is" : undecodable.ToString("N0", CultureInfo.CurrentCulture) + " recordings are")
                 + " in a codec Windows cannot decode — those are linked without a player.</p>";
         if (missing > 0)
             list += "<p>" + (missing == 1 ? "One memo's audio is" : missing.ToString("N0", CultureInfo.CurrentCulture) + " memos' audio are")
                 + " not in this backup — the names, dates and lengths above come from the iCloud database.</p>";
-        await session.Files.WriteTextFileAsync(folder + "/Voice Memos.html", list + "</body></html>", cancellationToken).ConfigureAwait(false);
-        return [folder + "/Voice Memos.html"];
+        await ExportHtml.WriteAsync(Path.Combine(folder, "Voice Memos.html"), ExportHtml.End(new System.Text.StringBuilder(list)), cancellationToken).ConfigureAwait(false);
+        return [Path.Combine(folder, "Voice Memos.html")];
     }
 
     /// <summary>A player for the playable copy where there is one, and a link to the original.</summary>
@@ -204,6 +202,10 @@ internal static class RecordingsExporter
         var time = TimeSpan.FromSeconds(Math.Max(0, Math.Round(seconds)));
         return time.TotalHours >= 1 ? time.ToString(@"h\:mm\:ss", CultureInfo.InvariantCulture) : time.ToString(@"m\:ss", CultureInfo.InvariantCulture);
     }
+
+    /// <summary>The stored file's own extension, lowercased, or .m4a when it has none.</summary>
+    private static string Extension(BackupEntry entry) =>
+        (Path.GetExtension(entry.RelativePath) is { Length: > 0 } stored ? stored : ".m4a").ToLowerInvariant();
 
     private static async Task<byte[]> ReadAsync(BackupSession session, BackupEntry entry, CancellationToken cancellationToken)
     {
