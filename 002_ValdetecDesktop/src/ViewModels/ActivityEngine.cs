@@ -394,7 +394,7 @@ public sealed class ActivityEngine : IAsyncDisposable
             return index;
         }
 
-        _people.Add(new ActivityPerson(key, contact?.DisplayName, [handle], contact?.Id));
+        _people.Add(new ActivityPerson(key, contact?.DisplayName ?? handle.Trim(), [handle], contact?.Id));
         _peopleByKey[key] = _people.Count - 1;
         return _people.Count - 1;
     }

@@ -48,10 +48,10 @@ public sealed partial class MessengerHubView : UserControl
     /// <summary>A messenger opened from the hub fills the page as its expanded surface.</summary>
     private static Control CreatePhoneContent() => new MessengerExpandedSurface();
 
-    /// <summary>The open messenger's saves, beside the hub's own toolbar.</summary>
+    /// <summary>The open messenger's saves, beside the hub's own toolbar: one menu, so the toolbar fits the window.</summary>
     private static Control CreatePhoneToolbarContent()
     {
-        var panel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        var more = new MenuFlyout();
         foreach (var (label, command) in new[]
         {
             ("Save as folder…", "ExportPortableCommand"),
@@ -61,12 +61,12 @@ public sealed partial class MessengerHubView : UserControl
             ("Save as spreadsheet…", "ExportSpreadsheetCommand"),
         })
         {
-            var button = new Button { Content = label };
-            button.Bind(Button.CommandProperty, new Binding(command));
-            panel.Children.Add(button);
+            var save = new MenuItem { Header = label };
+            save.Bind(MenuItem.CommandProperty, new Binding(command));
+            more.Items.Add(save);
         }
+        more.Items.Add(new Separator());
         // The library, all-apps and search-result exports are the hub's own commands.
-        var more = new MenuFlyout();
         foreach (var (label, command) in new[]
         {
             ("This app's library…", "ExportCurrentAppLibraryCommand"),
@@ -84,7 +84,6 @@ public sealed partial class MessengerHubView : UserControl
             });
             more.Items.Add(item);
         }
-        panel.Children.Insert(0, new Button { Content = "More exports…", Flyout = more });
-        return panel;
+        return new Button { Content = "Export…", Flyout = more };
     }
 }

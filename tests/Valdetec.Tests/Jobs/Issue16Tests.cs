@@ -1,7 +1,11 @@
+using Avalonia.Controls;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Valdetec.Core.Devices;
 using Valdetec.Desktop.Demo;
 using Valdetec.Desktop.Services;
 using Valdetec.Desktop.ViewModels;
+using Valdetec.Desktop.Views;
 using Valdetec.Infrastructure.Backups;
 using Valdetec.Infrastructure.Index;
 using Valdetec.Infrastructure.Secrets;
@@ -67,5 +71,31 @@ public sealed class Issue16Tests : IDisposable
         Assert.Equal(ThemeChoice.Dark, next.Theme);
         next.ApplyStartupHardening();
         Assert.False(DeviceChangeFeatures.IsEnabled(next));
+    }
+
+    [Fact]
+    public async Task A_colour_scheme_picture_shows_its_colours_and_picking_it_is_kept()
+    {
+        var paths = new AppDataPaths(Path.Combine(_root, "data"));
+        paths.EnsureCreated();
+        await using (var shell = Shell(paths, new Queue<string>()))
+        {
+            var teal = shell.Settings.Theme.LightSchemes.Single(choice => choice.Scheme == ColorSchemes.LightTeal);
+            await Dispatcher.UIThread.InvokeAsync(() =>
+            {
+                var picture = SettingsView.LightSchemeTemplate.Build(teal)!;
+                var window = new Window { Content = picture, DataContext = teal };
+                window.Show();
+                var fills = picture.GetVisualDescendants().OfType<Avalonia.Controls.Border>().Select(border => border.Background).ToList();
+                window.Close();
+                Assert.Contains(teal.Page, fills);
+                Assert.Contains(teal.AccentFill, fills);
+                teal.ChooseCommand.Execute(null);
+            });
+            Assert.Same(teal, shell.Settings.Theme.SelectedLight);
+            Assert.True(teal.IsSelected);
+        }
+
+        Assert.Equal(ColorSchemes.LightTeal.Id, SettingsStore.Load(paths.SettingsFile).LightScheme);
     }
 }
