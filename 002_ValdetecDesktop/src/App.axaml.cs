@@ -137,7 +137,7 @@ public sealed partial class App : Application, IDisposable
         // Exit has already cleaned up, this call does nothing.
         AppDomain.CurrentDomain.ProcessExit += (_, _) => Cleanup();
 
-        var libraryUnavailableNotice = previousScratchSession is null
+        var libraryUnavailableNotice = previousScratchSession is not null
             ? null
             : "Startup could not check private library workspaces left by a previous session. New workspaces still stay out of the backup folder.";
         // Posted rather than awaited, so the shell initializes after framework start-up finishes.

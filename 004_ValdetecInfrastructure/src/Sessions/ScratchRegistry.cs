@@ -6,7 +6,7 @@ namespace Valdetec.Infrastructure.Sessions;
 /// </summary>
 public static class ScratchRegistry
 {
-    /// <summary>The folders and files earlier runs left in <paramref name="scratchRoot"/>; null when there are none.</summary>
+    /// <summary>The folders and files earlier runs left in <paramref name="scratchRoot"/>; null when the folder could not be read.</summary>
     public static ScratchOrphans? AdoptOrphans(string scratchRoot)
     {
         ArgumentException.ThrowIfNullOrEmpty(scratchRoot);
@@ -14,7 +14,7 @@ public static class ScratchRegistry
         {
             Directory.CreateDirectory(scratchRoot);
             var entries = Directory.EnumerateFileSystemEntries(scratchRoot).ToArray();
-            return entries.Length == 0 ? null : new ScratchOrphans(scratchRoot, entries);
+            return new ScratchOrphans(scratchRoot, entries);
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
