@@ -156,6 +156,11 @@ public sealed partial class App : Application, IDisposable
         {
             await shell.OpenPathAsync(Path.GetFullPath(folder));
         }
+        // The installer's first start asks for Apple's device support to be set up.
+        if (args?.Contains(SetupDeviceSupportArgument, StringComparer.Ordinal) == true)
+        {
+            shell.Welcome.DeviceSetup?.BeginFirstRun();
+        }
         // A toast set during InitializeAsync takes precedence; the notice never replaces it.
         if (libraryUnavailableNotice is not null && shell.Toast is null)
         {

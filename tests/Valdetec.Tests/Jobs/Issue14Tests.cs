@@ -2,6 +2,7 @@ using Claunia.PropertyList;
 using Valdetec.Core.Devices;
 using Valdetec.Desktop.Demo;
 using Valdetec.Desktop.Services;
+using Valdetec.Desktop.Services.DeviceSupport;
 using Valdetec.Desktop.ViewModels;
 using Valdetec.Devices;
 using Valdetec.Infrastructure.Backups;
@@ -45,6 +46,32 @@ public sealed class Issue14Tests : IDisposable
     {
         public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
             Task.FromResult(new UsbmuxdStatus(true, "Listening"));
+    }
+
+    private sealed class NotRunning : IUsbmuxdProbe
+    {
+        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
+            Task.FromResult(new UsbmuxdStatus(false, "Not answering"));
+    }
+
+    [Fact]
+    public async Task Device_support_setup_offers_the_install_and_says_it_is_for_Windows_only_here()
+    {
+        var probe = new NotRunning();
+        var processes = new DeviceSupportProcessRunner();
+        var provisioner = new AppleDeviceSupportProvisioner(new AppleDeviceSupportDetector(probe), probe,
+            [new StoreAppleDevicesProvider(processes)], processes);
+        var devices = new DevicesViewModel(new UsbmuxDeviceMonitor(), new UsbmuxDeviceConnector(Path.Combine(_root, "pairing")),
+            probe, _ => Task.CompletedTask, provisioner);
+        var setup = new DeviceSupportSetupViewModel(provisioner, devices, null);
+
+        await devices.ProbeAsync(CancellationToken.None);
+        Assert.True(setup.IsVisible);
+        await setup.StartCommand.ExecuteAsync(null);
+
+        Assert.Equal(DeviceSupportOutcomeKind.Unsupported, setup.Outcome?.Kind);
+        Assert.Equal("Installing Apple's iPhone driver automatically is available on Windows only.", setup.Summary);
+        Assert.False(setup.IsWorking);
     }
 
     private sealed class NoDialogs : IDialogHost
