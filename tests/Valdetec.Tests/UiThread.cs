@@ -1,5 +1,7 @@
 using System.Runtime.CompilerServices;
+using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using Valdetec.Desktop;
 
 // The program's settings, demo notes and UI thread are one per process: the tests run one at a time.
@@ -8,18 +10,30 @@ using Valdetec.Desktop;
 namespace Valdetec.Tests;
 
 /// <summary>
-/// Avalonia's UI thread is one per process: the first thread that touches it keeps it. One headless
-/// session, started as the test assembly loads, owns it and keeps pumping it for every test, so that
-/// the shell's work marshalled to the UI thread runs whichever test thread asks.
+/// Avalonia's UI thread is one per process: the thread that sets the platform up keeps it. One
+/// background thread, started as the test assembly loads, sets up the headless platform and pumps
+/// the dispatcher for the whole run, so that the shell's work marshalled to the UI thread runs
+/// whichever test thread asks.
 /// </summary>
 internal static class UiThread
 {
-    private static HeadlessUnitTestSession? _session;
-
     [ModuleInitializer]
     internal static void Start()
     {
-        _session = HeadlessUnitTestSession.StartNew(typeof(App));
-        _ = _session.Dispatch(() => new TaskCompletionSource<int>().Task, CancellationToken.None);
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() =>
+        {
+            AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).SetupWithoutStarting();
+            ready.Set();
+            Dispatcher.UIThread.MainLoop(CancellationToken.None);
+        }) { IsBackground = true, Name = "UI" };
+        thread.Start();
+        ready.Wait();
     }
+
+    /// <summary>Runs a test on the UI thread, where the program runs its view models.</summary>
+    public static Task Run(Func<Task> test) => Dispatcher.UIThread.InvokeAsync(test);
+
+    /// <inheritdoc cref="Run(Func{Task})"/>
+    public static Task Run(Action test) => Dispatcher.UIThread.InvokeAsync(test).GetTask();
 }

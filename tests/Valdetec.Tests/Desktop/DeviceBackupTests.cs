@@ -76,7 +76,7 @@ public sealed class DeviceBackupTests : IDisposable
     }
 
     [Fact]
-    public async Task A_trusted_phone_is_backed_up_into_the_destination_and_the_welcome_page_lists_the_backup()
+    public Task A_trusted_phone_is_backed_up_into_the_destination_and_the_welcome_page_lists_the_backup() => UiThread.Run(async () =>
     {
         var paths = new AppDataPaths(Path.Combine(_root, "data"));
         paths.EnsureCreated();
@@ -109,5 +109,5 @@ public sealed class DeviceBackupTests : IDisposable
         Assert.NotNull(settings.DeviceRecord(Udid).LastSuccessfulBackup);
         shell.Devices.Stop();
         await shell.DisposeAsync();
-    }
+    });
 }

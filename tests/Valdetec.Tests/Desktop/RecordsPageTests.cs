@@ -39,7 +39,7 @@ public sealed class RecordsPageTests
     }
 
     [Fact]
-    public async Task Rows_come_newest_first_and_a_list_chip_and_a_search_narrow_them()
+    public Task Rows_come_newest_first_and_a_list_chip_and_a_search_narrow_them() => UiThread.Run(async () =>
     {
         var page = Page(("Ann", "Incoming", 5), ("Bob", "Missed", 1), ("Cy", "Missed", 9));
         await page.EnsureLoadedAsync();
@@ -56,10 +56,10 @@ public sealed class RecordsPageTests
         page.SearchTerm = "nobody";
         Assert.True(page.ShowEmpty);
         Assert.Equal("No call matches.", page.EmptyText);
-    }
+    });
 
     [Fact]
-    public async Task A_date_column_sorts_newest_first_then_oldest_then_back_to_the_page_order()
+    public Task A_date_column_sorts_newest_first_then_oldest_then_back_to_the_page_order() => UiThread.Run(async () =>
     {
         var page = Page(("Ann", "Incoming", 5), ("Bob", "Missed", 1), ("Cy", "Missed", 9));
         await page.EnsureLoadedAsync();
@@ -71,14 +71,14 @@ public sealed class RecordsPageTests
         Assert.Equal(["Cy", "Ann", "Bob"], page.Rows.Select(row => row.Cells[1].Text));
         page.SortColumnCommand.Execute(when);
         Assert.False(when.IsSorted);
-    }
+    });
 
     [Fact]
-    public void A_note_body_that_repeats_the_title_is_split_at_the_title()
+    public Task A_note_body_that_repeats_the_title_is_split_at_the_title() => UiThread.Run(() =>
     {
         Assert.Equal(("Shopping", "\nmilk"), RecordsPageViewModel.SplitBody("Shopping", "Shopping\nmilk"));
         Assert.Equal((string.Empty, "Shopping list\nmilk"), RecordsPageViewModel.SplitBody("Shop", "Shopping list\nmilk"));
-    }
+    });
 }
 
 /// <summary>A saved records table under the demo. The demo's note on a finished export is one for the whole process,
@@ -87,7 +87,7 @@ public sealed class RecordsPageTests
 public sealed class RecordsCsvTests
 {
     [Fact]
-    public async Task The_demo_cuts_a_saved_table_to_ten_rows_and_marks_them()
+    public Task The_demo_cuts_a_saved_table_to_ten_rows_and_marks_them() => UiThread.Run(async () =>
     {
         var folder = Directory.CreateTempSubdirectory("valdetec-records-").FullName;
         try
@@ -112,5 +112,5 @@ public sealed class RecordsCsvTests
         {
             Directory.Delete(folder, recursive: true);
         }
-    }
+    });
 }

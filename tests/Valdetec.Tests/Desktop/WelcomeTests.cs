@@ -11,7 +11,11 @@ public sealed class WelcomeTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("valdetec-welcome-").FullName;
 
-    public void Dispose() => Directory.Delete(_root, recursive: true);
+    public void Dispose()
+    {
+        // The page may still be writing its remembered backups in the background.
+        try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
 
     private static void Plist(string path, string body) => File.WriteAllText(path,
         "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\"><dict>" + body + "</dict></plist>");
@@ -36,7 +40,7 @@ public sealed class WelcomeTests : IDisposable
     }
 
     [Fact]
-    public async Task A_scan_folder_lists_its_backup_and_a_folder_that_is_not_one_is_reported()
+    public Task A_scan_folder_lists_its_backup_and_a_folder_that_is_not_one_is_reported() => UiThread.Run(async () =>
     {
         var backup = Backup("Test iPhone", "00008110-000A1B2C3D4E5F60", "finished");
         var notABackup = Directory.CreateDirectory(Path.Combine(_root, "scan", "Holiday photos")).FullName;
@@ -61,5 +65,5 @@ public sealed class WelcomeTests : IDisposable
 
         await welcome.OpenCommand.ExecuteAsync(row);
         Assert.Equal(backup, Assert.Single(opened).Location.Root);
-    }
+    });
 }

@@ -16,7 +16,7 @@ public sealed class Issue10Tests : IDisposable
     }
 
     [Fact]
-    public async Task Every_messenger_the_session_checks_has_an_experience_profile()
+    public Task Every_messenger_the_session_checks_has_an_experience_profile() => UiThread.Run(async () =>
     {
         var session = await JobSession.OpenAsync(_root);
         var profiles = new AppExperienceProfileRegistry();
@@ -26,7 +26,7 @@ public sealed class Issue10Tests : IDisposable
         {
             Assert.Equal(adapter.App, profiles.Select(adapter.App, null, device.ProductVersion, device.ProductType, device.ModelName).App);
         }
-    }
+    });
 
     [Theory]
     [InlineData(MessengerExportPackage.PortableFolder, true)]
@@ -34,11 +34,11 @@ public sealed class Issue10Tests : IDisposable
     [InlineData(MessengerExportPackage.SingleFileHtml, false)]
     [InlineData(MessengerExportPackage.Pdf, false)]
     [InlineData(MessengerExportPackage.Spreadsheet, false)]
-    public void The_demo_lets_one_whole_conversation_out_only_as_the_organized_folder_or_the_archive(MessengerExportPackage package, bool allowed)
+    public Task The_demo_lets_one_whole_conversation_out_only_as_the_organized_folder_or_the_archive(MessengerExportPackage package, bool allowed) => UiThread.Run(() =>
     {
         using var scope = DemoExport.AllowConversationExport(package, severalConversations: false, selection: false);
 
         Assert.Equal(allowed, scope is not null);
         Assert.Null(DemoExport.AllowConversationExport(package, severalConversations: true, selection: false));
-    }
+    });
 }

@@ -15,7 +15,7 @@ public sealed class Issue11Tests : IDisposable
     }
 
     [Fact]
-    public async Task The_calls_page_lists_the_backups_call_history()
+    public Task The_calls_page_lists_the_backups_call_history() => UiThread.Run(async () =>
     {
         var session = await JobSession.OpenAsync(_root);
         var page = RecordsPages.CallHistory(session, new SessionNavItemViewModel("Calls", Symbol.Call), null);
@@ -24,10 +24,10 @@ public sealed class Issue11Tests : IDisposable
 
         Assert.Null(page.LoadError);
         Assert.NotEmpty(page.Rows);
-    }
+    });
 
     [Fact]
-    public async Task More_data_on_a_backup_without_any_data_set_counts_none_and_offers_no_save_all()
+    public Task More_data_on_a_backup_without_any_data_set_counts_none_and_offers_no_save_all() => UiThread.Run(async () =>
     {
         var session = await JobSession.OpenAsync(_root);
         var page = new MoreDataPageViewModel(session, new SessionNavItemViewModel("More data", Symbol.Apps), null, _ => Task.CompletedTask);
@@ -37,10 +37,10 @@ public sealed class Issue11Tests : IDisposable
         Assert.NotEmpty(page.Rows);
         Assert.Equal(0, page.PresentCount);
         Assert.False(page.SaveAllCommand.CanExecute(null));
-    }
+    });
 
     [Fact]
-    public async Task A_data_set_row_with_empty_cells_still_shows()
+    public Task A_data_set_row_with_empty_cells_still_shows() => UiThread.Run(async () =>
     {
         var session = await JobSession.OpenAsync(_root);
         var provider = session.Categories.Find<IDataSetsProvider>()!;
@@ -54,7 +54,7 @@ public sealed class Issue11Tests : IDisposable
         await page.EnsureLoadedAsync();
 
         Assert.Equal("Oat milk", Assert.Single(page.Rows).Cells[0].Text);
-    }
+    });
 
     /// <summary>The session's own data-set provider, answering one table for every set.</summary>
     private sealed class ProviderOver(IDataSetsProvider inner, DataSetTable table) : IDataSetsProvider

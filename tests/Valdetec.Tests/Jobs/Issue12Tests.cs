@@ -16,7 +16,7 @@ public sealed class Issue12Tests : IDisposable
     }
 
     [Fact]
-    public async Task The_health_page_without_a_health_store_shows_no_charts_and_no_days()
+    public Task The_health_page_without_a_health_store_shows_no_charts_and_no_days() => UiThread.Run(async () =>
     {
         var session = await JobSession.OpenAsync(_root);
         var page = HealthPage.Create(session, new SessionNavItemViewModel(HealthPage.Title, Symbol.Heart), null!);
@@ -26,10 +26,10 @@ public sealed class Issue12Tests : IDisposable
         Assert.True(page.ShowsCharts);
         Assert.False(page.Charts.HasCharts);
         Assert.Empty(page.Table.Rows);
-    }
+    });
 
     [Fact]
-    public void A_weekly_event_repeats_across_a_month_boundary()
+    public Task A_weekly_event_repeats_across_a_month_boundary() => UiThread.Run(() =>
     {
         var start = new DateTimeOffset(2026, 1, 20, 10, 0, 0, TimeSpan.Zero);
         var standUp = new CalendarEvent(1, start, start.AddMinutes(15), "Team stand-up", "Work", false,
@@ -39,10 +39,10 @@ public sealed class Issue12Tests : IDisposable
 
         Assert.Equal([new DateTime(2026, 1, 27), new DateTime(2026, 2, 3), new DateTime(2026, 2, 10)],
             shown.Select(occurrence => occurrence.Start.UtcDateTime.Date));
-    }
+    });
 
     [Fact]
-    public void A_chart_range_without_readings_says_so()
+    public Task A_chart_range_without_readings_says_so() => UiThread.Run(() =>
     {
         DateOnly[] days = [new(2026, 1, 1), new(2026, 1, 2), new(2026, 1, 3)];
         var chart = new HealthChart(HealthChart.IdOf(HealthDataTypes.StepCount), "Steps", HealthChartGroup.Activity, HealthChartKind.Bars,
@@ -53,5 +53,5 @@ public sealed class Issue12Tests : IDisposable
 
         Assert.Equal(3, inRange.Days);
         Assert.False(empty.HasData);
-    }
+    });
 }

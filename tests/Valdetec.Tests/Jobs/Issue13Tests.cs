@@ -50,7 +50,7 @@ public sealed class Issue13Tests : IDisposable
     }
 
     [Fact]
-    public async Task A_number_is_found_in_the_calls_section()
+    public Task A_number_is_found_in_the_calls_section() => UiThread.Run(async () =>
     {
         await using var shell = await OpenAsync();
 
@@ -60,15 +60,15 @@ public sealed class Issue13Tests : IDisposable
 
         var calls = Assert.Single(page.ResultGroups, group => group.HasHits);
         Assert.Equal(1, calls.HitCount);
-    }
+    });
 
     [Fact]
-    public async Task Export_everything_is_refused_with_the_demo_sentence()
+    public Task Export_everything_is_refused_with_the_demo_sentence() => UiThread.Run(async () =>
     {
         await using var shell = await OpenAsync();
 
         await shell.Session!.ExportEverythingCommand.ExecuteAsync(null);
 
         Assert.Equal(DemoRules.NotInDemo(DemoEdition.Name(DemoFeature.ExportEverything)), shell.Toast);
-    }
+    });
 }

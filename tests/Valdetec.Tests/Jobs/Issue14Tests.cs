@@ -13,7 +13,7 @@ using Valdetec.Infrastructure.Storage;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>A phone on USB (issue 14): it appears, is trusted, keeps the demo's gates, and goes when unplugged.</summary>
+/// <summary>A phone on USB (issue 14): it appears, is trusted, and keeps the demo's gates (the monitor seeing it go is Devices/StandInPhoneTests).</summary>
 [Collection("StandInPhoneTests")]
 public sealed class Issue14Tests : IDisposable
 {
@@ -55,7 +55,7 @@ public sealed class Issue14Tests : IDisposable
     }
 
     [Fact]
-    public async Task Device_support_setup_offers_the_install_and_says_it_is_for_Windows_only_here()
+    public Task Device_support_setup_offers_the_install_and_says_it_is_for_Windows_only_here() => UiThread.Run(async () =>
     {
         var probe = new NotRunning();
         var processes = new DeviceSupportProcessRunner();
@@ -72,7 +72,7 @@ public sealed class Issue14Tests : IDisposable
         Assert.Equal(DeviceSupportOutcomeKind.Unsupported, setup.Outcome?.Kind);
         Assert.Equal("Installing Apple's iPhone driver automatically is available on Windows only.", setup.Summary);
         Assert.False(setup.IsWorking);
-    }
+    });
 
     private sealed class NoDialogs : IDialogHost
     {
@@ -84,7 +84,7 @@ public sealed class Issue14Tests : IDisposable
     }
 
     [Fact]
-    public async Task The_phone_is_listed_trusted_kept_behind_the_demo_gates_and_gone_when_unplugged()
+    public Task The_phone_is_listed_trusted_and_kept_behind_the_demo_gates() => UiThread.Run(async () =>
     {
         var paths = new AppDataPaths(Path.Combine(_root, "data"));
         paths.EnsureCreated();
@@ -106,12 +106,6 @@ public sealed class Issue14Tests : IDisposable
         device.AutoBackupEnabled = true;
         Assert.Equal(DemoEdition.AutoBackupNote(true), device.AutoBackupNote);
         Assert.NotNull(device.AutoBackupNote);
-
-        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", null);
-        while (shell.Devices.Devices.Count > 0)
-        {
-            await Task.Delay(100, timeout.Token);
-        }
         shell.Devices.Stop();
-    }
+    });
 }

@@ -64,7 +64,7 @@ public sealed class Issue15Tests : IDisposable
     }
 
     [Fact]
-    public async Task An_opened_backup_is_tracked_and_adding_it_twice_stores_no_object_twice()
+    public Task An_opened_backup_is_tracked_and_adding_it_twice_stores_no_object_twice() => UiThread.Run(async () =>
     {
         var backup = TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "backups")).FullName);
         var (shell, paths) = Shell();
@@ -85,5 +85,5 @@ public sealed class Issue15Tests : IDisposable
         Assert.Equal(2, library.Snapshots.Count(row => row.IsManaged));
         Assert.Equal(stored, Directory.EnumerateFiles(paths.ObjectStore, "*", SearchOption.AllDirectories).Count());
         await shell.DisposeAsync();
-    }
+    });
 }

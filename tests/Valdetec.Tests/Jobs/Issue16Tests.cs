@@ -46,7 +46,7 @@ public sealed class Issue16Tests : IDisposable
         () => Task.FromResult<string?>(picks.Count > 0 ? picks.Dequeue() : null), _ => Task.CompletedTask);
 
     [Fact]
-    public async Task Settings_chosen_on_the_page_are_read_back_at_the_next_start()
+    public Task Settings_chosen_on_the_page_are_read_back_at_the_next_start() => UiThread.Run(async () =>
     {
         var paths = new AppDataPaths(Path.Combine(_root, "data"));
         paths.EnsureCreated();
@@ -71,10 +71,10 @@ public sealed class Issue16Tests : IDisposable
         Assert.Equal(ThemeChoice.Dark, next.Theme);
         next.ApplyStartupHardening();
         Assert.False(DeviceChangeFeatures.IsEnabled(next));
-    }
+    });
 
     [Fact]
-    public async Task A_colour_scheme_picture_shows_its_colours_and_picking_it_is_kept()
+    public Task A_colour_scheme_picture_shows_its_colours_and_picking_it_is_kept() => UiThread.Run(async () =>
     {
         var paths = new AppDataPaths(Path.Combine(_root, "data"));
         paths.EnsureCreated();
@@ -97,5 +97,5 @@ public sealed class Issue16Tests : IDisposable
         }
 
         Assert.Equal(ColorSchemes.LightTeal.Id, SettingsStore.Load(paths.SettingsFile).LightScheme);
-    }
+    });
 }

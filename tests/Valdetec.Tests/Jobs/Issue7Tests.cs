@@ -70,7 +70,7 @@ public sealed class Issue7Tests : IDisposable
     }
 
     [Fact]
-    public async Task The_strip_counts_a_missing_file_its_check_names_it_and_saving_the_report_is_refused()
+    public Task The_strip_counts_a_missing_file_its_check_names_it_and_saving_the_report_is_refused() => UiThread.Run(async () =>
     {
         var backup = TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "backups")).FullName);
         var calls = FileId.FromPath("HomeDomain", TestBackup.CallsPath);
@@ -94,10 +94,10 @@ public sealed class Issue7Tests : IDisposable
         Assert.Empty(Directory.EnumerateFileSystemEntries(reports));
         Assert.False(string.IsNullOrEmpty(shell.Toast));
         await shell.DisposeAsync();
-    }
+    });
 
     [Fact]
-    public async Task A_whole_backup_checks_healthy_from_the_overview_card()
+    public Task A_whole_backup_checks_healthy_from_the_overview_card() => UiThread.Run(async () =>
     {
         var backup = TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "backups")).FullName);
         var shell = Shell(_root);
@@ -109,10 +109,10 @@ public sealed class Issue7Tests : IDisposable
         Assert.True(check.IsHealthy);
         Assert.Equal(FluentIcons.Common.Symbol.ShieldCheckmark, check.VerdictSymbol);
         await shell.DisposeAsync();
-    }
+    });
 
     [Fact]
-    public async Task An_older_backup_of_the_same_iPhone_is_listed_and_stays_where_there_is_no_Recycle_Bin()
+    public Task An_older_backup_of_the_same_iPhone_is_listed_and_stays_where_there_is_no_Recycle_Bin() => UiThread.Run(async () =>
     {
         var older = OlderBackup(Path.Combine(_root, "older"), daysBack: 30);
         var newer = TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "newer")).FullName);
@@ -129,10 +129,10 @@ public sealed class Issue7Tests : IDisposable
         Assert.Single(tidy.Items);
         Assert.False(string.IsNullOrEmpty(tidy.Message));
         await shell.DisposeAsync();
-    }
+    });
 
     [Fact]
-    public async Task A_backup_whose_Status_says_it_did_not_finish_opens_as_incomplete_and_tidies_nothing()
+    public Task A_backup_whose_Status_says_it_did_not_finish_opens_as_incomplete_and_tidies_nothing() => UiThread.Run(async () =>
     {
         OlderBackup(Path.Combine(_root, "older"), daysBack: 30);
         var unfinished = TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "newer")).FullName, snapshotState: "uploading");
@@ -147,5 +147,5 @@ public sealed class Issue7Tests : IDisposable
         await tidy.MoveToRecycleBinCommand.ExecuteAsync(Assert.Single(tidy.Items));
         Assert.StartsWith("The open backup didn't record that it finished.", tidy.Message);
         await shell.DisposeAsync();
-    }
+    });
 }

@@ -100,7 +100,7 @@ public sealed class Issue8Tests
         new OpenedJobBackup(("AppDomain-com.example.notes", "Documents/list.txt", Notes)).OpenAsync();
 
     [Fact]
-    public async Task Files_browses_into_a_domain_and_shows_a_files_details()
+    public Task Files_browses_into_a_domain_and_shows_a_files_details() => UiThread.Run(async () =>
     {
         await using var backup = await OpenAsync();
         var files = backup.Session.Files;
@@ -116,10 +116,10 @@ public sealed class Issue8Tests
         files.SelectedFile = files.Files.Single();
         Assert.Equal(TestBackup.CallsPath, files.Details!.RelativePath);
         Assert.True(files.GoUpCommand.CanExecute(null));
-    }
+    });
 
     [Fact]
-    public void The_demo_keeps_the_first_ten_files_and_drops_folders_with_its_note()
+    public Task The_demo_keeps_the_first_ten_files_and_drops_folders_with_its_note() => UiThread.Run(() =>
     {
         BackupEntry Entry(long id, NodeKind kind) => new(id, 1, $"f{id}", kind, "HomeDomain", $"f{id}", null, 1, null, 0, 0, false, 0, 0);
         var notes = new List<string>();
@@ -130,12 +130,12 @@ public sealed class Issue8Tests
         Assert.Equal(Enumerable.Range(3, 10), kept.Select(entry => (int)entry.Id));
         Assert.Equal(2, notes.Count);
         Assert.Contains("first 10 of 11", notes[1]);
-    }
+    });
 
     [Theory]
     [InlineData(CollisionPolicy.Skip, "old", 1L, 0L)]
     [InlineData(CollisionPolicy.KeepBoth, "old", 0L, 1L)]
-    public async Task Extracting_over_a_file_of_the_same_name_follows_the_collision_choice(CollisionPolicy policy, string left, long skipped, long renamed)
+    public Task Extracting_over_a_file_of_the_same_name_follows_the_collision_choice(CollisionPolicy policy, string left, long skipped, long renamed) => UiThread.Run(async () =>
     {
         await using var backup = await OpenAsync();
         var entry = (await backup.Session.Session.Catalog.FindAsync("AppDomain-com.example.notes", "Documents/list.txt", CancellationToken.None))!;
@@ -151,10 +151,10 @@ public sealed class Issue8Tests
         {
             Assert.Equal(Notes, File.ReadAllBytes(Path.Combine(destination, "Documents", "list (2).txt")));
         }
-    }
+    });
 
     [Fact]
-    public async Task Space_explorer_adds_up_the_backup_and_shows_a_file_in_Files()
+    public Task Space_explorer_adds_up_the_backup_and_shows_a_file_in_Files() => UiThread.Run(async () =>
     {
         await using var backup = await OpenAsync();
         await backup.Session.ExploreSpaceAsync(null);
@@ -168,10 +168,10 @@ public sealed class Issue8Tests
         await space.ShowFocusInFilesCommand.ExecuteAsync(null);
 
         Assert.Equal("list.txt", backup.Session.Files.SelectedFile?.Name);
-    }
+    });
 
     [Fact]
-    public async Task Apps_lists_the_installed_app_and_opens_its_domain_in_Files()
+    public Task Apps_lists_the_installed_app_and_opens_its_domain_in_Files() => UiThread.Run(async () =>
     {
         await using var backup = await OpenAsync();
         backup.Session.SelectedNav = backup.Session.Nav.Single(item => item.Title == "Apps");
@@ -184,5 +184,5 @@ public sealed class Issue8Tests
 
         Assert.Equal("AppDomain-com.example.notes", backup.Session.Files.Breadcrumbs[^1].Domain);
         Assert.Equal("Documents", backup.Session.Files.Files.Single().Name);
-    }
+    });
 }

@@ -79,7 +79,7 @@ public sealed class Issue9Tests
         backup.Session.Session.Categories.Find<IMessagesProvider>()!;
 
     [Fact]
-    public async Task Reading_shows_the_last_30_days_and_stops_at_the_demo_notice()
+    public Task Reading_shows_the_last_30_days_and_stops_at_the_demo_notice() => UiThread.Run(async () =>
     {
         var (backup, page) = await OpenAsync();
         await using var _ = backup;
@@ -91,10 +91,10 @@ public sealed class Issue9Tests
         Assert.Contains("recent 0 trailhead", texts);
         Assert.DoesNotContain("just outside the window", texts);
         Assert.Null(messages.OlderMessages);
-    }
+    });
 
     [Fact]
-    public async Task Search_finds_recent_matches_only_and_a_term_that_matches_nothing_finds_none()
+    public Task Search_finds_recent_matches_only_and_a_term_that_matches_nothing_finds_none() => UiThread.Run(async () =>
     {
         var (backup, _) = await OpenAsync();
         await using var __ = backup;
@@ -104,20 +104,20 @@ public sealed class Issue9Tests
         var hits = await provider.SearchAsync("hike", 50, CancellationToken.None);
         Assert.Empty(hits);
         Assert.Equal(12, (await provider.SearchAsync("trailhead", 50, CancellationToken.None)).Count);
-    }
+    });
 
     [Fact]
-    public async Task Recently_deleted_is_listed_with_its_details_limited()
+    public Task Recently_deleted_is_listed_with_its_details_limited() => UiThread.Run(async () =>
     {
         var (backup, _) = await OpenAsync();
         await using var __ = backup;
 
         var deleted = Assert.Single(await Provider(backup).ListRecentlyDeletedAsync(50, CancellationToken.None));
         Assert.NotEqual("deleted secret", deleted.Message.Text);
-    }
+    });
 
     [Fact]
-    public async Task A_conversation_export_is_cut_to_the_last_ten_recent_messages_and_marked()
+    public Task A_conversation_export_is_cut_to_the_last_ten_recent_messages_and_marked() => UiThread.Run(async () =>
     {
         var (backup, page) = await OpenAsync();
         await using var __ = backup;
@@ -135,5 +135,5 @@ public sealed class Issue9Tests
         Assert.DoesNotContain("recent 1 trailhead", text);
         Assert.Contains("recent 11 trailhead", text);
         Assert.Contains("saves up to 10 items", text);
-    }
+    });
 }
