@@ -158,16 +158,8 @@ internal sealed partial class HelloTalkMessengerAdapter
         cancellationToken.ThrowIfCancellationRequested();
         if (parentNodeId is not null && !string.Equals(parentNodeId, "inbox", StringComparison.Ordinal))
             return Task.FromResult(new MessengerPage<ConversationSummary>([], null));
-        (string Sort, string Id)? cursor = after is null ? null : MessengerReaderSupport.ParseCursor(after, AppName);
-        var page = _conversations
-            .Where(item => cursor is null ||
-                string.CompareOrdinal(item.SortKey, cursor.Value.Sort) < 0 ||
-                (string.Equals(item.SortKey, cursor.Value.Sort, StringComparison.Ordinal) &&
-                 string.CompareOrdinal(item.Id, cursor.Value.Id) < 0))
-            .Take(limit + 1)
-            .ToArray();
-        var next = page.Length > limit ? MessengerReaderSupport.Cursor(page[limit - 1].SortKey, page[limit - 1].Id) : null;
-        return Task.FromResult(new MessengerPage<ConversationSummary>([.. page.Take(limit).Select(ToSummary)], next));
+        return Task.FromResult(MessengerReaderSupport.Page(
+            _conversations, item => item.SortKey, item => item.Id, after, limit, AppName, ToSummary));
     }
 
     /// <summary>

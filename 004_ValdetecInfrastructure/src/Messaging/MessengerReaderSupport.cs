@@ -49,6 +49,25 @@ internal static partial class MessengerReaderSupport
     }
 
     /// <summary>
+    /// One page of items held in memory, newest first by (sort key, id): those after the cursor, and
+    /// a cursor for the next page when more remain.
+    /// </summary>
+    public static MessengerPage<TResult> Page<T, TResult>(IEnumerable<T> items, Func<T, string> sortKey,
+        Func<T, string> id, MessengerCursor? after, int limit, string appName, Func<T, TResult> select)
+    {
+        (string Sort, string Id)? cursor = after is null ? null : ParseCursor(after, appName);
+        var page = items
+            .Where(item => cursor is null ||
+                string.CompareOrdinal(sortKey(item), cursor.Value.Sort) < 0 ||
+                (string.Equals(sortKey(item), cursor.Value.Sort, StringComparison.Ordinal) &&
+                 string.CompareOrdinal(id(item), cursor.Value.Id) < 0))
+            .Take(limit + 1)
+            .ToArray();
+        var next = page.Length > limit ? Cursor(sortKey(page[limit - 1]), id(page[limit - 1])) : null;
+        return new MessengerPage<TResult>([.. page.Take(limit).Select(select)], next);
+    }
+
+    /// <summary>
     /// A key that sorts by time as plain text: UTC ticks padded to 19 digits. A missing time sorts
     /// before every known one.
     /// </summary>

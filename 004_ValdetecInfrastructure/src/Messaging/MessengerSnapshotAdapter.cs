@@ -95,16 +95,8 @@ internal abstract class MessengerSnapshotAdapter : IMessengerAdapter
         cancellationToken.ThrowIfCancellationRequested();
         if (parentNodeId is not null && !string.Equals(parentNodeId, "inbox", StringComparison.Ordinal))
             return Task.FromResult(new MessengerPage<ConversationSummary>([], null));
-        (string Sort, string Id)? cursor = after is null ? null : MessengerReaderSupport.ParseCursor(after, _appName);
-        var page = _conversations
-            .Where(item => cursor is null ||
-                string.CompareOrdinal(item.SortKey, cursor.Value.Sort) < 0 ||
-                (item.SortKey == cursor.Value.Sort && string.CompareOrdinal(item.Summary.Id, cursor.Value.Id) < 0))
-            .Take(limit + 1)
-            .ToArray();
-        var next = page.Length > limit ? MessengerReaderSupport.Cursor(page[limit - 1].SortKey, page[limit - 1].Summary.Id) : null;
-        return Task.FromResult(new MessengerPage<ConversationSummary>(
-            [.. page.Take(limit).Select(item => item.Summary)], next));
+        return Task.FromResult(MessengerReaderSupport.Page(
+            _conversations, item => item.SortKey, item => item.Summary.Id, after, limit, _appName, item => item.Summary));
     }
 
     /// <summary>

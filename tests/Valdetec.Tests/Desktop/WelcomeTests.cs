@@ -33,12 +33,6 @@ public sealed class WelcomeTests : IDisposable
         return folder;
     }
 
-    private sealed class NoUsbmuxd : IUsbmuxdProbe
-    {
-        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(new UsbmuxdStatus(false, "Not running"));
-    }
-
     [Fact]
     public Task A_scan_folder_lists_its_backup_and_a_folder_that_is_not_one_is_reported() => UiThread.Run(async () =>
     {

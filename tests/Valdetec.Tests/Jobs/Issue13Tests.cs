@@ -21,21 +21,6 @@ public sealed class Issue13Tests : IDisposable
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
 
-    private sealed class NoUsbmuxd : IUsbmuxdProbe
-    {
-        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(new UsbmuxdStatus(false, "Not running"));
-    }
-
-    private sealed class NoDialogs : IDialogHost
-    {
-        public Task<TResult> ShowAsync<TResult>(DialogViewModelBase<TResult> dialog)
-        {
-            dialog.Dismiss();
-            return dialog.Completion;
-        }
-    }
-
     private async Task<ShellViewModel> OpenAsync()
     {
         var paths = new AppDataPaths(Path.Combine(_root, "data"));

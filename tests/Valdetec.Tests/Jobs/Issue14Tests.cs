@@ -74,15 +74,6 @@ public sealed class Issue14Tests : IDisposable
         Assert.False(setup.IsWorking);
     });
 
-    private sealed class NoDialogs : IDialogHost
-    {
-        public Task<TResult> ShowAsync<TResult>(DialogViewModelBase<TResult> dialog)
-        {
-            dialog.Dismiss();
-            return dialog.Completion;
-        }
-    }
-
     [Fact]
     public Task The_phone_is_listed_trusted_and_kept_behind_the_demo_gates() => UiThread.Run(async () =>
     {

@@ -24,21 +24,6 @@ public sealed class Issue16Tests : IDisposable
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
 
-    private sealed class NoUsbmuxd : IUsbmuxdProbe
-    {
-        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(new UsbmuxdStatus(false, "Not running"));
-    }
-
-    private sealed class NoDialogs : IDialogHost
-    {
-        public Task<TResult> ShowAsync<TResult>(DialogViewModelBase<TResult> dialog)
-        {
-            dialog.Dismiss();
-            return dialog.Completion;
-        }
-    }
-
     /// <summary>The shell as the start builds it, its folder picker answering each pick in turn.</summary>
     private ShellViewModel Shell(AppDataPaths paths, Queue<string> picks) => new(new BackupLocator(),
         DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),

@@ -21,12 +21,6 @@ namespace Valdetec.Tests.Jobs;
 /// </summary>
 internal sealed class OpenedJobBackup : IAsyncDisposable
 {
-    private sealed class NoUsbmuxd : IUsbmuxdProbe
-    {
-        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(new UsbmuxdStatus(false, "Not running"));
-    }
-
     private sealed class NoDialogs : IDialogHost
     {
         public Task<TResult> ShowAsync<TResult>(DialogViewModelBase<TResult> dialog) => dialog.Completion;
