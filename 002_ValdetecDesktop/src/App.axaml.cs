@@ -395,7 +395,12 @@ public sealed partial class App : Application, IDisposable
         ArgumentException.ThrowIfNullOrEmpty(path);
         try
         {
-            if (Directory.Exists(path))
+            if (Directory.Exists(path) && !OperatingSystem.IsWindows())
+            {
+                // Without Explorer, the system's own file manager is asked to open the folder.
+                using var opener = Process.Start(new ProcessStartInfo { FileName = path, UseShellExecute = true });
+            }
+            else if (Directory.Exists(path))
             {
                 using var opener = new Process();
                 opener.StartInfo = new ProcessStartInfo
