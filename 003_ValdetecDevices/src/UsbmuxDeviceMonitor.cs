@@ -40,6 +40,9 @@ public sealed partial class UsbmuxDeviceMonitor : IDeviceMonitor
     /// </summary>
     private long _lastLostWarning = long.MinValue;
 
+    /// <summary>The phones the last device list named.</summary>
+    private IReadOnlyList<DeviceConnectionEvent> _listed = [];
+
 
     /// <summary>
     /// Creates a monitor that asks the service at its default address.
@@ -103,6 +106,14 @@ public sealed partial class UsbmuxDeviceMonitor : IDeviceMonitor
         await using var events = new UsbmuxdConnectionMonitor(exception => faulted.TrySetResult(exception));
         // If the token is already cancelled, Start never runs and the await throws.
         await Task.Run(events.Start, cancellationToken).ConfigureAwait(false);
+        // The listener reports only what it sees from its start on, so a phone the last device list
+        // named and that went before that start is reported gone here.
+        var listed = _listed;
+        var attached = await SnapshotAsync(cancellationToken).ConfigureAwait(false);
+        foreach (var gone in listed.ExceptBy(attached.Select(static d => d.Udid), static d => d.Udid, StringComparer.Ordinal))
+        {
+            yield return gone with { Change = DeviceChange.Disconnected };
+        }
         await using var changes = events.WatchAsync(watcher.Token).GetAsyncEnumerator(watcher.Token);
 
         while (true)
@@ -183,7 +194,7 @@ public sealed partial class UsbmuxDeviceMonitor : IDeviceMonitor
 
         // A phone is listed more than once when it is visible over USB and over the local network.
         // Its entries collapse to one by serial number, with the USB connection preferred.
-        return devices
+        return _listed = devices
             .GroupBy(static d => d.Serial, StringComparer.Ordinal)
             .Select(static g =>
             {

@@ -74,6 +74,19 @@ public sealed class StandInPhoneTests : IDisposable
     }
 
     [Fact]
+    public async Task MonitorReportsAPhoneGoneBetweenTheListAndTheWatch()
+    {
+        var monitor = new UsbmuxDeviceMonitor();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        Assert.Single(await monitor.SnapshotAsync(timeout.Token));
+
+        Directory.Delete(_phone, recursive: true);
+        await using var changes = monitor.WatchAsync(timeout.Token).GetAsyncEnumerator(timeout.Token);
+        Assert.True(await changes.MoveNextAsync());
+        Assert.Equal((DeviceChange.Disconnected, Udid), (changes.Current.Change, changes.Current.Udid));
+    }
+
+    [Fact]
     public async Task ConnectionIsTrustedAndBacksThePhoneUpIntoAFolderThatReadsAsABackup()
     {
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));

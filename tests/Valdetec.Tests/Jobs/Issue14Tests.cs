@@ -13,7 +13,7 @@ using Valdetec.Infrastructure.Storage;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>A phone on USB (issue 14): it appears, is trusted, and keeps the demo's gates (the monitor seeing it go is Devices/StandInPhoneTests).</summary>
+/// <summary>A phone on USB (issue 14): it appears, is trusted, keeps the demo's gates, and goes when unplugged.</summary>
 [Collection("StandInPhoneTests")]
 public sealed class Issue14Tests : IDisposable
 {
@@ -75,7 +75,7 @@ public sealed class Issue14Tests : IDisposable
     });
 
     [Fact]
-    public Task The_phone_is_listed_trusted_and_kept_behind_the_demo_gates() => UiThread.Run(async () =>
+    public Task The_phone_is_listed_trusted_kept_behind_the_demo_gates_and_gone_when_unplugged() => UiThread.Run(async () =>
     {
         var paths = new AppDataPaths(Path.Combine(_root, "data"));
         paths.EnsureCreated();
@@ -97,6 +97,11 @@ public sealed class Issue14Tests : IDisposable
         device.AutoBackupEnabled = true;
         Assert.Equal(DemoEdition.AutoBackupNote(true), device.AutoBackupNote);
         Assert.NotNull(device.AutoBackupNote);
+
+        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", null);
+        for (var look = 0; look < 50 && shell.Devices.HasDevices; look++)
+            await Task.Delay(100, timeout.Token);
+        Assert.Empty(shell.Devices.Devices);
         shell.Devices.Stop();
     });
 }
