@@ -94,11 +94,8 @@ public static class MessengerPortableExporter
         ArgumentNullException.ThrowIfNull(adapter);
         ArgumentNullException.ThrowIfNull(conversations);
         ArgumentNullException.ThrowIfNull(profile);
-        var root = Directory.CreateDirectory(Path.GetFullPath(destinationFolder)).FullName;
-        var stage = Stage(root);
-        try
+        return await StagedAsync(session, destinationFolder, async (root, stage, names) =>
         {
-            var names = await session.Names.GetAsync(cancellationToken).ConfigureAwait(false);
             var written = new List<(ConversationSummary Conversation, string Folder, long Events)>();
             long events = 0;
             int attachments = 0, missing = 0;
@@ -140,12 +137,7 @@ public static class MessengerPortableExporter
             var final = UniqueDirectory(root, SafeName(profile.DisplayName + " conversations"));
             Directory.Move(stage, final);
             return new MessengerBatchExportResult(final, written.Count, events, attachments, missing);
-        }
-        catch
-        {
-            TryDeleteDirectory(stage);
-            throw;
-        }
+        }, cancellationToken).ConfigureAwait(false);
     }
 
     public static async Task<MessengerBatchExportResult> ExportConversationsZipAsync(
@@ -292,11 +284,8 @@ public static class MessengerPortableExporter
         ArgumentNullException.ThrowIfNull(adapter);
         ArgumentNullException.ThrowIfNull(conversation);
         ArgumentNullException.ThrowIfNull(profile);
-        var root = Directory.CreateDirectory(Path.GetFullPath(destinationFolder)).FullName;
-        var stage = Stage(root);
-        try
+        return await StagedAsync(session, destinationFolder, async (root, stage, names) =>
         {
-            var names = await session.Names.GetAsync(cancellationToken).ConfigureAwait(false);
             var counts = await WriteConversationAsync(session, adapter, conversation, profile, stage, include, matchingResults,
                 dates, names, cancellationToken).ConfigureAwait(false);
             EnsureKept(counts.Events, include is not null, dates);
@@ -304,12 +293,7 @@ public static class MessengerPortableExporter
             var final = UniqueDirectory(root, SafeName(conversation.Title + (include is null ? string.Empty : " selection")));
             Directory.Move(stage, final);
             return new MessengerPortableExportResult(final, counts.Events, counts.Attachments, counts.Missing);
-        }
-        catch
-        {
-            TryDeleteDirectory(stage);
-            throw;
-        }
+        }, cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Writes the page, the organized JSON and the media of one conversation into <paramref name="folder"/>.</summary>
@@ -453,31 +437,30 @@ public static class MessengerPortableExporter
         : media.MediaId;
 
     /// <summary>Copies one media file into the media folder; its name there, or null when it can't be read.</summary>
-    private static async Task<string?> SaveMediaAsync(BackupSession session, IMessengerAdapter adapter, MessengerMedia media,
-        string folder, ExportNames names, CancellationToken cancellationToken)
-    {
-        if (media.State is not (MessengerMediaState.Resolved or MessengerMediaState.Original or MessengerMediaState.CachedPreview))
-            return null;
-        try
+    private static Task<string?> SaveMediaAsync(BackupSession session, IMessengerAdapter adapter, MessengerMedia media,
+        string folder, ExportNames names, CancellationToken cancellationToken) =>
+        UseMediaAsync(session, adapter, media, async input =>
         {
-            var input = await OpenMediaForExportAsync(session, adapter, media, cancellationToken).ConfigureAwait(false);
-            if (input is null) return null;
-            await using (input.ConfigureAwait(false))
-            {
-                Directory.CreateDirectory(folder);
-                var name = names.Claim(folder, MediaName(media));
-                await ExportFiles.CopyAsync(input, Path.Combine(folder, name), null, cancellationToken).ConfigureAwait(false);
-                return name;
-            }
-        }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or Core.Errors.BackupException)
-        {
-            Serilog.Log.Warning(exception, "A messenger media file could not be exported.");
-            return null;
-        }
-    }
+            Directory.CreateDirectory(folder);
+            var name = names.Claim(folder, MediaName(media));
+            await ExportFiles.CopyAsync(input, Path.Combine(folder, name), null, cancellationToken).ConfigureAwait(false);
+            return name;
+        }, "A messenger media file could not be exported.", cancellationToken);
 
-    private static async Task<byte[]?> ReadAsync(BackupSession session, IMessengerAdapter adapter, MessengerMedia media, CancellationToken cancellationToken)
+    private static Task<byte[]?> ReadAsync(BackupSession session, IMessengerAdapter adapter, MessengerMedia media, CancellationToken cancellationToken) =>
+        UseMediaAsync(session, adapter, media, async input =>
+        {
+            using var copy = new MemoryStream();
+            await input.CopyToAsync(copy, cancellationToken).ConfigureAwait(false);
+            return copy.Length > MaximumEmbeddedBytes ? null : copy.ToArray();
+        }, "A messenger media file could not be read for the web page.", cancellationToken);
+
+    /// <summary>
+    /// Hands a media file that is held in the backup to <paramref name="use"/>; null when it is not
+    /// held or can't be read, which is logged as <paramref name="failure"/>.
+    /// </summary>
+    private static async Task<T?> UseMediaAsync<T>(BackupSession session, IMessengerAdapter adapter, MessengerMedia media,
+        Func<Stream, Task<T?>> use, string failure, CancellationToken cancellationToken) where T : class
     {
         if (media.State is not (MessengerMediaState.Resolved or MessengerMediaState.Original or MessengerMediaState.CachedPreview))
             return null;
@@ -487,14 +470,12 @@ public static class MessengerPortableExporter
             if (input is null) return null;
             await using (input.ConfigureAwait(false))
             {
-                using var copy = new MemoryStream();
-                await input.CopyToAsync(copy, cancellationToken).ConfigureAwait(false);
-                return copy.Length > MaximumEmbeddedBytes ? null : copy.ToArray();
+                return await use(input).ConfigureAwait(false);
             }
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or Core.Errors.BackupException)
         {
-            Serilog.Log.Warning(exception, "A messenger media file could not be read for the web page.");
+            Serilog.Log.Warning(exception, failure);
             return null;
         }
     }
@@ -519,11 +500,26 @@ public static class MessengerPortableExporter
         return zip;
     }
 
-    private static string Stage(string root)
+    /// <summary>
+    /// Runs <paramref name="write"/> with the destination folder (made when missing), a staging folder
+    /// inside it and the backup's names; the staging folder is removed when the writing fails.
+    /// </summary>
+    private static async Task<TResult> StagedAsync<TResult>(BackupSession session, string destinationFolder,
+        Func<string, string, Core.Categories.HandleResolver?, Task<TResult>> write, CancellationToken cancellationToken)
     {
+        var root = Directory.CreateDirectory(Path.GetFullPath(destinationFolder)).FullName;
         var stage = Path.Combine(root, ".valdetec-export-" + Guid.NewGuid().ToString("N", CultureInfo.InvariantCulture));
         Directory.CreateDirectory(stage);
-        return stage;
+        try
+        {
+            var names = await session.Names.GetAsync(cancellationToken).ConfigureAwait(false);
+            return await write(root, stage, names).ConfigureAwait(false);
+        }
+        catch
+        {
+            TryDeleteDirectory(stage);
+            throw;
+        }
     }
 
     private static string UniqueDirectory(string parent, string baseName)

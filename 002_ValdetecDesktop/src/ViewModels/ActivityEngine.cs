@@ -254,16 +254,8 @@ public sealed class ActivityEngine : IAsyncDisposable
     {
         IReadOnlyList<CallRecord> calls = await provider.ListAsync(cancellationToken).ConfigureAwait(false);
         int block = AddBlock(new ActivitySourceBlock { Source = source, Calls = calls });
-        long undated = 0;
-        for (int index = 0; index < calls.Count; index++)
+        return ForEachDated(calls, call => call.When, (index, call, when) =>
         {
-            CallRecord call = calls[index];
-            if (call.When is not { } when)
-            {
-                undated++;
-                continue;
-            }
-
             ActivityTraits traits = (call.Kind.Contains("FaceTime", StringComparison.OrdinalIgnoreCase) ? ActivityTraits.FaceTime : ActivityTraits.None)
                 | (call.DurationSeconds > 0 ? ActivityTraits.Answered : ActivityTraits.None);
             Add(block, when, index, Person(call.Address), -1, -1, ActivityKind.Call, call.Direction switch
@@ -272,28 +264,15 @@ public sealed class ActivityEngine : IAsyncDisposable
                 CallDirection.Outgoing => ActivityDirection.Outgoing,
                 _ => ActivityDirection.Missed,
             }, traits);
-        }
-
-        return undated;
+        });
     }
 
     private async Task<long> ReadVoicemailAsync(IVoicemailProvider provider, ActivitySource source, string title, CancellationToken cancellationToken)
     {
         IReadOnlyList<VoicemailRecord> voicemails = await provider.ListAsync(cancellationToken).ConfigureAwait(false);
         int block = AddBlock(new ActivitySourceBlock { Source = source, Voicemails = voicemails });
-        long undated = 0;
-        for (int index = 0; index < voicemails.Count; index++)
-        {
-            if (voicemails[index].When is not { } when)
-            {
-                undated++;
-                continue;
-            }
-
-            Add(block, when, index, Person(voicemails[index].From), -1, -1, ActivityKind.Voicemail, ActivityDirection.Incoming, ActivityTraits.None);
-        }
-
-        return undated;
+        return ForEachDated(voicemails, voicemail => voicemail.When, (index, voicemail, when) =>
+            Add(block, when, index, Person(voicemail.From), -1, -1, ActivityKind.Voicemail, ActivityDirection.Incoming, ActivityTraits.None));
     }
 
     private async Task<long> ReadPhotosAsync(IPhotosProvider provider, ActivitySource source, string title, CancellationToken cancellationToken)
@@ -301,20 +280,12 @@ public sealed class ActivityEngine : IAsyncDisposable
         IReadOnlyList<PhotoAsset> assets = await provider.ListAssetsAsync(PhotoScope.Library, cancellationToken).ConfigureAwait(false);
         ActivityTexts texts = new();
         int block = AddBlock(new ActivitySourceBlock { Source = source, Texts = texts });
-        long undated = 0;
-        foreach (PhotoAsset asset in assets)
+        long undated = ForEachDated(assets, asset => asset.Taken, (_, asset, when) =>
         {
-            if (asset.Taken is not { } when)
-            {
-                undated++;
-                continue;
-            }
-
             ActivityTraits traits = (asset.Kind == AssetKind.Video ? ActivityTraits.Video : ActivityTraits.None)
                 | (asset.IsFavorite ? ActivityTraits.Favorite : ActivityTraits.None);
             Add(block, when, asset.Id, -1, -1, texts.Add(asset.FileName), ActivityKind.Photo, ActivityDirection.None, traits);
-        }
-
+        });
         texts.Trim();
         return undated;
     }
@@ -323,19 +294,8 @@ public sealed class ActivityEngine : IAsyncDisposable
     {
         IReadOnlyList<NoteRecord> notes = await provider.ListAsync(cancellationToken).ConfigureAwait(false);
         int block = AddBlock(new ActivitySourceBlock { Source = source, Notes = notes });
-        long undated = 0;
-        for (int index = 0; index < notes.Count; index++)
-        {
-            if ((notes[index].ModifiedAt ?? notes[index].CreatedAt) is not { } when)
-            {
-                undated++;
-                continue;
-            }
-
-            Add(block, when, index, -1, -1, -1, ActivityKind.Note, ActivityDirection.None, ActivityTraits.None);
-        }
-
-        return undated;
+        return ForEachDated(notes, note => note.ModifiedAt ?? note.CreatedAt, (index, _, when) =>
+            Add(block, when, index, -1, -1, -1, ActivityKind.Note, ActivityDirection.None, ActivityTraits.None));
     }
 
     private async Task<long> ReadWebAsync(ISafariProvider provider, ActivitySource source, string title, CancellationToken cancellationToken)
@@ -349,6 +309,25 @@ public sealed class ActivityEngine : IAsyncDisposable
         }
 
         return 0;
+    }
+
+    /// <summary>Hands each record that has a time to <paramref name="add"/>, with its index; returns how many had none.</summary>
+    private static long ForEachDated<T>(IReadOnlyList<T> records, Func<T, DateTimeOffset?> time, Action<int, T, DateTimeOffset> add)
+    {
+        long undated = 0;
+        for (int index = 0; index < records.Count; index++)
+        {
+            if (time(records[index]) is { } when)
+            {
+                add(index, records[index], when);
+            }
+            else
+            {
+                undated++;
+            }
+        }
+
+        return undated;
     }
 
     private int AddBlock(ActivitySourceBlock block)

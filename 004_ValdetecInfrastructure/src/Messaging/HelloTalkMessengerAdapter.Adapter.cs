@@ -124,43 +124,17 @@ internal sealed partial class HelloTalkMessengerAdapter
             MessengerCompleteness.CompleteLocalStore, _containers, false, _unknownTables, undecided, limitation));
     }
 
-    public Task<MessengerCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken)
-    {
-        cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(new MessengerCapabilities(
-            new HashSet<MessengerNodeKind> { MessengerNodeKind.Inbox, MessengerNodeKind.Conversation, MessengerNodeKind.Group },
-            new HashSet<TimelineEventKind>
-            {
-                TimelineEventKind.Message, TimelineEventKind.Attachment, TimelineEventKind.SystemNotice, TimelineEventKind.Unknown
-            },
-            new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
-            new HashSet<MessengerExportFormat>((MessengerExportFormat[])Enum.GetValues(typeof(MessengerExportFormat))),
-            MessengerCompleteness.CompleteLocalStore));
-    }
+    public Task<MessengerCapabilities> GetCapabilitiesAsync(CancellationToken cancellationToken) =>
+        MessengerReaderSupport.LocalChatStoreCapabilities([MessengerNodeKind.Inbox, MessengerNodeKind.Conversation, MessengerNodeKind.Group], cancellationToken);
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
-        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken)
-    {
-        MessengerReaderSupport.ValidateLimit(limit);
-        cancellationToken.ThrowIfCancellationRequested();
-        return Task.FromResult(parentNodeId is null && after is null
-            ? new MessengerPage<MessengerNode>(
-                [new MessengerNode("inbox", null, MessengerNodeKind.Inbox, "Chats", null, null, _conversations.Count,
-                    false, false, false, MessengerReaderSupport.EmptyFields)],
-                null)
-            : new MessengerPage<MessengerNode>([], null));
-    }
+        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken) =>
+        MessengerReaderSupport.InboxNodes(parentNodeId, after, limit, "Chats", _conversations.Count, cancellationToken);
 
     public Task<MessengerPage<ConversationSummary>> ListConversationsAsync(
-        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken)
-    {
-        MessengerReaderSupport.ValidateLimit(limit);
-        cancellationToken.ThrowIfCancellationRequested();
-        if (parentNodeId is not null && !string.Equals(parentNodeId, "inbox", StringComparison.Ordinal))
-            return Task.FromResult(new MessengerPage<ConversationSummary>([], null));
-        return Task.FromResult(MessengerReaderSupport.Page(
-            _conversations, item => item.SortKey, item => item.Id, after, limit, AppName, ToSummary));
-    }
+        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken) =>
+        MessengerReaderSupport.InboxConversations(_conversations, item => item.SortKey, item => item.Id, parentNodeId, after, limit,
+            AppName, ToSummary, cancellationToken);
 
     /// <summary>
     /// A file counts as present only when exactly one file inside HelloTalk's containers ends with

@@ -68,6 +68,54 @@ internal static partial class MessengerReaderSupport
     }
 
     /// <summary>
+    /// The nodes of a reader that lists every conversation under one "inbox" node: the root's only
+    /// child, on the first page; any other parent or a cursor gives an empty page.
+    /// </summary>
+    public static Task<MessengerPage<MessengerNode>> InboxNodes(string? parentNodeId, MessengerCursor? after, int limit,
+        string title, int conversationCount, CancellationToken cancellationToken)
+    {
+        ValidateLimit(limit);
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(parentNodeId is null && after is null
+            ? new MessengerPage<MessengerNode>(
+                [new MessengerNode("inbox", null, MessengerNodeKind.Inbox, title, null, null, conversationCount,
+                    false, false, false, EmptyFields)],
+                null)
+            : new MessengerPage<MessengerNode>([], null));
+    }
+
+    /// <summary>One page of such a reader's conversations (see Page); only the root and "inbox" hold any.</summary>
+    public static Task<MessengerPage<TResult>> InboxConversations<T, TResult>(IEnumerable<T> items, Func<T, string> sortKey,
+        Func<T, string> id, string? parentNodeId, MessengerCursor? after, int limit, string appName, Func<T, TResult> select,
+        CancellationToken cancellationToken)
+    {
+        ValidateLimit(limit);
+        cancellationToken.ThrowIfCancellationRequested();
+        if (parentNodeId is not null && !string.Equals(parentNodeId, "inbox", StringComparison.Ordinal))
+            return Task.FromResult(new MessengerPage<TResult>([], null));
+        return Task.FromResult(Page(items, sortKey, id, after, limit, appName, select));
+    }
+
+    /// <summary>
+    /// What a reader of a complete local chat store offers: messages, attachments, notices and rows
+    /// it cannot interpret, searched by text, sender, conversation and attachment, in every export format.
+    /// </summary>
+    public static Task<MessengerCapabilities> LocalChatStoreCapabilities(
+        IEnumerable<MessengerNodeKind> hierarchy, CancellationToken cancellationToken)
+    {
+        cancellationToken.ThrowIfCancellationRequested();
+        return Task.FromResult(new MessengerCapabilities(
+            new HashSet<MessengerNodeKind>(hierarchy),
+            new HashSet<TimelineEventKind>
+            {
+                TimelineEventKind.Message, TimelineEventKind.Attachment, TimelineEventKind.SystemNotice, TimelineEventKind.Unknown
+            },
+            new HashSet<string>(["text", "sender", "conversation", "attachment"], StringComparer.Ordinal),
+            new HashSet<MessengerExportFormat>((MessengerExportFormat[])Enum.GetValues(typeof(MessengerExportFormat))),
+            MessengerCompleteness.CompleteLocalStore));
+    }
+
+    /// <summary>
     /// A key that sorts by time as plain text: UTC ticks padded to 19 digits. A missing time sorts
     /// before every known one.
     /// </summary>

@@ -75,29 +75,13 @@ internal abstract class MessengerSnapshotAdapter : IMessengerAdapter
     }
 
     public Task<MessengerPage<MessengerNode>> ListNodesAsync(
-        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken)
-    {
-        MessengerReaderSupport.ValidateLimit(limit);
-        cancellationToken.ThrowIfCancellationRequested();
-        // Only the root has a child, the single "inbox" list.
-        return Task.FromResult(parentNodeId is null && after is null
-            ? new MessengerPage<MessengerNode>(
-                [new MessengerNode("inbox", null, MessengerNodeKind.Inbox, _appName, null, null, _conversations.Length,
-                    false, false, false, MessengerReaderSupport.EmptyFields)],
-                null)
-            : new MessengerPage<MessengerNode>([], null));
-    }
+        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken) =>
+        MessengerReaderSupport.InboxNodes(parentNodeId, after, limit, _appName, _conversations.Length, cancellationToken);
 
     public Task<MessengerPage<ConversationSummary>> ListConversationsAsync(
-        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken)
-    {
-        MessengerReaderSupport.ValidateLimit(limit);
-        cancellationToken.ThrowIfCancellationRequested();
-        if (parentNodeId is not null && !string.Equals(parentNodeId, "inbox", StringComparison.Ordinal))
-            return Task.FromResult(new MessengerPage<ConversationSummary>([], null));
-        return Task.FromResult(MessengerReaderSupport.Page(
-            _conversations, item => item.SortKey, item => item.Summary.Id, after, limit, _appName, item => item.Summary));
-    }
+        string? parentNodeId, MessengerCursor? after, int limit, CancellationToken cancellationToken) =>
+        MessengerReaderSupport.InboxConversations(_conversations, item => item.SortKey, item => item.Summary.Id, parentNodeId,
+            after, limit, _appName, item => item.Summary, cancellationToken);
 
     /// <summary>
     /// Pages back from the newest event; the cursor holds the index of the oldest event already

@@ -1,6 +1,4 @@
-using Valdetec.Desktop.Demo;
 using Valdetec.Desktop.Services;
-using Valdetec.Desktop.ViewModels;
 
 namespace Valdetec.Tests.Jobs;
 
@@ -26,19 +24,5 @@ public sealed class Issue10Tests : IDisposable
         {
             Assert.Equal(adapter.App, profiles.Select(adapter.App, null, device.ProductVersion, device.ProductType, device.ModelName).App);
         }
-    });
-
-    [Theory]
-    [InlineData(MessengerExportPackage.PortableFolder, true)]
-    [InlineData(MessengerExportPackage.Zip, true)]
-    [InlineData(MessengerExportPackage.SingleFileHtml, false)]
-    [InlineData(MessengerExportPackage.Pdf, false)]
-    [InlineData(MessengerExportPackage.Spreadsheet, false)]
-    public Task The_demo_lets_one_whole_conversation_out_only_as_the_organized_folder_or_the_archive(MessengerExportPackage package, bool allowed) => UiThread.Run(() =>
-    {
-        using var scope = DemoExport.AllowConversationExport(package, severalConversations: false, selection: false);
-
-        Assert.Equal(allowed, scope is not null);
-        Assert.Null(DemoExport.AllowConversationExport(package, severalConversations: true, selection: false));
     });
 }

@@ -1,12 +1,5 @@
-using Valdetec.Core.Devices;
 using Valdetec.Desktop.Demo;
-using Valdetec.Desktop.Services;
 using Valdetec.Desktop.ViewModels;
-using Valdetec.Infrastructure.Backups;
-using Valdetec.Infrastructure.Index;
-using Valdetec.Infrastructure.Secrets;
-using Valdetec.Infrastructure.Sessions;
-using Valdetec.Infrastructure.Storage;
 using Valdetec.Tests.Infrastructure;
 
 namespace Valdetec.Tests.Jobs;
@@ -23,12 +16,7 @@ public sealed class Issue13Tests : IDisposable
 
     private async Task<ShellViewModel> OpenAsync()
     {
-        var paths = new AppDataPaths(Path.Combine(_root, "data"));
-        paths.EnsureCreated();
-        var shell = new ShellViewModel(new BackupLocator(),
-            DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),
-            PasswordStore.Create(paths), new NoUsbmuxd(), new OperationTracker(), new NoDialogs(), SettingsStore.Load(paths.SettingsFile),
-            () => Task.FromResult<string?>(null), _ => Task.CompletedTask);
+        var shell = TestShell.Create(_root, new NoDialogs());
         await shell.OpenPathAsync(TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "backups")).FullName));
         Assert.NotNull(shell.Session);
         return shell;

@@ -1,15 +1,7 @@
 using Claunia.PropertyList;
 using Valdetec.Core.Backups;
-using Valdetec.Core.Devices;
 using Valdetec.Core.Manifest;
-using Valdetec.Desktop.Demo;
-using Valdetec.Desktop.Services;
 using Valdetec.Desktop.ViewModels;
-using Valdetec.Infrastructure.Backups;
-using Valdetec.Infrastructure.Index;
-using Valdetec.Infrastructure.Secrets;
-using Valdetec.Infrastructure.Sessions;
-using Valdetec.Infrastructure.Storage;
 using Valdetec.Tests.Infrastructure;
 
 namespace Valdetec.Tests.Jobs;
@@ -24,24 +16,12 @@ public sealed class Issue7Tests : IDisposable
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
 
-    private ShellViewModel Shell(string pickedFolder, params string[] scanFolders)
-    {
-        var paths = new AppDataPaths(Path.Combine(_root, "data"));
-        paths.EnsureCreated();
-        var settings = SettingsStore.Load(paths.SettingsFile);
-        settings.BackupDestination = Path.Combine(_root, "destination");
-        settings.BackupSearchLocations.AddRange(scanFolders);
-        return new ShellViewModel(
-            new BackupLocator(),
-            DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),
-            PasswordStore.Create(paths),
-            new NoUsbmuxd(),
-            new OperationTracker(),
-            new NoDialogs(),
-            settings,
-            () => Task.FromResult<string?>(pickedFolder),
-            _ => Task.CompletedTask);
-    }
+    private ShellViewModel Shell(string pickedFolder, params string[] scanFolders) =>
+        TestShell.Create(_root, new NoDialogs(), settings =>
+        {
+            settings.BackupDestination = Path.Combine(_root, "destination");
+            settings.BackupSearchLocations.AddRange(scanFolders);
+        }, pickedFolder);
 
     /// <summary>The same iPhone's backup with its Manifest dated some days back.</summary>
     private static string OlderBackup(string parent, int daysBack)

@@ -1,16 +1,9 @@
 using Microsoft.Data.Sqlite;
 using Valdetec.Core.Catalog;
-using Valdetec.Core.Devices;
 using Valdetec.Core.Files;
 using Valdetec.Core.Manifest;
 using Valdetec.Desktop.Demo;
-using Valdetec.Desktop.Services;
 using Valdetec.Desktop.ViewModels;
-using Valdetec.Infrastructure.Backups;
-using Valdetec.Infrastructure.Index;
-using Valdetec.Infrastructure.Secrets;
-using Valdetec.Infrastructure.Sessions;
-using Valdetec.Infrastructure.Storage;
 using Valdetec.Tests.Infrastructure;
 
 namespace Valdetec.Tests.Jobs;
@@ -49,12 +42,7 @@ internal sealed class OpenedJobBackup : IAsyncDisposable
                 File.WriteAllBytes(Path.Combine(Backup, id.Shard, id.Hex), bytes);
             }
         }
-        var paths = new AppDataPaths(Path.Combine(Root, "data"));
-        paths.EnsureCreated();
-        Shell = new ShellViewModel(new BackupLocator(),
-            DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),
-            PasswordStore.Create(paths), new NoUsbmuxd(), new OperationTracker(), new NoDialogs(), SettingsStore.Load(paths.SettingsFile),
-            () => Task.FromResult<string?>(null), _ => Task.CompletedTask);
+        Shell = TestShell.Create(Root, new NoDialogs());
     }
 
     private static FileId Insert(SqliteConnection connection, string domain, string path, int flags, byte[] record)
