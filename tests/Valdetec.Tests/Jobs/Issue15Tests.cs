@@ -57,7 +57,12 @@ public sealed class Issue15Tests : IDisposable
         await shell.CloseBackupCommand.ExecuteAsync(null);
         var library = Assert.IsType<ManagedLibraryViewModel>(shell.Library);
 
-        await library.RefreshAsync();
+        // The shell records an opened backup in the background, as the window does.
+        for (var look = 0; look < 50 && !library.Snapshots.Any(row => row.IsExternal); look++)
+        {
+            await Task.Delay(100);
+            await library.RefreshAsync();
+        }
         var found = Assert.Single(library.Snapshots, row => row.IsExternal);
         library.SetSelection([found]);
         await library.AdoptCommand.ExecuteAsync(null);

@@ -14,7 +14,7 @@ using Valdetec.Infrastructure.Storage;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>The program's shell (issue 16): settings kept across starts, and the demo's gates on device changes and updates.</summary>
+/// <summary>The program's shell (issue 16): settings kept across starts, the legal files shown, and the demo's gates on device changes and updates.</summary>
 public sealed class Issue16Tests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue16-").FullName;
@@ -56,6 +56,19 @@ public sealed class Issue16Tests : IDisposable
         Assert.Equal(ThemeChoice.Dark, next.Theme);
         next.ApplyStartupHardening();
         Assert.False(DeviceChangeFeatures.IsEnabled(next));
+    });
+
+    /// <summary>Support and about find the licence and the third-party notices shipped beside the program.</summary>
+    [Fact]
+    public Task The_licence_and_the_third_party_notices_are_found_beside_the_program() => UiThread.Run(async () =>
+    {
+        var paths = new AppDataPaths(Path.Combine(_root, "data"));
+        paths.EnsureCreated();
+        await using var shell = Shell(paths, new Queue<string>());
+        await shell.Settings.OpenLicenseCommand.ExecuteAsync(null);
+        Assert.Null(shell.Settings.AboutProblem);
+        await shell.Settings.OpenThirdPartyNoticesCommand.ExecuteAsync(null);
+        Assert.Null(shell.Settings.AboutProblem);
     });
 
     [Fact]
