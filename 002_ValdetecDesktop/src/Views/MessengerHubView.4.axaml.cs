@@ -44,7 +44,7 @@ public sealed partial class MessengerHubView : UserControl
 
         var openButton = new Button { HorizontalContentAlignment = HorizontalAlignment.Stretch };
         openButton.Classes.Add("quiet");
-        openButton.Bind(Button.CommandProperty, HubBinding("OpenMessengerCommand"));
+        openButton.Bind(Button.CommandProperty, HubBinding("SelectDiagnosticSourceCommand"));
         // The empty binding passes the row's own item, telling the command which app was clicked.
         openButton.Bind(Button.CommandParameterProperty, new Binding());
         root.Children.Add(openButton);
