@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Valdetec.Core.Devices;
+using Valdetec.Desktop;
 using Valdetec.Desktop.Demo;
 using Valdetec.Desktop.Services;
 using Valdetec.Desktop.ViewModels;
@@ -14,7 +15,7 @@ using Valdetec.Infrastructure.Storage;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>The program's shell (issue 16): settings kept across starts, the legal files shown, and the demo's gates on device changes and updates.</summary>
+/// <summary>The program's shell (issue 16): settings kept across starts, closing, the legal files shown, and the demo's gates on device changes and updates.</summary>
 public sealed class Issue16Tests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue16-").FullName;
@@ -57,6 +58,42 @@ public sealed class Issue16Tests : IDisposable
         next.ApplyStartupHardening();
         Assert.False(DeviceChangeFeatures.IsEnabled(next));
     });
+
+    /// <summary>Where there is a notification area, closing asks while nothing is chosen, keeps the answer, then follows the saved choice.</summary>
+    [Fact]
+    public Task Closing_asks_once_then_follows_the_saved_choice() => UiThread.Run(async () =>
+    {
+        var paths = new AppDataPaths(Path.Combine(_root, "data"));
+        paths.EnsureCreated();
+        await using var shell = Shell(paths, new Queue<string>());
+        var tray = new CountingTray();
+        var window = new MainWindow { Tray = tray };
+        var closed = false;
+        window.Closed += (_, _) => closed = true;
+        window.Bind(shell);
+        window.Show();
+
+        window.Close();
+        Assert.IsType<CloseChoiceDialogViewModel>(window.Dialogs.Dialog).KeepRunningCommand.Execute(null);
+        await Dispatcher.UIThread.InvokeAsync(() => { }, DispatcherPriority.Background);
+        Assert.Equal((1, false, CloseBehavior.KeepInTray), (tray.Hidden, window.IsVisible, shell.Settings.CloseBehavior));
+
+        window.Show();
+        window.Close();
+        Assert.Equal((2, false, null), (tray.Hidden, window.IsVisible, window.Dialogs.Dialog));
+
+        shell.Settings.ChooseCloseBehaviorCommand.Execute(CloseBehavior.Exit);
+        window.Show();
+        window.Close();
+        Assert.True(closed);
+    });
+
+    private sealed class CountingTray : ITrayPresence
+    {
+        public int Hidden { get; private set; }
+
+        public void WindowHidden() => Hidden++;
+    }
 
     /// <summary>Support and about find the licence and the third-party notices shipped beside the program.</summary>
     [Fact]
