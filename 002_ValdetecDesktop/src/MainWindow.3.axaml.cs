@@ -29,7 +29,7 @@ public sealed partial class MainWindow : Window
             ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
             ColumnSpacing = 9,
         };
-        grid.Bind(ToolTip.TipProperty, new Binding("ToolTip"));
+        grid.Bind(ToolTip.TipProperty, new Binding("Reason"));
         grid.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
 
         Border tile = new();

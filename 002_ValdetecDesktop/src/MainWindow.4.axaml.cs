@@ -28,7 +28,7 @@ public sealed partial class MainWindow : Window
             Height = 220d,
             VerticalAlignment = VerticalAlignment.Top,
             IsHitTestVisible = false,
-            [!Border.BackgroundProperty] = new Binding("TitleBarPrimerBrush")
+            [!Border.BackgroundProperty] = new Binding("SelectedNav.Tint.Wash")
             {
                 FallbackValue = null
             }

@@ -185,13 +185,13 @@ public sealed partial class HealthView : UserControl
     private void AddItemVisibility(string itemsClass)
     {
         // Each item container takes its IsVisible from the item it shows. Items that are filtered
-        // out are hidden but stay in the list, so each item type used here needs an IsVisible
+        // out are hidden but stay in the list, so each item type used here needs an IsShown
         // property.
         Styles.Add(new Style(x => x.OfType<ItemsControl>().Class(itemsClass).Child().OfType<ContentPresenter>())
         {
             Setters =
             {
-                new Setter(IsVisibleProperty, new Binding("IsVisible")),
+                new Setter(IsVisibleProperty, new Binding("IsShown")),
             },
         });
     }

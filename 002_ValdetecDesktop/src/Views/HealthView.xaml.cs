@@ -92,7 +92,7 @@ public sealed partial class HealthView : UserControl
         // Clicking anywhere on the card runs OpenCommand, so its content should not handle clicks
         // itself.
         card.Bind(Button.CommandProperty, new Binding("OpenCommand"));
-        card.Bind(AutomationProperties.NameProperty, new Binding("AutomationName"));
+        card.Bind(AutomationProperties.NameProperty, new Binding("Spoken"));
 
         var deferred = new DeferredUntilSeen
         {

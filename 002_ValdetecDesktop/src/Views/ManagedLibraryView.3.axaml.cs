@@ -59,30 +59,30 @@ public sealed partial class ManagedLibraryView : UserControl
         // the delete button.
         var name = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
         name.Classes.Add("strong");
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("DeviceName"));
         details.Children.Add(name);
 
         var cron = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        cron.Bind(TextBlock.TextProperty, new Binding("CronExpression"));
+        cron.Bind(TextBlock.TextProperty, new Binding("FrequencyText"));
         details.Children.Add(cron);
 
         details.Children.Add(CreateCaption("NextRunDescription"));
-        details.Children.Add(CreateCaption("LastRunDescription"));
-        details.Children.Add(CreateCaption("RetentionDescription"));
+        details.Children.Add(CreateCaption("StateText"));
+        details.Children.Add(CreateCaption("KeepText"));
 
-        var lastRunResult = CreateCaption("LastRunResultDescription");
+        var lastRunResult = CreateCaption("CompletedNoteText");
         // Hidden unless there is a result, so an empty caption takes no space in the stack.
-        lastRunResult.Bind(Visual.IsVisibleProperty, new Binding("HasLastRunResult"));
+        lastRunResult.Bind(Visual.IsVisibleProperty, new Binding("HasCompletedNote"));
         details.Children.Add(lastRunResult);
 
         var errorPanel = new StackPanel { Spacing = 2 };
-        errorPanel.Bind(Visual.IsVisibleProperty, new Binding("HasLastError"));
+        errorPanel.Bind(Visual.IsVisibleProperty, new Binding("HasAttemptProblem"));
         details.Children.Add(errorPanel);
 
-        var errorTitle = CreateCaption("LastErrorTitle");
+        var errorTitle = CreateCaption("LastAttemptText");
         errorTitle.Bind(TextBlock.ForegroundProperty, errorTitle.GetResourceObservable("WarningOnSoft"));
         errorPanel.Children.Add(errorTitle);
-        errorPanel.Children.Add(CreateCaption("LastError"));
+        errorPanel.Children.Add(CreateCaption("AttemptProblemText"));
 
         var deleteButton = new Button();
         Grid.SetColumn(deleteButton, 2);

@@ -331,7 +331,7 @@ public sealed partial class MessengerHubView : UserControl
         ToolTip.SetTip(mediaFilterSelector, "Show only results with this kind of media");
         AutomationProperties.SetName(mediaFilterSelector, "Media");
         mediaFilterSelector.Bind(ItemsControl.ItemsSourceProperty, new Binding("SearchMediaFilters"));
-        mediaFilterSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedMessengerMediaFilter") { Mode = BindingMode.TwoWay });
+        mediaFilterSelector.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSearchMedia") { Mode = BindingMode.TwoWay });
         mediaFilterPanel.Children.Add(mediaFilterSelector);
 
         var starredOnlyFilter = new CheckBox

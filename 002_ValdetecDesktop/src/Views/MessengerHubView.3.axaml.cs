@@ -113,10 +113,10 @@ public sealed partial class MessengerHubView : UserControl
         };
         Grid.SetColumn(backupsButton, 2);
         backupsButton.Classes.Add("quiet");
-        backupsButton.Bind(Visual.IsVisibleProperty, new Binding("HasBackups"));
+        backupsButton.Bind(Visual.IsVisibleProperty, new Binding("CanShowFiles"));
         // The row's DataContext is the app item, so the command is taken from the DataContext of
         // the nearest enclosing UserControl instead.
-        backupsButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenBackupsFolderCommand")
+        backupsButton.Bind(Button.CommandProperty, new Binding("DataContext.ShowFilesCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {

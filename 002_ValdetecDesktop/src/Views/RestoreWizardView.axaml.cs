@@ -33,7 +33,7 @@ public sealed partial class RestoreWizardView : UserControl
 
     /// <summary>
     /// The whole tree is built in code. All three pages are created once and stacked in the one
-    /// scroller, and their IsVisible bindings to IsChoosing, IsReviewing and IsConfirming decide
+    /// scroller, and their IsVisible bindings to IsChoosePage, IsCheckPage and IsConfirmPage decide
     /// which one shows, so a page change never rebuilds controls. Header and footer sit outside the
     /// scroller, so the step title and the buttons stay in view however long a page grows. The
     /// 12-pixel right padding keeps page content clear of the vertical scroll bar. PageScroller is
@@ -70,7 +70,7 @@ public sealed partial class RestoreWizardView : UserControl
 
     /// <summary>
     /// The step caption always shows. Exactly one of the two titles is visible, because one binds
-    /// to IsConfirming and the other to its negation. The lead text appears only on the choosing
+    /// to IsConfirmPage and the other to its negation. The lead text appears only on the choosing
     /// page.
     /// </summary>
     private Control Header()
@@ -96,28 +96,28 @@ public sealed partial class RestoreWizardView : UserControl
                         new TextBlock
                         {
                             Classes = { "caption" },
-                            [!TextBlock.TextProperty] = new Binding("StepCaption")
+                            [!TextBlock.TextProperty] = new Binding("StepText")
                         },
                         new TextBlock
                         {
                             Classes = { "h2" },
                             TextWrapping = TextWrapping.Wrap,
                             [!TextBlock.TextProperty] = new Binding("Title"),
-                            [!IsVisibleProperty] = new Binding("!IsConfirming")
+                            [!IsVisibleProperty] = new Binding("!IsConfirmPage")
                         },
                         new TextBlock
                         {
                             Classes = { "h2" },
                             TextWrapping = TextWrapping.Wrap,
-                            [!TextBlock.TextProperty] = new Binding("ConfirmTitle"),
-                            [!IsVisibleProperty] = new Binding("IsConfirming")
+                            [!TextBlock.TextProperty] = new Binding("ConfirmHeadline"),
+                            [!IsVisibleProperty] = new Binding("IsConfirmPage")
                         },
                         new TextBlock
                         {
                             Classes = { "muted" },
                             TextWrapping = TextWrapping.Wrap,
                             Text = RestoreWizardViewModel.Lead,
-                            [!IsVisibleProperty] = new Binding("IsChoosing")
+                            [!IsVisibleProperty] = new Binding("IsChoosePage")
                         }
                     }
                 }
@@ -126,14 +126,14 @@ public sealed partial class RestoreWizardView : UserControl
     }
 
     /// <summary>
-    /// The first page, visible only while IsChoosing: backup, then phone, then scope.
+    /// The first page, visible only while IsChoosePage: backup, then phone, then scope.
     /// </summary>
     private Control ChoosePage()
     {
         return new StackPanel
         {
             Spacing = 16,
-            [!IsVisibleProperty] = new Binding("IsChoosing"),
+            [!IsVisibleProperty] = new Binding("IsChoosePage"),
             Children = { SourcePicker(), TargetPicker(), ScopePicker() }
         };
     }
@@ -157,7 +157,7 @@ public sealed partial class RestoreWizardView : UserControl
                     [!Border.BackgroundProperty] = new DynamicResourceExtension("SurfaceAlt"),
                     [!Border.CornerRadiusProperty] = new DynamicResourceExtension("RadiusSm"),
                     Padding = new Thickness(12, 10, 12, 10),
-                    [!IsVisibleProperty] = new Binding("ShowSingleSource"),
+                    [!IsVisibleProperty] = new Binding("SourceIsFixed"),
                     Child = new Grid
                     {
                         ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -187,13 +187,13 @@ public sealed partial class RestoreWizardView : UserControl
                                         // is null.
                                         Classes = { "strong" },
                                         TextWrapping = TextWrapping.Wrap,
-                                        [!TextBlock.TextProperty] = new Binding("Name") { FallbackValue = "" }
+                                        [!TextBlock.TextProperty] = new Binding("DeviceName") { FallbackValue = "" }
                                     },
                                     new TextBlock
                                     {
                                         Classes = { "caption", "numeric" },
                                         TextWrapping = TextWrapping.Wrap,
-                                        [!TextBlock.TextProperty] = new Binding("Facts") { FallbackValue = "" }
+                                        [!TextBlock.TextProperty] = new Binding("DetailText") { FallbackValue = "" }
                                     },
                                     new TextBlock
                                     {
@@ -204,7 +204,7 @@ public sealed partial class RestoreWizardView : UserControl
                                     new TextBlock
                                     {
                                         Classes = { "path" },
-                                        [!TextBlock.TextProperty] = new Binding("Folder")
+                                        [!TextBlock.TextProperty] = new Binding("LocationText")
                                         {
                                             FallbackValue = "",
                                             Converter = PathText.Wrapping
@@ -262,7 +262,7 @@ public sealed partial class RestoreWizardView : UserControl
                     [!Border.BackgroundProperty] = new DynamicResourceExtension("SurfaceAlt"),
                     [!Border.CornerRadiusProperty] = new DynamicResourceExtension("RadiusSm"),
                     Padding = new Thickness(12, 10, 12, 10),
-                    [!IsVisibleProperty] = new Binding("ShowSingleTarget"),
+                    [!IsVisibleProperty] = new Binding("TargetIsFixed"),
                     Child = new Grid
                     {
                         ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -298,7 +298,7 @@ public sealed partial class RestoreWizardView : UserControl
                                     {
                                         Classes = { "caption" },
                                         TextWrapping = TextWrapping.Wrap,
-                                        [!TextBlock.TextProperty] = new Binding("Detail") { FallbackValue = "" }
+                                        [!TextBlock.TextProperty] = new Binding("DetailText") { FallbackValue = "" }
                                     }
                                 }
                             }
@@ -318,7 +318,7 @@ public sealed partial class RestoreWizardView : UserControl
                 new Border
                 {
                     Classes = { "banner", "warning" },
-                    [!IsVisibleProperty] = new Binding("HasNoTarget"),
+                    [!IsVisibleProperty] = new Binding("HasNoTargets"),
                     Child = new Grid
                     {
                         ColumnDefinitions = new ColumnDefinitions("Auto,*"),
@@ -361,7 +361,7 @@ public sealed partial class RestoreWizardView : UserControl
                 new RadioButton
                 {
                     GroupName = "RestoreMode",
-                    [!ToggleButton.IsCheckedProperty] = new Binding("RestoreEverything") { Mode = BindingMode.TwoWay },
+                    [!ToggleButton.IsCheckedProperty] = new Binding("IsEverything") { Mode = BindingMode.TwoWay },
                     Content = new StackPanel
                     {
                         Spacing = 2,
@@ -381,7 +381,7 @@ public sealed partial class RestoreWizardView : UserControl
                 new RadioButton
                 {
                     GroupName = "RestoreMode",
-                    [!ToggleButton.IsCheckedProperty] = new Binding("RestoreSelected") { Mode = BindingMode.TwoWay },
+                    [!ToggleButton.IsCheckedProperty] = new Binding("IsSelectedCategories") { Mode = BindingMode.TwoWay },
                     Content = new StackPanel
                     {
                         Spacing = 2,
@@ -402,7 +402,7 @@ public sealed partial class RestoreWizardView : UserControl
                 {
                     Spacing = 6,
                     Margin = new Thickness(28, 2, 0, 0),
-                    [!IsVisibleProperty] = new Binding("RestoreSelected"),
+                    [!IsVisibleProperty] = new Binding("IsSelectedCategories"),
                     Children =
                     {
                         new ItemsControl
@@ -427,10 +427,10 @@ public sealed partial class RestoreWizardView : UserControl
     }
 
     /// <summary>
-    /// The review page, visible while IsReviewing. While IsChecking, an indeterminate progress bar
+    /// The review page, visible while IsCheckPage. While IsChecking, an indeterminate progress bar
     /// runs above the results: CheckError, the blockers, the password fields, the warnings and the
     /// passed checks. The password boxes only mask what is shown; the typed text still flows
-    /// two-way into BackupPassword and DevicePassword. Passed has no visibility binding, and an
+    /// two-way into SourcePassword and TargetPassword. Passed has no visibility binding, and an
     /// empty list simply renders nothing.
     /// </summary>
     private Control CheckPage()
@@ -438,7 +438,7 @@ public sealed partial class RestoreWizardView : UserControl
         return new StackPanel
         {
             Spacing = 14,
-            [!IsVisibleProperty] = new Binding("IsReviewing"),
+            [!IsVisibleProperty] = new Binding("IsCheckPage"),
             Children =
             {
                 new StackPanel
@@ -459,11 +459,11 @@ public sealed partial class RestoreWizardView : UserControl
                 new Border
                 {
                     Classes = { "banner", "danger" },
-                    [!IsVisibleProperty] = new Binding("CheckError") { Converter = ObjectConverters.IsNotNull },
+                    [!IsVisibleProperty] = new Binding("CheckProblem") { Converter = ObjectConverters.IsNotNull },
                     Child = new TextBlock
                     {
                         TextWrapping = TextWrapping.Wrap,
-                        [!TextBlock.TextProperty] = new Binding("CheckError")
+                        [!TextBlock.TextProperty] = new Binding("CheckProblem")
                     }
                 },
                 new Border
@@ -495,14 +495,14 @@ public sealed partial class RestoreWizardView : UserControl
                 new StackPanel
                 {
                     Spacing = 6,
-                    [!IsVisibleProperty] = new Binding("NeedsBackupPassword"),
+                    [!IsVisibleProperty] = new Binding("NeedsSourcePassword"),
                     Children =
                     {
                         FieldLabel("This backup's password"),
                         new TextBox
                         {
                             PasswordChar = '•',
-                            [!TextBox.TextProperty] = new Binding("BackupPassword") { Mode = BindingMode.TwoWay },
+                            [!TextBox.TextProperty] = new Binding("SourcePassword") { Mode = BindingMode.TwoWay },
                             [AutomationProperties.NameProperty] = "This backup's password"
                         },
                         new TextBlock
@@ -517,13 +517,13 @@ public sealed partial class RestoreWizardView : UserControl
                 {
                     ColumnDefinitions = new ColumnDefinitions("Auto,*"),
                     ColumnSpacing = 8,
-                    [!IsVisibleProperty] = new Binding("UsesRememberedPassword"),
+                    [!IsVisibleProperty] = new Binding("UsingRememberedPassword"),
                     Children =
                     {
                         new SymbolIcon
                         {
                             // Tells the user a remembered password is being used for this backup.
-                            // Its visibility comes from UsesRememberedPassword alone.
+                            // Its visibility comes from UsingRememberedPassword alone.
                             Symbol = Symbol.Key,
                             IconVariant = IconVariant.Regular,
                             FontSize = 14,
@@ -543,43 +543,43 @@ public sealed partial class RestoreWizardView : UserControl
                 new StackPanel
                 {
                     Spacing = 6,
-                    [!IsVisibleProperty] = new Binding("AsksDevicePassword"),
+                    [!IsVisibleProperty] = new Binding("NeedsTargetPassword"),
                     Children =
                     {
                         new TextBlock
                         {
                             // The label text comes from the view model and doubles as the password
                             // box's automation name, so screen readers announce the same words.
-                            // The box hides while SameAsBackupPassword is true. The checkbox
-                            // itself shows only when CanReuseBackupPassword is true.
+                            // The box hides while TargetPasswordSameAsSource is true. The checkbox
+                            // itself shows only when CanReuseSourcePassword is true.
                             Classes = { "label" },
-                            [!TextBlock.TextProperty] = new Binding("DevicePasswordLabel")
+                            [!TextBlock.TextProperty] = new Binding("TargetPasswordLabel")
                         },
                         new CheckBox
                         {
                             Content = "Same as this backup's password",
-                            [!ToggleButton.IsCheckedProperty] = new Binding("SameAsBackupPassword") { Mode = BindingMode.TwoWay },
-                            [!IsVisibleProperty] = new Binding("CanReuseBackupPassword")
+                            [!ToggleButton.IsCheckedProperty] = new Binding("TargetPasswordSameAsSource") { Mode = BindingMode.TwoWay },
+                            [!IsVisibleProperty] = new Binding("CanReuseSourcePassword")
                         },
                         new TextBox
                         {
                             PasswordChar = '•',
-                            [!TextBox.TextProperty] = new Binding("DevicePassword") { Mode = BindingMode.TwoWay },
-                            [!IsVisibleProperty] = new Binding("!SameAsBackupPassword"),
-                            [!AutomationProperties.NameProperty] = new Binding("DevicePasswordLabel")
+                            [!TextBox.TextProperty] = new Binding("TargetPassword") { Mode = BindingMode.TwoWay },
+                            [!IsVisibleProperty] = new Binding("!TargetPasswordSameAsSource"),
+                            [!AutomationProperties.NameProperty] = new Binding("TargetPasswordLabel")
                         },
                         new TextBlock
                         {
                             Classes = { "caption" },
                             TextWrapping = TextWrapping.Wrap,
-                            [!TextBlock.TextProperty] = new Binding("DevicePasswordHint")
+                            [!TextBlock.TextProperty] = new Binding("TargetPasswordReason")
                         }
                     }
                 },
                 new ItemsControl
                 {
-                    [!ItemsControl.ItemsSourceProperty] = new Binding("Warnings"),
-                    [!IsVisibleProperty] = new Binding("HasWarnings"),
+                    [!ItemsControl.ItemsSourceProperty] = new Binding("Notes"),
+                    [!IsVisibleProperty] = new Binding("HasNotes"),
                     ItemsPanel = new FuncTemplate<Panel?>(WarningPanel),
                     ItemTemplate = new FuncDataTemplate<RestoreCheckRow>((_, _) => WarningRow())
                 },
@@ -594,16 +594,16 @@ public sealed partial class RestoreWizardView : UserControl
     }
 
     /// <summary>
-    /// The final page summarises source, target and scope. It then shows the Consequence text, the
-    /// ordered steps with StepsNote, and the typed confirmation box, which is bound two-way to
-    /// ConfirmText.
+    /// The final page summarises source, target and scope. It then shows the ChangeText text, the
+    /// ordered steps with TotalText, and the typed confirmation box, which is bound two-way to
+    /// ConfirmationText.
     /// </summary>
     private Control ConfirmPage()
     {
         return new StackPanel
         {
             Spacing = 14,
-            [!IsVisibleProperty] = new Binding("IsConfirming"),
+            [!IsVisibleProperty] = new Binding("IsConfirmPage"),
             Children =
             {
                 new Border
@@ -626,7 +626,7 @@ public sealed partial class RestoreWizardView : UserControl
                             {
                                 [Grid.ColumnProperty] = 1,
                                 TextWrapping = TextWrapping.Wrap,
-                                [!TextBlock.TextProperty] = new Binding("SourceSummary")
+                                [!TextBlock.TextProperty] = new Binding("FromLine")
                             },
                             new TextBlock
                             {
@@ -640,7 +640,7 @@ public sealed partial class RestoreWizardView : UserControl
                                 [Grid.ColumnProperty] = 1,
                                 Classes = { "strong" },
                                 TextWrapping = TextWrapping.Wrap,
-                                [!TextBlock.TextProperty] = new Binding("TargetSummary")
+                                [!TextBlock.TextProperty] = new Binding("ToLine")
                             },
                             new TextBlock
                             {
@@ -653,7 +653,7 @@ public sealed partial class RestoreWizardView : UserControl
                                 [Grid.RowProperty] = 2,
                                 [Grid.ColumnProperty] = 1,
                                 TextWrapping = TextWrapping.Wrap,
-                                [!TextBlock.TextProperty] = new Binding("ScopeSummary")
+                                [!TextBlock.TextProperty] = new Binding("WhatLine")
                             }
                         }
                     }
@@ -676,7 +676,7 @@ public sealed partial class RestoreWizardView : UserControl
                         {
                             [Grid.ColumnProperty] = 1,
                             TextWrapping = TextWrapping.Wrap,
-                            [!TextBlock.TextProperty] = new Binding("Consequence")
+                            [!TextBlock.TextProperty] = new Binding("ChangeText")
                         }
                     }
                 },
@@ -696,7 +696,7 @@ public sealed partial class RestoreWizardView : UserControl
                         {
                             Classes = { "caption" },
                             TextWrapping = TextWrapping.Wrap,
-                            [!TextBlock.TextProperty] = new Binding("StepsNote")
+                            [!TextBlock.TextProperty] = new Binding("TotalText")
                         }
                     }
                 },
@@ -707,18 +707,18 @@ public sealed partial class RestoreWizardView : UserControl
                     {
                         new TextBlock
                         {
-                            // ConfirmLabel serves as both the visible label and the box's
+                            // ConfirmPrompt serves as both the visible label and the box's
                             // automation name. Which typed text counts as confirmation is decided
                             // by the view model, not here.
                             Classes = { "label" },
                             TextWrapping = TextWrapping.Wrap,
-                            [!TextBlock.TextProperty] = new Binding("ConfirmLabel")
+                            [!TextBlock.TextProperty] = new Binding("ConfirmPrompt")
                         },
                         new TextBox
                         {
-                            [!TextBox.TextProperty] = new Binding("ConfirmText") { Mode = BindingMode.TwoWay },
-                            [!TextBox.PlaceholderTextProperty] = new Binding("ConfirmPlaceholder"),
-                            [!AutomationProperties.NameProperty] = new Binding("ConfirmLabel")
+                            [!TextBox.TextProperty] = new Binding("ConfirmationText") { Mode = BindingMode.TwoWay },
+                            [!TextBox.PlaceholderTextProperty] = new Binding("TargetName"),
+                            [!AutomationProperties.NameProperty] = new Binding("ConfirmPrompt")
                         },
                         new TextBlock
                         {
@@ -748,7 +748,7 @@ public sealed partial class RestoreWizardView : UserControl
                 {
                     Content = "Back",
                     [!Button.CommandProperty] = new Binding("BackCommand"),
-                    [!IsVisibleProperty] = new Binding("!IsChoosing")
+                    [!IsVisibleProperty] = new Binding("!IsChoosePage")
                 },
                 new StackPanel
                 {
@@ -764,8 +764,8 @@ public sealed partial class RestoreWizardView : UserControl
                             // Continue and the restore button are not, so Enter is never their
                             // shortcut.
                             Content = "Check again",
-                            [!Button.CommandProperty] = new Binding("CheckAgainCommand"),
-                            [!IsVisibleProperty] = new Binding("IsReviewing")
+                            [!Button.CommandProperty] = new Binding("RecheckCommand"),
+                            [!IsVisibleProperty] = new Binding("IsCheckPage")
                         },
                         new Button
                         {
@@ -773,21 +773,21 @@ public sealed partial class RestoreWizardView : UserControl
                             Content = "Check",
                             IsDefault = true,
                             [!Button.CommandProperty] = new Binding("NextCommand"),
-                            [!IsVisibleProperty] = new Binding("IsChoosing")
+                            [!IsVisibleProperty] = new Binding("IsChoosePage")
                         },
                         new Button
                         {
                             Classes = { "accent" },
                             Content = "Continue",
                             [!Button.CommandProperty] = new Binding("NextCommand"),
-                            [!IsVisibleProperty] = new Binding("IsReviewing")
+                            [!IsVisibleProperty] = new Binding("IsCheckPage")
                         },
                         new Button
                         {
                             Classes = { "accent" },
                             [!ContentControl.ContentProperty] = new Binding("RestoreButtonText"),
                             [!Button.CommandProperty] = new Binding("RestoreCommand"),
-                            [!IsVisibleProperty] = new Binding("IsConfirming")
+                            [!IsVisibleProperty] = new Binding("IsConfirmPage")
                         }
                     }
                 }

@@ -52,10 +52,10 @@ public sealed partial class SettingsView : UserControl
         };
         header.Classes.Add("caption");
         header.Classes.Add("strong");
-        header.Bind(TextBlock.TextProperty, new Binding("Header"));
-        // The caption row is hidden whenever Header is null, so items without a header take no
+        header.Bind(TextBlock.TextProperty, new Binding("GroupHeading"));
+        // The caption row is hidden whenever GroupHeading is null, so items without a header take no
         // vertical space.
-        header.Bind(Visual.IsVisibleProperty, new Binding("Header") { Converter = ObjectConverters.IsNotNull });
+        header.Bind(Visual.IsVisibleProperty, new Binding("GroupHeading") { Converter = ObjectConverters.IsNotNull });
         root.Children.Add(header);
 
         // The last column is a fixed 30 rather than Auto. When CanRemove hides the remove button,
@@ -99,7 +99,7 @@ public sealed partial class SettingsView : UserControl
             Margin = new Thickness(0, 0, 8, 0)
         };
         name.Classes.Add("strong");
-        name.Bind(TextBlock.TextProperty, new Binding("DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Label"));
         titleLine.Children.Add(name);
 
         var detail = new TextBlock
@@ -108,7 +108,7 @@ public sealed partial class SettingsView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         detail.Classes.Add("caption");
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("StatusText"));
         titleLine.Children.Add(detail);
 
         var path = new SelectableTextBlock();
