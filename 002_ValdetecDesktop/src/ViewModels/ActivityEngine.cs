@@ -187,7 +187,8 @@ public sealed class ActivityEngine : IAsyncDisposable
         {
             int partner = conversation.IsGroup || conversation.Participants.Count != 1 ? -1 : Person(conversation.Participants[0]);
             int thread = AddConversation(new ActivityConversation(null, conversation.ChatRowId.ToString(System.Globalization.CultureInfo.InvariantCulture),
-                conversation.DisplayName, conversation.IsGroup, partner));
+                // A one-to-one thread without a name of its own goes by its partner's name, as the Messages list shows it.
+                partner >= 0 && !conversation.HasCustomName ? _people[partner].Name : conversation.DisplayName, conversation.IsGroup, partner));
             await foreach (Message message in provider.EnumerateExportAsync(conversation.ChatRowId, cancellationToken).ConfigureAwait(false))
             {
                 if (message.Time is not { } when)
