@@ -168,8 +168,8 @@ public sealed partial class RestoreWizardView : UserControl
                             new SymbolIcon
                             {
                                 // The card's data context is SelectedSource. While that is null,
-                                // or has no icon, the fallback phone symbol shows.
-                                [!SymbolIcon.SymbolProperty] = new Binding("Icon") { FallbackValue = Symbol.Phone },
+                                // the fallback phone symbol shows.
+                                [!SymbolIcon.SymbolProperty] = new Binding("LockSymbol") { FallbackValue = Symbol.Phone },
                                 IconVariant = IconVariant.Regular,
                                 FontSize = 16,
                                 VerticalAlignment = VerticalAlignment.Top,
