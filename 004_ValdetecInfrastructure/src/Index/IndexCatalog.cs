@@ -163,7 +163,7 @@ internal sealed class IndexCatalog : IBackupCatalog, ISpaceCatalog
                 var size = reader.GetInt64(1);
                 files++;
                 bytes += size;
-                var extension = Path.GetExtension(reader.GetString(0)).ToLowerInvariant();
+                var extension = FileKinds.ExtensionOf(reader.GetString(0));
                 var total = extensions.GetValueOrDefault(extension);
                 extensions[extension] = (total.Bytes + size, total.Files + 1);
             }

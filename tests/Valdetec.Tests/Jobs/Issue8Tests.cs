@@ -146,6 +146,7 @@ public sealed class Issue8Tests
         Assert.Equal(2, space.RootNode!.Files);
         for (var wait = 0; wait < 100 && space.LargestFiles.Count == 0; wait++) await Task.Delay(50);
         var largest = space.LargestFiles.First(row => row.Name == "list.txt");
+        Assert.DoesNotContain(space.Kinds, row => row.Total.Kind == FileKind.Other);
         space.SelectedFileRow = largest;
         await space.ShowFocusInFilesCommand.ExecuteAsync(null);
 
