@@ -17,6 +17,13 @@ internal sealed class NoUsbmuxd : IUsbmuxdProbe
         Task.FromResult(new UsbmuxdStatus(false, "Not running"));
 }
 
+/// <summary>A computer where Apple's usbmux service answers, for the tests with the stand-in phone.</summary>
+internal sealed class RunningUsbmuxd : IUsbmuxdProbe
+{
+    public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
+        Task.FromResult(new UsbmuxdStatus(true, "Listening"));
+}
+
 /// <summary>Declines every dialog the shell shows, as closing it would.</summary>
 internal sealed class NoDialogs : IDialogHost
 {

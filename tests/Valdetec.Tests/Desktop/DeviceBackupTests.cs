@@ -52,12 +52,6 @@ public sealed class DeviceBackupTests : IDisposable
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
 
-    private sealed class NoUsbmuxd : IUsbmuxdProbe
-    {
-        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(new UsbmuxdStatus(true, "Listening"));
-    }
-
     /// <summary>Presses Start in the destination dialog; any other dialog is declined.</summary>
     private sealed class StartingDialogs : IDialogHost
     {
@@ -86,7 +80,7 @@ public sealed class DeviceBackupTests : IDisposable
         var operations = new OperationTracker();
         var shell = new ShellViewModel(new BackupLocator(),
             DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),
-            PasswordStore.Create(paths), new NoUsbmuxd(), operations, new StartingDialogs(), settings,
+            PasswordStore.Create(paths), new RunningUsbmuxd(), operations, new StartingDialogs(), settings,
             () => Task.FromResult<string?>(null), _ => Task.CompletedTask,
             new UsbmuxDeviceMonitor(), new UsbmuxDeviceConnector(Path.Combine(_root, "pairing")));
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(60));

@@ -42,22 +42,10 @@ public sealed class Issue14Tests : IDisposable
         try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
     }
 
-    private sealed class Running : IUsbmuxdProbe
-    {
-        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(new UsbmuxdStatus(true, "Listening"));
-    }
-
-    private sealed class NotRunning : IUsbmuxdProbe
-    {
-        public Task<UsbmuxdStatus> ProbeAsync(CancellationToken cancellationToken) =>
-            Task.FromResult(new UsbmuxdStatus(false, "Not answering"));
-    }
-
     [Fact]
     public Task Device_support_setup_offers_the_install_and_says_it_is_for_Windows_only_here() => UiThread.Run(async () =>
     {
-        var probe = new NotRunning();
+        var probe = new NoUsbmuxd();
         var processes = new DeviceSupportProcessRunner();
         var provisioner = new AppleDeviceSupportProvisioner(new AppleDeviceSupportDetector(probe), probe,
             [new StoreAppleDevicesProvider(processes)], processes);
@@ -81,7 +69,7 @@ public sealed class Issue14Tests : IDisposable
         paths.EnsureCreated();
         await using var shell = new ShellViewModel(new BackupLocator(),
             DemoEdition.Restrict(new BackupSessionFactory(paths, new IndexCacheStore(paths), new BackupMetadataReader())),
-            PasswordStore.Create(paths), new Running(), new OperationTracker(), new NoDialogs(), SettingsStore.Load(paths.SettingsFile),
+            PasswordStore.Create(paths), new RunningUsbmuxd(), new OperationTracker(), new NoDialogs(), SettingsStore.Load(paths.SettingsFile),
             () => Task.FromResult<string?>(null), _ => Task.CompletedTask,
             new UsbmuxDeviceMonitor(), new UsbmuxDeviceConnector(Path.Combine(_root, "pairing")));
         using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(30));
