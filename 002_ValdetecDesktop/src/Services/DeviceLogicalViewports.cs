@@ -1,3 +1,5 @@
+using Valdetec.Core.Backups;
+
 namespace Valdetec.Desktop.Services;
 
 /// <summary>
@@ -20,29 +22,24 @@ public static class DeviceLogicalViewports
     private static readonly LogicalViewport Pro16 = new(402, 874, 62, 34);
     private static readonly LogicalViewport ProMax16 = new(440, 956, 62, 34);
 
-    private static readonly (string ProductType, string Name, LogicalViewport Viewport)[] Models =
+    /// <summary>Each product type's screen; its name is <see cref="DeviceModels"/>'.</summary>
+    private static readonly (string ProductType, LogicalViewport Viewport)[] Models =
     [
-        ("iPhone8,4", "iPhone SE", Se1),
-        ("iPhone7,2", "iPhone 6", Classic), ("iPhone8,1", "iPhone 6s", Classic),
-        ("iPhone9,1", "iPhone 7", Classic), ("iPhone9,3", "iPhone 7", Classic),
-        ("iPhone10,1", "iPhone 8", Classic), ("iPhone10,4", "iPhone 8", Classic),
-        ("iPhone12,8", "iPhone SE (2nd generation)", Classic), ("iPhone14,6", "iPhone SE (3rd generation)", Classic),
-        ("iPhone7,1", "iPhone 6 Plus", ClassicPlus), ("iPhone8,2", "iPhone 6s Plus", ClassicPlus),
-        ("iPhone9,2", "iPhone 7 Plus", ClassicPlus), ("iPhone9,4", "iPhone 7 Plus", ClassicPlus),
-        ("iPhone10,2", "iPhone 8 Plus", ClassicPlus), ("iPhone10,5", "iPhone 8 Plus", ClassicPlus),
-        ("iPhone10,3", "iPhone X", X), ("iPhone10,6", "iPhone X", X),
-        ("iPhone11,2", "iPhone XS", X), ("iPhone12,3", "iPhone 11 Pro", X),
-        ("iPhone13,1", "iPhone 12 mini", Mini), ("iPhone14,4", "iPhone 13 mini", Mini),
-        ("iPhone11,8", "iPhone XR", Xr), ("iPhone12,1", "iPhone 11", Xr),
-        ("iPhone11,4", "iPhone XS Max", XsMax), ("iPhone11,6", "iPhone XS Max", XsMax), ("iPhone12,5", "iPhone 11 Pro Max", XsMax),
-        ("iPhone13,2", "iPhone 12", Six1), ("iPhone13,3", "iPhone 12 Pro", Six1),
-        ("iPhone14,5", "iPhone 13", Six1), ("iPhone14,2", "iPhone 13 Pro", Six1), ("iPhone14,7", "iPhone 14", Six1),
-        ("iPhone13,4", "iPhone 12 Pro Max", Six7), ("iPhone14,3", "iPhone 13 Pro Max", Six7), ("iPhone14,8", "iPhone 14 Plus", Six7),
-        ("iPhone15,2", "iPhone 14 Pro", Island), ("iPhone15,4", "iPhone 15", Island),
-        ("iPhone16,1", "iPhone 15 Pro", Island), ("iPhone17,3", "iPhone 16", Island),
-        ("iPhone15,3", "iPhone 14 Pro Max", IslandMax), ("iPhone15,5", "iPhone 15 Plus", IslandMax),
-        ("iPhone16,2", "iPhone 15 Pro Max", IslandMax), ("iPhone17,4", "iPhone 16 Plus", IslandMax),
-        ("iPhone17,1", "iPhone 16 Pro", Pro16), ("iPhone17,2", "iPhone 16 Pro Max", ProMax16),
+        ("iPhone8,4", Se1),
+        ("iPhone7,2", Classic), ("iPhone8,1", Classic), ("iPhone9,1", Classic), ("iPhone9,3", Classic),
+        ("iPhone10,1", Classic), ("iPhone10,4", Classic), ("iPhone12,8", Classic), ("iPhone14,6", Classic),
+        ("iPhone7,1", ClassicPlus), ("iPhone8,2", ClassicPlus), ("iPhone9,2", ClassicPlus),
+        ("iPhone9,4", ClassicPlus), ("iPhone10,2", ClassicPlus), ("iPhone10,5", ClassicPlus),
+        ("iPhone10,3", X), ("iPhone10,6", X), ("iPhone11,2", X), ("iPhone12,3", X),
+        ("iPhone13,1", Mini), ("iPhone14,4", Mini),
+        ("iPhone11,8", Xr), ("iPhone12,1", Xr),
+        ("iPhone11,4", XsMax), ("iPhone11,6", XsMax), ("iPhone12,5", XsMax),
+        ("iPhone13,2", Six1), ("iPhone13,3", Six1), ("iPhone14,5", Six1), ("iPhone14,2", Six1), ("iPhone14,7", Six1),
+        ("iPhone13,4", Six7), ("iPhone14,3", Six7), ("iPhone14,8", Six7),
+        ("iPhone15,2", Island), ("iPhone15,4", Island), ("iPhone16,1", Island), ("iPhone17,3", Island),
+        ("iPhone15,3", IslandMax), ("iPhone15,5", IslandMax), ("iPhone16,2", IslandMax), ("iPhone17,4", IslandMax),
+        ("iPhone17,1", Pro16),
+        ("iPhone17,2", ProMax16),
     ];
 
     /// <summary>
@@ -58,7 +55,7 @@ public static class DeviceLogicalViewports
         }
         foreach (var model in Models)
         {
-            if (string.Equals(model.Name, modelName?.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(DeviceModels.Lookup(model.ProductType), modelName?.Trim(), StringComparison.OrdinalIgnoreCase))
                 return model.Viewport;
         }
         return fallback;
