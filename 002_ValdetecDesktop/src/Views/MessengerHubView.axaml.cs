@@ -40,9 +40,15 @@ public sealed partial class MessengerHubView : UserControl
             new Avalonia.Controls.Documents.Run(" · "),
             new Avalonia.Controls.Documents.Run { [!Avalonia.Controls.Documents.Run.TextProperty] = new Binding("DateText") },
         ];
-        var snippet = new SelectableTextBlock { TextWrapping = TextWrapping.Wrap };
+        var snippet = new TextBlock { TextWrapping = TextWrapping.Wrap };
         snippet.Bind(TextBlock.TextProperty, new Binding("Snippet"));
-        return new StackPanel { Spacing = 2, Margin = new Avalonia.Thickness(0, 4), Children = { header, snippet } };
+        var row = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
+        row.Classes.Add("quiet");
+        row.Bind(Button.CommandProperty, HubBinding("OpenSearchHitCommand"));
+        // The empty binding passes the row's own hit to the command.
+        row.Bind(Button.CommandParameterProperty, new Binding());
+        row.Content = new StackPanel { Spacing = 2, Margin = new Avalonia.Thickness(0, 4), Children = { header, snippet } };
+        return row;
     }
 
     /// <summary>A messenger opened from the hub fills the page as its expanded surface.</summary>

@@ -56,8 +56,10 @@ public sealed partial class PhotosView : UserControl
     private void OnClosePeopleClick(object? sender, RoutedEventArgs e)
         => PeopleButton.Flyout?.Hide();
 
+    // Posted: Click is raised before the button runs its command, and a hidden flyout's rows lose
+    // the page the command binds to.
     private void OnAlbumChosen(object? sender, RoutedEventArgs e)
-        => AlbumsButton.Flyout?.Hide();
+        => Dispatcher.UIThread.Post(() => AlbumsButton.Flyout?.Hide());
 
     // Rows are a ListBox, so each visible row is a container that gets realized
     // and unrealized; row view models follow the virtualizer as it prepares and
