@@ -77,6 +77,25 @@ public sealed record Contact(long Id, string DisplayName, string FirstName, stri
         init;
     }
 
+    public string PhoneticFirstName
+    {
+        get;
+        init;
+    }
+
+    public string PhoneticLastName
+    {
+        get;
+        init;
+    }
+
+    /// <summary>The family name before marriage.</summary>
+    public string MaidenName
+    {
+        get;
+        init;
+    }
+
     public string Nickname
     {
         get;

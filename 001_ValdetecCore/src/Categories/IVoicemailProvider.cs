@@ -14,7 +14,9 @@ public sealed record VoicemailRecord(
     bool AudioInBackup,
     bool IsSpam = false,
     string? AudioRelativePath = null,
-    string? TranscriptRelativePath = null)
+    string? TranscriptRelativePath = null,
+    DateTimeOffset? ExpiresAt = null,
+    bool IsUnread = false)
 {
     public const string Domain = "HomeDomain";
     public const long LineIdOffset = 0x10000000000;

@@ -43,4 +43,30 @@ public sealed record PhotoAsset(
     PhotoRecoveryInfo? Recovery = null,
     PhotoHome Home = PhotoHome.Library,
     double? Latitude = null,
-    double? Longitude = null);
+    double? Longitude = null)
+{
+    /// <summary>Where the backup keeps the original: the recovered copy's place, else the library's own.</summary>
+    public string Domain => Recovery?.Domain ?? "CameraRollDomain";
+
+    public string RelativePath => Recovery?.RelativePath ?? OriginalRelativePath ?? string.Empty;
+
+    public string FileId => Recovery is null ? OriginalFileId ?? string.Empty : string.Empty;
+
+    public DateTimeOffset? Modified => Recovery?.Modified ?? Taken;
+
+    /// <summary>Null when the library does not record the size.</summary>
+    public (int Width, int Height)? Dimensions => Width > 0 && Height > 0 ? (Width, Height) : null;
+
+    /// <summary>The month folder an export files it under, by the local month it was taken.</summary>
+    public string FolderPath => Taken?.ToLocalTime().ToString("yyyy-MM", System.Globalization.CultureInfo.InvariantCulture) ?? "Undated";
+
+    /// <summary>Whether the library records the original on the phone or only in iCloud.</summary>
+    public FileAvailability Availability { get; init; }
+}
+
+/// <summary>Where an asset's original was when the backup was made.</summary>
+public enum FileAvailability
+{
+    Local,
+    RemoteOnly,
+}

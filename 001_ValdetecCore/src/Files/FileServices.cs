@@ -14,6 +14,15 @@ public interface IBackupFileSystem
     string? GetBlobPath(FileId id);
 
     Task<BlobStatus> GetBlobStatusAsync(FileId id, CancellationToken cancellationToken);
+
+    /// <summary>A file's whole contents, read into memory.</summary>
+    async Task<byte[]> ReadAllBytesAsync(BackupEntry entry, CancellationToken cancellationToken)
+    {
+        await using var stream = await OpenReadAsync(entry, cancellationToken).ConfigureAwait(false);
+        using var buffer = new MemoryStream();
+        await stream.CopyToAsync(buffer, cancellationToken).ConfigureAwait(false);
+        return buffer.ToArray();
+    }
 }
 
 /// <summary>Copies chosen files out of a backup.</summary>

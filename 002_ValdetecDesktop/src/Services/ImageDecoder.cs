@@ -1,5 +1,7 @@
 using Avalonia.Media.Imaging;
 using SkiaSharp;
+using Valdetec.Core.Files;
+using Valdetec.Core.Catalog;
 using Valdetec.Desktop.ViewModels;
 
 namespace Valdetec.Desktop.Services;
@@ -45,6 +47,52 @@ public sealed class ImageDecoder : IImageDecoder
             using var encoded = image.Encode(SKEncodedImageFormat.Png, 100);
             return encoded?.ToArray();
         }, cancellationToken);
+    }
+
+    /// <summary>Whether a picture of this name is one this build can read.</summary>
+    public static bool CanDecode(string fileName) =>
+        Path.GetExtension(fileName).ToLowerInvariant() is ".jpg" or ".jpeg" or ".png" or ".gif" or ".bmp" or ".webp"
+        || (IsHeifCodecAvailable && Path.GetExtension(fileName).ToLowerInvariant() is ".heic" or ".heif" or ".hif");
+
+    /// <summary>A JPEG of the picture no larger than <paramref name="maxEdge"/> on its longer side; null when it cannot be read.</summary>
+    public static byte[]? TryRenderThumbnail(byte[] bytes, string fileName, int maxEdge) =>
+        CanDecode(fileName) ? Jpeg(bytes, maxEdge) : null;
+
+    /// <summary>
+    /// Writes a JPEG copy of a backup picture to <paramref name="path"/> (full size when
+    /// <paramref name="maxEdge"/> is 0), at most as many at once as <paramref name="gate"/> lets in;
+    /// returns its length, or null when the picture cannot be read.
+    /// </summary>
+    public static async Task<long?> TryConvertToJpegAsync(IBackupFileSystem files, BackupEntry entry, string path, int maxEdge,
+        SemaphoreSlim gate, CancellationToken cancellationToken)
+    {
+        await gate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            var jpeg = Jpeg(await files.ReadAllBytesAsync(entry, cancellationToken).ConfigureAwait(false), maxEdge);
+            if (jpeg is null)
+                return null;
+            await ExportAll.ExportFiles.WriteBytesAsync(path, jpeg, entry.Modified, cancellationToken).ConfigureAwait(false);
+            return jpeg.Length;
+        }
+        finally
+        {
+            gate.Release();
+        }
+    }
+
+    private static byte[]? Jpeg(byte[] bytes, int maxEdge)
+    {
+        using var bitmap = SKBitmap.Decode(bytes);
+        if (bitmap is null)
+            return null;
+        var scale = maxEdge > 0 ? Math.Min(1d, (double)maxEdge / Math.Max(bitmap.Width, bitmap.Height)) : 1d;
+        using var sized = scale < 1
+            ? bitmap.Resize(new SKImageInfo(Math.Max(1, (int)(bitmap.Width * scale)), Math.Max(1, (int)(bitmap.Height * scale))), SKSamplingOptions.Default)
+            : bitmap.Copy();
+        using var image = SKImage.FromBitmap(sized);
+        using var encoded = image.Encode(SKEncodedImageFormat.Jpeg, 90);
+        return encoded?.ToArray();
     }
 
     private static Bitmap? Decode(ReadOnlyMemory<byte> bytes, int? decodeWidth, CancellationToken cancellationToken)

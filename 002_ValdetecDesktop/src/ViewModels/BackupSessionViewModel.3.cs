@@ -333,13 +333,6 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 [new ExportOptionViewModel("bundle-photos", "The photo and video files too", false)]) { IsSelected = false },
         };
 
-        // The photo library and the data bundle exporters are left out of this build (see README).
-        foreach (ExportSectionViewModel unbuilt in sections.Where(section =>
-            section.Id is Valdetec.Desktop.Services.ExportAll.ExportSectionId.Photos or Valdetec.Desktop.Services.ExportAll.ExportSectionId.DataBundle))
-        {
-            unbuilt.MarkUnavailable("Not part of this version of Valdetec.");
-        }
-
         // Single throws unless exactly one Apps section is in the list above.
         var apps = sections.Single(section => section.Id == Valdetec.Desktop.Services.ExportAll.ExportSectionId.Apps);
         apps.CountText = Valdetec.Desktop.Services.SizeFormat.Count(Session.Apps.Apps.Count, "app");

@@ -42,8 +42,20 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
         switch (id)
         {
             case ExportSectionId.Photos:
-                // The photo library's exporter is left out of this build (see README): the dialog
-                // offers Photos as unavailable, and anything else falls to the outcome at the end.
+                // Without the provider this breaks out to the shared "The backup holds none."
+                // outcome at the end.
+                if (Provider<IPhotosProvider>() is { } photos)
+                {
+                    PhotoExportOptions options = new(
+                        request.Has(id, "jpg-copies"), request.Has(id, "live-videos"), request.Has(id, "hidden"),
+                        request.Has(id, "recently-deleted"), request.Has(id, "kept-copies"));
+                    PhotoExportResult result = await Task.Run(
+                        () => PhotoLibraryExporter.ExportAsync(Session, photos, folder, options, progress, cancellationToken),
+                        cancellationToken);
+                    lines.AddRange(result.Lines);
+                    return Saved();
+                }
+
                 break;
             case ExportSectionId.Messages:
                 if (Provider<IMessagesProvider>() is { } messages)
@@ -216,6 +228,12 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
                 return Saved();
             case ExportSectionId.Files:
                 return await ExportFilesAsync(folder, progress, cancellationToken);
+            case ExportSectionId.DataBundle:
+                lines.AddRange(await Task.Run(() => DataBundleExporter.ExportAsync(Session, folder, request.Has(id, ExportOptionKeys.BundlePhotos),
+                    progress, cancellationToken), cancellationToken));
+                // The start page is the folder itself, with a trailing slash, not an index.html
+                // inside it.
+                return Saved() with { StartPage = SectionFolder(id) + "/" };
         }
 
         // Reached only when Photos or Messages has no provider, or for an id no case handles.

@@ -212,7 +212,10 @@ public sealed class ContactsProvider : IContactsProvider
                         ReadString(reader, columns, "guid"),
                         ReadInt64(reader, columns, "StoreID"),
                         ReadInt64(reader, columns, "PersonLink"),
-                        ReadInt64(reader, columns, "IsPreferredName") == 1
+                        ReadInt64(reader, columns, "IsPreferredName") == 1,
+                        ReadString(reader, columns, "FirstPhonetic"),
+                        ReadString(reader, columns, "LastPhonetic"),
+                        ReadString(reader, columns, "PreviousFamilyName")
                     ));
                 }
             }
@@ -264,6 +267,9 @@ public sealed class ContactsProvider : IContactsProvider
                     MiddleName = middle,
                     Prefix = FirstValue(preferred, preferredCard.Rows, static person => person.Prefix),
                     Suffix = FirstValue(preferred, preferredCard.Rows, static person => person.Suffix),
+                    PhoneticFirstName = FirstValue(preferred, preferredCard.Rows, static person => person.PhoneticFirst),
+                    PhoneticLastName = FirstValue(preferred, preferredCard.Rows, static person => person.PhoneticLast),
+                    MaidenName = FirstValue(preferred, preferredCard.Rows, static person => person.PreviousFamilyName),
                     Nickname = nickname,
                     Department = FirstValue(preferred, sourceRows, static person => person.Department),
                     JobTitle = FirstValue(preferred, sourceRows, static person => person.JobTitle),
@@ -579,6 +585,6 @@ public sealed class ContactsProvider : IContactsProvider
         }
     }
 
-    sealed record PersonRow(long Id, string? First, string? Last, string? Middle, string? Organization, string? Department, string? Note, DateTimeOffset? Birthday, string? JobTitle, string? Nickname, string? Prefix, string? Suffix, DateTimeOffset? CreatedAt, DateTimeOffset? ModifiedAt, string? StoredDisplayName, string? Identifier, long? StoreId, long? PersonLink, bool IsPreferredName);
+    sealed record PersonRow(long Id, string? First, string? Last, string? Middle, string? Organization, string? Department, string? Note, DateTimeOffset? Birthday, string? JobTitle, string? Nickname, string? Prefix, string? Suffix, DateTimeOffset? CreatedAt, DateTimeOffset? ModifiedAt, string? StoredDisplayName, string? Identifier, long? StoreId, long? PersonLink, bool IsPreferredName, string? PhoneticFirst, string? PhoneticLast, string? PreviousFamilyName);
     sealed record PersonLinkRow(long? PreferredImagePersonId, long? PreferredNamePersonId, string? Identifier);
 }

@@ -194,6 +194,8 @@ public sealed class NotesProvider : INotesProvider
         var checklist = Optional("n", "0", "ZHASCHECKLIST");
         var deleted = Optional("n", "0", "ZMARKEDFORDELETION");
         var noteData = Optional("n", "NULL", "ZNOTEDATA");
+        var account = Optional("n", "NULL", "ZACCOUNT4", "ZACCOUNT3", "ZACCOUNT2");
+        var shared = columns.Contains("ZSERVERSHAREDATA") ? "n.ZSERVERSHAREDATA IS NOT NULL" : "0";
         var hasRichTable = await SimpleCategoryDatabase.TableExistsAsync(connection, "ZICNOTEDATA").ConfigureAwait(false);
         var richBody = "NULL";
         if (hasRichTable)
@@ -233,12 +235,14 @@ public sealed class NotesProvider : INotesProvider
                        WHEN length(BodyData) BETWEEN 1 AND {{33554432}} THEN BodyData
                        ELSE zeroblob(0)
                    END,
-                   Deleted
+                   Deleted, FolderId, AccountId,
+                   (SELECT a.ZNAME FROM ZICCLOUDSYNCINGOBJECT a WHERE a.Z_PK = AccountId), Shared
             FROM (
                 SELECT {{noteId}} AS NoteId, {{title}} AS Title, {{snippet}} AS Snippet,
                        {{folderTitle}} AS FolderTitle, {{created}} AS Created, {{modified}} AS Modified,
                        {{pinned}} AS Pinned, {{passwordProtected}} AS PasswordProtected,
-                       {{checklist}} AS Checklist, {{richBody}} AS BodyData, {{deleted}} AS Deleted
+                       {{checklist}} AS Checklist, {{richBody}} AS BodyData, {{deleted}} AS Deleted,
+                       {{folderId}} AS FolderId, {{account}} AS AccountId, {{shared}} AS Shared
                 FROM ZICCLOUDSYNCINGOBJECT n
                 {{folderJoin}}
                 WHERE {{folderId}} IS NOT NULL
@@ -300,7 +304,8 @@ public sealed class NotesProvider : INotesProvider
                    {created}, {modified},
                    0, 0, 0,
                    {body},
-                   {deleted}
+                   {deleted},
+                   NULL, NULL, NULL, 0
             FROM ZNOTE n
             {folderJoin}
             ORDER BY {modified} DESC, n.Z_PK DESC
@@ -333,7 +338,13 @@ public sealed class NotesProvider : INotesProvider
                 !reader.IsDBNull(8) && reader.GetInt64(8) != 0,
                 !reader.IsDBNull(10) && reader.GetInt64(10) != 0,
                 body.Text,
-                body.Recovery));
+                body.Recovery)
+            {
+                FolderId = reader.IsDBNull(11) ? null : reader.GetInt64(11),
+                AccountId = reader.IsDBNull(12) ? null : reader.GetInt64(12),
+                Account = reader.IsDBNull(13) ? null : reader.GetString(13),
+                IsShared = !reader.IsDBNull(14) && reader.GetInt64(14) != 0,
+            });
         }
         return rows;
     }

@@ -19,6 +19,7 @@ namespace Valdetec.Infrastructure.Categories;
 /// </summary>
 internal sealed class VoicemailStores
 {
+    internal const long ReadFlag = 0x1;
     internal const long DeletedFlag = 0x8;
     internal const long SpamFlag = 0x80;
 
@@ -205,7 +206,8 @@ internal sealed class VoicemailStores
             await using var command = connection.CreateCommand();
             command.CommandText = $"""
                 SELECT ROWID, {Column("date")}, {Column("sender")}, {Column("callback_num")},
-                       {Column("duration")}, {Column("trashed_date")}, {Column("flags")}
+                       {Column("duration")}, {Column("trashed_date")}, {Column("flags")},
+                       {Column("expiration")}
                 FROM voicemail
                 ORDER BY date DESC
                 """;
@@ -220,7 +222,8 @@ internal sealed class VoicemailStores
                     Text(records, 2), Text(records, 3),
                     Number(records, 4) ?? 0,
                     Number(records, 6) is { } flags && Math.Abs(flags) < long.MaxValue ? (long)flags : 0,
-                    Number(records, 5) is > 0));
+                    Number(records, 5) is > 0,
+                    Number(records, 7) is { } expiration && double.IsFinite(expiration) && Math.Abs(expiration) < long.MaxValue ? (long)expiration : null));
             }
 
             return rows;
@@ -342,7 +345,9 @@ internal sealed class VoicemailStores
             audio,
             copies.Exists(static r => r.IsSpam),
             chosen.Beside("amr"),
-            transcript);
+            transcript,
+            chosen.Expiration is { } expires and > 0 ? SimpleCategoryDatabase.UnixSeconds(expires) : null,
+            chosen.IsUnread);
     }
 
     private async Task<bool> IsInBackupAsync(string relativePath)
@@ -402,10 +407,11 @@ internal sealed class VoicemailStores
 
     internal sealed record StoredVoicemail(
         int Store, string StoreFolder, long RowId, long? Date, string? Sender, string? Callback,
-        double Duration, long Flags, bool Trashed)
+        double Duration, long Flags, bool Trashed, long? Expiration = null)
     {
         internal bool IsDeleted => Trashed || (Flags & DeletedFlag) != 0;
         internal bool IsSpam => (Flags & SpamFlag) != 0;
+        internal bool IsUnread => (Flags & ReadFlag) == 0;
 
         // Falls back to the callback number when no sender was recorded.
         internal string? Caller => !string.IsNullOrEmpty(Sender)

@@ -451,29 +451,30 @@ internal static class DataBundleExporter
             async (provider, writer, stream) =>
         {
             long count = 0;
-            var calls = await CatalogTask.Run(provider.ListCallsAsync, cancellationToken).ConfigureAwait(false);
-            foreach (var call in calls.OrderBy(call => call.RowId))
+            var calls = await CatalogTask.Run(provider.ListAsync, cancellationToken).ConfigureAwait(false);
+            foreach (var call in calls.OrderBy(call => call.Id))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 writer.WriteStartObject();
-                writer.WriteNumber("id", call.RowId);
-                Date(writer, "time", call.Time);
+                writer.WriteNumber("id", call.Id);
+                Date(writer, "time", call.When);
                 writer.WriteString("kind", Camel(call.Kind.ToString()));
-                Number(writer, "durationSeconds", call.DurationSeconds);
+                writer.WriteNumber("durationSeconds", call.DurationSeconds);
                 // A call counts as answered only when its duration is known and above zero. Null
                 // or 0 gives false.
                 var answered = call.DurationSeconds is > 0;
                 writer.WriteBoolean("answered", answered);
                 // The answer state is written only for unanswered calls; answered ones get null.
-                Text(writer, "answerState", answered ? null : DisplayLabels.AnswerState(call.Kind, answered));
-                writer.WriteBoolean("outgoing", call.IsOutgoing);
-                writer.WriteBoolean("ongoing", call.IsOngoing);
-                writer.WriteBoolean("echo", call.IsEcho);
+                Text(writer, "answerState", answered ? null : Desktop.ViewModels.RecordsPages.CallDirectionText(call));
+                writer.WriteBoolean("outgoing", call.Direction == Core.Categories.CallDirection.Outgoing);
+                // The call history the backup holds records neither.
+                writer.WriteNull("ongoing");
+                writer.WriteNull("echo");
                 Text(writer, "number", call.Address);
-                Text(writer, "name", new Desktop.ViewModels.CallRowViewModel(call, names).Name);
-                Text(writer, "service", call.ServiceProvider);
+                Text(writer, "name", string.IsNullOrWhiteSpace(call.Name) ? names?.ResolveName(call.Address) : call.Name);
+                Text(writer, "service", call.ServiceIdentifier);
                 Text(writer, "location", call.Location);
-                Text(writer, "country", call.IsoCountry);
+                Text(writer, "country", call.IsoCountryCode);
                 await EndLineAsync(writer, stream, cancellationToken).ConfigureAwait(false);
                 count++;
             }
@@ -488,37 +489,33 @@ internal static class DataBundleExporter
             async (provider, writer, stream) =>
         {
             long count = 0;
-            var mailbox = await CatalogTask.Run(provider.ListMailboxAsync, cancellationToken).ConfigureAwait(false);
-            // Only records with a voicemail row id can have audio; the rest get a null file.
-            var keys = mailbox.Select(record => record.VoicemailRowId).Where(key => key.HasValue)
-                .Select(key => key!.Value).ToArray();
-            // Skips the lookup when no record has a row id.
-            var paths = keys.Length == 0 ? new Dictionary<long, string>()
-                : await CatalogTask.Run(token => provider.FindAudioPathsAsync(keys, token), cancellationToken).ConfigureAwait(false);
-            foreach (var record in mailbox.OrderBy(record => record.RowId))
+            var mailbox = await CatalogTask.Run(provider.ListAsync, cancellationToken).ConfigureAwait(false);
+            foreach (var record in mailbox.OrderBy(record => record.Id))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 writer.WriteStartObject();
-                writer.WriteNumber("id", record.RowId);
-                Date(writer, "time", record.Time);
+                writer.WriteNumber("id", record.Id);
+                Date(writer, "time", record.When);
                 Date(writer, "expiresAt", record.ExpiresAt);
                 writer.WriteBoolean("unread", record.IsUnread);
-                writer.WriteString("kind", Camel(record.Kind.ToString()));
-                Text(writer, "number", record.Number);
-                Text(writer, "name", new Desktop.ViewModels.CallRowViewModel(record, names).Name);
+                writer.WriteString("kind", Camel(record.List.ToString()));
+                Text(writer, "number", record.From);
+                Text(writer, "name", names?.ResolveName(record.From));
                 writer.WriteNumber("durationSeconds", record.DurationSeconds);
-                Text(writer, "service", record.ServiceProvider);
-                Text(writer, "country", record.IsoCountry);
+                // The voicemail list records neither.
+                writer.WriteNull("service");
+                writer.WriteNull("country");
                 string? file = null;
-                if (record.VoicemailRowId is { } key && paths.TryGetValue(key, out var path))
+                if (record.AudioInBackup)
                 {
+                    var (key, path) = (record.Id, Path.GetFileName(record.AudioPath));
                     // The prefix must match the audio tally's folder, so the manifest's folder
                     // name describes where these files are.
                     var relative = "voicemail/" + key.ToString(CultureInfo.InvariantCulture) + "-" + ExportFiles.SafeName(path);
-                    // Looked up by file name within HomeDomain's Library/Voicemail/ folder.
-                    var entry = await session.Files.FindInParentAsync("HomeDomain", "Library/Voicemail/", path,
+                    // Looked up by its path within HomeDomain.
+                    var entry = await session.Catalog.FindAsync(Core.Categories.VoicemailRecord.Domain, record.AudioPath,
                         cancellationToken).ConfigureAwait(false);
-                    if (await CopyEntryAsync(session, files, audio, entry, relative, record.Time, cancellationToken)
+                    if (await CopyEntryAsync(session, files, audio, entry, relative, record.When, cancellationToken)
                         .ConfigureAwait(false))
                     {
                         file = relative;
@@ -538,28 +535,29 @@ internal static class DataBundleExporter
             async (provider, writer, stream) =>
         {
             long count = 0;
-            var contacts = await CatalogTask.Run(provider.ListContactsAsync, cancellationToken).ConfigureAwait(false);
-            foreach (var contact in contacts.OrderBy(contact => contact.RowId))
+            var contacts = await CatalogTask.Run(provider.ListAsync, cancellationToken).ConfigureAwait(false);
+            foreach (var contact in contacts.OrderBy(contact => contact.Id))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 writer.WriteStartObject();
-                writer.WriteNumber("id", contact.RowId);
+                writer.WriteNumber("id", contact.Id);
                 Text(writer, "firstName", contact.FirstName);
                 Text(writer, "lastName", contact.LastName);
                 Text(writer, "middleName", contact.MiddleName);
-                Text(writer, "namePrefix", contact.NamePrefix);
-                Text(writer, "nameSuffix", contact.NameSuffix);
+                Text(writer, "namePrefix", contact.Prefix);
+                Text(writer, "nameSuffix", contact.Suffix);
                 Text(writer, "phoneticFirstName", contact.PhoneticFirstName);
                 Text(writer, "phoneticLastName", contact.PhoneticLastName);
                 Text(writer, "nickname", contact.Nickname);
                 Text(writer, "maidenName", contact.MaidenName);
                 Text(writer, "organization", contact.Organization);
-                Text(writer, "birthday", contact.Birthday);
+                Date(writer, "birthday", contact.Birthday);
                 Text(writer, "note", contact.Note);
-                Text(writer, "image", contact.ImagePath);
+                // The contact list names no picture file or web address.
+                writer.WriteNull("image");
                 Points(writer, "phones", contact.Phones);
                 Points(writer, "emails", contact.Emails);
-                Points(writer, "urls", contact.Urls);
+                Points(writer, "urls", []);
                 await EndLineAsync(writer, stream, cancellationToken).ConfigureAwait(false);
                 count++;
             }
@@ -573,24 +571,25 @@ internal static class DataBundleExporter
             async (provider, writer, stream) =>
         {
             long count = 0;
-            var notes = await CatalogTask.Run(provider.ListNotesAsync, cancellationToken).ConfigureAwait(false);
-            foreach (var note in notes.OrderBy(note => note.RowId))
+            var notes = await CatalogTask.Run(provider.ListAsync, cancellationToken).ConfigureAwait(false);
+            foreach (var note in notes.OrderBy(note => note.Id))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 writer.WriteStartObject();
-                writer.WriteNumber("id", note.RowId);
-                Text(writer, "identifier", note.Identifier);
+                writer.WriteNumber("id", note.Id);
+                writer.WriteNull("identifier");
                 writer.WriteString("title", note.Title);
-                Date(writer, "created", note.CreatedTime);
-                Date(writer, "modified", note.ModifiedTime);
+                Date(writer, "created", note.CreatedAt);
+                Date(writer, "modified", note.ModifiedAt);
                 writer.WriteBoolean("pinned", note.IsPinned);
                 writer.WriteBoolean("locked", note.IsLocked);
-                writer.WriteBoolean("recentlyDeleted", note.IsRecentlyDeleted);
-                writer.WriteBoolean("protected", note.HasPassword);
-                writer.WriteNumber("folder", note.Folder.Id);
-                writer.WriteString("folderName", note.Folder.DisplayName);
-                writer.WriteNumber("account", note.Account.Id);
-                writer.WriteString("accountName", note.Account.DisplayName);
+                writer.WriteBoolean("recentlyDeleted", note.IsMarkedForDeletion);
+                // A locked note is one with a password.
+                writer.WriteBoolean("protected", note.IsLocked);
+                Number(writer, "folder", note.FolderId);
+                writer.WriteString("folderName", note.Folder);
+                Number(writer, "account", note.AccountId);
+                Text(writer, "accountName", note.Account);
                 writer.WriteBoolean("shared", note.IsShared);
                 writer.WriteString("body", note.Body);
                 await EndLineAsync(writer, stream, cancellationToken).ConfigureAwait(false);
@@ -606,28 +605,28 @@ internal static class DataBundleExporter
             async (provider, writer, stream) =>
         {
             long count = 0;
-            var events = await CatalogTask.Run(provider.ListEventsAsync, cancellationToken).ConfigureAwait(false);
-            foreach (var calendarEvent in events.OrderBy(calendarEvent => calendarEvent.RowId))
+            var events = await CatalogTask.Run(provider.ListAsync, cancellationToken).ConfigureAwait(false);
+            foreach (var calendarEvent in events.OrderBy(calendarEvent => calendarEvent.Id))
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 writer.WriteStartObject();
-                writer.WriteNumber("id", calendarEvent.RowId);
-                Text(writer, "uniqueIdentifier", calendarEvent.UniqueIdentifier);
+                writer.WriteNumber("id", calendarEvent.Id);
+                writer.WriteNull("uniqueIdentifier");
                 Text(writer, "title", calendarEvent.Title);
                 Date(writer, "start", calendarEvent.Start);
                 Date(writer, "end", calendarEvent.End);
-                writer.WriteBoolean("allDay", calendarEvent.IsAllDay);
+                writer.WriteBoolean("allDay", calendarEvent.AllDay);
                 Text(writer, "location", calendarEvent.Location);
                 Text(writer, "notes", calendarEvent.Notes);
                 Text(writer, "status", calendarEvent.Status);
-                Date(writer, "cancelledAt", calendarEvent.CancelledAt);
-                Date(writer, "created", calendarEvent.CreationTime);
-                Date(writer, "lastModified", calendarEvent.LastModified);
+                writer.WriteNull("cancelledAt");
+                Date(writer, "created", calendarEvent.CreatedAt);
+                Date(writer, "lastModified", calendarEvent.ModifiedAt);
                 // All attendees go into one string, one per line. A named attendee appears as
                 // "Name <email>", an unnamed one as the email alone. No attendees gives an empty
                 // string, not null.
-                Text(writer, "attendees", string.Join("\n", calendarEvent.Attendees.Select(attendee =>
-                    attendee.Name == null ? attendee.Email : attendee.Name + " <" + attendee.Email + ">")));
+                Text(writer, "attendees", string.Join("\n", (calendarEvent.Attendees ?? []).Select(attendee =>
+                    attendee.Name == null ? attendee.Address : attendee.Name + " <" + attendee.Address + ">")));
                 await EndLineAsync(writer, stream, cancellationToken).ConfigureAwait(false);
                 count++;
             }
@@ -641,19 +640,20 @@ internal static class DataBundleExporter
             async (provider, writer, stream) =>
         {
             long count = 0;
-            var bookmarks = await CatalogTask.Run(provider.ListBookmarksAsync, cancellationToken).ConfigureAwait(false);
-            foreach (var bookmark in bookmarks.OrderBy(bookmark => bookmark.RowId))
+            var bookmarks = await CatalogTask.Run(provider.ListAsync, cancellationToken).ConfigureAwait(false);
+            // The list has no row ids; a record's place in it stands for one.
+            foreach (var bookmark in bookmarks)
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 writer.WriteStartObject();
-                writer.WriteNumber("id", bookmark.RowId);
+                writer.WriteNumber("id", count + 1);
                 writer.WriteString("kind", Camel(bookmark.Kind.ToString()));
                 Text(writer, "title", bookmark.Title);
                 writer.WriteString("url", bookmark.Url);
-                Text(writer, "deviceName", bookmark.DeviceName);
-                Date(writer, "lastVisited", bookmark.LastVisited);
-                Date(writer, "lastViewed", bookmark.LastViewed);
-                Date(writer, "dateAdded", bookmark.DateAdded);
+                writer.WriteNull("deviceName");
+                Date(writer, "lastVisited", bookmark.VisitedAt);
+                writer.WriteNull("lastViewed");
+                writer.WriteNull("dateAdded");
                 await EndLineAsync(writer, stream, cancellationToken).ConfigureAwait(false);
                 count++;
             }

@@ -249,3 +249,27 @@ internal sealed class ExportNames
         return name;
     }
 }
+
+/// <summary>Short, stable names for files an export derives from something, such as a thumbnail of a photo.</summary>
+internal static class FileIdentity
+{
+    /// <summary>The first <paramref name="bits"/> bits of the text's SHA-256, as lower-case hex.</summary>
+    public static string Fingerprint(string text, int bits) =>
+        Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes(text)), 0, bits / 8);
+}
+
+/// <summary>How a failure reads in an export's own inventory.</summary>
+internal static class DisplayErrors
+{
+    /// <summary>
+    /// True when a reader said in its own words that the backup lacks something (no error beneath
+    /// it, no code), rather than that something broke.
+    /// </summary>
+    public static bool IsInformational(Core.Errors.BackupException exception) =>
+        exception.InnerException is null && exception.Code == Core.Errors.BackupErrorCode.Internal;
+
+    /// <summary>A reader's own message, or a general one for anything else.</summary>
+    public static string Message(Exception exception) => exception is Core.Errors.BackupException
+        ? exception.Message
+        : "Valdetec couldn't read this category from this backup.";
+}

@@ -7,12 +7,14 @@ namespace Valdetec.Desktop.Services.ExportAll;
 /// The copy the iPhone kept of an item whose original is not in the backup, in a folder of its own.
 /// On by default, unlike the rest: leaving it out would look the same as not having one.
 /// </param>
+/// <param name="HeifEvenWhenConvertible">Keeps the HEIC original beside the JPG copy made of it.</param>
 internal sealed record PhotoExportOptions(
     bool JpgCopies = true,
     bool LiveVideos = true,
     bool Hidden = false,
     bool RecentlyDeleted = false,
-    bool KeptCopies = true);
+    bool KeptCopies = true,
+    bool HeifEvenWhenConvertible = true);
 
 /// <summary>
 /// What an export of the photo library did, in the words the screen shows.

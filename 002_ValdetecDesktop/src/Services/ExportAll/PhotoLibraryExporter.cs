@@ -99,7 +99,8 @@ internal static class PhotoLibraryExporter
 
                 var kind = asset.Kind == AssetKind.Video ? "Videos" : "Photos";
                 // The name is assigned before it is known whether anything will be written there.
-                var path = Path.Combine(folder, kind, asset.FolderPath, names.Assign(kind, asset.FolderPath, asset.FileName));
+                var home = Directory.CreateDirectory(Path.Combine(folder, kind, asset.FolderPath)).FullName;
+                var path = Path.Combine(home, names.Claim(home, asset.FileName));
                 BackupEntry? entry;
                 if (asset.Availability == FileAvailability.RemoteOnly)
                 {
@@ -138,11 +139,7 @@ internal static class PhotoLibraryExporter
                 // HEIF pictures get a JPEG beside them, which every Windows machine can open.
                 if (options.JpgCopies && NeedsJpgCopy(asset.FileName) && entry is not null)
                 {
-                    var jpg = Path.Combine(
-                        folder,
-                        kind,
-                        asset.FolderPath,
-                        names.Assign(kind, asset.FolderPath, Path.ChangeExtension(asset.FileName, ".jpg")));
+                    var jpg = Path.Combine(home, names.Claim(home, Path.ChangeExtension(asset.FileName, ".jpg")));
                     var bytes = canConvert
                         ? await ImageDecoder.TryConvertToJpegAsync(session.Files, entry, jpg, 0, conversions, token)
                             .ConfigureAwait(false)
@@ -179,7 +176,7 @@ internal static class PhotoLibraryExporter
                 // match the first four arguments of the result below.
                 Interlocked.Increment(ref counters[(int)outcome]);
 
-                reporter.Inc();
+                reporter.Advance(asset.FileName);
             })
             .ConfigureAwait(false);
 
@@ -332,12 +329,12 @@ internal static class PhotoLibraryExporter
                 continue;
             }
 
-            var cursor = PhotoAssetCursor.First;
+            PhotoAssetCursor? cursor = null;
             while (true)
             {
                 // Pages of up to 2048 are read until the provider returns no next cursor.
                 var page = await CatalogTask.Run(
-                    token => provider.ListAssetPageWithoutCountsAsync(new PhotoAssetQuery(Album: album.Id), cursor, 2048, token),
+                    token => provider.ListAssetPageWithoutCountsAsync(new PhotoAssetQuery(PhotoScope.Library, AlbumId: album.Id), cursor, 2048, token),
                     cancellationToken).ConfigureAwait(false);
                 foreach (var asset in page.Assets)
                 {
@@ -348,12 +345,12 @@ internal static class PhotoLibraryExporter
                     }
                 }
 
-                if (page.Next is null)
+                if (page.NextCursor is null)
                 {
                     break;
                 }
 
-                cursor = page.Next;
+                cursor = page.NextCursor;
             }
         }
 

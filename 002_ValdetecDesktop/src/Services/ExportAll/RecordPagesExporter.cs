@@ -320,7 +320,7 @@ internal static class RecordPagesExporter
             html.Append(RecordsTableWriter.End());
         }
         html.Append(RecordsTableWriter.FooterLine()).Append('\n');
-        await ExportHtml.WriteAsync(Path.Combine(folder, "index.html"), ExportHtml.End(html), cancellationToken).ConfigureAwait(false);
+        await ExportHtml.WriteAsync(Path.Combine(folder, "Bookmarks.html"), ExportHtml.End(html), cancellationToken).ConfigureAwait(false);
 
         // The spreadsheet lists every link in backup order, ungrouped, with the visits and the
         // last visit the page leaves out.

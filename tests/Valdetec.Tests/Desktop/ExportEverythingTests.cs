@@ -1,0 +1,85 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Text.Json;
+using Valdetec.Core.Categories;
+using Valdetec.Desktop.Services;
+using Valdetec.Desktop.Services.ExportAll;
+using Valdetec.Desktop.ViewModels;
+
+namespace Valdetec.Tests.Desktop;
+
+/// <summary>
+/// Export everything's sections on the sample backup, run through the session's own section export
+/// (the demo refuses the command before its dialog; a test reaches past that).
+/// </summary>
+public sealed class ExportEverythingTests : IDisposable
+{
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-export-").FullName;
+
+    public void Dispose()
+    {
+        try { Directory.Delete(_root, recursive: true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public Task Photos_the_data_bundle_and_the_browser_pages_are_written() => UiThread.Run(async () =>
+    {
+        await using var shell = TestShell.Create(_root, new NoDialogs());
+        await shell.OpenPathAsync(SampleBackup());
+        var session = Assert.IsType<BackupSessionViewModel>(shell.Session);
+        var export = Directory.CreateDirectory(Path.Combine(_root, "export")).FullName;
+        var request = new ExportAllRequest(export, new Dictionary<ExportSectionId, IReadOnlySet<string>>
+        {
+            [ExportSectionId.Photos] = new HashSet<string> { ExportOptionKeys.JpgCopies, ExportOptionKeys.KeptCopies },
+            [ExportSectionId.DataBundle] = new HashSet<string>(),
+            [ExportSectionId.Browsers] = new HashSet<string>(),
+        }, [], false);
+        var section = typeof(BackupSessionViewModel).GetMethod("ExportSectionAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
+        foreach (var id in request.Sections.Keys)
+        {
+            await (Task)section.Invoke(session, [id, request, export, new Progress<OperationProgress>(), new OperationTracker(), CancellationToken.None])!;
+        }
+
+        // Every photo of the library, with the bytes the backup holds.
+        var assets = await session.Session.Categories.Find<IPhotosProvider>()!.ListAssetsAsync(PhotoScope.Library, default);
+        Assert.NotEmpty(assets);
+        foreach (var asset in assets)
+        {
+            var entry = await session.Session.Catalog.FindAsync(asset.Domain, asset.RelativePath, default);
+            Assert.Equal(await session.Session.Files.ReadAllBytesAsync(entry!, default),
+                await File.ReadAllBytesAsync(Path.Combine(export, "Photos and Videos", "Photos", asset.FolderPath, asset.FileName)));
+        }
+        Assert.True(File.Exists(Path.Combine(export, "Photos and Videos", "index.html")));
+
+        // One JSON Lines file for each dataset, holding as many records as the manifest counts.
+        var bundle = Path.Combine(export, "Data for other tools");
+        using var manifest = JsonDocument.Parse(await File.ReadAllTextAsync(Path.Combine(bundle, DataBundleExporter.ManifestFile)));
+        foreach (var dataset in manifest.RootElement.GetProperty("datasets").EnumerateArray())
+        {
+            Assert.Equal("Exported", dataset.GetProperty("status").GetString());
+            var lines = await File.ReadAllLinesAsync(Path.Combine(bundle, dataset.GetProperty("file").GetString()!));
+            Assert.NotEmpty(lines);
+            Assert.Equal(dataset.GetProperty("records").GetInt64(), lines.Length);
+        }
+        var calls = await session.Session.Categories.Find<ICallHistoryProvider>()!.ListAsync(default);
+        var written = (await File.ReadAllLinesAsync(Path.Combine(bundle, "calls.jsonl"))).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+        Assert.Equal(calls.Select(call => call.Address).Order(), written.Select(call => call.GetProperty("number").GetString()).Order());
+
+        Assert.True(File.Exists(Path.Combine(export, "Browsers", "index.html")));
+        Assert.Contains("<a ", await File.ReadAllTextAsync(Path.Combine(export, "Browsers", "Bookmarks.html")));
+    });
+
+    /// <summary>The unencrypted backup the sample maker in ../shared writes.</summary>
+    private string SampleBackup()
+    {
+        var folder = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(folder.FullName, "shared", "sample-backup", "make-sample-backup")))
+        {
+            folder = folder.Parent!;
+        }
+        using var maker = Process.Start("python3", [Path.Combine(folder.FullName, "shared", "sample-backup", "make-sample-backup"), Path.Combine(_root, "samples")]);
+        maker.WaitForExit();
+        Assert.Equal(0, maker.ExitCode);
+        return Path.Combine(_root, "samples", "00008110-000A1B2C3D4E5F60");
+    }
+}
