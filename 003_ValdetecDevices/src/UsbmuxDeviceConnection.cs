@@ -10,7 +10,7 @@ namespace Valdetec.Devices;
 
 /// <summary>
 /// One lockdown session with a phone on USB: who it is, whether it trusts this computer, its
-/// backup settings, its backups and its backup password.
+/// backup settings, its backups, restores to it and its backup password.
 /// </summary>
 internal sealed class UsbmuxDeviceConnection : IDeviceConnection
 {
@@ -138,6 +138,45 @@ internal sealed class UsbmuxDeviceConnection : IDeviceConnection
             outcome, encrypted ? "encrypted asked" : "plain asked", report.Files, report.Bytes,
             (report.BeforeFirstFile + report.Transferring).TotalSeconds, report.MegabytesPerSecond, problems.Count);
         return new DeviceBackupResult(outcome, folder, problems, reason);
+    }
+
+    public async Task<DeviceRestoreResult> RestoreAsync(DeviceRestoreRequest request, IProgress<DeviceRestoreProgress> progress,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(request);
+        ArgumentNullException.ThrowIfNull(progress);
+        // Once a file has gone, the iPhone is no longer as it was, and stopping leaves it half restored.
+        var sent = false;
+        var service = new Mobilebackup2Service(_client, _logger);
+        service.Progress += (_, share) =>
+        {
+            sent = true;
+            progress.Report(new DeviceRestoreProgress((int)Math.Clamp(share, 0, 100), "Sending files", CancellationIsSafe: false));
+        };
+
+        progress.Report(new DeviceRestoreProgress(0, "Preparing"));
+        try
+        {
+            await service.RestoreAsync(request.BackupDirectory, request.RemoveFilesAbsentFromSnapshot,
+                request.BackupPassword.ToString(), cancellationToken).ConfigureAwait(false);
+            return new DeviceRestoreResult(DeviceRestoreOutcome.Completed);
+        }
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
+        {
+            return new DeviceRestoreResult(DeviceRestoreOutcome.Cancelled, "The restore was cancelled.", TransferStarted: sent);
+        }
+        catch (NetimobiledeviceException exception) when (exception.Message.StartsWith(DeviceLinkReply.Prefix, StringComparison.Ordinal))
+        {
+            var refusal = RestoreRefusal.Parse(exception.Message);
+            return new DeviceRestoreResult(DeviceRestoreOutcome.Failed, refusal.Describe(),
+                Failure: refusal.IsFindMy ? DeviceRestoreFailure.FindMyEnabled : DeviceRestoreFailure.DeviceRejected, TransferStarted: sent);
+        }
+        catch (Exception exception) when (IsDeviceFault(exception))
+        {
+            _logger?.LogWarning(exception, "The iPhone went away during a restore.");
+            return new DeviceRestoreResult(DeviceRestoreOutcome.Failed, "The iPhone was disconnected during the restore.",
+                Failure: DeviceRestoreFailure.DeviceDisconnected, TransferStarted: sent);
+        }
     }
 
     public Task<BackupPasswordChangeResult> SetBackupPasswordAsync(ReadOnlyMemory<char> newPassword,

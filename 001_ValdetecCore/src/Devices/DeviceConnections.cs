@@ -34,6 +34,10 @@ public interface IDeviceConnection : IAsyncDisposable
     /// <summary>Backs the iPhone up into <paramref name="backupDirectory"/>.</summary>
     Task<DeviceBackupResult> BackupAsync(string backupDirectory, bool encrypted,
         IProgress<DeviceBackupProgress> progress, CancellationToken cancellationToken);
+
+    /// <summary>Sends the backup in <see cref="DeviceRestoreRequest.BackupDirectory"/> to the iPhone, which takes it as its own.</summary>
+    Task<DeviceRestoreResult> RestoreAsync(DeviceRestoreRequest request,
+        IProgress<DeviceRestoreProgress> progress, CancellationToken cancellationToken);
 }
 
 /// <summary>Checks whether the usbmux service that reaches iPhones over USB is listening on this machine.</summary>

@@ -109,13 +109,25 @@ public sealed partial class RestoreCoordinator : IRestoreCoordinator
                 new DeviceRestoreResult(DeviceRestoreOutcome.Failed, mismatch, Failure: DeviceRestoreFailure.DeviceRejected, TransferStarted: false), mismatch);
         }
 
-        // The device connection of this build offers no way to send a backup to the iPhone, so the
-        // restore ends here, before anything on the device changes.
-        const string unavailable = "This build can't send a backup to an iPhone, so nothing on it was changed.";
-        await journal.AppendAsync(RestoreOperationState.Failed, "device_restore_unavailable", unavailable, CancellationToken.None).ConfigureAwait(false);
-        Report(progress, RestoreOperationState.Failed, unavailable, null, RestoreCancellationBoundary.BeforeCommitBoundary);
-        return new RestoreExecutionResult(plan.OperationId, RestoreOperationState.Failed, journal.Path, stage,
-            new DeviceRestoreResult(DeviceRestoreOutcome.Failed, unavailable, TransferStarted: false), unavailable);
+        // From here the iPhone may change: an interruption now leaves its state unknown.
+        await journal.AppendAsync(RestoreOperationState.AboutToChangeDevice, "device_restore_started",
+            $"Sending {stage.FileCount} files to the iPhone.", cancellationToken).ConfigureAwait(false);
+        Report(progress, RestoreOperationState.AboutToChangeDevice, "Sending the backup to the iPhone", 0, RestoreCancellationBoundary.PastCommitBoundary);
+        var device = await connection.RestoreAsync(
+            new DeviceRestoreRequest(stage.BackupDirectory, stage.SourceDeviceId, exactReplacement, request.BackupPassword),
+            new RestoreWorkflowService.SynchronousProgress<DeviceRestoreProgress>(update =>
+                Report(progress, RestoreOperationState.Transferring, update.Phase, update.Percent, RestoreCancellationBoundary.PastCommitBoundary)),
+            cancellationToken).ConfigureAwait(false);
+
+        var (state, code, detail) = device.Outcome switch
+        {
+            DeviceRestoreOutcome.Completed => (RestoreOperationState.Restored, "device_restored", "The iPhone took the backup and restarts to finish."),
+            DeviceRestoreOutcome.Cancelled => (RestoreOperationState.Cancelled, "device_restore_cancelled", device.Detail ?? "The restore was cancelled."),
+            _ => (RestoreOperationState.Failed, "device_restore_failed", device.Detail ?? "The iPhone did not take the backup.")
+        };
+        await journal.AppendAsync(state, code, detail, CancellationToken.None).ConfigureAwait(false);
+        Report(progress, state, detail, device.Outcome == DeviceRestoreOutcome.Completed ? 100 : null, RestoreCancellationBoundary.PastCommitBoundary);
+        return new RestoreExecutionResult(plan.OperationId, state, journal.Path, stage, device, detail);
     }
 
     private static async Task AppendCancellationAsync(

@@ -57,10 +57,10 @@ public sealed class RestorePreflightService : IRestorePreflightService
         return new(safe, issues.All(issue => issue.Risk == RestoreRisk.Safe), issues, SnapshotIntegrity.Full, safety?.Id, exactReplacementEvidenceId);
     }
     /// <summary>
-    /// An interrupted snapshot counts as sealed only when it is encrypted. &amp;&amp; binds tighter
-    /// than ||, so Complete alone is enough.
+    /// A snapshot the finalizer sealed, or a complete one, counts as sealed; an interrupted one only
+    /// when it is encrypted. &amp;&amp; binds tighter than ||.
     /// </summary>
-    internal static bool IsSealed(SnapshotDescriptor snapshot) => snapshot.State == SnapshotState.Complete || snapshot.State == SnapshotState.InterruptedButValid && snapshot.IsEncrypted;
+    internal static bool IsSealed(SnapshotDescriptor snapshot) => snapshot.State is SnapshotState.Sealed or SnapshotState.Complete || snapshot.State == SnapshotState.InterruptedButValid && snapshot.IsEncrypted;
     private static bool TryNormalizeEvidenceId(string? value, out string? normalized)
     {
         normalized = value?.Trim();

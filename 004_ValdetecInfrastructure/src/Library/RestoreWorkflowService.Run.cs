@@ -59,20 +59,24 @@ public sealed partial class RestoreWorkflowService
             }
 
             var target = run.Target!;
+            // "All" names a complete restore; the iPhone is described as the preview found it.
             var plan = new RestorePlan(operationId, restoreSet, target.Udid ?? target.Serial, target.Name, false,
-                [.. request.Categories.Select(category => category.ToString())], Path.Combine(scratch, "staging"), safety.Snapshot);
+                request.Mode == RestoreMode.Everything ? ["All"] : [.. request.Categories.Select(category => category.ToString())],
+                Path.Combine(scratch, "staging"), safety.Snapshot,
+                new RestoreDeviceFacts(target.Udid ?? target.Serial, target.Name, target.OsVersion, string.Empty, true, target.IsTrusted,
+                    target.FreeBytes, DeviceTransport.Usb));
             var size = Bytes(preview.BytesToSend);
             var execution = await _coordinator.ExecuteNonPruningAsync(
                 new RestoreExecutionRequest(plan, request.TargetSerial, request.ConfirmationDeviceName, request.SourcePassword),
                 new SynchronousProgress<RestoreExecutionProgress>(update => run.FromCoordinator(update, size)),
                 cancellationToken).ConfigureAwait(false);
             run.JournalPath = execution.JournalPath;
-            if (execution.DeviceResult.Outcome != DeviceRestoreOutcome.Completed)
-            {
-                return DeviceFailure(run, execution.DeviceResult, safety);
-            }
-
-            return await FinishAfterCommitAsync(run, operationId, restoreSet, safety).ConfigureAwait(false);
+            var result = execution.DeviceResult.Outcome != DeviceRestoreOutcome.Completed
+                ? DeviceFailure(run, execution.DeviceResult, safety)
+                : await FinishAfterCommitAsync(run, operationId, restoreSet, safety).ConfigureAwait(false);
+            // The outcome closes the journal, so a later start does not take this restore for an interrupted one.
+            await AppendJournalAsync(operationId, TerminalState(result.Outcome), "restore_outcome", result.Headline).ConfigureAwait(false);
+            return result;
         }
         finally
         {

@@ -1691,9 +1691,9 @@ public sealed partial class RestoreWorkflowService(
 
         run.JournalPath = verified.JournalPath;
 
-        // Any state other than Succeeded is reported as partial. The verification folder is still
-        // passed back with the result.
-        if (verified.State != RestoreOperationState.Succeeded)
+        // Any state other than Completed, which the verification records when it passes, is
+        // reported as partial. The verification folder is still passed back with the result.
+        if (verified.State != RestoreOperationState.Completed)
         {
             return run.Finish(
                 RestoreOutcome.PartiallySucceeded,
@@ -2154,7 +2154,7 @@ public sealed partial class RestoreWorkflowService(
     }
 
     /// <summary>Adapts a plain callback to <see cref="IProgress{T}"/> without a per-report scheduling hop.</summary>
-    private sealed class SynchronousProgress<T>(Action<T> report) : IProgress<T>
+    internal sealed class SynchronousProgress<T>(Action<T> report) : IProgress<T>
     {
         /// <summary>
         /// Progress&lt;T&gt; posts to the captured synchronization context; this runs the callback
