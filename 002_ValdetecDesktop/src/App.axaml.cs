@@ -277,6 +277,9 @@ public sealed partial class App : Application, IDisposable
         services.AddSingleton<IDeviceConnector>(provider =>
             new UsbmuxDeviceConnector(Path.Combine(paths.Root, "pairing"), provider.GetService<Microsoft.Extensions.Logging.ILoggerFactory>()));
 
+        // iCloud keeps its preferences and session in the data folder; no sign-in service is built.
+        services.AddSingleton(_ => new ICloudPhotos(paths.Root, null));
+
         // The shell's dialogs show in the window, and its pickers are the window's. iCloud is
         // given only where the edition fetches from it, as updates are above.
         services.AddSingleton<IDialogHost>(window.Dialogs);

@@ -24,17 +24,19 @@ internal sealed class DemoMessengerSearch(IMessengerSearchService inner, TimePro
             : await inner.SearchAsync(Recent(query, cutoff), waitForCompletion, cancellationToken).ConfigureAwait(false);
 
         // The older matches are counted up to the demo's cap; reaching it means "at least".
-        long older = 0;
+        long older = 0, appleMessages = 0;
         if (query.From is not { } from || from < cutoff)
         {
             var before = query with { To = query.To is { } end && end < cutoff ? end : cutoff };
-            await foreach (var _ in inner.EnumerateAllAsync(before, waitForCompletion, cancellationToken).ConfigureAwait(false))
+            await foreach (var hit in inner.EnumerateAllAsync(before, waitForCompletion, cancellationToken).ConfigureAwait(false))
             {
+                if (hit.App is MessengerAppId.AppleMessages)
+                    appleMessages++;
                 if (++older >= DemoRules.SearchCountCap)
                     break;
             }
         }
-        DemoSearchCounts.RecordMessenger(query, older, older >= DemoRules.SearchCountCap);
+        DemoSearchCounts.RecordMessenger(query, older, older >= DemoRules.SearchCountCap, appleMessages);
         return hits;
     }
 

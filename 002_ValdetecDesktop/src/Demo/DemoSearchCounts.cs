@@ -14,7 +14,7 @@ internal static class DemoSearchCounts
 {
     private static readonly Lock Gate = new();
     private static readonly Dictionary<string, (long Count, bool AtLeast)> Messages = new(StringComparer.Ordinal);
-    private static readonly Dictionary<MessengerSearchQuery, (long Count, bool AtLeast)> Messenger = [];
+    private static readonly Dictionary<MessengerSearchQuery, (long Count, bool AtLeast, long AppleMessages)> Messenger = [];
 
     /// <param name="atLeast">The search reached its count limit, so there may be more.</param>
     public static void RecordMessages(string term, long older, bool atLeast)
@@ -23,10 +23,11 @@ internal static class DemoSearchCounts
             Messages[Key(term)] = (older, atLeast);
     }
 
-    public static void RecordMessenger(MessengerSearchQuery query, long older, bool atLeast)
+    /// <param name="appleMessages">How many of them are Apple Messages', which Messages counts too.</param>
+    public static void RecordMessenger(MessengerSearchQuery query, long older, bool atLeast, long appleMessages)
     {
         using (Gate.EnterScope())
-            Messenger[Key(query)] = (older, atLeast);
+            Messenger[Key(query)] = (older, atLeast, appleMessages);
     }
 
     /// <summary>The older-matches suffix for a Messages search.</summary>
@@ -56,7 +57,7 @@ internal static class DemoSearchCounts
             {
                 if (string.Equals(query.Text, Key(term), StringComparison.Ordinal) && query.App is null)
                 {
-                    count += found.Count;
+                    count += found.Count - found.AppleMessages;
                     atLeast |= found.AtLeast;
                 }
             }

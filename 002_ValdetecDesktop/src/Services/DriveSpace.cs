@@ -51,11 +51,11 @@ internal static class DriveSpace
         ArgumentException.ThrowIfNullOrEmpty(root);
 
         // "h:\" becomes "Drive H:". Any other root, such as a network share, is returned without
-        // trailing separators.
+        // trailing separators, except "/", which is nothing but its separator.
         string bare = root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         return bare.Length == 2 && bare[1] == ':'
             ? $"Drive {char.ToUpperInvariant(bare[0])}:"
-            : bare;
+            : bare.Length > 0 ? bare : root;
     }
 
     /// <summary>The one sentence a missing destination reads as, everywhere it is

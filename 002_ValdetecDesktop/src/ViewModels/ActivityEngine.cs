@@ -226,6 +226,21 @@ public sealed class ActivityEngine : IAsyncDisposable
         int block = AddBlock(new ActivitySourceBlock { Source = source, AppName = title, Texts = texts, TextIds = ids });
         long undated = 0;
         Dictionary<string, int> threads = new(StringComparer.Ordinal);
+        // A one-to-one thread's partner, as Messages has it: what was sent there counts for them.
+        Dictionary<string, int> partners = new(StringComparer.Ordinal);
+        MessengerCursor? cursor = null;
+        do
+        {
+            MessengerPage<ConversationSummary> page = await adapter.ListConversationsAsync(null!, cursor!, 200, cancellationToken).ConfigureAwait(false);
+            foreach (ConversationSummary conversation in page.Items.Where(item => item.Kind != MessengerConversationKind.Group && item.Participants.Count == 1))
+            {
+                partners[conversation.Id] = Person(conversation.Participants[0]);
+            }
+
+            cursor = page.Next;
+        }
+        while (cursor is not null);
+
         await foreach (MessengerSearchDocument document in adapter.EnumerateSearchDocumentsAsync(cancellationToken).ConfigureAwait(false))
         {
             if (document.Timestamp is not { } when)
@@ -236,11 +251,12 @@ public sealed class ActivityEngine : IAsyncDisposable
 
             if (!threads.TryGetValue(document.ConversationId, out int thread))
             {
-                thread = AddConversation(new ActivityConversation(adapter.App, document.ConversationId, null, false, -1));
+                thread = AddConversation(new ActivityConversation(adapter.App, document.ConversationId, null, false, partners.GetValueOrDefault(document.ConversationId, -1)));
                 threads[document.ConversationId] = thread;
             }
 
-            int person = document.IsFromOwner || string.IsNullOrWhiteSpace(document.Sender) ? -1 : Person(document.Sender);
+            int partner = partners.GetValueOrDefault(document.ConversationId, -1);
+            int person = document.IsFromOwner || string.IsNullOrWhiteSpace(document.Sender) ? partner : Person(document.Sender);
             ids.Add(document.Id);
             Add(block, when, ids.Count - 1, person, thread, texts.Add(document.SearchText), ActivityKind.Messenger,
                 document.IsFromOwner ? ActivityDirection.Outgoing : ActivityDirection.Incoming,

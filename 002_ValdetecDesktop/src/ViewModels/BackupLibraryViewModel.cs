@@ -73,7 +73,7 @@ public sealed partial class ManagedSnapshotRowViewModel(SnapshotDescriptor descr
         SnapshotIntegrity.NotVerified => "Not checked yet",
         SnapshotIntegrity.FilesArePresent => "Quick check passed",
         SnapshotIntegrity.EveryFileMatchesItsCheck or SnapshotIntegrity.BackupFileIsEncrypted => "Full check passed",
-        SnapshotIntegrity.ChecksumsChanged => "Check failed · make a repaired copy",
+        SnapshotIntegrity.ChecksumsChanged or SnapshotIntegrity.Missing => "Check failed · make a repaired copy",
         _ => "Not checked yet",
     };
 

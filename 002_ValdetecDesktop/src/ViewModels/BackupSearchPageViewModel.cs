@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Valdetec.Core.Search;
+using Valdetec.Desktop.Demo;
 using Valdetec.Desktop.Services;
 
 namespace Valdetec.Desktop.ViewModels;
@@ -160,9 +161,11 @@ public sealed partial class BackupSearchPageViewModel : SessionPageViewModel, ID
             {
                 IsSearching = false;
                 int found = ResultGroups.Sum(group => group.MatchCount);
+                // The demo notes the matches it left out as older than its window, as Messages does.
+                string older = DemoData.OlderMatches(words.Text);
                 StatusText = chosen.Length == 0 ? "Choose a section to search in."
-                    : found == 0 ? "Nothing in this backup matches."
-                    : SizeFormat.Count(found, "match") + " found.";
+                    : found == 0 && older.Length == 0 ? "Nothing in this backup matches."
+                    : SizeFormat.Count(found, "match") + " found" + older + ".";
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested)

@@ -1,7 +1,10 @@
 using Valdetec.Core.Activity;
 using Valdetec.Core.Categories;
+using Valdetec.Core.Backups;
 using Valdetec.Core.Messaging;
 using Valdetec.Desktop.ViewModels;
+using Valdetec.Infrastructure.Messaging;
+using Valdetec.Tests.Messaging;
 
 namespace Valdetec.Tests.Desktop;
 
@@ -32,6 +35,23 @@ public sealed class ActivityEngineTests
         Assert.Equal(3, anna.Total);
         Assert.Equal(ActivitySourceState.Read, log.StatusOf(ActivityKind.Call)?.State);
         Assert.Equal(ActivitySourceState.Unavailable, log.StatusOf(ActivityKind.Voicemail)?.State);
+    }
+
+    [Fact]
+    public async Task WhatIsSentInAnotherAppsOneToOneChatCountsForThePartner()
+    {
+        using var backup = new MessengerTestBackup();
+        backup.AddDatabase(ViberMessengerTests.ViberGroup, ViberMessengerTests.StorePath, ViberMessengerTests.Store);
+        await using var messengers = (MessengerAdapterRegistry)MessengerDiscoveryRegistry.Create(
+            backup, backup, InstalledAppCatalog.Empty, backup, backup.Scratch, null);
+        await using var engine = new ActivityEngine(new Registry(), messengers, AddressBookNames.None, app => app.ToString(), TimeZoneInfo.Utc);
+
+        engine.Start();
+        await engine.Completion;
+        var log = engine.Current;
+
+        var marco = Assert.Single(log.PeopleSummaries, summary => log.People[summary.Person].Name == "Marco Rossi");
+        Assert.Equal(3, marco.Total);
     }
 
     private sealed class Registry(params ICategoryProvider[] providers) : ICategoryRegistry

@@ -40,6 +40,8 @@ public sealed class CompositionRootTests
                 Assert.NotNull(shell.Welcome);
                 // The demo gives the shell no iCloud source and no update checks.
                 Assert.Equal(DemoEdition.FetchesFromICloud, shell.ICloudFetch is not null);
+                // Behind the gate, iCloud is still registered, so opening it would find the service.
+                Assert.NotNull(services.GetService<ICloudPhotos>());
                 Assert.IsType<DisabledUpdateService>(services.GetRequiredService<IUpdateService>());
                 // The shell disposes only asynchronously; the App's teardown path does so within its budget.
                 Assert.True(App.TryDisposeServiceProvider(services, TimeSpan.FromSeconds(10)));

@@ -14,7 +14,7 @@ using Valdetec.Infrastructure.Storage;
 namespace Valdetec.Tests.Desktop;
 
 /// <summary>
-/// "Back up this iPhone" through the shell with the stand-in phone (issue 14, job 3). The phone is named by a
+/// "Back up this iPhone" through the shell with the stand-in phone. The phone is named by a
 /// setting of the whole process, so these run in the stand-in phone's collection, one at a time.
 /// </summary>
 [Collection("StandInPhoneTests")]

@@ -6,7 +6,7 @@ using Valdetec.Infrastructure.Backups;
 
 namespace Valdetec.Tests.Desktop;
 
-/// <summary>The welcome page finds the backups in the folders Settings adds (issue 7, job 1).</summary>
+/// <summary>The welcome page finds the backups in the folders Settings adds.</summary>
 public sealed class WelcomeTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("valdetec-welcome-").FullName;

@@ -10,11 +10,11 @@ namespace Valdetec.Tests.Messaging;
 /// </summary>
 public sealed class ViberMessengerTests
 {
-    private const string ViberGroup = "AppDomainGroup-group.viber.share.container";
-    private const string StorePath = "com.viber/database/Contacts.data";
+    internal const string ViberGroup = "AppDomainGroup-group.viber.share.container";
+    internal const string StorePath = "com.viber/database/Contacts.data";
 
     // Core Data dates: seconds since 2001-01-01.
-    private const string Store = """
+    internal const string Store = """
         CREATE TABLE ZCONVERSATION (Z_PK INTEGER PRIMARY KEY, Z_ENT INTEGER, Z_OPT INTEGER, ZFAVORITE INTEGER,
           ZINTERLOCUTOR INTEGER, ZDATE TIMESTAMP, ZNAME VARCHAR, ZGROUPID VARCHAR);
         CREATE TABLE ZMEMBER (Z_PK INTEGER PRIMARY KEY, Z_ENT INTEGER, Z_OPT INTEGER, ZDISPLAYFULLNAME VARCHAR,

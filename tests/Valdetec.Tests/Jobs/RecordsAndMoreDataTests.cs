@@ -4,10 +4,10 @@ using Valdetec.Desktop.ViewModels;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>Issue 11: the record pages and More data on an opened backup.</summary>
-public sealed class Issue11Tests : IDisposable
+/// <summary>The record pages and More data on an opened backup.</summary>
+public sealed class RecordsAndMoreDataTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue11-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-records-").FullName;
 
     public void Dispose()
     {

@@ -5,10 +5,10 @@ using Valdetec.Desktop.ViewModels;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>Issue 12: the Health page on a backup whose Health store is absent.</summary>
-public sealed class Issue12Tests : IDisposable
+/// <summary>The Health page on a backup whose Health store is absent, a chart range without readings, and a calendar event that repeats.</summary>
+public sealed class HealthAndCalendarTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue12-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-health-").FullName;
 
     public void Dispose()
     {

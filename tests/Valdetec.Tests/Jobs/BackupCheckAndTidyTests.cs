@@ -6,10 +6,10 @@ using Valdetec.Tests.Infrastructure;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>Issue 7: checking the open backup, tidying an older one of the same iPhone, and a backup that did not finish.</summary>
-public sealed class Issue7Tests : IDisposable
+/// <summary>Checking the open backup, tidying an older one of the same iPhone, and a backup that did not finish.</summary>
+public sealed class BackupCheckAndTidyTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue7-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-check-").FullName;
 
     public void Dispose()
     {
@@ -81,6 +81,8 @@ public sealed class Issue7Tests : IDisposable
     {
         var older = OlderBackup(Path.Combine(_root, "older"), daysBack: 30);
         var newer = TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "newer")).FullName);
+        // The open backup's Messages must read before an older one is weighed for the Recycle Bin.
+        OpenedJobBackup.AddFiles(newer, ("HomeDomain", "Library/SMS/sms.db", MessagesTests.SmsDatabase()));
         var shell = Shell(_root, Path.Combine(_root, "older"), Path.Combine(_root, "newer"));
         await shell.Welcome.RefreshAsync();
         await shell.OpenPathAsync(newer);
@@ -92,7 +94,7 @@ public sealed class Issue7Tests : IDisposable
 
         Assert.True(Directory.Exists(older));
         Assert.Single(tidy.Items);
-        Assert.False(string.IsNullOrEmpty(tidy.Message));
+        Assert.StartsWith(Path.GetPathRoot(older) + " has no Recycle Bin", tidy.Message);
         await shell.DisposeAsync();
     });
 

@@ -15,10 +15,10 @@ using Valdetec.Infrastructure.Storage;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>The program's shell (issue 16): settings kept across starts, closing, the legal files shown, and the demo's gates on device changes and updates.</summary>
-public sealed class Issue16Tests : IDisposable
+/// <summary>The program's shell: settings kept across starts, closing, the legal files shown, and the demo's gates on device changes and updates.</summary>
+public sealed class SettingsAndClosingTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue16-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-settings-").FullName;
 
     public void Dispose()
     {

@@ -6,9 +6,9 @@ using Valdetec.Desktop.ViewModels;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>Issue 9: Messages read, search, recently deleted and exports, in the demo's 30-day window.</summary>
+/// <summary>Messages read, search, recently deleted and exports, in the demo's 30-day window.</summary>
 [Collection("DemoExport")]
-public sealed class Issue9Tests
+public sealed class MessagesTests
 {
     private static readonly DateTimeOffset AppleEpoch = new(2001, 1, 1, 0, 0, 0, TimeSpan.Zero);
 
@@ -18,7 +18,7 @@ public sealed class Issue9Tests
     /// Chat 1 (Anna): two messages 31 and 40 days old, twelve recent ones from 29 days ago on, and a
     /// recently deleted one. Chat 2 (Ben): one message 60 days old.
     /// </summary>
-    private static byte[] SmsDatabase()
+    internal static byte[] SmsDatabase()
     {
         var path = Path.Combine(Path.GetTempPath(), "sms-" + Guid.NewGuid().ToString("N") + ".db");
         using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString()))
@@ -104,6 +104,19 @@ public sealed class Issue9Tests
         var hits = await provider.SearchAsync("hike", 50, CancellationToken.None);
         Assert.Empty(hits);
         Assert.Equal(12, (await provider.SearchAsync("trailhead", 50, CancellationToken.None)).Count);
+    });
+
+    [Fact]
+    public Task Searching_the_whole_backup_for_a_word_only_in_older_messages_notes_them() => UiThread.Run(async () =>
+    {
+        var (backup, _) = await OpenAsync();
+        await using var __ = backup;
+
+        await backup.Session.ShowSearchAsync("hike");
+        var search = Assert.IsType<BackupSearchPageViewModel>(backup.Session.SearchPage);
+        await search.SearchCommand.ExecuteAsync(null);
+
+        Assert.Equal("0 matches found · +1 older search result.", search.StatusText);
     });
 
     [Fact]

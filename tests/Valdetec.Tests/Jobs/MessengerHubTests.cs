@@ -2,11 +2,11 @@ using Valdetec.Desktop.Services;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>Issue 10: the Messengers hub finds its apps by looking every adapter up in the profile registry.</summary>
+/// <summary>The Messengers hub finds its apps by looking every adapter up in the profile registry.</summary>
 [Collection("DemoExport")]
-public sealed class Issue10Tests : IDisposable
+public sealed class MessengerHubTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue10-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-hub-").FullName;
 
     public void Dispose()
     {

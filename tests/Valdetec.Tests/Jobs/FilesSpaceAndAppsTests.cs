@@ -27,7 +27,14 @@ internal sealed class OpenedJobBackup : IAsyncDisposable
     public OpenedJobBackup(params (string Domain, string Path, byte[] Bytes)[] files)
     {
         Backup = TestBackup.Create(Directory.CreateDirectory(Path.Combine(Root, "backups")).FullName);
-        using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(Backup, "Manifest.db"), Pooling = false }.ToString()))
+        AddFiles(Backup, files);
+        Shell = TestShell.Create(Root, new NoDialogs());
+    }
+
+    /// <summary>Adds the files, with the folders above them, to a test backup's Manifest.db and its folder.</summary>
+    internal static void AddFiles(string backup, params (string Domain, string Path, byte[] Bytes)[] files)
+    {
+        using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = Path.Combine(backup, "Manifest.db"), Pooling = false }.ToString()))
         {
             connection.Open();
             foreach (var (domain, path, bytes) in files)
@@ -38,11 +45,10 @@ internal sealed class OpenedJobBackup : IAsyncDisposable
                     Insert(connection, domain, string.Join('/', folders[..depth]), 2, TestBackup.Record(0, 0x41ED, null));
                 }
                 var id = Insert(connection, domain, path, 1, TestBackup.Record(bytes.Length, 0x81A4, null));
-                Directory.CreateDirectory(Path.Combine(Backup, id.Shard));
-                File.WriteAllBytes(Path.Combine(Backup, id.Shard, id.Hex), bytes);
+                Directory.CreateDirectory(Path.Combine(backup, id.Shard));
+                File.WriteAllBytes(Path.Combine(backup, id.Shard, id.Hex), bytes);
             }
         }
-        Shell = TestShell.Create(Root, new NoDialogs());
     }
 
     private static FileId Insert(SqliteConnection connection, string domain, string path, int flags, byte[] record)
@@ -73,8 +79,8 @@ internal sealed class OpenedJobBackup : IAsyncDisposable
     }
 }
 
-/// <summary>Issue 8: browse and extract files, the Space Explorer and the Apps page.</summary>
-public sealed class Issue8Tests
+/// <summary>Browsing and extracting files, the Space Explorer and the Apps page.</summary>
+public sealed class FilesSpaceAndAppsTests
 {
     private static readonly byte[] Notes = "shopping list"u8.ToArray();
 

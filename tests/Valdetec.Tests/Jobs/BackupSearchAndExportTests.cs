@@ -4,10 +4,10 @@ using Valdetec.Tests.Infrastructure;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>Search across the whole backup, and the demo's refusal of Export everything (issue 13).</summary>
-public sealed class Issue13Tests : IDisposable
+/// <summary>Search across the whole backup, and the demo's refusal of Export everything.</summary>
+public sealed class BackupSearchAndExportTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue13-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-search-").FullName;
 
     public void Dispose()
     {

@@ -13,15 +13,15 @@ using Valdetec.Infrastructure.Storage;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>A phone on USB (issue 14): it appears, is trusted, keeps the demo's gates, and goes when unplugged.</summary>
+/// <summary>A phone on USB: it appears, is trusted, keeps the demo's gates, and goes when unplugged.</summary>
 [Collection("StandInPhoneTests")]
-public sealed class Issue14Tests : IDisposable
+public sealed class PhoneOnUsbTests : IDisposable
 {
     private const string Udid = "00008110-000A1B2C3D4E5F61";
-    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue14-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-phone-").FullName;
     private readonly string _phone;
 
-    public Issue14Tests()
+    public PhoneOnUsbTests()
     {
         _phone = Directory.CreateDirectory(Path.Combine(_root, "phone")).FullName;
         File.WriteAllText(Path.Combine(_phone, "Info.plist"), new NSDictionary

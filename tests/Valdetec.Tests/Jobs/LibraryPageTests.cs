@@ -13,10 +13,10 @@ using Valdetec.Tests.Infrastructure;
 
 namespace Valdetec.Tests.Jobs;
 
-/// <summary>Issue 15: the shell's Library page, with its store joined as App joins it.</summary>
-public sealed class Issue15Tests : IDisposable
+/// <summary>The shell's Library page, with its store joined as App joins it.</summary>
+public sealed class LibraryPageTests : IDisposable
 {
-    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-issue15-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("valdetec-library-").FullName;
 
     public void Dispose()
     {
@@ -49,7 +49,7 @@ public sealed class Issue15Tests : IDisposable
     }
 
     [Fact]
-    public Task An_opened_backup_is_tracked_and_adding_it_twice_stores_no_object_twice() => UiThread.Run(async () =>
+    public Task An_opened_backup_is_tracked_adding_it_twice_stores_no_object_twice_and_a_missing_object_fails_the_quick_check() => UiThread.Run(async () =>
     {
         var backup = TestBackup.Create(Directory.CreateDirectory(Path.Combine(_root, "backups")).FullName);
         var (shell, paths) = Shell();
@@ -74,6 +74,11 @@ public sealed class Issue15Tests : IDisposable
         await library.AdoptCommand.ExecuteAsync(null);
         Assert.Equal(2, library.Snapshots.Count(row => row.IsManaged));
         Assert.Equal(stored, Directory.EnumerateFiles(paths.ObjectStore, "*", SearchOption.AllDirectories).Count());
+
+        File.Delete(Directory.EnumerateFiles(paths.ObjectStore, "*", SearchOption.AllDirectories).First());
+        library.SetSelection([library.Snapshots.First(row => row.IsManaged)]);
+        await library.VerifyQuickCommand.ExecuteAsync(null);
+        Assert.Equal("Check failed · make a repaired copy", library.Snapshots.First(row => row.IsManaged).IntegrityText);
         await shell.DisposeAsync();
     });
 }
