@@ -249,13 +249,13 @@ public sealed class ActivityEngine : IAsyncDisposable
                 continue;
             }
 
+            int partner = partners.GetValueOrDefault(document.ConversationId, -1);
             if (!threads.TryGetValue(document.ConversationId, out int thread))
             {
-                thread = AddConversation(new ActivityConversation(adapter.App, document.ConversationId, null, false, partners.GetValueOrDefault(document.ConversationId, -1)));
+                thread = AddConversation(new ActivityConversation(adapter.App, document.ConversationId, null, false, partner));
                 threads[document.ConversationId] = thread;
             }
 
-            int partner = partners.GetValueOrDefault(document.ConversationId, -1);
             int person = document.IsFromOwner || string.IsNullOrWhiteSpace(document.Sender) ? partner : Person(document.Sender);
             ids.Add(document.Id);
             Add(block, when, ids.Count - 1, person, thread, texts.Add(document.SearchText), ActivityKind.Messenger,
