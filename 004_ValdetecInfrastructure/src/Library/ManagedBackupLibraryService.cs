@@ -127,8 +127,8 @@ public sealed partial class ManagedBackupLibraryService(
         ArgumentOutOfRangeException.ThrowIfLessThan(keepNewest, 1);
         await EnsureInitializedAsync(cancellationToken).ConfigureAwait(false);
         SnapshotDescriptor? saved = await library.GetSnapshotAsync(justSaved, cancellationToken).ConfigureAwait(false);
-        // Retention only runs when the new snapshot is itself a complete or encrypted scheduled
-        // backup; its device id then scopes the whole pass.
+        // Retention only runs when the new snapshot is itself a sealed, complete or encrypted
+        // scheduled backup; its device id then scopes the whole pass.
         if (saved is null || !IsScheduledBackupOf(saved, saved.DeviceId))
         {
             return 0;
@@ -202,7 +202,7 @@ public sealed partial class ManagedBackupLibraryService(
 
     private static bool IsScheduledBackupOf(SnapshotDescriptor snapshot, string? deviceId) =>
         string.Equals(snapshot.DeviceId, deviceId, StringComparison.Ordinal)
-        && snapshot.State is SnapshotState.Complete or SnapshotState.Encrypted
+        && snapshot.State is SnapshotState.Sealed or SnapshotState.Complete or SnapshotState.Encrypted
         && IsScheduledBackup(snapshot);
 
     /// <summary>Runs the expired-trash purge once per process, on a task of its own.</summary>
