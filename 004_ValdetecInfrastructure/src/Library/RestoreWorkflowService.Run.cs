@@ -75,7 +75,7 @@ public sealed partial class RestoreWorkflowService
                 ? DeviceFailure(run, execution.DeviceResult, safety)
                 : await FinishAfterCommitAsync(run, operationId, restoreSet, safety).ConfigureAwait(false);
             // The outcome closes the journal, so a later start does not take this restore for an interrupted one.
-            await AppendJournalAsync(operationId, TerminalState(result.Outcome), "restore_outcome", result.Headline).ConfigureAwait(false);
+            await AppendJournalAsync(operationId, TerminalState(result.Outcome), OutcomeReportedCode, result.Headline).ConfigureAwait(false);
             return result;
         }
         finally
