@@ -55,7 +55,8 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
         int Height,
         bool IsSharedWithYou = false,
         double? Latitude = null,
-        double? Longitude = null
+        double? Longitude = null,
+        bool RecordedInICloud = false
     );
 
     /// <summary>The probed <c>ZASSET</c> schema: the table/kind/column names and the
@@ -79,6 +80,7 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
         string? Latitude = null,
         string? Longitude = null,
         AlbumSchema? Albums = null,
-        FaceSchema? Faces = null
+        FaceSchema? Faces = null,
+        string? CloudGuid = null
     );
 }

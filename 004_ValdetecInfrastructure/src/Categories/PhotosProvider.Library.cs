@@ -217,7 +217,8 @@ public sealed partial class PhotosProvider
                 asset.Contains("ZLATITUDE") ? "ZLATITUDE" : null,
                 asset.Contains("ZLONGITUDE") ? "ZLONGITUDE" : null,
                 await AlbumsAsync(connection).ConfigureAwait(false),
-                await FacesAsync(connection).ConfigureAwait(false));
+                await FacesAsync(connection).ConfigureAwait(false),
+                asset.Contains("ZCLOUDASSETGUID") ? "ZCLOUDASSETGUID" : null);
         }).ConfigureAwait(false);
     }
 

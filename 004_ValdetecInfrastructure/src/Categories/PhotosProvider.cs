@@ -221,14 +221,14 @@ public sealed partial class PhotosProvider : IPhotosProvider
 	}
 
 	/// <summary>
-	/// Missing optional columns are selected as NULL so that ordinals 11 to 13 stay fixed.
+	/// Missing optional columns are selected as NULL so that ordinals 11 to 14 stay fixed.
 	/// ReadRawAsset reads by these positions, so both must change together.
 	/// </summary>
 	private static string AssetColumns(Schema schema) =>
 		$"""
 		Z_PK, ZDIRECTORY, ZFILENAME, ZDATECREATED, {schema.Kind}, {schema.Favorite},
 		       {schema.Hidden}, {schema.Trashed}, {schema.Duration}, {schema.Width}, {schema.Height},
-		       {schema.SavedType ?? "NULL"}, {schema.Latitude ?? "NULL"}, {schema.Longitude ?? "NULL"}
+		       {schema.SavedType ?? "NULL"}, {schema.Latitude ?? "NULL"}, {schema.Longitude ?? "NULL"}, {schema.CloudGuid ?? "NULL"}
 		""";
 
 	private static RawAsset ReadRawAsset(SqliteDataReader reader)
@@ -253,7 +253,8 @@ public sealed partial class PhotosProvider : IPhotosProvider
 			Height: reader.IsDBNull(10) ? 0 : (int)reader.GetInt64(10),
 			IsSharedWithYou: !reader.IsDBNull(11) && reader.GetInt64(11) == SharedWithYouAsset,
 			Latitude: latitude,
-			Longitude: longitude);
+			Longitude: longitude,
+			RecordedInICloud: !reader.IsDBNull(14));
 	}
 
 	/// <summary>Keeps a pair of decimal degrees only when both values are finite and
@@ -285,7 +286,14 @@ public sealed partial class PhotosProvider : IPhotosProvider
 			: EmptyThumbnails;
 
 		var built = new List<PhotoAsset>();
-		built.AddRange(rows.Select(row => BuildAsset(row, schema.Resources, pairedResources, thumbnailName, sharedThumbnails)));
+		foreach (var row in rows)
+		{
+			var asset = BuildAsset(row, schema.Resources, pairedResources, thumbnailName, sharedThumbnails);
+			// An original the backup lacks and the library records in iCloud was only there, as the completeness measure counts it.
+			if (row.RecordedInICloud && await _databases.Catalog.FindAsync(Domain, asset.OriginalRelativePath!, cancellationToken).ConfigureAwait(false) is not { Kind: NodeKind.File, Size: > 0 })
+				asset = asset with { Availability = FileAvailability.RemoteOnly };
+			built.Add(asset);
+		}
 		return new ReadOnlyListView<PhotoAsset>(built);
 	}
 

@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Reflection;
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
+using Valdetec.Core.Manifest;
 using Valdetec.Core.Categories;
 using Valdetec.Desktop.Services;
 using Valdetec.Desktop.Services.ExportAll;
@@ -25,7 +27,17 @@ public sealed class ExportEverythingTests : IDisposable
     public Task Photos_the_data_bundle_and_the_browser_pages_are_written() => UiThread.Run(async () =>
     {
         await using var shell = TestShell.Create(_root, new NoDialogs());
-        await shell.OpenPathAsync(SampleBackup());
+        var backup = SampleBackup();
+        // One more photo whose original the library records in iCloud, and the backup doesn't hold.
+        var photos = FileId.FromPath("CameraRollDomain", "Media/PhotoData/Photos.sqlite").Hex;
+        using (var library = new SqliteConnection("Data Source=" + Path.Combine(backup, photos[..2], photos) + ";Pooling=False"))
+        {
+            library.Open();
+            using var insert = library.CreateCommand();
+            insert.CommandText = "INSERT INTO ZASSET (Z_PK, ZKIND, ZHIDDEN, ZTRASHEDSTATE, ZDATECREATED, ZDIRECTORY, ZFILENAME, ZCLOUDASSETGUID) VALUES (99, 0, 0, 0, 700000000, 'DCIM/100APPLE', 'IMG_0999.HEIC', 'A1B2')";
+            insert.ExecuteNonQuery();
+        }
+        await shell.OpenPathAsync(backup);
         var session = Assert.IsType<BackupSessionViewModel>(shell.Session);
         var export = Directory.CreateDirectory(Path.Combine(_root, "export")).FullName;
         var request = new ExportAllRequest(export, new Dictionary<ExportSectionId, IReadOnlySet<string>>
@@ -40,10 +52,11 @@ public sealed class ExportEverythingTests : IDisposable
             await (Task)section.Invoke(session, [id, request, export, new Progress<OperationProgress>(), new OperationTracker(), CancellationToken.None])!;
         }
 
-        // Every photo of the library, with the bytes the backup holds.
+        // Every photo of the library, with the bytes the backup holds; the one kept only in iCloud is named as not saved.
         var assets = await session.Session.Categories.Find<IPhotosProvider>()!.ListAssetsAsync(PhotoScope.Library, default);
-        Assert.NotEmpty(assets);
-        foreach (var asset in assets)
+        Assert.Equal("IMG_0999.HEIC", Assert.Single(assets, asset => asset.Availability == FileAvailability.RemoteOnly).FileName);
+        Assert.Contains("IMG_0999.HEIC,", await File.ReadAllTextAsync(Path.Combine(export, "Photos and Videos", "Not saved.csv")));
+        foreach (var asset in assets.Where(asset => asset.Availability == FileAvailability.Local))
         {
             var entry = await session.Session.Catalog.FindAsync(asset.Domain, asset.RelativePath, default);
             Assert.Equal(await session.Session.Files.ReadAllBytesAsync(entry!, default),
