@@ -196,6 +196,7 @@ public sealed class NotesProvider : INotesProvider
         var noteData = Optional("n", "NULL", "ZNOTEDATA");
         var account = Optional("n", "NULL", "ZACCOUNT4", "ZACCOUNT3", "ZACCOUNT2");
         var shared = columns.Contains("ZSERVERSHAREDATA") ? "n.ZSERVERSHAREDATA IS NOT NULL" : "0";
+        var accountName = columns.Contains("ZNAME") ? "(SELECT a.ZNAME FROM ZICCLOUDSYNCINGOBJECT a WHERE a.Z_PK = AccountId)" : "NULL";
         var hasRichTable = await SimpleCategoryDatabase.TableExistsAsync(connection, "ZICNOTEDATA").ConfigureAwait(false);
         var richBody = "NULL";
         if (hasRichTable)
@@ -236,7 +237,7 @@ public sealed class NotesProvider : INotesProvider
                        ELSE zeroblob(0)
                    END,
                    Deleted, FolderId, AccountId,
-                   (SELECT a.ZNAME FROM ZICCLOUDSYNCINGOBJECT a WHERE a.Z_PK = AccountId), Shared
+                   {{accountName}}, Shared
             FROM (
                 SELECT {{noteId}} AS NoteId, {{title}} AS Title, {{snippet}} AS Snippet,
                        {{folderTitle}} AS FolderTitle, {{created}} AS Created, {{modified}} AS Modified,
