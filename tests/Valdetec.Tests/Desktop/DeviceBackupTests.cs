@@ -70,7 +70,7 @@ public sealed class DeviceBackupTests : IDisposable
     }
 
     [Fact]
-    public Task A_trusted_phone_is_backed_up_into_the_destination_and_the_welcome_page_lists_the_backup() => UiThread.Run(async () =>
+    public Task A_trusted_phone_is_backed_up_into_the_destination_the_welcome_page_lists_it_and_a_later_destination_keeps_it_recognised() => UiThread.Run(async () =>
     {
         var paths = new AppDataPaths(Path.Combine(_root, "data"));
         paths.EnsureCreated();
@@ -101,6 +101,15 @@ public sealed class DeviceBackupTests : IDisposable
         Assert.IsType<ProbeResult.Backup>(await new BackupLocator().ProbeAsync(folder, timeout.Token));
         Assert.Contains(shell.Welcome.Backups, row => row.FolderText == folder);
         Assert.NotNull(settings.DeviceRecord(Udid).LastSuccessfulBackup);
+
+        // A backup to a second folder confirms that one; the marker beside the first still
+        // vouches for it, and Settings names the new destination.
+        var second = Path.Combine(_root, "second");
+        settings.BackupDestination = second;
+        await device.BackUpCommand.ExecuteAsync(null);
+        Assert.All(operations.Operations, operation => Assert.Equal(OperationState.Completed, operation.State));
+        Assert.Null(BackupDestinationGuard.RefusalFor(destination, settings, Udid, "Test iPhone"));
+        Assert.True(SettingsStore.SameLocation(second, shell.Settings.BackupDestination));
         shell.Devices.Stop();
         await shell.DisposeAsync();
     });
