@@ -46,5 +46,6 @@ public class DemoGateTests
         Assert.StartsWith("Number,Text,Exported with", text);
         Assert.All(lines.Skip(1), line => Assert.EndsWith("\"" + DemoRules.ShortMark + "\"", line));
         Assert.Contains("10 of 25", DemoExport.TakeNote());
+        Directory.Delete(Path.GetDirectoryName(path)!, recursive: true);
     }
 }
