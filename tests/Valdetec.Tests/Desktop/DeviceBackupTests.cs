@@ -1,4 +1,3 @@
-using Claunia.PropertyList;
 using Valdetec.Core.Backups;
 using Valdetec.Core.Devices;
 using Valdetec.Desktop.Demo;
@@ -25,24 +24,7 @@ public sealed class DeviceBackupTests : IDisposable
 
     public DeviceBackupTests()
     {
-        var phone = Path.Combine(_root, "phone");
-        Directory.CreateDirectory(Path.Combine(phone, "3d"));
-        File.WriteAllText(Path.Combine(phone, "Info.plist"), new NSDictionary
-        {
-            { "Device Name", "Test iPhone" }, { "Unique Identifier", Udid }, { "Target Identifier", Udid },
-            { "Product Type", "iPhone14,2" }, { "Product Version", "17.5.1" }, { "Build Version", "21F90" },
-        }.ToXmlPropertyList());
-        File.WriteAllBytes(Path.Combine(phone, "Manifest.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
-        {
-            { "IsEncrypted", false }, { "Version", "10.0" }, { "Date", DateTime.UtcNow },
-            { "Lockdown", new NSDictionary { { "DeviceName", "Test iPhone" }, { "UniqueDeviceID", Udid }, { "SerialNumber", "F2LXK0AAAAAA" } } },
-        }));
-        File.WriteAllBytes(Path.Combine(phone, "Status.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
-        {
-            { "SnapshotState", "finished" }, { "IsFullBackup", false }, { "Version", "3.3" }, { "Date", DateTime.UtcNow },
-        }));
-        File.WriteAllBytes(Path.Combine(phone, "Manifest.db"), [1, 2, 3]);
-        File.WriteAllBytes(Path.Combine(phone, "3d", "3d0d7e5fb2ce288813306e4d4636395e047a3d28"), new byte[4096]);
+        var phone = Devices.StandInPhoneTests.CreatePhone(Path.Combine(_root, "phone"), Udid);
         Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", phone);
     }
 

@@ -20,32 +20,40 @@ public sealed class StandInPhoneTests : IDisposable
 
     public StandInPhoneTests()
     {
-        // A small unencrypted backup of the phone: its metadata and one file.
-        _phone = Path.Combine(_root, "phone");
-        Directory.CreateDirectory(Path.Combine(_phone, "3d"));
-        File.WriteAllText(Path.Combine(_phone, "Info.plist"), new NSDictionary
+        _phone = CreatePhone(Path.Combine(_root, "phone"), Udid);
+        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", _phone);
+    }
+
+    /// <summary>
+    /// A small unencrypted backup of a phone, its metadata and one file, for the stand-in to serve.
+    /// The shell's device tests use it too.
+    /// </summary>
+    internal static string CreatePhone(string phone, string udid)
+    {
+        Directory.CreateDirectory(Path.Combine(phone, "3d"));
+        File.WriteAllText(Path.Combine(phone, "Info.plist"), new NSDictionary
         {
-            { "Device Name", "Test iPhone" }, { "Unique Identifier", Udid }, { "Target Identifier", Udid },
+            { "Device Name", "Test iPhone" }, { "Unique Identifier", udid }, { "Target Identifier", udid },
             { "Product Type", "iPhone14,2" }, { "Product Version", "17.5.1" }, { "Build Version", "21F90" },
         }.ToXmlPropertyList());
-        File.WriteAllBytes(Path.Combine(_phone, "Manifest.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
+        File.WriteAllBytes(Path.Combine(phone, "Manifest.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
         {
             { "IsEncrypted", false }, { "Version", "10.0" }, { "Date", DateTime.UtcNow },
             {
                 "Lockdown", new NSDictionary
                 {
-                    { "DeviceName", "Test iPhone" }, { "UniqueDeviceID", Udid }, { "SerialNumber", "F2LXK0AAAAAA" },
+                    { "DeviceName", "Test iPhone" }, { "UniqueDeviceID", udid }, { "SerialNumber", "F2LXK0AAAAAA" },
                     { "ProductType", "iPhone14,2" }, { "ProductVersion", "17.5.1" }, { "BuildVersion", "21F90" },
                 }
             },
         }));
-        File.WriteAllBytes(Path.Combine(_phone, "Status.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
+        File.WriteAllBytes(Path.Combine(phone, "Status.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
         {
             { "SnapshotState", "finished" }, { "IsFullBackup", false }, { "Version", "3.3" }, { "Date", DateTime.UtcNow },
         }));
-        File.WriteAllBytes(Path.Combine(_phone, "Manifest.db"), [1, 2, 3]);
-        File.WriteAllBytes(Path.Combine(_phone, "3d", "3d0d7e5fb2ce288813306e4d4636395e047a3d28"), new byte[4096]);
-        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", _phone);
+        File.WriteAllBytes(Path.Combine(phone, "Manifest.db"), [1, 2, 3]);
+        File.WriteAllBytes(Path.Combine(phone, "3d", "3d0d7e5fb2ce288813306e4d4636395e047a3d28"), new byte[4096]);
+        return phone;
     }
 
     public void Dispose()

@@ -1,4 +1,3 @@
-using Claunia.PropertyList;
 using Valdetec.Core.Devices;
 using Valdetec.Desktop.Demo;
 using Valdetec.Desktop.Services;
@@ -19,21 +18,11 @@ public sealed class PhoneOnUsbTests : IDisposable
 {
     private const string Udid = "00008110-000A1B2C3D4E5F61";
     private readonly string _root = Directory.CreateTempSubdirectory("valdetec-phone-").FullName;
-    private readonly string _phone;
 
     public PhoneOnUsbTests()
     {
-        _phone = Directory.CreateDirectory(Path.Combine(_root, "phone")).FullName;
-        File.WriteAllText(Path.Combine(_phone, "Info.plist"), new NSDictionary
-        {
-            { "Device Name", "Test iPhone" }, { "Unique Identifier", Udid }, { "Product Type", "iPhone14,2" }, { "Product Version", "17.5.1" },
-        }.ToXmlPropertyList());
-        File.WriteAllBytes(Path.Combine(_phone, "Manifest.plist"), BinaryPropertyListWriter.WriteToArray(new NSDictionary
-        {
-            { "IsEncrypted", false },
-            { "Lockdown", new NSDictionary { { "DeviceName", "Test iPhone" }, { "UniqueDeviceID", Udid }, { "SerialNumber", "F2LXK0AAAAAB" } } },
-        }));
-        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", _phone);
+        var phone = Devices.StandInPhoneTests.CreatePhone(Path.Combine(_root, "phone"), Udid);
+        Environment.SetEnvironmentVariable("VALDETEC_STUB_DEVICE_BACKUP", phone);
     }
 
     public void Dispose()
