@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+
 namespace Valdetec.Core.Backups;
 
 /// <summary>
@@ -11,7 +13,7 @@ public sealed record InstalledAppCatalog(IReadOnlyList<InstalledApp> Apps)
     public static InstalledAppCatalog Empty { get; } =
         new(Array.Empty<InstalledApp>());
 
-    private Dictionary<string, InstalledApp>? _byBundleId;
+    private static readonly ConditionalWeakTable<IReadOnlyList<InstalledApp>, Dictionary<string, InstalledApp>> _byBundleId = new();
 
     /// <summary>
     /// Look up an app by bundle identifier (case-insensitive; the first
@@ -21,10 +23,10 @@ public sealed record InstalledAppCatalog(IReadOnlyList<InstalledApp> Apps)
     public InstalledApp? Find(string bundleId)
     {
         ArgumentNullException.ThrowIfNull(bundleId);
-        _byBundleId ??= Apps
+        var byBundleId = _byBundleId.GetValue(Apps, apps => apps
             .GroupBy(a => a.BundleId, StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase);
-        return _byBundleId.GetValueOrDefault(bundleId);
+            .ToDictionary(g => g.Key, g => g.First(), StringComparer.OrdinalIgnoreCase));
+        return byBundleId.GetValueOrDefault(bundleId);
     }
 
     /// <summary>
