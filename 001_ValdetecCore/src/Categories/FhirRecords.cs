@@ -352,7 +352,7 @@ public static class FhirRecords
         if (root.TryGetProperty("valueInteger", out var integer) && integer.ValueKind == JsonValueKind.Number)
             return (integer.GetRawText(), integer.TryGetDouble(out var number) ? number : null, string.Empty);
 
-        if (root.TryGetProperty("valueRange", out var range))
+        if (root.TryGetProperty("valueRange", out var range) && range.ValueKind == JsonValueKind.Object)
         {
             var low = range.TryGetProperty("low", out var bottom) && Quantity(bottom) is { } floor
                 ? floor.Representation + " " + floor.Unit : string.Empty;
