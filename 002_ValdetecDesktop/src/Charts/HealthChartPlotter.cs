@@ -393,7 +393,7 @@ public static class HealthChartPlotter
                     {
                         total += chart.Series[0].Values[day];
                     }
-                    return (describe(total), "in these dates", string.Empty);
+                    return (describe(unit.Convert(total)), "in these dates", string.Empty);
                 }
             default: // Bars
                 {
