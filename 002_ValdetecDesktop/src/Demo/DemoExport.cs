@@ -485,7 +485,7 @@ internal static class DemoExport
         var split = text.LastIndexOf("</body>", StringComparison.OrdinalIgnoreCase);
         text = split < 0 ? text + notice : text.Insert(split, notice);
 
-        var output = encoding is UTF8Encoding ? new UTF8Encoding(bom) : encoding;
+        Encoding output = encoding is UTF8Encoding ? new UTF8Encoding(bom) : new UnicodeEncoding(encoding.CodePage == 1201, true);
         await File.WriteAllTextAsync(path, text, output).ConfigureAwait(false);
     }
 
