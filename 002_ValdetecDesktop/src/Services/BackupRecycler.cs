@@ -185,8 +185,8 @@ internal sealed class BackupRecycler
             return " Valdetec found no other backup of this iPhone, so this may be the only copy.";
 
         return others.All(other => other.Date is not { } date || (backup.Date is { } ours && date <= ours))
-            ? string.Empty
-            : " It is the newest backup of this iPhone that Valdetec knows of.";
+            ? " It is the newest backup of this iPhone that Valdetec knows of."
+            : string.Empty;
     }
 
     private static bool IsWithin(string path, string folder)

@@ -1,6 +1,7 @@
 using Claunia.PropertyList;
 using Valdetec.Core.Backups;
 using Valdetec.Core.Manifest;
+using Valdetec.Desktop.Services;
 using Valdetec.Desktop.ViewModels;
 using Valdetec.Tests.Infrastructure;
 
@@ -95,6 +96,10 @@ public sealed class BackupCheckAndTidyTests : IDisposable
         Assert.True(Directory.Exists(older));
         Assert.Single(tidy.Items);
         Assert.StartsWith(Path.GetPathRoot(older) + " has no Recycle Bin", tidy.Message);
+        // Where a Recycle Bin takes it, the confirmation says which of the two is the newest.
+        var opened = shell.Session.Overview.Descriptor;
+        Assert.Equal(" It is the newest backup of this iPhone that Valdetec knows of.", BackupRecycler.Standing(opened, [row.Descriptor, opened]));
+        Assert.Empty(BackupRecycler.Standing(row.Descriptor, [row.Descriptor, opened]));
         await shell.DisposeAsync();
     });
 
