@@ -36,6 +36,9 @@ public sealed class ExportEverythingTests : IDisposable
             using var insert = library.CreateCommand();
             insert.CommandText = "INSERT INTO ZASSET (Z_PK, ZKIND, ZHIDDEN, ZTRASHEDSTATE, ZDATECREATED, ZDIRECTORY, ZFILENAME, ZCLOUDASSETGUID) VALUES (99, 0, 0, 0, 700000000, 'DCIM/100APPLE', 'IMG_0999.HEIC', 'A1B2')";
             insert.ExecuteNonQuery();
+            // And one without a date taken, on a picture the backup holds.
+            insert.CommandText = "INSERT INTO ZASSET (Z_PK, ZKIND, ZHIDDEN, ZTRASHEDSTATE, ZDATECREATED, ZDIRECTORY, ZFILENAME, ZCLOUDASSETGUID) VALUES (98, 0, 0, 0, NULL, 'DCIM/100APPLE', 'IMG_0003.JPG', NULL)";
+            insert.ExecuteNonQuery();
         }
         await shell.OpenPathAsync(backup);
         var session = Assert.IsType<BackupSessionViewModel>(shell.Session);
@@ -62,7 +65,8 @@ public sealed class ExportEverythingTests : IDisposable
             Assert.Equal(await session.Session.Files.ReadAllBytesAsync(entry!, default),
                 await File.ReadAllBytesAsync(Path.Combine(export, "Photos and Videos", "Photos", asset.FolderPath, asset.FileName)));
         }
-        Assert.True(File.Exists(Path.Combine(export, "Photos and Videos", "index.html")));
+        // The gallery heads the undated picture "Undated", not with a year cut from that word.
+        Assert.Contains("<h3>Undated</h3>", await File.ReadAllTextAsync(Path.Combine(export, "Photos and Videos", "index.html")));
 
         // One JSON Lines file for each dataset, holding as many records as the manifest counts.
         var bundle = Path.Combine(export, "Data for other tools");

@@ -131,9 +131,18 @@ internal static class PhotoLibraryExporter
                 // off.
                 if (entry is not null && (options.HeifEvenWhenConvertible || !canConvert || !NeedsJpgCopy(asset.FileName)))
                 {
-                    var bytes = await CopyEntryAsync(session, entry, path, asset.Taken, token).ConfigureAwait(false);
-                    Interlocked.Add(ref counters[6], bytes);
-                    main = path;
+                    var bytes = await TryCopyEntryAsync(session, entry, path, asset.Taken, token).ConfigureAwait(false);
+                    if (bytes is null)
+                    {
+                        outcome = Outcome.Failed;
+                        why = "The backup's copy of this file could not be read";
+                        entry = null;
+                    }
+                    else
+                    {
+                        Interlocked.Add(ref counters[6], bytes.Value);
+                        main = path;
+                    }
                 }
 
                 // HEIF pictures get a JPEG beside them, which every Windows machine can open.
@@ -154,6 +163,22 @@ internal static class PhotoLibraryExporter
                         // When the HEIF itself was skipped, the JPEG becomes the file the gallery
                         // links to.
                         main ??= jpg;
+                    }
+                }
+
+                // When no JPEG could be made in its place, the HEIF original is kept after all.
+                if (entry is not null && main is null)
+                {
+                    var bytes = await TryCopyEntryAsync(session, entry, path, asset.Taken, token).ConfigureAwait(false);
+                    if (bytes is null)
+                    {
+                        outcome = Outcome.Failed;
+                        why = "The backup's copy of this file could not be read";
+                    }
+                    else
+                    {
+                        Interlocked.Add(ref counters[6], bytes.Value);
+                        main = path;
                     }
                 }
 
@@ -244,6 +269,27 @@ internal static class PhotoLibraryExporter
         {
             // Without a date taken, the file keeps the backup entry's own modified time.
             return await ExportFiles.CopyAsync(stream, path, taken ?? entry.Modified, cancellationToken).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>Copies one backup entry to disk, giving null when the backup's copy cannot be read.</summary>
+    private static async Task<long?> TryCopyEntryAsync(BackupSession session, BackupEntry entry, string path, DateTimeOffset? taken, CancellationToken cancellationToken)
+    {
+        try
+        {
+            return await CopyEntryAsync(session, entry, path, taken, cancellationToken).ConfigureAwait(false);
+        }
+        catch (BackupException)
+        {
+            return null;
+        }
+        catch (IOException exception) when (!IsDiskFull(exception))
+        {
+            return null;
+        }
+        catch (InvalidDataException)
+        {
+            return null;
         }
     }
 
@@ -398,7 +444,7 @@ internal static class PhotoLibraryExporter
                 // Only a Library key of the "yyyy-MM" form has a year. "Undated" gets an empty
                 // year and an "Undated" heading, and it comes after every year because it sorts
                 // last.
-                var year = album.Scope == PhotoScope.All && month.Key.Length == 7 ? month.Key[..4] : string.Empty;
+                var year = album.Scope == PhotoScope.All && month.Key.Length == 7 && month.Key != "Undated" ? month.Key[..4] : string.Empty;
                 // A new year heading closes the previous year's grid before opening its own. Other
                 // albums open a single grid, once.
                 if (album.Scope == PhotoScope.All && year != current)
