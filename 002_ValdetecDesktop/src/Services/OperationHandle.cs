@@ -347,7 +347,14 @@ public sealed partial class OperationHandle : ObservableObject, IDisposable
         try
         {
             _ownerCancellation.Dispose();
-            Pump();
+            if (Dispatcher.UIThread.CheckAccess())
+            {
+                Pump();
+            }
+            else
+            {
+                Dispatcher.UIThread.Post(Pump);
+            }
             if (forget)
             {
                 _tracker.Remove(this);
@@ -424,7 +431,7 @@ public sealed partial class OperationHandle : ObservableObject, IDisposable
         // Once the task has ended, nothing still in the pipe can replace its heading.
         if (IsFinished)
         {
-            Phase = _terminalPhase;
+            Phase = _terminalPhase ?? Phase;
         }
         else if (progress.Phase is not null)
         {
