@@ -60,7 +60,7 @@ internal static class PersonHistoryExporter
                 var entry = view.Log.Describe(view.Indices[position]);
                 html.Append("<tr><td>").Append(ExportHtml.Encode(Time(entry.When))).Append("</td><td>")
                     .Append(ExportHtml.Encode(TimelineExporter.Kind(entry.Event))).Append("</td><td>")
-                    .Append(ExportHtml.Encode(entry.Text)).Append("</td><td>")
+                    .Append(ExportHtml.Encode(entry.Text.Length > 0 ? entry.Title + " - " + entry.Text : entry.Title)).Append("</td><td>")
                     .Append(ExportHtml.Encode(entry.Detail)).Append("</td>");
                 if (files)
                 {
