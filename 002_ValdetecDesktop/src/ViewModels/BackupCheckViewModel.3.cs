@@ -87,6 +87,11 @@ public sealed partial class BackupCheckViewModel : ObservableObject
         VerdictSymbol = default;
         Headline = null;
         VerdictText = null;
+        OnPropertyChanged(nameof(IsHealthy));
+        OnPropertyChanged(nameof(HasProblems));
+        OnPropertyChanged(nameof(VerdictSymbol));
+        OnPropertyChanged(nameof(Headline));
+        OnPropertyChanged(nameof(VerdictText));
         // ShowSummary is computed from IsRunning, so it has to be raised by hand.
         OnPropertyChanged(nameof(ShowSummary));
     }
