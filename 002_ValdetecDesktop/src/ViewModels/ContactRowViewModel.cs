@@ -86,7 +86,7 @@ public sealed partial class ContactRowViewModel(
     /// birthday still builds a valid date.
     /// </summary>
     public string BirthdayText => Contact.Birthday is { Year: > 1604 } birthday
-        ? birthday.ToLocalTime().ToString("MMMM d, yyyy", CultureInfo.CurrentCulture)
+        ? birthday.ToString("MMMM d, yyyy", CultureInfo.CurrentCulture)
         : Contact.Birthday is { } fallback
             ? new DateTime(2000, fallback.Month, fallback.Day, 12, 0, 0).ToString("MMMM d", CultureInfo.CurrentCulture)
             : string.Empty;
