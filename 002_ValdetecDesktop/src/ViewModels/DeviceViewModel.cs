@@ -58,6 +58,7 @@ public sealed partial class DeviceViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(HasFacts))]
     [NotifyPropertyChangedFor(nameof(LinkAdvice))]
     [NotifyPropertyChangedFor(nameof(HasLinkAdvice))]
+    [NotifyPropertyChangedFor(nameof(AutomationName))]
     private ConnectedDevice device;
 
     [ObservableProperty]
@@ -71,6 +72,7 @@ public sealed partial class DeviceViewModel : ViewModelBase
     [NotifyPropertyChangedFor(nameof(ShowsRestoreCard))]
     [NotifyPropertyChangedFor(nameof(NeedsAttention))]
     [NotifyPropertyChangedFor(nameof(ShowsBackupPreferences))]
+    [NotifyPropertyChangedFor(nameof(AutomationName))]
     [NotifyCanExecuteChangedFor(nameof(BackUpCommand))]
     [NotifyCanExecuteChangedFor(nameof(TrustCommand))]
     private DeviceUiState state;
