@@ -155,7 +155,16 @@ public sealed partial class DevicesViewModel : ViewModelBase
         // About 20 probes, one second apart, so the wait is at least 20 seconds before giving up.
         for (var attempt = 0; attempt < 20; attempt++)
         {
-            await ProbeAsync(cancellationToken).ConfigureAwait(true);
+            try
+            {
+                await ProbeAsync(cancellationToken).ConfigureAwait(true);
+            }
+            catch (Exception exception) when (exception is not OperationCanceledException)
+            {
+                Log.Warning(exception, "Checking for Apple's iPhone driver failed; trying again.");
+                DeviceSoftwareReady = false;
+            }
+
             if (DeviceSoftwareReady)
             {
                 return true;
