@@ -151,8 +151,8 @@ public sealed class FlattenedTree
         }
 
         // For a container entry whose row isn't among the reached row's children yet, expand the
-        // reached row as well.
-        if (current is not null && entry.IsContainer && !current.Children.Any(c => c.Id == entry.Id))
+        // reached row as well, unless it is already expanded.
+        if (current is not null && entry.IsContainer && !current.IsExpanded && !current.Children.Any(c => c.Id == entry.Id))
         {
             await ExpandAsync(current, cancellationToken).ConfigureAwait(true);
         }
