@@ -65,6 +65,7 @@ internal sealed partial class ICloudSessionFill : ObservableObject
 	/// shown; <see cref="FetchedOriginals.Find"/> names a photo.
 	/// </summary>
 	[ObservableProperty]
+	[NotifyPropertyChangedFor(nameof(Summary))]
 	public partial FetchedOriginals Fetched { get; private set; } = FetchedOriginals.None;
 
 	/// <summary>
