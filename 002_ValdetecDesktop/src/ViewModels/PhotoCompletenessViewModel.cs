@@ -147,9 +147,10 @@ public sealed partial class PhotoCompletenessViewModel : ViewModelBase
 
     private async Task LoadCoreAsync(IPhotosProvider provider, CancellationToken cancellationToken)
     {
+        Problem = null;
         try
         {
-            Result = await provider.MeasureCompletenessAsync(cancellationToken).ConfigureAwait(false);
+            Result = await provider.MeasureCompletenessAsync(cancellationToken).ConfigureAwait(true);
         } catch (Exception ex) when (ex is not OperationCanceledException)
         {
             Problem = "The photo library in this backup could not be read.";
