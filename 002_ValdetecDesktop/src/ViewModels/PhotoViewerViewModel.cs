@@ -58,6 +58,8 @@ public sealed partial class PhotoViewerViewModel : ViewModelBase, IDisposable
     private BackupEntry? _pairedVideo;
     private BackupEntry? _keptCopy;
     private FetchedOriginal? _fromICloud;
+    // The decoded bitmap this viewer created itself, as opposed to a shared thumbnail.
+    private Bitmap? _ownedImage;
 
     // Cancels the load in flight when the shown tile moves on: walking a gallery past a
     // decode still in progress must not let the picture for the new tile land for the old one.
@@ -347,6 +349,8 @@ public sealed partial class PhotoViewerViewModel : ViewModelBase, IDisposable
         // Cancelling here stops an in-flight load from setting Image after the window has closed.
         _load?.Cancel();
         Image = null;
+        _ownedImage?.Dispose();
+        _ownedImage = null;
     }
 
     [RelayCommand]
@@ -490,6 +494,8 @@ public sealed partial class PhotoViewerViewModel : ViewModelBase, IDisposable
         // Every piece of per-tile state is reset before the first await, so nothing from the
         // previous tile shows while this one loads.
         Image = null;
+        _ownedImage?.Dispose();
+        _ownedImage = null;
         IsThumbnailFallback = false;
         ShowsKeptCopy = false;
         FallbackText = null;
@@ -579,6 +585,7 @@ public sealed partial class PhotoViewerViewModel : ViewModelBase, IDisposable
             if (bitmap is not null)
             {
                 Image = bitmap;
+                _ownedImage = bitmap;
             }
             else if (_fromICloud is not null)
             {
@@ -709,6 +716,7 @@ public sealed partial class PhotoViewerViewModel : ViewModelBase, IDisposable
         if (kept is not null)
         {
             Image = kept;
+            _ownedImage = kept;
             NoPreview = false;
             // A kept copy also counts as a fallback picture. ShowsKeptCopy is what tells it apart
             // from the phone's thumbnail.
