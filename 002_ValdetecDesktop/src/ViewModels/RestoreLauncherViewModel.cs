@@ -377,9 +377,9 @@ public sealed partial class RestoreLauncherViewModel : ViewModelBase
             }
             else
             {
-                // For the same stage, or a stage without a new name, the update is reported
-                // directly on the calling thread.
-                handle.Report(update);
+                // For the same stage, or a stage without a new name, the update is posted on its
+                // own, after anything posted before it.
+                Dispatcher.UIThread.Post(() => handle.Report(update));
             }
         }
     }
