@@ -346,7 +346,7 @@ public sealed partial class TranscriptViewModel : ViewModelBase, IDisposable, IA
     {
         // Loads one page of 60 per pass. It stops at the first error so a failing read does not
         // loop forever.
-        while (!_disposed && HasEarlier && !HasLoadError && OldestLoadedIsAfterDateRange())
+        while (!_disposed && !IsLoading && HasEarlier && !HasLoadError && OldestLoadedIsAfterDateRange())
         {
             await LoadPageAsync(prepend: true).ConfigureAwait(true);
         }
