@@ -527,12 +527,12 @@ public sealed partial class MessengerExpandedSurface : UserControl
         // not requested on that event.
         var geometryChanged = Math.Abs(e.ExtentDelta.Y) > 1 || Math.Abs(e.ViewportDelta.Y) > 1;
 
-        // While pinned, any backward offset change is a user gesture (wheel, thumb drag, touch): stop
-        // pinning so subsequently loaded pages never re-seize the view.
-        if (_pinToNewest && e.OffsetDelta.Y < -1)
+        // While pinned, a backward offset change without a geometry change is a user gesture (wheel,
+        // thumb drag, touch): stop pinning so subsequently loaded pages never re-seize the view.
+        if (_pinToNewest && e.OffsetDelta.Y < -1 && !geometryChanged)
         {
             _pinToNewest = false;
-            if (!geometryChanged) QueueOlderPageIfNearStart();
+            QueueOlderPageIfNearStart();
             return;
         }
 
