@@ -43,9 +43,9 @@ public sealed partial class RecordsView : UserControl
                 if (delta != 0)
                 {
                     double max = hs.Extent.Width - hs.Viewport.Width;
-                    // One wheel notch (delta 1) moves 48px. With extent 1200 and viewport 800, max
+                    // One wheel notch (delta -1) moves 48px. With extent 1200 and viewport 800, max
                     // is 400, so offset 380 + 48 = 428 is clamped to 400.
-                    hs.Offset = new Vector(Math.Clamp(hs.Offset.X + delta * 48, 0, max), hs.Offset.Y);
+                    hs.Offset = new Vector(Math.Clamp(hs.Offset.X - delta * 48, 0, max), hs.Offset.Y);
                     // Marked handled only when a sideways move happened, so the window does not
                     // also scroll vertically.
                     e.Handled = true;
@@ -56,7 +56,7 @@ public sealed partial class RecordsView : UserControl
 
         // Sideways scrollbar only shows while the pointer is over the list; the wheel still scrolls
         // horizontally either way (the tunnel handler above runs regardless).
-        if (List.FindDescendantOfType<ScrollViewer>() is { } vs)
+        if (List is { } vs)
         {
             vs.PointerEntered += (_, _) =>
             {
