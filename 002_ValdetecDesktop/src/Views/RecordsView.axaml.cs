@@ -67,6 +67,9 @@ public sealed partial class RecordsView : UserControl
         // A newly focused row starts its body at the top.
         if (e.PropertyName == nameof(RecordsPageViewModel.FocusedRow))
             DetailBodyScroller.Offset = new Avalonia.Vector();
+        // The details cap follows whether the focused row has a detail body.
+        if (e.PropertyName is nameof(RecordsPageViewModel.FocusedRow) or nameof(RecordsPageViewModel.HasDetailBody))
+            FitDetails();
     }
 
     /// <summary>
