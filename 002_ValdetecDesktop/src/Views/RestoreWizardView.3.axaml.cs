@@ -85,13 +85,14 @@ namespace Valdetec.Desktop.Views
                 // Auto sizes the first column to the icon and Star gives the text all remaining
                 // width. For example, a 400 px row with a 14 px icon and the 8 px ColumnSpacing
                 // leaves about 378 px for the text.
-                __that0.ColumnDefinitions = new global::Avalonia.Controls.ColumnDefinitions()
+                global::Avalonia.Controls.ColumnDefinitions __columns = new global::Avalonia.Controls.ColumnDefinitions()
                 {
                     // Capacity matches the two definitions added below.
                     Capacity = 2,
-                    new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(0, global::Avalonia.Controls.GridUnitType.Auto)),
-                    new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1, global::Avalonia.Controls.GridUnitType.Star)),
                 };
+                __columns.Add(new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(0, global::Avalonia.Controls.GridUnitType.Auto)));
+                __columns.Add(new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1, global::Avalonia.Controls.GridUnitType.Star)));
+                __that0.ColumnDefinitions = __columns;
                 __that0.ColumnSpacing = 8;
 
                 global::Avalonia.Controls.Controls __controls = __that0.Children;
@@ -239,12 +240,13 @@ namespace Valdetec.Desktop.Views
                 ((global::System.ComponentModel.ISupportInitialize)__IntermediateRoot).BeginInit();
                 var __that5 = (global::Avalonia.Controls.Grid)__IntermediateRoot;
                 __context.PushParent(__that5);
-                __that5.ColumnDefinitions = new global::Avalonia.Controls.ColumnDefinitions()
+                global::Avalonia.Controls.ColumnDefinitions __columns = new global::Avalonia.Controls.ColumnDefinitions()
                 {
                     Capacity = 2,
-                    new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(0, global::Avalonia.Controls.GridUnitType.Auto)),
-                    new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1, global::Avalonia.Controls.GridUnitType.Star)),
                 };
+                __columns.Add(new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(0, global::Avalonia.Controls.GridUnitType.Auto)));
+                __columns.Add(new global::Avalonia.Controls.ColumnDefinition(new global::Avalonia.Controls.GridLength(1, global::Avalonia.Controls.GridUnitType.Star)));
+                __that5.ColumnDefinitions = __columns;
                 __that5.ColumnSpacing = 8;
                 // The 2 px top margin stands in for the vertical offset that the checkbox gives
                 // the item rows.
