@@ -10,7 +10,7 @@ using FluentIcons.Common;
 
 namespace Valdetec.Desktop.Views;
 
-public sealed class RestoreWizardView : UserControl
+public sealed partial class RestoreWizardView : UserControl
 {
     public RestoreWizardView()
     {
