@@ -23,7 +23,7 @@ public sealed partial class SpaceExplorerView : UserControl
             canvas.Child is not Panel panel ||
             e.GetCurrentPoint(panel).Properties.PointerUpdateKind !=
                 PointerUpdateKind.LeftButtonReleased ||
-            !panel.Children.OfType<Button>().Any(b => b.IsPointerOver))
+            panel.Children.OfType<Button>().Any(b => b.IsPointerOver))
             return;
 
         vm.ZoomOut();
