@@ -124,7 +124,7 @@ internal sealed class DataSetSource
         var found = new List<BackupEntry>();
         foreach (var extension in extensions)
         {
-            var entries = await _catalog.SearchAsync(extension, new SearchOptions(Kind: NodeKind.File, Limit: 5000), cancellationToken).ConfigureAwait(false);
+            var entries = await _catalog.SearchAsync(extension, new SearchOptions(Kind: NodeKind.File, Limit: Math.Max(limit, 5000)), cancellationToken).ConfigureAwait(false);
             found.AddRange(entries.Where(entry => wanted.Contains(entry.Domain) && entry.Name.EndsWith(extension, StringComparison.OrdinalIgnoreCase)));
             // Stops searching once enough is found. Take then trims whatever the last extension
             // added past the limit.
