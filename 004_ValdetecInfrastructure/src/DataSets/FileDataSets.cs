@@ -93,10 +93,10 @@ internal static class FileDataSets
                 scan.Concat(photosApp).Where(IsOwnersFile));
         }
 
-        // A limit of 200 keeps the check short. Any entry left after filtering is enough to mark
-        // the list available.
+        // The check scans as many entries as the list does. Any entry left after filtering is enough
+        // to mark the list available.
         async Task<CategoryPresence> CheckDocumentPresence(CancellationToken ct) =>
-            (await FindDocumentEntries(ct, 200).ConfigureAwait(false)).Count > 0
+            (await FindDocumentEntries(ct, MaxRows + 1).ConfigureAwait(false)).Count > 0
                 ? new CategoryPresence(CategoryAvailability.Available)
                 : new CategoryPresence(CategoryAvailability.NotApplicable, "No app in this backup holds a document of a kind Valdetec lists.");
 
@@ -290,9 +290,10 @@ internal static class FileDataSets
             return kept;
         }
 
-        // The check needs only one kept database, so the limit of 400 keeps it short.
+        // The check scans as many entries as the list does. Any kept database is enough to mark the
+        // list available.
         async Task<CategoryPresence> CheckDatabasePresence(CancellationToken ct) =>
-            (await FindDatabaseEntries(ct, 400).ConfigureAwait(false)).Count > 0
+            (await FindDatabaseEntries(ct, MaxRows + 1).ConfigureAwait(false)).Count > 0
                 ? new CategoryPresence(CategoryAvailability.Available)
                 : new CategoryPresence(CategoryAvailability.NotApplicable, "No app in this backup kept a database.");
 
