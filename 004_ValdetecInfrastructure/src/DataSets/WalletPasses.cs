@@ -280,7 +280,7 @@ internal static class WalletPasses
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         for (var index = 0; index < rows.Count; index++)
         {
-            var name = PassName(rows[index]);
+            var name = DataSetExporter.SafeName(PassName(rows[index]));
             var pass = name + ".pkpass";
             // Names are compared without regard to case. A second and third "A.pkpass" become "A
             // (2).pkpass" and "A (3).pkpass".
