@@ -105,7 +105,7 @@ internal static class FacebookMessengerObjectDecoder
                 0xd4 => ReadExtension(1, depth),
                 0xd5 => ReadExtension(2, depth),
                 0xd6 => ReadExtension(4, depth),
-                0xd7 => FacebookObjectValue.FromFloat(BinaryPrimitives.ReadDoubleBigEndian(Take(8))),
+                0xd7 => ReadExtension(8, depth),
                 0xd8 => ReadExtension(16, depth),
                 0xd9 => DecodeString(Take(ReadByte())),
                 0xda => DecodeString(Take(ReadUInt16())),
