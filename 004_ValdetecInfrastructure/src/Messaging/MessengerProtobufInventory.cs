@@ -57,9 +57,9 @@ internal sealed class MessengerProtobufInventory
         IBackupCatalog catalog,
         CancellationToken cancellationToken)
     {
-        // Keyed by Id so a file matched by both search terms is kept once.
+        // Keyed by Id so a file matched by more than one search term is kept once.
         var entries = new Dictionary<long, BackupEntry>();
-        foreach (var term in new[] { ".pb", "protobuf" })
+        foreach (var term in new[] { ".pb", "protobuf", ".proto.bin" })
         {
             var offset = 0L;
             IReadOnlyList<BackupEntry> page;
