@@ -373,11 +373,12 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
         if (parentNodeId is not null && !string.Equals(parentNodeId, "inbox", StringComparison.Ordinal))
             return Task.FromResult(new MessengerPage<ConversationSummary>([], null));
         (string Time, string Id)? cursor = after is null ? null : MessengerReaderSupport.ParseCursor(after, AppName);
+        var cursorRow = cursor is null ? 0 : long.Parse(cursor.Value.Id, NumberStyles.Integer, CultureInfo.InvariantCulture);
         var selected = _conversations
             .Where(item =>
                 cursor is null || string.CompareOrdinal(item.SortKey, cursor.Value.Time) < 0 ||
                 (string.Equals(item.SortKey, cursor.Value.Time, StringComparison.Ordinal) &&
-                 string.CompareOrdinal(item.Id, cursor.Value.Id) < 0))
+                 item.RowId < cursorRow))
             .Take(limit + 1)
             .ToArray();
         // One item more than the limit was taken only to learn whether a further page exists. The
