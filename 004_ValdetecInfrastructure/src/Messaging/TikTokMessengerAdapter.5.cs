@@ -50,8 +50,8 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsync
                 MessengerSqliteDatabase store;
                 try { store = await databases.OpenPlainAsync(entry, cancellationToken).ConfigureAwait(false); }
                 catch (Exception exception) when (exception is IOException or InvalidDataException or SqliteException) { damaged = true; continue; }
-                TikTokColumns? columns = null; string? problem = null; long storeMessages = 0;
-                try { (columns, problem, storeMessages) = await ResolveColumnsAsync(store.Connection, cancellationToken).ConfigureAwait(false); }
+                TikTokColumns? columns = null; string? problem = null;
+                try { (columns, problem, _) = await ResolveColumnsAsync(store.Connection, cancellationToken).ConfigureAwait(false); }
                 catch (SqliteException exception) { problem = $"its tables could not be inspected ({exception.SqliteErrorCode.ToString(CultureInfo.InvariantCulture)})."; }
                 if (columns is null)
                 {
@@ -59,7 +59,7 @@ internal sealed partial class TikTokMessengerAdapter : IMessengerAdapter, IAsync
                     problems.Add(problem ?? "its table contract is unrecognized."); sha ??= store.Schema.Sha256; tables += store.Schema.TableCount;
                     await store.DisposeAsync().ConfigureAwait(false); continue;
                 }
-                tables += storeMessages;
+                tables += store.Schema.TableCount;
                 opened.Add(new TikTokStore(store, columns, account, entry.RelativePath));
             }
             // Damaged is reported only when every failure was an open failure. If nothing opened
