@@ -91,7 +91,7 @@ internal sealed class DeletedBrowsingReader : DeletedRowReader
             var address = Text(record, url);
             // An address still present in the live table is not deleted, so it is skipped. The
             // check compares the url column alone.
-            if (address is null || await LiveRows.ExistsAsync(connection, record, [url], cancellationToken).ConfigureAwait(false))
+            if (address is null || !IsAddress(address) || await LiveRows.ExistsAsync(connection, record, [url], cancellationToken).ConfigureAwait(false))
             {
                 continue;
             }
