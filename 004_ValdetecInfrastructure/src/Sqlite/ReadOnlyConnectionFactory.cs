@@ -168,7 +168,7 @@ public sealed class ReadOnlyConnectionFactory
         // The copy path is fully qualified here, so the factory records where the data now lives,
         // not the backup path.
         return new ReadOnlyConnectionFactory(
-            Path.GetFullPath(copiedPath), BuildConnectionString(copyUri), isLocalCopy: true);
+            Path.GetFullPath(copiedPath), BuildConnectionString(copyUri, pooling), isLocalCopy: true);
     }
 
     /// <summary>
