@@ -46,9 +46,9 @@ public static class CalendarOccurrences
                     collector.Add(window.Key(start, floating), new(item, start, item.End, item.DetachedFromStart));
                 continue;
             }
-            List<DateTimeOffset>? replaced_ = null;
-            detached?.TryGetValue(item.Id, out replaced_);
-            ExpandSeries(item, start, window, new(item, replaced_), collector);
+            List<DateTimeOffset>? replaced = null;
+            detached?.TryGetValue(item.Id, out replaced);
+            ExpandSeries(item, start, window, new(item, replaced), collector);
         }
         return collector.Result();
     }

@@ -36,7 +36,7 @@ public interface IMessagesProvider : ICategoryProvider
     {
         // The list starts with the null cursor so that the newest page, fetched without a cursor,
         // is replayed last. Each later entry is the cursor that opens the next older page.
-        var olders = new List<MessageCursor?> { null };
+        var pageCursors = new List<MessageCursor?> { null };
         MessageCursor? before = null;
 
         // This first pass only records where each page begins and discards the messages, so every
@@ -54,7 +54,7 @@ public interface IMessagesProvider : ICategoryProvider
             // and the second pass fetches that one page.
             if (before is not null)
             {
-                olders.Add(before);
+                pageCursors.Add(before);
             }
 
             if (before is null)
@@ -64,21 +64,21 @@ public interface IMessagesProvider : ICategoryProvider
         }
 
         // Replays the recorded cursors from the oldest page back to the newest.
-        for (var index = olders.Count - 1; index >= 0; index--)
+        for (var index = pageCursors.Count - 1; index >= 0; index--)
         {
             // The page size must match the first pass. Otherwise a replayed page would not end
             // where the next recorded cursor begins, and messages would be repeated or dropped.
             var page = await GetMessagesAsync(
-                chatRowId, olders[index], 250, cancellationToken).ConfigureAwait(false);
+                chatRowId, pageCursors[index], 250, cancellationToken).ConfigureAwait(false);
 
             // Each page is read from its last message to its first, so the order within a page
             // runs the same way as the walk across pages.
-            for (var pagedMessage = page.Messages.Count - 1;
-                pagedMessage >= 0;
-                pagedMessage--)
+            for (var messageIndex = page.Messages.Count - 1;
+                messageIndex >= 0;
+                messageIndex--)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                yield return page.Messages[pagedMessage];
+                yield return page.Messages[messageIndex];
             }
         }
     }

@@ -44,11 +44,11 @@ public static class CsvCell
 		}
 
 		char first = cell[0];
-		bool alwaysMul = first is '\t' or '\n' or '\r' or '=' or '@' or '＝' or '＠';
-		bool signVal = first is '+' or '-' or '＋' or '－';
+		bool alwaysFormula = first is '\t' or '\n' or '\r' or '=' or '@' or '＝' or '＠';
+		bool startsWithSign = first is '+' or '-' or '＋' or '－';
 		// An empty rest gives -1, so a lone "+" or "-" stays as it is. "-12.5" and "+1 (555)
 		// 123-4567" pass unchanged, while "-A1" and "+SUM(B2)" get the apostrophe.
-		if (alwaysMul || (signVal && cell.AsSpan(1).IndexOfAnyExcept(NumberCharacters) >= 0))
+		if (alwaysFormula || (startsWithSign && cell.AsSpan(1).IndexOfAnyExcept(NumberCharacters) >= 0))
 		{
 			return "'" + cell;
 		}

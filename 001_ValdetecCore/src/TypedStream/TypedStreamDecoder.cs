@@ -569,26 +569,26 @@ public sealed class TypedStreamDecoder
             {
                 // A trailing class reference turns the slot into a member-less object of that
                 // class; _placeholder stays set.
-                if (current[^1] is TypedStreamMember.ClassRef simple)
+                if (current[^1] is TypedStreamMember.ClassRef classRef)
                 {
-                    _objectTable[slot] = new TypedStreamValue.Archived(simple.Value, []);
+                    _objectTable[slot] = new TypedStreamValue.Archived(classRef.Value, []);
                 }
                 else
                 {
                     // A class defined during this run sits directly after the pending slot and
                     // names the object that owns these members.
-                    if (slot + 1 < _objectTable.Count && _objectTable[slot + 1] is TypedStreamValue.ClassValue ctvalue)
+                    if (slot + 1 < _objectTable.Count && _objectTable[slot + 1] is TypedStreamValue.ClassValue classValue)
                     {
-                        _objectTable[slot] = new TypedStreamValue.Archived(ctvalue.Class, current);
+                        _objectTable[slot] = new TypedStreamValue.Archived(classValue.Class, current);
                         _placeholder = null;
                         return _objectTable[slot];
                     }
 
                     // A slot already filled with an object gets these members appended.
-                    if (_objectTable[slot] is TypedStreamValue.Archived object_)
+                    if (_objectTable[slot] is TypedStreamValue.Archived archived)
                     {
                         ConsumeDecodedValues(current.Count);
-                        _objectTable[slot] = new TypedStreamValue.Archived(object_.Class, [.. object_.Members, .. current]);
+                        _objectTable[slot] = new TypedStreamValue.Archived(archived.Class, [.. archived.Members, .. current]);
                         _placeholder = null;
                         return _objectTable[slot];
                     }
