@@ -39,7 +39,7 @@ public sealed record RestoreSourceRef
     public SnapshotId? Snapshot { get; }
 }
 
-/// <summary>What the Restore page shows the user to confirm which backup they're restoring (§8.1.2).
+/// <summary>What the Restore page shows the user to confirm which backup they're restoring.
 /// The same shape for a Library snapshot and a loose backup folder - both arrive as a <see cref="SourceBackup"/>.</summary>
 public sealed record RestoreSourceSummary(
     RestoreSourceRef Ref,
@@ -68,14 +68,14 @@ public sealed record RestoreTargetSummary(
     bool WillEncrypt,
     FindMyState FindMy);
 
-/// <summary>The full set of choices the Restore page hands to Phase 4's preflight and pipeline
-/// (DEV.md §8.1.1, §4). Type-safe end to end: a target user can't pick content categories instead
-/// of restorable / sensitive / all (§4.1).
+/// <summary>The full set of choices the Restore page hands to the preflight and pipeline.
+/// Type-safe end to end: a target user can't pick content categories instead
+/// of restorable / sensitive / all.
 ///
 /// <para>Secrets are <b>passed</b>, never stored - <see cref="SourcePassword"/> for an encrypted
 /// v2 source backup, <see cref="TargetBackupPassword"/> if you want backups of the target made
-/// encrypted inside this same run (1.1 plan §2). Both are left out of <see cref="ToString"/>;
-/// log redaction still strips them per DEV.md §4.2.</para></summary>
+/// encrypted inside this same run. Both are left out of <see cref="ToString"/>;
+/// log redaction still strips them.</para></summary>
 public sealed record RestoreRequest(
     RestoreSourceRef Source,
     /// <summary>Concrete device serial - this is what the pipeline targets via idevicebackup2
@@ -86,7 +86,7 @@ public sealed record RestoreRequest(
     IReadOnlySet<CategoryId> Categories,
     ReadOnlyMemory<char> SourcePassword = default,
     ReadOnlyMemory<char> TargetBackupPassword = default,
-    /// <summary>The typed device name, if the user was asked to confirm (DEV.md §8.1.2). Empty when
+    /// <summary>The typed device name, if the user was asked to confirm. Empty when
     /// the preflight didn't require it; otherwise must equal the target device's actual name.</summary>
     string ConfirmationDeviceName = "")
 {
