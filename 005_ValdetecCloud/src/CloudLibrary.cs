@@ -344,7 +344,7 @@ internal sealed class CloudLibrary
             // cloned before being added here.
             records.Add(row.DeepClone());
         }
-        return Photos((JsonNode)new JsonObject { ["records"] = records });
+        return Photos(new JsonObject { ["records"] = records });
     }
 
     // The master names a reply's asset rows point at, for locator-based lookups.

@@ -23,7 +23,7 @@ public static class BinaryPlistReader
 
     /// <summary>True if <paramref name="head"/> starts with the <c>bplist00</c> or <c>bplist01</c> signature.</summary>
     public static bool IsBinaryPlist(ReadOnlySpan<byte> head)
-        => head.Length >= 8
+        => head.Length >= HeaderLength
             && head[..6].SequenceEqual("bplist"u8)
             && head[6] == (byte)'0'
             && (head[7] == (byte)'0' || head[7] == (byte)'1');
