@@ -140,9 +140,9 @@ public static class PhotoCompletenessText
         // the sentences that count them.
         if (c.RecordedInICloud > 0)
         {
-            var it = c.RecordedInICloud == 1;
+            var one = c.RecordedInICloud == 1;
             reasons.Add(string.Create(culture,
-                $"{c.RecordedInICloud:N0} {(it ? "is" : "are")} not in this backup because {(it ? "its original was" : "their originals were")} not on the iPhone when it was backed up: the iPhone's own photo library records {(it ? "it" : "each")} as stored in iCloud. iCloud Photos does this to save space on the iPhone. Deleting {(it ? "it" : "those")} from the iPhone deletes {(it ? "it" : "them")} from iCloud too. {HowToSaveTheRest(it)}"));
+                $"{c.RecordedInICloud:N0} {(one ? "is" : "are")} not in this backup because {(one ? "its original was" : "their originals were")} not on the iPhone when it was backed up: the iPhone's own photo library records {(one ? "it" : "each")} as stored in iCloud. iCloud Photos does this to save space on the iPhone. Deleting {(one ? "it" : "those")} from the iPhone deletes {(one ? "it" : "them")} from iCloud too. {HowToSaveTheRest(one)}"));
         }
 
         if (c.RecordedOnPhone > 0)
