@@ -501,9 +501,9 @@ public sealed partial class CalendarProvider : ICalendarProvider
         {
             // Zero or negative ids mean no organizer and no self attendee.
             var organizerId = item.Long("organizer_id") is > 0 and { } id ? id : (long?)null;
-            var selfId = item.Long("self_attendee_id") is > 0 and { } selfAttendeeRow ? selfAttendeeRow : (long?)null;
-            var foundOrganizer = organizerId is { } id2
-                ? participantsById.GetValueOrDefault(id2) : null;
+            var selfId = item.Long("self_attendee_id") is > 0 and { } selfAttendeeId ? selfAttendeeId : (long?)null;
+            var foundOrganizer = organizerId is { } organizerRowId
+                ? participantsById.GetValueOrDefault(organizerRowId) : null;
             var asAttendees = new List<CalendarParticipant>();
             // Rows are taken in ROWID order. A row named as organizer or of entity type 8 is never
             // an attendee, and only the first such row is kept when no organizer was found by id.

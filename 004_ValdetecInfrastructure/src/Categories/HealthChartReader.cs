@@ -442,12 +442,12 @@ internal static class HealthChartReader
                     if (!reader.IsDBNull(2) && !reader.IsDBNull(3) && reader.GetDouble(2) > start)
                     {
                         var stage = reader.GetInt64(3);
-                        if (!sleep.TryGetValue(stage, out var stage_stretches))
+                        if (!sleep.TryGetValue(stage, out var stageStretches))
                         {
-                            sleep[stage] = stage_stretches = [];
+                            sleep[stage] = stageStretches = [];
                         }
 
-                        stage_stretches.Add((start, reader.GetDouble(2)));
+                        stageStretches.Add((start, reader.GetDouble(2)));
                         zones[start] = zone;
                     }
 

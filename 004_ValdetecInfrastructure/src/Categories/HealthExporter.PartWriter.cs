@@ -27,7 +27,7 @@ internal sealed partial class HealthExporter
     private sealed class PartWriter : IDisposable
     {
         private HealthExporter owner;
-        private string folder2;
+        private string folder;
         private string label;
         private int limit;
         private FileStream _file;
@@ -38,7 +38,7 @@ internal sealed partial class HealthExporter
         public PartWriter(HealthExporter owner, string folder, string label, int limit)
         {
             this.owner = owner;
-            this.folder2 = folder;
+            this.folder = folder;
             this.label = label;
             this.limit = limit;
             this._latestEnd = double.NegativeInfinity;
@@ -60,7 +60,7 @@ internal sealed partial class HealthExporter
                 // part 2 give "Workouts 002.zip".
                 string fileName = string.Create(CultureInfo.InvariantCulture, $"{this.label} {this.Parts:000}.zip");
                 // CreateNew throws if the numbered zip already exists rather than overwriting it.
-                this._file = new FileStream(Path.Combine(this.folder2, fileName), FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                this._file = new FileStream(Path.Combine(this.folder, fileName), FileMode.CreateNew, FileAccess.Write, FileShare.None);
                 this._archive = new ZipArchive(this._file, ZipArchiveMode.Create);
                 this._writer = new StreamWriter(this._archive.CreateEntry("export.xml", CompressionLevel.Fastest).Open(), HealthExporter.Utf8NoMark, 65536);
                 this.owner.WriteHead(this._writer);

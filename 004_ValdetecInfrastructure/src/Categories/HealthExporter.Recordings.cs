@@ -141,14 +141,14 @@ internal sealed partial class HealthExporter
 
         Directory.CreateDirectory(folder);
         var index = new StringBuilder("Card file,Contents file,Issuer,Kind,Received\n");
-        for (var index2 = 1; index2 <= cards.Count; index2++)
+        for (var number = 1; number <= cards.Count; number++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var (raw, issuer, kind, received) = cards[index2 - 1];
+            var (raw, issuer, kind, received) = cards[number - 1];
             // Numbering counts accepted cards in ROWID order, so rejected rows leave no gaps. Card
             // 1 becomes "health-card-001", and past 999 the number grows to four digits.
             var stem = string.Create(
-                CultureInfo.InvariantCulture, $"health-card-{index2:000}");
+                CultureInfo.InvariantCulture, $"health-card-{number:000}");
             await File.WriteAllTextAsync(
                 Path.Combine(folder, stem + ".smart-health-card"),
                 $"{{\"verifiableCredential\":[\"{raw}\"]}}",

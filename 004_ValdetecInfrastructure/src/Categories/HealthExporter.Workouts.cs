@@ -33,27 +33,27 @@ internal sealed partial class HealthExporter
                 WHERE o.type IS NOT 2 AND s.start_date IS NOT NULL
                 ORDER BY s.start_date
                 """;
-            var reader2 =
+            var reader =
                 await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-            await using var readerDisposable = reader2.ConfigureAwait(false);
-            while (await reader2.ReadAsync(cancellationToken).ConfigureAwait(false))
+            await using var readerDisposable = reader.ConfigureAwait(false);
+            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
-                var start = reader2.GetDouble(1);
+                var start = reader.GetDouble(1);
                 // A missing end makes a zero-length workout. The duration fallback then gives 0.
-                var end = reader2.IsDBNull(2) ? start : reader2.GetDouble(2);
+                var end = reader.IsDBNull(2) ? start : reader.GetDouble(2);
                 var workout = new Workout(
-                    reader2.GetInt64(0),
+                    reader.GetInt64(0),
                     start,
                     end,
-                    reader2.GetInt64(3),
-                    reader2.IsDBNull(4) ? null : reader2.GetDouble(4),
-                    reader2.IsDBNull(7) ? 0 : reader2.GetInt32(7),
-                    reader2.IsDBNull(8) ? end - start : reader2.GetDouble(8),
-                    reader2.IsDBNull(5) ? null : reader2.GetDouble(5),
+                    reader.GetInt64(3),
+                    reader.IsDBNull(4) ? null : reader.GetDouble(4),
+                    reader.IsDBNull(7) ? 0 : reader.GetInt32(7),
+                    reader.IsDBNull(8) ? end - start : reader.GetDouble(8),
+                    reader.IsDBNull(5) ? null : reader.GetDouble(5),
                     new List<(int DataType, double Quantity, double? Minimum, double? Maximum)>(),
                     new List<(double Date, int Type, double Duration)>());
                 workouts.Add(workout);
-                activityOwnerIds[reader2.GetInt64(6)] = workout.Id;
+                activityOwnerIds[reader.GetInt64(6)] = workout.Id;
             }
         }
 
@@ -66,20 +66,20 @@ internal sealed partial class HealthExporter
             command.CommandText = """
                 SELECT workout_activity_id, data_type, quantity, min, max FROM workout_statistics ORDER BY ROWID
                 """;
-            var reader2 =
+            var reader =
                 await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-            await using var readerDisposable = reader2.ConfigureAwait(false);
-            while (await reader2.ReadAsync(cancellationToken).ConfigureAwait(false))
+            await using var readerDisposable = reader.ConfigureAwait(false);
+            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
                 // Statistics with no quantity are skipped. Null min and max stay null.
-                if (reader2.IsDBNull(2)
-                    || !activityOwnerIds.TryGetValue(reader2.GetInt64(0), out var owner))
+                if (reader.IsDBNull(2)
+                    || !activityOwnerIds.TryGetValue(reader.GetInt64(0), out var owner))
                     continue;
                 workoutsById[owner].Statistics.Add((
-                    reader2.GetInt32(1),
-                    reader2.GetDouble(2),
-                    reader2.IsDBNull(3) ? null : reader2.GetDouble(3),
-                    reader2.IsDBNull(4) ? null : reader2.GetDouble(4)));
+                    reader.GetInt32(1),
+                    reader.GetDouble(2),
+                    reader.IsDBNull(3) ? null : reader.GetDouble(3),
+                    reader.IsDBNull(4) ? null : reader.GetDouble(4)));
             }
         }
 
@@ -88,20 +88,20 @@ internal sealed partial class HealthExporter
             using var command = connection.CreateCommand();
             command.CommandText =
                 "SELECT owner_id, date, type, duration FROM workout_events ORDER BY date";
-            var reader2 =
+            var reader =
                 await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-            await using var readerDisposable = reader2.ConfigureAwait(false);
-            while (await reader2.ReadAsync(cancellationToken).ConfigureAwait(false))
+            await using var readerDisposable = reader.ConfigureAwait(false);
+            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
                 // Events with no date, or for an unknown workout, are skipped. A null type or
                 // duration becomes 0.
-                if (reader2.IsDBNull(1)
-                    || !workoutsById.TryGetValue(reader2.GetInt64(0), out var owner))
+                if (reader.IsDBNull(1)
+                    || !workoutsById.TryGetValue(reader.GetInt64(0), out var owner))
                     continue;
                 owner.Events.Add((
-                    reader2.GetDouble(1),
-                    reader2.IsDBNull(2) ? 0 : reader2.GetInt32(2),
-                    reader2.IsDBNull(3) ? 0 : reader2.GetDouble(3)));
+                    reader.GetDouble(1),
+                    reader.IsDBNull(2) ? 0 : reader.GetInt32(2),
+                    reader.IsDBNull(3) ? 0 : reader.GetDouble(3)));
             }
         }
 
@@ -124,19 +124,19 @@ internal sealed partial class HealthExporter
                 WHERE d.count > 0 AND o.type IS NOT 2
                 ORDER BY d.data_id
                 """;
-            var reader2 =
+            var reader =
                 await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-            await using var readerDisposable = reader2.ConfigureAwait(false);
-            while (await reader2.ReadAsync(cancellationToken).ConfigureAwait(false))
+            await using var readerDisposable = reader.ConfigureAwait(false);
+            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
                 // The first series linked to a workout wins. Rows come in data_id order, so the
                 // lowest data_id is kept, and a set RouteFile marks the workout as done.
-                if (!workoutsById.TryGetValue(reader2.GetInt64(0), out var workout) || workout.RouteFile != null)
+                if (!workoutsById.TryGetValue(reader.GetInt64(0), out var workout) || workout.RouteFile != null)
                     continue;
-                workout.RouteSeries = reader2.GetInt64(1);
-                workout.RouteProvenance = reader2.GetInt64(2);
-                workout.RouteRecord = reader2.GetInt64(3);
-                workout.RouteCreated = reader2.IsDBNull(4) ? null : reader2.GetDouble(4);
+                workout.RouteSeries = reader.GetInt64(1);
+                workout.RouteProvenance = reader.GetInt64(2);
+                workout.RouteRecord = reader.GetInt64(3);
+                workout.RouteCreated = reader.IsDBNull(4) ? null : reader.GetDouble(4);
                 // Two sources logging at the same minute should not share a filename.
                 var stem = "route_" + Local(workout.Start)
                     .ToString("yyyy-MM-dd_h.mmtt", CultureInfo.InvariantCulture).ToLowerInvariant();

@@ -196,9 +196,9 @@ internal static class HealthPayloads
         // fall off the 64-bit value, and an eleventh continuation byte is refused.
         for (var shift = 0; shift < 64 && position < data.Length; shift += 7)
         {
-            var byte_ = data[position++];
-            value |= (byte_ & 0x7FUL) << shift;
-            if ((byte_ & 0x80) == 0)
+            var current = data[position++];
+            value |= (current & 0x7FUL) << shift;
+            if ((current & 0x80) == 0)
             {
                 return true;
             }

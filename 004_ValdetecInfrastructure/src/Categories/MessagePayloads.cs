@@ -178,8 +178,8 @@ internal static class MessagePayloads
 
         var retracted = new List<long>();
         // Retracted entries that are not integers are skipped.
-        if (archive.List(archive.Member(root, "rp")) is { } parts2)
-            foreach (var part in parts2)
+        if (archive.List(archive.Member(root, "rp")) is { } retractedParts)
+            foreach (var part in retractedParts)
                 if (archive.Integer(part) is { } value) retracted.Add(value);
 
         // Nullable.Compare puts edits with no time ahead of every timed one.
@@ -307,17 +307,17 @@ internal static class MessagePayloads
                 return Resolve(inner) is PlistString nested ? nested.Value : null;
             if (dict.Items.TryGetValue("NS.relative", out var relative))
             {
-                var text2 = Resolve(relative) is PlistString rel ? rel.Value : null;
+                var relativeText = Resolve(relative) is PlistString rel ? rel.Value : null;
                 var @base = dict.Items.TryGetValue("NS.base", out var b) && Resolve(b) is PlistString baseText
                     ? baseText.Value : null;
                 // With no relative part, the base alone is the text.
-                if (text2 is null) return @base;
+                if (relativeText is null) return @base;
                 if (@base is not null && Uri.TryCreate(@base, UriKind.Absolute, out var baseUri)
-                    && Uri.TryCreate(baseUri, text2, out var absolute))
+                    && Uri.TryCreate(baseUri, relativeText, out var absolute))
                     return absolute.ToString();
                 // When the base is missing or not absolute, or the two do not join, the relative
                 // text is returned unchanged.
-                return text2;
+                return relativeText;
             }
             return null;
         }

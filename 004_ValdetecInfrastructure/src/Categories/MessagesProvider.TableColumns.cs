@@ -14,14 +14,14 @@ public sealed partial class MessagesProvider
         // SQLite matches column names regardless of case.
         var set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
-        var c = connection.CreateCommand();
-        await using var commandDisposal = c.ConfigureAwait(false);
+        var command = connection.CreateCommand();
+        await using var commandDisposal = command.ConfigureAwait(false);
         // The table-valued form lets the table name be bound as a parameter; an unknown table
         // yields no rows and an empty set.
-        c.CommandText = "SELECT * FROM pragma_table_info(@table)";
-        c.Parameters.AddWithValue("@table", table);
+        command.CommandText = "SELECT * FROM pragma_table_info(@table)";
+        command.Parameters.AddWithValue("@table", table);
 
-        var reader = await c.ExecuteReaderAsync().ConfigureAwait(false);
+        var reader = await command.ExecuteReaderAsync().ConfigureAwait(false);
         await using var readerDisposal = reader.ConfigureAwait(false);
         while (await reader.ReadAsync().ConfigureAwait(false))
         {

@@ -19,10 +19,10 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
     {
         public async Task<(Dictionary<string, bool>, string?)> ProbeAsync()
         {
-            await using SqliteConnection connection7 = await schema.Connections.OpenAsync(cancellationToken).ConfigureAwait(false);
-            using IDisposable interruptRegistration = SqliteInterrupt.Attach(connection7, cancellationToken);
+            await using SqliteConnection connection = await schema.Connections.OpenAsync(cancellationToken).ConfigureAwait(false);
+            using IDisposable interruptRegistration = SqliteInterrupt.Attach(connection, cancellationToken);
 
-            await using SqliteCommand command = connection7.CreateCommand();
+            await using SqliteCommand command = connection.CreateCommand();
             command.CommandText = "SELECT ZDIRECTORY, ZFILENAME, " + schema.Trashed +
                 " FROM " + schema.Table + " WHERE ZFILENAME IS NOT NULL";
             await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);

@@ -12,12 +12,12 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
 {
     private async Task<IReadOnlyList<PhotoPerson>> LoadPeopleAsync(Schema schema, FaceSchema faces, CancellationToken cancellationToken)
     {
-        await using var connection5 = await schema.Connections.OpenAsync(cancellationToken).ConfigureAwait(false);
-        using var interruptScope = SqliteInterrupt.Attach(connection5, cancellationToken);
+        await using var connection = await schema.Connections.OpenAsync(cancellationToken).ConfigureAwait(false);
+        using var interruptScope = SqliteInterrupt.Attach(connection, cancellationToken);
 
         // Live assets first: neither trashed nor hidden, each with its kind.
         var personHidden = new Dictionary<long, bool>();
-        await using (var command = connection5.CreateCommand())
+        await using (var command = connection.CreateCommand())
         {
             command.CommandText = string.Create(CultureInfo.InvariantCulture, $"SELECT Z_PK, {schema.Kind} FROM {schema.Table} WHERE ZFILENAME IS NOT NULL AND {schema.Trashed} = 0 AND {schema.Hidden} = 0");
             await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
@@ -28,7 +28,7 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
         }
 
         var people = new Dictionary<long, PersonRow>();
-        await using (var command = connection5.CreateCommand())
+        await using (var command = connection.CreateCommand())
         {
             // Absent columns are selected as NULL so that the reader indices stay fixed at 3, 4
             // and 5.
@@ -50,7 +50,7 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
         }
 
         var faceGroups = new Dictionary<long, FaceGroup>();
-        await using (var command = connection5.CreateCommand())
+        await using (var command = connection.CreateCommand())
         {
             command.CommandText = string.Create(CultureInfo.InvariantCulture, $"""
                                    SELECT f.Z_PK, f.{faces.PersonColumn}, f.{faces.AssetColumn},
@@ -91,7 +91,7 @@ public sealed partial class PhotosProvider : IPhotosProvider, ICategoryProvider,
 
         // Only best-crop assets are read, each once. People with no usable face contribute nothing
         // here.
-        var photos = await ReadAssetsAsync(faceGroups.Values.Select(group => group.Best is { } best ? best.Asset : (long?)null).OfType<long>().Distinct().ToArray(), connection5, schema, cancellationToken).ConfigureAwait(false);
+        var photos = await ReadAssetsAsync(faceGroups.Values.Select(group => group.Best is { } best ? best.Asset : (long?)null).OfType<long>().Distinct().ToArray(), connection, schema, cancellationToken).ConfigureAwait(false);
 
         var result = new List<PhotoPerson>();
         // A person with several faces on one picture counts it once. Named people sort before

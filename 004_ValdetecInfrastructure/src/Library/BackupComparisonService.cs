@@ -105,8 +105,8 @@ public sealed class BackupComparisonService : IBackupComparisonService
                     continue;
                 }
 
-                SnapshotObjectReference left1 = leftEnumerator.Current, right1 = rightEnumerator.Current;
-                yield return new BackupDifference(left1.Domain, left1.RelativePath, identical ? BackupDifferenceKind.Unchanged : BackupDifferenceKind.Changed, left1.Sha256, right1.Sha256, left1.Length, right1.Length);
+                SnapshotObjectReference leftFile = leftEnumerator.Current, rightFile = rightEnumerator.Current;
+                yield return new BackupDifference(leftFile.Domain, leftFile.RelativePath, identical ? BackupDifferenceKind.Unchanged : BackupDifferenceKind.Changed, leftFile.Sha256, rightFile.Sha256, leftFile.Length, rightFile.Length);
                 hasLeft = await leftEnumerator.MoveNextAsync().ConfigureAwait(false);
                 hasRight = await rightEnumerator.MoveNextAsync().ConfigureAwait(false);
             }

@@ -144,10 +144,10 @@ ORDER BY {latestSortExpression}, m.rowid;
                     participants.Length == 0 ? "Reddit chat" : string.Join(", ", participants);
                 var parsedSort = MessengerReaderSupport.FromSqliteValue(stats.LatestValue);
                 var sortTime = parsedSort ?? channelRow?.Created;
-                var members2 = channelRow?.MembersCount;
+                var memberCount = channelRow?.MembersCount;
                 // A null member count compares false, so such a channel is a group only if it has
                 // more than one non-owner participant.
-                var isGroup = members2 > 2 || participantKeys.Length > 1;
+                var isGroup = memberCount > 2 || participantKeys.Length > 1;
                 // The store index prefix keeps the same channel key from two stores distinct, e.g.
                 // "0:abc" and "1:abc". TryAdd keeps only the first entry if an id repeats.
                 var item = new ConversationEntry($"{storeIndex.ToString(CultureInfo.InvariantCulture)}:{channel}", storeIndex,

@@ -808,7 +808,7 @@ internal sealed partial class ThreemaMessengerAdapter : IMessengerAdapter
             ? (FirstMeaningful(groupName, labels.Length == 0 ? null : string.Join(", ", labels.Take(4))) ?? "Threema group")
             : isList
                 ? (FirstMeaningful(lists.GetValueOrDefault(distributionList!.Value)) ?? "Distribution list")
-                : contact is { } direct2 ? ContactLabel(direct2)
+                : contact is { } directContact ? ContactLabel(directContact)
                 : "Threema chat";
         string? avatar = null;
         // A group shows its own picture; any other chat shows its contact's picture when it has

@@ -6,26 +6,26 @@ public sealed partial class WhatsAppMessengerAdapter : IMessengerAdapter, IAsync
 {
     private sealed partial record MessageRow
     {
-        public string? SenderJid { get => senderAddress; init => senderAddress = value; }
+        public string? SenderJid { get => senderJid; init => senderJid = value; }
         public string? PushName { get => pushName; init => pushName = value; }
         public bool FromOwner { get => fromOwner; init => fromOwner = value; }
-        public string? Text { get => messageText; init => messageText = value; }
-        public long MessageType { get => messageKindValue; init => messageKindValue = value; }
-        public long MessageStatus { get => deliveryStatus; init => deliveryStatus = value; }
-        public bool Starred { get => isStarred; init => isStarred = value; }
+        public string? Text { get => text; init => text = value; }
+        public long MessageType { get => messageType; init => messageType = value; }
+        public long MessageStatus { get => messageStatus; init => messageStatus = value; }
+        public bool Starred { get => starred; init => starred = value; }
         public long? ParentMessageId { get => parentMessageId; init => parentMessageId = value; }
-        public long GroupEventType { get => groupEventKindValue; init => groupEventKindValue = value; }
-        public long? MediaId { get => mediaId2; init => mediaId2 = value; }
-        public string? MediaPath { get => mediaFilePathValue; init => mediaFilePathValue = value; }
-        public string? ThumbnailPath { get => thumbnailFilePathValue; init => thumbnailFilePathValue = value; }
-        public string? MediaTitle { get => mediaCaptionValue; init => mediaCaptionValue = value; }
-        public long MediaBytes { get => mediaByteCount; init => mediaByteCount = value; }
+        public long GroupEventType { get => groupEventType; init => groupEventType = value; }
+        public long? MediaId { get => mediaId; init => mediaId = value; }
+        public string? MediaPath { get => mediaPath; init => mediaPath = value; }
+        public string? ThumbnailPath { get => thumbnailPath; init => thumbnailPath = value; }
+        public string? MediaTitle { get => mediaTitle; init => mediaTitle = value; }
+        public long MediaBytes { get => mediaBytes; init => mediaBytes = value; }
         public double Latitude { get => latitude; init => latitude = value; }
         public double Longitude { get => longitude; init => longitude = value; }
-        public string? VCardName { get => vCardContactName; init => vCardContactName = value; }
+        public string? VCardName { get => vCardName; init => vCardName = value; }
         public string? VCard { get => vCard; init => vCard = value; }
         public string? ProfilePushName { get => profilePushName; init => profilePushName = value; }
-        public string? MemberJid { get => memberAddress; init => memberAddress = value; }
+        public string? MemberJid { get => memberJid; init => memberJid = value; }
         public string? MemberContactName { get => memberContactName; init => memberContactName = value; }
         public string? MemberFirstName { get => memberFirstName; init => memberFirstName = value; }
         public byte[]? ReceiptInfo { get => receiptInfo; init => receiptInfo = value; }

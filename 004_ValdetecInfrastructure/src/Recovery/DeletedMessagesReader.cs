@@ -116,8 +116,8 @@ internal sealed class DeletedMessagesReader : DeletedRowReader
             var sent = Integer(record, fromMe) is { } mine
                 ? mine == 1 ? "Sent" : mine == 0 ? "Received" : "Direction not recovered"
                 : "Direction not recovered";
-            var service2 = Text(record, service);
-            var detail = service2 is { Length: > 0 } ? sent + " · " + service2 : sent;
+            var serviceText = Text(record, service);
+            var detail = serviceText is { Length: > 0 } ? sent + " · " + serviceText : sent;
 
             items.Add(new RecoveredItem(
                 RecoveredKind.Message,

@@ -101,10 +101,10 @@ internal sealed class KeptUnlockDetails
         var stamp = ".tmp";
         try
         {
-            var sealed_ = ProtectedData.Protect(plain, Entropy(fingerprint), DataProtectionScope.CurrentUser);
-            var file = new byte[Magic.Length + sealed_.Length];
+            var sealedBytes = ProtectedData.Protect(plain, Entropy(fingerprint), DataProtectionScope.CurrentUser);
+            var file = new byte[Magic.Length + sealedBytes.Length];
             Magic.CopyTo(file, 0);
-            sealed_.CopyTo(file, Magic.Length);
+            sealedBytes.CopyTo(file, Magic.Length);
             Directory.CreateDirectory(_folder);
             // Writing to a side file and then moving it means an interrupted write leaves the side
             // file, not a truncated destination.
