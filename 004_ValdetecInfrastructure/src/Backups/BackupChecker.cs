@@ -568,7 +568,7 @@ public sealed class BackupChecker : IBackupCheck
         {
             // The class was already checked in Evaluate, but a class-unavailable result here is
             // still kept apart from a failed key-wrap integrity check.
-            if (!_keys!.TryUnwrapItemKey((ReadOnlySpan<byte>)item.Key, fileKey, out _, out failure))
+            if (!_keys!.TryUnwrapItemKey(item.Key, fileKey, out _, out failure))
                 return failure == ItemKeyFailure.ClassUnavailable
                     ? (BackupCheckIssueKind.DeviceBound, "Its protection class needs the original iPhone's key.")
                     : (BackupCheckIssueKind.Unverifiable, "Its encryption key does not unwrap with this backup's keys (the key-wrap integrity check failed).");
@@ -668,7 +668,7 @@ public sealed class BackupChecker : IBackupCheck
         /// <summary>
         /// Rebuilds the ID from the stored bytes as lowercase hex.
         /// </summary>
-        public readonly FileId FileId() => Valdetec.Core.Manifest.FileId.Parse(Convert.ToHexStringLower((ReadOnlySpan<byte>)Id));
+        public readonly FileId FileId() => Valdetec.Core.Manifest.FileId.Parse(Convert.ToHexStringLower(Id));
     }
 
     /// <remarks>Tallies from many workers at once. Counters are bumped with Interlocked; the collections are guarded
@@ -729,9 +729,9 @@ public sealed class BackupChecker : IBackupCheck
         {
             var item = new PendingTail { Size = size, BlobLength = blobLength, Created = created, ProtectionClass = protectionClass, Drift = drift };
             // A 40-character hex ID fills the 20-byte buffer. The result flags are ignored.
-            Convert.FromHexString(id.Hex, (Span<byte>)item.Id, out _, out _);
+            Convert.FromHexString(id.Hex, item.Id, out _, out _);
             // Throws if the wrapped key is longer than 44 bytes.
-            wrappedKey.CopyTo((Span<byte>)item.Key);
+            wrappedKey.CopyTo(item.Key);
             lock (_gate) _pending.Add(item);
         }
 
@@ -742,7 +742,7 @@ public sealed class BackupChecker : IBackupCheck
                 // Sorted by creation time, then by ID, so the verifying workers read the files in a stable order.
                 CollectionsMarshal.AsSpan(_pending).Sort((left, right) => left.Created != right.Created
                     ? left.Created.CompareTo(right.Created)
-                    : ((ReadOnlySpan<byte>)left.Id).SequenceCompareTo((ReadOnlySpan<byte>)right.Id));
+                    : ((ReadOnlySpan<byte>)left.Id).SequenceCompareTo(right.Id));
                 // The live list is returned, not a copy.
                 return _pending; // consumed only once producers and consumers have both finished
             }

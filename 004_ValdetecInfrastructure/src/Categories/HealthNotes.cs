@@ -92,13 +92,13 @@ internal sealed class HealthNotes
                             var (value, text) = kind switch
                             {
                                 0 => (0d, reader.IsDBNull(3) ? null : Word(reader.GetString(3))),
-                                1 => (reader.IsDBNull(4) ? double.NaN : reader.GetDouble(4), (string?)null),
-                                2 => (reader.IsDBNull(5) ? double.NaN : reader.GetDouble(5), (string?)null),
+                                1 => (reader.IsDBNull(4) ? double.NaN : reader.GetDouble(4), null),
+                                2 => (reader.IsDBNull(5) ? double.NaN : reader.GetDouble(5), null),
                                 // The unit of a quantity is held in the text column.
                                 3 => (reader.IsDBNull(4) ? double.NaN : reader.GetDouble(4),
                                     reader.IsDBNull(3) ? null : Word(reader.GetString(3))),
-                                4 => ((double)(reader.IsDBNull(6) ? 0L : reader.GetInt64(6)), (string?)null),
-                                _ => (double.NaN, (string?)null),
+                                4 => (reader.IsDBNull(6) ? 0L : reader.GetInt64(6), null),
+                                _ => (double.NaN, null),
                             };
                             // Unknown kinds are skipped, as are numbers, dates and quantities
                             // without a value. A Quantity without a unit is kept.

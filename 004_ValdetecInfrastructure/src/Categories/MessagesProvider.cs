@@ -439,7 +439,7 @@ public sealed partial class MessagesProvider : IMessagesProvider, IAsyncDisposab
             {
                 // Only a positive deletion date is converted. Zero or less is reported as no
                 // deletion time.
-                var deletedAt = rows[index].DeletedDate <= 0 ? (DateTimeOffset?)null
+                var deletedAt = rows[index].DeletedDate <= 0 ? null
                     : AppleTime(rows[index].DeletedDate);
                 result.Add(new DeletedMessage(rows[index].ChatId, messages[index] with { DeletedAt = deletedAt }));
             }

@@ -237,7 +237,7 @@ internal static class MoreAppDataSets
                         : Join(", ", DataSetSql.Text(row[2]), DataSetSql.Text(row[3]), Join(" ", DataSetSql.Text(row[4]), DataSetSql.Text(row[5])));
                     // The exact rating out of five, else the stored one, which counts in half stars.
                     double? rating = DataSetSql.Real(row[9]) is { } exact && exact > 0 && exact <= 5 ? Math.Round(exact, 1)
-                        : DataSetSql.Real(row[7]) is { } halves && halves > 0 && halves <= 10 ? halves / 2 : (double?)null;
+                        : DataSetSql.Real(row[7]) is { } halves && halves > 0 && halves <= 10 ? halves / 2 : null;
                     rows.Add(new object?[]
                     {
                         DataSetSql.Text(row[0]),
@@ -1256,7 +1256,7 @@ internal static class MoreAppDataSets
             {
                 if (archive.List(top) is { } terms)
                     return terms.Select(archive.Text).OfType<string>().Where(text => text.Length > 0).Select(text => (text, (string?)null)).ToList();
-                return archive.Text(top) is { Length: > 0 } alone ? [(alone, (string?)null)] : [];
+                return archive.Text(top) is { Length: > 0 } alone ? [(alone, null)] : [];
             }
 
             // Only plist format errors are caught; a nested value with nothing recognised gives no

@@ -276,7 +276,7 @@ public sealed class SelectiveSnapshotDerivationService : ISelectiveSnapshotDeriv
             .ConfigureAwait(false);
         var sourceRows = await ScalarInt64Async(connection, "SELECT COUNT(*) FROM Files;", cancellationToken)
             .ConfigureAwait(false);
-        DbTransaction transaction = (DbTransaction)await connection
+        DbTransaction transaction = await connection
             .BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
         Exception? failure = null;
         try

@@ -29,7 +29,7 @@ public sealed class SnapshotFinalizer : ISnapshotFinalizer
 
         var reuse = _library as ISnapshotReuseCatalog;
         var (previousId, previousFiles) = reuse is null
-            ? ((SnapshotId?)null, null)
+            ? (null, null)
             : await LoadPreviousAsync(reuse, request.Registration.DeviceId, sourceRoot, cancellationToken).ConfigureAwait(false);
         var storedLengths = reuse is null
             ? null

@@ -54,7 +54,7 @@ public sealed partial class AppleMessagesAdapter : IMessengerAdapter
     public async Task<MessengerProbeResult> ProbeAsync(CancellationToken cancellationToken)
     {
         // The messages provider must also implement ICategoryProvider, or this cast throws.
-        var presence = await ((ICategoryProvider)_messages).ProbeAsync(cancellationToken).ConfigureAwait(false);
+        var presence = await _messages.ProbeAsync(cancellationToken).ConfigureAwait(false);
         var container = await _catalog.FindAsync(
             "HomeDomain", "Library/SMS", cancellationToken).ConfigureAwait(false);
         // Available and Partial both count as Compatible. Any availability not listed maps to

@@ -95,7 +95,7 @@ internal sealed class FacebookMessengerStoreProbe
         // because no rows are counted.
         return new FacebookMessengerStoreFacts(
             FacebookMessengerStoreState.ReadableUnknownSchema, candidateCount,
-            database.Schema.Sha256, checked((long)database.Schema.TableCount), 0, false);
+            database.Schema.Sha256, database.Schema.TableCount, 0, false);
     }
 
     internal static async Task<long> CountLightspeedMessageRowsAsync(
@@ -186,7 +186,7 @@ ORDER BY name;
                 await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false),
                 System.Globalization.CultureInfo.InvariantCulture));
         }
-        return (checked((long)tables.Count), count);
+        return (tables.Count, count);
     }
 
     internal static bool IsConversationStateTable(string name)

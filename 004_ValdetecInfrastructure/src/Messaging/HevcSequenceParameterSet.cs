@@ -131,8 +131,8 @@ internal sealed record HevcSequenceParameterSet(ReadOnlyMemory<byte> GeneralProf
         // of 4 gives 1920x1080.
         var unitX = chroma is 1 or 2 ? 2 : 1;
         var unitY = chroma == 1 ? 2 : 1;
-        var width = (long)codedWidth - unitX * (left + right);
-        var height = (long)codedHeight - unitY * (top + bottom);
+        var width = codedWidth - unitX * (left + right);
+        var height = codedHeight - unitY * (top + bottom);
         if (width <= 0 || height <= 0)
         {
             return null;

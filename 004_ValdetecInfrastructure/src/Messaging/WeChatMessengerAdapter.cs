@@ -781,7 +781,7 @@ public sealed class WeChatMessengerAdapter : IMessengerAdapter, IAsyncDisposable
         var attachmentContents = new List<MessageAttachmentContent>();
         // A stored file card never has an inline AppMessage - nothing else
         // classifies it - so it's attachment media, not generic content.
-        var mediaKind = storedFileCard ? (WeChatMediaKind?)WeChatMediaKind.File : MediaKindOf(row.Type, app);
+        var mediaKind = storedFileCard ? WeChatMediaKind.File : MediaKindOf(row.Type, app);
         if (mediaKind is { } kind)
         {
             // Media id form is "wechat:<conversation hash>:<local id>". The poster and card ids
