@@ -16,18 +16,17 @@ public static class AutomationText
     {
         // Null and empty both count as absent. The converter passes null for a missing value or
         // one that is not a string.
-        bool summaryUtilized = !string.IsNullOrEmpty(summary),
-             percentUtilized = !string.IsNullOrEmpty(percent);
+        bool hasSummary = !string.IsNullOrEmpty(summary),
+             hasPercent = !string.IsNullOrEmpty(percent);
         // A percent with no summary is dropped. For example, "Backing up" and "42%" give "Backing
         // up, 42%. Show what is running".
-        var combinedSummary = summaryUtilized && percentUtilized ? summary + ", " + percent
-            : summaryUtilized ? summary!
+        var combinedSummary = hasSummary && hasPercent ? summary + ", " + percent
+            : hasSummary ? summary!
             : string.Empty;
         // With nothing to report, only the action is announced.
-        string description = combinedSummary.Length != 0
+        return combinedSummary.Length != 0
             ? combinedSummary + ". Show what is running"
             : "Show what is running";
-        return description;
     }
 
     /// <summary>

@@ -1140,8 +1140,8 @@ public static partial class TranscriptExporter
         if (app.Kind == MessageAppKind.Link && app.Summary is { Length: > 0 } summary) {
             html.Append("<span>").Append(Encode(summary)).Append("</span>");
         }
-        else if (app.Kind != MessageAppKind.Link && app.Summary is { Length: > 0 } recalledSummary) {
-            html.Append("<span>").Append(Encode(recalledSummary)).Append("</span>");
+        else if (app.Kind != MessageAppKind.Link && app.Summary is { Length: > 0 } appSummary) {
+            html.Append("<span>").Append(Encode(appSummary)).Append("</span>");
         }
 
         // The site name is repeated only when it differs from the bold label.

@@ -124,7 +124,7 @@ public sealed partial class ManagedSnapshotRowViewModel(SnapshotDescriptor descr
             // The count bound ends the probe after one full lap. With more devices than tints, the
             // index has wrapped back to its start and that color is shared. Example with 8 tints:
             // two devices whose names both give slot 3 get 3 and 4.
-            for (var taken64 = 0; taken64 < CategoryPalette.NameTintCount && inUse.Contains(index); taken64++)
+            for (var tries = 0; tries < CategoryPalette.NameTintCount && inUse.Contains(index); tries++)
             {
                 index = (index + 1) % CategoryPalette.NameTintCount;
             }

@@ -36,9 +36,9 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
 
         // This uses the _services field, not the services argument. With no iCloud service the
         // item falls through to the activity and category checks below.
-        if (item == _icloudItem && _services?.ICloud is { } icl)
+        if (item == _icloudItem && _services?.ICloud is { } icloud)
         {
-            return new ICloudSyncPageViewModel(Session, icl, _work);
+            return new ICloudSyncPageViewModel(Session, icloud, _work);
         }
         if (item == _searchItem)
         {

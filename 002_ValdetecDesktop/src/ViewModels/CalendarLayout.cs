@@ -174,7 +174,7 @@ internal static class CalendarLayout
       days[index] = new CalendarDayViewModel(day, events, inCurrentMonth(day), visible)
       {
         IsSelected = selected is { } picked && day == picked,
-        IsBackupDay = backupDay is { } backupd && day == backupd
+        IsBackupDay = backupDay is { } backup && day == backup
       };
     }
 
@@ -425,7 +425,7 @@ internal static class CalendarLayout
         // Cells outside the month show a count of 0.
         var inside = day.Month == month.Month && day.Year == year;
         cells[cell] = new CalendarYearDayViewModel(day, inside, inside ? counts[day.DayOfYear - 1] : 0, day == today,
-          backupDay is { } backupd && day == backupd);
+          backupDay is { } backup && day == backup);
       }
 
       months[index] = new CalendarYearMonthViewModel(month, cells, active[index]);

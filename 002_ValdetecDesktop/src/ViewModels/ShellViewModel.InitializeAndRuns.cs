@@ -113,9 +113,9 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         DeviceOperationLock? release = null;
         // Only backups with a device id take the device lock, so a running device backup of the
         // same phone makes this return early instead of reading alongside it.
-        if (descriptor.Device.Udid is { Length: > 0 } ipdUdid)
+        if (descriptor.Device.Udid is { Length: > 0 } udid)
         {
-            if (!TryTakeDeviceLock(ipdUdid, out release))
+            if (!TryTakeDeviceLock(udid, out release))
             {
                 return new ICloudBackupAccess(null, null,
                     "is being backed up right now; it is checked once that finishes",
@@ -125,15 +125,15 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
         try
         {
-            BackupSession? opened2 = null;
+            BackupSession? opened = null;
             string? failure = null;
             if (!descriptor.IsEncrypted)
             {
                 var openResult = await _sessions
                     .OpenAsync(descriptor, null, new Progress<OpenProgress>(), cancellationToken)
                     .ConfigureAwait(true);
-                opened2 = (openResult as OpenResult.Opened)?.Session;
-                failure = opened2 is null ? "could not be opened" : null;
+                opened = (openResult as OpenResult.Opened)?.Session;
+                failure = opened is null ? "could not be opened" : null;
             }
             else
             {
@@ -144,8 +144,8 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                     DeviceBackupPasswordKey.ForBackup(descriptor));
                 var outcome = await unlock.TryRememberedAsync(cancellationToken)
                     .ConfigureAwait(true);
-                opened2 = outcome?.Session;
-                if (opened2 is null)
+                opened = outcome?.Session;
+                if (opened is null)
                 {
                     string? reason = unlock.RememberedFailure;
                     // A null reason means no password was remembered.
@@ -155,14 +155,14 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                         : $"could not be opened: {reason}";
                 }
             }
-            if (opened2 is null)
+            if (opened is null)
             {
                 // The lock is released on every failure path, because no session will ever own it.
                 release?.Dispose();
                 return new ICloudBackupAccess(null, null, failure, null);
             }
 
-            var backupSession = opened2;
+            var backupSession = opened;
             var backupRelease = release;
             // Ownership of the device lock passes to the dispose callback, so clearing it here
             // keeps the catch below from releasing a lock the caller still holds.
@@ -194,7 +194,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
 
     internal sealed partial class DeviceBackupRun
     {
-        private readonly TimeProvider jmm;
+        private readonly TimeProvider _clock;
         private readonly Lock _passcodeGate = new();
         private bool _awaitingPasscode;
         private ITimer? _passcodeTimer;
@@ -205,7 +205,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
         private long _transferStarted;
 
         /// <summary>One backup of a device, across however many attempts the reconnects take.</summary>
-        public DeviceBackupRun(TimeProvider clock) => jmm = clock;
+        public DeviceBackupRun(TimeProvider clock) => _clock = clock;
 
         /// <summary>What the device said it sent, over every attempt.</summary>
         public DeviceBackupReceipt Receipt { get; } = new();
@@ -238,12 +238,12 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             var copying = update.Phase == BackupPhase.Copying;
             if (copying && !_transferring)
             {
-                _transferStarted = jmm.GetTimestamp();
+                _transferStarted = _clock.GetTimestamp();
                 _transferring = true;
             }
             else if (!copying && _transferring)
             {
-                TransferTime += jmm.GetElapsedTime(_transferStarted);
+                TransferTime += _clock.GetElapsedTime(_transferStarted);
                 _transferring = false;
             }
 
@@ -278,7 +278,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
                 {
                     // The timer fires once (infinite period) and gets the attempt as state, so the
                     // static callback captures nothing.
-                    _passcodeTimer = jmm.CreateTimer(static state =>
+                    _passcodeTimer = _clock.CreateTimer(static state =>
                     {
                         CancelQuietly((CancellationTokenSource)state!);
                     }, attempt, wait, Timeout.InfiniteTimeSpan);
@@ -319,7 +319,7 @@ public sealed partial class ShellViewModel : ViewModelBase, IAsyncDisposable
             // Elapsed transfer time is added only once per attempt, because the flag is cleared.
             if (_transferring)
             {
-                TransferTime += jmm.GetElapsedTime(_transferStarted);
+                TransferTime += _clock.GetElapsedTime(_transferStarted);
                 _transferring = false;
             }
         }

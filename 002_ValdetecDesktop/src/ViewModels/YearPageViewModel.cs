@@ -423,14 +423,14 @@ public sealed partial class YearPageViewModel : SessionPageViewModel, IDisposabl
                     squares.Count / 7 * (Cell + Gap)));
             }
 
-            days.TryGetValue(cursor, out var counts2);
-            var total = counts2 is null ? 0 : KindTotal(counts2);
+            days.TryGetValue(cursor, out var dayCounts);
+            var total = dayCounts is null ? 0 : KindTotal(dayCounts);
             // Marks days inside the span the log holds for the chosen kinds, as opposed to days
             // outside it.
             var hasRange = earliest is { } fromDate && latest is { } toDate
                 && cursor >= fromDate
                 && cursor <= toDate;
-            squares.Add(YearDayViewModel.Of(cursor, hasRange, counts2, total, Level(total)));
+            squares.Add(YearDayViewModel.Of(cursor, hasRange, dayCounts, total, Level(total)));
         }
 
         Days.Clear();
