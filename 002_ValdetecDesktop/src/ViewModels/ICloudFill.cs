@@ -189,24 +189,23 @@ public static class ICloudFillText
 	{
 		ArgumentNullException.ThrowIfNull(completeness);
 		var culture = CultureInfo.CurrentCulture;
-		var copy = completeness;
 
 		// This can pass Total. For example, 140 saved plus 117 fetched gives 257, which is at
 		// least 250, so the "All" wording is used.
-		var within = copy.SavedInFull + fromICloud;
+		var within = completeness.SavedInFull + fromICloud;
 		// N0 applies the current culture's grouping, so 1234 reads "1,234" in English.
-		var inFull = $"{copy.SavedInFull.ToString("N0", culture)} in this backup and {fromICloud.ToString("N0", culture)} fetched from iCloud";
+		var inFull = $"{completeness.SavedInFull.ToString("N0", culture)} in this backup and {fromICloud.ToString("N0", culture)} fetched from iCloud";
 
-		if (within >= copy.Total)
+		if (within >= completeness.Total)
 		{
 			// What the iPhone keeps elsewhere is excluded from that total: "all", full
 			// stop, would have this page promise what no number of fills can deliver
-			return copy.KeptElsewhere != 0
-				? $"All {copy.Total.ToString("N0", culture)} photos and videos in the iPhone's camera roll are saved in full: {inFull}."
-				: $"All {copy.Total.ToString("N0", culture)} photos and videos in the iPhone's library are saved in full: {inFull}.";
+			return completeness.KeptElsewhere != 0
+				? $"All {completeness.Total.ToString("N0", culture)} photos and videos in the iPhone's camera roll are saved in full: {inFull}."
+				: $"All {completeness.Total.ToString("N0", culture)} photos and videos in the iPhone's library are saved in full: {inFull}.";
 		}
 
-		return $"{within.ToString("N0", culture)} of {copy.Total.ToString("N0", culture)} photos and videos are saved in full: {inFull}.";
+		return $"{within.ToString("N0", culture)} of {completeness.Total.ToString("N0", culture)} photos and videos are saved in full: {inFull}.";
 	}
 
 	/// <summary>"in E:\Photos, and Photos shows it with an iCloud label" and the rest</summary>
@@ -215,7 +214,6 @@ public static class ICloudFillText
 		ArgumentNullException.ThrowIfNull(completeness);
 		ArgumentNullException.ThrowIfNull(fill);
 		var culture = CultureInfo.CurrentCulture;
-		var copy = completeness;
 
 		var sentences = new List<string>();
 
@@ -224,41 +222,41 @@ public static class ICloudFillText
 
 		// Clamped at zero. With NotInBackup 120 and 117 fetched, 3 are still pending; with 130
 		// fetched, 0 are pending rather than -10.
-		var pending = Math.Max(0, copy.NotInBackup - fromICloud);
+		var pending = Math.Max(0, completeness.NotInBackup - fromICloud);
 		if (pending > 0)
 		{
 			// True only for exactly one, which picks the singular wording.
-			var multiple = pending == 1;
-			sentences.Add($"{pending.ToString("N0", culture)} {(multiple ? "is still only a small copy" : "are still only small copies")} here, with the original in iCloud: " +
-				$"don't delete {(multiple ? "it" : "them")} from the iPhone yet.");
+			var single = pending == 1;
+			sentences.Add($"{pending.ToString("N0", culture)} {(single ? "is still only a small copy" : "are still only small copies")} here, with the original in iCloud: " +
+				$"don't delete {(single ? "it" : "them")} from the iPhone yet.");
 		}
 
-		if (copy.Unreadable > 0)
+		if (completeness.Unreadable > 0)
 		{
 			// True only for exactly one, which picks the singular wording.
-			var none = copy.Unreadable == 1;
-			sentences.Add($"{copy.Unreadable.ToString("N0", culture)} {(none ? "is" : "are")} listed in this backup but cannot be read from it: " +
+			var single = completeness.Unreadable == 1;
+			sentences.Add($"{completeness.Unreadable.ToString("N0", culture)} {(single ? "is" : "are")} listed in this backup but cannot be read from it: " +
 				"the file is missing from the backup folder, damaged, or locked to the original iPhone. Check this backup, on the Overview, says which.");
 		}
 
-		if (copy.NeverInBackups > 0)
+		if (completeness.NeverInBackups > 0)
 		{
 			// True only for exactly one, which picks the singular wording.
-			var multiple = copy.NeverInBackups == 1;
-			var one = multiple ? "item" : "items";
-			var is_ = multiple ? "is" : "are";
-			sentences.Add($"{copy.NeverInBackups.ToString("N0", culture)} other {one} that Photos shows {is_} not in this backup " +
-				$"({string.Join(", ", Sources(copy, culture))}). iPhone backups never include these, so do not count on this backup for {(multiple ? "it" : "them")}.");
+			var single = completeness.NeverInBackups == 1;
+			var noun = single ? "item" : "items";
+			var verb = single ? "is" : "are";
+			sentences.Add($"{completeness.NeverInBackups.ToString("N0", culture)} other {noun} that Photos shows {verb} not in this backup " +
+				$"({string.Join(", ", Sources(completeness, culture))}). iPhone backups never include these, so do not count on this backup for {(single ? "it" : "them")}.");
 		}
 
 		// Copies other people sent, which never belong to the iPhone's photo library at all:
 		// they are out of scope for the iPhone rather than merely unreached, which the
 		// copied total has to say too
-		if (copy.FromSharedWithYou > 0)
+		if (completeness.FromSharedWithYou > 0)
 		{
-			var multiple = copy.FromSharedWithYou == 1;
-			sentences.Add($"{copy.FromSharedWithYou.ToString("N0", culture)} more {(multiple ? "item" : "items")} that Photos shows {(multiple ? "was" : "were")} shared with you by other people. " +
-				$"{(multiple ? "It is" : "They are")} not part of the iPhone's own photo library, so {(multiple ? "it is" : "they are")} not counted above.");
+			var single = completeness.FromSharedWithYou == 1;
+			sentences.Add($"{completeness.FromSharedWithYou.ToString("N0", culture)} more {(single ? "item" : "items")} that Photos shows {(single ? "was" : "were")} shared with you by other people. " +
+				$"{(single ? "It is" : "They are")} not part of the iPhone's own photo library, so {(single ? "it is" : "they are")} not counted above.");
 		}
 
 		return string.Join(" ", sentences);
