@@ -8,9 +8,9 @@ namespace Valdetec.Desktop.Charts;
 
 /// <summary>The resource-derived look every chart paints with. Every colour is read from the
 /// Valdetec design system — the same keys the rest of the dashboard uses — so a chart changes
-/// mood with the theme and never hard-codes one. The series colours are the recovery-state scale of
-/// (Design_Direction.md §9.5), lifted by intensity and leading with the userset accent; the surface
-/// colours are the neutrals of (§2), so the plot recedes and the data leads.</summary>
+/// mood with the theme and never hard-codes one. The series colours are the recovery-state scale,
+/// lifted by intensity and leading with the userset accent; the surface
+/// colours are the neutrals, so the plot recedes and the data leads.</summary>
 public sealed record ChartPalette(
     IBrush Surface,
     IBrush Raised,
@@ -65,7 +65,7 @@ public sealed record ChartPalette(
         Color Hue(string key, Color fallback) => Find(host, theme, key) is ISolidColorBrush brush
             ? brush.Color : fallback;
 
-        // The cool, wet end of the scale — and it leads (§9.5): the blue-green produces the highest
+        // The cool, wet end of the scale — and it leads: the blue-green produces the highest
         // saturation before hue error and never touches the amber-red end, which stays the bad end.
         var series = new ListW<Color>();
         // There is one entry per key, so a palette built here always has five series colours.

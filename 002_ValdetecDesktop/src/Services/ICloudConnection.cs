@@ -3,7 +3,7 @@ using Valdetec.Cloud;
 namespace Valdetec.Desktop.Services;
 
 /// <summary>
-/// Глобальное облачное подключение (MA-33): авторизованный <see cref="CloudClient"/> поверх
+/// Глобальное облачное подключение: авторизованный <see cref="CloudClient"/> поверх
 /// транспорта; освобождает клиента и транспорт вместе.
 /// </summary>
 internal sealed class ICloudConnection(HttpMessageHandler handler, CloudClient client) : IDisposable

@@ -6,10 +6,10 @@ using FluentIcons.Common;
 namespace Valdetec.Desktop.Services;
 
 /// <summary>
-/// Соответствие доменных значений и иконок Fluent (FR-MA-17, MA-18): wizard, файловый обозреватель,
+/// Соответствие доменных значений и иконок Fluent: wizard, файловый обозреватель,
 /// дерево, карточка файла. Подобрано из справочника SFSymbol→Symbol (Docs/design/reference/
 /// FluentIcons-SFSymbols-Comparison.csv): семантическая близость прежде всего, затем визуальное
-/// родство (MA-19). Предупреждения/информация идут парой Warning+Info — как в справочнике Apple.
+/// родство. Предупреждения/информация идут парой Warning+Info — как в справочнике Apple.
 /// </summary>
 public static class Icons
 {
@@ -57,7 +57,7 @@ public static class Icons
     public const Symbol Disconnected = Symbol.PhoneDismiss;    // iphone.slash
     public const Symbol AutomaticBackup = Symbol.ArrowRepeatAll; // arrow.triangle.2.circlepath
 
-    // Индикаторы экрана анализа и папки резервной копии (MA-24): назначение зафиксировано;
+    // Индикаторы экрана анализа и папки резервной копии: назначение зафиксировано;
     // визуальный разброс допустим, если аналога по доменной семантике нет (прямое указание заказчика).
     public const Symbol Overview = Symbol.Grid;     // circle.grid.2x2 — «общий вид»
     /// <summary>
@@ -157,7 +157,7 @@ public static class Icons
         _ => Symbol.Chat,
     };
 
-    /// <summary>Иконка категории данных — карточки обзора, логические разделы, фильтры (MA-15).</summary>
+    /// <summary>Иконка категории данных — карточки обзора, логические разделы, фильтры.</summary>
     public static Symbol ForCategory(CategoryId category) => category switch
     {
         CategoryId.Photos => Symbol.ImageMultiple,      // photo.on.rectangle.angled
@@ -193,7 +193,7 @@ public static class Icons
         _ => category.ToString(),
     };
 
-    /// <summary>Иконка узла дерева данных — аудит назначения иконок заказчиком (MA-65): папка — папка, файл — файл.</summary>
+    /// <summary>Иконка узла дерева данных — аудит назначения иконок заказчиком: папка — папка, файл — файл.</summary>
     public static Symbol ForKind(NodeKind kind) => kind switch
     {
         NodeKind.Backup => Symbol.Backpack,             // externaldrive — резервная копия

@@ -10,7 +10,7 @@ using Valdetec.Infrastructure.Library;
 namespace Valdetec.Desktop.ViewModels;
 
 /// <summary>
-/// Put a backup back onto an iPhone (ROADMAP 1.9). The first sheet may be shared by an iPhone's
+/// Put a backup back onto an iPhone. The first sheet may be shared by an iPhone's
 /// menu and by the library: the source backup and target device are fixed then. The page layout and
 /// the number of steps never change; only the contents of a page do.
 /// </summary>
@@ -263,7 +263,7 @@ public sealed partial class RestoreWizardViewModel : DialogViewModelBase<Restore
     [ObservableProperty]
     public partial bool NeedsSourcePassword { get; set; }
 
-    /// <summary>SourcePassword was filled in from the keychain (ROADMAP 1.11.2), not typed this time.</summary>
+    /// <summary>SourcePassword was filled in from the keychain, not typed this time.</summary>
     [ObservableProperty]
     public partial bool UsingRememberedPassword { get; set; }
 
@@ -275,7 +275,7 @@ public sealed partial class RestoreWizardViewModel : DialogViewModelBase<Restore
 
     /// <summary>
     /// The iPhone's encryption password is the backup's: a restore onto the iPhone's own latest
-    /// identity (ROADMAP 1.10), which keeps its encryption. Then one password serves both sides.
+    /// identity, which keeps its encryption. Then one password serves both sides.
     /// </summary>
     [ObservableProperty]
     public partial bool TargetPasswordSameAsSource { get; set; }
@@ -369,7 +369,7 @@ public sealed partial class RestoreWizardViewModel : DialogViewModelBase<Restore
               + "behind — and that list is encrypted with this password. It is checked after the safety "
               + "backup, before anything is sent.";
 
-    // "About" on purpose: the duration is an estimate from measured link speed (ROADMAP 1.11.1).
+    // "About" on purpose: the duration is an estimate from measured link speed.
     public string TotalText
         => Preview is { } preview
             ? "In total about "
