@@ -15,8 +15,8 @@ public sealed partial class BackupSessionViewModel : ViewModelBase, IAsyncDispos
     private static readonly ConcurrentDictionary<MessengerAppId, string> MessengerNames = new();
 
     /// <summary>
-    /// Chooses what this backup <e cref="ExportSectionViewModel.MarkUnavailable">holds nothing
-    /// of</e> instead of ticking it — a section left ticked would only export a thing the
+    /// Chooses what this backup <see cref="ExportSectionViewModel.MarkUnavailable">holds nothing
+    /// of</see> instead of ticking it — a section left ticked would only export a thing the
     /// backup does not have.
     /// </summary>
     private ExportSectionViewModel CategorySection(CategoryId category, ExportSectionId id, string title, string description, params ExportOptionViewModel[] options)
