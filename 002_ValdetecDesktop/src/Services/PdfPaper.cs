@@ -84,7 +84,7 @@ public static class PdfPaper
             // means at least one digit came back.
             var count = GetLocaleInfoEx(null, LocalePaperSize, buffer, buffer.Length);
             if (count > 1 && int.TryParse(
-                    buffer.AsSpan(0, (int)count - 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
+                    buffer.AsSpan(0, count - 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out var value))
             {
                 // A reply that does not parse falls through to the region below.
                 return ForWindowsValue(value);

@@ -55,6 +55,6 @@ internal sealed class RateEstimator
         // count gives null.
         return elapsed >= MinimumSpan && gained > 0
             ? gained * 1000.0 / elapsed
-            : (double?)null;
+            : null;
     }
 }

@@ -70,6 +70,6 @@ public sealed partial class BackupScanLocationViewModel : ViewModelBase
             Path, _userChosen, exists, timeout).ConfigureAwait(true);
         // CanExecute is not re-read when State changes, so Open has to be told explicitly.
         State = state;
-        ((IRelayCommand)OpenCommand).NotifyCanExecuteChanged();
+        OpenCommand.NotifyCanExecuteChanged();
     }
 }

@@ -87,7 +87,7 @@ internal static class CalendarLayout
     var hit = ordered
       .Where(item => item.FirstDay is { } day && item.LastDay is { } end && end >= first && day <= last)
       .OrderByDescending(item => item.ShowsAsBar)
-      .ThenBy(item => item.ShowsAsBar ? item.FirstDay : (DateTime?)null)
+      .ThenBy(item => item.ShowsAsBar ? item.FirstDay : null)
       .ThenByDescending(item => item.ShowsAsBar ? item.LastDay!.Value - item.FirstDay!.Value : TimeSpan.Zero);
     // One lane track per week row, rounded up. For example, 31 days need 5 rows.
     var weekRows = new List<bool[]>?[(count + 6) / 7];

@@ -72,7 +72,7 @@ public static class DataSetPage
                         index < row.Count ? row[index] : null, column.Kind)));
                     return (IReadOnlyList<string>)cells;
                 }));
-                return (IReadOnlyList<IReadOnlyList<string>>)rows;
+                return rows;
             },
             extraExport: new RecordsExtraExport("Save in all formats…", async (saveAs, progress, cancellationToken) =>
             {

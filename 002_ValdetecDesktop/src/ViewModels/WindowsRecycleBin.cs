@@ -30,7 +30,7 @@ internal sealed partial class WindowsRecycleBin : IRecycleBin
         {
             Func = FoDelete,
             From = Path.GetFullPath(root) + "\0\0",
-            Flags = (ushort)(FofAllowUndo | FofNoConfirmation | FofSilent | FofNoErrorUi),
+            Flags = FofAllowUndo | FofNoConfirmation | FofSilent | FofNoErrorUi,
         };
         return Task.FromResult(SHFileOperationW(ref operation) == 0 && !operation.AnyOperationsAborted && !Directory.Exists(root));
     }
