@@ -19,7 +19,7 @@ public static class HealthChartPlotter
     /// </summary>
     private const int MostPeriods = 92;
 
-    private const int DaysPerPeriod = 7;
+    private const int DaysPerWeeklyPeriod = 7;
     private const int DaysPerMonthlyPeriod = 30;
 
     /// <summary>
@@ -34,7 +34,7 @@ public static class HealthChartPlotter
         // reversed range gives zero or less and falls to daily.
         var days = to.DayNumber - from.DayNumber + 1;
         return days <= MostPeriods ? ChartPeriod.Day
-             : days <= DaysPerPeriod * MostPeriods ? ChartPeriod.Week
+             : days <= DaysPerWeeklyPeriod * MostPeriods ? ChartPeriod.Week
              : days <= DaysPerMonthlyPeriod * MostPeriods ? ChartPeriod.Month
              : ChartPeriod.Year;
     }
@@ -56,7 +56,7 @@ public static class HealthChartPlotter
         for (var start = StartOf(from, period, firstDayOfWeek); start <= to; start = period switch
         {
             ChartPeriod.Day => start.AddDays(1),
-            ChartPeriod.Week => start.AddDays(DaysPerPeriod),
+            ChartPeriod.Week => start.AddDays(DaysPerWeeklyPeriod),
             ChartPeriod.Month => start.AddMonths(1),
             _ => start.AddYears(1),
         })
@@ -345,7 +345,7 @@ public static class HealthChartPlotter
         // An empty span has nothing to average, and dividing by zero days is avoided.
         if (end <= first) return ("—", "Nothing in these dates", string.Empty);
 
-        var nights = end - first == 1;
+        var oneDay = end - first == 1;
         switch (chart.Kind)
         {
             case HealthChartKind.Line:
@@ -372,7 +372,7 @@ public static class HealthChartPlotter
                     var range = lowest < highest
                         ? $"From {describe(unit.Convert(lowest))} to {describe(unit.Convert(highest))} · "
                         : string.Empty;
-                    return (describe(unit.Convert(total / readings)), nights ? "that day" : "on average", range);
+                    return (describe(unit.Convert(total / readings)), oneDay ? "that day" : "on average", range);
                 }
             case HealthChartKind.Stacked:
                 {
@@ -383,7 +383,7 @@ public static class HealthChartPlotter
                     {
                         parts += chart.Series[index].Values[day];
                     }
-                    return (describe(unit.Convert(parts / (end - first))), nights ? "asleep that night" : "asleep a night, on average", string.Empty);
+                    return (describe(unit.Convert(parts / (end - first))), oneDay ? "asleep that night" : "asleep a night, on average", string.Empty);
                 }
             case HealthChartKind.Timeline:
                 {
@@ -408,8 +408,8 @@ public static class HealthChartPlotter
                     }
 
                     return (describe(unit.Convert(sum / (end - first))),
-                            nights ? "that day" : "a day, on average",
-                            nights ? string.Empty : $"Most {describe(unit.Convert(values[best]))} on {chart.Days[best]:d} · ");
+                            oneDay ? "that day" : "a day, on average",
+                            oneDay ? string.Empty : $"Most {describe(unit.Convert(values[best]))} on {chart.Days[best]:d} · ");
                 }
         }
     }
@@ -474,7 +474,7 @@ public static class HealthChartPlotter
     private static int SlotOf(DateOnly day, DateOnly origin, ChartPeriod period) => period switch
     {
         ChartPeriod.Day => day.DayNumber - origin.DayNumber,
-        ChartPeriod.Week => (day.DayNumber - origin.DayNumber) / 7,
+        ChartPeriod.Week => (day.DayNumber - origin.DayNumber) / DaysPerWeeklyPeriod,
         ChartPeriod.Month => (day.Year - origin.Year) * 12 + day.Month - origin.Month,
         _ => day.Year - origin.Year,
     };
