@@ -368,7 +368,7 @@ public static class RecordsPages
             player: player,
             lists: VoicemailLists(),
             defaultSortSortable: index => records[index].When,
-            defaultSort: 7,
+            bodyColumn: 7,
             listFilter: (index, list) => IsInVoicemailList(records[index], list));
     }
 
@@ -513,7 +513,7 @@ public static class RecordsPages
                         return null;
                     }),
             defaultSortSortable: index => records[index].ModifiedAt,
-            defaultSort: 2,
+            bodyColumn: 2,
             titleColumn: 1)
         {
             // Document saves map the grid's row indexes back to records, so the same row-order
@@ -630,7 +630,7 @@ public static class RecordsPages
             player: player,
             lists: lists,
             defaultSortSortable: index => records[index].RecordedAt,
-            defaultSort: 8,
+            bodyColumn: 8,
             listFilter: (index, list) => IsInVoiceMemoList(records[index], list),
             onLoaded: () => FillVoiceMemoLists(lists, records, folders));
     }
