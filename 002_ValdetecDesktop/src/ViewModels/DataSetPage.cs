@@ -133,7 +133,7 @@ public static class DataSetPage
                               + " of those chosen could not be found in the backup's file list.";
                     })
                 : null,
-            defaultSortSortable: row => dateColumn < 0 ? null : Cell(row, dateColumn) as DateTimeOffset?,
+            date: row => dateColumn < 0 ? null : Cell(row, dateColumn) as DateTimeOffset?,
             empty: info.Description + " This backup holds none.")
         {
             RowLink = info.LinkLabel is { } linkLabel

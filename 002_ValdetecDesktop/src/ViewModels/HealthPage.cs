@@ -209,7 +209,7 @@ public static class HealthPage
             loader: load,
             extraExport: extra,
             // Each day's detail is noon of that day.
-            defaultSortSortable: index => Noon(days[index].Date),
+            date: index => Noon(days[index].Date),
             empty: empty);
     }
 

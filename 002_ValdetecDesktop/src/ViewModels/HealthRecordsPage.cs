@@ -113,7 +113,7 @@ public static class HealthRecordsPage
             lists: filters,
             filterColumn: KindColumn,
             // A record's detail is the moment it falls at.
-            defaultSortSortable: index => When(records[index]),
+            date: index => When(records[index]),
             empty: empty);
     }
 

@@ -223,7 +223,7 @@ public static class RecordsPages
                         // extra message is returned.
                         return null;
                     }),
-            defaultSortSortable: index => records[index].When);
+            date: index => records[index].When);
     }
 
     /// <summary>
@@ -367,7 +367,7 @@ public static class RecordsPages
                     }),
             player: player,
             lists: VoicemailLists(),
-            defaultSortSortable: index => records[index].When,
+            date: index => records[index].When,
             bodyColumn: 7,
             listFilter: (index, list) => IsInVoicemailList(records[index], list));
     }
@@ -436,7 +436,7 @@ public static class RecordsPages
                 new RecordsFilterOption("Past", chip: "Past", isDefault: false),
             ],
             filterColumn: 4,
-            defaultSortSortable: index => records[index].Start);
+            date: index => records[index].Start);
     }
 
     public static RecordsPageViewModel Notes(BackupSession session, SessionNavItemViewModel item, SessionServices? services)
@@ -512,7 +512,7 @@ public static class RecordsPages
                         }
                         return null;
                     }),
-            defaultSortSortable: index => records[index].ModifiedAt,
+            date: index => records[index].ModifiedAt,
             bodyColumn: 2,
             titleColumn: 1)
         {
@@ -629,7 +629,7 @@ public static class RecordsPages
                 }),
             player: player,
             lists: lists,
-            defaultSortSortable: index => records[index].RecordedAt,
+            date: index => records[index].RecordedAt,
             bodyColumn: 8,
             listFilter: (index, list) => IsInVoiceMemoList(records[index], list),
             onLoaded: () => FillVoiceMemoLists(lists, records, folders));
@@ -730,7 +730,7 @@ public static class RecordsPages
                 new RecordsFilterOption("Sites seen", BrowserRecordType(SafariRecordKind.FeatureUsage), isDefault: false),
             ],
             filterColumn: 1,
-            defaultSortSortable: index => records[index].VisitedAt)
+            date: index => records[index].VisitedAt)
         {
             // Before the first load visits is empty, so the length check yields null instead of
             // throwing.

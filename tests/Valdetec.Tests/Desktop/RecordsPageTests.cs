@@ -35,7 +35,7 @@ public sealed class RecordsPageTests
                 new RecordsFilterOption("Missed", chip: "Missed"),
             ],
             filterColumn: 2,
-            defaultSortSortable: index => Day.AddDays(-calls[index].DaysAgo));
+            date: index => Day.AddDays(-calls[index].DaysAgo));
     }
 
     [Fact]
