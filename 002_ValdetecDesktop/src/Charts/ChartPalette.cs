@@ -46,7 +46,7 @@ public sealed record ChartPalette(
     /// leaves it untouched.</summary>
     public ChartPalette WithMain(Color? main) => main is not { } colour ? this : this with
     {
-        Series = new ListW<Color>(Series)
+        Series = new List<Color>(Series)
         {
             [Main] = colour,
         },
@@ -67,7 +67,7 @@ public sealed record ChartPalette(
 
         // The cool, wet end of the scale — and it leads: the blue-green produces the highest
         // saturation before hue error and never touches the amber-red end, which stays the bad end.
-        var series = new ListW<Color>();
+        var series = new List<Color>();
         // There is one entry per key, so a palette built here always has five series colours.
         foreach (var key in SeriesKeys)
         {
@@ -110,22 +110,5 @@ public sealed record ChartPalette(
         // The null-conditional yields a bool?, so comparing with true treats a missing Application
         // as not found.
         return Application.Current?.TryGetResource(key, theme, out var app ) == true ? app : null;
-    }
-}
-
-/// <summary>A constructed <see cref="List{Color}"/> a range initialiser can open on a base — the
-/// palette copy above needs its colours and an edited one kept.</summary>
-file sealed class ListW<T> : List<T>
-{
-    public ListW()
-    {
-    }
-
-    /// <summary>
-    /// The base constructor copies the items, so the indexer edit in WithMain leaves the original
-    /// palette's list unchanged.
-    /// </summary>
-    public ListW(IEnumerable<T> items) : base(items)
-    {
     }
 }
