@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
 
             var tileIcon = new SymbolIcon
             {
-                Symbol = (Symbol)223,
+                Symbol = Symbol.Phone,
                 IconVariant = IconVariant.Filled,
                 FontSize = 15
             };

@@ -62,7 +62,7 @@ public sealed partial class HealthView : UserControl
 
         var chevron = new SymbolIcon
         {
-            Symbol = (Symbol)85,
+            Symbol = Symbol.ChevronRight,
             IconVariant = IconVariant.Regular,
             FontSize = 12,
             VerticalAlignment = VerticalAlignment.Center

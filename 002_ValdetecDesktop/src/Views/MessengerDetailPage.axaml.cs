@@ -17,7 +17,7 @@ public sealed partial class MessengerExpandedSurface : UserControl
     /// The symbol is cast from its numeric value, so reordering the FluentIcons enum would change
     /// which icon the placeholder shows.
     /// </summary>
-    private const Symbol AttachmentPlaceholderSymbol = (Symbol)158;
+    private const Symbol AttachmentPlaceholderSymbol = Symbol.Image;
 
     /// <summary>
     /// Binds to a property of the message view model that owns the enclosing items list.

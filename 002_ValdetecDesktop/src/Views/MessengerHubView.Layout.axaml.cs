@@ -80,7 +80,7 @@ public sealed partial class MessengerHubView : UserControl
         backupPill.Child = backupPillContent;
         backupPillContent.Children.Add(new SymbolIcon
         {
-            Symbol = (Symbol)1268,
+            Symbol = Symbol.ShieldCheckmark,
             IconVariant = IconVariant.Regular,
             FontSize = 13
         });
@@ -268,7 +268,7 @@ public sealed partial class MessengerHubView : UserControl
         };
         advancedFiltersContent.Children.Add(new SymbolIcon
         {
-            Symbol = (Symbol)135,
+            Symbol = Symbol.Filter,
             IconVariant = IconVariant.Regular,
             FontSize = 15
         });
@@ -455,7 +455,7 @@ public sealed partial class MessengerHubView : UserControl
         noSourcesContent.Children.Add(noSourcesHeader);
         noSourcesHeader.Children.Add(new SymbolIcon
         {
-            Symbol = (Symbol)162,
+            Symbol = Symbol.Info,
             IconVariant = IconVariant.Regular,
             FontSize = 20,
             VerticalAlignment = VerticalAlignment.Center

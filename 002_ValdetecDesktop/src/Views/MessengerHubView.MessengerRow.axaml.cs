@@ -13,7 +13,7 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class MessengerHubView : UserControl
 {
-    private const Symbol ShowInFileSystemSymbol = (Symbol)355;
+    private const Symbol ShowInFileSystemSymbol = Symbol.FolderOpen;
 
     /// <summary>
     /// Row commands live on the hub's view model, not on the row item, so this reads the

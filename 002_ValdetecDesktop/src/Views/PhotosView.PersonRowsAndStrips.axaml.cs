@@ -56,7 +56,7 @@ public sealed partial class PhotosView : UserControl
 
         var placeholder = new SymbolIcon
         {
-            Symbol = (Symbol)215,
+            Symbol = Symbol.Person,
             IconVariant = IconVariant.Regular,
             FontSize = 18,
             HorizontalAlignment = HorizontalAlignment.Center,

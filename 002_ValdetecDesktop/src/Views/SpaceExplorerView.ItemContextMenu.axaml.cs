@@ -11,10 +11,10 @@ namespace Valdetec.Desktop.Views;
 
 public sealed partial class SpaceExplorerView : UserControl
 {
-    private const Symbol LookInsideSymbol = (Symbol)525;
-    private const Symbol BackOutSymbol = (Symbol)341;
-    private const Symbol ShowInFileSystemSymbol = (Symbol)355;
-    private const Symbol SaveCopySymbol = (Symbol)432;
+    private const Symbol LookInsideSymbol = Symbol.ZoomIn;
+    private const Symbol BackOutSymbol = Symbol.ArrowUp;
+    private const Symbol ShowInFileSystemSymbol = Symbol.FolderOpen;
+    private const Symbol SaveCopySymbol = Symbol.ArrowDownload;
 
     public SpaceExplorerView()
     {
