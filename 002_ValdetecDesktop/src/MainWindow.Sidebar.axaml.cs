@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
         };
         Grid.SetColumn(title, 1);
         title.Bind(TextBlock.TextProperty, new Binding("Title"));
-        // The "muted" class is present only while IsMuted is true.
+        // The "muted" class is present only while IsDimmed is true.
         title.BindClass("muted", new Binding("IsDimmed"), null);
         grid.Children.Add(title);
 
