@@ -21,8 +21,8 @@ namespace Valdetec.Desktop.Views;
 /// </summary>
 public sealed partial class PhotosView : UserControl
 {
-    private const FluentIcons.Common.Symbol AlbumHeaderSymbol = (FluentIcons.Common.Symbol)141;
-    private const FluentIcons.Common.Symbol AlbumEntrySymbol = (FluentIcons.Common.Symbol)1076;
+    private const FluentIcons.Common.Symbol AlbumHeaderSymbol = FluentIcons.Common.Symbol.Folder;
+    private const FluentIcons.Common.Symbol AlbumEntrySymbol = FluentIcons.Common.Symbol.ImageMultiple;
 
     public PhotosView()
     {
