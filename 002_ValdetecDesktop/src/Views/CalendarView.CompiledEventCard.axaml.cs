@@ -25,9 +25,9 @@ public sealed partial class CalendarView : UserControl
         /// Builds one event card and returns its root Panel. Every PushParent is matched by a
         /// PopParent in reverse order, so the parent stack is empty again on return.
         /// </summary>
-        public static object Build_25(IServiceProvider a)
+        public static object Build_25(IServiceProvider serviceProvider)
         {
-            var context = CreateContext(a);
+            var context = CreateContext(serviceProvider);
 
             CompiledBindingExtension PropertyPath(IPropertyInfo property) =>
                 new CompiledBindingExtension(new CompiledBindingPathBuilder()
