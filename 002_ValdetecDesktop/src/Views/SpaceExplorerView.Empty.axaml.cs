@@ -1,4 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using CommunityToolkit.Mvvm.Input;
+using Valdetec.Desktop.ViewModels;
 
 namespace Valdetec.Desktop.Views;
 

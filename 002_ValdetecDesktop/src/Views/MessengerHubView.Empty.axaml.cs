@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace Valdetec.Desktop.Views;
-
-public sealed partial class MessengerHubView : UserControl
-{
-}

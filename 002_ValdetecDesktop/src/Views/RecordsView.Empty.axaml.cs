@@ -1,8 +1,0 @@
-using Avalonia.Controls;
-using Valdetec.Desktop.ViewModels;
-
-namespace Valdetec.Desktop.Views;
-
-public sealed partial class RecordsView : UserControl
-{
-}
