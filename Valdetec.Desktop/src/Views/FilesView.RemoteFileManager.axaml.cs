@@ -23,9 +23,9 @@ using System.Threading.Tasks;
 namespace Valdetec.Desktop.Views;
 
 /// <summary>
-/// Files workspace (§5.4): the remote filesystem with progress-visible
-/// transfers, and an on-device editor — text preview, CodeMirror, save-back
-/// (ADR-0009, §8.1 editing). Transfers and remote IO run off the UI thread;
+/// Files workspace: the remote filesystem with progress-visible
+/// transfers, and an on-device editor — text preview, CodeMirror, save-back.
+/// Transfers and remote IO run off the UI thread;
 /// results marshal back to it.
 /// </summary>
 public sealed partial class FilesView : UserControl
@@ -37,7 +37,7 @@ public sealed partial class FilesView : UserControl
     /// <summary>Set by the shell — where downloaded/dropped files go.</summary>
     public string StagingRoot { get; set; } = "";
 
-    /// <summary>The user's Downloads folder (§8.19) — the shell supplies
+    /// <summary>The user's Downloads folder — the shell supplies
     /// <c>Environment.SpecialFolder.UserProfile</c> joined with
     /// <c>Downloads</c>. The "Download here" action targets this folder
     /// directly; the staging directory is reserved for drag-staged / in-app
@@ -63,7 +63,7 @@ public sealed partial class FilesView : UserControl
         var list = this.FindControl<FileListControl>("List");
         if (list is not null)
         {
-            // Remote ops run over the current Active device (§8.7).
+            // Remote ops run over the current Active device.
             list.Remote = _vm?.ActiveFileDevice;
             if (_vm is not null)
             {
@@ -74,7 +74,7 @@ public sealed partial class FilesView : UserControl
                 Dispatcher.UIThread.Post(
                     () => list.Load(string.IsNullOrEmpty(list.Path) ? "/" : list.Path));
 
-                // §8.19: a completed browser download arrives as a signal —
+                // A completed browser download arrives as a signal —
                 // feed the staged path to the platform's open/reveal path
                 // (Windows shell reveal when present; no-op headless).
                 list.DownloadDropped = async (_, path) =>
@@ -109,8 +109,8 @@ public sealed partial class FilesView : UserControl
     }
 
     // Re-fetch the current directory when a flood-capable sort or direction
-    // changes (§8.4) — a fresh pass from the sort start. Ascending islands
-    // keep their §8.5 layout and re-fetch nothing.
+    // changes — a fresh pass from the sort start. Ascending islands
+    // keep their layout and re-fetch nothing.
     private void OnFedSortChanged(object? _, System.ComponentModel.PropertyChangedEventArgs e)
     {
         // Only Sort and SortAscending changes are considered, and FileFeedPolicy still decides
@@ -130,7 +130,7 @@ public sealed partial class FilesView : UserControl
         var image = this.FindControl<Image>("PreviewImage")!;
         var save = this.FindControl<Button>("SaveButton")!;
 
-        // The Files sheet swaps contents in place (§8.11), so a detached
+        // The Files sheet swaps contents in place, so a detached
         // control set is the normal race — no-op instead of a null NRE.
         if (_vm?.ActiveFileDevice is not { } device)
             return;
@@ -163,7 +163,7 @@ public sealed partial class FilesView : UserControl
             switch (kind)
             {
                 case PreviewKind.Image:
-                    // A safe raster image (§5.4) — the pixel format and alpha are
+                    // A safe raster image — the pixel format and alpha are
                     // derived in the library (SkiaSharp decode + PreviewBitmapFactory);
                     // anything undecodable degrades to the appraisal notice below.
                     if (image.BuildSource(bytes) is { } source)
@@ -178,7 +178,7 @@ public sealed partial class FilesView : UserControl
 
                 case PreviewKind.Text:
                     text.Text = PreviewText(remote, bytes);
-                    // A text file within the save cap is editable (ADR-0009):
+                    // A text file within the save cap is editable:
                     // Edit in external editor / Edit with CodeMirror.
                     save.IsVisible = remote.Length > 0 && bytes.LongLength <= DeviceFileIo.MaxTransfer;
                     text.IsVisible = true;
@@ -186,7 +186,7 @@ public sealed partial class FilesView : UserControl
 
                 default:
                     // SvgImage / Archive / Binary (and RestrictedData) are shown as a
-                    // notice — never an interpreted document (§5.4 safe preview).
+                    // notice — never an interpreted document.
                     text.Text = PreviewNotice(device, previewable, bytes.LongLength);
                     text.IsVisible = true;
                     break;
@@ -207,7 +207,7 @@ public sealed partial class FilesView : UserControl
     }
 
     /// <summary>Why a notice-only preview can't show the file. Protocol platforms
-    /// are address-only by design — never dressed up as a drive (§5.4).</summary>
+    /// are address-only by design — never dressed up as a drive.</summary>
     private static string PreviewNotice(
         RemoteFileDevice device, bool previewable, long size)
     {
@@ -254,7 +254,7 @@ public sealed partial class FilesView : UserControl
     private async void OnUp(object? sender, RoutedEventArgs e)
     {
         var list = this.FindControl<FileListControl>("List")!;
-        // Residency before the click (§8.8): an already-cached parent is
+        // Residency before the click: an already-cached parent is
         // reached offline from memory — remembered listings, the same path
         // as back/forward — untouched by the radio guard. Stale cache is
         // corpus; the guard below still declines to refetch remote while
@@ -264,7 +264,7 @@ public sealed partial class FilesView : UserControl
             list.Load(FileFamilies.ParentPath(list.Path));
             return;
         }
-        // Navigation refetches the listing in place (§8.8) — blocked while
+        // Navigation refetches the listing in place — blocked while
         // the intent is offline (explicit guard; the radio also refuses
         // transfers).
         if (!await RadioGuard.AdmitRemoteAsync(
@@ -280,7 +280,7 @@ public sealed partial class FilesView : UserControl
         if (string.IsNullOrEmpty(path))
             return;
         // A typed path that is already cached resolves offline from
-        // memory, browser-style (§8.8) — no radio guard; anything
+        // memory, browser-style — no radio guard; anything
         // uncached stays remote and is guarded as usual.
         var list = this.FindControl<FileListControl>("List")!;
         // Only an uncached typed path reaches the guard; a refusal leaves the current listing in
@@ -309,7 +309,7 @@ public sealed partial class FilesView : UserControl
     private void OnForward(object? sender, RoutedEventArgs e)
         => this.FindControl<FileListControl>("List")!.GoForward();
 
-    /// <summary>The "Files" action chip (§8.1) on a flood-family device card:
+    /// <summary>The "Files" action chip on a flood-family device card:
     /// rewrite that device's Saved node in place and go to the Files workspace —
     /// no new top-level section.</summary>
     public static Task OpenFilesAsync(DevicesViewModel vm, string id)
@@ -359,7 +359,7 @@ public sealed partial class FilesView : UserControl
                 });
             // A null result writes no status line.
             if (result is not null)
-                // §8.19 truth contract: the status line names the staged
+                // The status line names the staged
                 // deterministic path and the Downloads copy.
                 FilesView_StatusLine(
                     $"Downloaded {result.Bytes} bytes → {result.Target}"
@@ -383,7 +383,7 @@ public sealed partial class FilesView : UserControl
     {
         var list = this.FindControl<FileListControl>("List")!;
         // list.Editor doubles as the host's "local Files flow armed" gate —
-        // the Sync route (§8.12) never creates one, so it takes a fresh
+        // the Sync route never creates one, so it takes a fresh
         // local editor over the pulled staging path instead.
         // Reuse the armed editor only when its flow is still the current one
         // — a new preview supersedes any older armed editor by id.
@@ -487,7 +487,7 @@ public sealed partial class FilesView : UserControl
                     list.Load(list.Path);
                     OnlineChanged?.Invoke(this, EventArgs.Empty);
                 },
-                // §8.19: staged natively to the Downloads copy; the remote
+                // Staged natively to the Downloads copy; the remote
                 // write-back stays guarded (the upload leg never runs).
                 onDownloaded: async path =>
                 {
