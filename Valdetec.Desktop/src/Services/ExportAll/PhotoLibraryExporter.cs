@@ -126,12 +126,10 @@ internal static class PhotoLibraryExporter
                     }
                 }
 
-                // The HEIF original is skipped only when a JPEG will be made in its place: JPEG
-                // copies asked for, the codec present, and the option to keep HEIF as well turned
-                // off.
-                if (entry is not null && (options.HeifEvenWhenConvertible || !canConvert || !NeedsJpgCopy(asset.FileName)))
+                // Copies the original, or marks the item failed when the backup's copy cannot be read.
+                async Task KeepOriginalAsync(BackupEntry original)
                 {
-                    var bytes = await TryCopyEntryAsync(session, entry, path, asset.Taken, token).ConfigureAwait(false);
+                    var bytes = await TryCopyEntryAsync(session, original, path, asset.Taken, token).ConfigureAwait(false);
                     if (bytes is null)
                     {
                         outcome = Outcome.Failed;
@@ -143,6 +141,14 @@ internal static class PhotoLibraryExporter
                         Interlocked.Add(ref counters[6], bytes.Value);
                         main = path;
                     }
+                }
+
+                // The HEIF original is skipped only when a JPEG will be made in its place: JPEG
+                // copies asked for, the codec present, and the option to keep HEIF as well turned
+                // off.
+                if (entry is not null && (options.HeifEvenWhenConvertible || !canConvert || !NeedsJpgCopy(asset.FileName)))
+                {
+                    await KeepOriginalAsync(entry).ConfigureAwait(false);
                 }
 
                 // HEIF pictures get a JPEG beside them, which every Windows machine can open.
@@ -169,17 +175,7 @@ internal static class PhotoLibraryExporter
                 // When no JPEG could be made in its place, the HEIF original is kept after all.
                 if (entry is not null && main is null)
                 {
-                    var bytes = await TryCopyEntryAsync(session, entry, path, asset.Taken, token).ConfigureAwait(false);
-                    if (bytes is null)
-                    {
-                        outcome = Outcome.Failed;
-                        why = "The backup's copy of this file could not be read";
-                    }
-                    else
-                    {
-                        Interlocked.Add(ref counters[6], bytes.Value);
-                        main = path;
-                    }
+                    await KeepOriginalAsync(entry).ConfigureAwait(false);
                 }
 
                 // Every picture has a small copy, so the gallery loads at once.
@@ -279,15 +275,8 @@ internal static class PhotoLibraryExporter
         {
             return await CopyEntryAsync(session, entry, path, taken, cancellationToken).ConfigureAwait(false);
         }
-        catch (BackupException)
-        {
-            return null;
-        }
-        catch (IOException exception) when (!IsDiskFull(exception))
-        {
-            return null;
-        }
-        catch (InvalidDataException)
+        catch (Exception exception) when (exception is BackupException or InvalidDataException
+            || exception is IOException io && !IsDiskFull(io))
         {
             return null;
         }
