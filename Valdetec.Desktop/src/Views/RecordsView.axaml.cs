@@ -68,7 +68,7 @@ public sealed partial class RecordsView : UserControl
         if (e.PropertyName == nameof(RecordsPageViewModel.FocusedRow))
             DetailBodyScroller.Offset = new Avalonia.Vector();
         // The details cap follows whether the focused row has a detail body.
-        if (e.PropertyName is nameof(RecordsPageViewModel.FocusedRow) or nameof(RecordsPageViewModel.HasDetailBody))
+        if (e.PropertyName == nameof(RecordsPageViewModel.HasDetailBody))
             FitDetails();
     }
 

@@ -294,15 +294,14 @@ internal sealed partial class ViberMessengerAdapter : IMessengerAdapter
         (string SortKey, string RowId)? cursor = after == null
             ? null
             : MessengerReaderSupport.ParseCursor(after, AppName);
+        var cursorRow = cursor is null ? 0 : long.Parse(cursor.Value.RowId, System.Globalization.CultureInfo.InvariantCulture);
         // Keeps entries strictly after the cursor position in the descending list. An entry
         // qualifies on a lower sort key, or on an equal sort key with an id that is numerically
         // lower. It takes one extra entry to detect a further page.
         var page = _conversations
             .Where(item => !cursor.HasValue || string.CompareOrdinal(item.SortKey, cursor.Value.SortKey) < 0 ||
                 (string.Equals(item.SortKey, cursor.Value.SortKey, StringComparison.Ordinal) &&
-                    (item.Id.Length != cursor.Value.RowId.Length
-                        ? item.Id.Length.CompareTo(cursor.Value.RowId.Length)
-                        : string.CompareOrdinal(item.Id, cursor.Value.RowId)) < 0))
+                    item.RowId < cursorRow))
             .Take(limit + 1)
             .ToArray();
         // The next cursor points at the last entry returned, not at the extra one. Example: with
