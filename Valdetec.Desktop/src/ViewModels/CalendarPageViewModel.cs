@@ -526,9 +526,9 @@ public sealed partial class CalendarPageViewModel : SessionPageViewModel, IDispo
             "selected" => _services.Stamped("Selected calendar events"),
             _ => _services.Stamped("Filtered calendar events"),
         };
-        var (type, extension) = CalendarExportService.FileType(parts[1]);
+        var (extension, type) = CalendarExportService.FileType(parts[1]);
         var path = await _services.PickSaveFileAsync(new(
-            events.Count == 1 ? "Save calendar event" : "Save calendar events", suggested, type, extension));
+            events.Count == 1 ? "Save calendar event" : "Save calendar events", suggested, extension, type));
         if (path is null)
         {
             return;

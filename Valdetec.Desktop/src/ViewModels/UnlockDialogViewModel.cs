@@ -272,6 +272,7 @@ public sealed partial class UnlockDialogViewModel : DialogViewModelBase<UnlockOu
                     // Caps Lock hint never arms.
                     Password = string.Empty;
                     PasswordRejected = true;
+                    OnPropertyChanged(nameof(ShowCapsLockHint));
                     Error = ReasonFor.PasswordMismatch(Descriptor).Reason;
                     return;
                 case OpenResult.Unsupported unsupported:
@@ -339,8 +340,8 @@ public sealed partial class UnlockDialogViewModel : DialogViewModelBase<UnlockOu
     partial void OnPasswordChanged(string value)
     {
         PasswordRejected = false;
-        // ShowCapsLockHint is computed, so its change must be raised by hand here and when
-        // CapsLockOn changes.
+        // ShowCapsLockHint is computed, so its change must be raised by hand here, when a
+        // rejection arms it and when CapsLockOn changes.
         OnPropertyChanged(nameof(ShowCapsLockHint));
         // CanUnlock depends on Password being non-empty.
         UnlockCommand.NotifyCanExecuteChanged();

@@ -152,12 +152,15 @@ public sealed class SelectiveSnapshotDerivationService : ISelectiveSnapshotDeriv
             await library.RegisterSnapshotAsync(
                 registration, EnumerateReferences(references, cancellationToken), cancellationToken)
                 .ConfigureAwait(false);
-            // Verification runs after registration. A failure throws, but the child already
-            // registered is not removed here.
+            // Verification runs after registration. A failure moves the child, registered as
+            // Verified, to the trash and throws.
             var integrity = await integrityVerifier.VerifyAsync(
                 request.DerivedSnapshotId, IntegrityLevel.Full, cancellationToken).ConfigureAwait(false);
             if (!integrity.IsValid)
+            {
+                await library.MoveToTrashAsync(request.DerivedSnapshotId, clock.GetUtcNow(), cancellationToken).ConfigureAwait(false);
                 throw new InvalidDataException("The selective child snapshot failed full object verification.");
+            }
 
             return new SelectiveSnapshotDerivationResult(
                 await library.GetSnapshotAsync(request.DerivedSnapshotId, cancellationToken).ConfigureAwait(false)

@@ -24,7 +24,7 @@ public sealed class ExportEverythingTests : IDisposable
     }
 
     [Fact]
-    public Task Photos_the_data_bundle_and_the_browser_pages_are_written() => UiThread.Run(async () =>
+    public Task Photos_the_data_bundle_the_browser_pages_and_the_voice_memos_are_written() => UiThread.Run(async () =>
     {
         await using var shell = TestShell.Create(_root, new NoDialogs());
         var backup = SampleBackup();
@@ -40,6 +40,12 @@ public sealed class ExportEverythingTests : IDisposable
             insert.CommandText = "INSERT INTO ZASSET (Z_PK, ZKIND, ZHIDDEN, ZTRASHEDSTATE, ZDATECREATED, ZDIRECTORY, ZFILENAME, ZCLOUDASSETGUID) VALUES (98, 0, 0, 0, NULL, 'DCIM/100APPLE', 'IMG_0003.JPG', NULL)";
             insert.ExecuteNonQuery();
         }
+        // And one voice memo of a few hours: 65 MiB, more than any voicemail is.
+        using (var memo = Process.Start("python3", ["-c", LongMemo, backup]))
+        {
+            memo.WaitForExit();
+            Assert.Equal(0, memo.ExitCode);
+        }
         await shell.OpenPathAsync(backup);
         var session = Assert.IsType<BackupSessionViewModel>(shell.Session);
         var export = Directory.CreateDirectory(Path.Combine(_root, "export")).FullName;
@@ -48,6 +54,7 @@ public sealed class ExportEverythingTests : IDisposable
             [ExportSectionId.Photos] = new HashSet<string> { ExportOptionKeys.JpgCopies, ExportOptionKeys.KeptCopies },
             [ExportSectionId.DataBundle] = new HashSet<string>(),
             [ExportSectionId.Browsers] = new HashSet<string>(),
+            [ExportSectionId.VoiceMemos] = new HashSet<string> { "recordings" },
         }, [], false);
         var section = typeof(BackupSessionViewModel).GetMethod("ExportSectionAsync", BindingFlags.Instance | BindingFlags.NonPublic)!;
         foreach (var id in request.Sections.Keys)
@@ -84,7 +91,24 @@ public sealed class ExportEverythingTests : IDisposable
 
         Assert.True(File.Exists(Path.Combine(export, "Browsers", "index.html")));
         Assert.Contains("<a ", await File.ReadAllTextAsync(Path.Combine(export, "Browsers", "Bookmarks.html")));
+
+        // The long memo is saved whole, beside the others, and the page lists all three.
+        var memos = Directory.GetFiles(Path.Combine(export, "Voice Memos", "Recordings"));
+        Assert.Equal(3, memos.Length);
+        Assert.Contains(memos, path => new FileInfo(path).Length == 65 << 20);
     });
+
+    /// <summary>Makes the first voice memo 65 MiB long, in its file and in its Manifest.db record.</summary>
+    private const string LongMemo = """
+        import os, plistlib, sqlite3, sys
+        db = sqlite3.connect(os.path.join(sys.argv[1], "Manifest.db"))
+        file_id, blob = db.execute("SELECT fileID, file FROM Files WHERE relativePath LIKE 'Recordings/%.m4a' ORDER BY relativePath").fetchone()
+        archive = plistlib.loads(blob)
+        next(o for o in archive["$objects"] if isinstance(o, dict) and "Size" in o)["Size"] = 65 << 20
+        db.execute("UPDATE Files SET file = ? WHERE fileID = ?", (plistlib.dumps(archive, fmt=plistlib.FMT_BINARY), file_id))
+        db.commit()
+        os.truncate(os.path.join(sys.argv[1], file_id[:2], file_id), 65 << 20)
+        """;
 
     /// <summary>The unencrypted backup the sample maker in ../shared writes.</summary>
     private string SampleBackup()

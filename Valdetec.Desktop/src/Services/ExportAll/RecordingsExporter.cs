@@ -210,8 +210,9 @@ internal static class RecordingsExporter
     private static async Task<byte[]> ReadAsync(BackupSession session, BackupEntry entry, CancellationToken cancellationToken)
     {
         // A voicemail is kilobytes; a corrupt length must not become an OutOfMemoryException,
-        // which would take other independent collectors' imports down with it.
-        if (entry.Size > 64L << 20)
+        // which would take other independent collectors' imports down with it. A voice memo
+        // may run for hours, so only voicemail has this bound.
+        if (entry.Domain == VoicemailRecord.Domain && entry.Size > 64L << 20)
             throw new InvalidDataException("The recording is larger than any voicemail.");
         // The whole recording is held in memory because both the decoder and the copy of the
         // original need its bytes.
