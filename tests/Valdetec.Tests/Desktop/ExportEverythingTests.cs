@@ -92,7 +92,7 @@ public sealed class ExportEverythingTests : IDisposable
         Assert.True(File.Exists(Path.Combine(export, "Browsers", "index.html")));
         Assert.Contains("<a ", await File.ReadAllTextAsync(Path.Combine(export, "Browsers", "Bookmarks.html")));
 
-        // The long memo is saved whole, beside the others, and the page lists all three.
+        // The long memo is saved whole, beside the other two.
         var memos = Directory.GetFiles(Path.Combine(export, "Voice Memos", "Recordings"));
         Assert.Equal(3, memos.Length);
         Assert.Contains(memos, path => new FileInfo(path).Length == 65 << 20);
